@@ -1,0 +1,81 @@
+using System.Drawing;
+using System.Windows.Forms;
+using Localization;
+using PctCore;
+using PttStile;
+
+namespace PctDesktop
+{
+    /// <summary>Richiesta PIN della chiavetta attiva, mostra la scheda identificativa della
+    /// firma così l'operatore capisce quale dispositivo sta sbloccando.</summary>
+    public sealed class KeyPinDialog : Form
+    {
+        readonly TextBox campoPin = new TextBox { UseSystemPasswordChar = true, Width = 220, Font = Theme.A(12) };
+
+        /// <summary>
+        /// Private, so the dialog is only built through Prompt.
+        /// </summary>
+        KeyPinDialog(InfoChiavetta info)
+        {
+            Text = Texts.IQ();
+            Theme.A(this);
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            MaximizeBox = false; MinimizeBox = false;
+            StartPosition = FormStartPosition.CenterParent;
+            AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            Padding = new Padding(20);
+
+            var pannello = new FlowLayoutPanel
+            {
+                FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false,
+                BackColor = Theme.aey,
+            };
+            pannello.Controls.Add(CreateLabel(Texts.Iq(), Theme.a(12)));
+            pannello.Controls.Add(CreateLabel(Texts.IR() + info.Titolare));
+            pannello.Controls.Add(CreateLabel(Texts.Ir() + info.CodiceFiscale));
+            pannello.Controls.Add(CreateLabel(Texts.IS() + info.Dispositivo));
+            pannello.Controls.Add(CreateLabel($"{Texts.Is()}{info.Scadenza.ToString(Texts.Y())}", null, Theme.e));
+            pannello.Controls.Add(CreateLabel(Texts.IT(), Theme.a(9.5f)));
+            pannello.Controls.Add(campoPin);
+            pannello.Controls.Add(CreateLabel(Texts.It(), null, Theme.I));
+
+            var ok = new GlyphButton(Texts.IU(), Glifo.Chiave) { a = true, DialogResult = DialogResult.OK };
+            var annulla = new GlyphButton(Texts.CancelLabel(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
+            var bottoni = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 10, 0, 0), BackColor = Theme.aey };
+            bottoni.Controls.AddRange(new Control[] { ok, annulla });
+            pannello.Controls.Add(bottoni);
+
+            Controls.Add(pannello);
+            // Enter acts as OK and Esc as cancel.
+            AcceptButton = ok; CancelButton = annulla;
+            // Resetting DialogResult to None keeps the dialog open when the PIN is empty, so OK
+            // never returns an empty PIN; focus goes back to the field.
+            ok.Click += (sender, e) => { if (campoPin.Text.Length == 0) { DialogResult = DialogResult.None; campoPin.Focus(); } };
+            // Focus is set on Shown because the field cannot take focus before the form is
+            // visible.
+            Shown += delegate { campoPin.Focus(); };
+        }
+
+        /// <summary>PIN richiesto per info, null se annullato.</summary>
+        public static string Prompt(System.Windows.Forms.IWin32Window owner, InfoChiavetta info)
+        {
+            using (var dlg = new KeyPinDialog(info))
+            {
+                // Any result other than OK returns null, including closing from the title bar or
+                // pressing Esc.
+                if (dlg.ShowDialog(owner) != DialogResult.OK) return null;
+                var pin = dlg.campoPin.Text;
+                // The PIN is read first, then the field is emptied before the dialog is disposed.
+                dlg.campoPin.Clear();
+                return pin;
+            }
+        }
+
+        /// <summary>Etichetta di corpo con font e colore della palette.</summary>
+        internal static Label CreateLabel(string text, Font font = null, Color? color = null) => new Label
+        {
+            Text = text, AutoSize = true,
+            Font = font ?? Theme.A(9.5f), ForeColor = color ?? Theme.E, Margin = new Padding(0, 0, 0, 6),
+        };
+    }
+}

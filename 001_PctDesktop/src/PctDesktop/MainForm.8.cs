@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Localization;
+using PctCore;
+using PctCore.Dati;
+using PctCore.Deposito;
+
+namespace PctDesktop;
+
+public sealed partial class MainForm : Form
+{
+    private async Task RunConsultazioneAsync(string stato, Func<Consultazione, CancellationToken, Task<string>> interrogazione)
+    {
+        // A non-null token means a query is already running, so a second request is dropped
+        // silently and only one consultation runs at a time.
+        if (cancellation != null)
+        {
+            return;
+        }
+        // A session whose key is no longer connected is dropped before the consultation is loaded.
+        // The same step repeats before signing, depositing and selecting an office.
+        if (session != null && !session.Collegata)
+        {
+            DisconnectSession(Texts.KeyDisconnected());
+        }
+        Consultazione consultazione = await LoadConsultazioneAsync();
+        if (consultazione == null)
+        {
+            return;
+        }
+        // The token is created only after the load succeeds, so an abandoned load leaves it null
+        // and the guard above still admits the next call.
+        cancellation = new CancellationTokenSource();
+        foreach (GlyphButton pulsante in new GlyphButton[] { keyButton, refreshButton, documentButton, cutButton })
+        {
+            pulsante.Enabled = false;
+        }
+        stopButton.Visible = true;
+        progressBar.Visible = true;
+        statusLabel.Text = stato;
+        try
+        {
+            statusLabel.Text = await interrogazione(consultazione, cancellation.Token);
+        }
+        catch (ChiavettaScollegata ex)
+        {
+            // A key unplugged during the query also drops the session, so the next call starts
+            // from a fresh one.
+            DisconnectSession(Texts.KeyDisconnected());
+            statusLabel.Text = ex.Message;
+            MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+        }
+        catch (OperationCanceledException)
+        {
+            statusLabel.Text = Texts.OperationCancelled();
+        }
+        catch (ErrorePct ex2)
+        {
+            statusLabel.Text = Texts.PctErrorPrefix() + ex2.Message;
+            // The suggestion is appended only when it is non-empty.
+            MessageBox.Show(this, ex2.Message + (ex2.Suggerimento.Length > 0 ? Texts.SuggestionPrefix() + ex2.Suggerimento : Texts.EmptyValue()), Text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+        }
+        catch (Exception ex3)
+        {
+            statusLabel.Text = Texts.ErrorPrefix() + ex3.Message;
+            MessageBox.Show(this, ex3.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+        }
+        finally
+        {
+            // This runs on success, error and cancel alike. The token goes back to null so the
+            // guard accepts the next run, and the buttons are re-enabled even after a failure.
+            cancellation.Dispose();
+            cancellation = null;
+            foreach (GlyphButton pulsante in new GlyphButton[] { keyButton, refreshButton, documentButton, cutButton })
+            {
+                pulsante.Enabled = true;
+            }
+            stopButton.Visible = false;
+            progressBar.Visible = false;
+            RefreshFascicoli();
+        }
+    }
+
+    private async Task<IReadOnlyList<byte[]>> ProcessDocumentsCore(IReadOnlyList<byte[]> documenti, bool usePades)
+    {
+        SessionContext context = new SessionContext { Form = this };
+        // The capture flag covers only the signing loop. The finally block clears it and the
+        // captured value even if a signature throws.
+        capturing = true;
+        try
+        {
+            if (session != null && !session.Collegata)
+            {
+                DisconnectSession(Texts.KeyDisconnected());
+            }
+            if (await LoadConsultazioneAsync() == null)
+            {
+                // This throws instead of returning, so callers see a cancellation rather than an
+                // empty list.
+                throw new OperationCanceledException();
+            }
+            context.Session = session;
+            List<byte[]> firmati = new List<byte[]>();
+            foreach (byte[] documento in documenti)
+            {
+                // One result per document, in input order. A throw on any document discards the
+                // whole list.
+                firmati.Add(usePades
+                    ? context.Session.FirmaPades(documento, context.GetInfo)
+                    : context.Session.FirmaCades(documento, context.GetCachedInfo));
+            }
+            return firmati;
+        }
+        finally
+        {
+            capturing = false;
+            captured = null;
+        }
+    }
+
+    private async Task DepositAttoAsync(Fascicolo fascicolo)
+    {
+        CertificatePrintContext context = new CertificatePrintContext { Form = this, Fascicolo = fascicolo };
+        await RefreshCases();
+        if (session != null && !session.Collegata)
+        {
+            DisconnectSession(Texts.KeyDisconnected());
+        }
+        context.Consultation = await LoadConsultazioneAsync();
+        if (context.Consultation == null)
+        {
+            return;
+        }
+        try
+        {
+            context.Office = context.Consultation.UfficioDi(context.Fascicolo);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            return;
+        }
+        // A null result means this registro is not supported for deposit.
+        TipoAtto tipoAtto = DatiAtto.Visibilita(context.Fascicolo.Registro);
+        if (tipoAtto == null)
+        {
+            MessageBox.Show(this, Texts.UnsupportedRegistroPrefix() + CaseDeskControl.ToDisplayLabel(context.Fascicolo.Registro) + Texts.UnsupportedRegistroSuffix(), Text, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            return;
+        }
+
+        using FilingForm3 form = new(context.Fascicolo, context.Office, tipoAtto, archiveRepository.AvvocatoPec, archiveRepository.AvvocatoNome, archiveRepository.Luogo, archiveRepository.GetLawyerProfile(), RubricaParti.Carica(archive), archive, context.ExportFascicolo, context.LoadCertificateAsync, ProcessDocuments);
+        form.ShowDialog(this);
+        (string Registro, ParteCostituita Parte)? parteUsata = form.ParteUsata;
+        if (parteUsata.HasValue)
+        {
+            (string Registro, ParteCostituita Parte) tuple = parteUsata.Value;
+            // The address book is reloaded from the archive after the dialog, not taken from the
+            // instance passed to the form.
+            RubricaParti rubricaParti = RubricaParti.Carica(archive);
+            rubricaParti.Registra(tuple.Parte, tuple.Registro, Texts.PartySourceLabel());
+            rubricaParti.Salva(archive);
+        }
+        // An office is remembered only once an envelope was prepared and only if it is not already
+        // listed.
+        if (form.BustaPreparata && !archiveRepository.Uffici.Contains(context.Office.Codice))
+        {
+            archiveRepository.Uffici.Add(context.Office.Codice);
+            // The registro is added only when the office already has a list. No new list is
+            // created here.
+            if (archiveRepository.Registri.TryGetValue(context.Office.Codice, out List<string> value) && !value.Contains(context.Fascicolo.Registro))
+            {
+                value.Add(context.Fascicolo.Registro);
+            }
+            archiveRepository.Save(archive);
+            cache.Refresh();
+            statusLabel.Text = context.Office.Descrizione + Texts.OfficeAddedSuffix();
+        }
+    }
+
+    private async Task ChooseOfficeAsync()
+    {
+        FascicoloContext context = new FascicoloContext();
+        CatalogoUffici catalogoUffici = await LoadCatalogoAsync();
+        if (catalogoUffici == null)
+        {
+            return;
+        }
+        using FilingDialog dialog = new FilingDialog(catalogoUffici, archiveRepository.Uffici);
+        if (dialog.ShowDialog(this) != DialogResult.OK)
+        {
+            return;
+        }
+        Ufficio ufficio = dialog.Ufficio;
+        if (ufficio == null)
+        {
+            return;
+        }
+        if (dialog.NuovoProcedimento)
+        {
+            // A new proceeding builds no Fascicolo and goes straight to the office form.
+            await SelectUfficioAsync(ufficio, dialog.Registro);
+            return;
+        }
+        context.Fascicolo = new Fascicolo
+        {
+            Corte = ufficio.Descrizione,
+            Registro = dialog.Registro,
+            Numero = dialog.Numero,
+            Anno = dialog.Anno,
+            CodiceUfficio = ufficio.Codice
+        };
+        if (dialog.Visibilita)
+        {
+            // An existing case from the list is preferred, otherwise the one built from the dialog
+            // values is used.
+            await SetVisibilityAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicolo) ?? context.Fascicolo);
+            return;
+        }
+        await DepositAttoAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicoloKey) ?? context.Fascicolo);
+    }
+
+    private async Task SelectUfficioAsync(Ufficio ufficio, string registro)
+    {
+        CertificateFormContext context = new CertificateFormContext { Office = ufficio, Form = this, OutputPath = registro };
+        await RefreshCases();
+        if (session != null && !session.Collegata)
+        {
+            DisconnectSession(Texts.KeyDisconnected());
+        }
+        context.Consultation = await LoadConsultazioneAsync();
+        if (context.Consultation == null)
+        {
+            return;
+        }
+        // Unlike the deposit form, this one is modeless. The method returns at once and the
+        // results arrive through the attached handlers.
+        context.Component = new FilingForm2(context.Office, context.OutputPath, archiveRepository.AvvocatoPec, archiveRepository.GetLawyerProfile(), RubricaParti.Carica(archive), context.LoadCertificateAsync, ProcessDocuments, archive, LookupSubject);
+        context.Component.BustaFatta += context.OnCertificateRequested;
+        context.Component.FormClosed += context.OnFormClosed;
+        context.Component.Show(this);
+    }
+
+    private IEnumerable<string> DescribeOffices()
+    {
+        // The catalogue may be null, and then every stored code is listed as unknown.
+        CatalogoUffici catalogo = TryGetCatalogo();
+        foreach (string codice in archiveRepository.Uffici)
+        {
+            Ufficio ufficio = catalogo?.Per(codice);
+            if (ufficio == null)
+            {
+                yield return codice + Texts.UnknownOfficeSuffix();
+                continue;
+            }
+
+            yield return Testi.CorteBreve(ufficio.Descrizione) + Texts.BrowsePromptMiddle() + string.Join(Texts.ListSeparator(), archiveRepository.RegistriFor(ufficio).Select((PctCore.Registro r) => r.Codice));
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using System.Security.Cryptography.X509Certificates;
+
+namespace PctCore;
+
+/// <summary>Errore PKCS#11 del token, col codice di ritorno CKR_*.</summary>
+public sealed class ErrorePkcs11 : Exception
+{
+    /// <summary>
+    /// Holds the raw CKR_* return value. 163 counts as neither a wrong nor a blocked PIN.
+    /// </summary>
+    public uint Codice { get; }
+
+    /// <summary>PIN errato, non valido o di lunghezza fuori intervallo.</summary>
+    public bool PinErrato => Codice is >= 160u and <= 162u;
+
+    /// <summary>PIN bloccato.</summary>
+    public bool PinBloccato => Codice == 164u;
+}
+
+/// <summary>Certificato letto dal token, con l'id dell'oggetto PKCS#11 e il motivo della classificazione.</summary>
+public sealed record CertificatoToken(X509Certificate2 Certificato, byte[] Id, string Etichetta, string? CodiceFiscale,
+    bool DiAutenticazione, string Motivo)
+{
+    /// <summary>
+    /// "-" stands for a missing fiscal code, and NotAfter is shown in local time.
+    /// </summary>
+    public override string ToString() =>
+        $"{CodiceFiscale ?? "-"}  {Certificato.GetNameInfo(X509NameType.SimpleName, false)}  scade {Certificato.NotAfter:dd/MM/yyyy}  {(DiAutenticazione ? "AUTENTICAZIONE" : "firma/altro")}  [{Motivo}]";
+}
