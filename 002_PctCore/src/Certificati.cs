@@ -24,6 +24,7 @@ public static partial class Certificati
     /// </summary>
     [GeneratedRegex(@"\b[A-Z]{6}[0-9LMNPQRSTUV]{2}[A-Z][0-9LMNPQRSTUV]{2}[A-Z][0-9LMNPQRSTUV]{3}[A-Z]\b")]
     private static partial Regex RegexCf();
+    private static partial Regex RegexCf() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
 
     /// <summary>
     /// Elenca i certificati del magazzino CurrentUser che hanno chiave privata e validita' in corso.

@@ -268,10 +268,12 @@ public static partial class DatiSchema
     }
 
     [GeneratedRegex("\\s+")] private static partial Regex Spazi();
+    private static partial Regex Spazi() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
     /// <summary>
     /// A run of capitals is not split: "IDParte" stays one word.
     /// </summary>
     [GeneratedRegex("(?<=[a-z0-9])([A-Z])")] private static partial Regex Maiuscole();
+    private static partial Regex Maiuscole() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
 
     // ---------- albero di valori → XML ----------
 

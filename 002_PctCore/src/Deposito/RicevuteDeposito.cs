@@ -171,17 +171,21 @@ public sealed partial class RicevuteDeposito
     /// </summary>
     [GeneratedRegex(@"\r?\n[ \t]+")]
     private static partial Regex RipiegateRegex();
+    private static partial Regex RipiegateRegex() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
     /// <summary>
     /// Multiline makes ^ and $ bound each line, and the lazy group stops before a trailing \r.
     /// </summary>
     [GeneratedRegex(@"^Subject: (.+?)\r?$", RegexOptions.Multiline)]
     private static partial Regex OggettoRegex();
+    private static partial Regex OggettoRegex() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
     /// <summary>
     /// The code may be negative.
     /// </summary>
     [GeneratedRegex(@"Codice esito: (-?\d+)")]
     private static partial Regex CodiceRegex();
+    private static partial Regex CodiceRegex() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
     // La descrizione finisce alla riga vuota o, in sua mancanza, a «Si prega».
     [GeneratedRegex(@"Descrizione esito: --\s*((?:.|\r?\n)*?)(?:\r?\n\r?\n|Si prega)")]
     private static partial Regex DescrizioneRegex();
+    private static partial Regex DescrizioneRegex() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
 }

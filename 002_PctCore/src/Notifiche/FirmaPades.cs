@@ -248,9 +248,11 @@ public static partial class FirmaPades
     /// </summary>
     [GeneratedRegex(@"/Type\s*/Sig\b[\s\S]{0,400}?/ByteRange")]
     private static partial Regex RegexFirma();
+    private static partial Regex RegexFirma() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
 
     [GeneratedRegex(@"/ByteRange\s*\[\s*(\d+)\s+(\d+)\s+(\d+)\s+(\d+)\s*\]")]
     private static partial Regex RegexByteRange();
+    private static partial Regex RegexByteRange() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
 
     private static string Fuso(DateTime t)
     {
@@ -274,6 +276,7 @@ public static partial class FirmaPades
 
     [GeneratedRegex(@"^(\d+)\s+\d+\s+R$")]
     private static partial Regex RegexRif();
+    private static partial Regex RegexRif() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
 
     /// <summary>Aggiunge una voce in coda a un array PDF, o ne crea uno nuovo.</summary>
     private static string AggiungiAdArray(string array, string voce)

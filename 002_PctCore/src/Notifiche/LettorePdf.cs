@@ -229,8 +229,13 @@ internal sealed partial class LettorePdf
     }
 
     [GeneratedRegex(@"\d+")] private static partial Regex RegexNumero();
+    private static partial Regex RegexNumero() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
     [GeneratedRegex(@"^(\d+)\s+\d+\s+R")] private static partial Regex RegexRif();
+    private static partial Regex RegexRif() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
     [GeneratedRegex(@"(\d+)\s+\d+\s+R")] private static partial Regex RegexRifInterno();
+    private static partial Regex RegexRifInterno() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
     [GeneratedRegex(@"(\d+)\s+(\d+)\s*[\r\n]")] private static partial Regex RegexSottosezione();
+    private static partial Regex RegexSottosezione() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
     [GeneratedRegex(@"(\d{10})\s(\d{5})\s([nf])")] private static partial Regex RegexVoce();
+    private static partial Regex RegexVoce() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
 }
