@@ -10,6 +10,9 @@ public sealed class ErrorePkcs11 : Exception
     /// </summary>
     public uint Codice { get; }
 
+    public ErrorePkcs11(string funzione, uint codice)
+        : base($"{funzione}: {Pkcs11.Descrizione(codice)} (CKR 0x{codice:X})") => Codice = codice;
+
     /// <summary>PIN errato, non valido o di lunghezza fuori intervallo.</summary>
     public bool PinErrato => Codice is >= 160u and <= 162u;
 

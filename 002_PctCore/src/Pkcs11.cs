@@ -13,14 +13,14 @@ public sealed partial class Pkcs11 : IDisposable
     /// Width of a CK_ULONG field in the attribute structs: 4 bytes on Windows, pointer size
     /// elsewhere.
     /// </summary>
-    private static readonly int UL = Win ? 4 : nint.Size;
-    private static readonly int OffPtr = Win ? 4 : nint.Size;
+    private static readonly int UL = Win ? 4 : IntPtr.Size;
+    private static readonly int OffPtr = Win ? 4 : IntPtr.Size;
     /// <summary>
     /// Layout of one CK_ATTRIBUTE. On 64-bit Windows the value pointer is at 4, the length at 12
     /// and the struct takes 16 bytes. On 64-bit Linux or macOS they are 8, 16 and 24.
     /// </summary>
-    private static readonly int OffLen = Win ? 4 + nint.Size : 2 * nint.Size;
-    private static readonly int DimStruct = Win ? 8 + nint.Size : 3 * nint.Size;
+    private static readonly int OffLen = Win ? 4 + IntPtr.Size : 2 * IntPtr.Size;
+    private static readonly int DimStruct = Win ? 8 + IntPtr.Size : 3 * IntPtr.Size;
 
     private static unsafe void ScriviAttributo(byte* baseStruct, int indice, uint tipo, nint valore, int lunghezza)
     {
@@ -47,12 +47,12 @@ public sealed partial class Pkcs11 : IDisposable
     // CK_FUNCTION_LIST: il campo "version" (CK_VERSION, 2 byte) precede i
     // puntatori; su Windows le struct sono impacchettate, altrove il primo
     // puntatore è allineato. C_Initialize è il primo puntatore.
-    private static readonly int OffFunzioni = Win ? 2 : nint.Size;
+    private static readonly int OffFunzioni = Win ? 2 : IntPtr.Size;
     /// <summary>
     /// Reads a function pointer from the list. For example, F_Sign (43) is at 2 + 43*8 = 346 on
     /// 64-bit Windows and at 8 + 43*8 = 352 on 64-bit Linux.
     /// </summary>
-    private nint F(int indice) => Marshal.ReadIntPtr(_funzioni, OffFunzioni + indice * nint.Size);
+    private nint F(int indice) => Marshal.ReadIntPtr(_funzioni, OffFunzioni + indice * IntPtr.Size);
 
     // CK_RV è un CK_ULONG: si considerano i 32 bit bassi come codice di ritorno PKCS#11.
     private static uint Rv(nuint rv) => (uint)rv;
@@ -91,10 +91,14 @@ public sealed partial class Pkcs11 : IDisposable
         @"C:\Windows\System32\asepkcs.dll",
         @"C:\Windows\System32\cmP11.dll",
         @"C:\Windows\System32\IDPrimePKCS1164.dll",
+        "/usr/lib/libbit4xpki.so",
+        "/usr/lib/x86_64-linux-gnu/opensc-pkcs11.so",
+        "/usr/lib/softhsm/libsofthsm2.so",
     };
 
-    /// <summary>Percorso della prima libreria installata, o null.</summary>
-    public static string? TrovaLibreria() => LibrerieNote.FirstOrDefault(File.Exists);
+    /// <summary>Percorso della libreria indicata da PCT_PKCS11_MODULE, o della prima installata, o null.</summary>
+    public static string? TrovaLibreria() =>
+        Environment.GetEnvironmentVariable("PCT_PKCS11_MODULE") is { Length: > 0 } m ? m : LibrerieNote.FirstOrDefault(File.Exists);
 
     public bool Autenticato => _autenticato;
 

@@ -115,15 +115,10 @@ public sealed class SessionePct : IDisposable
     /// <summary>Nome e cognome del titolare, da SubjectName (2.5.4.42 givenName, 2.5.4.4 surname).</summary>
     private static string NomeTitolare(X509Certificate2 c)
     {
-        string nome = "", cognome = "";
-        foreach (var rdn in c.SubjectName.EnumerateRelativeDistinguishedNames(reversed: true))
-        {
-            // Multi-valued RDNs are skipped. If a type repeats, the last one seen wins.
-            if (rdn.HasMultipleElements) continue;
-            var tipo = rdn.GetSingleElementType().Value;
-            if (tipo == "2.5.4.42")      nome    = rdn.GetSingleElementValue() ?? "";
-            else if (tipo == "2.5.4.4")  cognome = rdn.GetSingleElementValue() ?? "";
-        }
+        // If a type repeats, the first one in the encoding wins.
+        var dn = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(c).SubjectDN;
+        string nome = dn.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.GivenName).FirstOrDefault() ?? "";
+        string cognome = dn.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.Surname).FirstOrDefault() ?? "";
         // A missing part leaves "", and Trim drops the extra space, so a surname alone gives just
         // the surname.
         return ($"{nome} {cognome}").Trim();

@@ -29,6 +29,8 @@ public sealed partial class TlsChiavetta
     {
         _token = token;
         _cert = certificato;
+        // PCT_CA_AGGIUNTIVA: file (PEM o DER) della CA di collaudo da accettare.
+        if (Environment.GetEnvironmentVariable("PCT_CA_AGGIUNTIVA") is { Length: > 0 } ca) RadiciAggiuntive.Import(ca);
     }
 
     /// <summary>
@@ -36,15 +38,7 @@ public sealed partial class TlsChiavetta
     /// possesso per la chiavetta. System.Net.Http non espone il socket, quindi la negoziazione va fatta qui.
     /// Le connessioni restano allo stato aperto e sono riusate (Keep-Alive).
     /// </summary>
-    public SocketsHttpHandler Gestore() => new()
-    {
-        UseProxy = false,
-        AllowAutoRedirect = false,
-        PooledConnectionLifetime = TimeSpan.FromMinutes(10),
-        PooledConnectionIdleTimeout = TimeSpan.FromSeconds(10),
-        AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
-        ConnectCallback = async (ctx, ct) => await ConnettiAsync(ctx.DnsEndPoint.Host, ctx.DnsEndPoint.Port, ct),
-    };
+    public HttpMessageHandler Gestore() => new GestoreHttp11(this);
 
     /// <summary>
     /// Tempo massimo per ogni lettura e scrittura bloccante sul socket.
@@ -239,22 +233,26 @@ public sealed partial class TlsChiavetta
             // Intermediates only help build the path and are never trusted as roots.
             chain.ChainPolicy.ExtraStore.Add(new X509Certificate2(intermedio));
         }
-        // Once any extra root is present, the custom store replaces the system roots entirely, and
-        // system-trusted servers are then rejected unless their root is added too.
+        // Once any extra root is present, the chain must end in one of them: it replaces the
+        // system roots entirely, and system-trusted servers are then rejected unless their root
+        // is added too.
         if (RadiciAggiuntive.Count > 0)
         {
-            chain.ChainPolicy.CustomTrustStore.AddRange(RadiciAggiuntive);
-            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            chain.ChainPolicy.ExtraStore.AddRange(RadiciAggiuntive);
+            chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
         }
-        if (!chain.Build(foglia))
+        bool valida = chain.Build(foglia);
+        string radice = chain.ChainElements[chain.ChainElements.Count - 1].Certificate.Thumbprint;
+        if (!valida || RadiciAggiuntive.Count > 0 && !RadiciAggiuntive.Cast<X509Certificate2>().Any(r => r.Thumbprint == radice))
         {
             // Blank and repeated status texts are dropped, and the rest are joined with "; ".
             string motivo = string.Join("; ", chain.ChainStatus.Select(s => s.StatusInformation.Trim()).Where(s => s.Length > 0).Distinct());
+            if (valida) motivo = "radice non tra quelle aggiunte";
             throw new ErrorePct("Certificato del server non attendibile: " + motivo, UltimoServer);
         }
         // The host name is checked only after the chain is trusted, so an untrusted chain is
         // reported first.
-        if (!foglia.MatchesHostname(host))
+        if (!CorrispondeHost(foglia, host))
         {
             throw new ErrorePct("Il certificato del server non corrisponde a " + host + ".", UltimoServer);
         }
@@ -273,7 +271,7 @@ public sealed partial class TlsChiavetta
         };
         try
         {
-            await socket.ConnectAsync(host, porta, ct);
+            using (ct.Register(socket.Dispose)) await socket.ConnectAsync(host, porta);
             // The stream owns the socket, so disposing the TLS stream also closes the socket.
             NetworkStream canale = new(socket, ownsSocket: true);
 
@@ -371,14 +369,14 @@ public sealed partial class TlsChiavetta
 
         public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
 
-        public override int Read(Span<byte> buffer)
+        public int Read(Span<byte> buffer)
         {
             _lettura.Wait();
             try { return LeggiInterno(buffer); }
             finally { _lettura.Release(); }
         }
 
-        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
+        public async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
         {
             await _lettura.WaitAsync(ct);
             try
@@ -429,9 +427,9 @@ public sealed partial class TlsChiavetta
         }
 
         public override void Write(byte[] buffer, int offset, int count) => _interno!.Write(buffer, offset, count);
-        public override void Write(ReadOnlySpan<byte> buffer) => _interno!.Write(buffer);
+        public void Write(ReadOnlySpan<byte> buffer) => _interno!.Write(buffer);
 
-        public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default)
+        public async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default)
         {
             using var reg = Collega(ct);
             await Task.Run(() => _interno!.Write(buffer.Span));
