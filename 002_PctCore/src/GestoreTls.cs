@@ -85,12 +85,13 @@ public sealed partial class TlsChiavetta
             public async Task CopiaAsync(Stream dest, long n, CancellationToken ct)
             {
                 var b = new byte[16384];
+                bool finoAllaChiusura = n == long.MaxValue;
                 for (int letti; n > 0; n -= letti)
                 {
                     letti = await LeggiAsync(b, 0, (int)Math.Min(n, b.Length), ct);
                     if (letti == 0)
                     {
-                        if (n == long.MaxValue) return;
+                        if (finoAllaChiusura) return;
                         throw new IOException("Connessione chiusa prima della fine della risposta.");
                     }
                     dest.Write(b, 0, letti);
