@@ -61,26 +61,3 @@ public sealed class CatalogoUffici
     /// </summary>
     private static string Testo(XElement e, string nome) => Figlio(e, nome)?.Value.Trim() ?? "";
 }
-
-public sealed class Ufficio
-{
-    public string Codice { get; }
-    public string CodiceGl { get; }
-    public string Descrizione { get; }
-    public string Tipo { get; }
-    public string Comune { get; }
-    public string Provincia { get; }
-    public string Distretto { get; }
-    public string Pec { get; }
-    public IReadOnlyList<string> Servizi { get; }
-    public IReadOnlyList<string> Registri { get; }
-
-    public Ufficio(string codice, string codiceGl, string descrizione, string tipo, string comune,
-                   string provincia, string distretto, string pec, IReadOnlyList<string> servizi, IReadOnlyList<string> registri)
-    {
-        Codice = codice; CodiceGl = codiceGl; Descrizione = descrizione; Tipo = tipo;
-        Comune = comune; Provincia = provincia; Distretto = distretto; Pec = pec; Servizi = servizi; Registri = registri;
-    }
-
-    public override string ToString() => $"{Descrizione} ({Comune})";
-}

@@ -192,7 +192,7 @@ public sealed class Consultazione
                 {
                     DescrittoreServizio d = await DescrittoreAsync(u, r,
                         r.ServizioProxy == "JPW_SIECIC" ? "RicercaAgenda" : "Agenda", ct);
-                    (List<Parametro> da, string _) = ParametriRicerca.PerDate(d, r,
+                    (List<Parametro> da, _) = ParametriRicerca.PerDate(d, r,
                         _sessione.CodiceFiscale, dalStorico, oggi, u.Codice);
                     Risultato storico = await Cli.EseguiAsync(u.CodiceGL, u.Codice, r,
                         d.Nome, da, null, "AVV", false, ct);
@@ -201,7 +201,7 @@ public sealed class Consultazione
                 await EsegueAsync(dove, "udienze e scadenze", async () =>
                 {
                     DescrittoreServizio d = await DescrittoreAsync(u, r, "RicercaScadenze", ct);
-                    (List<Parametro> dadS, string _) = ParametriRicerca.PerDate(d, r,
+                    (List<Parametro> dadS, _) = ParametriRicerca.PerDate(d, r,
                         _sessione.CodiceFiscale, oggi, al, u.Codice);
                     Risultato ris = await Cli.EseguiAsync(u.CodiceGL, u.Codice, r,
                         "RicercaScadenze", dadS, null, "AVV", false, ct);

@@ -93,7 +93,7 @@ public static class Mime
             if (sepTesta >= 0 && sepTesta <= f)
             {
                 var testa = Encoding.ASCII.GetString(dati, start, sepTesta - start);
-                var corpo = dati[(sepTesta + lunghezzaSep)..f];
+                var corpo = dati.AsSpan()[(sepTesta + lunghezzaSep)..f].ToArray();
 
                 var parte = new ParteMime { Dati = Decodifica(corpo, testa) };
                 foreach (var riga in testa.Replace("\r\n", "\n").Split('\n'))

@@ -67,7 +67,7 @@ public static class Soap
     public static XElement Intestazione(string ruolo, string gruppo)
     {
         XNamespace env = NsEnvelope;
-        var dominio = new XElement(NsSicurezza + "InvocationDomain",
+        var dominio = new XElement(XNamespace.Get(NsSicurezza) + "InvocationDomain",
             new XAttribute(XNamespace.Xmlns + "ws", NsSicurezza),
             new XAttribute("name", "JPW"),
             new XAttribute("role", ruolo));

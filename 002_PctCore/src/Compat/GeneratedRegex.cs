@@ -10,12 +10,14 @@ namespace System.Text.RegularExpressions;
 [AttributeUsage(AttributeTargets.Method)]
 internal sealed class GeneratedRegexAttribute(string pattern, RegexOptions options = RegexOptions.None) : Attribute
 {
+    private string Modello => pattern;
+    private RegexOptions Opzioni => options;
     private static readonly ConcurrentDictionary<MethodBase, Regex> Cache = new();
 
     /// <summary>La Regex del metodo parziale <paramref name="metodo"/>, dal suo attributo.</summary>
     public static Regex Di(MethodBase metodo) => Cache.GetOrAdd(metodo, m =>
     {
         var a = m.GetCustomAttribute<GeneratedRegexAttribute>()!;
-        return new Regex(a.pattern, a.options);
+        return new Regex(a.Modello, a.Opzioni);
     });
 }

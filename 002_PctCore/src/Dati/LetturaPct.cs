@@ -243,7 +243,7 @@ public sealed class LetturaPct
             if ((Valore(x["CONVENUTOPRINCIPALE"]) ?? Valore(x["DEBITORI"])) is string conv && f.Resistente.Length == 0) f.Resistente = conv;
             f.Parti = PartiBreve(f.Proponente, f.Resistente);
             var ev = new Evento { Data = Testi.Gma(x["DATA"]), Descrizione = desc,
-                IdDocumento = Valore(x["IDDOCUMENTO"]), Tipo = Valore(x["TIPO"]), DataRegistrazione = DataRegistro(x) };
+                IdDocumento = Valore(x["IDDOCUMENTO"]), Tipo = Valore(x["TIPO"]), DataRegistrazione = DataRegistro(x), ContenutoDaLeggere = true };
             // Same Data|Descrizione: the existing event keeps its values and only its null fields
             // are filled.
             var gia = f.Eventi.FirstOrDefault(e => e.Chiave == ev.Chiave);

@@ -103,3 +103,6 @@ public sealed class Notifica
     public List<DestinatarioNotifica> Destinatari { get; set; } = new();
     public string Cartella { get; set; } = "";
 }
+
+/// <summary>Come si notifica a un destinatario: per PEC, o tramite l'ufficiale giudiziario (PICO).</summary>
+public enum ModalitaNotifica { PEC, PICO }

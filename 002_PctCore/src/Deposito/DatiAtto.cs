@@ -418,7 +418,7 @@ public static class DatiAtto
         if (tipo.DepositoVuoto)
             atto.Add(new XElement(pt + "deposito"));
 
-        if (tipo.EventoSiecic is { } evento)
+        if (tipo.EventoSiecic is { Length: > 0 } evento)
         {
             XNamespace evt = "http://schemi.processotelematico.giustizia.it/siecic/eventi";
             atto.Add(

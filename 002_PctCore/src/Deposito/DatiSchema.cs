@@ -210,12 +210,11 @@ public static partial class DatiSchema
             Nome = a.QualifiedName.Namespace.Length == 0 ? XName.Get(a.QualifiedName.Name)
                                                         : XName.Get(a.QualifiedName.Name, a.QualifiedName.Namespace),
             Attributo = true,
+            Etichetta = Documentazione(a.Annotation) is { Length: < 60 } doc ? doc : Leggibile(a.QualifiedName.Name),
+            Genere = g,
+            Valori = v,
+            Min = a.Use == XmlSchemaUse.Required ? 1 : 0,
         };
-        var doc = Documentazione(a.Annotation);
-        campo.Etichetta = doc is { Length: < 60 } ? doc : Leggibile(a.QualifiedName.Name);
-        campo.Genere = g;
-        campo.Valori = v;
-        campo.Min = a.Use == XmlSchemaUse.Required ? 1 : 0;
         return campo;
     }
 

@@ -80,3 +80,6 @@ public sealed class PostoCampo
     /// </summary>
     public bool Facoltativo => this.Campo.Min == 0 && !this.Campo.Ripetibile && !this.Campo.Semplice;
 }
+
+/// <summary>Il genere di un campo dello schema dell'atto.</summary>
+public enum GenereCampo { Testo, Gruppo, Scelta, SiNo, Elenco, Data, Decimale, Intero, Importo, OraDelGiorno }

@@ -155,7 +155,7 @@ public static class Introduttivi
                 GenereCampo.Intero => "1",
                 GenereCampo.Decimale => "1,00",
                 GenereCampo.SiNo => "false",
-                GenereCampo.Elenco => p.Valori.Count > 0 ? p.Valori[0].Codice : "",
+                GenereCampo.Elenco => p.Valori.Count > 0 ? p.Valori[0].Valore : "",
                 _ => p.Nome?.LocalName.Contains("odiceFiscale", StringComparison.OrdinalIgnoreCase) == true ? "RSSMRA80A01H224U"
                     : p.Nome?.LocalName is "ufficio" or "CodiceUfficio" ? "0800630097"
                     : p.Nome?.LocalName is "ID" or "ref" ? "1" : "PROVA",
@@ -220,7 +220,7 @@ public static class Introduttivi
             foreach (var p in d.Controparti) parti.Add(DatiAtto.Partecipante(tipi + "ControParte", ++n, p, at, gdp));
             foreach (var p in d.Altri) parti.Add(DatiAtto.Partecipante(tipi + "Altro", ++n, p, at, gdp));
             a.Add(new XElement(tipi + "AnagraficaProcedimento", parti,
-                new XElement(tipi + "Soggetti", DatiAtto.Avvocati(tipi, at, gdp, d.Avvocato, d.Codifensori, v: id))));
+                new XElement(tipi + "Soggetti", DatiAtto.Avvocati(tipi, at, gdp, d.Avvocato, d.Codifensori, rappresentate: id))));
         }
         if (propri is not null)
         {

@@ -51,7 +51,7 @@ public static class PreparazioneDeposito
         "http://schemi.processotelematico.giustizia.it/sigp/tipi/allegati/v3");
 
     /// <summary>Formati ammessi dall'art. 16 delle specifiche tecniche (le estensioni minuscolo e maiuscolo equivalgono).</summary>
-    public static readonly IReadOnlySet<string> FormatiAmmessi = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    public static readonly ISet<string> FormatiAmmessi = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
         ".pdf", ".rtf", ".jpg", ".jpeg", ".tif", ".tiff", ".gif", ".dcm", ".mp4", ".m4v", ".mov",
         ".mpg", ".mpeg", ".avi", ".mp3", ".flac", ".raw", ".wav", ".aiff", ".aif", ".txt", ".xml",

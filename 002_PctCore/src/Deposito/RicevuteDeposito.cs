@@ -189,3 +189,6 @@ public sealed partial class RicevuteDeposito
     private static partial Regex DescrizioneRegex();
     private static partial Regex DescrizioneRegex() => GeneratedRegexAttribute.Di(System.Reflection.MethodBase.GetCurrentMethod()!);
 }
+
+/// <summary>Le ricevute PEC di un deposito, nell'ordine in cui arrivano.</summary>
+public enum TipoRicevuta { Accettazione = 1, Consegna, Esito, AccettazioneDeposito }

@@ -279,3 +279,6 @@ public static class AttiNotifica
         nome.Trim() + (string.IsNullOrWhiteSpace(cf) ? "" : ", codice fiscale " + cf.Trim())
         + (string.IsNullOrWhiteSpace(piva) || piva.Trim() == cf.Trim() ? "" : ", partita IVA " + piva.Trim());
 }
+
+/// <summary>Un paragrafo di un atto in PDF: il testo, in grassetto e/o centrato, con lo spazio prima in punti.</summary>
+public sealed record Paragrafo(string Testo, bool Grassetto, bool Centrato, float SpazioPrima);
