@@ -174,19 +174,20 @@ public sealed partial class Pkcs11
             Apri(null);
             nuint chiave = Trova(CKO_PRIVATE_KEY, id).FirstOrDefault();
             if (chiave == 0) throw new ErrorePkcs11("C_FindObjects", 0x82);
+            bool pinOgniFirma = pin is not null && Attributo(chiave, CKA_ALWAYS_AUTHENTICATE) is [not 0, ..];
             var meccanismo = new byte[DimStruct];
             fixed (byte* m = meccanismo)
             {
                 ScriviAttributo(m, 0, CKM_RSA_PKCS, 0, 0);
                 Verifica("C_SignInit", Fn<DSignInit>(F_SignInit)(_sessione, (nint)m, chiave));
             }
-            if (pin is not null && Attributo(chiave, CKA_ALWAYS_AUTHENTICATE) is [not 0, ..])
-            {
-                var b = Encoding.UTF8.GetBytes(pin());
-                Verifica("C_Login", Fn<DLogin>(F_Login)(_sessione, CKU_CONTEXT_SPECIFIC, b, (nuint)b.Length));
-            }
             var sign = Fn<DSign>(F_Sign);
             nuint n = 0;
+            // Il PIN di firma va dato subito dopo C_SignInit. Se l'accesso non riesce, un C_Sign senza accesso
+            // (che fallisce) chiude l'operazione, altrimenti le firme successive troverebbero CKR_OPERATION_ACTIVE.
+            if (pinOgniFirma)
+                try { var b = Encoding.UTF8.GetBytes(pin!()); Verifica("C_Login", Fn<DLogin>(F_Login)(_sessione, CKU_CONTEXT_SPECIFIC, b, (nuint)b.Length)); }
+                catch { n = 1024; sign(_sessione, dati, (nuint)dati.Length, new byte[1024], ref n); throw; }
             Verifica("C_Sign", sign(_sessione, dati, (nuint)dati.Length, null, ref n));
             var firma = new byte[(int)n];
             Verifica("C_Sign", sign(_sessione, dati, (nuint)dati.Length, firma, ref n));
