@@ -300,7 +300,7 @@ public sealed partial class DeadlineForm : Form
         Controls.Add(intestazione);
 
         // The fact applies only to the civil system.
-        _fatto.Visible = _servizio.Sistema == Sistema.Civile;
+        _fatto.Visible = _servizio.Sistema == Sistema.Pct;
         new ToolTip().SetToolTip(_fatto, Texts.BE());
         _fatto.Click += OnFattoClick;
         _sceltaEvento.SelectedIndexChanged += OnEventoScelto;
@@ -673,6 +673,9 @@ public sealed partial class DeadlineForm : Form
         }
     }
 
+    /// <summary>A ticked row can be inserted once its preview has a date.</summary>
+    private bool RigaInseribile(int riga) => riga < _anteprima.Count && _anteprima[riga].Data is not null;
+
     private void MettiInAgenda()
     {
         var richieste = Richieste(true);
@@ -682,7 +685,7 @@ public sealed partial class DeadlineForm : Form
         }
         var mancano = new List<string>();
         // Esegui saves only after the call succeeds and shows an ErroreScadenze itself.
-        Esegui(() => mancano = _servizio.MettiInAgenda(_fascicolo, DataEvento, Soggetto, Nota, richieste, Conferme()));
+        var riuscito = Esegui(() => mancano = _servizio.MettiInAgenda(_fascicolo, DataEvento, Soggetto, Nota, richieste, Conferme()));
         _dopoModifica();
         // Rules and proposals are reloaded before the preview so the rows just inserted show as
         // already registered.
@@ -694,7 +697,7 @@ public sealed partial class DeadlineForm : Form
             _esito.ForeColor = Theme.I;
             _esito.Text = Texts.Bs();
         }
-        else
+        else if (riuscito)
         {
             _esito.ForeColor = Theme.O;
             _esito.Text = richieste.Count == 1 ? Texts.Bt() : richieste.Count + Texts.BT();
@@ -845,8 +848,9 @@ public sealed partial class DeadlineForm : Form
     }
 
     /// <summary>
-    /// Acts on every Demandata proposal in the selected proposal's series, not just the selected
-    /// one. Failures are gathered and reported once after the refresh.
+    /// Acts on every Demandata, Registrata or hypothetical proposal not yet in the agenda in the
+    /// selected proposal's series, not just the selected one. Failures are gathered and reported
+    /// once after the refresh.
     /// </summary>
     private void Conferma()
     {
@@ -856,7 +860,8 @@ public sealed partial class DeadlineForm : Form
             return;
         }
         var stessaRegola = CatalogoCivile.SerieDi(selezionata.RegolaId);
-        var attese = _proposte.Where(p => stessaRegola.Contains(p.Codice) && p.Istruttoria == StatoIstruttoria.Demandata).ToList();
+        var attese = _proposte.Where(p => stessaRegola.Contains(p.Codice) && !InAgenda(p) &&
+            (p.Istruttoria is StatoIstruttoria.Demandata or StatoIstruttoria.Registrata || p.Validita == Validita.Ipotetica)).ToList();
         var mancano = new List<string>();
         Esegui(() =>
         {

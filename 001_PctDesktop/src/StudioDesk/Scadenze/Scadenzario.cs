@@ -7,6 +7,8 @@ namespace StudioDesk.Scadenze;
 /// </summary>
 public sealed class Scadenzario
 {
+    internal const string AzioneDaRivedere = "da rivedere";
+
     private readonly ServizioApp _servizio;
 
     internal Scadenzario(ServizioApp servizio) => _servizio = servizio;
@@ -112,7 +114,7 @@ public sealed class Scadenzario
             proposta.Calendario = StatoCalendario.Aggiornabile;
         }
         proposta.Revisione++;
-        proposta.Storico.Add(new VoceStorico(DateTime.Now, utente, "da rivedere", motivo));
+        proposta.Storico.Add(new VoceStorico(DateTime.Now, utente, AzioneDaRivedere, motivo));
     }
 
     /// <summary>

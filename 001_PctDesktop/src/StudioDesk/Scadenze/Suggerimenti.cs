@@ -84,7 +84,10 @@ public static class Suggerimenti
 
     private static string[] Parole(string testo) =>
         Normalizza(testo).Split([' ', ',', ';', '.', '-', '(', ')', '/', '\'', ':'], StringSplitOptions.RemoveEmptyEntries)
-            .Where(parola => parola.Length >= 3 || parola.All(char.IsDigit)).ToArray();
+            .Where(parola => (parola.Length >= 3 || parola.All(char.IsDigit)) && !Vuote.Contains(parola)).ToArray();
+
+    /// <summary>Parole che ogni regola cita e che non distinguono nulla.</summary>
+    private static readonly HashSet<string> Vuote = ["art", "artt", "articolo", "cpc", "del", "della", "dei", "per", "con"];
 
     /// <summary>Minuscolo e senza accenti.</summary>
     private static string Normalizza(string testo) =>
