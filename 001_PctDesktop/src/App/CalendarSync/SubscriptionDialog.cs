@@ -27,7 +27,7 @@ namespace App.CalendarSync
         private readonly Label messaggioPiani = new() { Name = "messaggioPiani", AutoSize = true, MaximumSize = new Size(320, 0), ForeColor = Theme.e, Margin = new Padding(0, 6, 0, 6) };
         private readonly ListBox piani = new() { Name = "piani", Width = 320, Height = 220 };
         private readonly List<string> codiciPiani = new();
-        private readonly TextBox email = Casella("email"), password = Casella("password"), nome = Casella("nome"), cognome = Casella("cognome"),
+        private readonly TextBox email = Casella("email"), password = Casella("password"), nome = Casella("nome", 180), cognome = Casella("cognome", 180),
             codiceFiscale = Casella("codiceFiscale"), partitaIva = Casella("partitaIva"), sdiOPec = Casella("sdiOPec"), studio = Casella("studio"),
             indirizzo = Casella("indirizzo", 300), cap = Casella("cap", 70), comune = Casella("comune", 170), provincia = Casella("provincia", 40);
         private readonly CheckBox accetta = new() { Name = "accettaCondizioni", Text = Texts.AcceptConditionsLabel(), AutoSize = true };
@@ -49,7 +49,7 @@ namespace App.CalendarSync
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(900, 640);
+            ClientSize = new Size(980, 640);
             BackColor = Color.White;
             Font = Theme.A(9.5f);
 
@@ -208,6 +208,6 @@ namespace App.CalendarSync
             }
         }
 
-        private static TextBox Casella(string nome, int larghezza = 260) => new() { Name = nome, Width = larghezza };
+        private static TextBox Casella(string nome, int larghezza = 240) => new() { Name = nome, Width = larghezza };
     }
 }
