@@ -8,15 +8,215 @@ namespace Localization;
 /// </summary>
 public static class Texts
 {
+    // Placeholder: no value (read as "" by callers, saved settings and the core's defaults).
+    public static string EmptyValue() => "";
+
+    // Date and time patterns (the core writes dd/MM/yyyy dates; Y also parses them back, DeadlineForm).
+    public static string DateFormat() => "dd/MM/yyyy";
+    public static string DateTimeFormat() => "dd/MM/yyyy HH:mm";
+    public static string ExpectedDateFormat() => "dd/MM/yyyy";
+    public static string IF() => "HH:mm";
+    public static string TimestampFormat() => "dd/MM/yyyy HH:mm";
+    public static string Y() => "dd/MM/yyyy";
+    public static string bi() => "dd/MM/yyyy";
+    public static string jQ() => "d/M/yyyy";
+    public static string s() => "dd/MM/yyyy HH:mm";
+    public static string z() => "dd/MM/yyyy";
+
+    // Read marks: the "s" pattern of the core's UltimaNovita/PrimaVista, compared ordinally (CaseDeskControl).
+    public static string kC() => "s";
+
+    // Dates inside file and folder names (no path separators).
+    public static string GS() => "yyyy-MM-dd";
+    public static string oJ() => "yyyyMMdd-HHmmss";
+
+    // Regular expressions: a dd/MM/yyyy date in a description; word splitting and whole-word match (CaseNameMatcher).
+    public static string BI() => "\\b\\d{2}/\\d{2}/\\d{4}\\b";
+    public static string nY() => "\\b";
+    public static string nw() => "[\\W_]+";
+    public static string nx() => "\\b";
+
+    // iCalendar (RFC 5545): lines, CRLF line ends, UTC stamp, floating date-time and date values, text escapes.
+    public static string IcsCalendarEnd() => "END:VCALENDAR";
+    public static string IcsDateFormat() => "yyyyMMdd";
+    public static string IcsDateTimeFormat() => "yyyyMMdd'T'HHmmss";
+    public static string IcsDescriptionPrefix() => "DESCRIPTION:";
+    public static string IcsEndDatePrefix() => "DTEND;VALUE=DATE:";
+    public static string IcsEndPrefix() => "DTEND:";
+    public static string IcsEscapeSource1() => "\\";
+    public static string IcsEscapeSource2() => ";";
+    public static string IcsEscapeTarget1() => "\\\\";
+    public static string IcsEscapeTarget2() => "\\;";
+    public static string IcsEscapeTarget3() => "\\,";
+    public static string IcsEventBegin() => "BEGIN:VEVENT";
+    public static string IcsEventEnd() => "END:VEVENT";
+    public static string IcsHeader1() => "BEGIN:VCALENDAR";
+    public static string IcsHeader2() => "VERSION:2.0";
+    public static string IcsHeader3() => "PRODID:-//PctDesktop//IT";
+    public static string IcsHeader4() => "CALSCALE:GREGORIAN";
+    public static string IcsLineEnd() => "\r\n";
+    public static string IcsLocationPrefix() => "LOCATION:";
+    public static string IcsNewLine() => "\\n";
+    public static string IcsStampFormat() => "yyyyMMdd'T'HHmmss'Z'";
+    public static string IcsStampPrefix() => "DTSTAMP:";
+    public static string IcsStartDatePrefix() => "DTSTART;VALUE=DATE:";
+    public static string IcsStartPrefix() => "DTSTART:";
+    public static string IcsSummaryPrefix() => "SUMMARY:";
+    public static string IcsUidPrefix() => "UID:";
+
+    // Line breaks: the description lines become iCalendar \n; the boxes show CRLF, files and the core keep LF.
+    public static string DescriptionSeparator() => "\n";
+    public static string NewLine() => "\n";
+    public static string WindowsNewLine() => "\r\n";
+    public static string aM() => "\r\n";
+    public static string am() => "\n";
+
+    // Title placeholders: the names CalendarExport.BuildPlaceholders fills (ApplyPlaceholders needs "ora").
+    public static string PlaceholderActivity() => "parti_cc";
+    public static string PlaceholderAgenda() => "descrizione";
+    public static string PlaceholderAgendaAlt() => "parti_denominazioni";
+    public static string PlaceholderCourt() => "ufficio_esteso";
+    public static string PlaceholderCourtAlt() => "descrizione_cc";
+    public static string PlaceholderCourtShort() => "ufficio";
+    public static string PlaceholderCourtShortAlt() => "sede_cc";
+    public static string PlaceholderDefendant() => "convenuto";
+    public static string PlaceholderDefendantAlt() => "convenuti";
+    public static string PlaceholderFirstEmpty() => "ora";
+    public static string PlaceholderParties() => "parti";
+    public static string PlaceholderPlaintiff() => "attore";
+    public static string PlaceholderPlaintiffAlt() => "attori";
+    public static string PlaceholderRg() => "rg";
+    public static string PlaceholderSecondEmpty() => "sez";
+    public static string PlaceholderThirdEmpty() => "giudice";
+
+    // Separators that code splits on or replaces (CaseNameMatcher splits on ' '; the core joins parties with " contro ").
+    public static string CaseSeparator() => " ";
+    public static string Kp() => " contro ";
+
+    // Core literals in event and detail lines (LetturaPct: "Scadenza dd/MM/yyyy - …", "Udienza …", "Giudice: …").
+    public static string DeadlinePrefix() => "Scadenza ";
+    public static string QP() => "Giudice:";
+    public static string ReferenceLabel() => " - ";
+    public static string kK() => "Scadenza ";
+    public static string kj() => "Udienza ";
+
+    // Core session errors: a wrong or blocked PIN ("PIN errato…", "PIN bloccato…", Sessione) blocks further attempts.
+    public static string iG() => "PIN";
+
+    // Cases table: DataGridView finds columns ignoring case, so these names differ from jS/jT/jU/jV/jW.
+    public static string js() => "js_";
+    public static string jt() => "jt_";
+    public static string ju() => "ju_";
+    public static string jv() => "jv_";
+    public static string jw() => "jw_";
+
+    // Cases view: DataView sort and filter expressions over the cases table columns.
+    public static string KT() => "'";
+    public static string KU() => "jX LIKE '*";
+    public static string KV() => "[[]";
+    public static string KW() => "[*]";
+    public static string KX() => "[%]";
+    public static string KY() => "di = '";
+    public static string KZ() => "jV IS NOT NULL";
+    public static string Kt() => "''";
+    public static string Ku() => "[";
+    public static string Kv() => "*";
+    public static string Kw() => "%";
+    public static string Kx() => "*'";
+    public static string Ky() => "jS = true";
+    public static string Kz() => "gS = '";
+    public static string jx() => "jw_ DESC";
+    public static string kA() => " AND ";
+    public static string kM() => "gT, jt_";
+    public static string kN() => "jW DESC";
+    public static string kO() => "jV";
+    public static string kP() => "jS DESC";
+    public static string km() => "gT DESC, jt_ DESC";
+    public static string kn() => "jW";
+    public static string ko() => "jV DESC";
+    public static string kp() => "jS";
+
+    // Grid columns that share a grid with a key differing only in case (DeadlineForm, NotificationForm, ContactsForm).
+    public static string Bb() => "Bb_";
+    public static string Cy() => "Cy_";
+    public static string Cz() => "Cz_";
+    public static string az() => "az_";
+    public static string cA() => "cA_";
+    public static string cb() => "cb_";
+    public static string fb() => "fb_";
+
+    // File-dialog filters (description|pattern).
+    public static string Ec() => "Ec|*.pdf;*.p7m";
+    public static string Ff() => "Ff|*.*";
+    public static string Ge() => "Ge|*.pdf;*.p7m";
+    public static string OS() => "OS|*.*";
+    public static string iJ() => "iJ|*.ics";
+    public static string lS() => "lS|*.json";
+
+    // File extensions, file names and patterns matched by plain code or by the file's format.
+    public static string EO() => ".p7m";
+    public static string Fd() => "Fd.pdf";
+    public static string JE() => "codifensori.json";
+    public static string SettingsFileFilter() => "*.json";
+    public static string cO() => ".p7m";
+    public static string cp() => ".pdf";
+    public static string iK() => ".ics";
+
+    // Search state: written under il (MainForm.5), read under SearchStateKey (MainForm.6): one archive file.
+    public static string SearchStateKey() => "il";
+    public static string il() => "il";
+
+    // PDF tokens (CaseFileInspector): header, encryption, active content, fonts.
+    public static string OB() => "/JS";
+    public static string OC() => "/EmbeddedFile";
+    public static string OH() => "/Font";
+    public static string Oa() => "/JavaScript";
+    public static string Ob() => "/Launch";
+    public static string Oc() => "/RichMedia";
+    public static string co() => "%PDF-";
+    public static string nz() => "/Encrypt";
+
+    // Document natures, qualifications and domiciles of the core's notification acts (AttiNotifica, Notifica).
+    public static string Em() => "originale";
+    public static string FV() => "delegato alla vendita";
+    public static string Fv() => "custode giudiziario";
+    public static string GG() => "copia";
+    public static string gN() => "duplicato";
+    public static string gk() => "eletto";
+    public static string gl() => "difensore";
+    public static string gm() => "scansione";
+
+    // Fact values of the deadline engine: Q is read back ignoring case, so the two must differ (bool.ToString form).
+    public static string Q() => "false";
+    public static string q() => "true";
+
+    // Truncation mark matched in recipient data (next to '…').
+    public static string hE() => "...";
+
+    // Shell programs and arguments: Windows Explorer, quoted paths, /select of a file.
+    public static string DuplicateFolderPrefix() => "\"";
+    public static string EV() => "/select,\"";
+    public static string ExplorerExe() => "explorer.exe";
+    public static string dd() => "explorer.exe";
+
+    // Reflection: the protected DataGridView property GridStyler switches on.
+    public static string bV() => "DoubleBuffered";
+
+    // The core's constants these keys stand for (IstanzaVisibilita template and request file, PubbliciElenchi sites).
+    public static string FA() => PctCore.Deposito.IstanzaVisibilita.FileModello;
+    public static string Fa() => PctCore.Deposito.IstanzaVisibilita.ModelloPredefinito;
+    public static string gO() => PctCore.Notifiche.PubbliciElenchi.SitoInad;
+    public static string gn() => PctCore.Notifiche.PubbliciElenchi.SitoIniPec;
+    public static string @or() => PctCore.Deposito.IstanzaVisibilita.NomeFile;
+
     // Testi: ogni chiave rende sé stessa.
     public static string ActivationChecksPrefix() => nameof(ActivationChecksPrefix);
     public static string ActivationChecksSeparator() => nameof(ActivationChecksSeparator);
     public static string ActorSeparator() => nameof(ActorSeparator);
+    public static string AgendaBodyPrefix() => nameof(AgendaBodyPrefix);
     public static string ah() => nameof(ah);
     public static string aJ() => nameof(aJ);
     public static string al() => nameof(al);
-    public static string aM() => nameof(aM);
-    public static string am() => nameof(am);
     public static string ao() => nameof(ao);
     public static string AppDataFolderName() => nameof(AppDataFolderName);
     public static string ApplicabilityPrefix() => nameof(ApplicabilityPrefix);
@@ -32,6 +232,7 @@ public static class Texts
     public static string ar() => nameof(ar);
     public static string ArchiveFolderPrefix() => nameof(ArchiveFolderPrefix);
     public static string aS() => nameof(aS);
+    public static string @as() => nameof(@as);
     public static string aT() => nameof(aT);
     public static string at() => nameof(at);
     public static string aU() => nameof(aU);
@@ -46,7 +247,6 @@ public static class Texts
     public static string aY() => nameof(aY);
     public static string ay() => nameof(ay);
     public static string aZ() => nameof(aZ);
-    public static string az() => nameof(az);
     public static string b() => nameof(b);
     public static string BA() => nameof(BA);
     public static string Ba() => nameof(Ba);
@@ -54,7 +254,6 @@ public static class Texts
     public static string ba() => nameof(ba);
     public static string Backward() => nameof(Backward);
     public static string BB() => nameof(BB);
-    public static string Bb() => nameof(Bb);
     public static string bB() => nameof(bB);
     public static string bb() => nameof(bb);
     public static string BC() => nameof(BC);
@@ -81,10 +280,8 @@ public static class Texts
     public static string Bh() => nameof(Bh);
     public static string bH() => nameof(bH);
     public static string bh() => nameof(bh);
-    public static string BI() => nameof(BI);
     public static string Bi() => nameof(Bi);
     public static string bI() => nameof(bI);
-    public static string bi() => nameof(bi);
     public static string BJ() => nameof(BJ);
     public static string Bj() => nameof(Bj);
     public static string bJ() => nameof(bJ);
@@ -133,7 +330,6 @@ public static class Texts
     public static string Bu() => nameof(Bu);
     public static string BV() => nameof(BV);
     public static string Bv() => nameof(Bv);
-    public static string bV() => nameof(bV);
     public static string BW() => nameof(BW);
     public static string Bw() => nameof(Bw);
     public static string bW() => nameof(bW);
@@ -153,7 +349,6 @@ public static class Texts
     public static string C() => nameof(C);
     public static string CA() => nameof(CA);
     public static string Ca() => nameof(Ca);
-    public static string cA() => nameof(cA);
     public static string ca() => nameof(ca);
     public static string CalendarInForce() => nameof(CalendarInForce);
     public static string CalendarSyncFailed() => nameof(CalendarSyncFailed);
@@ -165,8 +360,8 @@ public static class Texts
     public static string CaseFolderSuffix() => nameof(CaseFolderSuffix);
     public static string CaseIndent() => nameof(CaseIndent);
     public static string CaseNotFound() => nameof(CaseNotFound);
-    public static string CaseSeparator() => nameof(CaseSeparator);
     public static string CaseTitlePrefix() => nameof(CaseTitlePrefix);
+    public static string CaseUpdatedSuffix() => nameof(CaseUpdatedSuffix);
     public static string CatalogGroup() => nameof(CatalogGroup);
     public static string CatalogLoadedPrefix() => nameof(CatalogLoadedPrefix);
     public static string CatalogLoadedSuffix() => nameof(CatalogLoadedSuffix);
@@ -175,7 +370,6 @@ public static class Texts
     public static string CB() => nameof(CB);
     public static string Cb() => nameof(Cb);
     public static string cB() => nameof(cB);
-    public static string cb() => nameof(cb);
     public static string CC() => nameof(CC);
     public static string Cc() => nameof(Cc);
     public static string cC() => nameof(cC);
@@ -216,8 +410,6 @@ public static class Texts
     public static string Cn() => nameof(Cn);
     public static string CO() => nameof(CO);
     public static string Co() => nameof(Co);
-    public static string cO() => nameof(cO);
-    public static string co() => nameof(co);
     public static string ColumnJurisdiction() => nameof(ColumnJurisdiction);
     public static string ColumnObject() => nameof(ColumnObject);
     public static string ColumnStatus() => nameof(ColumnStatus);
@@ -230,7 +422,6 @@ public static class Texts
     public static string CountingPolicy() => nameof(CountingPolicy);
     public static string CP() => nameof(CP);
     public static string Cp() => nameof(Cp);
-    public static string cp() => nameof(cp);
     public static string CQ() => nameof(CQ);
     public static string Cq() => nameof(Cq);
     public static string CR() => nameof(CR);
@@ -250,24 +441,20 @@ public static class Texts
     public static string CX() => nameof(CX);
     public static string Cx() => nameof(Cx);
     public static string CY() => nameof(CY);
-    public static string Cy() => nameof(Cy);
     public static string CZ() => nameof(CZ);
-    public static string Cz() => nameof(Cz);
     public static string d() => nameof(d);
-    public static string DateFormat() => nameof(DateFormat);
     public static string DateSeparator() => nameof(DateSeparator);
     public static string DateSlash() => nameof(DateSlash);
     public static string Days() => nameof(Days);
-    public static string dd() => nameof(dd);
     public static string dE() => nameof(dE);
     public static string de() => nameof(de);
-    public static string DeadlinePrefix() => nameof(DeadlinePrefix);
     public static string DefaultEventTitle() => nameof(DefaultEventTitle);
     public static string DefaultMarker() => nameof(DefaultMarker);
     public static string DefectsPrefix() => nameof(DefectsPrefix);
     public static string DefectsSeparator() => nameof(DefectsSeparator);
+    public static string DepositDatePrefix() => nameof(DepositDatePrefix);
+    public static string DepositFilesSuffix() => nameof(DepositFilesSuffix);
     public static string DepositOrigin() => nameof(DepositOrigin);
-    public static string DescriptionSeparator() => nameof(DescriptionSeparator);
     public static string DetailGroup() => nameof(DetailGroup);
     public static string dF() => nameof(dF);
     public static string DI() => nameof(DI);
@@ -278,15 +465,16 @@ public static class Texts
     public static string dn() => nameof(dn);
     public static string DocumentQueryPrefix() => nameof(DocumentQueryPrefix);
     public static string DocumentQuerySuffix() => nameof(DocumentQuerySuffix);
+    public static string DownloadedFilesSuffix() => nameof(DownloadedFilesSuffix);
     public static string DownloadingCatalog() => nameof(DownloadingCatalog);
     public static string DownloadingDocuments() => nameof(DownloadingDocuments);
     public static string DownloadingUpdate() => nameof(DownloadingUpdate);
+    public static string DownloadProgressPrefix() => nameof(DownloadProgressPrefix);
     public static string dp() => nameof(dp);
     public static string DQ() => nameof(DQ);
     public static string dQ() => nameof(dQ);
     public static string dq() => nameof(dq);
     public static string dR() => nameof(dR);
-    public static string DuplicateFolderPrefix() => nameof(DuplicateFolderPrefix);
     public static string DuplicateFolderSuffix() => nameof(DuplicateFolderSuffix);
     public static string DV() => nameof(DV);
     public static string Dv() => nameof(Dv);
@@ -297,7 +485,6 @@ public static class Texts
     public static string EasterMondayPrefix() => nameof(EasterMondayPrefix);
     public static string eB() => nameof(eB);
     public static string eb() => nameof(eb);
-    public static string Ec() => nameof(Ec);
     public static string eC() => nameof(eC);
     public static string ec() => nameof(ec);
     public static string Ed() => nameof(Ed);
@@ -305,12 +492,9 @@ public static class Texts
     public static string eF() => nameof(eF);
     public static string ef() => nameof(ef);
     public static string eJ() => nameof(eJ);
-    public static string Em() => nameof(Em);
     public static string EmptyCatalog() => nameof(EmptyCatalog);
     public static string EmptyListMessage() => nameof(EmptyListMessage);
     public static string EmptyListTitle() => nameof(EmptyListTitle);
-    public static string EmptyValue() => nameof(EmptyValue);
-    public static string EO() => nameof(EO);
     public static string eO() => nameof(eO);
     public static string eo() => nameof(eo);
     public static string eP() => nameof(eP);
@@ -326,7 +510,6 @@ public static class Texts
     public static string et() => nameof(et);
     public static string eU() => nameof(eU);
     public static string eu() => nameof(eu);
-    public static string EV() => nameof(EV);
     public static string eV() => nameof(eV);
     public static string ev() => nameof(ev);
     public static string EventTypePrefix() => nameof(EventTypePrefix);
@@ -336,29 +519,25 @@ public static class Texts
     public static string ex() => nameof(ex);
     public static string ExpandingCasePrefix() => nameof(ExpandingCasePrefix);
     public static string ExpectedCasesHeader() => nameof(ExpectedCasesHeader);
-    public static string ExpectedDateFormat() => nameof(ExpectedDateFormat);
     public static string ExpectedPrefix() => nameof(ExpectedPrefix);
-    public static string ExplorerExe() => nameof(ExplorerExe);
     public static string eY() => nameof(eY);
     public static string ey() => nameof(ey);
     public static string EZ() => nameof(EZ);
     public static string Ez() => nameof(Ez);
     public static string eZ() => nameof(eZ);
     public static string ez() => nameof(ez);
-    public static string FA() => nameof(FA);
-    public static string Fa() => nameof(Fa);
     public static string fA() => nameof(fA);
     public static string fa() => nameof(fa);
+    public static string FailedPrefix() => nameof(FailedPrefix);
+    public static string FailedSuffix() => nameof(FailedSuffix);
     public static string FB() => nameof(FB);
     public static string Fb() => nameof(Fb);
     public static string fB() => nameof(fB);
-    public static string fb() => nameof(fb);
     public static string FC() => nameof(FC);
     public static string Fc() => nameof(Fc);
     public static string fC() => nameof(fC);
     public static string fc() => nameof(fc);
     public static string FD() => nameof(FD);
-    public static string Fd() => nameof(Fd);
     public static string fD() => nameof(fD);
     public static string fd() => nameof(fd);
     public static string FE() => nameof(FE);
@@ -366,7 +545,6 @@ public static class Texts
     public static string fE() => nameof(fE);
     public static string fe() => nameof(fe);
     public static string FF() => nameof(FF);
-    public static string Ff() => nameof(Ff);
     public static string fF() => nameof(fF);
     public static string ff() => nameof(ff);
     public static string FG() => nameof(FG);
@@ -432,8 +610,7 @@ public static class Texts
     public static string Fu() => nameof(Fu);
     public static string fU() => nameof(fU);
     public static string fu() => nameof(fu);
-    public static string FV() => nameof(FV);
-    public static string Fv() => nameof(Fv);
+    public static string FullReadNotice() => nameof(FullReadNotice);
     public static string fV() => nameof(fV);
     public static string fv() => nameof(fv);
     public static string FW() => nameof(FW);
@@ -470,7 +647,6 @@ public static class Texts
     public static string gD() => nameof(gD);
     public static string gd() => nameof(gd);
     public static string GE() => nameof(GE);
-    public static string Ge() => nameof(Ge);
     public static string gE() => nameof(gE);
     public static string ge() => nameof(ge);
     public static string GenericAct() => nameof(GenericAct);
@@ -478,7 +654,6 @@ public static class Texts
     public static string Gf() => nameof(Gf);
     public static string gF() => nameof(gF);
     public static string gf() => nameof(gf);
-    public static string GG() => nameof(GG);
     public static string Gg() => nameof(Gg);
     public static string gG() => nameof(gG);
     public static string gg() => nameof(gg);
@@ -497,22 +672,16 @@ public static class Texts
     public static string GK() => nameof(GK);
     public static string Gk() => nameof(Gk);
     public static string gK() => nameof(gK);
-    public static string gk() => nameof(gk);
     public static string GL() => nameof(GL);
     public static string Gl() => nameof(Gl);
     public static string gL() => nameof(gL);
-    public static string gl() => nameof(gl);
     public static string GM() => nameof(GM);
     public static string Gm() => nameof(Gm);
     public static string gM() => nameof(gM);
-    public static string gm() => nameof(gm);
     public static string GN() => nameof(GN);
     public static string Gn() => nameof(Gn);
-    public static string gN() => nameof(gN);
-    public static string gn() => nameof(gn);
     public static string GO() => nameof(GO);
     public static string Go() => nameof(Go);
-    public static string gO() => nameof(gO);
     public static string go() => nameof(go);
     public static string GP() => nameof(GP);
     public static string Gp() => nameof(Gp);
@@ -523,7 +692,6 @@ public static class Texts
     public static string gQ() => nameof(gQ);
     public static string GR() => nameof(GR);
     public static string Gr() => nameof(Gr);
-    public static string GS() => nameof(GS);
     public static string Gs() => nameof(Gs);
     public static string gS() => nameof(gS);
     public static string GT() => nameof(GT);
@@ -544,7 +712,6 @@ public static class Texts
     public static string Gy() => nameof(Gy);
     public static string GZ() => nameof(GZ);
     public static string Gz() => nameof(Gz);
-    public static string hE() => nameof(hE);
     public static string HG() => nameof(HG);
     public static string Hg() => nameof(Hg);
     public static string hM() => nameof(hM);
@@ -558,54 +725,25 @@ public static class Texts
     public static string ib() => nameof(ib);
     public static string iC() => nameof(iC);
     public static string ic() => nameof(ic);
-    public static string IcsCalendarEnd() => nameof(IcsCalendarEnd);
-    public static string IcsDateFormat() => nameof(IcsDateFormat);
-    public static string IcsDateTimeFormat() => nameof(IcsDateTimeFormat);
-    public static string IcsDescriptionPrefix() => nameof(IcsDescriptionPrefix);
-    public static string IcsEndDatePrefix() => nameof(IcsEndDatePrefix);
-    public static string IcsEndPrefix() => nameof(IcsEndPrefix);
-    public static string IcsEscapeSource1() => nameof(IcsEscapeSource1);
-    public static string IcsEscapeSource2() => nameof(IcsEscapeSource2);
-    public static string IcsEscapeTarget1() => nameof(IcsEscapeTarget1);
-    public static string IcsEscapeTarget2() => nameof(IcsEscapeTarget2);
-    public static string IcsEscapeTarget3() => nameof(IcsEscapeTarget3);
-    public static string IcsEventBegin() => nameof(IcsEventBegin);
-    public static string IcsEventEnd() => nameof(IcsEventEnd);
-    public static string IcsHeader1() => nameof(IcsHeader1);
-    public static string IcsHeader2() => nameof(IcsHeader2);
-    public static string IcsHeader3() => nameof(IcsHeader3);
-    public static string IcsHeader4() => nameof(IcsHeader4);
-    public static string IcsLineEnd() => nameof(IcsLineEnd);
-    public static string IcsLocationPrefix() => nameof(IcsLocationPrefix);
-    public static string IcsNewLine() => nameof(IcsNewLine);
-    public static string IcsStampFormat() => nameof(IcsStampFormat);
-    public static string IcsStampPrefix() => nameof(IcsStampPrefix);
-    public static string IcsStartDatePrefix() => nameof(IcsStartDatePrefix);
-    public static string IcsStartPrefix() => nameof(IcsStartPrefix);
-    public static string IcsSummaryPrefix() => nameof(IcsSummaryPrefix);
-    public static string IcsUidPrefix() => nameof(IcsUidPrefix);
     public static string IcsUidSuffix() => nameof(IcsUidSuffix);
     public static string iD() => nameof(iD);
     public static string id() => nameof(id);
     public static string iE() => nameof(iE);
     public static string ie() => nameof(ie);
-    public static string IF() => nameof(IF);
     public static string iF() => nameof(iF);
-    public static string iG() => nameof(iG);
+    public static string @if() => nameof(@if);
     public static string ig() => nameof(ig);
     public static string iH() => nameof(iH);
     public static string ih() => nameof(ih);
     public static string iI() => nameof(iI);
     public static string ii() => nameof(ii);
-    public static string iJ() => nameof(iJ);
     public static string ij() => nameof(ij);
-    public static string iK() => nameof(iK);
     public static string ik() => nameof(ik);
     public static string iL() => nameof(iL);
-    public static string il() => nameof(il);
     public static string iM() => nameof(iM);
     public static string im() => nameof(im);
     public static string iN() => nameof(iN);
+    public static string @in() => nameof(@in);
     public static string Indent() => nameof(Indent);
     public static string InstallerArguments() => nameof(InstallerArguments);
     public static string InstallerFallbackArguments() => nameof(InstallerFallbackArguments);
@@ -656,7 +794,6 @@ public static class Texts
     public static string Jd() => nameof(Jd);
     public static string jD() => nameof(jD);
     public static string jd() => nameof(jd);
-    public static string JE() => nameof(JE);
     public static string Je() => nameof(Je);
     public static string jE() => nameof(jE);
     public static string je() => nameof(je);
@@ -691,30 +828,22 @@ public static class Texts
     public static string jo() => nameof(jo);
     public static string jP() => nameof(jP);
     public static string jp() => nameof(jp);
-    public static string jQ() => nameof(jQ);
     public static string jq() => nameof(jq);
     public static string jR() => nameof(jR);
     public static string jr() => nameof(jr);
     public static string jS() => nameof(jS);
-    public static string js() => nameof(js);
     public static string jT() => nameof(jT);
-    public static string jt() => nameof(jt);
     public static string jU() => nameof(jU);
-    public static string ju() => nameof(ju);
     public static string JurisdictionPrefix() => nameof(JurisdictionPrefix);
     public static string jV() => nameof(jV);
-    public static string jv() => nameof(jv);
     public static string jW() => nameof(jW);
-    public static string jw() => nameof(jw);
     public static string jX() => nameof(jX);
-    public static string jx() => nameof(jx);
     public static string jY() => nameof(jY);
     public static string jy() => nameof(jy);
     public static string jZ() => nameof(jZ);
     public static string jz() => nameof(jz);
     public static string KA() => nameof(KA);
     public static string Ka() => nameof(Ka);
-    public static string kA() => nameof(kA);
     public static string ka() => nameof(ka);
     public static string KB() => nameof(KB);
     public static string Kb() => nameof(Kb);
@@ -722,7 +851,6 @@ public static class Texts
     public static string kb() => nameof(kb);
     public static string KC() => nameof(KC);
     public static string Kc() => nameof(Kc);
-    public static string kC() => nameof(kC);
     public static string kc() => nameof(kc);
     public static string KD() => nameof(KD);
     public static string Kd() => nameof(Kd);
@@ -753,10 +881,8 @@ public static class Texts
     public static string KJ() => nameof(KJ);
     public static string Kj() => nameof(Kj);
     public static string kJ() => nameof(kJ);
-    public static string kj() => nameof(kj);
     public static string KK() => nameof(KK);
     public static string Kk() => nameof(Kk);
-    public static string kK() => nameof(kK);
     public static string kk() => nameof(kk);
     public static string KL() => nameof(KL);
     public static string Kl() => nameof(Kl);
@@ -764,20 +890,11 @@ public static class Texts
     public static string kl() => nameof(kl);
     public static string KM() => nameof(KM);
     public static string Km() => nameof(Km);
-    public static string kM() => nameof(kM);
-    public static string km() => nameof(km);
     public static string KN() => nameof(KN);
     public static string Kn() => nameof(Kn);
-    public static string kN() => nameof(kN);
-    public static string kn() => nameof(kn);
     public static string KO() => nameof(KO);
     public static string Ko() => nameof(Ko);
-    public static string kO() => nameof(kO);
-    public static string ko() => nameof(ko);
     public static string KP() => nameof(KP);
-    public static string Kp() => nameof(Kp);
-    public static string kP() => nameof(kP);
-    public static string kp() => nameof(kp);
     public static string KQ() => nameof(KQ);
     public static string Kq() => nameof(Kq);
     public static string kQ() => nameof(kQ);
@@ -790,32 +907,18 @@ public static class Texts
     public static string Ks() => nameof(Ks);
     public static string kS() => nameof(kS);
     public static string ks() => nameof(ks);
-    public static string KT() => nameof(KT);
-    public static string Kt() => nameof(Kt);
     public static string kT() => nameof(kT);
     public static string kt() => nameof(kt);
-    public static string KU() => nameof(KU);
-    public static string Ku() => nameof(Ku);
     public static string kU() => nameof(kU);
     public static string ku() => nameof(ku);
-    public static string KV() => nameof(KV);
-    public static string Kv() => nameof(Kv);
     public static string kV() => nameof(kV);
     public static string kv() => nameof(kv);
-    public static string KW() => nameof(KW);
-    public static string Kw() => nameof(Kw);
     public static string kW() => nameof(kW);
     public static string kw() => nameof(kw);
-    public static string KX() => nameof(KX);
-    public static string Kx() => nameof(Kx);
     public static string kX() => nameof(kX);
     public static string kx() => nameof(kx);
-    public static string KY() => nameof(KY);
-    public static string Ky() => nameof(Ky);
     public static string kY() => nameof(kY);
     public static string ky() => nameof(ky);
-    public static string KZ() => nameof(KZ);
-    public static string Kz() => nameof(Kz);
     public static string kZ() => nameof(kZ);
     public static string kz() => nameof(kz);
     public static string LA() => nameof(LA);
@@ -894,7 +997,6 @@ public static class Texts
     public static string lr() => nameof(lr);
     public static string LS() => nameof(LS);
     public static string Ls() => nameof(Ls);
-    public static string lS() => nameof(lS);
     public static string ls() => nameof(ls);
     public static string LT() => nameof(LT);
     public static string Lt() => nameof(Lt);
@@ -927,7 +1029,6 @@ public static class Texts
     public static string NameParticle3() => nameof(NameParticle3);
     public static string NameParticle4() => nameof(NameParticle4);
     public static string NameParticle5() => nameof(NameParticle5);
-    public static string NewLine() => nameof(NewLine);
     public static string nH() => nameof(nH);
     public static string nh() => nameof(nh);
     public static string nI() => nameof(nI);
@@ -936,6 +1037,8 @@ public static class Texts
     public static string NoCases() => nameof(NoCases);
     public static string NoCaseSelected() => nameof(NoCaseSelected);
     public static string NoDocumentsAvailable() => nameof(NoDocumentsAvailable);
+    public static string NoFailures() => nameof(NoFailures);
+    public static string NoNewFilesSuffix() => nameof(NoNewFilesSuffix);
     public static string NoSubscription() => nameof(NoSubscription);
     public static string NotApproved() => nameof(NotApproved);
     public static string NothingSelected() => nameof(NothingSelected);
@@ -948,23 +1051,14 @@ public static class Texts
     public static string nV() => nameof(nV);
     public static string nv() => nameof(nv);
     public static string nW() => nameof(nW);
-    public static string nw() => nameof(nw);
     public static string nX() => nameof(nX);
-    public static string nx() => nameof(nx);
     public static string Ny() => nameof(Ny);
-    public static string nY() => nameof(nY);
     public static string ny() => nameof(ny);
     public static string NZ() => nameof(NZ);
     public static string nZ() => nameof(nZ);
-    public static string nz() => nameof(nz);
     public static string O() => nameof(O);
     public static string OA() => nameof(OA);
-    public static string Oa() => nameof(Oa);
-    public static string OB() => nameof(OB);
-    public static string Ob() => nameof(Ob);
     public static string ObligedPrefix() => nameof(ObligedPrefix);
-    public static string OC() => nameof(OC);
-    public static string Oc() => nameof(Oc);
     public static string OD() => nameof(OD);
     public static string Od() => nameof(Od);
     public static string OE() => nameof(OE);
@@ -976,9 +1070,7 @@ public static class Texts
     public static string OfficeRegisteredSuffix() => nameof(OfficeRegisteredSuffix);
     public static string OG() => nameof(OG);
     public static string Og() => nameof(Og);
-    public static string OH() => nameof(OH);
     public static string Oh() => nameof(Oh);
-    public static string oJ() => nameof(oJ);
     public static string oj() => nameof(oj);
     public static string oK() => nameof(oK);
     public static string OO() => nameof(OO);
@@ -993,7 +1085,6 @@ public static class Texts
     public static string OR() => nameof(OR);
     public static string Or() => nameof(Or);
     public static string oR() => nameof(oR);
-    public static string OS() => nameof(OS);
     public static string Os() => nameof(Os);
     public static string oS() => nameof(oS);
     public static string os() => nameof(os);
@@ -1064,8 +1155,7 @@ public static class Texts
     public static string PolicyPrefix() => nameof(PolicyPrefix);
     public static string PP() => nameof(PP);
     public static string pQ() => nameof(pQ);
-    public static string Q() => nameof(Q);
-    public static string q() => nameof(q);
+    public static string ProgressOf() => nameof(ProgressOf);
     public static string Qc() => nameof(Qc);
     public static string QD() => nameof(QD);
     public static string Qd() => nameof(Qd);
@@ -1082,7 +1172,6 @@ public static class Texts
     public static string Qj() => nameof(Qj);
     public static string QK() => nameof(QK);
     public static string Qk() => nameof(Qk);
-    public static string QP() => nameof(QP);
     public static string Qp() => nameof(Qp);
     public static string QQ() => nameof(QQ);
     public static string Qq() => nameof(Qq);
@@ -1092,7 +1181,6 @@ public static class Texts
     public static string Qs() => nameof(Qs);
     public static string QT() => nameof(QT);
     public static string QueryingRegister() => nameof(QueryingRegister);
-    public static string ReferenceLabel() => nameof(ReferenceLabel);
     public static string ReleaseNotesKey() => nameof(ReleaseNotesKey);
     public static string ReviewedPrefix() => nameof(ReviewedPrefix);
     public static string rG() => nameof(rG);
@@ -1123,7 +1211,6 @@ public static class Texts
     public static string rZ() => nameof(rZ);
     public static string rz() => nameof(rz);
     public static string S() => nameof(S);
-    public static string s() => nameof(s);
     public static string SA() => nameof(SA);
     public static string Sa() => nameof(Sa);
     public static string SB() => nameof(SB);
@@ -1138,16 +1225,18 @@ public static class Texts
     public static string SearchConfirmQuestion() => nameof(SearchConfirmQuestion);
     public static string SearchConfirmSuffix() => nameof(SearchConfirmSuffix);
     public static string SearchLabel() => nameof(SearchLabel);
-    public static string SearchStateKey() => nameof(SearchStateKey);
     public static string SearchTitle() => nameof(SearchTitle);
     public static string SelectCaseFirst() => nameof(SelectCaseFirst);
     public static string SelectDisplayText() => nameof(SelectDisplayText);
-    public static string SettingsFileFilter() => nameof(SettingsFileFilter);
     public static string SingleCandidateText() => nameof(SingleCandidateText);
     public static string SourcesHeader() => nameof(SourcesHeader);
     public static string SourceTextSeparator() => nameof(SourceTextSeparator);
     public static string SubscriptionNotRegistered() => nameof(SubscriptionNotRegistered);
     public static string SuggestionPrefix() => nameof(SuggestionPrefix);
+    public static string SummaryCasesSuffix() => nameof(SummaryCasesSuffix);
+    public static string SummaryDaysSuffix() => nameof(SummaryDaysSuffix);
+    public static string SummaryHearingsSuffix() => nameof(SummaryHearingsSuffix);
+    public static string SummaryNewsSuffix() => nameof(SummaryNewsSuffix);
     public static string SundayHolidayPrefix() => nameof(SundayHolidayPrefix);
     public static string SuspendButton() => nameof(SuspendButton);
     public static string SuspendReasonPrompt() => nameof(SuspendReasonPrompt);
@@ -1157,22 +1246,22 @@ public static class Texts
     public static string T() => nameof(T);
     public static string TaskSuffix() => nameof(TaskSuffix);
     public static string TermPrefix() => nameof(TermPrefix);
-    public static string TimestampFormat() => nameof(TimestampFormat);
     public static string U() => nameof(U);
     public static string UnknownOfficeSuffix() => nameof(UnknownOfficeSuffix);
     public static string UnsupportedRegistroPrefix() => nameof(UnsupportedRegistroPrefix);
     public static string UnsupportedRegistroSuffix() => nameof(UnsupportedRegistroSuffix);
     public static string UpdateDownloaded() => nameof(UpdateDownloaded);
     public static string UpdateFailed() => nameof(UpdateFailed);
+    public static string UpdateProgressPrefix() => nameof(UpdateProgressPrefix);
     public static string UpdatePrompt() => nameof(UpdatePrompt);
+    public static string UpdateSummaryPrefix() => nameof(UpdateSummaryPrefix);
     public static string UpdatingCasePrefix() => nameof(UpdatingCasePrefix);
     public static string UrlPrefix() => nameof(UrlPrefix);
     public static string v() => nameof(v);
-    public static string WindowsNewLine() => nameof(WindowsNewLine);
+    public static string WarningSeparator() => nameof(WarningSeparator);
+    public static string WarningsHeader() => nameof(WarningsHeader);
     public static string WithSuspension() => nameof(WithSuspension);
-    public static string Y() => nameof(Y);
     public static string YearsPrefix() => nameof(YearsPrefix);
     public static string YearsSeparator() => nameof(YearsSeparator);
     public static string Yes() => nameof(Yes);
-    public static string z() => nameof(z);
 }
