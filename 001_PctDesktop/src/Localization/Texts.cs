@@ -8,7 +8,7 @@ namespace Localization;
 /// </summary>
 public static class Texts
 {
-    // Placeholder: no value (read as "" by callers, saved settings and the core's defaults).
+    // No value: the empty string (callers compare with it and use it as a default).
     public static string EmptyValue() => "";
 
     // Date and time patterns (the core writes dd/MM/yyyy dates; Y also parses them back, DeadlineForm).
@@ -209,6 +209,12 @@ public static class Texts
     public static string gn() => PctCore.Notifiche.PubbliciElenchi.SitoIniPec;
     public static string @or() => PctCore.Deposito.IstanzaVisibilita.NomeFile;
 
+    // Data keys of the deadline engine (StudioDesk.Scadenze, DatiMancanti/Conferme/Fatti): the engine uses these same names.
+    public static string BN() => nameof(BN);
+    public static string BQ() => nameof(BQ);
+    public static string Bp() => nameof(Bp);
+    public static string bB() => nameof(bB);
+
     // Testi: ogni chiave rende sé stessa.
     public static string ActivationChecksPrefix() => nameof(ActivationChecksPrefix);
     public static string ActivationChecksSeparator() => nameof(ActivationChecksSeparator);
@@ -254,7 +260,6 @@ public static class Texts
     public static string ba() => nameof(ba);
     public static string Backward() => nameof(Backward);
     public static string BB() => nameof(BB);
-    public static string bB() => nameof(bB);
     public static string bb() => nameof(bb);
     public static string BC() => nameof(BC);
     public static string Bc() => nameof(Bc);
@@ -298,7 +303,6 @@ public static class Texts
     public static string Bm() => nameof(Bm);
     public static string bM() => nameof(bM);
     public static string bm() => nameof(bm);
-    public static string BN() => nameof(BN);
     public static string Bn() => nameof(Bn);
     public static string bN() => nameof(bN);
     public static string bn() => nameof(bn);
@@ -306,10 +310,8 @@ public static class Texts
     public static string Bo() => nameof(Bo);
     public static string bO() => nameof(bO);
     public static string bo() => nameof(bo);
-    public static string Bp() => nameof(Bp);
     public static string bP() => nameof(bP);
     public static string bp() => nameof(bp);
-    public static string BQ() => nameof(BQ);
     public static string Bq() => nameof(Bq);
     public static string bQ() => nameof(bQ);
     public static string bq() => nameof(bq);
