@@ -481,8 +481,10 @@ class Risposta:
 def documento(r, id_doc, per_idcat=False):
     """The document, its case and the bytes of its file (None when the file is missing)."""
     docs = carica("documenti.json")["documenti"]
-    if per_idcat:
-        id_doc = next((k for k, d in docs.items() if d.get("idCat") == id_doc), None)
+    richiesto = id_doc
+    if per_idcat or id_doc not in docs:
+        # SICID downloads by idCat; SIECIC gets whichever of the two the profile gave the client.
+        id_doc = next((k for k, d in docs.items() if d.get("idCat") == id_doc), None if per_idcat else id_doc)
     d = docs.get(id_doc or "")
     f = None
     if d is not None:
@@ -491,7 +493,7 @@ def documento(r, id_doc, per_idcat=False):
     reg = figlio_testo(r.op, "registro")
     if (d is None or f is None or u is None or u["codiceGL"] != r.gl or not visibile(f, r.cf_utente)
             or (reg and reg != f["registro"])):
-        raise Fault("Documento %s non disponibile" % id_doc)
+        raise Fault("Documento %s non disponibile" % richiesto)
     percorso = os.path.join(ARG.data, "documenti", d.get("file", ""))
     dati = None
     if d.get("file") and os.path.isfile(percorso):
