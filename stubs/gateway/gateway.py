@@ -775,10 +775,12 @@ class Server(ThreadingHTTPServer):
         except (ConnectionError, socket.timeout, ssl.SSLError) as e:
             log("%s connessione chiusa: %s" % (client_address[0], e))
         finally:
+            # close_notify first, so a client reading to the end of the stream sees a clean close.
             try:
+                tls.settimeout(1)
+                tls.unwrap().close()
+            except (OSError, ValueError):
                 tls.close()
-            except OSError:
-                pass
 
 
 def main():
