@@ -131,6 +131,12 @@ export PCT_PIN="$PIN"
 export PCT_CF="$CF"
 export PCT_STATO="$STATO"
 export PCT_CA="$STATO/ca.pem"
+# the gateway stand-in (stubs/gateway/run.sh) and where the client must point; the URL/roots
+# variable names are the ones suggested in the design notes, read only if the client reads them
+export PCT_GATEWAY_PORT="\${PCT_GATEWAY_PORT:-8443}"
+export PCT_URL_PYCONS="https://localhost:\$PCT_GATEWAY_PORT/pda/pycons/{GL}/{SERVIZIO}"
+export PCT_URL_SERVIZI="https://localhost:\$PCT_GATEWAY_PORT/servizi/{SERVIZIO}"
+export PCT_RADICI="$STATO/ca.pem"
 ENV
 
 cat env.sh
