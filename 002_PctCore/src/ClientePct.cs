@@ -18,6 +18,7 @@ public sealed class ClientePct : IDisposable
 
     private readonly HttpClient _http;
     private readonly ConfigurazionePct _cfg;
+    public ConfigurazionePct Configurazione => _cfg;
     private readonly TlsChiavetta? _tls;   // quando c'è: le richieste vanno all'indirizzo interno (vedi TlsChiavetta)
     public const string NsServiziGenerici = "http://www.giustizia.it/serviziTelematici/serviziGenerici";
     public const string NsReginde = "http://www.giustizia.it/serviziTelematici/reginde/interrogazioniExt";

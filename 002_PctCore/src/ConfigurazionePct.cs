@@ -14,6 +14,10 @@ public sealed class ConfigurazionePct
     public string ModelloUrlServizi { get; set; } =
         "https://ext.processotelematico.giustizia.it/servizi/{SERVIZIO}";
 
+    /// <summary>Indirizzo del PST da cui scaricare il certificato di un ufficio (segue il codice ufficio).</summary>
+    public string UrlCertificatoUfficio { get; set; } =
+        "https://servizipst.giustizia.it/PST/do/ufficiepda/uffici/ricerca/download.action?codiceUfficio=";
+
     /// <summary>Costruisce l'URL del proxy PyCons per il registro indicato.</summary>
     public string Url(string gl, Registro r) => ModelloUrl.Replace("{GL}", gl).Replace("{SERVIZIO}", r.ServizioProxy);
 

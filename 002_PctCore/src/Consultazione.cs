@@ -86,7 +86,7 @@ public sealed class Consultazione
             try
             {
                 using HttpClient http = new() { Timeout = TimeSpan.FromSeconds(30) };
-                byte[] dal = await http.GetByteArrayAsync($"https://servizipst.giustizia.it/PST/do/ufficiepda/uffici/ricerca/download.action?codiceUfficio={Uri.EscapeDataString(u.Codice)}", ct);
+                byte[] dal = await http.GetByteArrayAsync($"{Cli.Configurazione.UrlCertificatoUfficio}{Uri.EscapeDataString(u.Codice)}", ct);
                 // A DER certificate begins with the ASN.1 SEQUENCE byte 0x30. The length and
                 // first-byte check rejects an error page before the full certificate check runs.
                 if (dal.Length > 100 && dal[0] == 0x30

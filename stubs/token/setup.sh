@@ -10,7 +10,7 @@
 #                            its private key stays here so tests can decrypt envelopes
 #   client.pem               auth cert + key in one PEM, for curl/openssl tests of the gateway
 #   softhsm2.conf, tokens/   the token store of its own (label "CNS TEST", user PIN, SO PIN)
-#   env.sh                   exports SOFTHSM2_CONF, PCT_PKCS11, PCT_PIN, PCT_CF, ...
+#   env.sh                   exports SOFTHSM2_CONF, PCT_PKCS11_MODULE, PCT_PIN, PCT_CF, ...
 # Usage: stubs/token/setup.sh [STATE_DIR]; then `. STATE_DIR/env.sh`.
 set -euo pipefail
 
@@ -126,17 +126,14 @@ fi
 cat > env.sh <<ENV
 # made by stubs/token/setup.sh: the test smart card and PKI
 export SOFTHSM2_CONF="$STATO/softhsm2.conf"
-export PCT_PKCS11="$MODULO"
+export PCT_PKCS11_MODULE="$MODULO"
 export PCT_PIN="$PIN"
 export PCT_CF="$CF"
 export PCT_STATO="$STATO"
 export PCT_CA="$STATO/ca.pem"
-# the gateway stand-in (stubs/gateway/run.sh) and where the client must point; the URL/roots
-# variable names are the ones suggested in the design notes, read only if the client reads them
+# the test CA that the program trusts for the gateway stand-in (stubs/gateway/run.sh)
+export PCT_CA_AGGIUNTIVA="$STATO/ca.pem"
 export PCT_GATEWAY_PORT="\${PCT_GATEWAY_PORT:-8443}"
-export PCT_URL_PYCONS="https://localhost:\$PCT_GATEWAY_PORT/pda/pycons/{GL}/{SERVIZIO}"
-export PCT_URL_SERVIZI="https://localhost:\$PCT_GATEWAY_PORT/servizi/{SERVIZIO}"
-export PCT_RADICI="$STATO/ca.pem"
 ENV
 
 cat env.sh

@@ -255,6 +255,9 @@ namespace PctDesktop
                 var configurazione = new PctCore.ConfigurazionePct
                 {
                     CartellaLog = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(archive.Cartella), Texts.iD()),
+                    ModelloUrl = archiveRepository.ModelloUrl,
+                    ModelloUrlServizi = archiveRepository.ModelloUrlServizi,
+                    UrlCertificatoUfficio = archiveRepository.UrlCertificatoUfficio,
                 };
                 session = PctCore.SessionePct.Apri(PromptKey, configurazione, null, null);
 

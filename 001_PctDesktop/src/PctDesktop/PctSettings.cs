@@ -55,6 +55,11 @@ public sealed class PctSettings
     public bool ScadenzeInCalendario { get; set; } = true;
     public bool SincronizzaPassate { get; set; }
 
+    // Indirizzi dei servizi del Ministero (quelli del Ministero, se non indicati altri).
+    public string ModelloUrl { get; set; } = new PctCore.ConfigurazionePct().ModelloUrl;
+    public string ModelloUrlServizi { get; set; } = new PctCore.ConfigurazionePct().ModelloUrlServizi;
+    public string UrlCertificatoUfficio { get; set; } = new PctCore.ConfigurazionePct().UrlCertificatoUfficio;
+
     /// <summary>Sigla per ufficio.</summary>
     public Dictionary<string, string> SigleUffici { get; set; } = new();
 
