@@ -341,7 +341,7 @@ public sealed class CaseDeskControl : UserControl {
         if (columnsConfigured || casesGrid.Columns.Count == 0) return;
         columnsConfigured = true;
         // Hidden columns still back the filters, the sort and the key lookups.
-        foreach (string hidden in [Texts.jr(), Texts.jS(), Texts.jX(), Texts.jW(), Texts.gT(), Texts.jt(), Texts.gS(), Texts.jH(), Texts.d()]) casesGrid.Columns[hidden]!.Visible = false;
+        foreach (string hidden in new[] { Texts.jr(), Texts.jS(), Texts.jX(), Texts.jW(), Texts.gT(), Texts.jt(), Texts.gS(), Texts.jH(), Texts.d() }) casesGrid.Columns[hidden]!.Visible = false;
         foreach ((string, string, float) layout in new[] {
             (Texts.jw(), Texts.Kq(), 62f), (Texts.di(), Texts.di(), 82f), (Texts.jT(), Texts.dK(), 62f), (Texts.jU(), Texts.KR(), 118f),
             (Texts.ju(), Texts.Kr(), 112f), (Texts.js(), Texts.d(), 52f), (Texts.jV(), Texts.KS(), 68f), (Texts.jv(), Texts.Ks(), 105f), (Texts.jz(), Texts.KA(), 58f) })

@@ -28,7 +28,7 @@ public sealed class ContactsForm : Form
         StartPosition = FormStartPosition.CenterParent;
         BackColor = Theme.aey;
 
-        var status = new Banner { Text = Texts.CT() };
+        var status = new CheckBadge { Text = Texts.CT() };
 
         GridStyler.StyleGrid(griglia);
         griglia.Dock = DockStyle.Fill;

@@ -303,8 +303,8 @@ public sealed partial class DocumentsForm : Form
             // Rows whose path came back null count as unavailable.
             int mancanti = righe.Count - salvati.Count;
             statusLabel.Text = $"{salvati.Count} di {righe.Count} scaricati in {cartella}" + (allOption.Checked ? ". I file cifrati seguono il principale." : ".") + (mancanti > 0 ? $" Non disponibili: {mancanti} (Aruba non è ancora tenuta a restituirne di arrivati con altra infosegnalazione, se non al centro)." : "");
-            // Opens Explorer on the last saved file. The path is quoted so spaces survive.
-            if (salvati.Count > 0) Process.Start(new ProcessStartInfo("explorer.exe", "\"" + salvati[^1] + "\"") { UseShellExecute = true });
+            // Opens Explorer on the last saved file.
+            if (salvati.Count > 0) ShellOpen.Open(salvati[^1], select: true);
         });
     }
 
@@ -356,7 +356,7 @@ public sealed partial class DocumentsForm : Form
             // Creates the folder if it is missing, so Explorer always has something to open; an
             // existing folder is left as is.
             Directory.CreateDirectory(cartella);
-            Process.Start(new ProcessStartInfo("explorer.exe", "\"" + cartella + "\"") { UseShellExecute = true });
+            ShellOpen.Open(cartella);
         }
         return Task.CompletedTask;
     }

@@ -1043,11 +1043,7 @@ public sealed class FilingForm3 : Form
     {
         if (outputFolder != null && Directory.Exists(outputFolder))
         {
-            // The folder path is wrapped on both sides in the same DuplicateFolderPrefix() text.
-            Process.Start(new ProcessStartInfo(Localization.Texts.dd(), $"{Localization.Texts.DuplicateFolderPrefix()}{outputFolder}{Localization.Texts.DuplicateFolderPrefix()}")
-            {
-                UseShellExecute = true
-            });
+            ShellOpen.Open(outputFolder);
         }
     }
 

@@ -133,7 +133,7 @@ namespace PctDesktop
         }
 
         // incidenze = pesi di larghezza per colonna; le colonne senza peso mantengono la propria larghezza.
-        public static void AutoSizeColumns(DataGridView grid, float[] weights)
+        public static void AutoSizeColumns(DataGridView grid, params float[] weights)
         {
             // Grid autosizing would fight the widths assigned below.
             grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;

@@ -177,8 +177,7 @@ public sealed partial class MainForm : Form
         // The folder is created first so Explorer always opens an existing path. This does nothing
         // if it already exists.
         Directory.CreateDirectory(cartella);
-        // The same text is placed before and after the path.
-        Process.Start(new ProcessStartInfo(Texts.ExplorerExe(), Texts.DuplicateFolderPrefix() + cartella + Texts.DuplicateFolderPrefix()) { UseShellExecute = true });
+        ShellOpen.Open(cartella);
     }
 
     string PromptKey(InfoChiavetta chiavetta)

@@ -938,7 +938,7 @@ public sealed class NotificationForm : Form
         if (unep.Count > 0)
             esiti.Add(unep.Count == 1 ? Texts.gD() : unep.Count + Texts.gc());
         lblStato.Text = Texts.gd() + string.Join(Texts.gE(), esiti) + Texts.ge();
-        Process.Start(new ProcessStartInfo(Texts.dd(), Texts.DuplicateFolderPrefix() + cartella + Texts.DuplicateFolderPrefix()) { UseShellExecute = true });
+        ShellOpen.Open(cartella);
     }
 
     /// <summary>Prepara i messaggi PEC per i destinatari, firmando prima relate e atti ancora privi di firma.</summary>
@@ -1028,7 +1028,7 @@ public sealed class NotificationForm : Form
         }
         lblStato.Text = Texts.Po() + cartella + Texts.BrowsePromptMiddle() + string.Join(Texts.P(), creati) + Texts.PP();
         // The shell opens the location of the last message created.
-        Process.Start(new ProcessStartInfo(Texts.dd(), Texts.EV() + destinatari.Last().MessaggioFile + Texts.DuplicateFolderPrefix()) { UseShellExecute = true });
+        ShellOpen.Open(destinatari.Last().MessaggioFile, select: true);
     }
 
     /// <summary>Firma relate, file della cartella di notifica e atti ancora privi di firma.</summary>
@@ -1212,7 +1212,7 @@ public sealed class NotificationForm : Form
     {
         var cartella = CartellaPratica(this);
         if (cartella is not null)
-            Process.Start(new ProcessStartInfo(Texts.dd(), Texts.DuplicateFolderPrefix() + cartella + Texts.DuplicateFolderPrefix()) { UseShellExecute = true });
+            ShellOpen.Open(cartella);
     }
 
     private async Task ApriDocumentoSelezionato()

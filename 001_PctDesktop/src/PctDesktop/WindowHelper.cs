@@ -59,6 +59,8 @@ public static class WindowHelper
             MessageBox.Show(form, Localization.Texts.Os() + errore.Message, form.Text);
             return;
         }
+        // Without user32 (Linux, Mono) the document is open and the windows are left where they are.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
 
         Rectangle area = Screen.FromControl(form).WorkingArea;
         // La finestra del documento appare dopo l'avvio del processo: si riprova fino a trovare
@@ -68,7 +70,7 @@ public static class WindowHelper
             await Task.Delay(250);
             // Prima la finestra principale del processo avviato; altrimenti quella in primo piano,
             // purché appartenga a un altro processo.
-            nint finestra = nint.Zero;
+            nint finestra = IntPtr.Zero;
             try
             {
                 // Exceptions from a process that is exiting are swallowed, so this try falls
@@ -76,19 +78,19 @@ public static class WindowHelper
                 if (processo is { HasExited: false }) { processo.Refresh(); finestra = processo.MainWindowHandle; }
             }
             catch { }
-            if (finestra == nint.Zero)
+            if (finestra == IntPtr.Zero)
             {
                 nint primoPiano = GetForegroundWindow();
                 GetWindowThreadProcessId(primoPiano, out uint pid);
                 // Windows owned by PctDesk are never chosen, so the app itself is not moved to the
                 // right.
-                if (primoPiano != nint.Zero && pid != nostroProcesso) finestra = primoPiano;
+                if (primoPiano != IntPtr.Zero && pid != nostroProcesso) finestra = primoPiano;
             }
-            if (finestra != nint.Zero)
+            if (finestra != IntPtr.Zero)
             {
                 ShowWindow(finestra, 9); // SW_RESTORE se era ridotta a icona
                 // Width minus half covers an odd pixel: 1921 gives 961. 0x40 is SWP_SHOWWINDOW.
-                SetWindowPos(finestra, nint.Zero, area.Left + area.Width / 2, area.Top, area.Width - area.Width / 2, area.Height, 0x40);
+                SetWindowPos(finestra, IntPtr.Zero, area.Left + area.Width / 2, area.Top, area.Width - area.Width / 2, area.Height, 0x40);
                 return;
             }
         }

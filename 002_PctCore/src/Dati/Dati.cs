@@ -188,7 +188,7 @@ public static class Testi
 
     /// <summary>Data nei formati usati dal portale (anche «2026-06-08T00:00:00.000+02:00» o «08/06/2026»),
     /// con l'indicazione se porta un orario; null se vuota o non riconosciuta.</summary>
-    public static (DateTime ora, bool conTempo)? DataPct(string s)
+    public static (DateTime ora, bool conTempo)? DataPct(this string s)
     {
         var t = (s ?? "").Trim();
         if (t.Length == 0) return null;

@@ -177,7 +177,7 @@ namespace App.CalendarSync
             // An empty or missing folder launches nothing.
             if (!string.IsNullOrEmpty(percorso) && Directory.Exists(percorso))
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Texts.dd(), Texts.DuplicateFolderPrefix() + percorso + Texts.DuplicateFolderPrefix()) { UseShellExecute = true });
+                ShellOpen.Open(percorso);
             }
         }
 
