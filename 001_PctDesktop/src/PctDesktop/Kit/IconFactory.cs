@@ -65,14 +65,14 @@ public static class IconFactory
                 g.DrawLine(pen, P(0.08f, 0.88f), P(0.92f, 0.88f));
                 break;
             case Glifo.Documenti:
-                g.DrawPolyline(pen, new[] { P(0.14f, 0.72f), P(0.14f, 0.1f), P(0.56f, 0.1f) });
+                g.DrawLines(pen, new[] { P(0.14f, 0.72f), P(0.14f, 0.1f), P(0.56f, 0.1f) });
                 Foglio(g, pen, P, 0.3f, 0.24f);
                 break;
             case Glifo.Documento:
                 Foglio(g, pen, P, 0.2f, 0.08f);
                 break;
             case Glifo.Esci:
-                g.DrawPolyline(pen, new[] { P(0.5f, 0.12f), P(0.12f, 0.12f), P(0.12f, 0.88f), P(0.5f, 0.88f) });
+                g.DrawLines(pen, new[] { P(0.5f, 0.12f), P(0.12f, 0.12f), P(0.12f, 0.88f), P(0.5f, 0.88f) });
                 g.DrawLine(pen, P(0.36f, 0.5f), P(0.9f, 0.5f));
                 g.DrawLines(pen, new[] { P(0.72f, 0.32f), P(0.9f, 0.5f), P(0.72f, 0.68f) });
                 break;

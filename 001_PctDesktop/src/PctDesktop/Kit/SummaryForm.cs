@@ -7,7 +7,7 @@ namespace PctDesktop;
 /// Testata di finestra agganciata in alto: il titolo (<see cref="Control.Text"/>) e, sotto, la fila
 /// di pulsanti <see cref="ButtonPanel"/>, che occupa spazio solo se contiene qualcosa.
 /// </summary>
-public class SummaryForm : Control
+public class SummaryForm : Panel
 {
     public readonly FlowLayoutPanel ButtonPanel = new() { Dock = DockStyle.Fill, WrapContents = false, BackColor = Color.White };
 
