@@ -132,7 +132,7 @@ namespace PctDesktop
             mainTabs.TabPages.AddRange(global::PctDesktop.AppFlags.Notifiche
                 ? new System.Windows.Forms.TabPage[] { casesTab, tabDeadlines, tabNotifications, tabOffices }
                 : new System.Windows.Forms.TabPage[] { casesTab, tabDeadlines, tabOffices });
-            sideToolbar.Bind(mainTabs, new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Documento, Glifo.Impostazioni });
+            sideToolbar.Bind(mainTabs, global::PctDesktop.AppFlags.Notifiche ? new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Documento, Glifo.Impostazioni } : new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Impostazioni });
 
             notificationsView.NuovaRichiesta += OnOpenSelected;
             notificationsView.ApriRichiesta += OnNoticeSend;

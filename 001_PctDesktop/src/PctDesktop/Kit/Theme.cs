@@ -15,7 +15,7 @@ public static class Theme
     // Segoe UI dove c'è (Windows); altrove il sans-serif del sistema.
     private static readonly string famiglia = Installato("Segoe UI") ? "Segoe UI" : FontFamily.GenericSansSerif.Name;
     private static readonly bool semibold = Installato("Segoe UI Semibold");
-    private static float? scalaSchermo;
+    private static float? scala;
 
     private static bool Installato(string nome)
     {
@@ -32,18 +32,15 @@ public static class Theme
     public static Font Regular(float size) => A(size);
     public static Font Semibold(float size) => a(size);
 
-    // Scala: 1 a 96 dpi, dai dpi della grafica del controllo (o dello schermo finché il controllo non ha handle).
+    // Scala: 1 a 96 dpi, letta una volta dai dpi della grafica del controllo (o dello schermo se non ha ancora handle).
     public static float A(Control control)
     {
-        if (control.IsHandleCreated)
+        if (scala is null)
         {
-            try { using Graphics g = control.CreateGraphics(); return g.DpiX / 96f; } catch { }
+            try { using Graphics g = control.IsHandleCreated ? control.CreateGraphics() : Graphics.FromHwnd(IntPtr.Zero); scala = g.DpiX / 96f; }
+            catch { scala = 1f; }
         }
-        if (scalaSchermo is null)
-        {
-            try { using Graphics g = Graphics.FromHwnd(IntPtr.Zero); scalaSchermo = g.DpiX / 96f; } catch { scalaSchermo = 1f; }
-        }
-        return scalaSchermo.Value;
+        return scala.Value;
     }
     public static int A(Control control, float px) => (int)Math.Round(px * A(control));
     public static int Scale(Control control, float px) => A(control, px);
