@@ -14,17 +14,12 @@ namespace PctDesktop
         /// </summary>
         private async void OnStartup(object sender, EventArgs e)
         {
-            await RunTaskAsync(true);
+            await EnsureConnectedAsync();
         }
 
         private async void OnCaseDetails(object sender, Fascicolo fascicolo)
         {
-            await ExpandFascicoloAsync(fascicolo);
-        }
-
-        private async void OnEditParties(object sender, EventArgs e)
-        {
-            await OpenDepositoAsync();
+            await DepositAttoAsync(fascicolo);
         }
 
         private async void OnEventSelected(object sender, Evento evento)
@@ -39,12 +34,12 @@ namespace PctDesktop
 
         private async void OnCaseRemoved(object sender, Fascicolo fascicolo)
         {
-            await OpenFascicoloAsync(fascicolo);
+            await ExpandFascicoloAsync(fascicolo);
         }
 
         private async void OnCaseExported(object sender, Fascicolo fascicolo)
         {
-            await DepositAttoAsync(fascicolo);
+            await OpenFascicoloAsync(fascicolo);
         }
 
         private async void OnCasePrinted(object sender, Fascicolo fascicolo)
@@ -54,18 +49,33 @@ namespace PctDesktop
 
         private async void OnReport(object sender, EventArgs e)
         {
-            await SelectCase(null);
+            await ChooseOfficeAsync();
         }
 
-        private async void OnCaseOpened(object sender, EventArgs e)
+        private async void OnLoadComplete(object sender, EventArgs e)
         {
             // The delay yields to the message loop, so the form stays responsive for 1.5 s before
-            // the archive sync starts.
+            // the update check starts.
             await Task.Delay(1500);
-            await SyncArchive();
+            await CheckForUpdatesAsync();
         }
 
-        private async void OnOpen(object sender, EventArgs e)
+        private async void OnRefresh(object sender, EventArgs e)
+        {
+            await RefreshDeadlinesAsync();
+        }
+
+        private async void OnHelp(object sender, EventArgs e)
+        {
+            await RunTaskAsync(true);
+        }
+
+        private async void OnHelpRequested(object sender, EventArgs e)
+        {
+            await DownloadCaseFilesAsync(null);
+        }
+
+        private async void OnTabsLoaded(object sender, EventArgs e)
         {
             // Loading at open is opt-in. When the setting is off, nothing is loaded.
             if (!CercaItaliaAllAvvio)
@@ -80,24 +90,14 @@ namespace PctDesktop
                 await LoadOffices(catalogo);
         }
 
-        private async void OnSync(object sender, EventArgs e)
-        {
-            await SyncUfficiAsync();
-        }
-
         private async void OnSettings(object sender, EventArgs e)
         {
-            await OpenFascicoloAsync(null);
+            await ExpandFascicoloAsync(null);
         }
 
-        private async void OnImport(object sender, EventArgs e)
+        private async void OnSelectOffices(object sender, EventArgs e)
         {
-            await ProcessNotificationsAsync();
-        }
-
-        private async void OnRefreshCases(object sender, EventArgs e)
-        {
-            await ExportIcsAsync();
+            await SelectOfficesAsync();
         }
     }
 }

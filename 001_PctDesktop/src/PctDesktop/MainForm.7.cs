@@ -196,7 +196,7 @@ namespace PctDesktop {
         }
 
         /// <summary>Scarica nella cartella del fascicolo (quello indicato o quello selezionato) i documenti dei suoi eventi.</summary>
-        private async Task ExpandFascicoloAsync(Fascicolo? fascicolo) {
+        private async Task DownloadCaseFilesAsync(Fascicolo? fascicolo) {
             FileDownloadJob scarico = new() { Form = this, Case = fascicolo ?? this.GetCurrentCase() };
             if (scarico.Case == null) {
                 this.statusLabel.Text = Texts.NoCaseSelected();
@@ -237,7 +237,7 @@ namespace PctDesktop {
         }
 
         /// <summary>Aggiorna le scadenze mostrate e, se richiesto, sincronizza il calendario collegato.</summary>
-        private async Task RefreshDeadlinesAsync() {
+        private async Task HandleNewRequestAsync() {
             this.deadlinesView.EnumerateRows(this.caseList.Fascicoli);
             // The view is always refreshed. Calendar sync runs only with automatic sync on and a
             // linked calendar.

@@ -122,7 +122,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private async Task DepositAttoAsync(Fascicolo fascicolo)
+    private async Task SetVisibilityAsync(Fascicolo fascicolo)
     {
         CertificatePrintContext context = new CertificatePrintContext { Form = this, Fascicolo = fascicolo };
         await RefreshCases();

@@ -107,9 +107,9 @@ namespace PctDesktop
 
             var schePiantina = new global::PctDesktop.SummaryForm { Text = Texts.IW() };
             keyButton = CreateToolButton(Texts.DI(), PttStile.Glifo.Chiave, this.OnStartup);
-            refreshButton = CreateToolButton(Texts.Iw(), PttStile.Glifo.Aggiorna, this.OnOpen);
+            refreshButton = CreateToolButton(Texts.Iw(), PttStile.Glifo.Aggiorna, this.OnRefresh);
             documentButton = CreateToolButton(Texts.IX(), PttStile.Glifo.Documento, this.OnSettings);
-            cutButton = CreateToolButton(Texts.Ix(), PttStile.Glifo.Corte, this.OnClosing);
+            cutButton = CreateToolButton(Texts.Ix(), PttStile.Glifo.Corte, this.OnSelectOffices);
             folderButton = CreateToolButton(Texts.IY(), PttStile.Glifo.Cartella, this.OnCaseOpened);
             saveButton = CreateToolButton(Texts.Iy(), PttStile.Glifo.Salva, this.OnReport);
             saveButton.Visible = global::PctDesktop.AppFlags.Deposito;
