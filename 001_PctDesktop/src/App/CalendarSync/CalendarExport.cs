@@ -102,7 +102,7 @@ public static class CalendarExport {
         // The judge line is kept with its label. Its separator and the section prefix appear only
         // when there is a value.
         string[] parti = { caso.Corte, Texts.DescriptionSeparator(), caso.Rg, (sezione == "" ? "" : "Ufficio: " + sezione), Texts.DescriptionSeparator(), caso.Parti,
-            caso.Dettaglio.FirstOrDefault(riga => riga.StartsWith("Giudice:")) is string giudice ? Texts.DescriptionSeparator() + giudice : "", Texts.DescriptionSeparator(), testo, "(CC 965/2026)" };
+            caso.Dettaglio.FirstOrDefault(riga => riga.StartsWith("Giudice:")) is string giudice ? Texts.DescriptionSeparator() + giudice : "", Texts.DescriptionSeparator(), testo };
         return string.Concat(parti);
     }
 
@@ -214,8 +214,9 @@ public static class CalendarExport {
     static string EscapeIcs(string testo) => testo
         .Replace(Texts.IcsEscapeSource1(), Texts.IcsEscapeTarget1())
         .Replace(Texts.IcsEscapeSource2(), Texts.IcsEscapeTarget2())
-        .Replace(" ", Texts.IcsEscapeTarget3())
+        .Replace(",", Texts.IcsEscapeTarget3())
         .Replace(Texts.IcsLineEnd(), Texts.IcsNewLine())
+        .Replace("\n", Texts.IcsNewLine())
         .Replace(Texts.DescriptionSeparator(), Texts.IcsNewLine());
 
     ///<summary>Calendario iCalendar delle voci senza esito da oggi in poi, in ordine di inizio, con il numero di eventi.</summary>
@@ -247,6 +248,22 @@ public static class CalendarExport {
         }
         righe.Add(Texts.IcsCalendarEnd());
         // A line end follows the last line as well. The count is of events, not lines.
-        return (string.Join(Texts.IcsLineEnd(), righe) + Texts.IcsLineEnd(), voci.Count);
+        return (string.Join(Texts.IcsLineEnd(), righe.Select(FoldIcs)) + Texts.IcsLineEnd(), voci.Count);
+    }
+
+    ///<summary>Riga piegata a 75 ottetti UTF-8 (RFC 5545 §3.1): ogni continuazione comincia con uno spazio.</summary>
+    static string FoldIcs(string riga) {
+        var piegata = new StringBuilder();
+        int ottetti = 0;
+        for (int k = 0; k < riga.Length; k++) {
+            // A surrogate pair is one character: it is never split across lines.
+            int lunghezza = char.IsHighSurrogate(riga[k]) && k + 1 < riga.Length ? 2 : 1;
+            int dimensione = Encoding.UTF8.GetByteCount(riga.ToCharArray(k, lunghezza));
+            if (ottetti + dimensione > 75) { piegata.Append(Texts.IcsLineEnd()).Append(' '); ottetti = 1; }
+            piegata.Append(riga, k, lunghezza);
+            ottetti += dimensione;
+            k += lunghezza - 1;
+        }
+        return piegata.ToString();
     }
 }
