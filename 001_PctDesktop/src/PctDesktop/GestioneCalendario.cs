@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 using App.CalendarSync;
 using Localization;
 using PttStile;
@@ -116,12 +118,11 @@ public static class FolderResolver
             return settings.CartellaPratiche;
         using var dialog = new FolderBrowserDialog
         {
-            Description = Texts.FolderDialogDescription(),
-            UseDescriptionForTitle = true
+            Description = Texts.FolderDialogDescription()
         };
         // Opens the browser at the parent of the folder found in other settings. The fallback is
         // used when there is none or it has no parent.
-        dialog.InitialDirectory = FindSavedPracticesFolder() is { } found ? (System.IO.Path.GetDirectoryName(found) ?? Texts.EmptyValue()) : Texts.EmptyValue();
+        dialog.SelectedPath = FindSavedPracticesFolder() is { } found ? (System.IO.Path.GetDirectoryName(found) ?? Texts.EmptyValue()) : Texts.EmptyValue();
         if (dialog.ShowDialog(owner) != DialogResult.OK) return null;
         settings.CartellaPratiche = dialog.SelectedPath;
         // The callback runs only after a confirmed choice, so a cancel leaves the settings
@@ -230,16 +231,15 @@ public static class FolderResolver
         using var dialog = new FolderBrowserDialog
         {
             Description = (candidates.Count > 0 ? title : Texts.BrowsePromptStart() + baseFolder + Texts.BrowsePromptMiddle() + title) + Texts.BrowsePromptEnd(),
-            UseDescriptionForTitle = true,
-            InitialDirectory = baseFolder, ShowNewFolderButton = true
+            SelectedPath = baseFolder, ShowNewFolderButton = true
         };
         while (true)
         {
             if (dialog.ShowDialog(owner) != DialogResult.OK) return null;
             // Rejects the practices root itself: full paths are compared case-insensitively,
-            // ignoring a trailing backslash. Any other folder is accepted, even one outside the
+            // ignoring a trailing separator. Any other folder is accepted, even one outside the
             // root.
-            if (!string.Equals(System.IO.Path.GetFullPath(dialog.SelectedPath).TrimEnd('\\'), System.IO.Path.GetFullPath(baseFolder).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(System.IO.Path.GetFullPath(dialog.SelectedPath).TrimEnd('\\', '/'), System.IO.Path.GetFullPath(baseFolder).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
                 return dialog.SelectedPath;
             MessageBox.Show(owner, Texts.DuplicateFolderPrefix() +
                 System.IO.Path.GetFileName(baseFolder) + Texts.DuplicateFolderSuffix(), title);

@@ -61,7 +61,7 @@ public sealed partial class MainForm : Form {
             return;
         }
         await RunConsultazioneAsync(Texts.pe(), job.UpdateDeadlinesAsync);
-        if (archiveRepository.SincronizzaAutomatico && CalendarConnection.Collegato)
+        if (archiveRepository.SincronizzaAutomatico && CredentialStore.Collegato)
         {
             // The sync writes its own status, so the earlier text is kept and joined in front of
             // it.

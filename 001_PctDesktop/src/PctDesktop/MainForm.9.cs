@@ -16,7 +16,7 @@ namespace PctDesktop
 		/// </summary>
 		async Task<bool> SelectCalendarAsync()
 		{
-			if (!i.Collegato)
+			if (!CredentialStore.Collegato)
 			{
 				MessageBox.Show(this, Texts.Qc(), Text); return false;
 			}
@@ -73,7 +73,7 @@ namespace PctDesktop
 			// This flag blocks a second sync while one is running; it is set before the first
 			// await, so a click arriving during the sync returns here.
 			if (initialized) return; // import già in corso
-			if (!i.Collegato)
+			if (!CredentialStore.Collegato)
 			{
 				if (ShowErrors && MessageBox.Show(this, Texts.QF(),
 						Text, MessageBoxButtons.YesNo) == DialogResult.Yes)

@@ -239,7 +239,7 @@ public sealed class CalendarSyncPanel : UserControl
                     if (MessageBox.Show(this, Texts.lr(), Texts.lR(),
                             MessageBoxButtons.YesNo) != DialogResult.Yes)
                         return;
-                    i.A();
+                    CredentialStore.A();
                     UpdateGoogleStatus();
                 }), importCredentialsButton = CreateButton(Texts.LG(), PttStile.Glifo.Documento, (_, _) =>
                 {
@@ -253,7 +253,7 @@ public sealed class CalendarSyncPanel : UserControl
                     // anyway, so the label matches whatever state the import left behind.
                     try
                     {
-                        i.A(openFileDialog.FileName);
+                        CredentialStore.A(openFileDialog.FileName);
                     }
                     catch (Exception ex)
                     {
@@ -389,9 +389,9 @@ public sealed class CalendarSyncPanel : UserControl
     public void UpdateGoogleStatus()
     {
         // The expiry is read once, so the text and the colour below are based on the same value.
-        var scadenza = i.Scadenza;
-        googleStatusLabel.Text = i.CredenzialiPresenti
-            ? i.Collegato
+        var scadenza = CredentialStore.Scadenza;
+        googleStatusLabel.Text = CredentialStore.CredenzialiPresenti
+            ? CredentialStore.Collegato
                 ? Texts.Ln() +
                   (string.IsNullOrWhiteSpace(settings.Calendario)
                       ? Texts.Lo()
@@ -406,12 +406,12 @@ public sealed class CalendarSyncPanel : UserControl
             : Texts.LS();
         // An expiry equal to the current time still counts as valid. Being connected with no
         // expiry at all also gets the connected colour.
-        googleStatusLabel.ForeColor = i.Collegato && (!scadenza.HasValue || scadenza.Value >= DateTime.Now)
+        googleStatusLabel.ForeColor = CredentialStore.Collegato && (!scadenza.HasValue || scadenza.Value >= DateTime.Now)
             ? Theme.j
             : Theme.e;
-        disconnectButton.Visible = i.Collegato;
-        // Import is hidden only when i.AppIncorporata is true.
-        importCredentialsButton.Visible = !i.AppIncorporata;
+        disconnectButton.Visible = CredentialStore.Collegato;
+        // Import is hidden only when CredentialStore.AppIncorporata is true.
+        importCredentialsButton.Visible = !CredentialStore.AppIncorporata;
 
         UpdatePreview();
     }
