@@ -85,6 +85,8 @@ class Dati:
 
 
 class Gestore(BaseHTTPRequestHandler):
+    # Persistent connections, as the real service: every answer carries its Content-Length.
+    protocol_version = "HTTP/1.1"
     dati: Dati = None
 
     def log_message(self, fmt, *args):
