@@ -30,13 +30,13 @@ public sealed partial class RicevuteDeposito
     /// <summary>Le caselle dove conviene ascoltare: le INBOX dei profili Thunderbird, scritte di recente.</summary>
     public static List<string> Caselle()
     {
-        // ApplicationData is the user's roaming profile folder on Windows, and only mail profiles
-        // under it are searched.
+        // ApplicationData is the user's roaming profile folder on Windows; on Linux Thunderbird keeps
+        // its profiles in ~/.thunderbird. Only mail profiles under these are searched.
         string radice = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "Thunderbird", "Profiles");
+        string linux = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".thunderbird");
         var trovate = new List<string>();
-        if (!Directory.Exists(radice)) return trovate;
-        foreach (string profilo in Directory.GetDirectories(radice))
+        foreach (string profilo in new[] { radice, linux }.Where(Directory.Exists).SelectMany(Directory.GetDirectories))
             foreach (string cartella in new[] { "ImapMail", "Mail" })
             {
                 string casa = Path.Combine(profilo, cartella);
@@ -136,7 +136,7 @@ public sealed partial class RicevuteDeposito
                          : oggetto.StartsWith("CONSEGNA: ", StringComparison.OrdinalIgnoreCase)
                          ? ((TipoRicevuta.Consegna, oggetto[10..]))
                          : oggetto.StartsWith("ESITO CONTROLLI AUTOMATICI ", StringComparison.OrdinalIgnoreCase)
-                         ? ((TipoRicevuta.Esito, oggetto[27..]))
+                         ? ((TipoRicevuta.Esito, oggetto[(oggetto.IndexOf(": ", 27, StringComparison.Ordinal) is >= 0 and var c ? c + 2 : 27)..]))
                          : oggetto.StartsWith("ACCETTAZIONE DEPOSITO", StringComparison.OrdinalIgnoreCase)
                          ? ((TipoRicevuta.AccettazioneDeposito, oggetto[13..]))
                          : default((TipoRicevuta, string)?);
