@@ -132,7 +132,7 @@ namespace PctDesktop
             mainTabs.TabPages.AddRange(global::PctDesktop.AppFlags.Notifiche
                 ? new System.Windows.Forms.TabPage[] { casesTab, tabDeadlines, tabNotifications, tabOffices }
                 : new System.Windows.Forms.TabPage[] { casesTab, tabDeadlines, tabOffices });
-            sideToolbar.Bind(mainTabs, new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Documento, Glifo.Impostazioni });
+            sideToolbar.Bind(mainTabs, global::PctDesktop.AppFlags.Notifiche ? new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Documento, Glifo.Impostazioni } : new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Impostazioni });
 
             notificationsView.NuovaRichiesta += OnOpenSelected;
             notificationsView.ApriRichiesta += OnNoticeSend;
@@ -255,6 +255,9 @@ namespace PctDesktop
                 var configurazione = new PctCore.ConfigurazionePct
                 {
                     CartellaLog = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(archive.Cartella), Texts.iD()),
+                    ModelloUrl = archiveRepository.ModelloUrl,
+                    ModelloUrlServizi = archiveRepository.ModelloUrlServizi,
+                    UrlCertificatoUfficio = archiveRepository.UrlCertificatoUfficio,
                 };
                 session = PctCore.SessionePct.Apri(PromptKey, configurazione, null, null);
 
