@@ -96,7 +96,7 @@ public sealed partial class MainForm : Form
                          .Select(s => s.Trim())
                          .Where(s => !string.IsNullOrEmpty(s))
                          .Distinct())
-                notifica.Destinatari.Add(new DestinatarioNotifica { Nome = nome, Modalita = ModalitaNotifica.Pec });
+                notifica.Destinatari.Add(new DestinatarioNotifica { Nome = nome, Modalita = ModalitaNotifica.PEC });
         DispatchNotice(notifica);
     }
 
@@ -220,13 +220,13 @@ public sealed partial class MainForm : Form
     {
         // Settings are reloaded only after notification processing completes. An exception here is
         // raised on the UI context, because the handler is async void.
-        await ProcessNotificationsAsync();
+        await SelectOfficesAsync();
         cache.LoadSettings();
     }
 
     async void OnImport(object? sender, EventArgs e)
     {
-        await ShowLicenseAsync();
+        await SyncCalendarAsync();
     }
 
     async void OnExport(object? sender, EventArgs e)
@@ -238,7 +238,7 @@ public sealed partial class MainForm : Form
 
     async void OnPrint(object? sender, EventArgs e)
     {
-        await StopAsync();
+        await SelectCalendarAsync();
     }
 
     void OnShowCases(object? sender, EventArgs e) => ExportFascicoliFile();

@@ -9,11 +9,36 @@ namespace PctDesktop;
 public sealed partial class MainForm : Form
 {
 	private sealed partial class DepositQuery {
+		internal Fascicolo selectedFascicolo;
+		internal Evento selectedEvento;
+		internal MainForm owner;
+		internal DepositoMinistero ministryDeposit;
+
+		/// <summary>La cartella dove salvare i documenti dell'evento (per la finestra dei documenti).</summary>
+		internal string BuildReport (IWin32Window w) => owner.ResolveEventFolder (w, selectedFascicolo, selectedEvento);
+
 		internal async Task<string> GetReportAsync (Consultazione consultazione, CancellationToken stop) {
 			ministryDeposit = await consultazione.DepositoAsync (selectedFascicolo, selectedEvento.IdDocumento, stop);
 
 			return $"{Texts.DepositDatePrefix ()}{ministryDeposit.DataDeposito}{Texts.BrowsePromptMiddle ()}{ministryDeposit.File.Count ()}{Texts.DepositFilesSuffix ()}";
 		}
+	}
+
+	/// <summary>Le piccole funzioni passate alle query LINQ, create una volta.</summary>
+	private sealed class CachedDelegates {
+		public static readonly CachedDelegates Instance = new ();
+		public readonly Func<KeyValuePair<string, string>, bool> FileExists = kv => File.Exists (kv.Value);
+		public readonly Func<KeyValuePair<string, string>, string> GetPairKey = kv => kv.Key;
+		public readonly Func<Evento, bool> HasDocument = e => e.IdDocumento != null;
+		public readonly Func<Evento, bool> HasDocumentId = e => e.IdDocumento != null;
+		public readonly Func<Evento, string> GetDocumentId = e => e.IdDocumento!;
+		public readonly Func<IGrouping<string, Evento>, Evento> GetFirstEvento = g => g.First ();
+		public readonly Func<Fascicolo, int> ParseYear = f => int.TryParse (f.Anno, out int anno) ? anno : 0;
+		public readonly Func<Ufficio, string> GetOfficeCode = u => u.CodiceGL;
+		public readonly Func<Ufficio, bool> HasRegistri = u => Consultazione.Registri (u).Count > 0;
+		public readonly Func<Ufficio, string> GetGlCode = u => u.CodiceGL;
+		public readonly Func<Ufficio, string> GetOfficeName = u => u.Descrizione;
+		public readonly Func<Ufficio, int> CountRegistri = u => Consultazione.Registri (u).Count;
 	}
 
 	private sealed class FileDownloadJob {
@@ -114,7 +139,7 @@ public sealed partial class MainForm : Form
 				Form.statusLabel.Text = Texts.FullReadNotice ();
 			}
 
-			var esito = await consultazione.AggiornaScadenzeAsync (Offices, Form.archiveRepository.Giorni, aggiornamento, stop, Form.archiveRepository.RegistriSelezionati, Form.archiveRepository.GiorniStorico, letturaNotturna);
+			var esito = await consultazione.AggiornaScadenzeAsync (Offices, Form.archiveRepository.Giorni, aggiornamento, stop, Form.archiveRepository.GetRegistri, Form.archiveRepository.GiorniStorico, letturaNotturna);
 
 			// The timestamp is saved only for a full read that was not cancelled, so an
 			// interrupted full read is repeated next time. TimestampFormat must stay parseable by
@@ -164,6 +189,7 @@ public sealed partial class MainForm : Form
 
 	private sealed partial class CaseMatcher {
 		public Fascicolo Case;
+		public Func<Fascicolo, bool> Predicate;
 
 		internal bool IsSameCase (Fascicolo fascicolo) {
 			return fascicolo.Chiave == Case.Chiave;

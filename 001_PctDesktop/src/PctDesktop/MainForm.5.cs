@@ -57,7 +57,7 @@ public sealed partial class MainForm : Form {
         // are processed.
         if (job.Offices.Count == 0)
         {
-            await ProcessNotificationsAsync();
+            await SelectOfficesAsync();
             return;
         }
         await RunConsultazioneAsync(Texts.pe(), job.UpdateDeadlinesAsync);
@@ -334,7 +334,7 @@ public sealed partial class MainForm : Form {
         internal void OnFormClosedRefresh(object sender, FormClosedEventArgs e)
         {
             // The notifications are redrawn before the form's component is disposed.
-            Form.notificationsView.ShowNotifications(Form.archive.Notifiche(), Form.caseList.Fascicoli);
+            Form.notificationsView.LoadNotifications(Form.archive.Notifiche(), Form.caseList.Fascicoli);
             Form.mainTabs.SelectedTab = Form.tabNotifications;
             Component.Dispose();
         }

@@ -74,7 +74,7 @@ namespace PctDesktop
                 MessageBox.Show(this, Texts.CaseNotFound(), Text);
                 return;
             }
-            await RefreshCases();
+            await VerifyNotificanteAsync();
             context.Component = new NotificationForm(
                 context.Notifica,
                 context.Fascicolo,
@@ -243,13 +243,13 @@ namespace PctDesktop
             {
                 statusLabel.Text = Texts.SyncingCalendar();
                 await pathHelper.SynchronizeAsync(CancellationToken.None);
-                cache.Refresh();
+                cache.LoadSettings();
                 // With no calendar chosen, StopAsync gets a chance to proceed. The sync is skipped
                 // only if it returns false.
                 bool skip = !archiveRepository.CalendarioScelto;
                 if (skip)
                 {
-                    skip = !await StopAsync();
+                    skip = !await SelectCalendarAsync();
                 }
                 if (skip)
                 {

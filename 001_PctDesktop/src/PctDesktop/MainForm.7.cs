@@ -150,7 +150,7 @@ namespace PctDesktop {
         /// </summary>
         private async Task OpenFascicoloAsync(Fascicolo fascicolo) {
             FascicoloPrintContext contesto = new() { Form = this, Fascicolo = fascicolo };
-            await this.RefreshCases();
+            await this.VerifyNotificanteAsync();
             if (this.Session != null && !this.Session.Collegata) { this.DisconnectSession(Texts.KeyDisconnected()); }
             contesto.Consultation = await this.LoadConsultazioneAsync();
             // Without a consultation the filing dialog is not opened.
@@ -164,7 +164,7 @@ namespace PctDesktop {
             }
             using FilingForm deposito = new(contesto.Fascicolo, contesto.Office, this.archiveRepository.AvvocatoPec,
                                             contesto.ExportFascicolo, contesto.LoadCertificateAsync, this.ProcessDocuments,
-                                            this.archiveRepository.GetNotificationData(), RubricaParti.Carica(this.archive),
+                                            this.archiveRepository.CreateDepositDefender(), RubricaParti.Carica(this.archive),
                                             this.archive, this.LookupSubject);
             deposito.ShowDialog(this);
             if (deposito.PartiUsate is { } usate) {
@@ -185,13 +185,13 @@ namespace PctDesktop {
                     registri.Add(contesto.Fascicolo.Registro);
                 }
                 this.archiveRepository.Save(this.archive);
-                this.cache.Refresh();
+                this.cache.LoadSettings();
                 this.statusLabel.Text = contesto.Office.Descrizione + Texts.OfficeAdded();
             } else if (deposito.BustaPreparata && this.archiveRepository.Registri.TryGetValue(contesto.Office.Codice, out List<string>? elenco)
                        && !elenco.Contains(contesto.Fascicolo.Registro)) {
                 elenco.Add(contesto.Fascicolo.Registro);
                 this.archiveRepository.Save(this.archive);
-                this.cache.Refresh();
+                this.cache.LoadSettings();
             }
         }
 

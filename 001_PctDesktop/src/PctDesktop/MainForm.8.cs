@@ -125,7 +125,7 @@ public sealed partial class MainForm : Form
     private async Task SetVisibilityAsync(Fascicolo fascicolo)
     {
         CertificatePrintContext context = new CertificatePrintContext { Form = this, Fascicolo = fascicolo };
-        await RefreshCases();
+        await VerifyNotificanteAsync();
         if (session != null && !session.Collegata)
         {
             DisconnectSession(Texts.KeyDisconnected());
@@ -152,7 +152,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        using FilingForm3 form = new(context.Fascicolo, context.Office, tipoAtto, archiveRepository.AvvocatoPec, archiveRepository.AvvocatoNome, archiveRepository.Luogo, archiveRepository.GetLawyerProfile(), RubricaParti.Carica(archive), archive, context.ExportFascicolo, context.LoadCertificateAsync, ProcessDocuments);
+        using FilingForm3 form = new(context.Fascicolo, context.Office, tipoAtto, archiveRepository.AvvocatoPec, archiveRepository.AvvocatoNome, archiveRepository.Luogo, archiveRepository.CreateDepositDefender(), RubricaParti.Carica(archive), archive, context.ExportFascicolo, context.LoadCertificateAsync, ProcessDocuments);
         form.ShowDialog(this);
         (string Registro, ParteCostituita Parte)? parteUsata = form.ParteUsata;
         if (parteUsata.HasValue)
@@ -176,7 +176,7 @@ public sealed partial class MainForm : Form
                 value.Add(context.Fascicolo.Registro);
             }
             archiveRepository.Save(archive);
-            cache.Refresh();
+            cache.LoadSettings();
             statusLabel.Text = context.Office.Descrizione + Texts.OfficeAddedSuffix();
         }
     }
@@ -226,7 +226,7 @@ public sealed partial class MainForm : Form
     private async Task SelectUfficioAsync(Ufficio ufficio, string registro)
     {
         CertificateFormContext context = new CertificateFormContext { Office = ufficio, Form = this, OutputPath = registro };
-        await RefreshCases();
+        await VerifyNotificanteAsync();
         if (session != null && !session.Collegata)
         {
             DisconnectSession(Texts.KeyDisconnected());
@@ -238,7 +238,7 @@ public sealed partial class MainForm : Form
         }
         // Unlike the deposit form, this one is modeless. The method returns at once and the
         // results arrive through the attached handlers.
-        context.Component = new FilingForm2(context.Office, context.OutputPath, archiveRepository.AvvocatoPec, archiveRepository.GetLawyerProfile(), RubricaParti.Carica(archive), context.LoadCertificateAsync, ProcessDocuments, archive, LookupSubject);
+        context.Component = new FilingForm2(context.Office, context.OutputPath, archiveRepository.AvvocatoPec, archiveRepository.CreateDepositDefender(), RubricaParti.Carica(archive), context.LoadCertificateAsync, ProcessDocuments, archive, LookupSubject);
         context.Component.BustaFatta += context.OnCertificateRequested;
         context.Component.FormClosed += context.OnFormClosed;
         context.Component.Show(this);
@@ -257,7 +257,7 @@ public sealed partial class MainForm : Form
                 continue;
             }
 
-            yield return Testi.CorteBreve(ufficio.Descrizione) + Texts.BrowsePromptMiddle() + string.Join(Texts.ListSeparator(), archiveRepository.RegistriFor(ufficio).Select((PctCore.Registro r) => r.Codice));
+            yield return Testi.CorteBreve(ufficio.Descrizione) + Texts.BrowsePromptMiddle() + string.Join(Texts.ListSeparator(), archiveRepository.GetRegistri(ufficio).Select((PctCore.Registro r) => r.Codice));
         }
     }
 }

@@ -39,8 +39,8 @@ namespace PctDesktop
 
 			archiveRepository.Calendario = scelto;
 			archiveRepository.CalendarioScelto = true;
-			archiveRepository.a(archive);
-			cache.a();
+			archiveRepository.Save(archive);
+			cache.LoadSettings();
 			// The empty choice is shown with its own label instead of the raw value.
 			statusLabel.Text = Texts.QE() + (scelto == Texts.EmptyValue() ? Texts.LN() : scelto) + Texts.ao();
 			return true;
@@ -57,9 +57,9 @@ namespace PctDesktop
 			if (s.ShowDialog(this) != DialogResult.OK) return;
 			archiveRepository.Uffici = s.Scelti.ToList();
 			archiveRepository.Registri = s.Registri;
-			archiveRepository.a(archive);
+			archiveRepository.Save(archive);
 			statusLabel.Text = Texts.Qe() + archiveRepository.Uffici.Count + Texts.ao();
-			cache.a();
+			cache.LoadSettings();
 			if (s.CercaInItalia)
 				await LoadOffices(catalogo);
 		}
@@ -107,10 +107,10 @@ namespace PctDesktop
 			{
 				// Cleared in finally so that a failed sync does not block every later run.
 				initialized = false;
-				cache.b();
+				cache.UpdateGoogleStatus();
 				// Runs even after an exception, so the deadline view always reflects the case list
 				// after an attempt.
-				deadlinesView.A(caseList.Fascicoli);
+				deadlinesView.EnumerateRows(caseList.Fascicoli);
 			}
 		}
 	}

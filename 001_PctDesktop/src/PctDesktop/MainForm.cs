@@ -23,6 +23,7 @@ namespace PctDesktop
         private readonly PctSettings archiveRepository;
         private PctCore.CatalogoUffici cachedOffices;
         private PctCore.SessionePct session;
+        private PctCore.SessionePct Session => session;
         private PctCore.Consultazione consultazione;
         private bool sessionBlocked;
         private System.Threading.CancellationTokenSource cancellation;
@@ -96,7 +97,7 @@ namespace PctDesktop
             archive = new PctCore.Dati.Archivio(cartellaArchivio);
             archiveRepository = PctSettings.Load(archive);
             global::App.CalendarSync.CredentialStore.Cartella = System.IO.Path.Combine(archive.Cartella, Texts.IV());
-            cache = new global::App.CalendarSync.CalendarSyncPanel(archiveRepository, SaveRegistry, GetCases, EnumerateFolders, BuildSummaryText);
+            cache = new global::App.CalendarSync.CalendarSyncPanel(archiveRepository, SaveRegistry, GetCases, DescribeOffices, BuildSummaryText);
             this.Text = Texts.Iv(); global::PctDesktop.Theme.Apply(this);
             // A failure loading the icon is ignored so the window still opens.
             try { this.Icon = global::PctDesktop.AppIcons.Product(); } catch { }
