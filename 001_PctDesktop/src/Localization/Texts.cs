@@ -216,6 +216,7 @@ public static class Texts
     public static string bB() => nameof(bB);
 
     // Testi: ogni chiave rende sé stessa.
+    public static string AcceptConditionsLabel() => nameof(AcceptConditionsLabel);
     public static string ActivationChecksPrefix() => nameof(ActivationChecksPrefix);
     public static string ActivationChecksSeparator() => nameof(ActivationChecksSeparator);
     public static string ActorSeparator() => nameof(ActorSeparator);
@@ -230,6 +231,7 @@ public static class Texts
     public static string ApprovalCaption() => nameof(ApprovalCaption);
     public static string ApproveAllPending() => nameof(ApproveAllPending);
     public static string ApproveAsUserPrefix() => nameof(ApproveAsUserPrefix);
+    public static string ApproveClausesLabel() => nameof(ApproveClausesLabel);
     public static string ApproveQuestionPrefix() => nameof(ApproveQuestionPrefix);
     public static string ApproveQuestionSuffix() => nameof(ApproveQuestionSuffix);
     public static string ApproveSelected() => nameof(ApproveSelected);
@@ -287,6 +289,7 @@ public static class Texts
     public static string bh() => nameof(bh);
     public static string Bi() => nameof(Bi);
     public static string bI() => nameof(bI);
+    public static string BillingDataButton() => nameof(BillingDataButton);
     public static string BJ() => nameof(BJ);
     public static string Bj() => nameof(Bj);
     public static string bJ() => nameof(bJ);
@@ -330,6 +333,7 @@ public static class Texts
     public static string Bt() => nameof(Bt);
     public static string BU() => nameof(BU);
     public static string Bu() => nameof(Bu);
+    public static string BuyButton() => nameof(BuyButton);
     public static string BV() => nameof(BV);
     public static string Bv() => nameof(Bv);
     public static string BW() => nameof(BW);
@@ -494,6 +498,7 @@ public static class Texts
     public static string eF() => nameof(eF);
     public static string ef() => nameof(ef);
     public static string eJ() => nameof(eJ);
+    public static string EmailLabel() => nameof(EmailLabel);
     public static string EmptyCatalog() => nameof(EmptyCatalog);
     public static string EmptyListMessage() => nameof(EmptyListMessage);
     public static string EmptyListTitle() => nameof(EmptyListTitle);
@@ -985,6 +990,7 @@ public static class Texts
     public static string Lo() => nameof(Lo);
     public static string lO() => nameof(lO);
     public static string lo() => nameof(lo);
+    public static string LoginButton() => nameof(LoginButton);
     public static string LP() => nameof(LP);
     public static string Lp() => nameof(Lp);
     public static string lP() => nameof(lP);
@@ -1112,6 +1118,7 @@ public static class Texts
     public static string ParagraphBreak() => nameof(ParagraphBreak);
     public static string PartyRole() => nameof(PartyRole);
     public static string PartySourceLabel() => nameof(PartySourceLabel);
+    public static string PasswordLabel() => nameof(PasswordLabel);
     public static string PathPropertyName() => nameof(PathPropertyName);
     public static string PB() => nameof(PB);
     public static string Pb() => nameof(Pb);
@@ -1183,6 +1190,7 @@ public static class Texts
     public static string Qs() => nameof(Qs);
     public static string QT() => nameof(QT);
     public static string QueryingRegister() => nameof(QueryingRegister);
+    public static string RegisterButton() => nameof(RegisterButton);
     public static string ReleaseNotesKey() => nameof(ReleaseNotesKey);
     public static string ReviewedPrefix() => nameof(ReviewedPrefix);
     public static string rG() => nameof(rG);
@@ -1221,6 +1229,7 @@ public static class Texts
     public static string Sc() => nameof(Sc);
     public static string ScheduledNotePrefix() => nameof(ScheduledNotePrefix);
     public static string ScheduledTitlePrefix() => nameof(ScheduledTitlePrefix);
+    public static string SdiOrPecLabel() => nameof(SdiOrPecLabel);
     public static string SearchAllItaly() => nameof(SearchAllItaly);
     public static string SearchConfirmMiddle() => nameof(SearchConfirmMiddle);
     public static string SearchConfirmPrefix() => nameof(SearchConfirmPrefix);
@@ -1233,6 +1242,7 @@ public static class Texts
     public static string SingleCandidateText() => nameof(SingleCandidateText);
     public static string SourcesHeader() => nameof(SourcesHeader);
     public static string SourceTextSeparator() => nameof(SourceTextSeparator);
+    public static string StudioLabel() => nameof(StudioLabel);
     public static string SubscriptionNotRegistered() => nameof(SubscriptionNotRegistered);
     public static string SuggestionPrefix() => nameof(SuggestionPrefix);
     public static string SummaryCasesSuffix() => nameof(SummaryCasesSuffix);
@@ -1260,6 +1270,7 @@ public static class Texts
     public static string UpdatingCasePrefix() => nameof(UpdatingCasePrefix);
     public static string UrlPrefix() => nameof(UrlPrefix);
     public static string v() => nameof(v);
+    public static string VatNumberLabel() => nameof(VatNumberLabel);
     public static string WarningSeparator() => nameof(WarningSeparator);
     public static string WarningsHeader() => nameof(WarningsHeader);
     public static string WithSuspension() => nameof(WithSuspension);
