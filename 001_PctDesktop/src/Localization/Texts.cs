@@ -215,6 +215,22 @@ public static class Texts
     public static string Bp() => nameof(Bp);
     public static string bB() => nameof(bB);
 
+    // Google Calendar event colour ids "1".."11", in the order of the colour choices (CalendarSyncPanel).
+    public static string lf() => "1";
+    public static string lg() => "2";
+    public static string lh() => "3";
+    public static string li() => "4";
+    public static string lj() => "5";
+    public static string lk() => "6";
+    public static string ll() => "7";
+    public static string lm() => "8";
+    public static string ln() => "9";
+    public static string lo() => "10";
+    public static string lp() => "11";
+
+    // The hearing line of the title preview completes "Udienza dd/MM/yyyy" in the form of Udienza.Testo/Formato (core).
+    public static string Lv() => " alle ore: 09.30 - sez. 1 - " + nameof(Lv);
+
     // Testi: ogni chiave rende sé stessa.
     public static string AcceptConditionsLabel() => nameof(AcceptConditionsLabel);
     public static string ActivationChecksPrefix() => nameof(ActivationChecksPrefix);
@@ -952,49 +968,38 @@ public static class Texts
     public static string LF() => nameof(LF);
     public static string Lf() => nameof(Lf);
     public static string lF() => nameof(lF);
-    public static string lf() => nameof(lf);
     public static string LG() => nameof(LG);
     public static string Lg() => nameof(Lg);
     public static string lG() => nameof(lG);
-    public static string lg() => nameof(lg);
     public static string LH() => nameof(LH);
     public static string Lh() => nameof(Lh);
     public static string lH() => nameof(lH);
-    public static string lh() => nameof(lh);
     public static string LI() => nameof(LI);
     public static string Li() => nameof(Li);
     public static string lI() => nameof(lI);
-    public static string li() => nameof(li);
     public static string ListSeparator() => nameof(ListSeparator);
     public static string LJ() => nameof(LJ);
     public static string Lj() => nameof(Lj);
     public static string lJ() => nameof(lJ);
-    public static string lj() => nameof(lj);
     public static string LK() => nameof(LK);
     public static string Lk() => nameof(Lk);
     public static string lK() => nameof(lK);
-    public static string lk() => nameof(lk);
     public static string LL() => nameof(LL);
     public static string Ll() => nameof(Ll);
     public static string lL() => nameof(lL);
-    public static string ll() => nameof(ll);
     public static string LM() => nameof(LM);
     public static string Lm() => nameof(Lm);
     public static string lM() => nameof(lM);
-    public static string lm() => nameof(lm);
     public static string LN() => nameof(LN);
     public static string Ln() => nameof(Ln);
     public static string lN() => nameof(lN);
-    public static string ln() => nameof(ln);
     public static string LO() => nameof(LO);
     public static string Lo() => nameof(Lo);
     public static string lO() => nameof(lO);
-    public static string lo() => nameof(lo);
     public static string LoginButton() => nameof(LoginButton);
     public static string LP() => nameof(LP);
     public static string Lp() => nameof(Lp);
     public static string lP() => nameof(lP);
-    public static string lp() => nameof(lp);
     public static string LQ() => nameof(LQ);
     public static string Lq() => nameof(Lq);
     public static string lQ() => nameof(lQ);
@@ -1015,7 +1020,6 @@ public static class Texts
     public static string lU() => nameof(lU);
     public static string lu() => nameof(lu);
     public static string LV() => nameof(LV);
-    public static string Lv() => nameof(Lv);
     public static string lV() => nameof(lV);
     public static string lv() => nameof(lv);
     public static string LW() => nameof(LW);
