@@ -47,7 +47,13 @@ public sealed class StandIns : IDisposable
         CartellaLog = cartellaLog,
     };
 
-    public SessionePct Sessione(string? cartellaLog = null) => SessionePct.Apri(_ => Pin, Configurazione(cartellaLog));
+    /// <summary>The card session against the gateway stand-in, without the pause the client keeps between ministry requests.</summary>
+    public SessionePct Sessione(string? cartellaLog = null)
+    {
+        SessionePct sessione = SessionePct.Apri(_ => Pin, Configurazione(cartellaLog));
+        sessione.Cliente.Ritmo = TimeSpan.Zero;
+        return sessione;
+    }
 
     public void Dispose()
     {
