@@ -29,14 +29,20 @@ public sealed class StandIns : IDisposable
             if (!kv[1].Contains('$')) Environment.SetEnvironmentVariable(kv[0], kv[1].Trim('"'));
         }
         CopiaCartella(Path.Combine(Radice, "stubs", "gateway", "data"), Dati);
-        _gateway = Process.Start(new ProcessStartInfo("python3")
-        {
-            ArgumentList = { Path.Combine(Radice, "stubs", "gateway", "gateway.py"), "--stato", Stato, "--port", Porta.ToString(), "--data", Dati },
-            UseShellExecute = false, RedirectStandardError = true,
-        })!;
-        _gateway.ErrorDataReceived += (_, _) => { };
-        _gateway.BeginErrorReadLine();
-        AttendiPorta(Porta);
+        _gateway = Avvia(Porta, Path.Combine("gateway", "gateway.py"), "--stato", Stato, "--port", Porta.ToString(), "--data", Dati);
+    }
+
+    /// <summary>Starts a stand-in of stubs/ (a Python script) and waits until it listens on <paramref name="porta"/>.</summary>
+    public static Process Avvia(int porta, string script, params string[] argomenti)
+    {
+        var psi = new ProcessStartInfo("python3") { UseShellExecute = false, RedirectStandardError = true };
+        psi.ArgumentList.Add(Path.Combine(Radice, "stubs", script));
+        foreach (string a in argomenti) psi.ArgumentList.Add(a);
+        Process p = Process.Start(psi)!;
+        p.ErrorDataReceived += (_, _) => { };
+        p.BeginErrorReadLine();
+        AttendiPorta(porta);
+        return p;
     }
 
     public ConfigurazionePct Configurazione(string? cartellaLog = null) => new()
