@@ -11,7 +11,7 @@
 set -euo pipefail
 QUI="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 RADICE="$(dirname "$QUI")"
-STATO="$QUI/state"
+STATO="$QUI/state"; mkdir -p "$STATO"
 ARCHIVIO="$(mkdir -p "${1:-$STATO/archivio}" && cd "${1:-$STATO/archivio}" && pwd)"
 [ $# -gt 0 ] && shift
 
