@@ -705,7 +705,7 @@ public sealed class NotificationForm : Form
                     : Texts.EmptyValue()) + Texts.GN();
         }
         // Failure to start the browser is ignored.
-        try { Process.Start(new ProcessStartInfo(indirizzo) { UseShellExecute = true }); } catch { /* nessun browser disponibile */ }
+        try { ShellOpen.Open(indirizzo); } catch { /* nessun browser disponibile */ }
     }
 
     /// <summary>Compila CF e PEC dell'avvocato dal REGINDE, partendo dal codice fiscale o dalla PEC della riga.</summary>

@@ -30,8 +30,9 @@ public sealed record DomicilioTrovato(
 public static class PubbliciElenchi
 {
     // IPA: il censimento delle amministrazioni pubbliche, con i loro domicili digitali
-    // (quelli che a un notificante servono davvero).
-    const string Ipa = "https://www.indicepa.gov.it/ipa-dati/api/3/action/datastore_search";
+    // (quelli che a un notificante servono davvero). PCT_IPA_URL, se indicato, punta a un altro servizio.
+    static string Ipa => Environment.GetEnvironmentVariable("PCT_IPA_URL") is { Length: > 0 } url
+        ? url : "https://www.indicepa.gov.it/ipa-dati/api/3/action/datastore_search";
     const string RisorsaDomicili = "0226284e-27e5-4fdd-8bf9-4deba9f4d239";
 
     /// <summary>
