@@ -215,7 +215,24 @@ public static class Texts
     public static string Bp() => nameof(Bp);
     public static string bB() => nameof(bB);
 
+    // Google Calendar event colour ids "1".."11", in the order of the colour choices (CalendarSyncPanel).
+    public static string lf() => "1";
+    public static string lg() => "2";
+    public static string lh() => "3";
+    public static string li() => "4";
+    public static string lj() => "5";
+    public static string lk() => "6";
+    public static string ll() => "7";
+    public static string lm() => "8";
+    public static string ln() => "9";
+    public static string lo() => "10";
+    public static string lp() => "11";
+
+    // The hearing line of the title preview completes "Udienza dd/MM/yyyy" in the form of Udienza.Testo/Formato (core).
+    public static string Lv() => " alle ore: 09.30 - sez. 1 - " + nameof(Lv);
+
     // Testi: ogni chiave rende sé stessa.
+    public static string AcceptConditionsLabel() => nameof(AcceptConditionsLabel);
     public static string ActivationChecksPrefix() => nameof(ActivationChecksPrefix);
     public static string ActivationChecksSeparator() => nameof(ActivationChecksSeparator);
     public static string ActorSeparator() => nameof(ActorSeparator);
@@ -230,6 +247,7 @@ public static class Texts
     public static string ApprovalCaption() => nameof(ApprovalCaption);
     public static string ApproveAllPending() => nameof(ApproveAllPending);
     public static string ApproveAsUserPrefix() => nameof(ApproveAsUserPrefix);
+    public static string ApproveClausesLabel() => nameof(ApproveClausesLabel);
     public static string ApproveQuestionPrefix() => nameof(ApproveQuestionPrefix);
     public static string ApproveQuestionSuffix() => nameof(ApproveQuestionSuffix);
     public static string ApproveSelected() => nameof(ApproveSelected);
@@ -287,6 +305,7 @@ public static class Texts
     public static string bh() => nameof(bh);
     public static string Bi() => nameof(Bi);
     public static string bI() => nameof(bI);
+    public static string BillingDataButton() => nameof(BillingDataButton);
     public static string BJ() => nameof(BJ);
     public static string Bj() => nameof(Bj);
     public static string bJ() => nameof(bJ);
@@ -330,6 +349,7 @@ public static class Texts
     public static string Bt() => nameof(Bt);
     public static string BU() => nameof(BU);
     public static string Bu() => nameof(Bu);
+    public static string BuyButton() => nameof(BuyButton);
     public static string BV() => nameof(BV);
     public static string Bv() => nameof(Bv);
     public static string BW() => nameof(BW);
@@ -494,6 +514,7 @@ public static class Texts
     public static string eF() => nameof(eF);
     public static string ef() => nameof(ef);
     public static string eJ() => nameof(eJ);
+    public static string EmailLabel() => nameof(EmailLabel);
     public static string EmptyCatalog() => nameof(EmptyCatalog);
     public static string EmptyListMessage() => nameof(EmptyListMessage);
     public static string EmptyListTitle() => nameof(EmptyListTitle);
@@ -947,48 +968,38 @@ public static class Texts
     public static string LF() => nameof(LF);
     public static string Lf() => nameof(Lf);
     public static string lF() => nameof(lF);
-    public static string lf() => nameof(lf);
     public static string LG() => nameof(LG);
     public static string Lg() => nameof(Lg);
     public static string lG() => nameof(lG);
-    public static string lg() => nameof(lg);
     public static string LH() => nameof(LH);
     public static string Lh() => nameof(Lh);
     public static string lH() => nameof(lH);
-    public static string lh() => nameof(lh);
     public static string LI() => nameof(LI);
     public static string Li() => nameof(Li);
     public static string lI() => nameof(lI);
-    public static string li() => nameof(li);
     public static string ListSeparator() => nameof(ListSeparator);
     public static string LJ() => nameof(LJ);
     public static string Lj() => nameof(Lj);
     public static string lJ() => nameof(lJ);
-    public static string lj() => nameof(lj);
     public static string LK() => nameof(LK);
     public static string Lk() => nameof(Lk);
     public static string lK() => nameof(lK);
-    public static string lk() => nameof(lk);
     public static string LL() => nameof(LL);
     public static string Ll() => nameof(Ll);
     public static string lL() => nameof(lL);
-    public static string ll() => nameof(ll);
     public static string LM() => nameof(LM);
     public static string Lm() => nameof(Lm);
     public static string lM() => nameof(lM);
-    public static string lm() => nameof(lm);
     public static string LN() => nameof(LN);
     public static string Ln() => nameof(Ln);
     public static string lN() => nameof(lN);
-    public static string ln() => nameof(ln);
     public static string LO() => nameof(LO);
     public static string Lo() => nameof(Lo);
     public static string lO() => nameof(lO);
-    public static string lo() => nameof(lo);
+    public static string LoginButton() => nameof(LoginButton);
     public static string LP() => nameof(LP);
     public static string Lp() => nameof(Lp);
     public static string lP() => nameof(lP);
-    public static string lp() => nameof(lp);
     public static string LQ() => nameof(LQ);
     public static string Lq() => nameof(Lq);
     public static string lQ() => nameof(lQ);
@@ -1009,7 +1020,6 @@ public static class Texts
     public static string lU() => nameof(lU);
     public static string lu() => nameof(lu);
     public static string LV() => nameof(LV);
-    public static string Lv() => nameof(Lv);
     public static string lV() => nameof(lV);
     public static string lv() => nameof(lv);
     public static string LW() => nameof(LW);
@@ -1112,6 +1122,7 @@ public static class Texts
     public static string ParagraphBreak() => nameof(ParagraphBreak);
     public static string PartyRole() => nameof(PartyRole);
     public static string PartySourceLabel() => nameof(PartySourceLabel);
+    public static string PasswordLabel() => nameof(PasswordLabel);
     public static string PathPropertyName() => nameof(PathPropertyName);
     public static string PB() => nameof(PB);
     public static string Pb() => nameof(Pb);
@@ -1183,6 +1194,7 @@ public static class Texts
     public static string Qs() => nameof(Qs);
     public static string QT() => nameof(QT);
     public static string QueryingRegister() => nameof(QueryingRegister);
+    public static string RegisterButton() => nameof(RegisterButton);
     public static string ReleaseNotesKey() => nameof(ReleaseNotesKey);
     public static string ReviewedPrefix() => nameof(ReviewedPrefix);
     public static string rG() => nameof(rG);
@@ -1221,6 +1233,7 @@ public static class Texts
     public static string Sc() => nameof(Sc);
     public static string ScheduledNotePrefix() => nameof(ScheduledNotePrefix);
     public static string ScheduledTitlePrefix() => nameof(ScheduledTitlePrefix);
+    public static string SdiOrPecLabel() => nameof(SdiOrPecLabel);
     public static string SearchAllItaly() => nameof(SearchAllItaly);
     public static string SearchConfirmMiddle() => nameof(SearchConfirmMiddle);
     public static string SearchConfirmPrefix() => nameof(SearchConfirmPrefix);
@@ -1233,6 +1246,7 @@ public static class Texts
     public static string SingleCandidateText() => nameof(SingleCandidateText);
     public static string SourcesHeader() => nameof(SourcesHeader);
     public static string SourceTextSeparator() => nameof(SourceTextSeparator);
+    public static string StudioLabel() => nameof(StudioLabel);
     public static string SubscriptionNotRegistered() => nameof(SubscriptionNotRegistered);
     public static string SuggestionPrefix() => nameof(SuggestionPrefix);
     public static string SummaryCasesSuffix() => nameof(SummaryCasesSuffix);
@@ -1260,6 +1274,7 @@ public static class Texts
     public static string UpdatingCasePrefix() => nameof(UpdatingCasePrefix);
     public static string UrlPrefix() => nameof(UrlPrefix);
     public static string v() => nameof(v);
+    public static string VatNumberLabel() => nameof(VatNumberLabel);
     public static string WarningSeparator() => nameof(WarningSeparator);
     public static string WarningsHeader() => nameof(WarningsHeader);
     public static string WithSuspension() => nameof(WithSuspension);
