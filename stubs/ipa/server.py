@@ -2,11 +2,12 @@
 """Stand-in for the public IPA open-data API (indice delle pubbliche amministrazioni), test server, not the real one.
 
 Plain HTTP on 127.0.0.1. It answers the CKAN query the program's PubbliciElenchi.CercaIpaAsync sends
-(point the program at it with PCT_IPA_URL=http://127.0.0.1:PORT/ipa-dati/api/3/action/datastore_search):
+(point the program at it with PCT_IPA_URL=http://127.0.0.1:PORT/api/3/action/datastore_search; any path
+ending in /api/3/action/datastore_search is answered, e.g. the real one's /ipa-dati/api/3/action/...):
 
-  GET /ipa-dati/api/3/action/datastore_search?resource_id=R&limit=N&q=TEXT
+  GET .../api/3/action/datastore_search?resource_id=R&limit=N&q=TEXT
       free-text search: the records in which every word of TEXT appears in some field (ignoring case)
-  GET /ipa-dati/api/3/action/datastore_search?resource_id=R&limit=N&filters={"Field":"value"}
+  GET .../api/3/action/datastore_search?resource_id=R&limit=N&filters={"Field":"value"}
       exact match on each field given
 
 The records come from its own data file (--data FILE, default domicili.json beside this script: a list of
@@ -15,7 +16,7 @@ Tipo_domicilio_digitale), read again on every request. The reply has the CKAN sh
 {"help": ..., "success": true, "result": {"resource_id", "limit", "total", "records": [...]}};
 an unknown path gives 404, a bad filters value 409 with success false, as CKAN does.
 
-Usage: ipa.py [--port 8089] [--host 127.0.0.1] [--data FILE]   (env: PCT_IPA_PORT, PCT_IPA_DATA)
+Usage: server.py [--port 8089] [--host 127.0.0.1] [--data FILE]   (env: PCT_IPA_PORT, PCT_IPA_DATA)
 """
 import argparse
 import json
@@ -24,7 +25,7 @@ import sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
-PERCORSO = "/ipa-dati/api/3/action/datastore_search"
+PERCORSO = "/api/3/action/datastore_search"
 QUI = os.path.dirname(os.path.abspath(__file__))
 
 
@@ -54,7 +55,7 @@ class Gestore(BaseHTTPRequestHandler):
 
     def do_GET(self):
         u = urlsplit(self.path)
-        if u.path.rstrip("/") != PERCORSO:
+        if not u.path.rstrip("/").endswith(PERCORSO):
             self.rispondi(404, {"success": False, "error": {"message": "Not found", "__type": "Not Found Error"}})
             return
         a = {k: v[0] for k, v in parse_qs(u.query).items()}
