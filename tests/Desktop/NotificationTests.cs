@@ -1,0 +1,145 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using App.CalendarSync;
+using Localization;
+using PctCore;
+using PctCore.Dati;
+using PctCore.Notifiche;
+using PctDesktop;
+using PctTests.Core;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Writer;
+
+namespace PctTests.Desktop;
+
+[Collection("stand-ins")]
+public class NotificationTests(StandIns s) : IDisposable
+{
+    private readonly string cartella = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pct-notifica-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(cartella, true);
+
+    private static T Campo<T>(object o, string nome) => (T)o.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+    private static object? Esegui(object o, string metodo, params object[] argomenti) =>
+        o.GetType().GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, argomenti);
+
+    /// <summary>Il form come lo apre MainForm.DispatchNotice: la firma passa per la chiavetta, un PIN per ogni lotto.</summary>
+    private NotificationForm Form(Notifica n, Fascicolo f, SessionePct sessione, RubricaParti rubrica, List<Notifica> salvate) =>
+        new(n, f, new PctSettings(), () => { }, sessione.CodiceFiscale, _ => Task.FromResult<SoggettoReginde>(null!), _ => cartella, salvate.Add,
+            firma: docs => Task.FromResult<IReadOnlyList<byte[]>?>(docs.Select(d => sessione.FirmaCades(d, () => s.Pin)).ToList()),
+            firmaPades: docs => Task.FromResult<IReadOnlyList<byte[]>?>(docs.Select(d => sessione.FirmaPades(d, () => s.Pin)).ToList()),
+            anagrafica: rubrica);
+
+    [Fact]
+    public void LaNotificaADueDestinatariPreparaUnEmlPerCiascunoEApreThunderbird()
+    {
+        var (n, f, primo) = NotificheTests.Esempio();
+        string atto = Path.Combine(cartella, "citazione.pdf");
+        File.WriteAllBytes(atto, PdfTesto.Crea("Atto di citazione", [new("ATTO DI CITAZIONE", true, true, 0), new("Il sig. Mario Rossi cita il Comune di Valcolle.", false, false, 10)]));
+        n.Documenti[0].Percorso = atto;
+        n.Cartella = cartella;
+        primo.Elenco = secondo().Elenco;
+        n.Destinatari.Add(secondo());
+        // Nessuna finestra di shell sotto test: un xdg-open che non fa nulla, e Thunderbird che registra le chiamate.
+        string bin = Directory.CreateDirectory(Path.Combine(cartella, "bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nexit 0\n");
+        StandIns.Esegui("chmod", "+x", Path.Combine(bin, "xdg-open"));
+        string log = Path.Combine(cartella, "compose.log");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD", Path.Combine(StandIns.Radice, "stubs", "thunderbird", "thunderbird"));
+        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD_LOG", log);
+        var rubrica = new RubricaParti();
+        var salvate = new List<Notifica>();
+        using var sessione = s.Sessione();
+        try
+        {
+            Sta.Run(() =>
+            {
+                using var form = Form(n, f, sessione, rubrica, salvate);
+                form.Show();
+                Assert.Equal(Texts.ef(), Campo<DataGridView>(form, "gridDocumenti").Rows[0].Cells[Texts.dR()].Value);
+                Esegui(form, "GeneraRelate");
+                var invio = (Task)Esegui(form, "InviaNotifica", true)!;
+                Assert.True(Sta.Attendi(() => invio.IsCompleted));
+                invio.GetAwaiter().GetResult();
+                form.Close();
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PCT_THUNDERBIRD", null);
+        }
+
+        Assert.All(n.Destinatari, d => Assert.Equal(Texts.PM(), d.Stato));
+        foreach (var d in n.Destinatari)
+        {
+            string eml = File.ReadAllText(d.MessaggioFile, Encoding.UTF8);
+            string intestazioni = eml.Substring(0, eml.IndexOf("\r\n\r\n", StringComparison.Ordinal));
+            Assert.Contains("\r\nTo: " + d.Pec + "\r\n", intestazioni);
+            Assert.Contains("From: " + n.PecAvvocato + "\r\n", intestazioni);
+            string tipo = Regex.Match(intestazioni, "Content-Type: (.*)").Groups[1].Value;
+            var parti = Mime.Parti(Encoding.UTF8.GetBytes(eml.Substring(intestazioni.Length + 4)), tipo);
+            string relataFirmata = FirmaPades.NomeFirmato(d.RelataFile);
+            // Gli allegati: l'atto e la relata del destinatario, entrambi firmati PAdES sulla chiavetta.
+            Assert.Equal([Path.GetFileName(FirmaPades.NomeFirmato(atto)), Path.GetFileName(relataFirmata)],
+                parti.Skip(1).Select(p => Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Match(p.NomeFile!, @"=\?utf-8\?B\?(.*)\?=").Groups[1].Value))));
+            Assert.Equal(File.ReadAllBytes(relataFirmata), parti[2].Dati);
+            Assert.True(FirmaPades.ImprontaCorretta(parti[2].Dati));
+        }
+        string[] bozze = File.ReadAllLines(log);
+        Assert.Equal(2, bozze.Length);
+        Assert.All(n.Destinatari.Zip(bozze), x => Assert.StartsWith($"-compose to='{x.First.Pec}',from='{n.PecAvvocato}'", x.Second));
+        Assert.NotNull(rubrica.Trova(secondo().Nome, "", "", ""));
+        Assert.Same(n, salvate.Last());
+
+        static DestinatarioNotifica secondo() => new() { Nome = "Azienda Sanitaria Locale Valcolle Nord", Pec = "asl.valcollenord@pec.example.it", Elenco = Texts.gK() };
+    }
+
+    [Fact]
+    public void SenzaDestinatariIlMessaggioNonSiPrepara()
+    {
+        var (n, f, _) = NotificheTests.Esempio();
+        n.Destinatari.Clear();
+        n.Cartella = cartella;
+        using var sessione = s.Sessione();
+        Sta.Run(() =>
+        {
+            using var form = Form(n, f, sessione, new RubricaParti(), []);
+            var invio = (Task)Esegui(form, "InviaNotifica", false)!;
+            Assert.True(invio.IsCompleted);
+            Assert.Equal(Texts.Pi(), Campo<Label>(form, "lblStato").Text);
+        });
+        Assert.Empty(Directory.GetFiles(cartella, "*.eml"));
+    }
+
+    [Fact]
+    public void UnOriginaleDiSoleImmaginiSenzaTestoVieneSegnalato()
+    {
+        string pdf = Path.Combine(cartella, "scansione.pdf");
+        using (var immagine = new Bitmap(40, 20))
+        using (var png = new MemoryStream())
+        {
+            using (var g = Graphics.FromImage(immagine)) g.Clear(Color.White);
+            immagine.Save(png, ImageFormat.Png);
+            var doc = new PdfDocumentBuilder();
+            doc.AddPage(PageSize.A4).AddPng(png.ToArray(), new PdfRectangle(50, 500, 450, 700));
+            File.WriteAllBytes(pdf, doc.Build());
+        }
+        Assert.Contains(Texts.Oh(), CaseFileInspector.InspectFile(pdf, Texts.Em()));
+    }
+
+    [Fact]
+    public void NellaBustaP7mSiControllaIlPdfFirmato()
+    {
+        string p7m = Path.Combine(cartella, "relata.pdf.p7m");
+        var (n, f, d) = NotificheTests.Esempio();
+        using (var sessione = s.Sessione())
+            File.WriteAllBytes(p7m, sessione.FirmaCades(PdfTesto.Crea("Relata", AttiNotifica.Relata(n, f, d)), () => s.Pin));
+        Assert.Equal("", CaseFileInspector.InspectFile(p7m, Texts.Em()));
+    }
+}
