@@ -43,7 +43,7 @@ public sealed class AttachmentPickerDialog : Form
         grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Duplicato", HeaderText = "Duplicato" });
         foreach (var (nome, titolo) in new[] { ("Data", "Data"), ("Evento", "Evento"), ("File", "File") })
             grid.Columns.Add(new DataGridViewTextBoxColumn { Name = nome, HeaderText = titolo, ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable });
-        GridStyler.AutoSizeColumns(grid, 8f, 8f, 12f, 40f, 32f);
+        GridStyler.AutoSizeColumns(grid, 10f, 10f, 12f, 38f, 30f);
         // La spunta conta subito, senza aspettare che la cella perda il fuoco.
         grid.CurrentCellDirtyStateChanged += (_, _) => { if (grid.IsCurrentCellDirty) grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
 
