@@ -50,7 +50,8 @@ public class NotificationTests(StandIns s) : IDisposable
         File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nexit 0\n");
         StandIns.Esegui("chmod", "+x", Path.Combine(bin, "xdg-open"));
         string log = Path.Combine(cartella, "compose.log");
-        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
         Environment.SetEnvironmentVariable("PCT_THUNDERBIRD", Path.Combine(StandIns.Radice, "stubs", "thunderbird", "thunderbird"));
         Environment.SetEnvironmentVariable("PCT_THUNDERBIRD_LOG", log);
         var rubrica = new RubricaParti();
@@ -73,6 +74,8 @@ public class NotificationTests(StandIns s) : IDisposable
         finally
         {
             Environment.SetEnvironmentVariable("PCT_THUNDERBIRD", null);
+            Environment.SetEnvironmentVariable("PCT_THUNDERBIRD_LOG", null);
+            Environment.SetEnvironmentVariable("PATH", path);
         }
 
         Assert.All(n.Destinatari, d => Assert.Equal(Texts.PM(), d.Stato));
