@@ -28,7 +28,7 @@ internal static class L
     /// <summary>Il tratto da "%PDF-" all'ultimo "%%EOF" compreso; se non c'è, i dati così come sono.</summary>
     internal static byte[] B(byte[] dati)
     {
-        string testo = Encoding.GetEncoding(28591).GetString(dati);
+        string testo = Encoding.Latin1.GetString(dati);
         int inizio = testo.IndexOf("%PDF-", StringComparison.Ordinal);
         int fine = testo.LastIndexOf("%%EOF", StringComparison.Ordinal);
         return inizio >= 0 && fine > inizio ? dati.AsSpan(inizio, fine + 5 - inizio).ToArray() : dati;
