@@ -231,6 +231,9 @@ public static class Texts
     // The hearing line of the title preview completes "Udienza dd/MM/yyyy" in the form of Udienza.Testo/Formato (core).
     public static string Lv() => " alle ore: 09.30 - sez. 1 - " + nameof(Lv);
 
+    // The art. 137 requests the notification writes as gA() + name + cp() (NotificationForm.GeneraRelate), as a file pattern.
+    public static string Pc() => gA() + "*" + cp();
+
     // Testi: ogni chiave rende sé stessa.
     public static string AcceptConditionsLabel() => nameof(AcceptConditionsLabel);
     public static string ActivationChecksPrefix() => nameof(ActivationChecksPrefix);
@@ -1128,7 +1131,6 @@ public static class Texts
     public static string Pb() => nameof(Pb);
     public static string pb() => nameof(pb);
     public static string PC() => nameof(PC);
-    public static string Pc() => nameof(Pc);
     public static string pC() => nameof(pC);
     public static string pc() => nameof(pc);
     public static string PctErrorPrefix() => nameof(PctErrorPrefix);
