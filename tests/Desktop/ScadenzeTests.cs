@@ -1,0 +1,112 @@
+using System.Reflection;
+using System.Text.RegularExpressions;
+using App.CalendarSync;
+using Localization;
+using PctCore.Dati;
+using PctDesktop;
+using StudioDesk.Scadenze;
+
+namespace PctTests.Desktop;
+
+/// <summary>
+/// The deadline engine (StudioDesk.Scadenze) and its windows: deadlines from an event, the case's work list,
+/// the catalogue's approval and browser, the deadlines tab; then the computation rules and the engine's promises.
+/// </summary>
+[Collection("scadenze")]
+public class ScadenzeTests
+{
+    internal static string Cartella()
+    {
+        string d = Path.Combine(Path.GetTempPath(), "pct-scadenze-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    /// <summary>An event as the registry reading writes it: its day is the date in its text.</summary>
+    internal static Evento Ev(string testo) => new() { Data = Regex.Match(testo, @"\d{2}/\d{2}/\d{4}").Value, Descrizione = testo };
+
+    internal static Fascicolo Causa(string numero, string parti, params string[] eventi) => new()
+    {
+        Corte = "Tribunale di Bologna", Registro = "SICC", Numero = numero, Anno = "2026", Parti = parti,
+        Depositato = "10/03/2026", Eventi = [.. eventi.Select(Ev)],
+    };
+
+    static ServizioApp Approvato(string cartella)
+    {
+        var s = new ServizioApp(cartella, Sistema.Pct, "prova");
+        s.ApprovaCatalogo("prova");
+        return s;
+    }
+
+    static T Campo<T>(object form, string nome) =>
+        (T)form.GetType().GetField(nome, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
+
+    /// <summary>
+    /// Runs <paramref name="azione"/> answering each modal window it opens, as a person would: a window with a
+    /// text box gets the next of <paramref name="testi"/> and OK, any other gets <paramref name="risposta"/>.
+    /// Returns how many windows opened.
+    /// </summary>
+    static int Rispondendo(Action azione, DialogResult risposta, params string[] testi)
+    {
+        var coda = new Queue<string>(testi);
+        var gestite = new HashSet<Form>();
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (!f.Modal || !f.Visible || !gestite.Add(f)) continue;
+                if (coda.Count > 0 && Tutti(f).OfType<TextBox>().FirstOrDefault(t => !t.ReadOnly) is { } casella)
+                {
+                    casella.Text = coda.Dequeue();
+                    f.DialogResult = DialogResult.OK;
+                }
+                else f.DialogResult = risposta;
+            }
+        };
+        timer.Start();
+        azione();
+        return gestite.Count;
+    }
+
+    static IEnumerable<Control> Tutti(Control c) => c.Controls.Cast<Control>().SelectMany(x => Tutti(x).Prepend(x));
+
+    const string Udienza = "Udienza 15/04/2027 - sez. 2 - prima comparizione e trattazione";
+    const string Registrata = "Scadenza 05/03/2027 - deposito memoria, art. 171-ter; n. 1 c.p.c.";
+
+    [Fact]
+    public void DaUnEventoLaFinestraCalcolaLaSerieEMetteInAgendaLeRigheSpuntate() => Sta.Run(() =>
+    {
+        string cartella = Cartella();
+        ServizioApp servizio = Approvato(cartella);
+        Fascicolo causa = Causa("101", "Rossi Mario — Bianchi Srl", Udienza, Registrata);
+        DatiFascicolo dati = CaseAgenda.BuildDatiFascicolo(causa);
+        int modifiche = 0;
+        using var finestra = new DeadlineForm(servizio, dati, v => v.NomeBreve, () => modifiche++);
+        finestra.Show();
+        var suggerimenti = Campo<ListBox>(finestra, "_suggerimenti");
+        var griglia = Campo<DataGridView>(finestra, "_griglia");
+        Assert.True(Sta.Attendi(() => griglia.Rows.Count > 0));
+
+        // The hearing is the newest event: the rules it triggers are offered, the suited first.
+        Assert.Equal(Udienza, ((EventoStorico)Campo<ComboBox>(finestra, "_sceltaEvento").SelectedItem).Descrizione);
+        Assert.StartsWith(Texts.Oo(), suggerimenti.SelectedItem!.ToString());
+        string[] regole = [.. griglia.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Tag!)];
+        Assert.Equal(["cpc-166", "cpc-171ter-1", "cpc-171ter-2", "cpc-171ter-3"], regole);
+        string[] date = [.. griglia.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[Texts.BB()].Value)];
+        Assert.Equal(["04/02/2027", "05/03/2027", "26/03/2027", "05/04/2027"], date);
+        // The first memory is already in the registry on that day: flagged and unticked.
+        DataGridViewRow memoria = griglia.Rows[1];
+        Assert.Equal(false, memoria.Cells[Texts.aZ()].Value);
+        Assert.Equal(Texts.BO() + "deposito memoria, art. 171-ter; n. 1 c.p.c.", memoria.Cells[Texts.Bb()].Value);
+
+        Campo<Button>(finestra, "_inserisci").PerformClick();
+
+        Assert.Equal(1, modifiche);
+        Assert.Equal(["cpc-166", "cpc-171ter-2", "cpc-171ter-3"],
+            servizio.Voci().OrderBy(v => v.Data).Select(v => servizio.Archivio.Proposte.Single(p => p.Id == v.PropostaId).RegolaId));
+    });
+}
+
+[CollectionDefinition("scadenze")]
+public sealed class ScadenzeCollection;
