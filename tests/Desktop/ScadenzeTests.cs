@@ -106,6 +106,44 @@ public class ScadenzeTests
         Assert.Equal(["cpc-166", "cpc-171ter-2", "cpc-171ter-3"],
             servizio.Voci().OrderBy(v => v.Data).Select(v => servizio.Archivio.Proposte.Single(p => p.Id == v.PropostaId).RegolaId));
     });
+
+    [Fact]
+    public void LElencoDelFascicoloConfermaCompletaERespinge() => Sta.Run(() =>
+    {
+        ServizioApp servizio = Approvato(Cartella());
+        Fascicolo causa = Causa("102", "Rossi Mario — Bianchi Srl", Udienza, "Ordinanza 10/02/2027 - assegna termine per note");
+        DatiFascicolo dati = CaseAgenda.BuildDatiFascicolo(causa);
+        // The hearing proposes its deadlines by itself; a judge's term waits for the communication and the days.
+        servizio.AllineaUdienze([dati], new DateOnly(2027, 1, 1), "registro");
+        servizio.MettiInAgenda(dati, new DateOnly(2027, 2, 10), "ordinanza", null, [new ServizioApp.Richiesta("cpc-152", null, "")], []);
+        servizio.Salva();
+        using var finestra = new DeadlineForm(servizio, dati, v => v.NomeBreve, () => { });
+        finestra.Show();
+        var lavoro = Campo<DataGridView>(finestra, "_lavoro");
+        Assert.True(Sta.Attendi(() => lavoro.Rows.Count == 5));
+        Proposta Di(string regola) => servizio.Proposte(dati).Single(p => p.RegolaId == regola);
+        void Scegli(string regola)
+        {
+            lavoro.ClearSelection();
+            lavoro.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Tag! == Di(regola).Id).Selected = true;
+        }
+
+        Scegli("cpc-166");
+        Campo<Button>(finestra, "_conferma").PerformClick();
+        Assert.Equal(4, servizio.Voci().Count());
+
+        Scegli("cpc-152");
+        Assert.Equal(1, Rispondendo(Campo<Button>(finestra, "_completa").PerformClick, DialogResult.Cancel, "12/02/2027"));
+        Scegli("cpc-152");
+        Assert.Equal(2, Rispondendo(Campo<Button>(finestra, "_completa").PerformClick, DialogResult.Cancel, "20", "fissato a verbale"));
+        Assert.Equal(new DateOnly(2027, 3, 4), Di("cpc-152").Data);
+        Assert.Equal(StatoIstruttoria.Registrata, Di("cpc-152").Istruttoria);
+
+        Scegli("cpc-152");
+        Rispondendo(Campo<Button>(finestra, "_togli").PerformClick, DialogResult.Yes);
+        Assert.Equal(StatoIstruttoria.Annullata, Di("cpc-152").Istruttoria);
+        Assert.Equal(4, lavoro.Rows.Count);
+    });
 }
 
 [CollectionDefinition("scadenze")]

@@ -198,7 +198,7 @@ public sealed class Scadenzario
         // The labour rite is outside the August suspension (art. 3 L. 742/1969); otherwise the case's fact decides.
         bool? sospensione = !termine.Sospensione || proposta.Rito == "lavoro"
             ? false
-            : Dato(Dati.Sospensione)?.ToLowerInvariant() switch { Dati.Si => true, Dati.No => false, _ => null };
+            : Dato(Dati.Sospensione)?.ToLowerInvariant() is { } fatto && (fatto == Dati.Si || fatto == Dati.No) ? fatto == Dati.Si : null;
         if (esito.DatiMancanti.Count == 0 && politica is not null)
         {
             var calendario = politica.CalendarioId is null ? null : _servizio.Catalogo.Calendario(politica.CalendarioId, politica.CalendarioVersione);

@@ -36,19 +36,19 @@ public sealed class ErroreScadenze : Exception
 }
 
 /// <summary>Chiavi dei dati che una proposta può chiedere (in <see cref="Esito.DatiMancanti"/>, nelle conferme e
-/// nei fatti del fascicolo) e valori del fatto sì/no.</summary>
+/// nei fatti del fascicolo) e valori del fatto sì/no: gli stessi della finestra delle scadenze (Texts).</summary>
 internal static class Dati
 {
     /// <summary>Data della comunicazione del provvedimento (dd/MM/yyyy).</summary>
-    public const string Comunicazione = "data_comunicazione";
+    public static readonly string Comunicazione = Localization.Texts.BN();
     /// <summary>Se al fascicolo si applica la sospensione feriale: <see cref="Si"/> o <see cref="No"/>.</summary>
-    public const string Sospensione = "sospensione_feriale";
+    public static readonly string Sospensione = Localization.Texts.Bp();
     /// <summary>Durata in giorni del termine assegnato dal giudice.</summary>
-    public const string Durata = "durata";
+    public static readonly string Durata = Localization.Texts.BQ();
     /// <summary>Data della notificazione (dd/MM/yyyy).</summary>
     public const string Notifica = "data_notifica";
-    public const string Si = "si";
-    public const string No = "no";
+    public static readonly string Si = Localization.Texts.q();
+    public static readonly string No = Localization.Texts.Q();
 
     private static readonly string[] Formati = ["dd/MM/yyyy", "d/M/yyyy", "dd.MM.yyyy", "dd-MM-yyyy", "yyyy-MM-dd"];
 
