@@ -144,6 +144,92 @@ public class ScadenzeTests
         Assert.Equal(StatoIstruttoria.Annullata, Di("cpc-152").Istruttoria);
         Assert.Equal(4, lavoro.Rows.Count);
     });
+
+    [Fact]
+    public void IlBannerApprovaIlCatalogoDiSerie() => Sta.Run(() =>
+    {
+        string cartella = Cartella();
+        var servizio = new ServizioApp(cartella, Sistema.Pct, "prova");
+        DatiFascicolo dati = CaseAgenda.BuildDatiFascicolo(Causa("103", "Rossi Mario — Bianchi Srl", Udienza));
+        using var finestra = new DeadlineForm(servizio, dati, v => v.NomeBreve, () => { });
+        finestra.Show();
+        var banner = Campo<FlowLayoutPanel>(finestra, "_bannerCatalogo");
+        Assert.True(Sta.Attendi(() => banner.Visible));
+        Assert.Empty(Campo<ListBox>(finestra, "_suggerimenti").Items);
+
+        // One question, no warning: every calendar, policy (its expected cases hold) and rule is approved.
+        Assert.Equal(1, Rispondendo(banner.Controls.OfType<Button>().First().PerformClick, DialogResult.Yes));
+
+        Assert.False(banner.Visible);
+        Assert.Empty(servizio.DaApprovare());
+        Assert.NotEmpty(Campo<ListBox>(finestra, "_suggerimenti").Items);
+        Assert.Equal(servizio.Catalogo.Regole.Count(r => !r.Dimostrativa),
+            new ServizioApp(cartella, Sistema.Pct, "prova").RegoleAttive.Count());
+    });
+
+    [Fact]
+    public void LaFinestraDelCatalogoApprovaSospendeERiverificaICasiAttesi() => Sta.Run(() =>
+    {
+        var servizio = new ServizioApp(Cartella(), Sistema.Pct, "prova");
+        using var finestra = new RuleCatalogForm(servizio);
+        finestra.Show();
+        var griglia = Tutti(finestra).OfType<DataGridView>().Single();
+        var dettaglio = Tutti(finestra).OfType<TextBox>().Single();
+        Button[] pulsanti = [.. Tutti(finestra).OfType<Button>()];
+        Assert.True(Sta.Attendi(() => griglia.Rows.Count > 0));
+        DataGridViewRow Riga(Func<object, bool> quale) => griglia.Rows.Cast<DataGridViewRow>().First(r => quale(r.Tag!));
+        void Scegli(Func<object, bool> quale)
+        {
+            griglia.ClearSelection();
+            Riga(quale).Selected = true;
+        }
+
+        // The policy's detail re-checks its expected cases against its calendar.
+        Scegli(o => o is PoliticaComputo);
+        Assert.Contains(Texts.PolicyConsistent(), dettaglio.Text);
+
+        // Approve selected: the calendar only (a policy before its calendar would be refused).
+        Scegli(o => o is CalendarioFestivo);
+        Rispondendo(pulsanti[0].PerformClick, DialogResult.Yes);
+        Assert.True(servizio.Catalogo.Calendari[0].Approvato);
+        Assert.False(servizio.Catalogo.Politiche[0].Approvata);
+
+        // Approve all pending.
+        Assert.Equal(1, Rispondendo(pulsanti[1].PerformClick, DialogResult.Yes));
+        Assert.Empty(servizio.DaApprovare());
+
+        // Suspend a rule in force, with a reason.
+        Scegli(o => o is Regola { Id: "cpc-327" });
+        Rispondendo(pulsanti[2].PerformClick, DialogResult.Cancel, "orientamento da verificare");
+        Regola sospesa = servizio.Catalogo.Regole.Single(r => r.Id == "cpc-327");
+        Assert.Equal(StatoEditoriale.Sospesa, sospesa.Stato);
+        Assert.Equal("orientamento da verificare", sospesa.Approvazioni.Last().Nota);
+        Assert.DoesNotContain(sospesa, servizio.RegoleAttive);
+    });
+
+    [Fact]
+    public void LaSchedaScadenzeElencaUdienzeScadenzeEAgendaPerDataECercaSenzaAccenti() => Sta.Run(() =>
+    {
+        ServizioApp servizio = CaseAgenda.GetOrCreateService(Cartella(), "prova");
+        servizio.ApprovaCatalogo("prova");
+        Fascicolo prima = Causa("104", "Rossi Mario — Bianchi Srl", "Udienza 20/05/2027 alle ore: 09.30 - sez. 2 - prima comparizione", Registrata);
+        Fascicolo seconda = Causa("105", "Verdi Anna — Società Àlfa Srl", "Udienza 12/01/2027 - sez. 1 - discussione");
+        servizio.MettiInAgenda(CaseAgenda.BuildDatiFascicolo(prima), new DateOnly(2027, 5, 20), "udienza", null,
+            [new ServizioApp.Richiesta("cpc-171ter-3", null, "")], []);
+        using var scheda = new DeadlinePanel();
+        var griglia = Campo<DataGridView>(scheda, "grid");
+        string[] Righe() => [.. griglia.Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[1].Value} {r.Cells[3].Value} {r.Cells[7].Value}")];
+
+        scheda.EnumerateRows([prima, seconda]);
+
+        Assert.Equal([
+            "12/01/2027 " + Texts.jV() + " SICC 105/2026",
+            "05/03/2027 " + Texts.BB() + " SICC 104/2026",
+            "10/05/2027 " + Texts.BB() + " SICC 104/2026",
+            "20/05/2027 " + Texts.jV() + " SICC 104/2026"], Righe());
+        Campo<RuleSearchBox>(scheda, "searchBox").aft.Text = "societa alfa";
+        Assert.Equal(["12/01/2027 " + Texts.jV() + " SICC 105/2026"], Righe());
+    });
 }
 
 [CollectionDefinition("scadenze")]
