@@ -230,6 +230,77 @@ public class ScadenzeTests
         Campo<RuleSearchBox>(scheda, "searchBox").aft.Text = "societa alfa";
         Assert.Equal(["12/01/2027 " + Texts.jV() + " SICC 105/2026"], Righe());
     });
+
+    [Theory]
+    [InlineData("2027-03-01", 10, Unita.Giorni, Direzione.Avanti, false, false, "2027-03-11")]   // the start day is not counted
+    [InlineData("2027-03-01", 10, Unita.Giorni, Direzione.Avanti, true, false, "2027-03-12")]    // free days: both ends excluded
+    [InlineData("2027-05-31", 1, Unita.Mesi, Direzione.Avanti, false, false, "2027-06-30")]      // no 31 June: the month's last day
+    [InlineData("2027-03-25", 20, Unita.Giorni, Direzione.Indietro, false, false, "2027-03-05")] // backward
+    [InlineData("2027-07-20", 30, Unita.Giorni, Direzione.Avanti, false, true, "2027-09-20")]    // August not counted; 19/09 is a Sunday
+    [InlineData("2027-05-23", 10, Unita.Giorni, Direzione.Avanti, false, false, "2027-06-03")]   // 2 June: moved forward
+    [InlineData("2027-06-12", 10, Unita.Giorni, Direzione.Indietro, false, false, "2027-06-01")] // 2 June backward: moved back
+    [InlineData("2027-03-19", 10, Unita.Giorni, Direzione.Avanti, false, false, "2027-03-30")]   // Easter Monday (Easter: 28/03/2027)
+    public void IlComputoDeiTermini(string evento, int quantita, Unita unita, Direzione direzione, bool liberi, bool sospensione, string atteso)
+    {
+        CalendarioFestivo calendario = new ServizioApp(Cartella(), Sistema.Pct, "prova").Catalogo.Calendari[0];
+        var politica = new PoliticaComputo
+        {
+            SabatoFestivo = true,
+            CasiAttesi = [new CasoAtteso
+            {
+                Id = "caso", Quantita = quantita, Unita = unita, Direzione = direzione, GiorniLiberi = liberi, Sospensione = sospensione,
+                Evento = DateOnly.FromDateTime(DateTime.Parse(evento)), Atteso = DateOnly.FromDateTime(DateTime.Parse(atteso)),
+            }],
+        };
+        Assert.Empty(Motore.VerificaCasiAttesi(politica, calendario));
+    }
+
+    [Fact]
+    public void UnPassaggioDelCatalogoNonConsentitoERifiutato()
+    {
+        var servizio = new ServizioApp(Cartella(), Sistema.Pct, "prova");
+        Regola bozza = servizio.Catalogo.Regole[0];
+        Assert.Throws<ErroreScadenze>(() => servizio.Catalogo.Attiva(bozza.Id, bozza.Versione, "prova", servizio.Aut));
+        Assert.Equal(StatoEditoriale.Bozza, bozza.Stato);
+    }
+
+    [Fact]
+    public void LaProvaDaUnaPropostaPerRichiestaInOrdineENonSalva()
+    {
+        string cartella = Cartella();
+        ServizioApp servizio = Approvato(cartella);
+        string salvato = File.ReadAllText(Path.Combine(cartella, "scadenze.json"));
+        DatiFascicolo dati = CaseAgenda.BuildDatiFascicolo(Causa("106", "Rossi Mario — Bianchi Srl", Udienza));
+
+        List<Proposta> prova = servizio.Prova(dati, new DateOnly(2027, 4, 15), "udienza",
+            [new("cpc-171ter-3", null, ""), new("sconosciuta", null, ""), new("cpc-166", null, "")], []);
+
+        Assert.Equal(["cpc-171ter-3", "sconosciuta", "cpc-166"], prova.Select(p => p.RegolaId));
+        Assert.Equal(new DateOnly(2027, 4, 5), prova[0].Data);
+        Assert.NotEmpty(prova[1].Conflitti);
+        Assert.Empty(servizio.Proposte(dati));
+        Assert.Equal(salvato, File.ReadAllText(Path.Combine(cartella, "scadenze.json")));
+    }
+
+    [Fact]
+    public void LeChiaviDellAgendaRestanoQuandoLaDataSiRicalcolaESiRicarica()
+    {
+        string cartella = Cartella();
+        ServizioApp servizio = Approvato(cartella);
+        // A hearing in September: counted backward, the term crosses August, so the date waits for the fact.
+        DatiFascicolo dati = CaseAgenda.BuildDatiFascicolo(Causa("107", "Rossi Mario — Bianchi Srl"));
+        servizio.MettiInAgenda(dati, new DateOnly(2027, 9, 20), "udienza", null, [new("cpc-171ter-2", null, "")], []);
+        VoceAgenda prima = servizio.Voci().Single();
+        Assert.True(prima.DaRivedere);
+
+        servizio.Scadenzario.ImpostaFatto("prova", dati.Rif, Texts.Bp(), Texts.Q());
+        servizio.Salva();
+
+        VoceAgenda dopo = servizio.Voci().Single();
+        Assert.NotEqual(prima.Data, dopo.Data);
+        Assert.Equal(prima.Chiave, dopo.Chiave);
+        Assert.Equal(prima.Chiave, new ServizioApp(cartella, Sistema.Pct, "prova").Voci().Single().Chiave);
+    }
 }
 
 [CollectionDefinition("scadenze")]
