@@ -220,7 +220,7 @@ public sealed partial class MainForm : Form
             await SetVisibilityAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicolo) ?? context.Fascicolo);
             return;
         }
-        await DepositAttoAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicoloKey) ?? context.Fascicolo);
+        await OpenFascicoloAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicoloKey) ?? context.Fascicolo);
     }
 
     private async Task SelectUfficioAsync(Ufficio ufficio, string registro)
