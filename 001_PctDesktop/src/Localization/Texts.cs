@@ -89,6 +89,10 @@ public static class Texts
     public static string PlaceholderSecondEmpty() => "sez";
     public static string PlaceholderThirdEmpty() => "giudice";
 
+    // Title template of calendar events: the default, and the one a blank title falls back on (PctSettings).
+    public static string bw() => PctDesktop.PctSettings.FullTitleFormat;
+    public static string DefaultEventTitle() => PctDesktop.PctSettings.FullTitleFormat;
+
     // Separators that code splits on or replaces (CaseNameMatcher splits on ' '; the core joins parties with " contro ").
     public static string CaseSeparator() => " ";
     public static string Kp() => " contro ";
@@ -358,7 +362,6 @@ public static class Texts
     public static string BW() => nameof(BW);
     public static string Bw() => nameof(Bw);
     public static string bW() => nameof(bW);
-    public static string bw() => nameof(bw);
     public static string BX() => nameof(BX);
     public static string Bx() => nameof(Bx);
     public static string bX() => nameof(bX);
@@ -473,7 +476,6 @@ public static class Texts
     public static string Days() => nameof(Days);
     public static string dE() => nameof(dE);
     public static string de() => nameof(de);
-    public static string DefaultEventTitle() => nameof(DefaultEventTitle);
     public static string DefaultMarker() => nameof(DefaultMarker);
     public static string DefectsPrefix() => nameof(DefectsPrefix);
     public static string DefectsSeparator() => nameof(DefectsSeparator);
