@@ -81,6 +81,8 @@ public class ScadenzeTests
         ServizioApp servizio = Approvato(cartella);
         Fascicolo causa = Causa("101", "Rossi Mario — Bianchi Srl", Udienza, Registrata);
         DatiFascicolo dati = CaseAgenda.BuildDatiFascicolo(causa);
+        // As the main window opens the dialog: the case's hearings aligned first.
+        servizio.AllineaUdienze([dati], DateOnly.FromDateTime(DateTime.Today), "apertura");
         int modifiche = 0;
         using var finestra = new DeadlineForm(servizio, dati, v => v.NomeBreve, () => modifiche++);
         finestra.Show();
@@ -103,8 +105,10 @@ public class ScadenzeTests
         Campo<Button>(finestra, "_inserisci").PerformClick();
 
         Assert.Equal(1, modifiche);
-        Assert.Equal(["cpc-166", "cpc-171ter-2", "cpc-171ter-3"],
-            servizio.Voci().OrderBy(v => v.Data).Select(v => servizio.Archivio.Proposte.Single(p => p.Id == v.PropostaId).RegolaId));
+        string Regola(string id) => servizio.Archivio.Proposte.Single(p => p.Id == id).RegolaId;
+        Assert.Equal(["cpc-166", "cpc-171ter-2", "cpc-171ter-3"], servizio.Voci().OrderBy(v => v.Data).Select(v => Regola(v.PropostaId!)));
+        // What the hearing proposed by itself on opening is the same deadline, not a second one.
+        Assert.Equal(regole, Campo<DataGridView>(finestra, "_lavoro").Rows.Cast<DataGridViewRow>().Select(r => Regola((string)r.Tag!)));
     });
 
     [Fact]
