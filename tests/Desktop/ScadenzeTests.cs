@@ -235,6 +235,21 @@ public class ScadenzeTests
         Assert.Equal(["12/01/2027 " + Texts.jV() + " SICC 105/2026"], Righe());
     });
 
+    [Fact]
+    public void IlRitoDelFascicoloVieneDalleRigheDelRegistro()
+    {
+        ServizioApp servizio = Approvato(Cartella());
+        Fascicolo causa = Causa("108", "Rossi Mario — Bianchi Srl", Udienza);
+        causa.Dettaglio = ["Giudice: VERDI ANNA", "Oggetto: licenziamento (300)", "Rito: RITO DEL LAVORO"];
+        DatiFascicolo dati = CaseAgenda.BuildDatiFascicolo(causa);
+
+        servizio.AllineaUdienze([dati], DateOnly.FromDateTime(DateTime.Today), "registro");
+
+        Assert.Equal("lavoro", CatalogoCivile.RitoFascicolo(dati.Registro, dati.Rito));
+        // The hearing's ordinary-rite memories are not proposed for a labour case.
+        Assert.Empty(servizio.Proposte(dati));
+    }
+
     [Theory]
     [InlineData("2027-03-01", 10, Unita.Giorni, Direzione.Avanti, false, false, "2027-03-11")]   // the start day is not counted
     [InlineData("2027-03-01", 10, Unita.Giorni, Direzione.Avanti, true, false, "2027-03-12")]    // free days: both ends excluded

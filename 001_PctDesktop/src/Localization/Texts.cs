@@ -102,6 +102,9 @@ public static class Texts
     public static string QP() => "Giudice:";
     public static string ReferenceLabel() => " - ";
     public static string kK() => "Scadenza ";
+    // Detail lines the deadlines keep (LetturaPct "Rito: …", "Oggetto: …"; DatiFascicolo reads the rite between them).
+    public static string RV() => "Rito:";
+    public static string Rv() => "Oggetto:";
     public static string kj() => "Udienza ";
 
     // Core session errors: a wrong or blocked PIN ("PIN errato…", "PIN bloccato…", Sessione) blocks further attempts.
@@ -1213,8 +1216,6 @@ public static class Texts
     public static string RuleInForce() => nameof(RuleInForce);
     public static string RuleRevoked() => nameof(RuleRevoked);
     public static string RuleSuspended() => nameof(RuleSuspended);
-    public static string RV() => nameof(RV);
-    public static string Rv() => nameof(Rv);
     public static string RW() => nameof(RW);
     public static string Rw() => nameof(Rw);
     public static string RX() => nameof(RX);
