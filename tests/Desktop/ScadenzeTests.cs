@@ -79,7 +79,7 @@ public class ScadenzeTests
     {
         string cartella = Cartella();
         ServizioApp servizio = Approvato(cartella);
-        Fascicolo causa = Causa("101", "Rossi Mario — Bianchi Srl", Udienza, Registrata);
+        Fascicolo causa = Causa("101", "Rossi Mario — Bianchi Srl", "Deposito comparsa di costituzione 10/01/2027", Udienza, Registrata);
         DatiFascicolo dati = CaseAgenda.BuildDatiFascicolo(causa);
         // As the main window opens the dialog: the case's hearings aligned first.
         servizio.AllineaUdienze([dati], DateOnly.FromDateTime(DateTime.Today), "apertura");
@@ -88,10 +88,14 @@ public class ScadenzeTests
         finestra.Show();
         var suggerimenti = Campo<ListBox>(finestra, "_suggerimenti");
         var griglia = Campo<DataGridView>(finestra, "_griglia");
+        var eventi = Campo<ComboBox>(finestra, "_sceltaEvento");
         Assert.True(Sta.Attendi(() => griglia.Rows.Count > 0));
 
-        // The hearing is the newest event: the rules it triggers are offered, the suited first.
-        Assert.Equal(Udienza, ((EventoStorico)Campo<ComboBox>(finestra, "_sceltaEvento").SelectedItem).Descrizione);
+        // Another event of the history, then the hearing: the rules the hearing triggers are offered, the suited first.
+        eventi.SelectedIndex = 1;
+        Assert.Equal(0, griglia.Rows.Count);
+        eventi.SelectedIndex = 0;
+        Assert.Equal(Udienza, ((EventoStorico)eventi.SelectedItem).Descrizione);
         Assert.StartsWith(Texts.Oo(), suggerimenti.SelectedItem!.ToString());
         string[] regole = [.. griglia.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Tag!)];
         Assert.Equal(["cpc-166", "cpc-171ter-1", "cpc-171ter-2", "cpc-171ter-3"], regole);
