@@ -41,7 +41,7 @@ public sealed class CaseDeskControl : UserControl {
     public event EventHandler? DocumentiFascicoloRichiesti;
     public event EventHandler? ConteggioCambiato;
     public event EventHandler<Fascicolo>? FascicoloAperto;
-    public event EventHandler<bool>? CartellaRichiesta; // true = "apri deposito"
+    public event EventHandler<bool>? CartellaRichiesta; // true = scegliere di nuovo la cartella da abbinare
     public event EventHandler? EsportaRichiesto;
     public event EventHandler<(Fascicolo, bool)>? NotificaRichiesta;
     public event EventHandler<Fascicolo>? AggiornaFascicoloRichiesto;
@@ -94,7 +94,7 @@ public sealed class CaseDeskControl : UserControl {
         casesGrid.CellClick += OnCasesCellClick;
         var casesMenu = new ContextMenuStrip();
         casesMenu.Items.Add(Texts.Kb(), null, OnOpenFolderMenuClick);
-        casesMenu.Items.Add(Texts.KC(), null, OnOpenDepositMenuClick);
+        casesMenu.Items.Add(Texts.KC(), null, OnChangeFolderMenuClick);
         casesGrid.ContextMenuStrip = casesMenu;
         casesGrid.CellMouseDown += OnCasesCellMouseDown;
         casesGrid.DataSource = casesView;
@@ -172,13 +172,16 @@ public sealed class CaseDeskControl : UserControl {
         outerSplit.Panel1.Controls.Add(casesPanel);
         outerSplit.Panel2.Controls.Add(middleSplit);
         Controls.Add(outerSplit);
-        // Splitter distances are set on Load, once the real sizes are known. The events pane keeps
-        // at least 200 pixels.
-        Load += (_, _) => {
+        // Splitter distances are set once, at the first size with a real height (under Mono, Load
+        // comes at 200x0). The events pane keeps at least 200 pixels.
+        void PlaceSplitters(object? sender, EventArgs e) {
+            if (outerSplit.Height <= 0) return;
+            Load -= PlaceSplitters; SizeChanged -= PlaceSplitters;
             outerSplit.SplitterDistance = (int)(outerSplit.Height * 0.5);
             middleSplit.SplitterDistance = (int)(middleSplit.Width * 0.28);
             innerSplit.SplitterDistance = Math.Max(200, innerSplit.Width - Theme.A(innerSplit, 230f));
-        };
+        }
+        Load += PlaceSplitters; SizeChanged += PlaceSplitters;
         searchBox.aft.TextChanged += OnSearchTextChanged;
         courtFilter.SelectedIndexChanged += OnCourtFilterChanged;
         viewFilter.SelectedIndexChanged += OnViewFilterChanged;
@@ -463,7 +466,7 @@ public sealed class CaseDeskControl : UserControl {
     void OnCasesCellClick(object? sender, DataGridViewCellEventArgs e) { if (e.RowIndex < 0 || casesGrid.Columns[e.ColumnIndex].Name != Texts.jz()) return; casesGrid.CurrentCell = casesGrid.Rows[e.RowIndex].Cells[Texts.jT()]; CartellaRichiesta?.Invoke(this, false); }
     void OnOpenFolderMenuClick(object? sender, EventArgs e) => CartellaRichiesta?.Invoke(this, false);
 
-    void OnOpenDepositMenuClick(object? sender, EventArgs e) => CartellaRichiesta?.Invoke(this, true);
+    void OnChangeFolderMenuClick(object? sender, EventArgs e) => CartellaRichiesta?.Invoke(this, true);
 
     /// <summary>
     /// A right click moves the current row first, so the context menu acts on the row under the
@@ -483,6 +486,7 @@ public sealed class CaseDeskControl : UserControl {
 
     void OnCasesSelectionChanged(object? sender, EventArgs e)
     {
+        if (Disposing || IsDisposed) return; // Mono raises it from the grid's Dispose
         ShowDetail();
         // Restarting the timer on every selection change means a case is marked read only after it
         // stays selected for a full interval.

@@ -84,7 +84,7 @@ namespace PctDesktop
         /// <summary>
         /// With no archive, or nothing saved yet, this returns an empty list.
         /// </summary>
-        List<DifensoreDeposito> LoadStored() => archive?.Leggi<List<DifensoreDeposito>>(Texts.JE(), new List<DifensoreDeposito>()) ?? new List<DifensoreDeposito>();
+        List<DifensoreDeposito> LoadStored() => archive?.Leggi<List<DifensoreDeposito>>(StoreFileName, new List<DifensoreDeposito>()) ?? new List<DifensoreDeposito>();
 
         /// <summary>Memorizza i codifensori per riuso futuro.</summary>
         public void SaveDefenders()
@@ -102,7 +102,7 @@ namespace PctDesktop
                 stored.InsertRange(0, defenders); // più recenti per primi
                 // Keeps at most 50 entries. For example, 48 stored entries, 3 in the panel and 1
                 // shared code give 47 + 3 = 50.
-                archive.Scrivi(Texts.JE(), stored.Take(50).ToList());
+                archive.Scrivi(StoreFileName, stored.Take(50).ToList());
             }
             catch { }
         }

@@ -303,7 +303,7 @@ public sealed partial class DocumentsForm : Form
             // Rows whose path came back null count as unavailable.
             int mancanti = righe.Count - salvati.Count;
             statusLabel.Text = $"{salvati.Count} di {righe.Count} scaricati in {cartella}" + (allOption.Checked ? ". I file cifrati seguono il principale." : ".") + (mancanti > 0 ? $" Non disponibili: {mancanti} (Aruba non è ancora tenuta a restituirne di arrivati con altra infosegnalazione, se non al centro)." : "");
-            // Opens Explorer on the last saved file.
+            // Opens the folder of the last saved file, with the file selected.
             if (salvati.Count > 0) ShellOpen.Open(salvati[^1], select: true);
         });
     }
@@ -345,7 +345,7 @@ public sealed partial class DocumentsForm : Form
 
     private async Task DownloadAll()
     {
-        await ExportRows(AllRows());
+        await ExportRows(selectedOption.Checked ? CandidateRows() : AllRows());
     }
 
     private Task OpenFolder()
