@@ -9,6 +9,7 @@ public sealed class ContactsForm : Form
 {
     private readonly RubricaParti rubrica;
     public bool Modificata { get; private set; }
+    private object? valoreIniziale; // il valore della cella quando ne comincia la modifica
 
     private readonly DataGridView griglia = new();
     private readonly TextBox filtro = new() { Width = 300, PlaceholderText = Texts.CS() };
@@ -45,6 +46,7 @@ public sealed class ContactsForm : Form
             });
         }
         GridStyler.AutoSizeColumns(griglia, Colonne.Select(c => c.peso).ToArray());
+        griglia.CellBeginEdit += (_, e) => valoreIniziale = griglia[e.ColumnIndex, e.RowIndex].Value;
         griglia.CellEndEdit += CellaModificata;
 
         var azionebar = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, BackColor = Theme.aey, Padding = new Padding(0, 8, 0, 0) };
@@ -109,7 +111,8 @@ public sealed class ContactsForm : Form
         conto.Text = $"{griglia.Rows.Count}{Texts.Cw()}{rubrica.Parti.Count}{Texts.CX()}";
     }
 
-    private void CellaModificata(object? sender, DataGridViewCellEventArgs e) => RiportaRiga(e.RowIndex);
+    /// <summary>Solo una cella il cui valore è cambiato riporta la riga nella rubrica.</summary>
+    private void CellaModificata(object? sender, DataGridViewCellEventArgs e) { if (e.RowIndex >= 0 && !Equals(griglia[e.ColumnIndex, e.RowIndex].Value, valoreIniziale)) RiportaRiga(e.RowIndex); }
 
     /// <summary>Riscrive i dati della riga nella rubrica (campi maiuscoli dove tipici).</summary>
     private void RiportaRiga(int riga)
@@ -129,7 +132,7 @@ public sealed class ContactsForm : Form
         p.Presso = Testo(Texts.cB(), riga);
         p.Indirizzo = Testo(Texts.cb(), riga);
         p.Note = Testo(Texts.Bb(), riga);
-        // Set on every finished cell edit, even when the text did not change.
+        // Reached only from an edit that changed a cell (CellaModificata).
         Modificata = true;
     }
 
