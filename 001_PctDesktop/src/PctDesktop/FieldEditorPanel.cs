@@ -257,14 +257,14 @@ public sealed class FieldEditorPanel : Panel
             elenco.TextChanged += (_, _) => { valore.Testo = elenco.Text.Split("  -  ")[0].Trim(); EseguiModificato(); };
             campo = elenco;
         }
-        else if (schema.Genere is GenereCampo.Data or GenereCampo.OraDelGiorno)
+        else if (schema.Genere is GenereCampo.Elenco or GenereCampo.OraDelGiorno)
         {
-            List<(string Codice, string Etichetta)> valori = schema.Genere == GenereCampo.Data
+            List<(string Codice, string Etichetta)> valori = schema.Genere == GenereCampo.Elenco
                 ? schema.Valori.Select(x => (x.Item1, x.Item2.Length > 0 && x.Item2 != x.Item1 ? x.Item1 + "  -  " + x.Item2 : x.Item1)).ToList()
                 : [("Mattina", "morning"), ("Pomeriggio", "afternoon")];
             // A field with Min 0 gets a blank first entry, which stores an empty code.
             if (schema.Min == 0) valori.Insert(0, ("", ""));
-            SelectionCombo calendario = new() { DropDownWidth = 520, Width = schema.Genere == GenereCampo.Data ? 420 : 160 };
+            SelectionCombo calendario = new() { DropDownWidth = 520, Width = schema.Genere == GenereCampo.Elenco ? 420 : 160 };
             calendario.Items.AddRange(valori.Select(x => (object)x.Etichetta).ToArray());
             int corrente = valori.FindIndex(x => x.Codice == valore.Testo);
             calendario.SelectedIndex = corrente >= 0 ? corrente : 0;

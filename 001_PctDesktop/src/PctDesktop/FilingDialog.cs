@@ -124,7 +124,7 @@ public sealed class FilingDialog : Form
         officeList.Format += (_, arg) =>
         {
             if (arg.ListItem is Ufficio u)
-                arg.Value = Etichetta(u) + " (" + u.Comune;
+                arg.Value = Etichetta(u) + " (" + u.Comune + ")";
         };
         searchBox.aft.TextChanged += (_, _) => RefreshOfficeList();
         officeList.SelectedIndexChanged += (_, _) => AggiornaRegistri();
@@ -266,9 +266,9 @@ public sealed class FilingDialog : Form
             { messageLabel.Text = "Inserisci un anno valido."; return; }
             Ufficio = u;
             Registro = r.Codice;
-            // Rewritten from the parsed values, dropping leading zeros and turning the dash into a
-            // space: "0398-04" gives "398 4".
-            Numero = int.Parse(p[0]) + (p.Length == 2 ? " " + int.Parse(p[1]) : "");
+            // Rewritten from the parsed values as stored cases spell them, dropping leading zeros
+            // and a zero sub: "0398-04" gives "398-4", "398-0" gives "398".
+            Numero = int.Parse(p[0]) + (p.Length == 2 && int.Parse(p[1]) != 0 ? "-" + int.Parse(p[1]) : "");
             Anno = anno.ToString();
             DialogResult = DialogResult.OK;
         }

@@ -22,7 +22,7 @@ public sealed class FilingForm3 : Form
     /// Combo item i shows entry i, so SelectedNature reads the code by index and this order must
     /// match the combo's. The code returned by dx() is the one that needs a first name.
     /// </summary>
-    private static readonly (string Codice, string Etichetta)[] partyNatures =
+    internal static readonly (string Codice, string Etichetta)[] partyNatures =
     [
         (Localization.Texts.EZ(), Localization.Texts.Ez()),
         (Localization.Texts.eA(), Localization.Texts.ea()),
@@ -921,12 +921,14 @@ public sealed class FilingForm3 : Form
         string? text = PreparazioneDeposito.Thunderbird();
         if (text == null)
         {
-            statusBadge.Text = $"{Localization.Texts.FM()}{outputFolder}{Localization.Texts.Fm()}{office.Pec}{Localization.Texts.FN()}{bustaPronta.Oggetto}{Localization.Texts.Fn()}";
+            statusBadge.Text = $"{Localization.Texts.FM()}{outputFolder}{Localization.Texts.Fm()}{office.Pec}{Localization.Texts.FN()}{string.Join(" | ", bustaPronta.Tutte.Select(b => b.Oggetto))}{Localization.Texts.Fn()}";
             statusBadge.ForeColor = Theme.I;
         }
         else
         {
-            PreparazioneDeposito.ApriInThunderbird(text, office.Pec, senderPec, bustaPronta);
+            // One compose per envelope: the deposit, then each complementary one (ST art. 17).
+            foreach (BustaPronta busta in bustaPronta.Tutte)
+                PreparazioneDeposito.ApriInThunderbird(text, office.Pec, senderPec, busta);
             statusBadge.Text = $"{Localization.Texts.FO()}{office.Pec}{Localization.Texts.Fo()}{outputFolder}{Localization.Texts.ao()}";
             statusBadge.ForeColor = Theme.j;
         }
