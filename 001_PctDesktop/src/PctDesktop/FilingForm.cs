@@ -223,15 +223,15 @@ internal sealed class PartiPanel : FlowLayoutPanel
 {
     private readonly RubricaParti rubrica;
     private readonly Func<string> famiglia;
-    private readonly SelectionCombo ruoloCombo = new() { Name = "ruolo", Width = 120 };
+    private readonly SelectionCombo ruoloCombo = new() { Name = "ruolo", Width = 110 };
     private readonly ComboBox nomeCombo = new()
     {
-        Name = "parte", Width = 260, Font = Theme.A(10f), DropDownStyle = ComboBoxStyle.DropDown,
+        Name = "parte", Width = 230, Font = Theme.A(10f), DropDownStyle = ComboBoxStyle.DropDown,
         AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.ListItems,
     };
-    private readonly TextBox nomeBox = new() { Name = "nome", Width = 120, Font = Theme.A(10f) };
-    private readonly SelectionCombo naturaCombo = new() { Name = "natura", Width = 150 };
-    private readonly TextBox cfBox = new() { Name = "cf", Width = 160, Font = Theme.A(10f), CharacterCasing = CharacterCasing.Upper };
+    private readonly TextBox nomeBox = new() { Name = "nome", Width = 110, Font = Theme.A(10f) };
+    private readonly SelectionCombo naturaCombo = new() { Name = "natura", Width = 130 };
+    private readonly TextBox cfBox = new() { Name = "cf", Width = 150, Font = Theme.A(10f), CharacterCasing = CharacterCasing.Upper };
     private readonly ListBox elenco = new() { Width = 640, Height = 64, IntegralHeight = false, Font = Theme.A(9.5f) };
 
     public List<string[]> Righe { get; private set; } = [];
