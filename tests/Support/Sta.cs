@@ -1,18 +1,36 @@
+using System.Collections.Concurrent;
 using System.Runtime.ExceptionServices;
 
 namespace PctTests;
 
-/// <summary>Runs a piece of a test on its own single-threaded apartment, as WinForms needs.</summary>
+/// <summary>
+/// Runs the form tests one after another on one single-threaded apartment, as WinForms needs. It is one thread
+/// for all of them because Mono's WinForms sends every await back to the first thread that made a UI context.
+/// </summary>
 public static class Sta
 {
-    public static void Run(Action azione)
+    private static readonly BlockingCollection<(Action Azione, TaskCompletionSource<bool> Fine)> Coda = new();
+
+    static Sta()
     {
-        Exception? errore = null;
-        var t = new Thread(() => { try { azione(); } catch (Exception e) { errore = e; } });
+        var t = new Thread(() =>
+        {
+            foreach (var (azione, fine) in Coda.GetConsumingEnumerable())
+            {
+                try { azione(); fine.SetResult(true); }
+                catch (Exception e) { fine.SetException(e); }
+            }
+        }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
-        t.Join();
-        if (errore is not null) ExceptionDispatchInfo.Capture(errore).Throw();
+    }
+
+    public static void Run(Action azione)
+    {
+        var fine = new TaskCompletionSource<bool>();
+        Coda.Add((azione, fine));
+        try { fine.Task.Wait(); }
+        catch (AggregateException e) { ExceptionDispatchInfo.Capture(e.InnerException!).Throw(); }
     }
 
     /// <summary>Lets the message loop run until <paramref name="fatto"/> holds or the time is up.</summary>
