@@ -40,20 +40,9 @@ public class DocumentsTests : IDisposable
         {
             using var finestra = new DocumentsForm(consultazione, fascicolo, evento, deposito, _ => Destinazione);
             finestra.Show();
-            SynchronizationContext.SetSynchronizationContext(new ContestoDelThread(finestra));
             prova(finestra, Griglie(finestra).Single());
             finestra.Close();
         }));
-    }
-
-    /// <summary>
-    /// Mono's WindowsFormsSynchronizationContext posts to the first thread that made one, which is the
-    /// thread of an earlier test: here the awaits of the form come back to this test's own thread.
-    /// </summary>
-    private sealed class ContestoDelThread(Control c) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object? state) => c.BeginInvoke(d, state);
-        public override void Send(SendOrPostCallback d, object? state) => c.Invoke(d, state);
     }
 
     private static IEnumerable<T> Sotto<T>(Control c) where T : Control =>

@@ -43,13 +43,6 @@ public class FilingTests(StandIns s)
         new(Tribunale, "CC", Pec, DatiParti.Prova.Avvocato, new RubricaParti(), () => Task.FromResult(certificato), firma, archivio,
             _ => Task.FromResult<SoggettoReginde>(null!));
 
-    private sealed class Coda : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> lavori = new();
-        public override void Post(SendOrPostCallback d, object? state) => lavori.Enqueue((d, state));
-        public bool Attendi(Func<bool> fatto) => Sta.Attendi(() => { while (lavori.TryDequeue(out var l)) l.Item1(l.Item2); return fatto(); });
-    }
-
     [Fact]
     public void UnAttoConNotaSiRifiutaSenzaLaNota() => Sta.Run(() =>
     {
@@ -125,7 +118,6 @@ public class FilingTests(StandIns s)
         Sta.Run(() =>
         {
             bool fatta = false;
-            var coda = new Coda();
             using (var form = Iscrizione(archivio, firma, certificato))
             {
                 form.BustaFatta += (_, _) => fatta = true;
@@ -133,10 +125,8 @@ public class FilingTests(StandIns s)
                 Avanti(form, 3);
                 Campo(form, "Importo del credito").Text = "1500,00";
                 Avanti(form, 2);
-                // Mono's WinForms context posts to the first UI thread of the process: the awaits come back here instead.
-                SynchronizationContext.SetSynchronizationContext(coda);
                 Pulsante(form, "Prepara la busta").PerformClick();
-                Assert.True(coda.Attendi(() => fatta || Trova(form, "busta").Text.StartsWith("Busta non preparata")),
+                Assert.True(Sta.Attendi(() => fatta || Trova(form, "busta").Text.StartsWith("Busta non preparata")),
                     Pulsante(form, "Prepara la busta").Enabled + " " + Trova(form, "stato").Text + " " + Trova(form, "busta").Text);
                 Assert.True(fatta, Trova(form, "busta").Text);
                 Pulsante(form, "Apri in Thunderbird").PerformClick();
