@@ -96,7 +96,8 @@ public class NotificationTests(StandIns s) : IDisposable
         }
         string[] bozze = File.ReadAllLines(log);
         Assert.Equal(2, bozze.Length);
-        Assert.All(n.Destinatari.Zip(bozze), x => Assert.StartsWith($"-compose to='{x.First.Pec}',from='{n.PecAvvocato}'", x.Second));
+        // The two compose calls run side by side, so their lines may come in either order.
+        Assert.All(n.Destinatari, d => Assert.Single(bozze, b => b.StartsWith($"-compose to='{d.Pec}',from='{n.PecAvvocato}'")));
         Assert.NotNull(rubrica.Trova(secondo().Nome, "", "", ""));
         Assert.Same(n, salvate.Last());
 
