@@ -241,6 +241,9 @@ public static class Texts
     // The art. 137 requests the notification writes as gA() + name + cp() (NotificationForm.GeneraRelate), as a file pattern.
     public static string Pc() => gA() + "*" + cp();
 
+    // The naturaGiuridica code of a natural person, the one that takes a first name (the core's "PFI", Introduttivi).
+    public static string dx() => "PFI";
+
     // Testi: ogni chiave rende sé stessa.
     public static string AcceptConditionsLabel() => nameof(AcceptConditionsLabel);
     public static string ActivationChecksPrefix() => nameof(ActivationChecksPrefix);
@@ -508,7 +511,6 @@ public static class Texts
     public static string DuplicateFolderSuffix() => nameof(DuplicateFolderSuffix);
     public static string DV() => nameof(DV);
     public static string Dv() => nameof(Dv);
-    public static string dx() => nameof(dx);
     public static string DY() => nameof(DY);
     public static string eA() => nameof(eA);
     public static string ea() => nameof(ea);
