@@ -340,6 +340,7 @@ public sealed class FilingForm2 : Form
         foreach (SubmissionStatus i in draft.Invii)
             receiptsGrid.Rows.Add(i.Oggetto, i.Stato, i.Esito, i.Aggiornata);
         SalvaBozza();
+        Aggiorna();
     }
 
     /// <summary>Riapre la bozza salvata per questo ufficio e registro.</summary>
