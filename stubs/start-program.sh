@@ -6,6 +6,7 @@
 #   google/     the Google sign-in and Calendar stand-in (port 8766; its client_secret.json is in stubs/state/)
 #   ipa/        the IPA registry stand-in (port 8767)
 #   thunderbird/ the mail program stand-in (logs its -compose calls to stubs/thunderbird/state/compose.log)
+#   shell/      the desktop's file opener stand-in, used only where xdg-open is not installed
 # The archive folder is stubs/state/archivio, or the first argument; its settings point the ministry
 # addresses at the gateway stand-in. Further arguments go to the program (e.g. its deposit-mode flag).
 set -euo pipefail
@@ -28,6 +29,8 @@ export PCT_LICENZE_URL="http://127.0.0.1:8765/"
 export PCT_GOOGLE_API="http://127.0.0.1:8766/calendar/v3"
 export PCT_IPA_URL="http://127.0.0.1:8767/api/3/action/datastore_search"
 export PCT_THUNDERBIRD="$QUI/thunderbird/thunderbird"
+# Without a desktop's file opener, folders and files "open" into stubs/shell/state/open.log.
+command -v xdg-open >/dev/null || export PATH="$QUI/shell:$PATH"
 
 python3 - "$ARCHIVIO/impostazioni-pct.json" "$PCT_GATEWAY_PORT" <<'PY'
 import json, os, sys
