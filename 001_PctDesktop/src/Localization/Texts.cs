@@ -163,7 +163,6 @@ public static class Texts
     // File extensions, file names and patterns matched by plain code or by the file's format.
     public static string EO() => ".p7m";
     public static string Fd() => "Fd.pdf";
-    public static string JE() => "codifensori.json";
     public static string SettingsFileFilter() => "*.json";
     public static string cO() => ".p7m";
     public static string cp() => ".pdf";
@@ -186,6 +185,7 @@ public static class Texts
     // Document natures, qualifications and domiciles of the core's notification acts (AttiNotifica, Notifica).
     public static string Em() => "originale";
     public static string FV() => "delegato alla vendita";
+    public static string Fu() => "avvocato";
     public static string Fv() => "custode giudiziario";
     public static string GG() => "copia";
     public static string gN() => "duplicato";
@@ -640,7 +640,6 @@ public static class Texts
     public static string fT() => nameof(fT);
     public static string ft() => nameof(ft);
     public static string FU() => nameof(FU);
-    public static string Fu() => nameof(Fu);
     public static string fU() => nameof(fU);
     public static string fu() => nameof(fu);
     public static string FullReadNotice() => nameof(FullReadNotice);
