@@ -14,6 +14,8 @@ public class FilingFromMainTests(StandIns s) : IDisposable
     private const string Ufficio = "0580910098", PecUfficio = "depositoattiroma.tribunale@civile.ptel.giustiziacert.test";
     private readonly string _cartella = DepositoTests.NuovaCartella(), _pratiche = DepositoTests.NuovaCartella();
     private string Log => Path.Combine(_cartella, "compose.log");
+    /// <summary>The Thunderbird stand-in (a process of its own) has written its line.</summary>
+    private bool Composto => File.Exists(Log) && File.ReadAllText(Log).EndsWith("\n");
 
     public void Dispose()
     {
@@ -81,13 +83,13 @@ public class FilingFromMainTests(StandIns s) : IDisposable
     public void LaVisibilitaDalDialogoDellUfficioFirmaCifraEApreThunderbirdVersoLaPecDellUfficio() => Sta.Run(() =>
     {
         using MainForm f = Apri(new Fascicolo { Corte = "Tribunale ordinario - Roma", Registro = "CC", Numero = "398-4", Anno = "2024" });
-        var viste = Finestre.Durante(() => Deposito(f).PerformClick(), () => File.Exists(Log), w =>
+        var viste = Finestre.Durante(() => Deposito(f).PerformClick(), () => Composto, w =>
         {
             if (Pin(w) || Ufficio_(w, "visibilityOption", "0398-04", "2024")) return true;
             if (w is not FilingForm3 visibilita) return false;
             Campo<ComboBox>(visibilita, "partyCombo").Text = "BIANCHI LUCA";
             Campo<TextBox>(visibilita, "taxCodeBox").Text = "BNCLCU75C12H501Z";
-            Poi(visibilita, () => Campo<Button>(visibilita, "prepareButton").PerformClick(), () => File.Exists(Log));
+            Poi(visibilita, () => Campo<Button>(visibilita, "prepareButton").PerformClick(), () => Composto);
             return true;
         }, 60000);
 
@@ -108,14 +110,14 @@ public class FilingFromMainTests(StandIns s) : IDisposable
         using MainForm f = Apri(causa);
         CaseDeskControl fascicoli = Finestre.Tutti(f).OfType<CaseDeskControl>().Single();
         Campo<DataGridView>(fascicoli, "casesGrid").Rows[0].Selected = true;
-        var viste = Finestre.Durante(() => Pulsante(fascicoli, Texts.KI()).PerformClick(), () => File.Exists(Log), w =>
+        var viste = Finestre.Durante(() => Pulsante(fascicoli, Texts.KI()).PerformClick(), () => Composto, w =>
         {
             if (Pin(w)) return true;
             if (w is FilingForm deposito)
             {
                 var tipo = (ComboBox)Trova(deposito, "tipo");
                 tipo.SelectedItem = tipo.Items.Cast<TipoAtto>().Single(t => t.Elemento == "Memoria183");
-                Poi(deposito, () => { Pulsante(deposito, "Atto principale...").PerformClick(); Pulsante(deposito, "Prepara la busta").PerformClick(); }, () => File.Exists(Log));
+                Poi(deposito, () => { Pulsante(deposito, "Atto principale...").PerformClick(); Pulsante(deposito, "Prepara la busta").PerformClick(); }, () => Composto);
                 return true;
             }
             // The file dialog: the path in its name box, then Open.
@@ -162,6 +164,7 @@ public class FilingFromMainTests(StandIns s) : IDisposable
             Assert.Equal(["BIANCHI SPA", "ROSSI"], RubricaParti.Carica(new Archivio(_cartella)).Ordinate().Select(p => p.Denominazione));
 
             Pulsante(iscrizione, "Apri in Thunderbird").PerformClick();
+            Assert.True(Sta.Attendi(() => Composto));
             Assert.Contains($"to='{PecUfficio}'", File.ReadAllText(Log));
             File.AppendAllText(inbox, Casella("1-accettazione-consegna.mbox") + Casella("2-esito-accettazione-deposito.mbox"));
             Pulsante(iscrizione, "Leggi le ricevute").PerformClick();
