@@ -107,6 +107,9 @@ public sealed class ContactsForm : Form
             // The row keeps the party object, so edits and deletion act on it directly.
             griglia.Rows[riga].Tag = p;
         }
+        // Mono starts editing the first cell as its row is added, before the row has its values:
+        // the editor would show (and, on leaving, write back) an empty name.
+        if (griglia.IsCurrentCellInEditMode) { griglia.RefreshEdit(); valoreIniziale = griglia.CurrentCell.Value; }
         // Shows the visible rows against the total number of parties.
         conto.Text = $"{griglia.Rows.Count}{Texts.Cw()}{rubrica.Parti.Count}{Texts.CX()}";
     }
