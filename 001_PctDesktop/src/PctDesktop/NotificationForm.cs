@@ -236,6 +236,8 @@ public sealed class NotificationForm : Form
             Bottone(Texts.fP(), Glifo.Documenti, async () => await ApriDocumentoSelezionato()),
             Bottone(Texts.fp(), Glifo.Nessuno, () => WindowHelper.DockToHalfScreen(this, true))]);
         var esci = new GlyphButton(Texts.G(), Glifo.Esci) { DialogResult = DialogResult.Cancel };
+        // The form is shown modeless (MainForm.DispatchNotice), where a DialogResult alone does not close it.
+        esci.Click += (_, _) => Close();
         riga.Controls.Add(esci);
         CancelButton = esci;
         azioni.Controls.Add(riga);
@@ -572,6 +574,9 @@ public sealed class NotificationForm : Form
             d.Pec, Elenchi.Contains(d.Elenco) ? d.Elenco : null, d.ConsultatoIl, d.Indirizzo, d.MotivoUnep,
             d.Stato)];
         riga.Tag = d;
+        // Mono starts editing the first cell as the row is added, before the row has its values:
+        // the editor would show (and, on leaving, write back) an empty name.
+        if (gridParti.IsCurrentCellInEditMode && gridParti.CurrentCell.RowIndex == riga.Index) gridParti.RefreshEdit();
     }
 
     /// <summary>Propone come destinatari le controparti del fascicolo.</summary>
