@@ -176,6 +176,8 @@ namespace PctDesktop
                 return;
             }
             await RunConsultazioneAsync(Texts.SearchAllItaly(), context.SearchAllItalyAsync);
+            // The search adds offices and its summary: the offices tab shows them even while open.
+            cache.LoadSettings();
         }
 
         private async Task<SoggettoReginde> LookupSubject(string codice)
