@@ -237,6 +237,8 @@ public static class Texts
 
     // The hearing line of the title preview completes "Udienza dd/MM/yyyy" in the form of Udienza.Testo/Formato (core).
     public static string Lv() => " alle ore: 09.30 - sez. 1 - " + nameof(Lv);
+    // The judge line of the title preview starts with the "Giudice:" label CalendarExport reads ({giudice}).
+    public static string LV() => "Giudice: " + nameof(LV);
 
     // The art. 137 requests the notification writes as gA() + name + cp() (NotificationForm.GeneraRelate), as a file pattern.
     public static string Pc() => gA() + "*" + cp();
@@ -1029,7 +1031,6 @@ public static class Texts
     public static string Lu() => nameof(Lu);
     public static string lU() => nameof(lU);
     public static string lu() => nameof(lu);
-    public static string LV() => nameof(LV);
     public static string lV() => nameof(lV);
     public static string lv() => nameof(lv);
     public static string LW() => nameof(LW);

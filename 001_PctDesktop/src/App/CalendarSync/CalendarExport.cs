@@ -101,7 +101,7 @@ public static class CalendarExport {
     static string BuildDescription(Fascicolo caso, string sezione, string testo) {
         // The judge line is kept with its label. Its separator and the section prefix appear only
         // when there is a value.
-        string[] parti = { caso.Corte, Texts.DescriptionSeparator(), caso.Rg, (sezione == "" ? "" : "Ufficio: " + sezione), Texts.DescriptionSeparator(), caso.Parti,
+        string[] parti = { caso.Corte, Texts.DescriptionSeparator(), caso.Rg, (sezione == "" ? "" : Texts.DescriptionSeparator() + "Ufficio: " + sezione), Texts.DescriptionSeparator(), caso.Parti,
             caso.Dettaglio.FirstOrDefault(riga => riga.StartsWith("Giudice:")) is string giudice ? Texts.DescriptionSeparator() + giudice : "", Texts.DescriptionSeparator(), testo };
         return string.Concat(parti);
     }
