@@ -50,8 +50,11 @@ public class CalendarioTests
         Assert.Equal(Uid(ics), Uid(CalendarExport.BuildIcsCalendar(casi, new PctSettings()).Item1));
     }
 
+    /// <summary>On the forms' thread queue: the main window's tests set the same connection folder and address.</summary>
     [Fact]
-    public async Task LaSincronizzazioneAggiornaSoloLaVoceCambiata()
+    public void LaSincronizzazioneAggiornaSoloLaVoceCambiata() => Sta.Run(() => Task.Run(Sincronizza).GetAwaiter().GetResult());
+
+    static async Task Sincronizza()
     {
         string dati = ScadenzeTests.Cartella();
         int porta = StandIns.PortaLibera();
