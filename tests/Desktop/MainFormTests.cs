@@ -59,6 +59,26 @@ public class MainFormTests(StandIns s) : IDisposable
     });
 
     [Fact]
+    public void AllAvvioIlFlagDelDepositoAccendeDepositoENotificheEIlRifiutoChiudeIlProgramma() => Sta.Run(() =>
+    {
+        Environment.SetEnvironmentVariable(App.CalendarSync.LicenseManager.VariabileServer, $"http://127.0.0.1:{StandIns.PortaLibera()}/");
+        AppFlags.Deposito = AppFlags.Notifiche = false;
+        try
+        {
+            bool finito = false;
+            var viste = Finestre.Durante(() =>
+            {
+                typeof(MainForm).Assembly.EntryPoint!.Invoke(null, [new[] { Texts.bY(), _cartella, Texts.by() }]);
+                finito = true;
+            }, () => finito);
+            Assert.Equal([typeof(App.CalendarSync.SubscriptionDialog)], viste);
+            Assert.True(AppFlags.Deposito && AppFlags.Notifiche);
+            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is MainForm);
+        }
+        finally { AppFlags.Deposito = AppFlags.Notifiche = false; }
+    });
+
+    [Fact]
     public void IlTastoChiaveApreLaSessioneSullaChiavettaEPoiLaChiude() => Sta.Run(() =>
     {
         using MainForm f = Apri();
