@@ -19,11 +19,7 @@ public class ConsultazioneFromMainTests : IDisposable
     public ConsultazioneFromMainTests(StandIns s)
     {
         this.s = s;
-        // Il programma di apertura delle cartelle è quello sostitutivo, che annota cosa gli si chiede di aprire.
-        string shell = Path.Combine(StandIns.Radice, "stubs", "shell");
-        if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(shell))
-            Environment.SetEnvironmentVariable("PATH", shell + ":" + Environment.GetEnvironmentVariable("PATH"));
-        Environment.SetEnvironmentVariable("PCT_SHELL_LOG", Aperti);
+        StandIns.Shell(Aperti);
         Directory.CreateDirectory(Pratiche);
     }
 

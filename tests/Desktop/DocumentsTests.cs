@@ -18,11 +18,7 @@ public class DocumentsTests : IDisposable
     public DocumentsTests(StandIns s)
     {
         this.s = s;
-        // Il programma di apertura dei file è quello sostitutivo, che annota cosa gli si chiede di aprire.
-        string shell = Path.Combine(StandIns.Radice, "stubs", "shell");
-        if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(shell))
-            Environment.SetEnvironmentVariable("PATH", shell + ":" + Environment.GetEnvironmentVariable("PATH"));
-        Environment.SetEnvironmentVariable("PCT_SHELL_LOG", Aperti);
+        StandIns.Shell(Aperti);
     }
 
     public void Dispose() { if (Directory.Exists(_cartella)) Directory.Delete(_cartella, true); }

@@ -27,8 +27,7 @@ public class FilingFromMainTests(StandIns s) : IDisposable
     private MainForm Apri(params Fascicolo[] fascicoli)
     {
         AppFlags.Deposito = AppFlags.Notifiche = true;
-        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD", Path.Combine(StandIns.Radice, "stubs", "thunderbird", "thunderbird"));
-        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD_LOG", Log);
+        StandIns.Thunderbird(Log);
         var archivio = new Archivio(_cartella);
         var impostazioni = PctSettings.Load(archivio);
         var cfg = s.Configurazione();

@@ -109,8 +109,7 @@ public class FilingTests(StandIns s)
             Tipo = "RicorsoDecretoIngiuntivo", Oggetto = "180001", Valore = "10.000,00", Parti = Parti(),
             Atto = DepositoTests.Pdf(cartella, "ricorso.pdf"),
         });
-        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD", Path.Combine(StandIns.Radice, "stubs", "thunderbird", "thunderbird"));
-        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD_LOG", log);
+        StandIns.Thunderbird(log);
         byte[] certificato = File.ReadAllBytes(Path.Combine(s.Stato, "ufficio.der"));
         using SessionePct sessione = s.Sessione();
         Func<IReadOnlyList<byte[]>, Task<IReadOnlyList<byte[]>>> firma =

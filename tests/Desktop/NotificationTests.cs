@@ -45,15 +45,10 @@ public class NotificationTests(StandIns s) : IDisposable
         n.Cartella = cartella;
         primo.Elenco = secondo().Elenco;
         n.Destinatari.Add(secondo());
-        // Nessuna finestra di shell sotto test: un xdg-open che non fa nulla, e Thunderbird che registra le chiamate.
-        string bin = Directory.CreateDirectory(Path.Combine(cartella, "bin")).FullName;
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nexit 0\n");
-        StandIns.Esegui("chmod", "+x", Path.Combine(bin, "xdg-open"));
+        // Under test folders open into the shell stand-in's log, and Thunderbird's stand-in logs its compose calls.
         string log = Path.Combine(cartella, "compose.log");
-        string path = Environment.GetEnvironmentVariable("PATH")!;
-        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD", Path.Combine(StandIns.Radice, "stubs", "thunderbird", "thunderbird"));
-        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD_LOG", log);
+        StandIns.Shell(Path.Combine(cartella, "aperti.log"));
+        StandIns.Thunderbird(log);
         var rubrica = new RubricaParti();
         var salvate = new List<Notifica>();
         using var sessione = s.Sessione();
@@ -75,7 +70,6 @@ public class NotificationTests(StandIns s) : IDisposable
         {
             Environment.SetEnvironmentVariable("PCT_THUNDERBIRD", null);
             Environment.SetEnvironmentVariable("PCT_THUNDERBIRD_LOG", null);
-            Environment.SetEnvironmentVariable("PATH", path);
         }
 
         Assert.All(n.Destinatari, d => Assert.Equal(Texts.PM(), d.Stato));

@@ -41,15 +41,10 @@ public class NotificationsFromMainTests(StandIns s) : IDisposable
         impostazioni.Save(archivio);
         string atto = Path.Combine(pratica, "citazione.pdf");
         File.WriteAllBytes(atto, PdfTesto.Crea("Atto di citazione", [new("ATTO DI CITAZIONE", true, true, 0), new("Il sig. Mario Rossi cita il Comune di Valcolle.", false, false, 10)]));
-        // No shell window under test (a do-nothing xdg-open), and Thunderbird's stand-in logging its compose calls.
-        string bin = Directory.CreateDirectory(Path.Combine(_cartella, "bin")).FullName;
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nexit 0\n");
-        StandIns.Esegui("chmod", "+x", Path.Combine(bin, "xdg-open"));
+        // Under test folders open into the shell stand-in's log, and Thunderbird's stand-in logs its compose calls.
         string log = Path.Combine(_cartella, "compose.log");
-        string path = Environment.GetEnvironmentVariable("PATH")!;
-        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD", Path.Combine(StandIns.Radice, "stubs", "thunderbird", "thunderbird"));
-        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD_LOG", log);
+        StandIns.Shell(Path.Combine(_cartella, "aperti.log"));
+        StandIns.Thunderbird(log);
         AppFlags.Deposito = AppFlags.Notifiche = true;
         try
         {
@@ -99,7 +94,6 @@ public class NotificationsFromMainTests(StandIns s) : IDisposable
             AppFlags.Deposito = AppFlags.Notifiche = false;
             Environment.SetEnvironmentVariable("PCT_THUNDERBIRD", null);
             Environment.SetEnvironmentVariable("PCT_THUNDERBIRD_LOG", null);
-            Environment.SetEnvironmentVariable("PATH", path);
         }
         Assert.Empty(archivio.Notifiche());
         Assert.Single(Directory.GetFiles(pratica, "*.eml", SearchOption.AllDirectories));

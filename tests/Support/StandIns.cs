@@ -67,6 +67,22 @@ public sealed class StandIns : IDisposable
         Directory.Delete(Dati, true);
     }
 
+    /// <summary>Puts the desktop's file opener stand-in (stubs/shell) first on PATH, logging what it is asked to open.</summary>
+    public static void Shell(string log)
+    {
+        string shell = Path.Combine(Radice, "stubs", "shell");
+        if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(shell))
+            Environment.SetEnvironmentVariable("PATH", shell + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PCT_SHELL_LOG", log);
+    }
+
+    /// <summary>Points the program at the Thunderbird stand-in, logging its compose calls.</summary>
+    public static void Thunderbird(string log)
+    {
+        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD", Path.Combine(Radice, "stubs", "thunderbird", "thunderbird"));
+        Environment.SetEnvironmentVariable("PCT_THUNDERBIRD_LOG", log);
+    }
+
     public static void CopiaCartella(string da, string a)
     {
         foreach (string d in Directory.GetDirectories(da, "*", SearchOption.AllDirectories))
