@@ -7,7 +7,8 @@ rifiuto (Consentito = false) e un messaggio. I campi richiesti e i messaggi di o
 vengono da dati/richieste.json; le versioni pubblicate da dati/versioni.json (vuoto: "nessuna
 versione piu' nuova", 204) con gli installatori in dati/installer/.
 
-Uso:  python3 stubs/licence/server.py [--porta 8765]
+Uso:  python3 stubs/licence/server.py [--porta 8765] [--dati CARTELLA]
+(--dati: un'altra cartella con richieste.json, versioni.json e installer/, al posto di dati/)
 poi   PCT_LICENZE_URL=http://127.0.0.1:8765/  per il programma e per le prove.
 
 Chiamate (quelle di App.CalendarSync.LicenseManager):
@@ -105,9 +106,12 @@ class _Vuoto(dict):
 
 
 def main():
+    global DATI
     parser = argparse.ArgumentParser(description="Stand-in che rifiuta ogni licenza.")
     parser.add_argument("--porta", type=int, default=int(os.environ.get("PCT_LICENZE_PORTA", "8765")))
+    parser.add_argument("--dati", default=DATI)
     argomenti = parser.parse_args()
+    DATI = argomenti.dati
     server = ThreadingHTTPServer(("127.0.0.1", argomenti.porta), Gestore)
     print("licence-stub in ascolto: PCT_LICENZE_URL=http://127.0.0.1:%d/" % server.server_address[1], flush=True)
     try:

@@ -33,14 +33,32 @@ public class MainFormTests(StandIns s) : IDisposable
 
     private static string Stato(MainForm f) => Finestre.Tutti(f).OfType<StatusStrip>().Single().Items[0].Text;
 
-    /// <summary>Types the card's PIN in the PIN window and closes every other window.</summary>
+    /// <summary>Types the card's PIN in the PIN window and presses its OK button; closes every other window.</summary>
     private Func<Form, bool> ConPin => finestra =>
     {
         if (finestra is not KeyPinDialog) return false;
         Finestre.Tutti(finestra).OfType<TextBox>().Single().Text = s.Pin;
-        finestra.DialogResult = DialogResult.OK;
+        Finestre.Tutti(finestra).OfType<GlyphButton>().First().PerformClick();
         return true;
     };
+
+    [Fact]
+    public void LaFinestraDelPinRestaApertaSenzaPinESiChiudeColPin() => Sta.Run(() =>
+    {
+        // The first tick presses OK on the empty field; the window is still open at the next one, which types the PIN.
+        int clic = 0;
+        using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<KeyPinDialog>().FirstOrDefault() is not { } finestra) return;
+            if (clic++ == 0) Finestre.Tutti(finestra).OfType<GlyphButton>().First().PerformClick();
+            else if (clic == 2) ConPin(finestra);
+            else finestra.Close();
+        };
+        timer.Start();
+        Assert.Equal(s.Pin, KeyPinDialog.Prompt(null!, new PctCore.InfoChiavetta("", "", "", "", DateTime.Today)));
+        Assert.Equal(2, clic);
+    });
 
     [Fact]
     public void LaCartellaDellArchivioEQuellaDataEIlDepositoAggiungeLeNotifiche() => Sta.Run(() =>
@@ -135,5 +153,30 @@ public class MainFormTests(StandIns s) : IDisposable
         var viste = Finestre.Durante(() => Bottone(f, Texts.Iz()).PerformClick(), () => f.IsDisposed || !f.Visible);
         Assert.Equal(typeof(App.CalendarSync.SubscriptionDialog), viste[0]);
         Assert.False(f.Visible);
+    });
+
+    [Fact]
+    public void SiLAggiornamentoScaricaLInstallatoreLoApreEChiudeIlProgramma() => Sta.Run(() =>
+    {
+        // The licence stand-in, over its own copy of the data, offers a newer version with an installer.
+        string dati = Path.Combine(_cartella, "licenze"), chiave = Texts.LatestVersionKey();
+        StandIns.CopiaCartella(Path.Combine(StandIns.Radice, "stubs", "licence", "dati"), dati);
+        File.WriteAllText(Path.Combine(dati, "installer", "setup.exe"), "installatore");
+        File.WriteAllText(Path.Combine(dati, "versioni.json"), $$"""{"chiave_versione": "{{chiave}}", "versioni": [{"{{chiave}}": "99.0", "file": "setup.exe"}]}""");
+        int porta = StandIns.PortaLibera();
+        using var licenze = StandIns.Avvia(porta, Path.Combine("licence", "server.py"), "--porta", porta.ToString(), "--dati", dati);
+        Environment.SetEnvironmentVariable(App.CalendarSync.LicenseManager.VariabileServer, $"http://127.0.0.1:{porta}/");
+        string log = Path.Combine(_cartella, "aperti.log");
+        StandIns.Shell(log);
+        try
+        {
+            var f = new MainForm(_cartella) { Abbonamento = new App.CalendarSync.LicenseManager() };
+            // The question gets Yes, the notice of the download OK.
+            var viste = Finestre.Durante(f.Show, () => f.IsDisposed, finestra => { finestra.DialogResult = DialogResult.Yes; return true; });
+            Assert.Equal(2, viste.Count);
+            Assert.True(f.IsDisposed);
+            Assert.Equal(Path.Combine(Path.GetTempPath(), Texts.InstallerName()), File.ReadAllText(log).Trim());
+        }
+        finally { licenze.Kill(); }
     });
 }

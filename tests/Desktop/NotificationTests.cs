@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using App.CalendarSync;
@@ -59,10 +60,8 @@ public class NotificationTests(StandIns s) : IDisposable
                 using var form = Form(n, f, sessione, rubrica, salvate);
                 form.Show();
                 Assert.Equal(Texts.ef(), Campo<DataGridView>(form, "gridDocumenti").Rows[0].Cells[Texts.dR()].Value);
-                Esegui(form, "GeneraRelate");
-                var invio = (Task)Esegui(form, "InviaNotifica", true)!;
-                Assert.True(Sta.Attendi(() => invio.IsCompleted));
-                invio.GetAwaiter().GetResult();
+                Attendi((Task)Esegui(form, "GeneraRelate")!);
+                Attendi((Task)Esegui(form, "InviaNotifica", true)!);
                 form.Close();
             });
         }
@@ -75,12 +74,9 @@ public class NotificationTests(StandIns s) : IDisposable
         Assert.All(n.Destinatari, d => Assert.Equal(Texts.PM(), d.Stato));
         foreach (var d in n.Destinatari)
         {
-            string eml = File.ReadAllText(d.MessaggioFile, Encoding.UTF8);
-            string intestazioni = eml.Substring(0, eml.IndexOf("\r\n\r\n", StringComparison.Ordinal));
+            var (intestazioni, parti) = Messaggio(d.MessaggioFile);
             Assert.Contains("\r\nTo: " + d.Pec + "\r\n", intestazioni);
             Assert.Contains("From: " + n.PecAvvocato + "\r\n", intestazioni);
-            string tipo = Regex.Match(intestazioni, "Content-Type: (.*)").Groups[1].Value;
-            var parti = Mime.Parti(Encoding.UTF8.GetBytes(eml.Substring(intestazioni.Length + 4)), tipo);
             string relataFirmata = FirmaPades.NomeFirmato(d.RelataFile);
             // Gli allegati: l'atto e la relata del destinatario, entrambi firmati PAdES sulla chiavetta.
             Assert.Equal([Path.GetFileName(FirmaPades.NomeFirmato(atto)), Path.GetFileName(relataFirmata)],
@@ -96,6 +92,48 @@ public class NotificationTests(StandIns s) : IDisposable
         Assert.Same(n, salvate.Last());
 
         static DestinatarioNotifica secondo() => new() { Nome = "Azienda Sanitaria Locale Valcolle Nord", Pec = "asl.valcollenord@pec.example.it", Elenco = Texts.gK() };
+    }
+
+    /// <summary>The headers and the MIME parts (the text, then the attachments) of a written .eml.</summary>
+    private static (string, List<ParteMime>) Messaggio(string file)
+    {
+        string eml = File.ReadAllText(file, Encoding.UTF8);
+        string intestazioni = eml.Substring(0, eml.IndexOf("\r\n\r\n", StringComparison.Ordinal));
+        string tipo = Regex.Match(intestazioni, "Content-Type: (.*)").Groups[1].Value;
+        return (intestazioni, Mime.Parti(Encoding.UTF8.GetBytes(eml.Substring(intestazioni.Length + 4)), tipo));
+    }
+
+    private static void Attendi(Task azione)
+    {
+        Assert.True(Sta.Attendi(() => azione.IsCompleted));
+        azione.GetAwaiter().GetResult();
+    }
+
+    [Fact]
+    public void ConLeImpronteLaRelataRiportaLImprontaDellOriginaleFirmatoCheViaggia()
+    {
+        var (n, f, d) = NotificheTests.Esempio();
+        n.Documenti[0].Percorso = Path.Combine(cartella, "citazione.pdf");
+        File.WriteAllBytes(n.Documenti[0].Percorso, PdfTesto.Crea("Atto di citazione", [new("ATTO DI CITAZIONE", true, true, 0), new("Il sig. Mario Rossi cita il Comune di Valcolle.", false, false, 10)]));
+        n.Cartella = cartella;
+        n.RiportaImpronte = true;
+        d.Elenco = Texts.gK();
+        StandIns.Shell(Path.Combine(cartella, "aperti.log"));
+        using var sessione = s.Sessione();
+        Sta.Run(() =>
+        {
+            using var form = Form(n, f, sessione, new RubricaParti(), []);
+            form.Show();
+            Attendi((Task)Esegui(form, "GeneraRelate")!);
+            Attendi((Task)Esegui(form, "InviaNotifica", false)!);
+            form.Close();
+        });
+        // The original travels signed: the relata prints the hash of that attachment, not of the source PDF.
+        byte[] allegato = Messaggio(d.MessaggioFile).Item2[1].Dati;
+        Assert.True(FirmaPades.Firmato(allegato));
+        using var relata = UglyToad.PdfPig.PdfDocument.Open(d.RelataFile);
+        Assert.Contains(Convert.ToHexString(SHA256.HashData(allegato)).ToLowerInvariant(),
+            Regex.Replace(string.Concat(relata.GetPages().Select(p => p.Text)), @"\s", ""));
     }
 
     [Fact]

@@ -39,7 +39,7 @@ namespace PctDesktop
             pannello.Controls.Add(campoPin);
             pannello.Controls.Add(CreateLabel(Texts.It(), null, Theme.I));
 
-            var ok = new GlyphButton(Texts.IU(), Glifo.Chiave) { a = true, DialogResult = DialogResult.OK };
+            var ok = new GlyphButton(Texts.IU(), Glifo.Chiave) { a = true };
             var annulla = new GlyphButton(Texts.CancelLabel(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
             var bottoni = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 10, 0, 0), BackColor = Theme.aey };
             bottoni.Controls.AddRange(new Control[] { ok, annulla });
@@ -48,9 +48,9 @@ namespace PctDesktop
             Controls.Add(pannello);
             // Enter acts as OK and Esc as cancel.
             AcceptButton = ok; CancelButton = annulla;
-            // Resetting DialogResult to None keeps the dialog open when the PIN is empty, so OK
-            // never returns an empty PIN; focus goes back to the field.
-            ok.Click += (sender, e) => { if (campoPin.Text.Length == 0) { DialogResult = DialogResult.None; campoPin.Focus(); } };
+            // OK closes the dialog only when a PIN was typed, so it never returns an empty PIN; the
+            // button carries no DialogResult, which Mono would act on before this handler runs.
+            ok.Click += (sender, e) => { if (campoPin.Text.Length > 0) DialogResult = DialogResult.OK; else campoPin.Focus(); };
             // Focus is set on Shown because the field cannot take focus before the form is
             // visible.
             Shown += delegate { campoPin.Focus(); };

@@ -98,7 +98,7 @@ namespace PctDesktop {
             bool aggiornabile = versione[Texts.MandatoryUpdateKey()]?.GetValue<bool>() ?? false;
             string? note = versione[Texts.ReleaseNotesKey()]?.GetValue<string>();
             string messaggio = string.Concat(
-                $"{Texts.CurrentVersionLabel()}{Texts.ApplicationVersion()}{Texts.CaseSeparator()}{versione[Texts.LatestVersionKey()]}",
+                $"{Texts.CurrentVersionLabel()}{AppInfo.Versione}{Texts.CaseSeparator()}{versione[Texts.LatestVersionKey()]}",
                 aggiornabile ? Texts.MandatoryUpdateNotice() : Texts.EmptyValue(),
                 Texts.ClosingText(),
                 Separator,
@@ -118,11 +118,11 @@ namespace PctDesktop {
                 string versioneFile = await this.Abbonamento!.DownloadInstallerAsync(versione, Texts.InstallerName());
                 MessageBox.Show(this, Texts.UpdateDownloaded(),
                                 this.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                // Off Windows the installer goes to the desktop's file opener, which takes no arguments.
+                Process? Avvia(string argomenti) => Environment.OSVersion.Platform != PlatformID.Win32NT ? ShellOpen.Open(versioneFile)
+                    : Process.Start(new ProcessStartInfo(versioneFile) { UseShellExecute = true, Arguments = argomenti });
                 ProcessLauncher nuovo = new() {
-                    Process = Process.Start(new ProcessStartInfo(versioneFile) {
-                        UseShellExecute = true,
-                        Arguments = Texts.InstallerArguments(),
-                    }),
+                    Process = Avvia(Texts.InstallerArguments()),
                 };
                 // Process.Start can return null with UseShellExecute, and disposing a null
                 // resource in using is allowed.
@@ -131,7 +131,7 @@ namespace PctDesktop {
                     // A nonzero exit starts the installer again with the fallback arguments,
                     // without waiting for it.
                     if (avviato && nuovo.Process!.ExitCode != 0) {
-                        Process.Start(new ProcessStartInfo(versioneFile) { UseShellExecute = true, Arguments = Texts.InstallerFallbackArguments() });
+                        Avvia(Texts.InstallerFallbackArguments());
                     }
                 }
                 // The program closes after the installer ends, whatever its exit code; the check

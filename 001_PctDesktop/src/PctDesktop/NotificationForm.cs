@@ -225,7 +225,7 @@ public sealed class NotificationForm : Form
 
         var azioni = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.aey, Padding = new Padding(0, 8, 0, 0) };
         var riga = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.aey };
-        var generaRelate = Bottone(Texts.fN(), Glifo.Documento, GeneraRelate); generaRelate.a = true;
+        var generaRelate = Bottone(Texts.fN(), Glifo.Documento, async () => await GeneraRelate()); generaRelate.a = true;
         // Both the label and whether Thunderbird is used are decided once, when the form is built.
         var mandaPec = Bottone(MessaggioPec.Thunderbird() is null ? Texts.fO() : Texts.fn(), Glifo.Salva, async () => await InviaNotifica(MessaggioPec.Thunderbird() is not null));
         riga.Controls.AddRange([
@@ -879,7 +879,7 @@ public sealed class NotificationForm : Form
     private static string CampoDestinazione(string percorso) => PctCore.Consultazione.FileLibero(percorso);
 
     /// <summary>Genera le relate per i destinatari PEC e le dichiarazioni per quelli da notificare tramite UNEP.</summary>
-    private void GeneraRelate()
+    private async Task GeneraRelate()
     {
         RegistraSeNuove();
         var pec = dati.Destinatari.Where(d => d.Modalita == ModalitaNotifica.PEC).ToList();
@@ -916,10 +916,13 @@ public sealed class NotificationForm : Form
         if (cartella is null)
             return;
         // The hashes are computed before the reports are written, because Relata receives dati
-        // with these Sha256 values already set. Documents whose file is missing keep their
-        // previous hash.
+        // with these Sha256 values already set. When they are printed, the originals are signed
+        // first, so each hash is that of the file that travels (the signed version, if any).
+        // Documents whose file is missing keep their previous hash.
+        if (dati.RiportaImpronte && DocumentiDaFirmare() is { Count: > 0 } originali && !await FirmaFile(originali))
+            return;
         foreach (var documento in dati.Documenti.Where(d => File.Exists(d.Percorso)))
-            documento.Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(documento.Percorso)));
+            documento.Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(MessaggioPec.VersioneFirmata(documento.Percorso) ?? documento.Percorso)));
         foreach (var d in pec)
         {
             string relata = CampoDestinazione(Path.Combine(cartella, AttiNotifica.NomeFile(Texts.Gy() + d.Nome) + Texts.cp()));
