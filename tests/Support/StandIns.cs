@@ -28,6 +28,9 @@ public sealed class StandIns : IDisposable
             string[] kv = riga.Substring(7).Split(['='], 2);
             if (!kv[1].Contains('$')) Environment.SetEnvironmentVariable(kv[0], kv[1].Trim('"'));
         }
+        // Mono's file dialog opens on the desktop folder when the folder it remembers (~/.mono/mwf_config) is gone, and
+        // refuses every name while that folder does not exist.
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.GetTempPath());
         CopiaCartella(Path.Combine(Radice, "stubs", "gateway", "data"), Dati);
         _gateway = Avvia(Porta, Path.Combine("gateway", "gateway.py"), "--stato", Stato, "--port", Porta.ToString(), "--data", Dati);
     }
