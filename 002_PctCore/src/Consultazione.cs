@@ -81,6 +81,8 @@ public sealed class Consultazione
         catch (Exception e) when (e is not OperationCanceledException) { errore = e; }
         if (nuovo is null || BustaTelematica.ProblemaCertificato(nuovo) is not null)
         {
+            // A certificate that fails the check is neither kept nor used.
+            nuovo = null;
             // Il PST serve il certificato come file pubblico, senza cookie:
             // e' la via quando il Ministero non lo da' (geo-blocco, hosting).
             try

@@ -93,7 +93,8 @@ public static class Mime
             if (sepTesta >= 0 && sepTesta <= f)
             {
                 var testa = Encoding.ASCII.GetString(dati, start, sepTesta - start);
-                var corpo = dati.AsSpan()[(sepTesta + lunghezzaSep)..f].ToArray();
+                // An empty body ends right at the blank line, before its own start.
+                var corpo = dati.AsSpan()[Math.Min(sepTesta + lunghezzaSep, f)..f].ToArray();
 
                 var parte = new ParteMime { Dati = Decodifica(corpo, testa) };
                 foreach (var riga in testa.Replace("\r\n", "\n").Split('\n'))

@@ -32,6 +32,13 @@ public class ArchivioTests : IDisposable
     }
 
     [Fact]
+    public void LUdienzaRinviataAllaDataSiLeggeDalRegistro()
+    {
+        Fascicolo f = Caso("ATTIVO", ("10/01/2027", "RINVIO UDIENZA ALL'08/06/2027 ORE 10.30"));
+        Assert.Equal(new DateTime(2027, 6, 8, 10, 30, 0), f.UdienzaDalRegistro()?.Data);
+    }
+
+    [Fact]
     public void UnCambioDiStatoEUnaNovita()
     {
         var archivio = new Archivio(_cartella);

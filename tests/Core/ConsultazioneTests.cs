@@ -36,6 +36,19 @@ public class ConsultazioneTests(StandIns s) : IDisposable
     }
 
     [Fact]
+    public async Task UnCertificatoDellUfficioNonValidoNonSiUsaNeSiConserva()
+    {
+        const string Appello = "0580910001";
+        // Both the ministry and the public download give a certificate that is not for encryption.
+        Directory.CreateDirectory(Path.Combine(s.Dati, "certificati"));
+        File.Copy(Path.Combine(s.Stato, "sign.der"), Path.Combine(s.Dati, "certificati", Appello + ".der"), true);
+        var (sessione, c) = await Apri();
+        using (sessione)
+            await Assert.ThrowsAsync<InvalidOperationException>(() => c.CertificatoUfficioAsync(c.Catalogo.Per(Appello)!));
+        Assert.Empty(Directory.GetFiles(Path.Combine(_cartella, "certificati-uffici")));
+    }
+
+    [Fact]
     public async Task AggiornaTuttoLeggeIFascicoliDegliUfficiScelti()
     {
         string log = Path.Combine(_cartella, "log");

@@ -80,6 +80,29 @@ public class DepositoTests(StandIns s)
     }
 
     [Fact]
+    public void UnCodifensoreENominatoNellIstanzaEHaIlDomicilioNelDatiAtto()
+    {
+        var codifensore = new DifensoreDeposito("VERDI", "ANNA", "VRDNNA80A41H501X", "Via Po", "2", "00198", "Roma", "RM");
+        string istanza = IstanzaVisibilita.Componi(IstanzaVisibilita.ModelloPredefinito, new DatiIstanzaVisibilita("Tribunale di Roma",
+            "Contenzioso civile", "398-4/2024", "", DatiParti.Prova.Parti, DatiParti.Prova.Avvocato, [codifensore], Pec: "", Luogo: "Roma", Allegati: []));
+        Assert.Contains("I sottoscritti Avv. ", istanza);
+        Assert.Contains("VRDNNA80A41H501X", istanza);
+
+        TipoAtto tipo = DatiAtto.Tipi("CC").First(t => t.ConParti);
+        var atto = DatiAtto.Crea(tipo, Causa(), "0580910098", [new FileBusta("atto.pdf", "atto.pdf", "AttoPrincipale", "ID1")], "",
+            DatiParti.Prova with { Codifensori = [codifensore] });
+        Assert.Empty(DatiAtto.Valida(atto, tipo.Schema));
+    }
+
+    [Fact]
+    public void UnaParteSenzaCorpoNonFermaLaLetturaDelMessaggio()
+    {
+        byte[] messaggio = Encoding.ASCII.GetBytes("--b\r\nContent-ID: <vuota>\r\n\r\n--b\r\nContent-ID: <piena>\r\n\r\nabc\r\n--b--\r\n");
+        List<ParteMime> parti = Mime.Parti(messaggio, "multipart/mixed; boundary=\"b\"");
+        Assert.Equal([("vuota", 0), ("piena", 3)], parti.Select(p => (p.Id, p.Dati.Length)));
+    }
+
+    [Fact]
     public async Task UnFileDiFormatoNonAmmessoFermaIlDeposito()
     {
         string dir = NuovaCartella();

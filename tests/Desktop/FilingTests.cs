@@ -68,6 +68,7 @@ public class FilingTests(StandIns s)
                   <xs:enumeration value="ORD"/><xs:enumeration value="SOMM"/>
                 </xs:restriction></xs:simpleType></xs:element>
                 <xs:element name="DataUdienza" type="xs:date"/>
+                <xs:element name="Valore" type="xs:decimal"/>
               </xs:sequence></xs:complexType></xs:element>
             </xs:schema>
             """;
@@ -79,12 +80,15 @@ public class FilingTests(StandIns s)
         var rito = Discendenti(pannello).OfType<ComboBox>().Single();
         Assert.Equal(["ORD", "SOMM"], rito.Items.Cast<string>());
         rito.SelectedIndex = 1;
-        Discendenti(pannello).OfType<TextBox>().Single().Text = "15/03/2026";
+        TextBox[] caselle = [.. Discendenti(pannello).OfType<TextBox>()];
+        caselle[0].Text = "15/03/2026";
+        // An amount with the thousands dot and no comma, as written in Italy.
+        caselle[1].Text = "1.500";
         var atto = new XDocument(new XElement(XName.Get("Atto", "urn:prova"), DatiSchema.Scrivi(pannello.Valore!)));
         var errori = new List<string>();
         atto.Validate(schemi, (_, e) => errori.Add(e.Message));
         Assert.Empty(errori);
-        Assert.Equal(["SOMM", "2026-03-15"], atto.Root!.Elements().Select(e => e.Value));
+        Assert.Equal(["SOMM", "2026-03-15", "1500.00"], atto.Root!.Elements().Select(e => e.Value));
     });
 
     [Fact]

@@ -159,9 +159,10 @@ public sealed class Archivio
             else if (motivi.Count > 0) novita.Add(new Novita(f, "AGGIORNATO", motivi));
         }
         // Cases absent from this reading keep their stored copy, and the read ones replace theirs.
-        // The sort is court, register, year newest first, then number.
+        // The sort is court, register, year newest first, then number (by its value).
         var ordinato = fascicoli.Where(f => !chiavi.Contains(f.Chiave)).Concat(letti)
-            .OrderBy(f => f.Corte).ThenBy(f => f.Registro).ThenByDescending(f => f.Anno).ThenBy(f => f.Numero)
+            .OrderBy(f => f.Corte).ThenBy(f => f.Registro).ThenByDescending(f => f.Anno)
+            .ThenBy(f => long.TryParse(f.Numero.Split('-')[0], out long n) ? n : long.MaxValue).ThenBy(f => f.Numero)
             .ToList();
         SalvaFascicoli(ordinato);
         string ora = DateTime.Now.ToString("s");

@@ -68,7 +68,7 @@ public sealed class Fascicolo
     /// <summary>Data (e ora, se presente) da un evento che fissa, rinvia o differisce l'udienza «al …»:
     /// si cattura la prima data dopo la parola-chiave.</summary>
     static readonly Regex Fissazione = new(
-        @"\b(?:FISSAT[AO]|DIFFERIT[AO]|RINVIAT[AO]|RINVIO|DIFFERIMENTO|FISSAZIONE)\b.*?\bAL(?:L')?\s+(\d{2}/\d{2}/\d{4})(?:,?\s+(?:ALLE\s+)?(?:ORE\s+)?(\d{1,2})[:.\-](\d{2}))?",
+        @"\b(?:FISSAT[AO]|DIFFERIT[AO]|RINVIAT[AO]|RINVIO|DIFFERIMENTO|FISSAZIONE)\b.*?\bAL(?:L'\s*|\s+)(\d{2}/\d{2}/\d{4})(?:,?\s+(?:ALLE\s+)?(?:ORE\s+)?(\d{1,2})[:.\-](\d{2}))?",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     /// <summary>Un'udienza per ciascun evento «Udienza …»; se il registro ne dà una in un giorno non

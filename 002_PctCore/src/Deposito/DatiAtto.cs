@@ -281,12 +281,12 @@ public static class DatiAtto
     /// <summary>Nome leggibile dall'identificatore: "MemoriaReplica183" → "Memoria replica 183".</summary>
     private static string Leggibile(string elemento)
     {
-        // Splits at lower-to-upper and letter-to-digit boundaries. Later words of three or more
+        // Splits at lower-to-upper and letter-to-digit boundaries. Later words of two or more
         // letters whose remaining letters are lowercase become lowercase. So "MemoriaDifensivaCA"
         // gives "Memoria difensiva CA", because "CA" is left alone.
         var parole = Regex.Replace(elemento, "(?<=[a-z])(?=[A-Z])|(?<=[A-Za-z])(?=\\d)", " ").Split(' ');
         for (int i = 1; i < parole.Length; i++)
-            if (parole[i].Length > 2 && parole[i][1..].All(char.IsLower))
+            if (parole[i].Length > 1 && parole[i][1..].All(char.IsLower))
                 parole[i] = parole[i].ToLowerInvariant();
         // "AttoExArt" becomes "Atto ex art" and then "Atto ex art.".
         return string.Join(' ', parole).Replace(" ex art", " ex art.").Replace("C A", "CA");
@@ -554,7 +554,7 @@ public static class DatiAtto
                         new XElement(at + "localita", c.Localita.Trim()),
                         new XElement(at + "provincia", M(c.Provincia)),
                         new XElement(at + "nazione", "ITALIA"))
-                    : new XElement(at + "indirizzo",
+                    : new XElement(at + "domicilio",
                         new XElement(at + "via", c.Via.Trim()),
                         c.Civico.Trim().Length > 0 ? new XElement(at + "civico", c.Civico.Trim()) : null,
                         new XElement(at + "cap", c.Cap.Trim()),

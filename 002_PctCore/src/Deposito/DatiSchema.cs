@@ -341,9 +341,10 @@ public static partial class DatiSchema
                 // scritture comuni da registri italiani: € e spazi via, virgola decimale;
                 // lo schema vuole il punto (xs:decimal) e due decimali
                 var num = t.Replace("€", "").Replace(" ", "");
-                // When a comma is present, dots are thousands separators: "€ 1.234,5" becomes
-                // "1234.5" and then "1234.50".
-                if (num.Contains(',')) num = num.Replace(".", "").Replace(',', '.');
+                // When a comma is present, or the dots group the digits by three, dots are
+                // thousands separators: "€ 1.234,5" becomes "1234.5" and then "1234.50", "1.500"
+                // becomes "1500.00".
+                if (num.Contains(',') || Regex.IsMatch(num, @"^-?\d{1,3}(\.\d{3})+$")) num = num.Replace(".", "").Replace(',', '.');
                 // Text that does not parse is returned trimmed but otherwise unchanged.
                 return decimal.TryParse(num, NumberStyles.Number, CultureInfo.InvariantCulture, out var x) ? x.ToString("0.00", CultureInfo.InvariantCulture) : t;
             case GenereCampo.Intero:

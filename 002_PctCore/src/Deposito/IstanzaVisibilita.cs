@@ -27,7 +27,7 @@ public static class IstanzaVisibilita
         "\n" +
         "ISTANZA DI VISIBILITA'\n" +
         "\n" +
-        "Il sottoscritto Avv. {avvocato} (c.f. {cf_avvocato}), con studio in {studio}, che dichiara di voler ricevere " +
+        "Il sottoscritto Avv. {avvocato} (c.f. {cf_avvocato}){codifensori}, con studio in {studio}, che dichiara di voler ricevere " +
         "le comunicazioni all'indirizzo di posta elettronica certificata {pec}, quale difensore " +
         "di {parti}, giusta procura che si allega,\n" +
         "\n" +

@@ -62,10 +62,11 @@ public static class AttiNotifica
     }
 
     /// <summary>
-    /// This uses the same filter as Parti on other parties, so the plural verb agrees with the list
-    /// that is printed.
+    /// This counts the parties as Parti lists them, so the plural verb agrees with the list that is
+    /// printed.
     /// </summary>
-    private static bool PiuParti(Notifica n) => n.AltreParti.Any(p => p.Nome.Trim().Length > 0);
+    private static bool PiuParti(Notifica n) =>
+        (string.IsNullOrWhiteSpace(n.Parte) ? 0 : 1) + n.AltreParti.Count(p => p.Nome.Trim().Length > 0) > 1;
 
     /// <summary>Nome con cui il documento viaggia: la versione firmata, per i documenti firmati digitalmente.</summary>
     public static string NomeNotificato(Notifica n, DocumentoNotifica d)
