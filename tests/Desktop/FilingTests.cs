@@ -58,6 +58,43 @@ public class FilingTests(StandIns s)
         Assert.DoesNotContain("questo atto richiede la nota", stato.Text);
     });
 
+    private static T Membro<T>(object o, string nome) =>
+        (T)o.GetType().GetField(nome, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(o)!;
+
+    [Fact]
+    public void LaVisibilitaSegnalaLaPecMancanteELaCartellaDellaBustaNonScrivibile() => Sta.Run(() =>
+    {
+        FilingForm3 Visibilita(string? pec) => new(DepositoTests.Causa(), Tribunale, DatiAtto.Visibilita("CC")!, pec, "Mario Rossi", "Roma",
+            DatiParti.Prova.Avvocato, new RubricaParti(), new Archivio(DepositoTests.NuovaCartella()), _ => "/proc",
+            () => throw new InvalidOperationException("nessuna chiavetta"), d => Task.FromResult(d));
+
+        // No sender PEC configured: the form opens and says what is missing.
+        using (FilingForm3 senzaPec = Visibilita(null))
+        {
+            senzaPec.Show();
+            Assert.Contains(Localization.Texts.Fh(), Membro<Control>(senzaPec, "statusBadge").Text);
+        }
+
+        // The envelope's folder can't be made in a read-only folder: the status says so.
+        using FilingForm3 form = Visibilita(Pec);
+        form.Show();
+        Membro<ComboBox>(form, "partyCombo").Text = "BIANCHI LUCA";
+        Membro<TextBox>(form, "taxCodeBox").Text = "BNCLCU75C12H501Z";
+        Membro<Button>(form, "prepareButton").PerformClick();
+        Control stato = Membro<Control>(form, "statusBadge");
+        Assert.True(Sta.Attendi(() => stato.Text.StartsWith(Localization.Texts.oS()), 5000), stato.Text);
+
+        // The request's preview and a document double-clicked in the list open in the desktop's viewer.
+        string cartella = DepositoTests.NuovaCartella(), aperti = Path.Combine(cartella, "aperti.log"), procura = DepositoTests.Pdf(cartella, "procura.pdf");
+        StandIns.Shell(aperti);
+        Discendenti(form).OfType<Button>().Single(b => b.Text == Localization.Texts.eY()).PerformClick();
+        form.GetType().GetMethod("OnFilesDropped", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(form, [new[] { procura }]);
+        form.GetType().GetMethod("OnDocumentDoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(form, [null, new DataGridViewCellEventArgs(1, 0)]);
+        Assert.True(Sta.Attendi(() => File.Exists(aperti) && File.ReadAllLines(aperti).Length == 2, 5000));
+        Assert.Equal(procura, File.ReadAllLines(aperti)[1]);
+    });
+
     [Fact]
     public void UnElencoFissoDiventaUnaTendinaEUnaDataObbligatoriaUnaCasella() => Sta.Run(() =>
     {

@@ -59,7 +59,14 @@ public class NotificationTests(StandIns s) : IDisposable
             {
                 using var form = Form(n, f, sessione, rubrica, salvate);
                 form.Show();
-                Assert.Equal(Texts.ef(), Campo<DataGridView>(form, "gridDocumenti").Rows[0].Cells[Texts.dR()].Value);
+                var documenti = Campo<DataGridView>(form, "gridDocumenti");
+                Assert.Equal(Texts.ef(), documenti.Rows[0].Cells[Texts.dR()].Value);
+                // The selected document opens in the desktop's viewer.
+                documenti.CurrentCell = documenti.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);
+                Task? apri = null;
+                Finestre.Durante(() => apri = (Task)Esegui(form, "ApriDocumentoSelezionato")!, () => apri!.IsCompleted);
+                Assert.True(Sta.Attendi(() => File.Exists(Path.Combine(cartella, "aperti.log"))));
+                Assert.Equal(atto, File.ReadAllLines(Path.Combine(cartella, "aperti.log"))[0]);
                 Attendi((Task)Esegui(form, "GeneraRelate")!);
                 Attendi((Task)Esegui(form, "InviaNotifica", true)!);
                 form.Close();

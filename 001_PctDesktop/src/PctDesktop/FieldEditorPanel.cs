@@ -26,6 +26,9 @@ public sealed class FieldEditorPanel : Panel
 
     private ValoreCampo? radice;
 
+    /// <summary>Il suggerimento di tutti i campi con un aiuto: uno per il pannello, svuotato a ogni rigenerazione.</summary>
+    private readonly ToolTip aiuti = new();
+
     /// <summary>Riferimenti proposti per il tipo di riferimento e la riga indicati, dal deposito.</summary>
     private Func<string, int, IReadOnlyList<(string Denominazione, string Valore)>> riferimenti = static (_, _) => [];
 
@@ -88,6 +91,7 @@ public sealed class FieldEditorPanel : Panel
         body.SuspendLayout();
         // Il contenuto si rifa a ogni modifica di un elemento ripetibile o facoltativo; si ricostruisce
         // in toto, con quel che si era scritto ancora nei campi, invece di toccare qui e la i controlli.
+        aiuti.RemoveAll();
         foreach (Control c in body.Controls.Cast<Control>().ToList()) c.Dispose();
         body.Controls.Clear();
         if (radice is null || radice.Figli.Count == 0)
@@ -144,6 +148,12 @@ public sealed class FieldEditorPanel : Panel
 
     private void CorpoRidimensionato(object? sender, EventArgs e) => Contenuto();
 
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) aiuti.Dispose();
+        base.Dispose(disposing);
+    }
+
     /// <param name="posto">Il posto-campo di un elemento <b>figlio</b> della sezione corrente.</param>
     /// <param name="rientro">Il rientro non e cumulativo col livello, ma dipende da chi mostra il campo.</param>
     private void Campo(PostoCampo posto, int rientro)
@@ -175,7 +185,7 @@ public sealed class FieldEditorPanel : Panel
                 Text = "Inserisci: " + schema.Etichetta, Checked = posto.Attivo, AutoSize = true,
                 Font = Theme.Semibold(9.5f), BackColor = Color.White, Margin = new Padding(4 + rientro * 18, 8, 0, 2),
             };
-            if (schema.Aiuto is not null) new ToolTip().SetToolTip(inserito, schema.Aiuto);
+            if (schema.Aiuto is not null) aiuti.SetToolTip(inserito, schema.Aiuto);
             // Toggling rebuilds the whole form so the section's fields appear or vanish.
             inserito.CheckedChanged += (_, _) => { posto.Attivo = inserito.Checked; Genera(); };
             body.Controls.Add(inserito);
@@ -303,9 +313,8 @@ public sealed class FieldEditorPanel : Panel
         };
         if (aiuto is not null)
         {
-            ToolTip suggerimento = new();
-            suggerimento.SetToolTip(etichettaCampo, aiuto);
-            suggerimento.SetToolTip(campo, aiuto);
+            aiuti.SetToolTip(etichettaCampo, aiuto);
+            aiuti.SetToolTip(campo, aiuto);
         }
         campo.Margin = new Padding(0, 3, 0, 3);
         // Only full-width (420) fields stretch to the right edge; narrower ones keep their fixed
@@ -321,7 +330,7 @@ public sealed class FieldEditorPanel : Panel
     {
         FlowLayoutPanel riga = new() { AutoSize = true, WrapContents = false, BackColor = Color.White, Margin = new Padding(4 + rientro * 18, 10, 0, 2) };
         Label titolo = new() { Text = testo, AutoSize = true, Font = Theme.Semibold(9.5f), ForeColor = Theme.AccentDeep, Margin = new Padding(0, 4, 10, 0) };
-        if (aiuto is not null) new ToolTip().SetToolTip(titolo, aiuto);
+        if (aiuto is not null) aiuti.SetToolTip(titolo, aiuto);
         riga.Controls.Add(titolo);
         if (azione is not null)
         {

@@ -229,7 +229,7 @@ public sealed class FilingForm3 : Form
         AddInfoRow(infoTable, Localization.Texts.di(), string.Concat(u.Descrizione, Localization.Texts.av(), CaseDeskControl.ToDisplayLabel(f.Registro)));
         AddInfoRow(infoTable, Localization.Texts.ep(), string.Concat(f.Rg, f.Parti.Length > 0 ? string.Concat(Localization.Texts.av(), f.Parti) : Localization.Texts.EmptyValue()));
         // Shown in the warning colour when either the sender or the office address is empty.
-        AddInfoRow(infoTable, Localization.Texts.eQ(), string.Concat(Localization.Texts.eq(), (pecMittente.Length > 0) ? pecMittente : Localization.Texts.eR(), Localization.Texts.er(), (u.Pec.Length > 0) ? u.Pec : Localization.Texts.eS()), pecMittente.Length == 0 || u.Pec.Length == 0);
+        AddInfoRow(infoTable, Localization.Texts.eQ(), string.Concat(Localization.Texts.eq(), !string.IsNullOrEmpty(pecMittente) ? pecMittente : Localization.Texts.eR(), Localization.Texts.er(), (u.Pec.Length > 0) ? u.Pec : Localization.Texts.eS()), string.IsNullOrEmpty(pecMittente) || u.Pec.Length == 0);
         (string, string)[] natures = partyNatures;
         foreach (var (_, label) in natures)
         {
@@ -671,10 +671,7 @@ public sealed class FilingForm3 : Form
         try
         {
             File.WriteAllBytes(text, IstanzaVisibilita.Pdf(requestTextBox.Text));
-            Process.Start(new ProcessStartInfo(text)
-            {
-                UseShellExecute = true
-            });
+            ShellOpen.Open(text);
         }
         catch (Exception ex)
         {
@@ -773,7 +770,7 @@ public sealed class FilingForm3 : Form
         {
             list.Add(Localization.Texts.FH());
         }
-        if (senderPec.Length == 0)
+        if (string.IsNullOrEmpty(senderPec))
         {
             list.Add(Localization.Texts.Fh());
         }
@@ -820,8 +817,10 @@ public sealed class FilingForm3 : Form
             statusBadge.Text = Localization.Texts.Fl();
             statusBadge.ForeColor = Theme.e;
         }
-        // The button depends only on the listed problems, and an empty document list adds none.
-        prepareButton.Enabled = list.Count == 0;
+        // The button depends on the listed problems, and an empty document list adds none; it
+        // stays off while a preparation runs (wait cursor), so a field edited meanwhile can't
+        // start a second one.
+        prepareButton.Enabled = list.Count == 0 && base.Cursor != Cursors.WaitCursor;
         return list;
     }
 
@@ -851,13 +850,14 @@ public sealed class FilingForm3 : Form
             outputFolder = $"{baseFolder}{Localization.Texts.N()}{num}{Localization.Texts.T()}";
             num++;
         }
-        // The folder is created before the try, so it stays on disk when a later step fails,
-        // possibly with the request PDF already written.
-        Directory.CreateDirectory(outputFolder);
         prepareButton.Enabled = false;
         base.Cursor = Cursors.WaitCursor;
         try
         {
+            // A folder that can't be created (read-only or unreachable) shows in the status. Once
+            // made, it stays on disk when a later step fails, possibly with the request PDF
+            // already written.
+            Directory.CreateDirectory(outputFolder);
             string requestPath = Path.Combine(outputFolder, Localization.Texts.@or());
             // The request PDF is written first because it is the envelope's main act
             // (AttoPrincipale).
@@ -972,10 +972,7 @@ public sealed class FilingForm3 : Form
         // Header double-clicks (row -1) and files no longer on disk are ignored.
         if (e.RowIndex >= 0 && documentsGrid.Rows[e.RowIndex].Tag is string path && File.Exists(path))
         {
-            Process.Start(new ProcessStartInfo(path)
-            {
-                UseShellExecute = true
-            });
+            ShellOpen.Open(path);
         }
     }
 

@@ -72,7 +72,7 @@ namespace PctDesktop {
                     this.archiveRepository.NotificanteVerificato = DateTime.Now.ToString(Texts.DateFormat());
                     this.fiscalCodeCache = sessione.CodiceFiscale;
                 }
-                this.statusLabel.Text = this.fiscalCodeCache != null ? $"{Texts.NotificanteLabel()}{this.archiveRepository.AvvocatoNome}{Texts.PecLabel()}{this.archiveRepository.AvvocatoPec}{Texts.ClosingText()}" : Texts.NotificanteUnverified();
+                this.statusLabel.Text = this.fiscalCodeCache == sessione.CodiceFiscale ? $"{Texts.NotificanteLabel()}{this.archiveRepository.AvvocatoNome}{Texts.PecLabel()}{this.archiveRepository.AvvocatoPec}{Texts.ClosingText()}" : Texts.NotificanteUnverified();
             } catch (ChiavettaScollegata) {
                 this.DisconnectSession(Texts.KeyDisconnected());
             } catch (Exception ex) {

@@ -599,6 +599,8 @@ public sealed class NotificationForm : Form
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(Texts.GJ(), null, (_, _) => ApriLink(Texts.gn(), Texts.gI()));
         menu.Items.Add(Texts.Gj(), null, (_, _) => ApriLink(Texts.gO(), Texts.gi()));
+        // Released once closed, after the clicked item has run.
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         menu.Show(Cursor.Position);
     }
 
@@ -906,7 +908,7 @@ public sealed class NotificationForm : Form
         // Representative or "presso" values containing an ellipsis marker look cut short, so the
         // user confirms before they go into the reports.
         var troncati = dati.Destinatari
-            .Where(d => d.Rappresentante.Contains(Texts.hE()) || d.Rappresentante.Contains('…') || d.Presso.Contains(Texts.hE()))
+            .Where(d => d.Rappresentante.Contains(Texts.hE()) || d.Rappresentante.Contains('…') || d.Presso.Contains(Texts.hE()) || d.Presso.Contains('…'))
             .Select(d => d.Nome).ToList();
         if (troncati.Count > 0 && MessageBox.Show(this, Texts.Gx() + string.Join(Texts.P(), troncati) + Texts.GY(),
             Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)

@@ -51,14 +51,19 @@ public static class WindowHelper
         Process? processo;
         try
         {
-            // UseShellExecute per aprire il file con l'app predefinita del sistema.
-            processo = Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
+            // UseShellExecute per aprire il file con l'app predefinita del sistema; Mono non lo fa per un
+            // documento, e fuori da Windows lo apre il programma del desktop.
+            processo = Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? Process.Start(new ProcessStartInfo(file) { UseShellExecute = true })
+                : ShellOpen.Open(file);
         }
         catch (Exception errore)
         {
             MessageBox.Show(form, Localization.Texts.Os() + errore.Message, form.Text);
             return;
         }
+        // The process handle is released when this method ends.
+        using Process? avviato = processo;
         // Without user32 (Linux, Mono) the document is open and the windows are left where they are.
         if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
 
