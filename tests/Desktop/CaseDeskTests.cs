@@ -54,10 +54,10 @@ public class CaseDeskTests : IDisposable
             var vista = (SelectionCombo)elenco.ToolbarPanel.Controls[2];
             Assert.Equal(3, griglia.Rows.Count);
             Assert.True(griglia.Height > 100, "la griglia dei fascicoli prende metà dell'altezza");
-            ricerca.aft.Text = "verdi";
+            ricerca.Input.Text = "verdi";
             Assert.Equal(Roma.Chiave, elenco.SelectedCase()?.Chiave);
             Assert.Equal(1, griglia.Rows.Count);
-            ricerca.aft.Text = "";
+            ricerca.Input.Text = "";
             corte.SelectedItem = Roma.CorteBreve;
             Assert.Equal(2, griglia.Rows.Count);
             vista.SelectedIndex = 1; // solo i non letti

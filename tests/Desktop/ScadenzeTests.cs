@@ -235,7 +235,7 @@ public class ScadenzeTests
             "05/03/2027 " + Texts.BB() + " SICC 104/2026",
             "10/05/2027 " + Texts.BB() + " SICC 104/2026",
             "20/05/2027 " + Texts.jV() + " SICC 104/2026"], Righe());
-        Campo<RuleSearchBox>(scheda, "searchBox").aft.Text = "societa alfa";
+        Campo<RuleSearchBox>(scheda, "searchBox").Input.Text = "societa alfa";
         Assert.Equal(["12/01/2027 " + Texts.jV() + " SICC 105/2026"], Righe());
     });
 

@@ -50,10 +50,10 @@ public sealed class AttachmentPickerDialog : Form
         var riquadro = new DockedPanel("File dei depositi", Glifo.Documenti);
         riquadro.Controls.Add(grid);
 
-        var barra = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, BackColor = Theme.Panel, Padding = new Padding(0, 8, 0, 0) };
+        var barra = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, BackColor = Theme.PageBackground, Padding = new Padding(0, 8, 0, 0) };
         aggiorna.Click += async (_, _) => await AggiornaElenco();
         aggiorna.Visible = leggiElenco is not null;
-        var conferma = new GlyphButton("Aggiungi alla notifica", Glifo.Verifica) { a = true, Margin = new Padding(0, 0, 8, 0) };
+        var conferma = new GlyphButton("Aggiungi alla notifica", Glifo.Verifica) { Primary = true, Margin = new Padding(0, 0, 8, 0) };
         conferma.Click += (_, _) => Conferma();
         var esci = new GlyphButton("Annulla", Glifo.Esci) { DialogResult = DialogResult.Cancel };
         CancelButton = esci;

@@ -47,10 +47,10 @@ public sealed class HeaderPanel : Panel
     {
         base.OnHandleCreated(e);
         // height and spacing follow the monitor DPI
-        Height = Theme.A(this, 64f); // unscaled design
+        Height = Theme.Scale(this, 64f); // unscaled design
         // The bottom padding is 0, so the flows reach the bottom edge. Only the top and sides are
         // inset.
-        Padding = new Padding(Theme.A(this, 16f), Theme.A(this, 13f), Theme.A(this, 16f), 0); // unscaled design
+        Padding = new Padding(Theme.Scale(this, 16f), Theme.Scale(this, 13f), Theme.Scale(this, 16f), 0); // unscaled design
     }
 
     protected override void OnPaint(PaintEventArgs e)
@@ -58,7 +58,7 @@ public sealed class HeaderPanel : Panel
         // The base paint runs first so the divider is drawn over the background.
         base.OnPaint(e);
         // hairline top divider
-        using var p = new Pen(Theme.D);
+        using var p = new Pen(Theme.Border);
         e.Graphics.DrawLine(p, 0, 0, Width, 0);
     }
 }
@@ -77,7 +77,7 @@ public static class GridStyler2
         {
             return (
                 Color.FromArgb(228, 234, 246), Color.FromArgb(188, 201, 228),
-                Theme.aew);
+                Theme.AccentDeep);
         }
 
         if (ruolo == Localization.Texts.Ed())
@@ -89,16 +89,16 @@ public static class GridStyler2
 
         if (ruolo == Localization.Texts.hM() || ruolo == Localization.Texts.Jc())
         {
-            return (Theme.i, Theme.J, Theme.j);
+            return (Theme.SuccessBackground, Theme.SuccessBorder, Theme.Success);
         }
 
-        return (Color.FromArgb(242, 244, 247), Theme.D, Color.FromArgb(75, 85, 99));
+        return (Color.FromArgb(242, 244, 247), Theme.Border, Color.FromArgb(75, 85, 99));
     }
 
     /// <summary>
     /// A single static font is shared by every grid and cell this class styles.
     /// </summary>
-    private static readonly Font pillFont = Theme.a(8.5f); // unscaled design
+    private static readonly Font pillFont = Theme.Semibold(8.5f); // unscaled design
 
     /// <summary>Personalizza il rendering della griglia: pill colorate per l'esito, pallino colorato per controllo e firma,
     /// riquadro con icona e messaggio quando la griglia non ha righe.</summary>
@@ -106,7 +106,7 @@ public static class GridStyler2
     {
         // RowTemplate affects only rows created after this call, so style the grid before filling
         // it.
-        grid.RowTemplate.Height = Theme.A(grid, 36f); // lascia respirare la pill
+        grid.RowTemplate.Height = Theme.Scale(grid, 36f); // lascia respirare la pill
 
         // Each call attaches new handlers. Calling StyleGrid twice on one grid paints every cell
         // twice.
@@ -119,7 +119,7 @@ public static class GridStyler2
             }
 
             string colonna = grid.Columns[e.ColumnIndex].Name;
-            float scale = Theme.A(grid);
+            float scale = Theme.ScaleFactor(grid);
             string txt = Convert.ToString(e.Value) ?? Localization.Texts.EmptyValue();
 
             // colonna esito: pill arrotondata a colori (riempimento + bordo), testo centrato dentro.
@@ -141,7 +141,7 @@ public static class GridStyler2
                 // a 4 px right margin after the 8 px left offset.
                 float w = Math.Min(e.CellBounds.Width - (12f * scale), sz.Width + (14f * scale));
                 var pill = new RectangleF(e.CellBounds.X + (8f * scale), e.CellBounds.Y + ((e.CellBounds.Height - h) / 2f), w, h);
-                using (var path = Theme.A(pill, 11f * scale))
+                using (var path = Theme.RoundedRectangle(pill, 11f * scale))
                 {
                     using (var sfondo = new SolidBrush(riempimento))
                     {
@@ -163,11 +163,11 @@ public static class GridStyler2
                 // The control column matches one exact text. The signature column counts as signed
                 // unless the text contains the other one.
                 bool firmata = colonna == colControllo ? (txt == Localization.Texts.ef()) : !txt.Contains(Localization.Texts.iG());
-                var dotColor = colonna == colControllo ? (firmata ? Theme.j : Theme.K) : (firmata ? Theme.j : Theme.I);
+                var dotColor = colonna == colControllo ? (firmata ? Theme.Success : Theme.Alert) : (firmata ? Theme.Success : Theme.Error);
                 // This override runs after the colour choice, so it wins for that exact value.
                 if (colonna == colFirma && txt == Localization.Texts.ec())
                 {
-                    dotColor = Theme.F; // nessun destinatario
+                    dotColor = Theme.NeutralDot; // nessun destinatario
                 }
 
                 bool sel = (e.State & DataGridViewElementStates.Selected) != 0;
@@ -182,7 +182,7 @@ public static class GridStyler2
 
                 // The dot spans 10 to 18 px, so the text starts at 24. Text shares the dot colour
                 // except for the no-recipient colour.
-                TextRenderer.DrawText(g, txt, ((Control)grid).Font, new Rectangle(e.CellBounds.X + (int)(24f * scale), e.CellBounds.Y, e.CellBounds.Width - (int)(28f * scale), e.CellBounds.Height), dotColor == Theme.F ? Theme.e : dotColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
+                TextRenderer.DrawText(g, txt, ((Control)grid).Font, new Rectangle(e.CellBounds.X + (int)(24f * scale), e.CellBounds.Y, e.CellBounds.Width - (int)(28f * scale), e.CellBounds.Height), dotColor == Theme.NeutralDot ? Theme.Muted : dotColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
                 e.Handled = true;
             }
         };
@@ -197,7 +197,7 @@ public static class GridStyler2
                 return;
             }
 
-            float scale = Theme.A(grid);
+            float scale = Theme.ScaleFactor(grid);
             int top = grid.ColumnHeadersVisible ? grid.ColumnHeadersHeight : 0;
             // Take a 400×200 client with a 30 px header at scale 1. The box is then 376×146
             // starting at (12, 42).
@@ -210,7 +210,7 @@ public static class GridStyler2
 
             // riquadro tratteggiato con angoli arrotondati
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using (var path = Theme.A(panel, 8f * scale))
+            using (var path = Theme.RoundedRectangle(panel, 8f * scale))
             {
                 using (var border = new Pen(Color.FromArgb(190, 200, 215), 1.5f * scale) { DashStyle = DashStyle.Dash })
                 {
@@ -227,11 +227,11 @@ public static class GridStyler2
             // The icon ends 6 px above the middle and the message starts 2 px below it.
             float baseline = panel.Y + (panel.Height / 2f);
             // icona documento sopra la metà
-            IconFactory.A(e.Graphics, PttStile.Glifo.Documenti, new RectangleF(panel.X + ((panel.Width - icona) / 2f), baseline - icona - (6f * scale), icona, icona), Theme.aex);
+            IconFactory.Draw(e.Graphics, PttStile.Glifo.Documenti, new RectangleF(panel.X + ((panel.Width - icona) / 2f), baseline - icona - (6f * scale), icona, icona), Theme.Info);
             // messaggio sotto la metà
-            using (var f2 = Theme.A(10f))
+            using (var f2 = Theme.Regular(10f))
             {
-                TextRenderer.DrawText(e.Graphics, emptyMessage, f2, new Rectangle((int)panel.X, (int)(baseline + (2f * scale)), (int)panel.Width, (int)((panel.Height / 2f) - (4f * scale))), Theme.e, TextFormatFlags.HorizontalCenter | TextFormatFlags.Top | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(e.Graphics, emptyMessage, f2, new Rectangle((int)panel.X, (int)(baseline + (2f * scale)), (int)panel.Width, (int)((panel.Height / 2f) - (4f * scale))), Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.Top | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
             }
         };
 

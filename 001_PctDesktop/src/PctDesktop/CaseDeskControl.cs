@@ -10,7 +10,7 @@ namespace PctDesktop;
 /// azioni).</summary>
 public sealed class CaseDeskControl : UserControl {
     public readonly FlowLayoutPanel ToolbarPanel = new() {
-        Dock = DockStyle.Top, AutoSize = true, WrapContents = true, BackColor = Theme.aey,
+        Dock = DockStyle.Top, AutoSize = true, WrapContents = true, BackColor = Theme.PageBackground,
         Padding = new Padding(12, 12, 12, 2)
     };
 
@@ -23,7 +23,7 @@ public sealed class CaseDeskControl : UserControl {
 
     readonly TextBox detailText = new() {
         Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill,
-        BorderStyle = BorderStyle.None, BackColor = Color.White, Font = Theme.A(9.5f), ForeColor = Theme.E
+        BorderStyle = BorderStyle.None, BackColor = Color.White, Font = Theme.Regular(9.5f), ForeColor = Theme.Text
     };
     readonly DataGridView eventsGrid = new();
     readonly GroupPanel detailPanel = new(Texts.jR(), PttStile.Glifo.Documento) { Dock = DockStyle.Fill };
@@ -57,7 +57,7 @@ public sealed class CaseDeskControl : UserControl {
 
     public CaseDeskControl() {
         Dock = DockStyle.Fill;
-        BackColor = Theme.aey;
+        BackColor = Theme.PageBackground;
         foreach ((string name, Type type) in new (string, Type)[] {
             (Texts.jr(), typeof(string)), (Texts.jS(), typeof(bool)), (Texts.js(), typeof(string)), (Texts.di(), typeof(string)),
             (Texts.jT(), typeof(string)), (Texts.gS(), typeof(string)), (Texts.gT(), typeof(int)), (Texts.jt(), typeof(int)),
@@ -162,13 +162,13 @@ public sealed class CaseDeskControl : UserControl {
         }
         actionsPanel.Controls.Add(actions);
 
-        var innerSplit = new SplitContainer { Dock = DockStyle.Fill, BackColor = Theme.aey, SplitterWidth = 8 };
+        var innerSplit = new SplitContainer { Dock = DockStyle.Fill, BackColor = Theme.PageBackground, SplitterWidth = 8 };
         innerSplit.Panel1.Controls.Add(eventsPanel);
         innerSplit.Panel2.Controls.Add(actionsPanel);
-        var middleSplit = new SplitContainer { Dock = DockStyle.Fill, BackColor = Theme.aey, SplitterWidth = 8 };
+        var middleSplit = new SplitContainer { Dock = DockStyle.Fill, BackColor = Theme.PageBackground, SplitterWidth = 8 };
         middleSplit.Panel1.Controls.Add(detailPanel);
         middleSplit.Panel2.Controls.Add(innerSplit);
-        var outerSplit = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = Theme.aey, SplitterWidth = 8 };
+        var outerSplit = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = Theme.PageBackground, SplitterWidth = 8 };
         outerSplit.Panel1.Controls.Add(casesPanel);
         outerSplit.Panel2.Controls.Add(middleSplit);
         Controls.Add(outerSplit);
@@ -179,10 +179,10 @@ public sealed class CaseDeskControl : UserControl {
             Load -= PlaceSplitters; SizeChanged -= PlaceSplitters;
             outerSplit.SplitterDistance = (int)(outerSplit.Height * 0.5);
             middleSplit.SplitterDistance = (int)(middleSplit.Width * 0.28);
-            innerSplit.SplitterDistance = Math.Max(200, innerSplit.Width - Theme.A(innerSplit, 230f));
+            innerSplit.SplitterDistance = Math.Max(200, innerSplit.Width - Theme.Scale(innerSplit, 230f));
         }
         Load += PlaceSplitters; SizeChanged += PlaceSplitters;
-        searchBox.aft.TextChanged += OnSearchTextChanged;
+        searchBox.Input.TextChanged += OnSearchTextChanged;
         courtFilter.SelectedIndexChanged += OnCourtFilterChanged;
         viewFilter.SelectedIndexChanged += OnViewFilterChanged;
         ShowDetail();
@@ -361,7 +361,7 @@ public sealed class CaseDeskControl : UserControl {
     void ApplyFilters()
     {
         var filters = new List<string>();
-        string text = searchBox.aft.Text.Trim().ToUpperInvariant().Replace(Texts.KT(), Texts.Kt());
+        string text = searchBox.Input.Text.Trim().ToUpperInvariant().Replace(Texts.KT(), Texts.Kt());
         if (text.Length > 0) filters.Add(Texts.KU() + text.Replace(Texts.Ku(), Texts.KV()).Replace(Texts.Kv(), Texts.KW()).Replace(Texts.Kw(), Texts.KX()) + Texts.Kx());
         // Index 0 is the all-courts entry added first in LoadArchive, so it adds no condition. The
         // court name gets the same replacement as the search text before it is embedded.
@@ -385,7 +385,7 @@ public sealed class CaseDeskControl : UserControl {
         // the search, court and view filters refreshes the view through their change handlers, and
         // then the lookup runs once more. If the key is still absent, nothing is selected.
         if ((from DataGridViewRow row in casesGrid.Rows where row.DataBoundItem as DataRowView is { } && (string)((DataRowView)row.DataBoundItem)[Texts.jr()] == key select row).FirstOrDefault() is { } found) { SelectRow(found); return; }
-        searchBox.aft.Text = Texts.EmptyValue(); courtFilter.SelectedIndex = 0; viewFilter.SelectedIndex = 0;
+        searchBox.Input.Text = Texts.EmptyValue(); courtFilter.SelectedIndex = 0; viewFilter.SelectedIndex = 0;
         if ((from DataGridViewRow row in casesGrid.Rows where row.DataBoundItem as DataRowView is { } && (string)((DataRowView)row.DataBoundItem)[Texts.jr()] == key select row).FirstOrDefault() is { } foundAfterReset) SelectRow(foundAfterReset);
     }
 
@@ -438,9 +438,9 @@ public sealed class CaseDeskControl : UserControl {
             string files = evento.IdDocumento is null || fascicolo.Documenti.Count == 0 ? Texts.EmptyValue() : fascicolo.FileDeposito(evento.IdDocumento).Count == 1 ? Texts.kH() : $"{fascicolo.FileDeposito(evento.IdDocumento).Count}{Texts.kh()}{fascicolo.FileDeposito(evento.IdDocumento).Count - 1}{Texts.kI()}";
             DataGridViewRow row = eventsGrid.Rows[eventsGrid.Rows.Add(isNew ? Texts.ki() : Texts.EmptyValue(), evento.Data, evento.Descrizione, evento.Tipo ?? Texts.EmptyValue(), files, evento.IdDocumento is null ? Texts.EmptyValue() : Texts.kJ())];
             row.Tag = evento;
-            if (isNew) row.DefaultCellStyle.BackColor = Theme.N;
-            if (evento.Descrizione.StartsWith(Texts.kj())) row.DefaultCellStyle.ForeColor = Theme.n;
-            else if (evento.Descrizione.StartsWith(Texts.kK())) row.DefaultCellStyle.ForeColor = Theme.O;
+            if (isNew) row.DefaultCellStyle.BackColor = Theme.NewEventBackground;
+            if (evento.Descrizione.StartsWith(Texts.kj())) row.DefaultCellStyle.ForeColor = Theme.HighlightText;
+            else if (evento.Descrizione.StartsWith(Texts.kK())) row.DefaultCellStyle.ForeColor = Theme.PositiveText;
         }
         // No event stays preselected, so the open-document button remains disabled until the user
         // picks a row.

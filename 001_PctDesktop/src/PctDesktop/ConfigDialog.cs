@@ -8,7 +8,7 @@ public sealed class ConfigDialog : Form
 {
     private readonly Dictionary<string, TextBox> campi = new();
     private readonly ComboBox stato = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
-    private readonly Label esito = new() { AutoSize = false, Height = 40, Dock = DockStyle.Bottom, ForeColor = Theme.K, Padding = new Padding(16, 4, 16, 0) };
+    private readonly Label esito = new() { AutoSize = false, Height = 40, Dock = DockStyle.Bottom, ForeColor = Theme.Alert, Padding = new Padding(16, 4, 16, 0) };
 
     /// <summary>Voci della tendina: valore salvato ed etichetta mostrata.</summary>
     public static readonly (string valore, string etichetta)[] TypeOptions =
@@ -35,7 +35,7 @@ public sealed class ConfigDialog : Form
         StartPosition = FormStartPosition.CenterParent;
         ClientSize = new Size(560, 560);
         BackColor = Color.White;
-        Font = Theme.A(9.5f);
+        Font = Theme.Regular(9.5f);
 
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(16, 14, 16, 0) };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170));
@@ -46,12 +46,12 @@ public sealed class ConfigDialog : Form
             // RowCount++ yields the old count, which is the index of the new row.
             int riga = layout.RowCount++;
             layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            layout.Controls.Add(new Label { Text = nome, AutoSize = true, Font = Theme.a(9.5f), Padding = new Padding(0, 6, 0, 0) }, 0, riga);
+            layout.Controls.Add(new Label { Text = nome, AutoSize = true, Font = Theme.Semibold(9.5f), Padding = new Padding(0, 6, 0, 0) }, 0, riga);
             controllo.Margin = new Padding(0, 3, 0, 3);
             layout.Controls.Add(controllo, 1, riga);
         }
 
-        Riga(Texts.CB(), new Label { Text = dati.GetValueOrDefault(Texts.Cb(), Texts.EmptyValue()), AutoSize = true, Padding = new Padding(0, 6, 0, 0), ForeColor = Theme.e });
+        Riga(Texts.CB(), new Label { Text = dati.GetValueOrDefault(Texts.Cb(), Texts.EmptyValue()), AutoSize = true, Padding = new Padding(0, 6, 0, 0), ForeColor = Theme.Muted });
 
         var campo = new (string nome, string dato)[]
         {
@@ -83,9 +83,9 @@ public sealed class ConfigDialog : Form
         Riga(Texts.CM(), stato);
         layout.RowCount++;
         layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        layout.Controls.Add(new Label { Text = Texts.Cm(), AutoSize = true, MaximumSize = new Size(360, 0), ForeColor = Theme.e, Padding = new Padding(0, 6, 0, 0) }, 1, layout.RowCount - 1);
+        layout.Controls.Add(new Label { Text = Texts.Cm(), AutoSize = true, MaximumSize = new Size(360, 0), ForeColor = Theme.Muted, Padding = new Padding(0, 6, 0, 0) }, 1, layout.RowCount - 1);
 
-        var salva_pulsante = new GlyphButton(Texts.CN(), Glifo.Salva) { a = true };
+        var salva_pulsante = new GlyphButton(Texts.CN(), Glifo.Salva) { Primary = true };
         var annulla = new GlyphButton(Texts.CancelLabel(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
         var azioni = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(12, 4, 12, 10) };
         // With right-to-left flow, the first control added sits at the far right.
@@ -118,7 +118,7 @@ public sealed class ConfigDialog : Form
             }
             // Disabled while the save is awaited so a second click cannot start a parallel save.
             salva_pulsante.Enabled = false;
-            esito.ForeColor = Theme.e;
+            esito.ForeColor = Theme.Muted;
             esito.Text = Texts.rg();
             string? errore;
             // An exception from salva is shown like a returned error instead of escaping the async
@@ -134,7 +134,7 @@ public sealed class ConfigDialog : Form
             }
             else
             {
-                esito.ForeColor = Theme.K;
+                esito.ForeColor = Theme.Alert;
                 esito.Text = errore;
                 // Re-enabled so the user can correct the fields and retry.
                 salva_pulsante.Enabled = true;

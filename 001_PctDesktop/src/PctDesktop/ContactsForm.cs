@@ -13,13 +13,13 @@ public sealed class ContactsForm : Form
 
     private readonly DataGridView griglia = new();
     private readonly TextBox filtro = new() { Width = 300, PlaceholderText = Texts.CS() };
-    private readonly Label conto = new() { AutoSize = true, ForeColor = Theme.e, Margin = new Padding(12, 7, 0, 0) };
+    private readonly Label conto = new() { AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(12, 7, 0, 0) };
 
     public ContactsForm(RubricaParti r)
     {
         rubrica = r;
         Text = Texts.Cs();
-        Theme.A(this);
+        Theme.Apply(this);
         // A failed icon load leaves the default icon.
         try { Icon = AppIcons.a(); } catch { }
         var area = Screen.FromPoint(Cursor.Position).WorkingArea;
@@ -27,7 +27,7 @@ public sealed class ContactsForm : Form
         Size = new Size(Math.Min(1400, area.Width), Math.Min(800, area.Height));
         MinimumSize = new Size(900, 500);
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = Theme.aey;
+        BackColor = Theme.PageBackground;
 
         var status = new CheckBadge { Text = Texts.CT() };
 
@@ -49,21 +49,21 @@ public sealed class ContactsForm : Form
         griglia.CellBeginEdit += (_, e) => valoreIniziale = griglia[e.ColumnIndex, e.RowIndex].Value;
         griglia.CellEndEdit += CellaModificata;
 
-        var azionebar = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, BackColor = Theme.aey, Padding = new Padding(0, 8, 0, 0) };
+        var azionebar = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, BackColor = Theme.PageBackground, Padding = new Padding(0, 8, 0, 0) };
         var nuova = new GlyphButton(Texts.Cu(), Glifo.Nessuno) { Margin = new Padding(0, 0, 8, 0) };
         nuova.Click += EliminaParte_Click;
         var esci = new GlyphButton(Texts.G(), Glifo.Esci) { DialogResult = DialogResult.OK };
         // Esc clicks esci, so the form closes with OK whichever way it is left.
         CancelButton = esci;
         azionebar.Controls.AddRange([nuova, esci,
-            new Label { AutoSize = true, ForeColor = Theme.e, Margin = new Padding(12, 9, 0, 0), Text = Texts.CV() }]);
+            new Label { AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(12, 9, 0, 0), Text = Texts.CV() }]);
 
-        var filtropannello = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = Theme.aey, Padding = new Padding(0, 0, 0, 8) };
+        var filtropannello = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = Theme.PageBackground, Padding = new Padding(0, 0, 0, 8) };
         filtropannello.Controls.AddRange([filtro, conto]);
 
         var griglia_sezione = new DockedPanel(Texts.Cv(), Glifo.Chiave) { Dock = DockStyle.Fill };
         griglia_sezione.Controls.Add(griglia);
-        var corpo = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14, 10, 14, 12), BackColor = Theme.aey };
+        var corpo = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14, 10, 14, 12), BackColor = Theme.PageBackground };
         corpo.Controls.Add(griglia_sezione);
         corpo.Controls.Add(filtropannello);
         corpo.Controls.Add(azionebar);

@@ -20,22 +20,22 @@ public sealed partial class DeadlineForm : Form
         Dock = DockStyle.Top,
         AutoSize = true,
         Padding = new Padding(12, 6, 12, 6),
-        BackColor = Theme.H,
+        BackColor = Theme.ErrorBackground,
         Visible = false,
     };
     private readonly Label _avvisoCatalogo = new()
     {
         AutoSize = true,
         Margin = new Padding(4, 10, 12, 0),
-        ForeColor = Theme.I,
-        Font = Theme.a(9.5f),
+        ForeColor = Theme.Error,
+        Font = Theme.Semibold(9.5f),
     };
     private readonly ComboBox _sceltaEvento = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly DateTimePicker _dataPicker = new() { Format = DateTimePickerFormat.Short };
-    private readonly Label _notaData = new() { AutoSize = true, ForeColor = Theme.e, Margin = new Padding(8, 8, 0, 0) };
+    private readonly Label _notaData = new() { AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(8, 8, 0, 0) };
     private readonly RuleSearchBox _ricerca = new(Texts.aq());
     private readonly ListBox _suggerimenti = new() { IntegralHeight = false, BorderStyle = BorderStyle.None };
-    private readonly Label _statoRicerca = new() { AutoSize = true, ForeColor = Theme.e };
+    private readonly Label _statoRicerca = new() { AutoSize = true, ForeColor = Theme.Muted };
     private readonly DataGridView _griglia = new();
     /// <summary>
     /// Three-state with AutoCheck off: Indeterminate means the fact is unknown, and only
@@ -54,13 +54,13 @@ public sealed partial class DeadlineForm : Form
     private readonly DateTimePicker _dataConferma = new() { Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false };
     private readonly Label _etichettaDurata = new() { Text = Texts.aS(), AutoSize = true, Margin = new Padding(0, 9, 6, 0) };
     private readonly TextBox _durata = new() { PlaceholderText = Texts.@as() };
-    private readonly GlyphButton _inserisci = new(Texts.aT(), Glifo.Calendario) { a = true };
-    private readonly Label _esito = new() { AutoSize = true, Margin = new Padding(8, 10, 0, 0), Font = Theme.a(9.5f) };
+    private readonly GlyphButton _inserisci = new(Texts.aT(), Glifo.Calendario) { Primary = true };
+    private readonly Label _esito = new() { AutoSize = true, Margin = new Padding(8, 10, 0, 0), Font = Theme.Semibold(9.5f) };
     private readonly DataGridView _lavoro = new();
     private readonly GlyphButton _conferma = new(Texts.aT(), Glifo.Calendario);
     private readonly GlyphButton _completa = new(Texts.at(), Glifo.Documento);
     private readonly GlyphButton _dettagli = new(Texts.aU(), Glifo.Documento);
-    private readonly GlyphButton _togli = new(Texts.au(), Glifo.Stop) { afe = true };
+    private readonly GlyphButton _togli = new(Texts.au(), Glifo.Stop) { Danger = true };
     private List<Regola> _regole = new();
     private List<Proposta> _proposte = new();
     private List<Proposta> _anteprima = new();
@@ -92,14 +92,14 @@ public sealed partial class DeadlineForm : Form
         _dopoModifica = dopoModifica;
         _eventoIniziale = evento;
         Text = Texts.aV() + fascicolo.Rif.Rg;
-        Theme.A(this);
+        Theme.Apply(this);
         StartPosition = FormStartPosition.CenterParent;
         var screen = Screen.FromPoint(Cursor.Position).WorkingArea;
         // Clamped to the working area of the screen under the cursor, so a scaled 1120-wide window
         // shrinks to 1024 on a 1024-wide screen.
-        Size = new Size(Math.Min(Theme.A(this, 1120), screen.Width), Math.Min(Theme.A(this, 860), screen.Height));
-        MinimumSize = new Size(Theme.A(this, 900), Theme.A(this, 640));
-        BackColor = Theme.aey;
+        Size = new Size(Math.Min(Theme.Scale(this, 1120), screen.Width), Math.Min(Theme.Scale(this, 860), screen.Height));
+        MinimumSize = new Size(Theme.Scale(this, 900), Theme.Scale(this, 640));
+        BackColor = Theme.PageBackground;
 
         // Intestazione.
         var intestazione = new FlowLayoutPanel
@@ -107,13 +107,13 @@ public sealed partial class DeadlineForm : Form
             Dock = DockStyle.Top,
             AutoSize = true,
             Padding = new Padding(12, 8, 12, 2),
-            BackColor = Theme.aey,
+            BackColor = Theme.PageBackground,
         };
         intestazione.Controls.Add(new Label
         {
             Text = fascicolo.Rif.Rg + Texts.av() + fascicolo.Corte,
             AutoSize = true,
-            Font = Theme.a(11f),
+            Font = Theme.Semibold(11f),
             Margin = new Padding(4, 4, 0, 0),
         });
         intestazione.SetFlowBreak(intestazione.Controls[intestazione.Controls.Count - 1], true);
@@ -121,10 +121,10 @@ public sealed partial class DeadlineForm : Form
         {
             Text = fascicolo.Parti,
             AutoSize = true,
-            ForeColor = Theme.e,
+            ForeColor = Theme.Muted,
             Margin = new Padding(4, 2, 0, 0),
         });
-        var anatomia = new GlyphButton(Texts.aW(), Glifo.Verifica) { a = true, Margin = new Padding(4) };
+        var anatomia = new GlyphButton(Texts.aW(), Glifo.Verifica) { Primary = true, Margin = new Padding(4) };
         var copia = new GlyphButton(Texts.aw(), Glifo.Documento) { Margin = new Padding(4) };
         anatomia.Click += OnApprovaCatalogo;
         copia.Click += OnApriCatalogo;
@@ -132,23 +132,23 @@ public sealed partial class DeadlineForm : Form
 
         // Pagina 1: mandato, evento, fatti, proposte, conferme.
         var flussoLavoro = new DockedPanel(Texts.aX(), Glifo.Calendario) { Dock = DockStyle.Fill };
-        _sceltaEvento.Width = Theme.A(this, 560);
+        _sceltaEvento.Width = Theme.Scale(this, 560);
         _sceltaEvento.Margin = new Padding(0, 4, 12, 0);
-        _dataPicker.Width = Theme.A(this, 130);
+        _dataPicker.Width = Theme.Scale(this, 130);
         _dataPicker.Margin = new Padding(0, 4, 0, 0);
         var giorniEtichetta = new Label { Text = Texts.aY(), AutoSize = true, Margin = new Padding(0, 8, 6, 0) };
         var lineaGiorni = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = false };
         lineaGiorni.Controls.AddRange(new Control[] { EtichettaSezione(Texts.ax()), _sceltaEvento, giorniEtichetta, _dataPicker, _notaData });
-        _ricerca.Width = Theme.A(this, 560);
-        _ricerca.Height = Theme.A(this, 34);
+        _ricerca.Width = Theme.Scale(this, 560);
+        _ricerca.Height = Theme.Scale(this, 34);
         _ricerca.Margin = new Padding(0, 2, 12, 0);
         _statoRicerca.Margin = new Padding(0, 10, 0, 0);
         var lineaEvento = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = false };
         lineaEvento.Controls.AddRange(new Control[] { EtichettaSezione(Texts.ay()), _ricerca, _statoRicerca });
 
         _suggerimenti.Dock = DockStyle.Fill;
-        _suggerimenti.Font = Theme.A(9.5f);
-        _suggerimenti.Margin = new Padding(Theme.A(this, 150), 2, 0, 4);
+        _suggerimenti.Font = Theme.Regular(9.5f);
+        _suggerimenti.Margin = new Padding(Theme.Scale(this, 150), 2, 0, 4);
         _griglia.Dock = DockStyle.Fill;
         _griglia.Margin = new Padding(0, 2, 0, 4);
         GridStyler.StyleGrid(_griglia);
@@ -161,7 +161,7 @@ public sealed partial class DeadlineForm : Form
         {
             Name = Texts.aZ(),
             HeaderText = Texts.EmptyValue(),
-            Width = Theme.A(this, 34),
+            Width = Theme.Scale(this, 34),
         });
         _griglia.Columns.Add(new DataGridViewTextBoxColumn { Name = Texts.az(), HeaderText = Texts.az(), ReadOnly = true });
         _griglia.Columns.Add(new DataGridViewTextBoxColumn { Name = Texts.BA(), HeaderText = Texts.Ba() });
@@ -174,12 +174,12 @@ public sealed partial class DeadlineForm : Form
         {
             colonna.SortMode = DataGridViewColumnSortMode.NotSortable;
         }
-        _griglia.Columns[Texts.BB()].DefaultCellStyle.Font = Theme.a(10f);
+        _griglia.Columns[Texts.BB()].DefaultCellStyle.Font = Theme.Semibold(10f);
         _griglia.CurrentCellDirtyStateChanged += OnCellaModificata;
         _griglia.CellValueChanged += OnValoreCella;
-        _dataConferma.Width = Theme.A(this, 120);
+        _dataConferma.Width = Theme.Scale(this, 120);
         _dataConferma.Margin = new Padding(0, 4, 24, 0);
-        _durata.Width = Theme.A(this, 240);
+        _durata.Width = Theme.Scale(this, 240);
         _durata.Margin = new Padding(0, 5, 24, 0);
         _inserisci.Margin = new Padding(0, 2, 0, 0);
         var conferme = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true, Padding = new Padding(0, 2, 0, 4) };
@@ -254,7 +254,7 @@ public sealed partial class DeadlineForm : Form
         {
             Dock = DockStyle.Fill,
             Orientation = System.Windows.Forms.Orientation.Horizontal,
-            BackColor = Theme.aey,
+            BackColor = Theme.PageBackground,
             SplitterWidth = 8,
             TabStop = false,
         };
@@ -266,8 +266,8 @@ public sealed partial class DeadlineForm : Form
         // container puts the splitter at 434.
         Load += (mittente, argomenti) =>
         {
-            pagine.Panel1MinSize = Theme.A(this, 360);
-            pagine.Panel2MinSize = Theme.A(this, 160);
+            pagine.Panel1MinSize = Theme.Scale(this, 360);
+            pagine.Panel2MinSize = Theme.Scale(this, 160);
             pagine.SplitterDistance = (int)(pagine.Height * 0.62);
         };
 
@@ -276,7 +276,7 @@ public sealed partial class DeadlineForm : Form
             Dock = DockStyle.Bottom,
             AutoSize = true,
             Padding = new Padding(12, 6, 12, 10),
-            BackColor = Theme.aey,
+            BackColor = Theme.PageBackground,
             FlowDirection = FlowDirection.RightToLeft,
         };
         var chiudi = new GlyphButton(Texts.G(), Glifo.Esci) { Margin = new Padding(4) };
@@ -285,7 +285,7 @@ public sealed partial class DeadlineForm : Form
             Text = Texts.Bd(),
             AutoSize = true,
             Margin = new Padding(4, 12, 16, 0),
-            LinkColor = Theme.e,
+            LinkColor = Theme.Muted,
         };
         chiudi.Click += OnChiudi;
         apri.LinkClicked += OnLinkCatalogo;
@@ -307,8 +307,8 @@ public sealed partial class DeadlineForm : Form
         _dataPicker.ValueChanged += OnDataEvento;
         _dataConferma.ValueChanged += OnDataConferma;
         _durata.TextChanged += OnDurataCambiata;
-        _ricerca.aft.TextChanged += OnRicercaCambiata;
-        _ricerca.aft.KeyDown += OnTastoRicerca;
+        _ricerca.Input.TextChanged += OnRicercaCambiata;
+        _ricerca.Input.KeyDown += OnTastoRicerca;
         _suggerimenti.SelectedIndexChanged += OnSuggerimentoScelto;
         _inserisci.Click += OnInserisci;
         _conferma.Click += OnConferma;
@@ -355,7 +355,7 @@ public sealed partial class DeadlineForm : Form
         // The current rule's Id is kept so the same rule is reselected after the list is rebuilt;
         // if it is gone, the first entry is selected.
         var preferita = (_suggerimenti.SelectedItem as SuggestionRow)?.Suggestion.Regola.Id;
-        var filtro = _ricerca.aft.Text;
+        var filtro = _ricerca.Input.Text;
         // With no filter, only suitable rules for the chosen event are offered, trimmed by
         // Consigliate, and no event gives an empty list. With a filter, every ranked match is
         // listed, suitable or not.
@@ -478,7 +478,7 @@ public sealed partial class DeadlineForm : Form
                 }
                 else
                 {
-                    riga.Cells[Texts.BA()].Style.BackColor = Theme.aey;
+                    riga.Cells[Texts.BA()].Style.BackColor = Theme.PageBackground;
                 }
             }
         }
@@ -549,7 +549,7 @@ public sealed partial class DeadlineForm : Form
             }
             catch (ErroreScadenze errore)
             {
-                _esito.ForeColor = Theme.I;
+                _esito.ForeColor = Theme.Error;
                 _esito.Text = errore.Message;
             }
         }
@@ -574,8 +574,8 @@ public sealed partial class DeadlineForm : Form
             riga.Cells[Texts.BB()].Value = proposta.Data?.ToString(Texts.z()) ?? Texts.O();
             // Past dates, missing dates and upcoming dates each get their own colour.
             riga.Cells[Texts.BB()].Style.ForeColor = proposta.Data is { } indietro && indietro < Oggi
-                ? Theme.e
-                : proposta.Data is null ? Theme.I : Theme.O;
+                ? Theme.Muted
+                : proposta.Data is null ? Theme.Error : Theme.PositiveText;
             var regolaDellaRiga = _regole.FirstOrDefault(r => r.Id == (string)riga.Tag!);
             var precedente = proposta.Data is { } data && regolaDellaRiga is not null ? GiaRegistrata(data, regolaDellaRiga) : null;
             // HashSet.Add is false for an id already handled, so a row is unticked only on the
@@ -593,7 +593,7 @@ public sealed partial class DeadlineForm : Form
                     : proposta.Data < Oggi
                         ? Texts.Bn()
                         : proposta.Esito?.Motivi.FirstOrDefault() ?? Dove(regolaDellaRiga);
-            riga.Cells[Texts.Bb()].Style.ForeColor = precedente is null ? Color.Empty : Theme.I;
+            riga.Cells[Texts.Bb()].Style.ForeColor = precedente is null ? Color.Empty : Theme.Error;
             riga.Cells[Texts.az()].ToolTipText = Dove(regolaDellaRiga);
         }
         _aggiornando = false;
@@ -694,12 +694,12 @@ public sealed partial class DeadlineForm : Form
         if (mancano.Count > 0)
         {
             MessageBox.Show(this, string.Join(Texts.am(), mancano), Texts.BS(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            _esito.ForeColor = Theme.I;
+            _esito.ForeColor = Theme.Error;
             _esito.Text = Texts.Bs();
         }
         else if (riuscito)
         {
-            _esito.ForeColor = Theme.O;
+            _esito.ForeColor = Theme.PositiveText;
             _esito.Text = richieste.Count == 1 ? Texts.Bt() : richieste.Count + Texts.BT();
         }
     }
@@ -743,15 +743,15 @@ public sealed partial class DeadlineForm : Form
             riga.Tag = p.Id;
             if (p.Validita == Validita.Ipotetica)
             {
-                riga.DefaultCellStyle.BackColor = Theme.H;
+                riga.DefaultCellStyle.BackColor = Theme.ErrorBackground;
             }
             if (p.Data < Oggi)
             {
-                riga.DefaultCellStyle.ForeColor = Theme.e;
+                riga.DefaultCellStyle.ForeColor = Theme.Muted;
             }
             else if (InAgenda(p))
             {
-                riga.DefaultCellStyle.ForeColor = Theme.O;
+                riga.DefaultCellStyle.ForeColor = Theme.PositiveText;
             }
             if (p.Id == id)
             {
@@ -815,7 +815,7 @@ public sealed partial class DeadlineForm : Form
                             (p.Istruttoria == StatoIstruttoria.Registrata || p.Validita == Validita.Ipotetica);
         _completa.Enabled = p is not null && Mancanti(p).Count > 0;
         _dettagli.Enabled = _togli.Enabled = p is not null;
-        _togli.afe = p is not null;
+        _togli.Danger = p is not null;
         _togli.Invalidate();
     }
 
@@ -905,7 +905,7 @@ public sealed partial class DeadlineForm : Form
         }
         if (dato == Texts.BQ())
         {
-            var risposta = InputDialogs.A(this, Texts.BZ(), Texts.Bz(), Texts.EmptyValue());
+            var risposta = InputDialogs.Prompt(this, Texts.BZ(), Texts.Bz(), Texts.EmptyValue());
             if (risposta is null)
             {
                 return;
@@ -916,7 +916,7 @@ public sealed partial class DeadlineForm : Form
                 MessageBox.Show(this, Texts.bA(), Texts.BS(), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            var nota = InputDialogs.A(this, Texts.BZ(), Texts.ba(), Texts.EmptyValue());
+            var nota = InputDialogs.Prompt(this, Texts.BZ(), Texts.ba(), Texts.EmptyValue());
             if (nota is null)
             {
                 return;
@@ -936,7 +936,7 @@ public sealed partial class DeadlineForm : Form
             var domanda = dato == Texts.BN()
                 ? Texts.bb()
                 : dato == Texts.bB() ? Texts.bC() : Texts.bc() + dato + Texts.bD();
-            var valore = InputDialogs.A(this, Texts.bd(), domanda, Texts.EmptyValue());
+            var valore = InputDialogs.Prompt(this, Texts.bd(), domanda, Texts.EmptyValue());
             if (valore is null)
             {
                 return;
@@ -1080,12 +1080,12 @@ public sealed partial class DeadlineForm : Form
         {
             Text = Texts.bO() + p.Attivita,
             StartPosition = FormStartPosition.CenterParent,
-            Size = new Size(Theme.A(this, 820), Theme.A(this, 600)),
+            Size = new Size(Theme.Scale(this, 820), Theme.Scale(this, 600)),
             MinimizeBox = false,
         };
         using (finestra)
         {
-            Theme.A(finestra);
+            Theme.Apply(finestra);
             finestra.Controls.Add(new TextBox
             {
                 Multiline = true,
@@ -1094,7 +1094,7 @@ public sealed partial class DeadlineForm : Form
                 Dock = DockStyle.Fill,
                 BorderStyle = BorderStyle.None,
                 BackColor = Color.White,
-                Font = Theme.A(9.5f),
+                Font = Theme.Regular(9.5f),
                 Text = testo.ToString().Replace(Texts.aM(), Texts.am()).Replace(Texts.am(), Texts.aM()),
             });
             finestra.ShowDialog(this);
@@ -1137,8 +1137,8 @@ public sealed partial class DeadlineForm : Form
     {
         Text = testo,
         AutoSize = true,
-        Font = Theme.a(10f),
-        ForeColor = Theme.aew,
+        Font = Theme.Semibold(10f),
+        ForeColor = Theme.AccentDeep,
         Margin = new Padding(0, 8, 8, 0),
     };
 
@@ -1273,7 +1273,7 @@ public sealed partial class DeadlineForm : Form
         Ricarica();
         AggiornaSuggerimenti();
         Anteprima();
-        _ricerca.aft.Focus();
+        _ricerca.Input.Focus();
     }
 
     private EventoProcessuale? EventoDa(string id) =>

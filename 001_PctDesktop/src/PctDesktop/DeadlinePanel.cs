@@ -32,18 +32,18 @@ public sealed class DeadlinePanel : UserControl
         {
 	        Dock      = DockStyle.Top,
 	        WrapContents = false,
-	        BackColor = Theme.aey,
+	        BackColor = Theme.PageBackground,
 	        Padding   = new(12, 12, 12, 2),
 	        Visible   = false
         };
         grid = new();
         showPastCheck = new CheckBox { Text = Texts.jc(), AutoSize = true, Margin = new(4, 12, 0, 0) };
         showOthersCheck = new CheckBox { Text = Texts.jD(), AutoSize = true, Checked = true, Margin = new(16, 12, 0, 0) };
-        countLabel = new Label { AutoSize = true, Margin = new(20, 13, 0, 0), Font = Theme.a(9.5f) };
+        countLabel = new Label { AutoSize = true, Margin = new(20, 13, 0, 0), Font = Theme.Semibold(9.5f) };
         searchBox = new(Texts.jd()) { Size = new(320, 36), Margin = new(0, 0, 12, 0) };
 
         Dock = DockStyle.Fill;
-        BackColor = Theme.aey;
+        BackColor = Theme.PageBackground;
 
         grid.Dock = DockStyle.Fill;
         grid.ReadOnly = true;
@@ -61,7 +61,7 @@ public sealed class DeadlinePanel : UserControl
         // Widths follow column order, eleven for eleven.
         GridStyler.AutoSizeColumns(grid, 45f, 105f, 45f, 70f, 150f, 150f, 40f, 95f, 250f, 210f, 120f);
         grid.Columns[Texts.jE()]!.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
-        grid.Columns[Texts.jE()]!.DefaultCellStyle.ForeColor = Theme.j;
+        grid.Columns[Texts.jE()]!.DefaultCellStyle.ForeColor = Theme.Success;
         grid.Columns[Texts.jE()]!.ToolTipText = Texts.jh();
         GridStyler.AddStatusIconCell(grid, Texts.jE());
         grid.ShowCellToolTips = true;
@@ -89,7 +89,7 @@ public sealed class DeadlinePanel : UserControl
 
         showPastCheck.CheckedChanged += OnShowPastChanged;
         showOthersCheck.CheckedChanged += OnShowOthersChanged;
-        searchBox.aft.TextChanged += OnSearchChanged;
+        searchBox.Input.TextChanged += OnSearchChanged;
         GlyphButton syncButton = new(Texts.jj(), Glifo.Google) { Margin = new(20, 4, 4, 4) };
         syncButton.Click += OnSyncClick;
         GlyphButton exportButton = new(Texts.jK(), Glifo.Calendario) { Margin = new(4, 4, 4, 4) };
@@ -99,7 +99,7 @@ public sealed class DeadlinePanel : UserControl
 	        showPastCheck,
 	        showOthersCheck,
 	        countLabel,
-	        new Label { Text = Texts.jk(), AutoSize = true, ForeColor = Theme.e, Margin = new(20, 13, 0, 0) },
+	        new Label { Text = Texts.jk(), AutoSize = true, ForeColor = Theme.Muted, Margin = new(20, 13, 0, 0) },
 	        syncButton,
 	        exportButton,
         ]);
@@ -176,7 +176,7 @@ public sealed class DeadlinePanel : UserControl
     void Reload()
     {
 	    DateTime today = DateTime.Today;
-	    string[] keywords = Keywords(searchBox.aft.Text);
+	    string[] keywords = Keywords(searchBox.Input.Text);
 	    // Past rows are hidden only while the box is unchecked and the search is empty, so typing
 	    // any keyword also brings back past items. Non-hearing rows need the second box. OrderBy
 	    // is stable, so rows sharing a date keep their source order: per case, hearings, then
@@ -201,11 +201,11 @@ public sealed class DeadlinePanel : UserControl
 		        item.Tipo, f.CorteBreve, detail, item.Sezione, f.Rg, f.Parti,
 		        item.Descrizione, item.Esito)];
 	        r.Tag = item;
-	        if (item.Tipo == Texts.BB()) r.DefaultCellStyle.ForeColor = Theme.O;
+	        if (item.Tipo == Texts.BB()) r.DefaultCellStyle.ForeColor = Theme.PositiveText;
 	        // Rows dated today count as not past, so the else-if never greys them. A timed hearing
 	        // earlier today is still >= today's midnight, so it stays visible and highlighted.
-	        if (item.Data.Date == today) r.DefaultCellStyle.BackColor = Theme.H;
-	        else if (item.Data < today) r.DefaultCellStyle.ForeColor = Theme.e;
+	        if (item.Data.Date == today) r.DefaultCellStyle.BackColor = Theme.ErrorBackground;
+	        else if (item.Data < today) r.DefaultCellStyle.ForeColor = Theme.Muted;
         }
         // Leaves no row selected after reload, so the menu and Delete act only once the user picks
         // a row.

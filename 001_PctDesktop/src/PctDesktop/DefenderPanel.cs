@@ -34,11 +34,11 @@ namespace PctDesktop
 
         public DefenderPanel(Archivio arch, Func<string, Task<SoggettoReginde>> reginde, Func<string> cfDepositante)
         {
-            defenderList = new ListBox { Width = 560, Height = 48, Font = Theme.A(9.5f), IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
+            defenderList = new ListBox { Width = 560, Height = 48, Font = Theme.Regular(9.5f), IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
             emptyLabel = new Label
             {
                 AutoSize = true,
-                ForeColor = Theme.e,
+                ForeColor = Theme.Muted,
                 Margin = new Padding(0, 6, 0, 0),
                 Text = Texts.JD()
             };
@@ -119,12 +119,12 @@ namespace PctDesktop
             };
             try
             {
-            Theme.A(dialog); dialog.BackColor = Color.White;
+            Theme.Apply(dialog); dialog.BackColor = Color.White;
             TableLayoutPanel layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(14, 12, 14, 6), BackColor = Color.White };
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             // Combo per scegliere/modificare un codifensore già memorizzato
-            ComboBox existingDefenderCombo = new ComboBox { Width = 460, DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.A(9.5f), FlatStyle = FlatStyle.System };
+            ComboBox existingDefenderCombo = new ComboBox { Width = 460, DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.Regular(9.5f), FlatStyle = FlatStyle.System };
             List<DifensoreDeposito> stored = LoadStored();
             existingDefenderCombo.Items.Add(Texts.Jf());
             foreach (DifensoreDeposito x in stored) existingDefenderCombo.Items.Add(x);
@@ -136,14 +136,14 @@ namespace PctDesktop
             TextBox postalCodeBox = CreateTextBox(70);                // CAP
             TextBox cityBox = CreateTextBox(200);                     // Comune
             TextBox provinceBox = CreateTextBox(50, upper: true);     // Provincia
-            Label statusLabel = new Label { AutoSize = true, ForeColor = Theme.e, MaximumSize = new Size(480, 0), Margin = new Padding(0, 6, 0, 0), Text = Texts.Jg() };
+            Label statusLabel = new Label { AutoSize = true, ForeColor = Theme.Muted, MaximumSize = new Size(480, 0), Margin = new Padding(0, 6, 0, 0), Text = Texts.Jg() };
             // Hidden when no lookup function was supplied.
             GlyphButton lookupButton = new GlyphButton(Texts.JG(), PttStile.Glifo.Nessuno) { Margin = new Padding(10, 0, 0, 0), Visible = (subjectLookup != null) };
 
             void FillFields(DifensoreDeposito x) { fiscalCodeBox.Text = x.CodiceFiscale; surnameBox.Text = x.Cognome; nameBox.Text = x.Nome; addressBox.Text = x.Indirizzo; postalCodeBox.Text = x.Cap; cityBox.Text = x.Localita; provinceBox.Text = x.Provincia; }
             void AddRow(string text, params Control[] controls)
             {
-                layout.Controls.Add(new Label { Text = text, AutoSize = true, ForeColor = Theme.e, Margin = new Padding(0, 9, 8, 0) });
+                layout.Controls.Add(new Label { Text = text, AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(0, 9, 8, 0) });
                 FlowLayoutPanel row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.White, Margin = new Padding(0, 3, 0, 0) };
                 foreach (Control control in controls)
                 {
@@ -164,8 +164,8 @@ namespace PctDesktop
             {
                 // Only a 16-character code is sent to the registry. The button stays disabled
                 // while the lookup runs and is re-enabled in finally, even when the lookup throws.
-                if (fiscalCodeBox.Text.Trim().Length != 16) { statusLabel.Text = Texts.Qj(); statusLabel.ForeColor = Theme.K; return; }
-                lookupButton.Enabled = false; statusLabel.Text = Texts.Sb(); statusLabel.ForeColor = Theme.e;
+                if (fiscalCodeBox.Text.Trim().Length != 16) { statusLabel.Text = Texts.Qj(); statusLabel.ForeColor = Theme.Alert; return; }
+                lookupButton.Enabled = false; statusLabel.Text = Texts.Sb(); statusLabel.ForeColor = Theme.Muted;
                 try
                 {
                     SoggettoReginde? x = await subjectLookup(fiscalCodeBox.Text.Trim());
@@ -175,11 +175,11 @@ namespace PctDesktop
                         // The address fields are overwritten only when the registry result has a
                         // postal code. Otherwise the address already typed is kept.
                         if (x.Cap.Length > 0) { addressBox.Text = x.Indirizzo; postalCodeBox.Text = x.Cap; cityBox.Text = Notificante.Proprio(x.Comune); provinceBox.Text = x.Provincia; }
-                        statusLabel.Text = $"{Texts.oy()}{x.Cognome}{Texts.CaseSeparator()}{x.Nome}{Texts.P()}{x.Ente}{Texts.N()}{x.Stato}{Texts.SC()}"; statusLabel.ForeColor = Theme.j;
+                        statusLabel.Text = $"{Texts.oy()}{x.Cognome}{Texts.CaseSeparator()}{x.Nome}{Texts.P()}{x.Ente}{Texts.N()}{x.Stato}{Texts.SC()}"; statusLabel.ForeColor = Theme.Success;
                     }
-                    else { statusLabel.Text = Texts.Sc(); statusLabel.ForeColor = Theme.K; }
+                    else { statusLabel.Text = Texts.Sc(); statusLabel.ForeColor = Theme.Alert; }
                 }
-                catch (Exception ex) { statusLabel.Text = Texts.pQ() + ex.Message; statusLabel.ForeColor = Theme.K; }
+                catch (Exception ex) { statusLabel.Text = Texts.pQ() + ex.Message; statusLabel.ForeColor = Theme.Alert; }
                 finally { lookupButton.Enabled = true; }
             };
 
@@ -193,7 +193,7 @@ namespace PctDesktop
             // column.
             layout.Controls.Add(new Label { AutoSize = true });
             layout.Controls.Add(statusLabel);
-            GlyphButton confirmButton = new GlyphButton(Texts.JJ(), PttStile.Glifo.Verifica) { a = true };
+            GlyphButton confirmButton = new GlyphButton(Texts.JJ(), PttStile.Glifo.Verifica) { Primary = true };
             GlyphButton cancelButton = new GlyphButton(Texts.CancelLabel(), PttStile.Glifo.Esci) { DialogResult = DialogResult.Cancel, Margin = new Padding(8, 0, 0, 0) };
             FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(14, 6, 14, 12), BackColor = Color.White };
             buttons.Controls.Add(confirmButton); buttons.Controls.Add(cancelButton);
@@ -201,11 +201,11 @@ namespace PctDesktop
             confirmButton.Click += (_, __) =>
             {
                 DifensoreDeposito x = DifensoreDeposito.Da(surnameBox.Text, nameBox.Text, fiscalCodeBox.Text, addressBox.Text, postalCodeBox.Text, cityBox.Text, provinceBox.Text);
-                if (x.CodiceFiscale.Length != 16) { statusLabel.Text = Texts.Qj(); statusLabel.ForeColor = Theme.K; return; }
-                if (x.Cognome.Length == 0 || x.Nome.Length == 0) { statusLabel.Text = Texts.QK(); statusLabel.ForeColor = Theme.K; return; }
+                if (x.CodiceFiscale.Length != 16) { statusLabel.Text = Texts.Qj(); statusLabel.ForeColor = Theme.Alert; return; }
+                if (x.Cognome.Length == 0 || x.Nome.Length == 0) { statusLabel.Text = Texts.QK(); statusLabel.ForeColor = Theme.Alert; return; }
                 // The filer cannot be their own co-counsel. The filer's code is read again on
                 // every confirm and compared without regard to case.
-                if (string.Equals(x.CodiceFiscale, depositorFiscalCode(), StringComparison.OrdinalIgnoreCase)) { statusLabel.Text = Texts.Qk(); statusLabel.ForeColor = Theme.K; return; }
+                if (string.Equals(x.CodiceFiscale, depositorFiscalCode(), StringComparison.OrdinalIgnoreCase)) { statusLabel.Text = Texts.Qk(); statusLabel.ForeColor = Theme.Alert; return; }
                 // The entry being edited is removed by reference, and any other entry with the
                 // same fiscal code is removed too. The list never holds two entries with one code,
                 // and the confirmed entry always ends up last.
@@ -236,6 +236,6 @@ namespace PctDesktop
         void OnListDoubleClick(object? sender, EventArgs e) { if (defenderList.SelectedIndex >= 0) EditDefender(defenders[defenderList.SelectedIndex]); }
         bool IsInPanel(DifensoreDeposito defender) => defenders.Any(x => string.Equals(defender.CodiceFiscale, x.CodiceFiscale, StringComparison.OrdinalIgnoreCase));
 
-        internal static TextBox CreateTextBox(int larg, bool upper = false) => new TextBox { Width = larg, Font = Theme.A(10f), CharacterCasing = upper ? CharacterCasing.Upper : CharacterCasing.Normal };
+        internal static TextBox CreateTextBox(int larg, bool upper = false) => new TextBox { Width = larg, Font = Theme.Regular(10f), CharacterCasing = upper ? CharacterCasing.Upper : CharacterCasing.Normal };
     }
 }

@@ -31,14 +31,14 @@ public sealed class DocumentViewerDialog : Form
         StartPosition = FormStartPosition.CenterParent;
         Padding = new Padding(14);
 
-        var intestazione = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Panel };
-        intestazione.Controls.Add(new Label { Text = title, AutoSize = true, Font = Theme.UI(11f), Margin = new Padding(0, 0, 0, 4) });
+        var intestazione = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.PageBackground };
+        intestazione.Controls.Add(new Label { Text = title, AutoSize = true, Font = Theme.Regular(11f), Margin = new Padding(0, 0, 0, 4) });
         intestazione.Controls.Add(new Label { Text = path, AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(0, 0, 0, 8) });
 
         var testo = new TextBox
         {
             Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill,
-            BorderStyle = BorderStyle.None, BackColor = Color.White, Font = Theme.A(9.5f), Text = Anteprima(path)
+            BorderStyle = BorderStyle.None, BackColor = Color.White, Font = Theme.Regular(9.5f), Text = Anteprima(path)
         };
         var riquadro = new DockedPanel { Dock = DockStyle.Fill };
         riquadro.Controls.Add(testo);
@@ -49,7 +49,7 @@ public sealed class DocumentViewerDialog : Form
         saveButton.Click += OnSaveClick;
         var chiudi = new GlyphButton("Chiudi", PttStile.Glifo.Esci) { DialogResult = DialogResult.Cancel };
         CancelButton = chiudi;
-        var barra = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, BackColor = Theme.Panel, Padding = new Padding(0, 8, 0, 0) };
+        var barra = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, BackColor = Theme.PageBackground, Padding = new Padding(0, 8, 0, 0) };
         barra.Controls.AddRange(new Control[] { apri, saveButton, chiudi, statusLabel });
 
         Controls.Add(riquadro);

@@ -28,7 +28,7 @@ public sealed partial class DocumentsForm : Form
     private readonly RadioButton hashOption = new() { Text = "Per hash", AutoSize = true, Margin = new Padding(0, 6, 24, 0) };
     private readonly Label statusLabel = new() { AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(0, 8, 0, 0) };
     private readonly CheckBox selectAllBox = new() { Text = "Tutti", AutoSize = true, Margin = new Padding(0, 6, 12, 0) };
-    private readonly Label selectionLabel = new() { AutoSize = true, Font = Theme.UI(9.5f), Margin = new Padding(0, 7, 16, 0) };
+    private readonly Label selectionLabel = new() { AutoSize = true, Font = Theme.Regular(9.5f), Margin = new Padding(0, 7, 16, 0) };
     private readonly List<GlyphButton> buttons = new();
     private readonly CancellationTokenSource closing = new();
     private bool updatingSelectAll;
@@ -46,11 +46,11 @@ public sealed partial class DocumentsForm : Form
         StartPosition = FormStartPosition.CenterParent;
         Padding = new Padding(14);
 
-        var meta = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Panel };
+        var meta = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.PageBackground };
         meta.Controls.Add(new Label
         {
             Text = "Depositato il " + dep.DataDeposito + (dep.Depositante.Length > 0 ? " — " + dep.Depositante : ""),
-            AutoSize = true, Font = Theme.UI(11f), Margin = new Padding(0, 0, 0, 4)
+            AutoSize = true, Font = Theme.Regular(11f), Margin = new Padding(0, 0, 0, 4)
         });
         meta.Controls.Add(new Label { Text = ev.Descrizione, AutoSize = true, MaximumSize = new Size(940, 0), ForeColor = Theme.Muted, Margin = new Padding(0, 0, 0, 8) });
 
@@ -80,7 +80,7 @@ public sealed partial class DocumentsForm : Form
             // name falls back to the identifier, and the Hash and Scaricato cells start as "—".
             DataGridViewRow r = grid.Rows[grid.Rows.Add(false, documento.NomeFile.Length > 0 ? documento.NomeFile : riferimento, primo ? "file principale" : "allegato", FormatSize(documento.Dimensione), "—", "—")];
             r.Tag = riferimento;
-            if (primo) r.DefaultCellStyle.Font = Theme.UI(9.5f); // il file principale del deposito
+            if (primo) r.DefaultCellStyle.Font = Theme.Regular(9.5f); // il file principale del deposito
             primo = false;
         }
         grid.CurrentCellDirtyStateChanged += OnCurrentCellDirtyStateChanged;
@@ -91,17 +91,17 @@ public sealed partial class DocumentsForm : Form
         var riquadro = new DockedPanel { Dock = DockStyle.Fill };
         riquadro.Controls.Add(grid);
 
-        var barra = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Panel, Padding = new Padding(0, 8, 0, 0) };
-        var barraInferiore = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Panel };
+        var barra = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.PageBackground, Padding = new Padding(0, 8, 0, 0) };
+        var barraInferiore = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.PageBackground };
         selectAllBox.CheckedChanged += OnSelectAllChanged;
         barraInferiore.Controls.AddRange(new Control[]
         {
             selectAllBox, selectionLabel,
-            new Label { Text = "Scarica:", AutoSize = true, Font = Theme.UI(9.5f), Margin = new Padding(0, 7, 16, 0) },
+            new Label { Text = "Scarica:", AutoSize = true, Font = Theme.Regular(9.5f), Margin = new Padding(0, 7, 16, 0) },
             selectedOption, allOption, hashOption
         });
         UpdateSelectionStatus();
-        var barraApplicazioni = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Panel, Margin = new Padding(0, 6, 0, 0) };
+        var barraApplicazioni = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.PageBackground, Margin = new Padding(0, 6, 0, 0) };
         barraApplicazioni.Controls.AddRange(new Control[]
         {
             CreateButton("Documentazione", PttStile.Glifo.Cerca, SearchDocuments, vuoto: true),

@@ -17,14 +17,14 @@ public sealed class FilingDialog : Form
     private readonly RuleSearchBox searchBox = new(Texts.go());
     private readonly ListBox officeList = new()
     {
-        Dock = DockStyle.Fill, IntegralHeight = false, Font = Theme.A(10f),
+        Dock = DockStyle.Fill, IntegralHeight = false, Font = Theme.Regular(10f),
         BorderStyle = BorderStyle.None, FormattingEnabled = true, ItemHeight = 22,
     };
     private readonly SelectionCombo registryCombo = new() { Width = 220 };
-    private readonly TextBox numberBox = new() { Width = 110, Font = Theme.A(10f) },
-        yearBox = new() { Width = 80, Font = Theme.A(10f), Text = DateTime.Today.Year.ToString() };
+    private readonly TextBox numberBox = new() { Width = 110, Font = Theme.Regular(10f) },
+        yearBox = new() { Width = 80, Font = Theme.Regular(10f), Text = DateTime.Today.Year.ToString() };
     private readonly Label messageLabel = new() { AutoSize = true, MaximumSize = new Size(640, 0),
-        ForeColor = Theme.K, Margin = new Padding(0, 6, 0, 0) };
+        ForeColor = Theme.Alert, Margin = new Padding(0, 6, 0, 0) };
     private readonly HashSet<string> allowedOfficeCodes;
 
     /// <summary>
@@ -96,12 +96,12 @@ public sealed class FilingDialog : Form
     {
         catalog = cat;
         Text = "Seleziona l'ufficio e il registro";
-        Theme.A(this);
+        Theme.Apply(this);
         try { Icon = AppIcons.a(); } catch { }
         Size = new Size(860, 660);
         MinimumSize = new Size(780, 580);
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = Theme.aey;
+        BackColor = Theme.PageBackground;
 
         var titolo = new SummaryForm { Text = "Dove lavorare" };
 
@@ -126,7 +126,7 @@ public sealed class FilingDialog : Form
             if (arg.ListItem is Ufficio u)
                 arg.Value = Etichetta(u) + " (" + u.Comune + ")";
         };
-        searchBox.aft.TextChanged += (_, _) => RefreshOfficeList();
+        searchBox.Input.TextChanged += (_, _) => RefreshOfficeList();
         officeList.SelectedIndexChanged += (_, _) => AggiornaRegistri();
 
         // Registri e numero.
@@ -149,7 +149,7 @@ public sealed class FilingDialog : Form
         });
         numberBox.PlaceholderText = "123-4";
         var aiuto = new Label { Text = "Tribunale - sezione: 3987-4. Il registro scelto deve coincidere con quello della sezione.", AutoSize = true,
-            MaximumSize = new Size(640, 0), ForeColor = Theme.e,
+            MaximumSize = new Size(640, 0), ForeColor = Theme.Muted,
             Margin = new Padding(0, 8, 0, 0) };
         grigliaRegistri.Controls.Add(aiuto);
         grigliaRegistri.SetFlowBreak(yearBox, true);
@@ -157,7 +157,7 @@ public sealed class FilingDialog : Form
         barraReg.Controls.Add(grigliaRegistri);
 
         // Pulsanti.
-        var avanti = new GlyphButton("Vai all'invio", PttStile.Glifo.Verifica){a = true, Margin = new Padding(0, 0, 8, 0) };
+        var avanti = new GlyphButton("Vai all'invio", PttStile.Glifo.Verifica){Primary = true, Margin = new Padding(0, 0, 8, 0) };
         // avanti has no DialogResult, so the dialog closes only when Apri sets one after
         // validation. Enter takes the same path through AcceptButton.
         avanti.Click += (_, _) => Apri();
@@ -165,11 +165,11 @@ public sealed class FilingDialog : Form
         AcceptButton = avanti;
         CancelButton = annulla;
         var pulsanti = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true,
-            BackColor = Theme.aey, Padding = new Padding(0, 10, 0, 0) };
+            BackColor = Theme.PageBackground, Padding = new Padding(0, 10, 0, 0) };
         pulsanti.Controls.AddRange(new Control[] { avanti, annulla });
 
         var corpo = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14, 10, 14, 12),
-            BackColor = Theme.aey };
+            BackColor = Theme.PageBackground };
         // Fill is added before the bottom-docked panels because docking starts from the last added
         // control. So pulsanti takes the bottom edge, barraReg sits above it and barra fills the
         // rest.
@@ -193,7 +193,7 @@ public sealed class FilingDialog : Form
     }
 
     private static Label Etichetta(string testo) =>
-        new() { Text = testo, AutoSize = true, ForeColor = Theme.e,
+        new() { Text = testo, AutoSize = true, ForeColor = Theme.Muted,
             Margin = new Padding(0, 10, 8, 0) };
 
     private void AggiornaRegistri()
@@ -213,7 +213,7 @@ public sealed class FilingDialog : Form
     {
         // An empty search shows only offices from consulted folders. Any text searches the whole
         // catalogue.
-        var testo = searchBox.aft.Text.Trim();
+        var testo = searchBox.Input.Text.Trim();
         var base_ = testo.Length > 0
             ? (IEnumerable<PctCore.Ufficio>)catalog.Cerca(testo)
             : catalog.Uffici.Where(u => allowedOfficeCodes.Contains(u.Codice));

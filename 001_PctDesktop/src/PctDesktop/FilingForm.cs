@@ -24,7 +24,7 @@ public sealed class FilingForm : Form
     private readonly Func<IReadOnlyList<byte[]>, Task<IReadOnlyList<byte[]>>> signer;
     private readonly DifensoreDeposito? defender;
     private readonly SelectionCombo typeCombo = new() { Name = "tipo", Width = 620, DropDownWidth = 820 };
-    private readonly TextBox noteBox = new() { Name = "nota", Width = 620, Font = Theme.A(10f) };
+    private readonly TextBox noteBox = new() { Name = "nota", Width = 620, Font = Theme.Regular(10f) };
     private readonly Label noteCaption = Didascalia("Nota"), partiesCaption = Didascalia("Parti"), coCounselCaption = Didascalia("Codifensori");
     private readonly PartiPanel partiesPanel;
     private readonly DefenderPanel coCounselPanel;
@@ -49,12 +49,12 @@ public sealed class FilingForm : Form
         partiesPanel = new PartiPanel(rubrica, () => Famiglia, "Parte");
         coCounselPanel = new DefenderPanel(arch, reginde, () => defender?.CodiceFiscale ?? "");
         Text = "Deposito nel fascicolo " + f.CorteBreve + " - " + f.Rg;
-        Theme.A(this);
+        Theme.Apply(this);
         try { Icon = AppIcons.a(); } catch { }
         Size = new Size(1100, 860);
         MinimumSize = new Size(860, 640);
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = Theme.aey;
+        BackColor = Theme.PageBackground;
 
         var datiGroup = new GroupPanel("Atto da depositare", PttStile.Glifo.Corte) { Dock = DockStyle.Top, Height = 430 };
         var tabella = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, BackColor = Color.White, AutoScroll = true };
@@ -80,7 +80,7 @@ public sealed class FilingForm : Form
         documentiGroup.Controls.Add(documentsPanel);
 
         prepareButton = Pulsante("Prepara la busta", PttStile.Glifo.Verifica, OnPrepareClick);
-        prepareButton.a = true;
+        prepareButton.Primary = true;
         openMailButton = Pulsante("Apri in Thunderbird", PttStile.Glifo.Salva, OpenInMailClient);
         openFolderButton = Pulsante("Apri la cartella", PttStile.Glifo.Cartella, () => { if (outputFolder is not null) ShellOpen.Open(outputFolder); });
         openMailButton.Enabled = openFolderButton.Enabled = false;
@@ -90,9 +90,9 @@ public sealed class FilingForm : Form
         barra.ContentFlow.Controls.AddRange(new Control[] { prepareButton, openMailButton, openFolderButton });
         barra.ActionFlow.Controls.Add(chiudi);
 
-        var corpo = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14, 12, 14, 8), BackColor = Theme.aey };
+        var corpo = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14, 12, 14, 8), BackColor = Theme.PageBackground };
         corpo.Controls.Add(documentiGroup);
-        corpo.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 8, BackColor = Theme.aey });
+        corpo.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 8, BackColor = Theme.PageBackground });
         corpo.Controls.Add(datiGroup);
         corpo.Controls.Add(statusBadge);
         documentiGroup.BringToFront();
@@ -132,7 +132,7 @@ public sealed class FilingForm : Form
         if (envelope is null)
         {
             statusBadge.Text = list.Count > 0 ? "Da completare: " + string.Join("; ", list) : "Pronto per preparare la busta.";
-            statusBadge.ForeColor = list.Count > 0 ? Theme.K : Theme.e;
+            statusBadge.ForeColor = list.Count > 0 ? Theme.Alert : Theme.Muted;
         }
         prepareButton.Enabled = list.Count == 0;
         return list;
@@ -144,15 +144,15 @@ public sealed class FilingForm : Form
     {
         if (CollectProblems().Count > 0 || defender is null || Tipo is not { } tipo) return;
         string? cartella = documentsPanel.Cartella ?? baseFolderPicker(this);
-        if (cartella is null) { Stato("Nessuna cartella scelta per la busta.", Theme.K); return; }
+        if (cartella is null) { Stato("Nessuna cartella scelta per la busta.", Theme.Alert); return; }
         outputFolder = Path.Combine(cartella, BustaTelematica.NomeAscii("Deposito " + DateTime.Now.ToString(Localization.Texts.oJ())));
         prepareButton.Enabled = false;
         Cursor = Cursors.WaitCursor;
         try
         {
-            Stato("Certificato dell'ufficio...", Theme.e);
+            Stato("Certificato dell'ufficio...", Theme.Muted);
             byte[] certificato = (await certificateProvider())!;
-            Stato("Firma e cifratura della busta...", Theme.e);
+            Stato("Firma e cifratura della busta...", Theme.Muted);
             List<ParteCostituita> parti = partiesPanel.Di("Parte").ToList();
             BustaPronta busta = await PreparazioneDeposito.PreparaAsync(new RichiestaDeposito
             {
@@ -171,8 +171,8 @@ public sealed class FilingForm : Form
             openMailButton.Enabled = openFolderButton.Enabled = true;
             OpenInMailClient();
         }
-        catch (OperationCanceledException) { Stato("Operazione annullata.", Theme.e); }
-        catch (Exception ex) { Stato("Busta non preparata: " + ex.Message, Theme.K); }
+        catch (OperationCanceledException) { Stato("Operazione annullata.", Theme.Muted); }
+        catch (Exception ex) { Stato("Busta non preparata: " + ex.Message, Theme.Alert); }
         finally
         {
             prepareButton.Enabled = true;
@@ -187,18 +187,18 @@ public sealed class FilingForm : Form
         if (PreparazioneDeposito.Thunderbird() is not { } tb)
         {
             Stato($"Spedire dalla PEC {senderPec} a {office.Pec} i file Atto.enc della cartella {outputFolder}, con oggetto: "
-                  + string.Join(" | ", envelope.Tutte.Select(b => b.Oggetto)), Theme.I);
+                  + string.Join(" | ", envelope.Tutte.Select(b => b.Oggetto)), Theme.Error);
             return;
         }
         foreach (BustaPronta b in envelope.Tutte) PreparazioneDeposito.ApriInThunderbird(tb, office.Pec, senderPec, b);
-        Stato($"Busta pronta in {outputFolder}: inviarla da Thunderbird a {office.Pec}.", Theme.j);
+        Stato($"Busta pronta in {outputFolder}: inviarla da Thunderbird a {office.Pec}.", Theme.Success);
     }
 
     private void Stato(string testo, Color colore) { statusBadge.Text = testo; statusBadge.ForeColor = colore; }
 
-    internal static Label Didascalia(string testo) => new() { Text = testo, AutoSize = true, ForeColor = Theme.e, Margin = new Padding(0, 9, 8, 0) };
+    internal static Label Didascalia(string testo) => new() { Text = testo, AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(0, 9, 8, 0) };
 
-    private static Label Valore(string testo) => new() { Text = testo, AutoSize = true, MaximumSize = new Size(820, 0), Font = Theme.a(9.5f), Margin = new Padding(0, 9, 0, 0) };
+    private static Label Valore(string testo) => new() { Text = testo, AutoSize = true, MaximumSize = new Size(820, 0), Font = Theme.Semibold(9.5f), Margin = new Padding(0, 9, 0, 0) };
 
     internal static void Riga(TableLayoutPanel t, Label didascalia, Control c)
     {
@@ -226,13 +226,13 @@ internal sealed class PartiPanel : FlowLayoutPanel
     private readonly SelectionCombo ruoloCombo = new() { Name = "ruolo", Width = 110 };
     private readonly ComboBox nomeCombo = new()
     {
-        Name = "parte", Width = 230, Font = Theme.A(10f), DropDownStyle = ComboBoxStyle.DropDown,
+        Name = "parte", Width = 230, Font = Theme.Regular(10f), DropDownStyle = ComboBoxStyle.DropDown,
         AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.ListItems,
     };
-    private readonly TextBox nomeBox = new() { Name = "nome", Width = 110, Font = Theme.A(10f) };
+    private readonly TextBox nomeBox = new() { Name = "nome", Width = 110, Font = Theme.Regular(10f) };
     private readonly SelectionCombo naturaCombo = new() { Name = "natura", Width = 130 };
-    private readonly TextBox cfBox = new() { Name = "cf", Width = 150, Font = Theme.A(10f), CharacterCasing = CharacterCasing.Upper };
-    private readonly ListBox elenco = new() { Width = 640, Height = 64, IntegralHeight = false, Font = Theme.A(9.5f) };
+    private readonly TextBox cfBox = new() { Name = "cf", Width = 150, Font = Theme.Regular(10f), CharacterCasing = CharacterCasing.Upper };
+    private readonly ListBox elenco = new() { Width = 640, Height = 64, IntegralHeight = false, Font = Theme.Regular(9.5f) };
 
     public List<string[]> Righe { get; private set; } = [];
 

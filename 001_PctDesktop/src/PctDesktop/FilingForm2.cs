@@ -32,15 +32,15 @@ public sealed class FilingForm2 : Form
     private readonly Panel[] pages = new Panel[8];
     private readonly SelectionCombo typeCombo = new() { Name = "tipo", Width = 620, DropDownWidth = 820 };
     private readonly SelectionCombo objectCombo = new() { Name = "oggetto", Width = 620, DropDownWidth = 820 };
-    private readonly TextBox valueBox = new() { Name = "valore", Width = 160, Font = Theme.A(10f) };
+    private readonly TextBox valueBox = new() { Name = "valore", Width = 160, Font = Theme.Regular(10f) };
     private readonly SelectionCombo feeModeCombo = new() { Name = "modoCu", Width = 200 };
-    private readonly TextBox feeBox = new() { Name = "contributo", Width = 120, Font = Theme.A(10f) };
-    private readonly Label feeLabel = new() { AutoSize = true, MaximumSize = new Size(700, 0), ForeColor = Theme.e };
+    private readonly TextBox feeBox = new() { Name = "contributo", Width = 120, Font = Theme.Regular(10f) };
+    private readonly Label feeLabel = new() { AutoSize = true, MaximumSize = new Size(700, 0), ForeColor = Theme.Muted };
     private readonly PartiPanel partiesPanel;
     private readonly DefenderPanel coCounselPanel;
     private readonly FieldEditorPanel fieldsPanel = new() { Name = "campi", Dock = DockStyle.Fill };
     private readonly DocumentiBusta documentsPanel = new(DocumentiBusta.Atto, DocumentiBusta.Procura, DocumentiBusta.Allegato, DocumentiBusta.Ricevuta);
-    private readonly TextBox envelopeBox = new() { Name = "busta", Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Font = Theme.A(9.5f) };
+    private readonly TextBox envelopeBox = new() { Name = "busta", Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Font = Theme.Regular(9.5f) };
     private readonly DataGridView receiptsGrid = new() { Name = "ricevute", Dock = DockStyle.Fill };
     private readonly CheckBadge statusBadge = new() { Name = "stato", Dock = DockStyle.Bottom };
     private readonly GlyphButton backButton, nextButton, prepareButton, sendButton;
@@ -71,12 +71,12 @@ public sealed class FilingForm2 : Form
         partiesPanel = new PartiPanel(rubrica, () => Introduttivi.SchemaDi(registro)?.Nome.Split(' ')[0] ?? "", "Parte", "ControParte", "Altro");
         coCounselPanel = new DefenderPanel(arch, reginde, () => defender?.CodiceFiscale ?? "");
         Text = "Iscrizione a ruolo - " + u.Descrizione + " - " + CaseDeskControl.ToDisplayLabel(registro);
-        Theme.A(this);
+        Theme.Apply(this);
         try { Icon = AppIcons.a(); } catch { }
         Size = new Size(1100, 820);
         MinimumSize = new Size(860, 640);
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = Theme.aey;
+        BackColor = Theme.PageBackground;
 
         typeCombo.Items.AddRange(Introduttivi.Tipi(registro).Cast<object>().ToArray());
         objectCombo.Items.AddRange(Introduttivi.CodiciOggetto(registro).Cast<object>().ToArray());
@@ -88,12 +88,12 @@ public sealed class FilingForm2 : Form
         var contributo = new FlowLayoutPanel { AutoSize = true, BackColor = Color.White };
         contributo.Controls.AddRange(new Control[] { feeModeCombo, feeBox, FilingForm.Didascalia("euro") });
         pages[1] = Pagina(1, Tabella(("Valore della causa", valore), ("Contributo unificato", contributo), ("", feeLabel)));
-        pages[2] = Pagina(2, Tabella(("Difensore", new Label { Text = difensore?.ToString() ?? "profilo del difensore da completare nelle impostazioni", AutoSize = true, Font = Theme.a(9.5f) }),
+        pages[2] = Pagina(2, Tabella(("Difensore", new Label { Text = difensore?.ToString() ?? "profilo del difensore da completare nelle impostazioni", AutoSize = true, Font = Theme.Semibold(9.5f) }),
             ("Parti", partiesPanel), ("Codifensori", coCounselPanel)));
         pages[3] = Pagina(3, fieldsPanel);
         pages[4] = Pagina(4, documentsPanel);
         prepareButton = FilingForm.Pulsante("Prepara la busta", PttStile.Glifo.Verifica, OnPrepareClick);
-        prepareButton.a = true;
+        prepareButton.Primary = true;
         pages[5] = Pagina(5, envelopeBox, prepareButton);
         sendButton = FilingForm.Pulsante("Apri in Thunderbird", PttStile.Glifo.Salva, Invia);
         pages[6] = Pagina(6, new Label { Dock = DockStyle.Fill, Text = "Ogni busta si apre in una bozza di Thunderbird, già indirizzata all'ufficio: inviarla dalla propria PEC." }, sendButton);
@@ -110,7 +110,7 @@ public sealed class FilingForm2 : Form
         var barra = new HeaderPanel();
         barra.ContentFlow.Controls.AddRange(new Control[] { backButton, nextButton, FilingForm.Pulsante("Salva la bozza", PttStile.Glifo.Salva, SalvaBozza) });
         barra.ActionFlow.Controls.Add(chiudi);
-        var corpo = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14, 12, 14, 8), BackColor = Theme.aey };
+        var corpo = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14, 12, 14, 8), BackColor = Theme.PageBackground };
         corpo.Controls.AddRange(pages);
         corpo.Controls.Add(statusBadge);
         Controls.Add(corpo);
@@ -244,7 +244,7 @@ public sealed class FilingForm2 : Form
         steps.SetSteps(Passi.Select((p, i) => (p, i == current ? StatoPasso.Attivo : i > current ? StatoPasso.DaFare
             : problemi[i] is null ? StatoPasso.Fatto : StatoPasso.Errore)).ToArray());
         statusBadge.Text = problemi[current] ?? "Passo completato.";
-        statusBadge.ForeColor = problemi[current] is null ? Theme.j : Theme.K;
+        statusBadge.ForeColor = problemi[current] is null ? Theme.Success : Theme.Alert;
         prepareButton.Enabled = problemi.Take(5).All(p => p is null);
         sendButton.Enabled = envelope is not null;
         backButton.Enabled = current > 0;

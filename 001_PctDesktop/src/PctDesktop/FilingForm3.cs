@@ -131,7 +131,7 @@ public sealed class FilingForm3 : Form
         ComboBox comboBox = new()
         {
             Width = 360,
-            Font = Theme.A(10f),
+            Font = Theme.Regular(10f),
             DropDownStyle = ComboBoxStyle.DropDown,
             FlatStyle = FlatStyle.System,
             DisplayMember = Localization.Texts.Cx(),
@@ -143,13 +143,13 @@ public sealed class FilingForm3 : Form
         firstNameBox = new TextBox
         {
             Width = 150,
-            Font = Theme.A(10f),
+            Font = Theme.Regular(10f),
             PlaceholderText = Localization.Texts.dE()
         };
         taxCodeBox = new TextBox
         {
             Width = 170,
-            Font = Theme.A(10f),
+            Font = Theme.Regular(10f),
             PlaceholderText = Localization.Texts.de(),
             CharacterCasing = CharacterCasing.Upper
         };
@@ -158,7 +158,7 @@ public sealed class FilingForm3 : Form
             Dock = DockStyle.Fill,
             Multiline = true,
             ScrollBars = ScrollBars.Vertical,
-            Font = Theme.A(10f),
+            Font = Theme.Regular(10f),
             AcceptsReturn = true
         };
         requestTextBox = textBox;
@@ -167,7 +167,7 @@ public sealed class FilingForm3 : Form
         {
             AutoSize = true,
             MaximumSize = new Size(900, 0),
-            Font = Theme.a(9.5f),
+            Font = Theme.Semibold(9.5f),
             Margin = new Padding(0, 6, 0, 0)
         };
         statusBadge = new CheckBadge
@@ -188,7 +188,7 @@ public sealed class FilingForm3 : Form
         certificateProvider = certificato;
         signer = firma;
         Text = string.Concat(Localization.Texts.eO(), f.CorteBreve, Localization.Texts.CaseSeparator(), f.Rg);
-        Theme.A(this);
+        Theme.Apply(this);
         try
         {
             // A failure to load the icon leaves the default one.
@@ -203,7 +203,7 @@ public sealed class FilingForm3 : Form
         Size = new Size(Math.Min(1100, rectangle.Width), Math.Min(900, rectangle.Height));
         MinimumSize = new Size(860, 640);
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = Theme.aey;
+        BackColor = Theme.PageBackground;
         if (rectangle.Height <= 1100)
         {
             WindowState = FormWindowState.Maximized;
@@ -328,7 +328,7 @@ public sealed class FilingForm3 : Form
         requestGroup.Controls.Add(requestTextBox);
         requestGroup.Controls.Add(requestButtons);
         prepareButton = CreateButton(Localization.Texts.ey(), PttStile.Glifo.Verifica, OnPrepareClick);
-        prepareButton.a = true;
+        prepareButton.Primary = true;
         openMailButton = CreateButton(Localization.Texts.eZ(), PttStile.Glifo.Salva, OpenInMailClient);
         openMailButton.Enabled = false;
         openFolderButton = CreateButton(Localization.Texts.DY(), PttStile.Glifo.Cartella, OpenOutputFolder);
@@ -346,7 +346,7 @@ public sealed class FilingForm3 : Form
         SplitContainer splitContainer = new SplitContainer
         {
             Dock = DockStyle.Fill,
-            BackColor = Theme.aey,
+            BackColor = Theme.PageBackground,
             SplitterWidth = 8,
             TabStop = false
         };
@@ -356,7 +356,7 @@ public sealed class FilingForm3 : Form
         {
             Dock = DockStyle.Top,
             Height = 8,
-            BackColor = Theme.aey
+            BackColor = Theme.PageBackground
         });
         splitContainer.Panel2.Controls.Add(caseGroup);
         // Keeps the fill-docked group at the front of the z-order, so it is docked after the
@@ -366,22 +366,22 @@ public sealed class FilingForm3 : Form
         {
             Dock = DockStyle.Fill,
             Padding = new Padding(14, 12, 14, 8),
-            BackColor = Theme.aey
+            BackColor = Theme.PageBackground
         };
         panel.Controls.Add(splitContainer);
         panel.Controls.Add(new Panel
         {
             Dock = DockStyle.Bottom,
             Height = 8,
-            BackColor = Theme.aey
+            BackColor = Theme.PageBackground
         });
         panel.Controls.Add(statusBadge);
         // Set at Load, when the container has its final width. The splitter starts half-way, so a
         // width of 1072 gives a distance of 536.
         base.Load += delegate
         {
-            splitContainer.Panel1MinSize = Theme.A(this, 380f);
-            splitContainer.Panel2MinSize = Theme.A(this, 420f);
+            splitContainer.Panel1MinSize = Theme.Scale(this, 380f);
+            splitContainer.Panel2MinSize = Theme.Scale(this, 420f);
             splitContainer.SplitterDistance = (int)((double)splitContainer.Width * 0.5);
         };
         Shown += HandleShown;
@@ -423,7 +423,7 @@ public sealed class FilingForm3 : Form
         {
             Text = text,
             AutoSize = true,
-            ForeColor = Theme.e,
+            ForeColor = Theme.Muted,
             Margin = new Padding(0, 9, 8, 0)
         };
     }
@@ -436,8 +436,8 @@ public sealed class FilingForm3 : Form
             Text = value,
             AutoSize = true,
             MaximumSize = new Size(820, 0),
-            Font = Theme.a(9.5f),
-            ForeColor = warning ? Theme.K : Theme.E,
+            Font = Theme.Semibold(9.5f),
+            ForeColor = warning ? Theme.Alert : Theme.Text,
             Margin = new Padding(0, 9, 0, 0)
         });
     }
@@ -619,13 +619,13 @@ public sealed class FilingForm3 : Form
         };
         using (Form form2 = form)
         {
-            Theme.A(form2);
+            Theme.Apply(form2);
             TextBox textBox = new TextBox
             {
                 Dock = DockStyle.Fill,
                 Multiline = true,
                 ScrollBars = ScrollBars.Vertical,
-                Font = Theme.A(10f),
+                Font = Theme.Regular(10f),
                 AcceptsReturn = true,
                 Text = LoadBaseTemplate().Replace(Localization.Texts.aM(), Localization.Texts.am()).Replace(Localization.Texts.am(), Localization.Texts.aM())
             };
@@ -634,7 +634,7 @@ public sealed class FilingForm3 : Form
                 Dock = DockStyle.Top,
                 AutoSize = false,
                 Height = 52,
-                ForeColor = Theme.e,
+                ForeColor = Theme.Muted,
                 Padding = new Padding(6),
                 Text = Localization.Texts.FC()
             };
@@ -658,7 +658,7 @@ public sealed class FilingForm3 : Form
             requestEdited = false;
             ComposeRequest();
             statusBadge.Text = Localization.Texts.FD();
-            statusBadge.ForeColor = Theme.j;
+            statusBadge.ForeColor = Theme.Success;
         }
     }
 
@@ -676,7 +676,7 @@ public sealed class FilingForm3 : Form
         catch (Exception ex)
         {
             statusBadge.Text = Localization.Texts.FE() + ex.Message;
-            statusBadge.ForeColor = Theme.K;
+            statusBadge.ForeColor = Theme.Alert;
         }
     }
 
@@ -730,7 +730,7 @@ public sealed class FilingForm3 : Form
         RefreshDocumentsGrid();
         // The count is of dropped paths, including any skipped as duplicates.
         statusBadge.Text = paths.Length + Localization.Texts.FG();
-        statusBadge.ForeColor = Theme.j;
+        statusBadge.ForeColor = Theme.Success;
     }
 
     private void RemoveSelectedDocument()
@@ -804,18 +804,18 @@ public sealed class FilingForm3 : Form
         bool hasNota = documents.Any((l) => l.Nota);
         bool hasOther = documents.Any((l) => !l.Nota);
         documentsHintLabel.Text = (hasNota && hasOther) ? Localization.Texts.FL() : (Localization.Texts.Fj() + (hasNota ? Localization.Texts.Fk() : (hasOther ? Localization.Texts.FK() : Localization.Texts.EmptyValue())));
-        documentsHintLabel.ForeColor = ((hasNota && hasOther) ? Theme.j : Theme.I);
+        documentsHintLabel.ForeColor = ((hasNota && hasOther) ? Theme.Success : Theme.Error);
         // The badge is overwritten only while no envelope exists, so the result of a preparation
         // stays visible when fields change afterwards.
         if (list.Count > 0 && envelope is null)
         {
             statusBadge.Text = Localization.Texts.Bo() + string.Join(Localization.Texts.al(), list);
-            statusBadge.ForeColor = Theme.K;
+            statusBadge.ForeColor = Theme.Alert;
         }
         else if (envelope is null)
         {
             statusBadge.Text = Localization.Texts.Fl();
-            statusBadge.ForeColor = Theme.e;
+            statusBadge.ForeColor = Theme.Muted;
         }
         // The button depends on the listed problems, and an empty document list adds none; it
         // stays off while a preparation runs (wait cursor), so a field edited meanwhile can't
@@ -837,7 +837,7 @@ public sealed class FilingForm3 : Form
         if (text is null)
         {
             statusBadge.Text = Localization.Texts.oq();
-            statusBadge.ForeColor = Theme.K;
+            statusBadge.ForeColor = Theme.Alert;
             return;
         }
         string baseFolder = Path.Combine(text, BustaTelematica.NomeAscii(Localization.Texts.oR() + DateTime.Now.ToString(Localization.Texts.oJ())));
@@ -863,7 +863,7 @@ public sealed class FilingForm3 : Form
             // (AttoPrincipale).
             await File.WriteAllBytesAsync(requestPath, IstanzaVisibilita.Pdf(requestTextBox.Text));
             statusBadge.Text = Localization.Texts.oj();
-            statusBadge.ForeColor = Theme.e;
+            statusBadge.ForeColor = Theme.Muted;
             // A cancelled certificate request or signature ends in the OperationCanceledException
             // branch with a neutral status.
             byte[] certificato = await certificateProvider();
@@ -893,12 +893,12 @@ public sealed class FilingForm3 : Form
         catch (OperationCanceledException)
         {
             statusBadge.Text = Localization.Texts.op();
-            statusBadge.ForeColor = Theme.e;
+            statusBadge.ForeColor = Theme.Muted;
         }
         catch (Exception ex)
         {
             statusBadge.Text = Localization.Texts.oS() + ex.Message;
-            statusBadge.ForeColor = Theme.K;
+            statusBadge.ForeColor = Theme.Alert;
         }
         finally
         {
@@ -922,7 +922,7 @@ public sealed class FilingForm3 : Form
         if (text == null)
         {
             statusBadge.Text = $"{Localization.Texts.FM()}{outputFolder}{Localization.Texts.Fm()}{office.Pec}{Localization.Texts.FN()}{string.Join(" | ", bustaPronta.Tutte.Select(b => b.Oggetto))}{Localization.Texts.Fn()}";
-            statusBadge.ForeColor = Theme.I;
+            statusBadge.ForeColor = Theme.Error;
         }
         else
         {
@@ -930,7 +930,7 @@ public sealed class FilingForm3 : Form
             foreach (BustaPronta busta in bustaPronta.Tutte)
                 PreparazioneDeposito.ApriInThunderbird(text, office.Pec, senderPec, busta);
             statusBadge.Text = $"{Localization.Texts.FO()}{office.Pec}{Localization.Texts.Fo()}{outputFolder}{Localization.Texts.ao()}";
-            statusBadge.ForeColor = Theme.j;
+            statusBadge.ForeColor = Theme.Success;
         }
     }
 

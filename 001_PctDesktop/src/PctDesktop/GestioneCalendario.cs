@@ -26,7 +26,7 @@ public static class CalendarPicker
             StartPosition = FormStartPosition.CenterParent,
             MinimizeBox = false, MaximizeBox = false, Padding = new Padding(10)
         };
-        Theme.A(form);
+        Theme.Apply(form);
         form.Controls.Add(new Label
         {
             Dock = DockStyle.Top, AutoSize = true, MaximumSize = new Size(580, 0),
@@ -35,7 +35,7 @@ public static class CalendarPicker
         });
         var list = new ListBox();
         list.Dock = DockStyle.Fill;
-        list.IntegralHeight = false; list.Font = Theme.A(10.5f); list.BorderStyle = BorderStyle.FixedSingle;
+        list.IntegralHeight = false; list.Font = Theme.Regular(10.5f); list.BorderStyle = BorderStyle.FixedSingle;
         foreach (var c in calendari)
             list.Items.Add(c.EMio ? c.Nome + Texts.DefaultMarker() : c.Nome);
         // With no search text the user's own calendar is preselected. Otherwise the trimmed text
@@ -53,7 +53,7 @@ public static class CalendarPicker
         var cancel = new GlyphButton(Texts.CancelLabel(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
         var confirm = new GlyphButton(Texts.ConfirmLabel(), Glifo.Calendario)
         {
-            DialogResult = DialogResult.OK, a = true
+            DialogResult = DialogResult.OK, Primary = true
         };
         buttons.Controls.AddRange(new Control[] {
             cancel, confirm });
@@ -189,7 +189,7 @@ public static class FolderResolver
                 Text = title, Size = new Size(760, 440), StartPosition = FormStartPosition.CenterParent,
                 TopMost = true, Padding = new Padding(10)
             };
-            Theme.A(form);
+            Theme.Apply(form);
             form.Controls.Add(new Label
             {
                 Dock = DockStyle.Top, AutoSize = true, MaximumSize = new Size(720, 0),
@@ -198,7 +198,7 @@ public static class FolderResolver
             });
             var list = new ListBox();
             list.Dock = DockStyle.Fill;
-            list.IntegralHeight = false; list.Font = Theme.A(10f); list.BorderStyle = BorderStyle.FixedSingle;
+            list.IntegralHeight = false; list.Font = Theme.Regular(10f); list.BorderStyle = BorderStyle.FixedSingle;
             list.Items.AddRange(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<object>(System.Linq.Enumerable.Select(candidates, System.IO.Path.GetFileName))));
             list.SelectedIndex = 0;
             var buttons = new FlowLayoutPanel
@@ -206,7 +206,7 @@ public static class FolderResolver
                 Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft
             };
             var cancel = new GlyphButton(Texts.CancelLabel(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
-            var confirm = new GlyphButton(confirmLabel, Glifo.Cartella) { DialogResult = DialogResult.OK, a = true };
+            var confirm = new GlyphButton(confirmLabel, Glifo.Cartella) { DialogResult = DialogResult.OK, Primary = true };
             // Retry is what asks for the folder browser below. Any other result except OK returns
             // null.
             var browse = new GlyphButton(Texts.SearchLabel(), Glifo.Cerca) { DialogResult = DialogResult.Retry };

@@ -17,20 +17,20 @@ namespace PctDesktop
         /// </summary>
         private static Font? badgeFont;
 
-        private static Font FontBadge { get { return badgeFont ?? (badgeFont = Theme.A(8.5f)); } }
+        private static Font FontBadge { get { return badgeFont ?? (badgeFont = Theme.Regular(8.5f)); } }
 
         /// <summary>
         /// Each call attaches another header painter, so call it once per grid.
         /// </summary>
         public static void StyleGrid(DataGridView grid)
         {
-            float scale = Theme.A(grid);
+            float scale = Theme.ScaleFactor(grid);
             grid.BorderStyle = BorderStyle.None;
             grid.BackgroundColor = Color.White;
             // Header colours below only take effect with visual styles off.
             grid.EnableHeadersVisualStyles = false;
             grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
-            grid.GridColor = Theme.D;
+            grid.GridColor = Theme.Border;
             grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
             // Auto header sizing would override the fixed height set next.
             grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
@@ -40,23 +40,23 @@ namespace PctDesktop
 
             var headerStyle = grid.ColumnHeadersDefaultCellStyle;
             headerStyle.BackColor = Color.White;
-            headerStyle.ForeColor = Theme.E;
+            headerStyle.ForeColor = Theme.Text;
             // Selection colours match the normal ones, so a header never changes look when
             // selected.
             headerStyle.SelectionBackColor = Color.White;
-            headerStyle.SelectionForeColor = Theme.E;
-            headerStyle.Font = Theme.a(9.5f);
+            headerStyle.SelectionForeColor = Theme.Text;
+            headerStyle.Font = Theme.Semibold(9.5f);
             headerStyle.Padding = new Padding((int)(8f * scale), 0, 0, 0);
             headerStyle.WrapMode = DataGridViewTriState.False;
 
             var cellStyle = grid.DefaultCellStyle;
-            cellStyle.Font = Theme.A(9.5f);
-            cellStyle.ForeColor = Theme.E;
+            cellStyle.Font = Theme.Regular(9.5f);
+            cellStyle.ForeColor = Theme.Text;
             cellStyle.BackColor = Color.White;
-            cellStyle.SelectionBackColor = Theme.f;
-            cellStyle.SelectionForeColor = Theme.E;
+            cellStyle.SelectionBackColor = Theme.SelectionBackground;
+            cellStyle.SelectionForeColor = Theme.Text;
             cellStyle.Padding = new Padding((int)(8f * scale), 0, (int)(4f * scale), 0);
-            grid.AlternatingRowsDefaultCellStyle.BackColor = Theme.G;
+            grid.AlternatingRowsDefaultCellStyle.BackColor = Theme.AlternateRow;
             grid.RowTemplate.Height = (int)(34f * scale);
             grid.RowHeadersVisible = false;
             grid.AllowUserToResizeRows = false;
@@ -71,7 +71,7 @@ namespace PctDesktop
                 }
 
                 var view = (DataGridView)sender!;
-                float cellScale = Theme.A(view);
+                float cellScale = Theme.ScaleFactor(view);
                 // Passing false paints the unselected background, so headers never show selection
                 // colours.
                 e.PaintBackground(e.CellBounds, false);
@@ -81,7 +81,7 @@ namespace PctDesktop
                 // narrow column never yields a negative rectangle.
                 var textBounds = new Rectangle(bounds.X + (int)(8f * cellScale), bounds.Y, Math.Max(1, bounds.Width - (int)(8f * cellScale)), bounds.Height);
                 string header = column.HeaderText ?? Localization.Texts.EmptyValue();
-                TextRenderer.DrawText(e.Graphics!, header, e.CellStyle!.Font, textBounds, Theme.E,
+                TextRenderer.DrawText(e.Graphics!, header, e.CellStyle!.Font, textBounds, Theme.Text,
                     TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine
                     | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
                 // Both arrows are drawn in the same grey on every sortable, non-empty header,
@@ -110,7 +110,7 @@ namespace PctDesktop
                     }
                 }
 
-                using (var linePen = new Pen(Theme.D))
+                using (var linePen = new Pen(Theme.Border))
                 {
                     // Header borders are off, so this bottom line is the only separator.
                     e.Graphics!.DrawLine(linePen, bounds.Left, bounds.Bottom - 1, bounds.Right, bounds.Bottom - 1);
@@ -241,7 +241,7 @@ namespace PctDesktop
                 string label = active ? alternateText! : text;
                 bool selected = (e.State & DataGridViewElementStates.Selected) != 0;
                 e.PaintBackground(e.CellBounds, selected);
-                float scale = Theme.A(grid);
+                float scale = Theme.ScaleFactor(grid);
                 var g = e.Graphics!;
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 // Sized from the wider of the two labels, so the box keeps its size when a row
@@ -254,13 +254,13 @@ namespace PctDesktop
                 float boxHeight = 24f * scale;
                 var box = new RectangleF(e.CellBounds.X + (e.CellBounds.Width - boxWidth) / 2f,
                                          e.CellBounds.Y + (e.CellBounds.Height - boxHeight) / 2f, boxWidth, boxHeight);
-                using (var path = Theme.A(box, 5f * scale))
+                using (var path = Theme.RoundedRectangle(box, 5f * scale))
                 {
-                    using (var fill = new SolidBrush(active ? Theme.aey : Color.White))
+                    using (var fill = new SolidBrush(active ? Theme.PageBackground : Color.White))
                     {
                         g.FillPath(fill, path);
                     }
-                    using (var stroke = new Pen(Theme.D))
+                    using (var stroke = new Pen(Theme.Border))
                     {
                         if (active) stroke.DashStyle = DashStyle.Dash;
                         g.DrawPath(stroke, path);
@@ -268,12 +268,12 @@ namespace PctDesktop
                 }
                 // The 15 px icon sits 7 px in. Text starts at 26 px and stops 2 px before the
                 // box's right edge.
-                IconFactory.A(g, glyph, new RectangleF(box.X + 7f * scale, box.Y + (boxHeight - 15f * scale) / 2f, 15f * scale, 15f * scale),
-                    active ? Theme.e : Theme.aew);
+                IconFactory.Draw(g, glyph, new RectangleF(box.X + 7f * scale, box.Y + (boxHeight - 15f * scale) / 2f, 15f * scale, 15f * scale),
+                    active ? Theme.Muted : Theme.AccentDeep);
                 TextRenderer.DrawText(g, label, FontBadge,
                     new Rectangle((int)(box.X + 26f * scale), (int)box.Y, Math.Max(1, (int)(box.Width - 28f * scale)),
                                   (int)boxHeight),
-                    active ? Theme.e : Theme.E, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine
+                    active ? Theme.Muted : Theme.Text, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine
                     | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
                 e.Handled = true;
             };
@@ -315,11 +315,11 @@ namespace PctDesktop
                 // background but are still marked handled.
                 if (Convert.ToString(e.Value) == Localization.Texts.jO())
                 {
-                    float scale = Theme.A(grid);
+                    float scale = Theme.ScaleFactor(grid);
                     float size = 18f * scale;
-                    IconFactory.A(e.Graphics!, Glifo.Letto,
+                    IconFactory.Draw(e.Graphics!, Glifo.Letto,
                         new RectangleF(e.CellBounds.X + (e.CellBounds.Width - size) / 2f,
-                            e.CellBounds.Y + (e.CellBounds.Height - size) / 2f, size, size), Theme.j);
+                            e.CellBounds.Y + (e.CellBounds.Height - size) / 2f, size, size), Theme.Success);
                 }
 
                 e.Handled = true;
@@ -344,18 +344,18 @@ namespace PctDesktop
                 // text.
                 float width = textSize.Width + 12f * scale;
                 var box = new RectangleF(e.CellBounds.X + 8f * scale, e.CellBounds.Y + (e.CellBounds.Height - height) / 2f, width, height);
-                using (var path = Theme.A(box, 5f * scale))
+                using (var path = Theme.RoundedRectangle(box, 5f * scale))
                 {
-                    using (var fill = new SolidBrush(highlighted ? Theme.H : Theme.i))
+                    using (var fill = new SolidBrush(highlighted ? Theme.ErrorBackground : Theme.SuccessBackground))
                     {
                         g.FillPath(fill, path);
                     }
-                    using (var border = new Pen(highlighted ? Theme.h : Theme.J))
+                    using (var border = new Pen(highlighted ? Theme.ErrorBorder : Theme.SuccessBorder))
                     {
                         g.DrawPath(border, path);
                     }
                 }
-                TextRenderer.DrawText(g, text, FontBadge, Rectangle.Round(box), highlighted ? Theme.I : Theme.j,
+                TextRenderer.DrawText(g, text, FontBadge, Rectangle.Round(box), highlighted ? Theme.Error : Theme.Success,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine
                     | TextFormatFlags.NoPrefix);
             }
@@ -397,7 +397,7 @@ namespace PctDesktop
                 // counts as false.
                 var row = grid.Rows[e.RowIndex].DataBoundItem as DataRowView;
                 bool flagged = row != null && row[flagColumn] is bool flag && flag;
-                float scale = Theme.A(grid);
+                float scale = Theme.ScaleFactor(grid);
                 if (name == columnName)
                 {
                     PaintBadge(e, Convert.ToString(e.Value), flagged, scale);
@@ -408,7 +408,7 @@ namespace PctDesktop
                 // Handled stays false.
                 if (flagged)
                 {
-                    PaintDot(e, Theme.l, scale);
+                    PaintDot(e, Theme.UnreadDot, scale);
                 }
             };
         }
@@ -424,7 +424,7 @@ namespace PctDesktop
                 }
 
                 string name = grid.Columns[e.ColumnIndex].Name;
-                float scale = Theme.A(grid);
+                float scale = Theme.ScaleFactor(grid);
                 if (name == columnName)
                 {
                     bool selected = (e.State & DataGridViewElementStates.Selected) != 0;
@@ -435,7 +435,7 @@ namespace PctDesktop
                     {
                         e.Graphics!.SmoothingMode = SmoothingMode.AntiAlias;
                         float size = 9f * scale;
-                        using (var brush = new SolidBrush(Theme.l))
+                        using (var brush = new SolidBrush(Theme.UnreadDot))
                         {
                             e.Graphics.FillEllipse(brush, e.CellBounds.X + (e.CellBounds.Width - size) / 2f,
                                 e.CellBounds.Y + (e.CellBounds.Height - size) / 2f, size, size);
@@ -454,9 +454,9 @@ namespace PctDesktop
                     if (!string.IsNullOrEmpty(Convert.ToString(e.Value)))
                     {
                         float iconSize = 18f * scale;
-                        IconFactory.A(e.Graphics!, Glifo.Scarica,
+                        IconFactory.Draw(e.Graphics!, Glifo.Scarica,
                             new RectangleF(e.CellBounds.X + (e.CellBounds.Width - iconSize) / 2f,
-                                e.CellBounds.Y + (e.CellBounds.Height - iconSize) / 2f, iconSize, iconSize), Theme.m);
+                                e.CellBounds.Y + (e.CellBounds.Height - iconSize) / 2f, iconSize, iconSize), Theme.Link);
                     }
 
                     e.Handled = true;

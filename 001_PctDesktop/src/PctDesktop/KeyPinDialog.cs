@@ -10,7 +10,7 @@ namespace PctDesktop
     /// firma così l'operatore capisce quale dispositivo sta sbloccando.</summary>
     public sealed class KeyPinDialog : Form
     {
-        readonly TextBox campoPin = new TextBox { UseSystemPasswordChar = true, Width = 220, Font = Theme.A(12) };
+        readonly TextBox campoPin = new TextBox { UseSystemPasswordChar = true, Width = 220, Font = Theme.Regular(12) };
 
         /// <summary>
         /// Private, so the dialog is only built through Prompt.
@@ -18,7 +18,7 @@ namespace PctDesktop
         KeyPinDialog(InfoChiavetta info)
         {
             Text = Texts.IQ();
-            Theme.A(this);
+            Theme.Apply(this);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; MinimizeBox = false;
             StartPosition = FormStartPosition.CenterParent;
@@ -28,20 +28,20 @@ namespace PctDesktop
             var pannello = new FlowLayoutPanel
             {
                 FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false,
-                BackColor = Theme.aey,
+                BackColor = Theme.PageBackground,
             };
-            pannello.Controls.Add(CreateLabel(Texts.Iq(), Theme.a(12)));
+            pannello.Controls.Add(CreateLabel(Texts.Iq(), Theme.Semibold(12)));
             pannello.Controls.Add(CreateLabel(Texts.IR() + info.Titolare));
             pannello.Controls.Add(CreateLabel(Texts.Ir() + info.CodiceFiscale));
             pannello.Controls.Add(CreateLabel(Texts.IS() + info.Dispositivo));
-            pannello.Controls.Add(CreateLabel($"{Texts.Is()}{info.Scadenza.ToString(Texts.Y())}", null, Theme.e));
-            pannello.Controls.Add(CreateLabel(Texts.IT(), Theme.a(9.5f)));
+            pannello.Controls.Add(CreateLabel($"{Texts.Is()}{info.Scadenza.ToString(Texts.Y())}", null, Theme.Muted));
+            pannello.Controls.Add(CreateLabel(Texts.IT(), Theme.Semibold(9.5f)));
             pannello.Controls.Add(campoPin);
-            pannello.Controls.Add(CreateLabel(Texts.It(), null, Theme.I));
+            pannello.Controls.Add(CreateLabel(Texts.It(), null, Theme.Error));
 
-            var ok = new GlyphButton(Texts.IU(), Glifo.Chiave) { a = true };
+            var ok = new GlyphButton(Texts.IU(), Glifo.Chiave) { Primary = true };
             var annulla = new GlyphButton(Texts.CancelLabel(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
-            var bottoni = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 10, 0, 0), BackColor = Theme.aey };
+            var bottoni = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 10, 0, 0), BackColor = Theme.PageBackground };
             bottoni.Controls.AddRange(new Control[] { ok, annulla });
             pannello.Controls.Add(bottoni);
 
@@ -75,7 +75,7 @@ namespace PctDesktop
         internal static Label CreateLabel(string text, Font font = null, Color? color = null) => new Label
         {
             Text = text, AutoSize = true,
-            Font = font ?? Theme.A(9.5f), ForeColor = color ?? Theme.E, Margin = new Padding(0, 0, 0, 6),
+            Font = font ?? Theme.Regular(9.5f), ForeColor = color ?? Theme.Text, Margin = new Padding(0, 0, 0, 6),
         };
     }
 }

@@ -56,7 +56,7 @@ namespace PctDesktop
         };
         private readonly System.Windows.Forms.ToolStripStatusLabel countLabel = new()
         {
-            Font = global::PctDesktop.Theme.UiFont(9.5f)
+            Font = global::PctDesktop.Theme.Regular(9.5f)
         };
         private readonly GlyphButton depositButton, keyButton, refreshButton, documentButton, cutButton, folderButton, saveButton, licenseButton, stopButton;
         private readonly bool searchItalyOnStartup;

@@ -50,7 +50,7 @@ public sealed class NotificationForm : Form
     private readonly CheckBox chkImpronte = new() { Text = Texts.Fq(), AutoSize = true, Margin = new Padding(0, 6, 0, 0) };
     private readonly Label lblSuggest = new() { AutoSize = true, Margin = new Padding(0, 3, 0, 0) };
     private readonly CheckBox mostraControlloInvio = new() { Text = Texts.FR(), AutoSize = true, Margin = new Padding(12, 6, 0, 0) };
-    private readonly Label lblStato = new() { AutoSize = true, ForeColor = Theme.e, MaximumSize = new Size(1100, 0), Margin = new Padding(0, 8, 0, 0) };
+    private readonly Label lblStato = new() { AutoSize = true, ForeColor = Theme.Muted, MaximumSize = new Size(1100, 0), Margin = new Padding(0, 8, 0, 0) };
     private readonly bool telematica;
     private string? ultimaRegistrazione;
 
@@ -75,7 +75,7 @@ public sealed class NotificationForm : Form
 
         bool nuova = string.IsNullOrWhiteSpace(f.Numero);
         Text = nuova ? Texts.FS() : Texts.Fr() + f.CorteBreve + Texts.CaseSeparator() + f.Rg;
-        Theme.A(this);
+        Theme.Apply(this);
         try { Icon = AppIcons.a(); } catch { /* icona opzionale */ }
         Size = new Size(1240, 860);
         MinimumSize = new Size(1000, 700);
@@ -87,7 +87,7 @@ public sealed class NotificationForm : Form
             Dock = DockStyle.Top,
             AutoSize = true,
             ColumnCount = 6,
-            BackColor = Theme.aey
+            BackColor = Theme.PageBackground
         };
 
         Label intestazione;
@@ -97,7 +97,7 @@ public sealed class NotificationForm : Form
             {
                 Text = Texts.Fs(),
                 AutoSize = true,
-                Font = Theme.a(11f),
+                Font = Theme.Semibold(11f),
                 Margin = new Padding(0, 0, 0, 6)
             };
         }
@@ -107,7 +107,7 @@ public sealed class NotificationForm : Form
             {
                 Text = f.Corte + Texts.av() + f.Rg + Texts.av() + f.Parti,
                 AutoSize = true,
-                Font = Theme.a(11f),
+                Font = Theme.Semibold(11f),
                 Margin = new Padding(0, 0, 0, 6)
             };
         }
@@ -115,8 +115,8 @@ public sealed class NotificationForm : Form
         // Controls[0] is the header label just added.
         intestazioneLayout.SetColumnSpan(intestazioneLayout.Controls[0], 6);
 
-        var barraSuggerimenti = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.aey, Margin = new Padding(0, 0, 0, 6) };
-        var modifica = new LinkLabel { Text = Texts.FT(), AutoSize = true, LinkColor = Theme.m, Margin = new Padding(14, 3, 0, 0) };
+        var barraSuggerimenti = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.PageBackground, Margin = new Padding(0, 0, 0, 6) };
+        var modifica = new LinkLabel { Text = Texts.FT(), AutoSize = true, LinkColor = Theme.Link, Margin = new Padding(14, 3, 0, 0) };
         modifica.LinkClicked += (_, _) => MostraImpostazioni();
         barraSuggerimenti.Controls.AddRange([lblSuggest, modifica]);
         intestazioneLayout.Controls.Add(barraSuggerimenti, 0, 1);
@@ -217,15 +217,15 @@ public sealed class NotificationForm : Form
         {
             Dock = DockStyle.Fill,
             Orientation = Orientation.Horizontal,
-            BackColor = Theme.aey,
+            BackColor = Theme.PageBackground,
             SplitterWidth = 8
         };
         divisore.Panel1.Controls.Add(barraDocumenti);
         divisore.Panel2.Controls.Add(barraParti);
 
-        var azioni = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.aey, Padding = new Padding(0, 8, 0, 0) };
-        var riga = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.aey };
-        var generaRelate = Bottone(Texts.fN(), Glifo.Documento, async () => await GeneraRelate()); generaRelate.a = true;
+        var azioni = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.PageBackground, Padding = new Padding(0, 8, 0, 0) };
+        var riga = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.PageBackground };
+        var generaRelate = Bottone(Texts.fN(), Glifo.Documento, async () => await GeneraRelate()); generaRelate.Primary = true;
         // Both the label and whether Thunderbird is used are decided once, when the form is built.
         var mandaPec = Bottone(MessaggioPec.Thunderbird() is null ? Texts.fO() : Texts.fn(), Glifo.Salva, async () => await InviaNotifica(MessaggioPec.Thunderbird() is not null));
         riga.Controls.AddRange([
@@ -246,7 +246,7 @@ public sealed class NotificationForm : Form
         {
             AutoSize = true,
             MaximumSize = new Size(1150, 0),
-            ForeColor = Theme.e,
+            ForeColor = Theme.Muted,
             Margin = new Padding(0, 4, 0, 0),
             Text = Texts.fQ()
         });
@@ -356,7 +356,7 @@ public sealed class NotificationForm : Form
         ];
         lblSuggest.Text = Texts.fy() + string.Join(Texts.av(), voci.Where(x => x.Length > 0))
             + (telematica ? Texts.fz() + impostazioni.NotificanteVerificato + Texts.T() : Texts.fZ());
-        lblSuggest.ForeColor = completo ? Theme.E : Theme.K;
+        lblSuggest.ForeColor = completo ? Theme.Text : Theme.Alert;
     }
 
     private void MostraImpostazioni()
@@ -372,8 +372,8 @@ public sealed class NotificationForm : Form
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Padding = new Padding(14)
         };
-        Theme.A(dialogo);
-        var tabella = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, Dock = DockStyle.Fill, BackColor = Theme.aey };
+        Theme.Apply(dialogo);
+        var tabella = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, Dock = DockStyle.Fill, BackColor = Theme.PageBackground };
 
         void Campo(string testo, Control campo)
         {
@@ -432,7 +432,7 @@ public sealed class NotificationForm : Form
 
     private static TextBox T(int w) => new() { Width = w, Margin = new Padding(0, 3, 14, 3) };
 
-    private static Label Etichetta(string testo) => new() { Text = testo, AutoSize = true, ForeColor = Theme.e, Margin = new Padding(0, 7, 6, 0) };
+    private static Label Etichetta(string testo) => new() { Text = testo, AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(0, 7, 6, 0) };
 
     /// <summary>
     /// Returns the first non-blank argument. For example, ("", " ", "Roma") gives "Roma"; when all
@@ -562,7 +562,7 @@ public sealed class NotificationForm : Form
         // An empty inspection result is shown as a fixed "passed" label. RigaDocumento turns that
         // label back into an empty string, so both places must use the same text.
         riga.Cells[Texts.dR()].Value = controllo.Length == 0 ? Texts.ef() : controllo;
-        riga.Cells[Texts.dR()].Style.ForeColor = controllo.Length == 0 ? Theme.j : Theme.K;
+        riga.Cells[Texts.dR()].Style.ForeColor = controllo.Length == 0 ? Theme.Success : Theme.Alert;
     }
 
     private void Aggiungi(DestinatarioNotifica d)
@@ -672,9 +672,9 @@ public sealed class NotificationForm : Form
             MinimizeBox = false,
             MaximizeBox = false
         };
-        Theme.A(dialogo);
-        var elenco = new ListBox { Dock = DockStyle.Fill, Font = Theme.A(10f), IntegralHeight = false };
-        var filtro = new TextBox { Dock = DockStyle.Top, Font = Theme.A(10f), PlaceholderText = trovati.Count + Texts.Gk() };
+        Theme.Apply(dialogo);
+        var elenco = new ListBox { Dock = DockStyle.Fill, Font = Theme.Regular(10f), IntegralHeight = false };
+        var filtro = new TextBox { Dock = DockStyle.Top, Font = Theme.Regular(10f), PlaceholderText = trovati.Count + Texts.Gk() };
 
         void AggiornaElenco()
         {

@@ -13,7 +13,7 @@ public sealed class RuleCatalogForm : Form
     private readonly ServizioApp servizio;
     private readonly DataGridView griglia;
     private readonly TextBox pannello;
-    private readonly GlyphButton btnApprova = new(Texts.ApproveSelected(), Glifo.Verifica) { Accent = true }, btnSospendi = new(Texts.SuspendButton(), Glifo.Stop) { Danger = true };
+    private readonly GlyphButton btnApprova = new(Texts.ApproveSelected(), Glifo.Verifica) { Primary = true }, btnSospendi = new(Texts.SuspendButton(), Glifo.Stop) { Danger = true };
 
     public RuleCatalogForm(ServizioApp servizio)
     {
@@ -22,7 +22,7 @@ public sealed class RuleCatalogForm : Form
         Theme.Apply(this);
         this.StartPosition = FormStartPosition.CenterParent;
         this.Size = new Size(Theme.Scale(this, 1180f), Theme.Scale(this, 760f));
-        this.BackColor = Theme.Background;
+        this.BackColor = Theme.PageBackground;
 
         griglia = new DataGridView();
         griglia.Dock = DockStyle.Fill;
@@ -43,7 +43,7 @@ public sealed class RuleCatalogForm : Form
         var testo = new Label { AutoSize = true, MaximumSize = new Size(Theme.Scale(this, 1100f), 0),
             Margin = new Padding(4, 8, 4, 4),
             Text = Texts.RuleCatalogIntro() };
-        var testata = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(10, 8, 10, 4), BackColor = Theme.Background };
+        var testata = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(10, 8, 10, 4), BackColor = Theme.PageBackground };
         testata.Controls.Add(testo);
         var contenitore = new GroupPanel(Texts.CatalogGroup(), Glifo.Verifica) { Dock = DockStyle.Fill };
         contenitore.Controls.Add(griglia);
@@ -51,7 +51,7 @@ public sealed class RuleCatalogForm : Form
             BorderStyle = BorderStyle.None, BackColor = Color.White };
         var contenitoreRiferimento = new GroupPanel(Texts.DetailGroup(), Glifo.Documento) { Dock = DockStyle.Fill };
         contenitoreRiferimento.Controls.Add(pannello);
-        var divisoria = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = Theme.Background };
+        var divisoria = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = Theme.PageBackground };
         divisoria.Panel1.Controls.Add(contenitore);
         divisoria.Panel2.Controls.Add(contenitoreRiferimento);
         // The splitter height is only final once the form is laid out, so the split is set on
@@ -64,7 +64,7 @@ public sealed class RuleCatalogForm : Form
         btnTutteLegende.Click += (_, _) => ApprovaTuttoQuelloDaLeggere();
         btnSospendi.Click += (_, _) => Sospendi();
         btnEsci.Click += (_, _) => Close();
-        var riga = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(8, 6, 8, 10), BackColor = Theme.Background };
+        var riga = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(8, 6, 8, 10), BackColor = Theme.PageBackground };
         foreach (Control c in new Control[] { btnApprova, btnTutteLegende, btnSospendi, btnEsci })
         {
             c.Margin = new Padding(4);

@@ -25,7 +25,7 @@ namespace PctDesktop
         /// </summary>
         protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e)
         {
-            using (Pen pen = new Pen(Theme.D))
+            using (Pen pen = new Pen(Theme.Border))
             {
                 e.Graphics.DrawLine(pen, 0, 0, e.ToolStrip.Width, 0);
             }
@@ -40,10 +40,10 @@ namespace PctDesktop
             statusStrip.Renderer = new FlatToolStripRenderer();
             statusStrip.BackColor = Color.White;
             statusStrip.SizingGrip = false;
-            statusStrip.Font = Theme.A(9.5f);
-            statusStrip.ForeColor = Theme.E;
+            statusStrip.Font = Theme.Regular(9.5f);
+            statusStrip.ForeColor = Theme.Text;
 
-            float scale = Theme.A(statusStrip);
+            float scale = Theme.ScaleFactor(statusStrip);
             // For example, at a scale of 1.5 the padding is 18, 9, 21, 9.
             statusStrip.Padding = new Padding((int)(12f * scale), (int)(6f * scale), (int)(14f * scale), (int)(6f * scale));
         }
@@ -104,13 +104,13 @@ namespace PctDesktop
             var g = e.Graphics;
             g.Clear(BackColor);
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            float scale = Theme.A(this);
+            float scale = Theme.ScaleFactor(this);
             float thickness = 8f * scale;
             // Inset 1 px on each side and centred vertically. A radius of half the thickness gives
             // round ends.
             var track = new RectangleF(1f, (float)(base.Height - thickness) / 2f, (float)(base.Width - 2), thickness);
             RectangleF fill;
-            using (var trackPath = Theme.A(track, thickness / 2f))
+            using (var trackPath = Theme.RoundedRectangle(track, thickness / 2f))
             {
                 using (var brush = new SolidBrush(Color.FromArgb(232, 235, 240)))
                 {
@@ -137,9 +137,9 @@ namespace PctDesktop
             // Skips slivers, empty intersections and negative widths.
             if (fill.Width >= 1f)
             {
-                using (var fillPath = Theme.A(fill, thickness / 2f))
+                using (var fillPath = Theme.RoundedRectangle(fill, thickness / 2f))
                 {
-                    using (var brush2 = new SolidBrush(Theme.M))
+                    using (var brush2 = new SolidBrush(Theme.ProgressFill))
                     {
                         g.FillPath(brush2, fillPath);
                     }

@@ -31,7 +31,7 @@ public sealed class StepIndicator : Control
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        Height = Theme.A(this, 56f); // unscaled design
+        Height = Theme.Scale(this, 56f); // unscaled design
     }
 
     /// <summary>
@@ -49,9 +49,9 @@ public sealed class StepIndicator : Control
         var g = e.Graphics;
         g.Clear(BackColor);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        float scale = Theme.A(this);
+        float scale = Theme.ScaleFactor(this);
         // separatore sotto l'indicatore
-        using (var sep = new Pen(Theme.D))
+        using (var sep = new Pen(Theme.Border))
         {
             // This is drawn at Height - 1 because a line at Height would fall outside the client
             // area.
@@ -82,7 +82,7 @@ public sealed class StepIndicator : Control
             if (i < visibili.Count - 1)
             {
                 // The connector colour follows the state of the step it leaves, not the next one.
-                using var linea = new Pen(stato == StatoPasso.Fatto ? Theme.J : Theme.D, 2f * scale);
+                using var linea = new Pen(stato == StatoPasso.Fatto ? Theme.SuccessBorder : Theme.Border, 2f * scale);
                 float xInizio = x + diametro + (8f * scale);
                 float xFine = x + passo - (8f * scale);
                 // The line starts after the label, but never later than passo - diametro - 30.
@@ -94,10 +94,10 @@ public sealed class StepIndicator : Control
             var rect = new RectangleF(x, yCentro, diametro, diametro);
             var (riempimento, bordo, testo) = stato switch
             {
-                StatoPasso.Fatto => (Theme.j, Theme.j, Color.White),
-                StatoPasso.Attivo => (Theme.aew, Theme.aew, Color.White),
-                StatoPasso.Errore => (Theme.K, Theme.K, Color.White),
-                _ => (Color.White, Theme.D, Theme.e),
+                StatoPasso.Fatto => (Theme.Success, Theme.Success, Color.White),
+                StatoPasso.Attivo => (Theme.AccentDeep, Theme.AccentDeep, Color.White),
+                StatoPasso.Errore => (Theme.Alert, Theme.Alert, Color.White),
+                _ => (Color.White, Theme.Border, Theme.Muted),
             };
             using (var riempimentoPennello = new SolidBrush(riempimento))
             {
@@ -109,7 +109,7 @@ public sealed class StepIndicator : Control
             }
 
             // contenuto del cerchio: simbolo per fatto ed errore, altrimenti il numero del passo
-            using (var fontNumero = Theme.A(9f, System.Drawing.FontStyle.Bold))
+            using (var fontNumero = Theme.Regular(9f, System.Drawing.FontStyle.Bold))
             {
                 string? contenuto = stato switch
                 {
@@ -121,14 +121,14 @@ public sealed class StepIndicator : Control
             }
             // MisuraEtichetta must pick the font by the same rule, or connectors overlap or gap
             // the label.
-            using (var fontEtichetta = (stato == StatoPasso.Attivo || stato == StatoPasso.Errore) ? Theme.a(9.5f) : Theme.A(9.5f))
+            using (var fontEtichetta = (stato == StatoPasso.Attivo || stato == StatoPasso.Errore) ? Theme.Semibold(9.5f) : Theme.Regular(9.5f))
             {
                 TextRenderer.DrawText(
                     g,
                     etichetta,
                     fontEtichetta,
                     new Rectangle((int)(x + diametro + (8f * scale)), 0, (int)(passo - diametro - (14f * scale)), Height),
-                    stato == StatoPasso.Errore ? Theme.K : (stato == StatoPasso.DaFare ? Theme.e : Theme.aew),
+                    stato == StatoPasso.Errore ? Theme.Alert : (stato == StatoPasso.DaFare ? Theme.Muted : Theme.AccentDeep),
                     TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
             }
         }
@@ -137,7 +137,7 @@ public sealed class StepIndicator : Control
     private float MisuraEtichetta(Graphics g, string etichetta, StatoPasso stato)
     {
         // A new font is created and disposed on every measurement, once per connector per paint.
-        using var fontUsato = (stato == StatoPasso.Attivo || stato == StatoPasso.Errore) ? Theme.a(9.5f) : Theme.A(9.5f);
+        using var fontUsato = (stato == StatoPasso.Attivo || stato == StatoPasso.Errore) ? Theme.Semibold(9.5f) : Theme.Regular(9.5f);
         var misura = TextRenderer.MeasureText(g, etichetta, fontUsato);
         return misura.Width;
     }

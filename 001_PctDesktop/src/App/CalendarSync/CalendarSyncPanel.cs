@@ -107,14 +107,14 @@ public sealed class CalendarSyncPanel : UserControl
         {
             AutoSize = true,
             MaximumSize = new(900, 0),
-            Font = Theme.A(9.5f),
+            Font = Theme.Regular(9.5f),
             Margin = new(3, 2, 3, 8)
         };
         officeSummaryLabel = new Label
         {
             AutoSize = true,
             MaximumSize = new(900, 0),
-            Font = Theme.A(9.5f),
+            Font = Theme.Regular(9.5f),
             Margin = new(153, 2, 3, 6)
         };
         officeCountLabel = new Label { AutoSize = true, Margin = new(3, 8, 12, 3) };
@@ -150,7 +150,7 @@ public sealed class CalendarSyncPanel : UserControl
         this.Dock = DockStyle.Fill;
         this.AutoScroll = true;
         Padding = new(10, 8, 10, 6);
-        this.BackColor = Theme.aey;
+        this.BackColor = Theme.PageBackground;
 
         var (ribbonRiepilogo, riepilogoRighe) = CreateRibbon(Texts.kT(), PttStile.Glifo.Corte);
         riepilogoRighe.Controls.Add(
@@ -162,12 +162,12 @@ public sealed class CalendarSyncPanel : UserControl
             CreateRow(CreateLabel(Texts.ku(), 210), daysUpDown, CreateLabel(Texts.v(), 60),
                 CreateLabel(Texts.kV(), 210), historyDaysUpDown, CreateLabel(Texts.v(), 60)));
         var titoloInfo = CreateLabel(Texts.kv(), 900);
-        titoloInfo.Font = Theme.a(9.5f);
+        titoloInfo.Font = Theme.Semibold(9.5f);
         titoloInfo.Margin = new(3, 10, 3, 2);
         riepilogoRighe.Controls.Add(titoloInfo);
         riepilogoRighe.Controls.Add(infoLabel);
         var notaRiepilogo = CreateLabel(Texts.kW(), 900);
-        notaRiepilogo.ForeColor = Theme.e;
+        notaRiepilogo.ForeColor = Theme.Muted;
         riepilogoRighe.Controls.Add(notaRiepilogo);
 
         var (ribbonOrigine, sorgenteRighe) = CreateRibbon(Texts.kw(), PttStile.Glifo.Cartella);
@@ -201,7 +201,7 @@ public sealed class CalendarSyncPanel : UserControl
                 CreateButton(Texts.LA(), PttStile.Glifo.Nessuno, (_, _) => { eventTitleTextBox.Text = Texts.bw(); }),
                 CreateButton(Texts.La(), PttStile.Glifo.Corte, (_, _) => EditOfficeCodes())));
         var notaTitolo = CreateLabel(Texts.LB(), 900);
-        notaTitolo.ForeColor = Theme.e;
+        notaTitolo.ForeColor = Theme.Muted;
         googleRighe.Controls.Add(notaTitolo);
         googleRighe.Controls.Add(previewLabel);
         googleRighe.Controls.Add(timedEventCheck);
@@ -216,7 +216,7 @@ public sealed class CalendarSyncPanel : UserControl
                 CreateLabel(Texts.Lc(), 80), colorCombo));
 
         var notaOpzioni = CreateLabel(Texts.LD(), 900);
-        notaOpzioni.ForeColor = Theme.e;
+        notaOpzioni.ForeColor = Theme.Muted;
         googleRighe.Controls.Add(notaOpzioni);
 
         autoSyncCheck.Margin = new(20, 4, 3, 3);
@@ -407,8 +407,8 @@ public sealed class CalendarSyncPanel : UserControl
         // An expiry equal to the current time still counts as valid. Being connected with no
         // expiry at all also gets the connected colour.
         googleStatusLabel.ForeColor = CredentialStore.Collegato && (!scadenza.HasValue || scadenza.Value >= DateTime.Now)
-            ? Theme.j
-            : Theme.e;
+            ? Theme.Success
+            : Theme.Muted;
         disconnectButton.Visible = CredentialStore.Collegato;
         // Import is hidden only when CredentialStore.AppIncorporata is true.
         importCredentialsButton.Visible = !CredentialStore.AppIncorporata;
@@ -462,7 +462,7 @@ public sealed class CalendarSyncPanel : UserControl
             StartPosition = FormStartPosition.CenterParent,
             Size = new(900, 560)
         };
-        Theme.A(form);
+        Theme.Apply(form);
 
         DataGridView tabella = new()
         {
@@ -515,7 +515,7 @@ public sealed class CalendarSyncPanel : UserControl
         };
         GlyphButton salva = new(Texts.CN(), PttStile.Glifo.Salva)
         {
-            a = true, DialogResult = DialogResult.OK
+            Primary = true, DialogResult = DialogResult.OK
         };
         GlyphButton annulla = new(Texts.CancelLabel(), PttStile.Glifo.Nessuno)
         {
@@ -547,11 +547,11 @@ public sealed class CalendarSyncPanel : UserControl
         UpdatePreview();
     }
 
-    private static (X ribbon, FlowLayoutPanel righe) CreateRibbon(string title,
+    private static (SectionPanel ribbon, FlowLayoutPanel righe) CreateRibbon(string title,
         PttStile.Glifo glyph)
     {
-        X x = new(title, glyph);
-        return (ribbon: x, righe: x.A);
+        SectionPanel x = new(title, glyph);
+        return (ribbon: x, righe: x.Rows);
     }
 
     /// <summary>

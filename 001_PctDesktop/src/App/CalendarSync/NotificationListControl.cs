@@ -27,7 +27,7 @@ namespace App.CalendarSync
             {
                 AutoSize = true,
                 Margin = new System.Windows.Forms.Padding(20, 13, 0, 0),
-                Font = Theme.a(9.5F),
+                Font = Theme.Semibold(9.5F),
             };
             // This control never adds ActionPanel to its own Controls, so the caller must place it
             // and make it visible.
@@ -35,12 +35,12 @@ namespace App.CalendarSync
             {
                 Dock = System.Windows.Forms.DockStyle.Top,
                 WrapContents = false,
-                BackColor = Theme.aey,
+                BackColor = Theme.PageBackground,
                 Padding = new System.Windows.Forms.Padding(12, 12, 12, 2),
                 Visible = false,
             };
             Dock = System.Windows.Forms.DockStyle.Fill;
-            BackColor = Theme.aey;
+            BackColor = Theme.PageBackground;
 
             grid.Dock = System.Windows.Forms.DockStyle.Fill;
             grid.ReadOnly = true;
@@ -77,7 +77,7 @@ namespace App.CalendarSync
             grid.ShowCellToolTips = true;
             grid.CellDoubleClick += OnGridCellDoubleClick;
 
-            var nuova = new GlyphButton(Texts.lT(), PttStile.Glifo.Documento) { a = true, Margin = new System.Windows.Forms.Padding(4, 4, 4, 4) };
+            var nuova = new GlyphButton(Texts.lT(), PttStile.Glifo.Documento) { Primary = true, Margin = new System.Windows.Forms.Padding(4, 4, 4, 4) };
             nuova.Click += OnNewClick;
             var apri = new GlyphButton(Texts.KB(), PttStile.Glifo.Cerca) { Margin = new System.Windows.Forms.Padding(4, 4, 4, 4) };
             apri.Click += OnOpenClick;
@@ -95,7 +95,7 @@ namespace App.CalendarSync
                 cartella,
                 anagrafica,
                 countLabel,
-                new System.Windows.Forms.Label { AutoSize = true, ForeColor = Theme.e, Margin = new System.Windows.Forms.Padding(20, 13, 0, 0), Text = Texts.lU() },
+                new System.Windows.Forms.Label { AutoSize = true, ForeColor = Theme.Muted, Margin = new System.Windows.Forms.Padding(20, 13, 0, 0), Text = Texts.lU() },
             ]);
             var riquadro = new GroupPanel { Dock = System.Windows.Forms.DockStyle.Fill };
             riquadro.Controls.Add(grid);

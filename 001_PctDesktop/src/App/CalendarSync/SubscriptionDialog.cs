@@ -23,8 +23,8 @@ namespace App.CalendarSync
         private const string ChiaveDescrizione = "Descrizione";
 
         private readonly LicenseManager abbonamento;
-        private readonly Label esito = new() { Name = "esito", AutoSize = false, Height = 40, Dock = DockStyle.Bottom, ForeColor = Theme.K, Padding = new Padding(16, 4, 16, 0) };
-        private readonly Label messaggioPiani = new() { Name = "messaggioPiani", AutoSize = true, MaximumSize = new Size(320, 0), ForeColor = Theme.e, Margin = new Padding(0, 6, 0, 6) };
+        private readonly Label esito = new() { Name = "esito", AutoSize = false, Height = 40, Dock = DockStyle.Bottom, ForeColor = Theme.Alert, Padding = new Padding(16, 4, 16, 0) };
+        private readonly Label messaggioPiani = new() { Name = "messaggioPiani", AutoSize = true, MaximumSize = new Size(320, 0), ForeColor = Theme.Muted, Margin = new Padding(0, 6, 0, 6) };
         private readonly ListBox piani = new() { Name = "piani", Width = 320, Height = 220 };
         private readonly List<string> codiciPiani = new();
         private readonly TextBox email = Casella("email"), password = Casella("password"), nome = Casella("nome", 180), cognome = Casella("cognome", 180),
@@ -33,7 +33,7 @@ namespace App.CalendarSync
         private readonly CheckBox accetta = new() { Name = "accettaCondizioni", Text = Texts.AcceptConditionsLabel(), AutoSize = true };
         private readonly CheckBox approva = new() { Name = "approvaClausole", Text = Texts.ApproveClausesLabel(), AutoSize = true };
         private readonly Panel contenuto = new() { Dock = DockStyle.Fill, AutoScroll = true };
-        private readonly FlowLayoutPanel colonnaPiani = new() { Dock = DockStyle.Right, Width = 360, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(12, 14, 12, 0), BackColor = Theme.aey };
+        private readonly FlowLayoutPanel colonnaPiani = new() { Dock = DockStyle.Right, Width = 360, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(12, 14, 12, 0), BackColor = Theme.PageBackground };
 
         /// <summary>Licenza concessa dal server in questa finestra, null finché non c'è.</summary>
         public License? Licenza { get; private set; }
@@ -51,12 +51,12 @@ namespace App.CalendarSync
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(980, 640);
             BackColor = Color.White;
-            Font = Theme.A(9.5f);
+            Font = Theme.Regular(9.5f);
 
             var messaggio = new Label
             {
                 Name = "messaggio", Text = stato?.Messaggio ?? string.Empty, Dock = DockStyle.Top, AutoSize = false, Height = 48,
-                Padding = new Padding(16, 12, 16, 0), Font = Theme.a(10f), ForeColor = stato is { Consentito: true } ? Theme.j : Theme.K, BackColor = Theme.aey
+                Padding = new Padding(16, 12, 16, 0), Font = Theme.Semibold(10f), ForeColor = stato is { Consentito: true } ? Theme.Success : Theme.Alert, BackColor = Theme.PageBackground
             };
 
             var layout = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, Padding = new Padding(16, 14, 16, 0), Location = Point.Empty };
@@ -66,7 +66,7 @@ namespace App.CalendarSync
             {
                 int riga = layout.RowCount++;
                 layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-                layout.Controls.Add(new Label { Text = testo, AutoSize = true, ForeColor = Theme.e, Margin = new Padding(0, 9, 8, 0) }, 0, riga);
+                layout.Controls.Add(new Label { Text = testo, AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(0, 9, 8, 0) }, 0, riga);
                 var fila = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 3, 0, 0) };
                 foreach (Control controllo in controlli)
                 {
@@ -83,7 +83,7 @@ namespace App.CalendarSync
             cap.MaxLength = 5;
             provincia.MaxLength = 2;
             provincia.CharacterCasing = CharacterCasing.Upper;
-            var accedi = new GlyphButton(Texts.LoginButton(), Glifo.Chiave) { Name = "accedi", a = true };
+            var accedi = new GlyphButton(Texts.LoginButton(), Glifo.Chiave) { Name = "accedi", Primary = true };
             var registra = new GlyphButton(Texts.RegisterButton(), Glifo.Verifica) { Name = "registra" };
 
             // Accesso: email e password bastano; la registrazione usa gli stessi due campi.
@@ -188,7 +188,7 @@ namespace App.CalendarSync
                 DialogResult = DialogResult.OK;
                 return;
             }
-            esito.ForeColor = Theme.K;
+            esito.ForeColor = Theme.Alert;
             esito.Text = risposta.Messaggio;
             contenuto.Enabled = colonnaPiani.Enabled = true;
         }
@@ -199,7 +199,7 @@ namespace App.CalendarSync
             piani.Items.Clear();
             codiciPiani.Clear();
             messaggioPiani.Text = catalogo.Messaggio;
-            messaggioPiani.ForeColor = catalogo.Consentito ? Theme.e : Theme.K;
+            messaggioPiani.ForeColor = catalogo.Consentito ? Theme.Muted : Theme.Alert;
             if (!catalogo.Consentito || catalogo.Dettagli?[ChiavePiani] is not JsonArray elenco) return;
             foreach (JsonNode? piano in elenco)
             {

@@ -18,7 +18,7 @@ public class GlyphButton : Button
     {
         this.glyph = glyph;
         Text = text;
-        Font = Theme.A(9.5f);
+        Font = Theme.Regular(9.5f);
         FlatStyle = FlatStyle.Flat;
         FlatAppearance.BorderSize = 0;
         UseVisualStyleBackColor = false;
@@ -32,15 +32,12 @@ public class GlyphButton : Button
 
     public Glifo Glyph { get => glyph; set { glyph = value; Invalidate(); } }
     public bool Primary { get => primary; set { primary = value; Invalidate(); } }
-    public bool a { get => Primary; set => Primary = value; }
-    public bool Accent { get => Primary; set => Primary = value; }
     public bool Danger { get => danger; set { danger = value; Invalidate(); } }
-    public bool afe { get => Danger; set => Danger = value; }
     public bool Hollow { get => hollow; set { hollow = value; Invalidate(); } }
 
     public override Size GetPreferredSize(Size proposedSize)
     {
-        float s = Theme.A(this);
+        float s = Theme.ScaleFactor(this);
         Size testo = TextRenderer.MeasureText(Text, Font, Size.Empty, TextFormatFlags.SingleLine);
         int icona = glyph == Glifo.Nessuno ? 0 : (int)(22f * s);
         return new Size(testo.Width + icona + (int)(26f * s), Math.Max(testo.Height + (int)(14f * s), (int)(32f * s)));
@@ -54,25 +51,25 @@ public class GlyphButton : Button
     protected override void OnPaint(PaintEventArgs e)
     {
         Graphics g = e.Graphics;
-        g.Clear(Parent?.BackColor ?? Theme.aey);
+        g.Clear(Parent?.BackColor ?? Theme.PageBackground);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        float s = Theme.A(this);
+        float s = Theme.ScaleFactor(this);
         Color fondo, bordo, tinta;
-        if (!Enabled) (fondo, bordo, tinta) = (Theme.G, Theme.D, Theme.F);
-        else if (danger) (fondo, bordo, tinta) = (Theme.I, Theme.I, Color.White);
-        else if (primary) (fondo, bordo, tinta) = (Theme.aew, Theme.aew, Color.White);
-        else if (hollow) (fondo, bordo, tinta) = (Color.Transparent, Theme.aew, Theme.aew);
-        else (fondo, bordo, tinta) = (Color.White, Theme.D, Theme.E);
-        if (sopra && Enabled) fondo = (danger || primary) ? ControlPaint.Light(fondo, 0.2f) : Theme.f;
-        using (GraphicsPath path = Theme.A(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), 6f * s))
+        if (!Enabled) (fondo, bordo, tinta) = (Theme.AlternateRow, Theme.Border, Theme.NeutralDot);
+        else if (danger) (fondo, bordo, tinta) = (Theme.Error, Theme.Error, Color.White);
+        else if (primary) (fondo, bordo, tinta) = (Theme.AccentDeep, Theme.AccentDeep, Color.White);
+        else if (hollow) (fondo, bordo, tinta) = (Color.Transparent, Theme.AccentDeep, Theme.AccentDeep);
+        else (fondo, bordo, tinta) = (Color.White, Theme.Border, Theme.Text);
+        if (sopra && Enabled) fondo = (danger || primary) ? ControlPaint.Light(fondo, 0.2f) : Theme.SelectionBackground;
+        using (GraphicsPath path = Theme.RoundedRectangle(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), 6f * s))
         {
             if (fondo != Color.Transparent) using (var b = new SolidBrush(fondo)) g.FillPath(b, path);
-            using (var p = new Pen(Focused && ShowFocusCues ? Theme.aex : bordo)) g.DrawPath(p, path);
+            using (var p = new Pen(Focused && ShowFocusCues ? Theme.Info : bordo)) g.DrawPath(p, path);
         }
         float icona = glyph == Glifo.Nessuno ? 0f : 16f * s;
         Size testo = TextRenderer.MeasureText(g, Text, Font, Size.Empty, TextFormatFlags.SingleLine);
         float x = (Width - (testo.Width + (icona > 0 ? icona + 6f * s : 0f))) / 2f;
-        if (icona > 0) IconFactory.A(g, glyph, new RectangleF(x, (Height - icona) / 2f, icona, icona), tinta);
+        if (icona > 0) IconFactory.Draw(g, glyph, new RectangleF(x, (Height - icona) / 2f, icona, icona), tinta);
         var area = new Rectangle((int)(x + (icona > 0 ? icona + 6f * s : 0f)), 0, testo.Width + 2, Height);
         TextRenderer.DrawText(g, Text, Font, area, tinta, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.Left);
     }

@@ -20,7 +20,7 @@ public class GroupPanel : Panel
         this.glyph = glyph;
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
         BackColor = Color.White;
-        ForeColor = Theme.E;
+        ForeColor = Theme.Text;
         Margin = new Padding(4);
         Text = title;
         Impagina();
@@ -34,7 +34,7 @@ public class GroupPanel : Panel
 
     private void Impagina()
     {
-        float s = Theme.A(this);
+        float s = Theme.ScaleFactor(this);
         int bordo = (int)(10f * s);
         Padding = new Padding(bordo, ConTitolo ? (int)(38f * s) : bordo, bordo, bordo);
     }
@@ -49,25 +49,25 @@ public class GroupPanel : Panel
     protected override void OnPaintBackground(PaintEventArgs e)
     {
         Graphics g = e.Graphics;
-        g.Clear(Parent?.BackColor ?? Theme.aey);
+        g.Clear(Parent?.BackColor ?? Theme.PageBackground);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        float s = Theme.A(this);
-        using (GraphicsPath path = Theme.A(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), 8f * s))
+        float s = Theme.ScaleFactor(this);
+        using (GraphicsPath path = Theme.RoundedRectangle(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), 8f * s))
         {
             using (var b = new SolidBrush(BackColor)) g.FillPath(b, path);
-            using (var p = new Pen(Theme.D)) g.DrawPath(p, path);
+            using (var p = new Pen(Theme.Border)) g.DrawPath(p, path);
         }
         if (!ConTitolo) return;
         float x = 12f * s, icona = 16f * s, striscia = 32f * s;
         if (glyph != Glifo.Nessuno)
         {
-            IconFactory.A(g, glyph, new RectangleF(x, (striscia - icona) / 2f + 2f * s, icona, icona), Theme.aew);
+            IconFactory.Draw(g, glyph, new RectangleF(x, (striscia - icona) / 2f + 2f * s, icona, icona), Theme.AccentDeep);
             x += icona + 8f * s;
         }
-        using (Font titolo = Theme.a(10f))
+        using (Font titolo = Theme.Semibold(10f))
             TextRenderer.DrawText(g, Text, titolo, new Rectangle((int)x, (int)(2f * s), Width - (int)x - (int)(10f * s), (int)striscia),
-                Theme.E, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
-        using (var linea = new Pen(Theme.D))
+                Theme.Text, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+        using (var linea = new Pen(Theme.Border))
             g.DrawLine(linea, 10f * s, striscia + 2f * s, Width - 10f * s, striscia + 2f * s);
     }
 }

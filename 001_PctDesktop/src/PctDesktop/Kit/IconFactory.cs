@@ -13,11 +13,11 @@ public static class IconFactory
         var bmp = new Bitmap(px, px);
         using Graphics g = Graphics.FromImage(bmp);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        A(g, glyph, new RectangleF(1f, 1f, px - 2f, px - 2f), color);
+        Draw(g, glyph, new RectangleF(1f, 1f, px - 2f, px - 2f), color);
         return bmp;
     }
 
-    public static void A(Graphics g, Glifo glyph, RectangleF r, Color color)
+    public static void Draw(Graphics g, Glifo glyph, RectangleF r, Color color)
     {
         if (glyph == Glifo.Nessuno || r.Width <= 0f || r.Height <= 0f) return;
         // Coordinate in un quadrato unitario, riportate nel riquadro.
@@ -114,7 +114,7 @@ public static class IconFactory
                 g.FillEllipse(brush, R(0.2f, 0.2f, 0.6f, 0.6f));
                 break;
             case Glifo.Stop:
-                using (GraphicsPath quadrato = Theme.A(R(0.16f, 0.16f, 0.68f, 0.68f), r.Width * 0.1f)) g.FillPath(brush, quadrato);
+                using (GraphicsPath quadrato = Theme.RoundedRectangle(R(0.16f, 0.16f, 0.68f, 0.68f), r.Width * 0.1f)) g.FillPath(brush, quadrato);
                 break;
             case Glifo.TuttiLetti:
                 g.DrawLines(pen, new[] { P(0.04f, 0.52f), P(0.22f, 0.7f), P(0.56f, 0.3f) });

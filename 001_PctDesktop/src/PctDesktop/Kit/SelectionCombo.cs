@@ -9,7 +9,7 @@ public class SelectionCombo : ComboBox
     {
         DropDownStyle = ComboBoxStyle.DropDownList;
         FlatStyle = FlatStyle.Flat;
-        Font = Theme.A(9.5f);
+        Font = Theme.Regular(9.5f);
         Margin = new Padding(4);
     }
 }

@@ -24,7 +24,7 @@ public class SummaryForm : Panel
 
     private void Impagina()
     {
-        float s = Theme.A(this);
+        float s = Theme.ScaleFactor(this);
         int titolo = (int)(44f * s);
         Padding = new Padding((int)(12f * s), titolo, (int)(12f * s), 0);
         Height = titolo + (ButtonPanel.Controls.Count > 0 ? (int)(48f * s) : 0);
@@ -36,10 +36,10 @@ public class SummaryForm : Panel
     {
         Graphics g = e.Graphics;
         g.Clear(BackColor);
-        float s = Theme.A(this);
-        using (Font f = Theme.a(13f))
-            TextRenderer.DrawText(g, Text, f, new Rectangle((int)(16f * s), 0, Width - (int)(32f * s), (int)(44f * s)), Theme.E,
+        float s = Theme.ScaleFactor(this);
+        using (Font f = Theme.Semibold(13f))
+            TextRenderer.DrawText(g, Text, f, new Rectangle((int)(16f * s), 0, Width - (int)(32f * s), (int)(44f * s)), Theme.Text,
                 TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
-        using (var linea = new Pen(Theme.D)) g.DrawLine(linea, 0, Height - 1, Width, Height - 1);
+        using (var linea = new Pen(Theme.Border)) g.DrawLine(linea, 0, Height - 1, Width, Height - 1);
     }
 }

@@ -16,7 +16,7 @@ public class ToolbarPanel : Control
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
         BackColor = Color.White;
         Dock = DockStyle.Left;
-        Width = Theme.A(this, 52f);
+        Width = Theme.Scale(this, 52f);
     }
 
     /// <summary>Collega la striscia alle schede: il glifo i-esimo va alla scheda i-esima.</summary>
@@ -28,7 +28,7 @@ public class ToolbarPanel : Control
         Invalidate();
     }
 
-    private int Lato => Theme.A(this, 52f);
+    private int Lato => Theme.Scale(this, 52f);
 
     private int Indice(Point p) => schede is null || p.Y / Lato >= Math.Min(schede.TabCount, glifi.Length) ? -1 : p.Y / Lato;
 
@@ -52,8 +52,8 @@ public class ToolbarPanel : Control
     {
         Graphics g = e.Graphics;
         g.Clear(BackColor);
-        float s = Theme.A(this);
-        using (var linea = new Pen(Theme.D)) g.DrawLine(linea, Width - 1, 0, Width - 1, Height);
+        float s = Theme.ScaleFactor(this);
+        using (var linea = new Pen(Theme.Border)) g.DrawLine(linea, Width - 1, 0, Width - 1, Height);
         if (schede is null) return;
         int lato = Lato;
         for (int i = 0; i < Math.Min(schede.TabCount, glifi.Length); i++)
@@ -62,11 +62,11 @@ public class ToolbarPanel : Control
             var cella = new Rectangle(0, i * lato, Width - 1, lato);
             if (scelta)
             {
-                using (var fondo = new SolidBrush(Theme.f)) g.FillRectangle(fondo, cella);
-                using (var barra = new SolidBrush(Theme.aew)) g.FillRectangle(barra, 0, cella.Y, (int)(3f * s), lato);
+                using (var fondo = new SolidBrush(Theme.SelectionBackground)) g.FillRectangle(fondo, cella);
+                using (var barra = new SolidBrush(Theme.AccentDeep)) g.FillRectangle(barra, 0, cella.Y, (int)(3f * s), lato);
             }
             float icona = 22f * s;
-            IconFactory.A(g, glifi[i], new RectangleF((Width - icona) / 2f, cella.Y + (lato - icona) / 2f, icona, icona), scelta ? Theme.aew : Theme.e);
+            IconFactory.Draw(g, glifi[i], new RectangleF((Width - icona) / 2f, cella.Y + (lato - icona) / 2f, icona, icona), scelta ? Theme.AccentDeep : Theme.Muted);
         }
     }
 }
