@@ -7,7 +7,7 @@ namespace PctDesktop;
 internal static class Bootstrapper
 {
     /// <summary>Stili visivi, rendering del testo GDI e TLS 1.2 per le connessioni HTTP.</summary>
-    public static void aaz()
+    public static void Configure()
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);

@@ -66,7 +66,7 @@ public sealed class HeaderPanel : Panel
 /// <summary>
 /// Stile della griglia documenti: pill d'esito, pallini di controllo e firma, stato vuoto.
 /// </summary>
-public static class GridStyler2
+public static class DocumentGridStyler
 {
     // colori della pill d'esito: riempimento, bordo, testo
     private static (Color, Color, Color) ColoriEsito(string ruolo)
@@ -182,7 +182,7 @@ public static class GridStyler2
 
                 // The dot spans 10 to 18 px, so the text starts at 24. Text shares the dot colour
                 // except for the no-recipient colour.
-                TextRenderer.DrawText(g, txt, ((Control)grid).Font, new Rectangle(e.CellBounds.X + (int)(24f * scale), e.CellBounds.Y, e.CellBounds.Width - (int)(28f * scale), e.CellBounds.Height), dotColor == Theme.NeutralDot ? Theme.Muted : dotColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
+                TextRenderer.DrawText(g, txt, grid.Font, new Rectangle(e.CellBounds.X + (int)(24f * scale), e.CellBounds.Y, e.CellBounds.Width - (int)(28f * scale), e.CellBounds.Height), dotColor == Theme.NeutralDot ? Theme.Muted : dotColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
                 e.Handled = true;
             }
         };
@@ -201,7 +201,7 @@ public static class GridStyler2
             int top = grid.ColumnHeadersVisible ? grid.ColumnHeadersHeight : 0;
             // Take a 400×200 client with a 30 px header at scale 1. The box is then 376×146
             // starting at (12, 42).
-            var panel = new RectangleF(12f * scale, top + (12f * scale), ((Control)grid).ClientSize.Width - (24f * scale), ((Control)grid).ClientSize.Height - top - (24f * scale));
+            var panel = new RectangleF(12f * scale, top + (12f * scale), grid.ClientSize.Width - (24f * scale), grid.ClientSize.Height - top - (24f * scale));
             // These limits are raw pixels and are not scaled.
             if (panel.Height < 30 || panel.Width < 60)
             {
@@ -240,10 +240,10 @@ public static class GridStyler2
         {
             if (grid.Rows.Count == 0)
             {
-                ((Control)grid).Invalidate();
+                grid.Invalidate();
             }
         };
         // This invalidates on every removal, since any removal may leave the grid empty.
-        grid.RowsRemoved += (_, _) => ((Control)grid).Invalidate();
+        grid.RowsRemoved += (_, _) => grid.Invalidate();
     }
 }

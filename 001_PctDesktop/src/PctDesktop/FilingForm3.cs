@@ -286,7 +286,7 @@ public sealed class FilingForm3 : Form
         }
         GridStyler.AutoSizeColumns(documentsGrid, new float[] { 22f, 58f, 20f });
         GridBorderPainter.ApplyBorders(documentsGrid);
-        GridStyler2.StyleGrid(documentsGrid, Localization.Texts.dp(), null, Localization.Texts.dq(), Localization.Texts.eU());
+        DocumentGridStyler.StyleGrid(documentsGrid, Localization.Texts.dp(), null, Localization.Texts.dq(), Localization.Texts.eU());
         documentsGrid.CellDoubleClick += OnDocumentDoubleClick;
         documentsGrid.KeyDown += OnDocumentsKeyDown;
         FlowLayoutPanel flowLayoutPanel = new FlowLayoutPanel

@@ -194,7 +194,7 @@ namespace PctDesktop
                     {
                         if (grid.Columns[j].Visible && weights[j] > 0f)
                         {
-                            grid.Columns[j].Width = Math.Max(20, (int)((float)available * weights[j] / totalWeight));
+                            grid.Columns[j].Width = Math.Max(20, (int)(available * weights[j] / totalWeight));
                         }
                     }
                 }

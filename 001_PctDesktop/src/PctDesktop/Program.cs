@@ -13,7 +13,7 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
-        Bootstrapper.aaz();
+        Bootstrapper.Configure();
         AppIcons.afa = 4;
         // This is registered before any window opens. An unhandled UI-thread exception shows a
         // warning, and the app keeps running.

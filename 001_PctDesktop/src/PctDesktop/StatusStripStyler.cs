@@ -108,7 +108,7 @@ namespace PctDesktop
             float thickness = 8f * scale;
             // Inset 1 px on each side and centred vertically. A radius of half the thickness gives
             // round ends.
-            var track = new RectangleF(1f, (float)(base.Height - thickness) / 2f, (float)(base.Width - 2), thickness);
+            var track = new RectangleF(1f, (base.Height - thickness) / 2f, base.Width - 2, thickness);
             RectangleF fill;
             using (var trackPath = Theme.RoundedRectangle(track, thickness / 2f))
             {
@@ -125,13 +125,13 @@ namespace PctDesktop
                 // The segment is 30% of the track. Offset 0 puts it fully left of the track and
                 // 1000 fully right; Intersect trims it to the track. For example, with a 238 px
                 // track and offset 500, x = 1 - 71.4 + 309.4 × 0.5 ≈ 84.3.
-                fill = RectangleF.Intersect(new RectangleF(track.X - segment + (track.Width + segment) * (float)marqueeOffset / 1000f, track.Y, segment, thickness), track);
+                fill = RectangleF.Intersect(new RectangleF(track.X - segment + (track.Width + segment) * marqueeOffset / 1000f, track.Y, segment, thickness), track);
             }
             else
             {
                 // Value is clamped to Maximum. A Maximum of 0 or less draws nothing, and a
                 // negative Value gives a negative width.
-                fill = new RectangleF(track.X, track.Y, (Maximum > 0) ? (track.Width * (float)Math.Min(Value, Maximum) / (float)Maximum) : 0f, thickness);
+                fill = new RectangleF(track.X, track.Y, (Maximum > 0) ? (track.Width * Math.Min(Value, Maximum) / Maximum) : 0f, thickness);
             }
 
             // Skips slivers, empty intersections and negative widths.
