@@ -31,15 +31,15 @@ public sealed class NotificationForm : Form
     private readonly RubricaParti anagrafica;
     private readonly Action<RubricaParti>? salvaAnagrafica;
 
-    private readonly TextBox txtAvvocato = T(260);
-    private readonly TextBox txtCfAvvocato = T(170);
-    private readonly TextBox txtPec = T(260);
-    private readonly TextBox txtParte = T(330);
-    private readonly TextBox txtCfParte = T(170);
-    private readonly TextBox txtProcura = T(330);
-    private readonly TextBox txtLuogo = T(170);
-    private readonly TextBox txtOggetto = T(480);
-    private readonly TextBox txtUnep = T(480);
+    private readonly TextBox txtAvvocato = CasellaTesto(260);
+    private readonly TextBox txtCfAvvocato = CasellaTesto(170);
+    private readonly TextBox txtPec = CasellaTesto(260);
+    private readonly TextBox txtParte = CasellaTesto(330);
+    private readonly TextBox txtCfParte = CasellaTesto(170);
+    private readonly TextBox txtProcura = CasellaTesto(330);
+    private readonly TextBox txtLuogo = CasellaTesto(170);
+    private readonly TextBox txtOggetto = CasellaTesto(480);
+    private readonly TextBox txtUnep = CasellaTesto(480);
     private readonly DataGridView gridDocumenti = new();
     private readonly DataGridView gridParti = new();
     private readonly ComboBox cmbQualifica = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Margin = new Padding(0, 3, 14, 3) };
@@ -330,12 +330,12 @@ public sealed class NotificationForm : Form
     /// FirstOrDefault on a tuple array returns a tuple with null strings for an unknown code, so
     /// the ?? fallback applies.
     /// </summary>
-    private static string Dominio(string codice) => Domicili.FirstOrDefault(x => x.Codice == codice).Etichetta ?? Texts.Fp();
+    private static string EtichettaDomicilio(string codice) => Domicili.FirstOrDefault(x => x.Codice == codice).Etichetta ?? Texts.Fp();
 
     /// <summary>
     /// An unknown label maps back to the empty code, which is the code of the first entry.
     /// </summary>
-    private static string CodiceDominio(string etichetta) => Domicili.FirstOrDefault(x => x.Etichetta == etichetta).Codice ?? Texts.EmptyValue();
+    private static string CodiceDomicilio(string etichetta) => Domicili.FirstOrDefault(x => x.Etichetta == etichetta).Codice ?? Texts.EmptyValue();
 
     /// <summary>Riepilogo dei dati dell'avvocato e delle opzioni, mostrato sotto l'intestazione.</summary>
     private void AggiornaRiepilogo()
@@ -430,7 +430,7 @@ public sealed class NotificationForm : Form
         gridParti.Columns[Texts.fj()].Visible = controllo || aUnep;
     }
 
-    private static TextBox T(int w) => new() { Width = w, Margin = new Padding(0, 3, 14, 3) };
+    private static TextBox CasellaTesto(int larghezza) => new() { Width = larghezza, Margin = new Padding(0, 3, 14, 3) };
 
     private static Label Etichetta(string testo) => new() { Text = testo, AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(0, 7, 6, 0) };
 
@@ -569,7 +569,7 @@ public sealed class NotificationForm : Form
     {
         // The values must follow the order the columns were added in the constructor. An Elenco
         // outside the list becomes null so the combo cell stays blank.
-        var riga = gridParti.Rows[gridParti.Rows.Add(d.Nome, d.CodiceFiscale, d.PartitaIva, d.Rappresentante, Dominio(d.Domicilio), d.Presso,
+        var riga = gridParti.Rows[gridParti.Rows.Add(d.Nome, d.CodiceFiscale, d.PartitaIva, d.Rappresentante, EtichettaDomicilio(d.Domicilio), d.Presso,
             d.Modalita == ModalitaNotifica.PICO ? Texts.fg() : Texts.cD(),
             d.Pec, Elenchi.Contains(d.Elenco) ? d.Elenco : null, d.ConsultatoIl, d.Indirizzo, d.MotivoUnep,
             d.Stato)];
@@ -827,7 +827,7 @@ public sealed class NotificationForm : Form
         d.PartitaIva = Cella(r, Texts.fb());
         d.Rappresentante = Cella(r, Texts.ca());
         d.Presso = Cella(r, Texts.cB());
-        d.Domicilio = CodiceDominio(Cella(r, Texts.fD()));
+        d.Domicilio = CodiceDomicilio(Cella(r, Texts.fD()));
         d.Pec = Cella(r, Texts.Cz());
         d.Elenco = Cella(r, Texts.cA());
         d.ConsultatoIl = Cella(r, Texts.fI());
@@ -1149,7 +1149,7 @@ public sealed class NotificationForm : Form
         {
             string domicilio = Cella(riga, Texts.fD());
             if (domicilio.Length == 0 || domicilio == Texts.Fp())
-                riga.Cells[Texts.fD()].Value = Dominio(parte.Domicilio);
+                riga.Cells[Texts.fD()].Value = EtichettaDomicilio(parte.Domicilio);
         }
         Completa(riga, Texts.cb(), parte.Indirizzo);
         if (Cella(riga, Texts.Cz()).Length == 0 && parte.Pec.Length > 0)
