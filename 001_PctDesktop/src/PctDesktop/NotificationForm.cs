@@ -878,8 +878,6 @@ public sealed class NotificationForm : Form
         return dati.Cartella;
     }
 
-    private static string CampoDestinazione(string percorso) => PctCore.Consultazione.FileLibero(percorso);
-
     /// <summary>Genera le relate per i destinatari PEC e le dichiarazioni per quelli da notificare tramite UNEP.</summary>
     private async Task GeneraRelate()
     {
@@ -927,14 +925,14 @@ public sealed class NotificationForm : Form
             documento.Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(MessaggioPec.VersioneFirmata(documento.Percorso) ?? documento.Percorso)));
         foreach (var d in pec)
         {
-            string relata = CampoDestinazione(Path.Combine(cartella, AttiNotifica.NomeFile(Texts.Gy() + d.Nome) + Texts.cp()));
+            string relata = Consultazione.FileLibero(Path.Combine(cartella, AttiNotifica.NomeFile(Texts.Gy() + d.Nome) + Texts.cp()));
             File.WriteAllBytes(relata, PdfTesto.Crea(Texts.GZ() + d.Nome, AttiNotifica.Relata(dati, fascicolo, d)));
             d.RelataFile = relata;
             d.Stato = Texts.Gz();
         }
         foreach (var d in unep)
         {
-            File.WriteAllBytes(CampoDestinazione(Path.Combine(cartella, AttiNotifica.NomeFile(Texts.gA() + d.Nome) + Texts.cp())),
+            File.WriteAllBytes(Consultazione.FileLibero(Path.Combine(cartella, AttiNotifica.NomeFile(Texts.gA() + d.Nome) + Texts.cp())),
                 PdfTesto.Crea(Texts.ga() + d.Nome, AttiNotifica.Dichiarazione137(dati, fascicolo, d, dati.Unep)));
             d.Stato = Texts.gB();
         }
@@ -1097,7 +1095,7 @@ public sealed class NotificationForm : Form
                 // signed content per file, in the same order.
                 for (int i = 0; i < pades.Count; i++)
                 {
-                    string nome = PctCore.Notifiche.FirmaPades.NomeFirmato(pades[i]);
+                    string nome = FirmaPades.NomeFirmato(pades[i]);
                     File.WriteAllBytes(nome, risultati![i]);
                     firmati.Add(Path.GetFileName(nome));
                 }
@@ -1107,7 +1105,7 @@ public sealed class NotificationForm : Form
                 var risultati = await firma(cades.Select(File.ReadAllBytes).ToList());
                 for (int i = 0; i < cades.Count; i++)
                 {
-                    string nome = PctCore.Notifiche.FirmaCades.NomeFirmato(cades[i]);
+                    string nome = FirmaCades.NomeFirmato(cades[i]);
                     File.WriteAllBytes(nome, risultati![i]);
                     firmati.Add(Path.GetFileName(nome));
                 }
