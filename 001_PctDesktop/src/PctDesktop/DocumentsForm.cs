@@ -67,7 +67,7 @@ public sealed partial class DocumentsForm : Form
         {
             grid.Columns.Add(new DataGridViewTextBoxColumn { Name = nome, HeaderText = titolo, SortMode = DataGridViewColumnSortMode.NotSortable, ReadOnly = true });
         }
-        ((DataGridViewColumn)grid.Columns["Dimensione"]!).DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
+        grid.Columns["Dimensione"]!.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
         // One width weight per column, in the order the columns were added.
         GridStyler.AutoSizeColumns(grid, new[] { 4f, 44f, 12f, 10f, 20f, 10f });
         bool primo = true;
@@ -104,7 +104,7 @@ public sealed partial class DocumentsForm : Form
         var barraApplicazioni = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.PageBackground, Margin = new Padding(0, 6, 0, 0) };
         barraApplicazioni.Controls.AddRange(new Control[]
         {
-            CreateButton("Documentazione", PttStile.Glifo.Cerca, SearchDocuments, vuoto: true),
+            CreateButton("Documentazione", PttStile.Glifo.Cerca, OpenSelectedDocument, vuoto: true),
             CreateButton("Salva nel cursore", PttStile.Glifo.Salva, SaveSelected),
             CreateButton("Scarica", PttStile.Glifo.Scarica, DownloadAll),
             CreateButton("Apri cartella", PttStile.Glifo.Cartella, OpenFolder),
@@ -332,11 +332,6 @@ public sealed partial class DocumentsForm : Form
     }
 
     private void OnSelectAllChanged(object? sender, EventArgs e) { if (!updatingSelectAll) SetAllChecked(selectAllBox.Checked); }
-
-    private async Task SearchDocuments()
-    {
-        await OpenSelectedDocument();
-    }
 
     private async Task SaveSelected()
     {
