@@ -50,12 +50,12 @@ public sealed class ContactsForm : Form
         griglia.CellEndEdit += CellaModificata;
 
         var azionebar = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, BackColor = Theme.PageBackground, Padding = new Padding(0, 8, 0, 0) };
-        var nuova = new GlyphButton(Texts.Cu(), Glifo.Nessuno) { Margin = new Padding(0, 0, 8, 0) };
-        nuova.Click += EliminaParte_Click;
+        var elimina = new GlyphButton(Texts.Cu(), Glifo.Nessuno) { Margin = new Padding(0, 0, 8, 0) };
+        elimina.Click += EliminaParte_Click;
         var esci = new GlyphButton(Texts.G(), Glifo.Esci) { DialogResult = DialogResult.OK };
         // Esc clicks esci, so the form closes with OK whichever way it is left.
         CancelButton = esci;
-        azionebar.Controls.AddRange([nuova, esci,
+        azionebar.Controls.AddRange([elimina, esci,
             new Label { AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(12, 9, 0, 0), Text = Texts.CV() }]);
 
         var filtropannello = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = Theme.PageBackground, Padding = new Padding(0, 0, 0, 8) };
