@@ -51,7 +51,7 @@ public sealed class CaseDeskControl : UserControl {
     public event EventHandler<(Fascicolo, Evento)>? ScadenzeDaEvento;
 
     readonly List<GlyphButton> caseButtons = [];
-    GlyphButton? depositButton;
+    GlyphButton? openDocumentButton;
     List<string> registri = [];
     HashSet<string> linkedKeys = new();
 
@@ -143,7 +143,7 @@ public sealed class CaseDeskControl : UserControl {
         actions.Controls.AddRange(new Control[] {
             CreateCaseButton(Texts.IX(), PttStile.Glifo.Aggiorna, RequestUpdate),
             CreateCaseButton(Texts.BS(), PttStile.Glifo.Calendario, RequestDeadlines),
-            _apriDeposito,
+            OpenDocumentButton,
             CreateCaseButton(Texts.Kg(), PttStile.Glifo.Scarica, RequestDocuments),
             CreateCaseButton(Texts.IY(), PttStile.Glifo.Cartella, RequestFolder) });
         if (AppFlags.Notifiche)
@@ -192,7 +192,7 @@ public sealed class CaseDeskControl : UserControl {
     /// The button is created on first use and then kept, so ShowDetail and the event-selection
     /// handler always refer to the one instance in the actions panel.
     /// </summary>
-    GlyphButton _apriDeposito => depositButton ?? (depositButton = CreateCaseButton(Texts.KJ(), PttStile.Glifo.Documenti, OpenSelectedDocument));
+    GlyphButton OpenDocumentButton => openDocumentButton ?? (openDocumentButton = CreateCaseButton(Texts.KJ(), PttStile.Glifo.Documenti, OpenSelectedDocument));
 
     static GlyphButton CreateToolbarButton(string caption, PttStile.Glifo glyph, EventHandler onClick) {
         GlyphButton button = new(caption, glyph) { Margin = new Padding(4, 4, 4, 4) };
@@ -219,7 +219,7 @@ public sealed class CaseDeskControl : UserControl {
 
     public IEnumerable<Fascicolo> Fascicoli => cases.Values;
 
-    public void RefreshExcludedKeys() {
+    public void RefreshLinkedKeys() {
         if (archive == null) return;
         // Only folders that exist on disk count as linked. The repaint updates the action cell,
         // which relies on IsUnlinked.
@@ -251,7 +251,7 @@ public sealed class CaseDeskControl : UserControl {
     /// <summary>Carica i fascicoli dell'archivio e li popola in tabella.</summary>
     public void LoadArchive(Archivio newArchive) {
         archive = newArchive;
-        RefreshExcludedKeys();
+        RefreshLinkedKeys();
         // ricordo il fascicolo selezionato (se c'è) per non perdere la selezione nel refresh
         string? selectedKey = SelectedCase()?.Chiave;
         readMarks = newArchive.Letti();
@@ -412,7 +412,7 @@ public sealed class CaseDeskControl : UserControl {
         // The case buttons follow the selection. The open-document button is then disabled again
         // until an event with a document is selected (see OnEventsSelectionChanged).
         eventsGrid.Rows.Clear(); foreach (GlyphButton button in caseButtons) button.Enabled = SelectedCase() is { };
-        _apriDeposito.Enabled = false;
+        OpenDocumentButton.Enabled = false;
         Fascicolo? fascicolo = SelectedCase();
         if (fascicolo is null) { detailPanel.Text = Texts.jR(); detailText.Text = Texts.kc(); return; }
         detailPanel.Text = Texts.kD() + fascicolo.Rg + Texts.av() + fascicolo.CorteBreve;
@@ -536,7 +536,7 @@ public sealed class CaseDeskControl : UserControl {
     /// </summary>
     void OnEventsCellMouseDown(object? sender, DataGridViewCellMouseEventArgs e) { if (e.Button == MouseButtons.Right && e.RowIndex >= 0) { eventsGrid.ClearSelection(); eventsGrid.Rows[e.RowIndex].Selected = true; eventsGrid.CurrentCell = eventsGrid.Rows[e.RowIndex].Cells[Math.Max(e.ColumnIndex, 0)]; } }
 
-    void OnEventsSelectionChanged(object? sender, EventArgs e) => _apriDeposito.Enabled = SelectedCase() is { } && SelectedEvent() is { IdDocumento: { } };
+    void OnEventsSelectionChanged(object? sender, EventArgs e) => OpenDocumentButton.Enabled = SelectedCase() is { } && SelectedEvent() is { IdDocumento: { } };
 
     void RequestUpdate(Fascicolo fascicolo) => AggiornaFascicoloRichiesto?.Invoke(this, fascicolo);
     void RequestDeadlines(Fascicolo fascicolo) => ScadenzeRichieste?.Invoke(this, fascicolo);

@@ -148,7 +148,7 @@ public sealed partial class MainForm : Form
         var cartella = w == null
             ? FolderResolver.LookupLinkedFolder(archive, f)
             : FolderResolver.ResolveFolder(w, archive, f, archiveRepository, PersistRegistryOnSelect, true, aggiornaPrima);
-        if (w != null) caseList.RefreshExcludedKeys();
+        if (w != null) caseList.RefreshLinkedKeys();
         // The configured subfolder is appended only when a folder was found; otherwise the result
         // stays null.
         return cartella == null ? null : FolderResolver.CombineSubfolder(cartella, archiveRepository);
@@ -168,7 +168,7 @@ public sealed partial class MainForm : Form
         if (sceltoFascicolo == null) { statusLabel.Text = Texts.SelectCaseFirst(); return; }
         // This path passes the close-time save callback and false, unlike ResolveCaseFolder.
         var cartella = FolderResolver.ResolveFolder(this, archive, sceltoFascicolo, archiveRepository, PersistRegistryOnClose, false, aggiornare);
-        caseList.RefreshExcludedKeys();
+        caseList.RefreshLinkedKeys();
         if (cartella != null) OpenFolder(cartella);
     }
 
