@@ -34,10 +34,9 @@ public sealed class CaseDeskControl : UserControl {
     Dictionary<string, string> readMarks = new(); // chiave → momento della lettura (persiste nell'archivio)
     Archivio? archive; // archivio corrente: serve a salvare le letture
     bool columnsConfigured; // guardia per non rifare le impostazioni ad ogni binding della griglia
-    string count = Texts.EmptyValue();
-    public string Conteggio { get => count; private set => count = value; }
+    public string Conteggio { get; private set; } = Texts.EmptyValue();
 
-    public event EventHandler<PctCore.Dati.Evento>? DocumentoRichiesto;
+    public event EventHandler<Evento>? DocumentoRichiesto;
     public event EventHandler? DocumentiFascicoloRichiesti;
     public event EventHandler? ConteggioCambiato;
     public event EventHandler<Fascicolo>? FascicoloAperto;
@@ -374,7 +373,7 @@ public sealed class CaseDeskControl : UserControl {
             filters.Add(Texts.Kz() + registri[viewFilter.SelectedIndex - ViewFilterItems.Length] + Texts.KT());
         // The total appears only when the filter hides rows. The unread figure counts the whole
         // table, not the filtered view.
-        casesView.RowFilter = string.Join(Texts.kA(), filters); Conteggio = $"{casesView.Count}{Texts.ka()}" + (casesView.Count == casesTable.Rows.Count ? Texts.EmptyValue() : $"{Texts.kB()}{casesTable.Rows.Count}") + $"{Texts.kb()}{casesTable.Rows.Cast<System.Data.DataRow>().Count(row => (bool)row[Texts.jS()])}"; ConteggioCambiato?.Invoke(this, EventArgs.Empty);
+        casesView.RowFilter = string.Join(Texts.kA(), filters); Conteggio = $"{casesView.Count}{Texts.ka()}" + (casesView.Count == casesTable.Rows.Count ? Texts.EmptyValue() : $"{Texts.kB()}{casesTable.Rows.Count}") + $"{Texts.kb()}{casesTable.Rows.Cast<DataRow>().Count(row => (bool)row[Texts.jS()])}"; ConteggioCambiato?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Seleziona il fascicolo con la chiave data; se non è visibile coi filtri in corso, li
