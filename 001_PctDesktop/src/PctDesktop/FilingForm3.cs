@@ -587,7 +587,7 @@ public sealed class FilingForm3 : Form
         }
         // The case number is built as Numero + eJ() + Anno. The request names one party from the
         // current fields, the defender, and no co-defenders.
-        DatiIstanzaVisibilita datiIstanzaVisibilita = new DatiIstanzaVisibilita(office.Descrizione, CaseDeskControl.ToDisplayLabel(caseFile.Registro), caseFile.Numero + Localization.Texts.eJ() + caseFile.Anno, caseFile.Parti, new App.CalendarSync.m<ParteCostituita>(BuildParty()), defender, Array.Empty<DifensoreDeposito>(), senderPec, place, DocumentLabels(), null, lawyerName);
+        DatiIstanzaVisibilita datiIstanzaVisibilita = new DatiIstanzaVisibilita(office.Descrizione, CaseDeskControl.ToDisplayLabel(caseFile.Registro), caseFile.Numero + Localization.Texts.eJ() + caseFile.Anno, caseFile.Parti, [BuildParty()], defender, Array.Empty<DifensoreDeposito>(), senderPec, place, DocumentLabels(), null, lawyerName);
         // Prevents the programmatic text change from setting requestEdited.
         updatingFields = true;
         try
@@ -879,7 +879,7 @@ public sealed class FilingForm3 : Form
                     .ToList(),
                 Allegati = documents.Where((l) => !l.Nota).Select((l) => l.CartellaCompleta)
                     .ToList(),
-                Parti = new DatiParti(new App.CalendarSync.m<ParteCostituita>(parteCostituita), defender),
+                Parti = new DatiParti([parteCostituita], defender),
                 Cartella = outputFolder
             }, certificato, signer);
             // The envelope and the party used are recorded only after PreparaAsync succeeds, so
