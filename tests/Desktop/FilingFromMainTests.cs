@@ -85,14 +85,14 @@ public class FilingFromMainTests(StandIns s) : IDisposable
         var viste = Finestre.Durante(() => Deposito(f).PerformClick(), () => Composto, w =>
         {
             if (Pin(w) || Ufficio_(w, "visibilityOption", "0398-04", "2024")) return true;
-            if (w is not FilingForm3 visibilita) return false;
+            if (w is not VisibilityRequestForm visibilita) return false;
             Campo<ComboBox>(visibilita, "partyCombo").Text = "BIANCHI LUCA";
             Campo<TextBox>(visibilita, "taxCodeBox").Text = "BNCLCU75C12H501Z";
             Poi(visibilita, () => Campo<Button>(visibilita, "prepareButton").PerformClick(), () => Composto);
             return true;
         }, 60000);
 
-        Assert.Equal([typeof(KeyPinDialog), typeof(FilingDialog), typeof(FilingForm3)], viste);
+        Assert.Equal([typeof(KeyPinDialog), typeof(FilingDialog), typeof(VisibilityRequestForm)], viste);
         string busta = Path.GetDirectoryName(Directory.GetFiles(_pratiche, "Atto.enc", SearchOption.AllDirectories).Single())!;
         string pdf = Path.Combine(busta, IstanzaVisibilita.NomeFile);
         Assert.All(new[] { pdf, pdf + ".p7m", Path.Combine(busta, "DatiAtto.xml"), Path.Combine(busta, "DatiAtto.xml.p7m") }, p => Assert.True(File.Exists(p), p));
@@ -141,7 +141,7 @@ public class FilingFromMainTests(StandIns s) : IDisposable
         string Casella(string nome) => File.ReadAllText(Path.Combine(StandIns.Radice, "tests", "data", "mailbox", nome))
             .Replace("DEPOSITO (ROSSI MARIO-BIANCHI SPA-1234-2024)", "DEPOSITO (ROSSI MARIO-BIANCHI SPA)");
         File.WriteAllText(inbox, Casella("0-prima-del-deposito.mbox"));
-        new Archivio(_cartella).Scrivi(FilingForm2.NomeBozza(Ufficio, "CC"), new FilingDraft
+        new Archivio(_cartella).Scrivi(NewCaseFilingForm.NomeBozza(Ufficio, "CC"), new FilingDraft
         {
             Tipo = "RicorsoDecretoIngiuntivo", Oggetto = "180001", Valore = "10.000,00",
             Parti = [["Parte", "PFI", "ROSSI", "MARIO", "RSSMRA80A01H224U"], ["ControParte", "PGI", "BIANCHI SPA", "", "01234567890"]],
@@ -151,8 +151,8 @@ public class FilingFromMainTests(StandIns s) : IDisposable
         try
         {
             using MainForm f = Apri();
-            Finestre.Durante(() => Deposito(f).PerformClick(), () => Application.OpenForms.OfType<FilingForm2>().Any(), w => Pin(w) || Ufficio_(w, "newCaseOption"));
-            FilingForm2 iscrizione = Application.OpenForms.OfType<FilingForm2>().Single();
+            Finestre.Durante(() => Deposito(f).PerformClick(), () => Application.OpenForms.OfType<NewCaseFilingForm>().Any(), w => Pin(w) || Ufficio_(w, "newCaseOption"));
+            NewCaseFilingForm iscrizione = Application.OpenForms.OfType<NewCaseFilingForm>().Single();
             void Avanti(int passi) { for (int i = 0; i < passi; i++) Pulsante(iscrizione, "Avanti").PerformClick(); }
             Avanti(3);
             Finestre.Tutti(Trova(iscrizione, "campi")).OfType<TableLayoutPanel>()

@@ -32,14 +32,14 @@ public class FilingTests(StandIns s)
     private static Archivio ArchivioConBozza(FilingDraft bozza)
     {
         var archivio = new Archivio(DepositoTests.NuovaCartella());
-        archivio.Scrivi(FilingForm2.NomeBozza(Tribunale.Codice, "CC"), bozza);
+        archivio.Scrivi(NewCaseFilingForm.NomeBozza(Tribunale.Codice, "CC"), bozza);
         return archivio;
     }
 
     private static List<string[]> Parti() =>
         [["Parte", "PFI", "ROSSI", "MARIO", "RSSMRA80A01H224U"], ["ControParte", "PGI", "BIANCHI SPA", "", "01234567890"]];
 
-    private static FilingForm2 Iscrizione(Archivio archivio, Func<IReadOnlyList<byte[]>, Task<IReadOnlyList<byte[]>>> firma, byte[]? certificato = null) =>
+    private static NewCaseFilingForm Iscrizione(Archivio archivio, Func<IReadOnlyList<byte[]>, Task<IReadOnlyList<byte[]>>> firma, byte[]? certificato = null) =>
         new(Tribunale, "CC", Pec, DatiParti.Prova.Avvocato, new RubricaParti(), () => Task.FromResult(certificato), firma, archivio,
             _ => Task.FromResult<SoggettoReginde>(null!));
 
@@ -64,19 +64,19 @@ public class FilingTests(StandIns s)
     [Fact]
     public void LaVisibilitaSegnalaLaPecMancanteELaCartellaDellaBustaNonScrivibile() => Sta.Run(() =>
     {
-        FilingForm3 Visibilita(string? pec) => new(DepositoTests.Causa(), Tribunale, DatiAtto.Visibilita("CC")!, pec, "Mario Rossi", "Roma",
+        VisibilityRequestForm Visibilita(string? pec) => new(DepositoTests.Causa(), Tribunale, DatiAtto.Visibilita("CC")!, pec, "Mario Rossi", "Roma",
             DatiParti.Prova.Avvocato, new RubricaParti(), new Archivio(DepositoTests.NuovaCartella()), _ => "/proc",
             () => throw new InvalidOperationException("nessuna chiavetta"), d => Task.FromResult(d));
 
         // No sender PEC configured: the form opens and says what is missing.
-        using (FilingForm3 senzaPec = Visibilita(null))
+        using (VisibilityRequestForm senzaPec = Visibilita(null))
         {
             senzaPec.Show();
             Assert.Contains(Localization.Texts.Fh(), Membro<Control>(senzaPec, "statusBadge").Text);
         }
 
         // The envelope's folder can't be made in a read-only folder: the status says so.
-        using FilingForm3 form = Visibilita(Pec);
+        using VisibilityRequestForm form = Visibilita(Pec);
         form.Show();
         Membro<ComboBox>(form, "partyCombo").Text = "BIANCHI LUCA";
         Membro<TextBox>(form, "taxCodeBox").Text = "BNCLCU75C12H501Z";

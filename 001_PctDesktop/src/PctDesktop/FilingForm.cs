@@ -104,7 +104,7 @@ public sealed class FilingForm : Form
 
     private TipoAtto? Tipo => typeCombo.SelectedItem as TipoAtto;
 
-    /// <summary>La famiglia dello schema del tipo scelto (la prima parola del suo nome), come in FilingForm3.</summary>
+    /// <summary>La famiglia dello schema del tipo scelto (la prima parola del suo nome), come in VisibilityRequestForm.</summary>
     private string Famiglia => (Tipo?.Schema.Nome ?? "").Split(' ')[0];
 
     /// <summary>Nota e parti si chiedono solo ai tipi di atto che le prevedono.</summary>
@@ -244,13 +244,13 @@ internal sealed class PartiPanel : FlowLayoutPanel
         FlowDirection = FlowDirection.TopDown; WrapContents = false; AutoSize = true; BackColor = Color.White;
         nomeBox.PlaceholderText = "Nome"; cfBox.PlaceholderText = "Codice fiscale";
         ruoloCombo.Items.AddRange(ruoli); ruoloCombo.SelectedIndex = 0; ruoloCombo.Visible = ruoli.Length > 1;
-        foreach (var (_, etichetta) in FilingForm3.partyNatures) naturaCombo.Items.Add(etichetta);
+        foreach (var (_, etichetta) in VisibilityRequestForm.partyNatures) naturaCombo.Items.Add(etichetta);
         naturaCombo.SelectedIndex = 0;
         nomeCombo.Items.AddRange(rubrica.Ordinate().Cast<object>().ToArray());
         nomeCombo.SelectedIndexChanged += (_, _) =>
         {
             if (nomeCombo.SelectedItem is not ParteRubrica p) return;
-            naturaCombo.SelectedIndex = Math.Max(0, Array.FindIndex(FilingForm3.partyNatures, n => n.Codice == p.NaturaPerFamiglia(famiglia())));
+            naturaCombo.SelectedIndex = Math.Max(0, Array.FindIndex(VisibilityRequestForm.partyNatures, n => n.Codice == p.NaturaPerFamiglia(famiglia())));
             nomeCombo.Text = p.Denominazione; nomeBox.Text = p.Nome; cfBox.Text = p.CodiceFiscale;
         };
         var inserimento = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.White, Margin = Padding.Empty };
@@ -270,7 +270,7 @@ internal sealed class PartiPanel : FlowLayoutPanel
     private void Aggiungi()
     {
         if (nomeCombo.Text.Trim().Length == 0) return;
-        string natura = FilingForm3.partyNatures[Math.Max(0, naturaCombo.SelectedIndex)].Codice;
+        string natura = VisibilityRequestForm.partyNatures[Math.Max(0, naturaCombo.SelectedIndex)].Codice;
         Righe.Add([(string)ruoloCombo.SelectedItem, natura, nomeCombo.Text.Trim(),
             natura == Localization.Texts.dx() ? nomeBox.Text.Trim() : "", cfBox.Text.Trim().ToUpperInvariant()]);
         nomeCombo.Text = nomeBox.Text = cfBox.Text = "";

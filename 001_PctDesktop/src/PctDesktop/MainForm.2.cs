@@ -37,7 +37,7 @@ public sealed partial class MainForm : Form
     // =====================================================================
     //  Rubrica delle parti
     // =====================================================================
-    void RegisterParties(FilingForm2 modulo, Ufficio ufficio, string registro)
+    void RegisterParties(NewCaseFilingForm modulo, Ufficio ufficio, string registro)
     {
         var rubrica = RubricaParti.Carica(archive);
         // Only the first word of the schema name is kept, so a two-word name yields its first

@@ -141,7 +141,7 @@ public sealed partial class MainForm : Form {
         public Ufficio Office;
         public MainForm Form;
 
-        public FilingForm2 Component;
+        public NewCaseFilingForm Component;
 
         public string OutputPath;
 

@@ -152,7 +152,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        using FilingForm3 form = new(context.Fascicolo, context.Office, tipoAtto, archiveRepository.AvvocatoPec, archiveRepository.AvvocatoNome, archiveRepository.Luogo, archiveRepository.CreateDepositDefender(), RubricaParti.Carica(archive), archive, context.ExportFascicolo, context.LoadCertificateAsync, ProcessDocuments);
+        using VisibilityRequestForm form = new(context.Fascicolo, context.Office, tipoAtto, archiveRepository.AvvocatoPec, archiveRepository.AvvocatoNome, archiveRepository.Luogo, archiveRepository.CreateDepositDefender(), RubricaParti.Carica(archive), archive, context.ExportFascicolo, context.LoadCertificateAsync, ProcessDocuments);
         form.ShowDialog(this);
         (string Registro, ParteCostituita Parte)? parteUsata = form.ParteUsata;
         if (parteUsata.HasValue)
@@ -238,7 +238,7 @@ public sealed partial class MainForm : Form
         }
         // Unlike the deposit form, this one is modeless. The method returns at once and the
         // results arrive through the attached handlers.
-        context.Component = new FilingForm2(context.Office, context.OutputPath, archiveRepository.AvvocatoPec, archiveRepository.CreateDepositDefender(), RubricaParti.Carica(archive), context.LoadCertificateAsync, ProcessDocuments, archive, LookupSubject);
+        context.Component = new NewCaseFilingForm(context.Office, context.OutputPath, archiveRepository.AvvocatoPec, archiveRepository.CreateDepositDefender(), RubricaParti.Carica(archive), context.LoadCertificateAsync, ProcessDocuments, archive, LookupSubject);
         context.Component.BustaFatta += context.OnCertificateRequested;
         context.Component.FormClosed += context.OnFormClosed;
         context.Component.Show(this);

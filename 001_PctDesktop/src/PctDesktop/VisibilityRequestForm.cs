@@ -16,7 +16,7 @@ using PctCore.Deposito;
 namespace PctDesktop;
 
 /// Prepara la busta pronta per il deposito telematico.
-public sealed class FilingForm3 : Form
+public sealed class VisibilityRequestForm : Form
 {
     /// <summary>
     /// Combo item i shows entry i, so SelectedNature reads the code by index and this order must
@@ -110,7 +110,7 @@ public sealed class FilingForm3 : Form
 
     /// <param name="rubrica">Rubrica dello studio per il suggerimento delle parti costituite.
     /// Se contiene la parte proposta dalla scheda, si apre già con quella.</param>
-    public FilingForm3(
+    public VisibilityRequestForm(
         PctCore.Dati.Fascicolo f,
         PctCore.Ufficio u,
         TipoAtto tipo,

@@ -16,7 +16,7 @@ namespace PctDesktop;
 /// Iscrizione a ruolo di un nuovo procedimento, a passi: atto introduttivo e oggetto, valore e contributo,
 /// parti, dati propri dell'atto (dallo schema), documenti, busta, invio da Thunderbird e ricevute.
 /// La bozza resta nell'archivio e si riapre con l'ufficio e il registro.
-public sealed class FilingForm2 : Form
+public sealed class NewCaseFilingForm : Form
 {
     private static readonly string[] Passi = ["Atto", "Valore", "Parti", "Dati dell'atto", "Documenti", "Busta", "Invio", "Ricevute"];
     private static readonly string[] Livelli = ["Inviata", "Accettata dal gestore", "Consegnata all'ufficio", "Controlli automatici eseguiti", "Accettata dalla cancelleria"];
@@ -61,7 +61,7 @@ public sealed class FilingForm2 : Form
     /// <summary>Il nome della bozza nell'archivio: una per ufficio e registro.</summary>
     public static string NomeBozza(string codiceUfficio, string registro) => $"bozza-iscrizione-{codiceUfficio}-{registro}.json";
 
-    public FilingForm2(Ufficio u, string registro, string pecMittente, DifensoreDeposito? difensore, RubricaParti rubrica,
+    public NewCaseFilingForm(Ufficio u, string registro, string pecMittente, DifensoreDeposito? difensore, RubricaParti rubrica,
         Func<Task<byte[]?>> certificato, Func<IReadOnlyList<byte[]>, Task<IReadOnlyList<byte[]>>> firma,
         Archivio arch, Func<string, Task<SoggettoReginde>> reginde)
     {
