@@ -76,7 +76,7 @@ public sealed class VisibilityRequestForm : Form
 
     private readonly GlyphButton openMailButton;
 
-    private readonly List<(string CartellaCompleta, bool Nota)> documents = [];
+    private readonly List<(string Percorso, bool Nota)> documents = [];
 
     /// <summary>
     /// Set while the code itself writes into the party fields or the request box. The change
@@ -94,19 +94,13 @@ public sealed class VisibilityRequestForm : Form
 
     private BustaPronta? envelope;
 
-    private (string Famiglia, ParteCostituita Parte)? usedParty;
-
     /// <summary>Vero se la busta pronta è stata preparata.</summary>
     public bool BustaPreparata => envelope is not null;
 
     /// <summary>La parte (e la sua famiglia) di cui il ruolo processuale è stato effettivamente
     /// usato nella busta appena prodotta, firmata dal difensore: da registrare come notizia sulla
     /// tessera di rubrica. Null se nessuna busta è stata generata.</summary>
-    public (string Famiglia, ParteCostituita Parte)? ParteUsata
-    {
-        get => usedParty;
-        private set => usedParty = value;
-    }
+    public (string Famiglia, ParteCostituita Parte)? ParteUsata { get; private set; }
 
     /// <param name="rubrica">Rubrica dello studio per il suggerimento delle parti costituite.
     /// Se contiene la parte proposta dalla scheda, si apre già con quella.</param>
@@ -128,7 +122,7 @@ public sealed class VisibilityRequestForm : Form
         {
             Width = 190
         };
-        ComboBox comboBox = new()
+        partyCombo = new()
         {
             Width = 360,
             Font = Theme.Regular(10f),
@@ -139,7 +133,6 @@ public sealed class VisibilityRequestForm : Form
             AutoCompleteSource = AutoCompleteSource.ListItems,
             MaxDropDownItems = 14
         };
-        partyCombo = comboBox;
         firstNameBox = new TextBox
         {
             Width = 150,
@@ -153,7 +146,7 @@ public sealed class VisibilityRequestForm : Form
             PlaceholderText = Localization.Texts.de(),
             CharacterCasing = CharacterCasing.Upper
         };
-        TextBox textBox = new TextBox
+        requestTextBox = new TextBox
         {
             Dock = DockStyle.Fill,
             Multiline = true,
@@ -161,7 +154,6 @@ public sealed class VisibilityRequestForm : Form
             Font = Theme.Regular(10f),
             AcceptsReturn = true
         };
-        requestTextBox = textBox;
         documentsGrid = new DataGridView();
         documentsHintLabel = new Label
         {
@@ -197,14 +189,14 @@ public sealed class VisibilityRequestForm : Form
         catch
         {
         }
-        Rectangle rectangle = Screen.FromPoint(Cursor.Position).WorkingArea;
+        Rectangle workingArea = Screen.FromPoint(Cursor.Position).WorkingArea;
         // Sized to the screen under the cursor, never larger than its working area. On screens up
         // to 1100 pixels high the window opens maximized.
-        Size = new Size(Math.Min(1100, rectangle.Width), Math.Min(900, rectangle.Height));
+        Size = new Size(Math.Min(1100, workingArea.Width), Math.Min(900, workingArea.Height));
         MinimumSize = new Size(860, 640);
         StartPosition = FormStartPosition.CenterParent;
         BackColor = Theme.PageBackground;
-        if (rectangle.Height <= 1100)
+        if (workingArea.Height <= 1100)
         {
             WindowState = FormWindowState.Maximized;
         }
@@ -212,26 +204,24 @@ public sealed class VisibilityRequestForm : Form
         {
             Text = string.Concat(Localization.Texts.eo(), f.CorteBreve, Localization.Texts.av(), f.Rg)
         };
-        GroupPanel caseGroup = new GroupPanel(Localization.Texts.eP(), PttStile.Glifo.Corte)
+        GroupPanel caseGroup = new GroupPanel(Localization.Texts.eP(), Glifo.Corte)
         {
             Dock = DockStyle.Top,
             Height = 290
         };
-        TableLayoutPanel tableLayoutPanel = new TableLayoutPanel
+        TableLayoutPanel infoTable = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
             ColumnCount = 2,
             BackColor = Color.White
         };
-        TableLayoutPanel infoTable = tableLayoutPanel;
         infoTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150f));
         infoTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         AddInfoRow(infoTable, Localization.Texts.di(), string.Concat(u.Descrizione, Localization.Texts.av(), CaseDeskControl.ToDisplayLabel(f.Registro)));
         AddInfoRow(infoTable, Localization.Texts.ep(), string.Concat(f.Rg, f.Parti.Length > 0 ? string.Concat(Localization.Texts.av(), f.Parti) : Localization.Texts.EmptyValue()));
         // Shown in the warning colour when either the sender or the office address is empty.
         AddInfoRow(infoTable, Localization.Texts.eQ(), string.Concat(Localization.Texts.eq(), !string.IsNullOrEmpty(pecMittente) ? pecMittente : Localization.Texts.eR(), Localization.Texts.er(), (u.Pec.Length > 0) ? u.Pec : Localization.Texts.eS()), string.IsNullOrEmpty(pecMittente) || u.Pec.Length == 0);
-        (string, string)[] natures = partyNatures;
-        foreach (var (_, label) in natures)
+        foreach (var (_, label) in partyNatures)
         {
             natureCombo.Items.Add(label);
         }
@@ -249,8 +239,7 @@ public sealed class VisibilityRequestForm : Form
         taxCodeBox.AutoCompleteCustomSource.AddRange(addressBook.Parti.Select((PctCore.Dati.ParteRubrica p) => p.CodiceFiscale).Where((string c) => c.Length > 0).Distinct().ToArray());
         taxCodeBox.Leave += OnTaxCodeLeave;
         Control[] partyFields = [partyCombo, firstNameBox, taxCodeBox];
-        Control[] watchedFields = partyFields;
-        foreach (Control field in watchedFields)
+        foreach (Control field in partyFields)
         {
             field.TextChanged += OnPartyFieldChanged;
         }
@@ -262,7 +251,7 @@ public sealed class VisibilityRequestForm : Form
         AddControlRow(infoTable, Localization.Texts.es(), new Control[2] { natureCombo, taxCodeBox });
         AddInfoRow(infoTable, Localization.Texts.dN(), (difensore is null) ? Localization.Texts.eT() : difensore.ToString(), difensore is null);
         caseGroup.Controls.Add(infoTable);
-        GroupPanel documentsGroup = new GroupPanel(Localization.Texts.et(), PttStile.Glifo.Documenti)
+        GroupPanel documentsGroup = new GroupPanel(Localization.Texts.et(), Glifo.Documenti)
         {
             Dock = DockStyle.Fill
         };
@@ -274,8 +263,7 @@ public sealed class VisibilityRequestForm : Form
         documentsGrid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         documentsGrid.MultiSelect = false;
         (string, string)[] columnDefinitions = [(Localization.Texts.dp(), Localization.Texts.dp()), (Localization.Texts.dQ(), Localization.Texts.dQ()), (Localization.Texts.dq(), Localization.Texts.dq())];
-        (string, string)[] columns = columnDefinitions;
-        foreach (var (name, header) in columns)
+        foreach (var (name, header) in columnDefinitions)
         {
             documentsGrid.Columns.Add(new DataGridViewTextBoxColumn
             {
@@ -289,7 +277,7 @@ public sealed class VisibilityRequestForm : Form
         GridStyler2.StyleGrid(documentsGrid, Localization.Texts.dp(), null, Localization.Texts.dq(), Localization.Texts.eU());
         documentsGrid.CellDoubleClick += OnDocumentDoubleClick;
         documentsGrid.KeyDown += OnDocumentsKeyDown;
-        FlowLayoutPanel flowLayoutPanel = new FlowLayoutPanel
+        FlowLayoutPanel documentButtons = new FlowLayoutPanel
         {
             Dock = DockStyle.Top,
             AutoSize = true,
@@ -297,51 +285,48 @@ public sealed class VisibilityRequestForm : Form
             Padding = new Padding(0, 0, 0, 8),
             WrapContents = true
         };
-        FlowLayoutPanel documentButtons = flowLayoutPanel;
-        documentButtons.Controls.AddRange(new Control[4] { CreateButton(Localization.Texts.eu(), PttStile.Glifo.Documento, AddDocumentClick), CreateButton(Localization.Texts.eV(), PttStile.Glifo.Documento, AddSingleDocumentClick), CreateButton(Localization.Texts.ev(), PttStile.Glifo.Documenti, AddMoreDocumentsClick), CreateButton(Localization.Texts.au(), PttStile.Glifo.Nessuno, RemoveSelectedDocument) });
-        FlowLayoutPanel flowLayoutPanel2 = new FlowLayoutPanel
+        documentButtons.Controls.AddRange(new Control[4] { CreateButton(Localization.Texts.eu(), Glifo.Documento, AddDocumentClick), CreateButton(Localization.Texts.eV(), Glifo.Documento, AddSingleDocumentClick), CreateButton(Localization.Texts.ev(), Glifo.Documenti, AddMoreDocumentsClick), CreateButton(Localization.Texts.au(), Glifo.Nessuno, RemoveSelectedDocument) });
+        FlowLayoutPanel documentsFooter = new FlowLayoutPanel
         {
             Dock = DockStyle.Bottom,
             AutoSize = true,
             BackColor = Color.White,
             Padding = new Padding(0, 8, 0, 0)
         };
-        FlowLayoutPanel documentsFooter = flowLayoutPanel2;
         documentsFooter.Controls.Add(documentsHintLabel);
         documentsGroup.Controls.Add(documentsGrid);
         documentsGroup.Controls.Add(documentButtons);
         documentsGroup.Controls.Add(documentsFooter);
-        GroupPanel requestGroup = new GroupPanel(Localization.Texts.eW(), PttStile.Glifo.Carta)
+        GroupPanel requestGroup = new GroupPanel(Localization.Texts.eW(), Glifo.Carta)
         {
             Dock = DockStyle.Fill
         };
-        FlowLayoutPanel flowLayoutPanel3 = new FlowLayoutPanel
+        FlowLayoutPanel requestButtons = new FlowLayoutPanel
         {
             Dock = DockStyle.Bottom,
             AutoSize = true,
             BackColor = Color.White,
             Padding = new Padding(0, 6, 0, 0)
         };
-        FlowLayoutPanel requestButtons = flowLayoutPanel3;
-        requestButtons.Controls.AddRange(new Control[4] { CreateButton(Localization.Texts.ew(), PttStile.Glifo.Nessuno, RestoreRequestText), CreateButton(Localization.Texts.eX(), PttStile.Glifo.Salva, EditBaseTemplate), CreateButton(Localization.Texts.ex(), PttStile.Glifo.Nessuno, ResetBaseTemplate), CreateButton(Localization.Texts.eY(), PttStile.Glifo.Documento, PreviewRequest) });
+        requestButtons.Controls.AddRange(new Control[4] { CreateButton(Localization.Texts.ew(), Glifo.Nessuno, RestoreRequestText), CreateButton(Localization.Texts.eX(), Glifo.Salva, EditBaseTemplate), CreateButton(Localization.Texts.ex(), Glifo.Nessuno, ResetBaseTemplate), CreateButton(Localization.Texts.eY(), Glifo.Documento, PreviewRequest) });
         requestTextBox.TextChanged += OnRequestTextChanged;
         requestGroup.Controls.Add(requestTextBox);
         requestGroup.Controls.Add(requestButtons);
-        prepareButton = CreateButton(Localization.Texts.ey(), PttStile.Glifo.Verifica, OnPrepareClick);
+        prepareButton = CreateButton(Localization.Texts.ey(), Glifo.Verifica, OnPrepareClick);
         prepareButton.Primary = true;
-        openMailButton = CreateButton(Localization.Texts.eZ(), PttStile.Glifo.Salva, OpenInMailClient);
+        openMailButton = CreateButton(Localization.Texts.eZ(), Glifo.Salva, OpenInMailClient);
         openMailButton.Enabled = false;
-        openFolderButton = CreateButton(Localization.Texts.DY(), PttStile.Glifo.Cartella, OpenOutputFolder);
+        openFolderButton = CreateButton(Localization.Texts.DY(), Glifo.Cartella, OpenOutputFolder);
         openFolderButton.Enabled = false;
-        GlyphButton closeButton = new GlyphButton(Localization.Texts.G(), PttStile.Glifo.Esci)
+        GlyphButton closeButton = new GlyphButton(Localization.Texts.G(), Glifo.Esci)
         {
             DialogResult = DialogResult.Cancel,
             Margin = new Padding(8, 0, 0, 0)
         };
         base.CancelButton = closeButton;
-        HeaderPanel w = new HeaderPanel();
-        w.ContentFlow.Controls.AddRange(new Control[3] { prepareButton, openMailButton, openFolderButton });
-        w.ActionFlow.Controls.Add(closeButton);
+        HeaderPanel headerBar = new HeaderPanel();
+        headerBar.ContentFlow.Controls.AddRange(new Control[3] { prepareButton, openMailButton, openFolderButton });
+        headerBar.ActionFlow.Controls.Add(closeButton);
         statusBadge.Text = Localization.Texts.ez();
         SplitContainer splitContainer = new SplitContainer
         {
@@ -382,14 +367,14 @@ public sealed class VisibilityRequestForm : Form
         {
             splitContainer.Panel1MinSize = Theme.Scale(this, 380f);
             splitContainer.Panel2MinSize = Theme.Scale(this, 420f);
-            splitContainer.SplitterDistance = (int)((double)splitContainer.Width * 0.5);
+            splitContainer.SplitterDistance = (int)(splitContainer.Width * 0.5);
         };
         Shown += HandleShown;
         base.Controls.Add(panel);
         // Added after the fill panel, so they are docked first and the panel takes the remaining
         // area.
         base.Controls.Add(summary);
-        base.Controls.Add(w);
+        base.Controls.Add(headerBar);
         // The proposed party fills the fields. The request is composed in any case so the box is
         // never empty at start.
         PctCore.Dati.ParteRubrica parteRubrica = addressBook.Proposta(f);
@@ -408,7 +393,7 @@ public sealed class VisibilityRequestForm : Form
     {
         // SelectedIndex is -1 when nothing is selected; clamped to 0 so the array index stays
         // valid.
-        return partyNatures[Math.Max(natureCombo.SelectedIndex, 0)].Item1;
+        return partyNatures[Math.Max(natureCombo.SelectedIndex, 0)].Codice;
     }
 
     /// <summary>
@@ -460,7 +445,7 @@ public sealed class VisibilityRequestForm : Form
         table.Controls.Add(row);
     }
 
-    private static GlyphButton CreateButton(string text, PttStile.Glifo glyph, Action action)
+    private static GlyphButton CreateButton(string text, Glifo glyph, Action action)
     {
         GlyphButton button = new GlyphButton(text, glyph)
         {
@@ -542,39 +527,35 @@ public sealed class VisibilityRequestForm : Form
     private IReadOnlyList<string> DocumentLabels()
     {
         return (from l in documents
-                select l.Nota ? Localization.Texts.Gg() : CleanDocumentName(l.CartellaCompleta)).ToList();
+                select l.Nota ? Localization.Texts.Gg() : CleanDocumentName(l.Percorso)).ToList();
     }
 
     /// <summary>Nome del file di un documento pronto, depurato: via l'estensione (doppia per i
     /// firmati) e quanto tolto dal modello di pulizia.</summary>
     private static string CleanDocumentName(string path)
     {
-        string text = Path.GetFileName(path);
-        string current;
-        if (text.EndsWith(Localization.Texts.cO(), StringComparison.OrdinalIgnoreCase))
+        string name = Path.GetFileName(path);
+        if (name.EndsWith(Localization.Texts.cO(), StringComparison.OrdinalIgnoreCase))
         {
-            current = text;
             // A name ending in that suffix loses its last four characters, so the inner extension
             // is examined next.
-            text = current.Substring(0, current.Length - 4);
+            name = name.Substring(0, name.Length - 4);
         }
-        string extension = Path.GetExtension(text);
+        string extension = Path.GetExtension(name);
         int length = extension.Length;
         // Only an extension of 2 to 5 characters, dot included, that is an accepted format is
         // stripped. For "atto.xyz" with ".xyz" accepted, the length is 4 and the result is "atto".
         if (length > 1 && length <= 5 && PreparazioneDeposito.FormatiAmmessi.Contains(extension))
         {
-            current = text;
-            length = extension.Length;
-            text = current.Substring(0, current.Length - length);
+            name = name.Substring(0, name.Length - length);
         }
-        text = Regex.Replace(text, Localization.Texts.FB(), Localization.Texts.EmptyValue(), RegexOptions.IgnoreCase).Trim();
+        name = Regex.Replace(name, Localization.Texts.FB(), Localization.Texts.EmptyValue(), RegexOptions.IgnoreCase).Trim();
         // If the cleaning pattern removes everything, the untouched file name is used instead.
-        if (text.Length <= 0)
+        if (name.Length <= 0)
         {
             return Path.GetFileName(path);
         }
-        return text;
+        return name;
     }
 
     /// <summary>Compone l'istanza di visibilità per la sede. Senza difensore il testo resta
@@ -610,17 +591,16 @@ public sealed class VisibilityRequestForm : Form
         {
             return;
         }
-        Form form = new Form
+        using (Form dialog = new Form
         {
             Text = Localization.Texts.Fb(),
             Size = new Size(900, 700),
             StartPosition = FormStartPosition.CenterParent,
             MinimizeBox = false
-        };
-        using (Form form2 = form)
+        })
         {
-            Theme.Apply(form2);
-            TextBox textBox = new TextBox
+            Theme.Apply(dialog);
+            TextBox templateBox = new TextBox
             {
                 Dock = DockStyle.Fill,
                 Multiline = true,
@@ -629,7 +609,7 @@ public sealed class VisibilityRequestForm : Form
                 AcceptsReturn = true,
                 Text = LoadBaseTemplate().Replace(Localization.Texts.aM(), Localization.Texts.am()).Replace(Localization.Texts.am(), Localization.Texts.aM())
             };
-            Label value = new Label
+            Label hintLabel = new Label
             {
                 Dock = DockStyle.Top,
                 AutoSize = false,
@@ -638,21 +618,21 @@ public sealed class VisibilityRequestForm : Form
                 Padding = new Padding(6),
                 Text = Localization.Texts.FC()
             };
-            GlyphButton value2 = new GlyphButton(Localization.Texts.Fc(), PttStile.Glifo.Salva)
+            GlyphButton saveButton = new GlyphButton(Localization.Texts.Fc(), Glifo.Salva)
             {
                 Dock = DockStyle.Bottom,
                 DialogResult = DialogResult.OK
             };
-            form2.Controls.Add(textBox);
-            form2.Controls.Add(value);
-            form2.Controls.Add(value2);
-            if (form2.ShowDialog(this) != DialogResult.OK)
+            dialog.Controls.Add(templateBox);
+            dialog.Controls.Add(hintLabel);
+            dialog.Controls.Add(saveButton);
+            if (dialog.ShowDialog(this) != DialogResult.OK)
             {
                 return;
             }
             // Saved with aM() turned back into am(), the form ComposeRequest expects in the file,
             // as UTF-8 without a byte order mark.
-            File.WriteAllText(Path.Combine(archive.Cartella, Localization.Texts.FA()), textBox.Text.Replace(Localization.Texts.aM(), Localization.Texts.am()), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+            File.WriteAllText(Path.Combine(archive.Cartella, Localization.Texts.FA()), templateBox.Text.Replace(Localization.Texts.aM(), Localization.Texts.am()), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
             // Saving the template drops any manual edits in the request box: the text is
             // recomposed from the new template.
             requestEdited = false;
@@ -667,11 +647,11 @@ public sealed class VisibilityRequestForm : Form
     {
         // A fixed temporary name is overwritten on each preview. If the viewer still holds it open
         // the write fails and the error is shown.
-        string text = Path.Combine(Path.GetTempPath(), Localization.Texts.Fd());
+        string previewPath = Path.Combine(Path.GetTempPath(), Localization.Texts.Fd());
         try
         {
-            File.WriteAllBytes(text, IstanzaVisibilita.Pdf(requestTextBox.Text));
-            ShellOpen.Open(text);
+            File.WriteAllBytes(previewPath, IstanzaVisibilita.Pdf(requestTextBox.Text));
+            ShellOpen.Open(previewPath);
         }
         catch (Exception ex)
         {
@@ -683,49 +663,46 @@ public sealed class VisibilityRequestForm : Form
     private string? FirstDocumentFolder()
     {
         // Used both as the dialogs' starting folder and as the parent of the envelope folder.
-        return documents.Select((l) => Path.GetDirectoryName(l.CartellaCompleta)).FirstOrDefault((string? p) => p != null && Directory.Exists(p));
+        return documents.Select((l) => Path.GetDirectoryName(l.Percorso)).FirstOrDefault((string? p) => p != null && Directory.Exists(p));
     }
 
     private void AddDocuments(bool single)
     {
-        OpenFileDialog openFileDialog = new OpenFileDialog
+        using OpenFileDialog dialog = new OpenFileDialog
         {
             Title = (single ? Localization.Texts.FF() : Localization.Texts.Fe()),
             Filter = (single ? Localization.Texts.Ec() : Localization.Texts.Ff()),
             Multiselect = !single,
             InitialDirectory = (FirstDocumentFolder() ?? Localization.Texts.EmptyValue())
         };
-        using OpenFileDialog openFileDialog2 = openFileDialog;
-        if (((CommonDialog)openFileDialog2).ShowDialog(this) != DialogResult.OK)
+        if (dialog.ShowDialog(this) != DialogResult.OK)
         {
             return;
         }
-        string[] fileNames = openFileDialog2.FileNames;
-        foreach (string text in fileNames)
+        foreach (string fileName in dialog.FileNames)
         {
             // A file from the single-document dialog is always a Nota; from the multi-file dialog
             // IsMainDocument decides.
-            AddDocument(text, single || FileDropSupport.IsMainDocument(text));
+            AddDocument(fileName, single || FileDropSupport.IsMainDocument(fileName));
         }
         RefreshDocumentsGrid();
     }
 
     private void AddDocument(string path, bool nota)
     {
-        string candidate = path;
         // The same path is ignored whatever its casing, so each file appears at most once.
-        if (documents.Any((l) => string.Equals(l.CartellaCompleta, candidate, StringComparison.OrdinalIgnoreCase)))
+        if (documents.Any((l) => string.Equals(l.Percorso, path, StringComparison.OrdinalIgnoreCase)))
         {
             return;
         }
-        documents.Add((candidate, nota));
+        documents.Add((path, nota));
     }
 
     private void OnFilesDropped(string[] paths)
     {
-        foreach (string text in paths)
+        foreach (string path in paths)
         {
-            AddDocument(text, FileDropSupport.IsMainDocument(text));
+            AddDocument(path, FileDropSupport.IsMainDocument(path));
         }
         RefreshDocumentsGrid();
         // The count is of dropped paths, including any skipped as duplicates.
@@ -735,12 +712,11 @@ public sealed class VisibilityRequestForm : Form
 
     private void RemoveSelectedDocument()
     {
-        object? tag = documentsGrid.CurrentRow?.Tag;
-        if (!(tag is string text))
+        if (documentsGrid.CurrentRow?.Tag is not string path)
         {
             return;
         }
-        documents.RemoveAll((l) => l.CartellaCompleta == text);
+        documents.RemoveAll((l) => l.Percorso == path);
         RefreshDocumentsGrid();
     }
 
@@ -751,10 +727,10 @@ public sealed class VisibilityRequestForm : Form
         {
             // The signed state takes precedence over the Nota/other label in the state column.
             string state = (PreparazioneDeposito.GiaFirmato(path) ? Localization.Texts.Fg() : ((!nota) ? Localization.Texts.ec() : Localization.Texts.eD()));
-            DataGridViewRow dataGridViewRow = documentsGrid.Rows[documentsGrid.Rows.Add(nota ? Localization.Texts.Ed() : Localization.Texts.DV(), Path.GetFileName(path), state)];
+            DataGridViewRow row = documentsGrid.Rows[documentsGrid.Rows.Add(nota ? Localization.Texts.Ed() : Localization.Texts.DV(), Path.GetFileName(path), state)];
             // The full path in Tag is what removal and double-click rely on.
-            dataGridViewRow.Tag = path;
-            dataGridViewRow.Cells[Localization.Texts.dQ()].ToolTipText = path;
+            row.Tag = path;
+            row.Cells[Localization.Texts.dQ()].ToolTipText = path;
         }
         documentsGrid.ClearSelection();
         // RefreshAll recomposes the request, which lists document labels, and rechecks the
@@ -797,10 +773,9 @@ public sealed class VisibilityRequestForm : Form
         {
             list.Add(Localization.Texts.Fi());
         }
-        IEnumerable<string> collection = from l in documents
-                                         where !PreparazioneDeposito.FormatoAmmesso(l.CartellaCompleta)
-                                         select Path.GetFileName(l.CartellaCompleta) + Localization.Texts.FJ();
-        list.AddRange(collection);
+        list.AddRange(from l in documents
+                      where !PreparazioneDeposito.FormatoAmmesso(l.Percorso)
+                      select Path.GetFileName(l.Percorso) + Localization.Texts.FJ());
         bool hasNota = documents.Any((l) => l.Nota);
         bool hasOther = documents.Any((l) => !l.Nota);
         documentsHintLabel.Text = (hasNota && hasOther) ? Localization.Texts.FL() : (Localization.Texts.Fj() + (hasNota ? Localization.Texts.Fk() : (hasOther ? Localization.Texts.FK() : Localization.Texts.EmptyValue())));
@@ -833,22 +808,22 @@ public sealed class VisibilityRequestForm : Form
         }
         // The envelope goes next to the first document whose folder still exists. The picker is
         // asked only when there is none, and a null answer stops here.
-        string? text = FirstDocumentFolder() ?? baseFolderPicker(this);
-        if (text is null)
+        string? parentFolder = FirstDocumentFolder() ?? baseFolderPicker(this);
+        if (parentFolder is null)
         {
             statusBadge.Text = Localization.Texts.oq();
             statusBadge.ForeColor = Theme.Alert;
             return;
         }
-        string baseFolder = Path.Combine(text, BustaTelematica.NomeAscii(Localization.Texts.oR() + DateTime.Now.ToString(Localization.Texts.oJ())));
+        string baseFolder = Path.Combine(parentFolder, BustaTelematica.NomeAscii(Localization.Texts.oR() + DateTime.Now.ToString(Localization.Texts.oJ())));
         outputFolder = baseFolder;
-        int num = 2;
+        int counter = 2;
         // If the timestamped folder exists, a counter starting at 2 is inserted between N() and
         // T(), so base exists → base + N() + "2" + T(), then "3".
         while (Directory.Exists(outputFolder))
         {
-            outputFolder = $"{baseFolder}{Localization.Texts.N()}{num}{Localization.Texts.T()}";
-            num++;
+            outputFolder = $"{baseFolder}{Localization.Texts.N()}{counter}{Localization.Texts.T()}";
+            counter++;
         }
         prepareButton.Enabled = false;
         base.Cursor = Cursors.WaitCursor;
@@ -875,9 +850,9 @@ public sealed class VisibilityRequestForm : Form
                 Fascicolo = caseFile,
                 CodiceUfficio = office.Codice,
                 AttoPrincipale = requestPath,
-                Procure = documents.Where((l) => l.Nota).Select((l) => l.CartellaCompleta)
+                Procure = documents.Where((l) => l.Nota).Select((l) => l.Percorso)
                     .ToList(),
-                Allegati = documents.Where((l) => !l.Nota).Select((l) => l.CartellaCompleta)
+                Allegati = documents.Where((l) => !l.Nota).Select((l) => l.Percorso)
                     .ToList(),
                 Parti = new DatiParti([parteCostituita], defender),
                 Cartella = outputFolder
@@ -918,8 +893,8 @@ public sealed class VisibilityRequestForm : Form
         }
         // A null path means the mail client was not found. The status then gives folder, court
         // address and subject for sending by hand.
-        string? text = PreparazioneDeposito.Thunderbird();
-        if (text == null)
+        string? thunderbirdPath = PreparazioneDeposito.Thunderbird();
+        if (thunderbirdPath == null)
         {
             statusBadge.Text = $"{Localization.Texts.FM()}{outputFolder}{Localization.Texts.Fm()}{office.Pec}{Localization.Texts.FN()}{string.Join(" | ", bustaPronta.Tutte.Select(b => b.Oggetto))}{Localization.Texts.Fn()}";
             statusBadge.ForeColor = Theme.Error;
@@ -928,7 +903,7 @@ public sealed class VisibilityRequestForm : Form
         {
             // One compose per envelope: the deposit, then each complementary one (ST art. 17).
             foreach (BustaPronta busta in bustaPronta.Tutte)
-                PreparazioneDeposito.ApriInThunderbird(text, office.Pec, senderPec, busta);
+                PreparazioneDeposito.ApriInThunderbird(thunderbirdPath, office.Pec, senderPec, busta);
             statusBadge.Text = $"{Localization.Texts.FO()}{office.Pec}{Localization.Texts.Fo()}{outputFolder}{Localization.Texts.ao()}";
             statusBadge.ForeColor = Theme.Success;
         }
