@@ -30,38 +30,26 @@ public sealed class FilingDialog : Form
     /// <summary>
     /// Ufficio scelto dall'utente.
     /// </summary>
-    public Ufficio? Ufficio
-    {
-        get => office;
-        private set => office = value;
-    }
+    public Ufficio? Ufficio { get; private set; }
 
     /// <summary>
     /// Registro scelto (codice).
     /// </summary>
-    public string Registro
-    {
-        get => registry;
-        private set => registry = value;
-    }
+    /// <remarks>
+    /// Registro, Numero and Anno stay empty until Apri accepts the input. After a new-case confirmation,
+    /// Numero and Anno remain empty.
+    /// </remarks>
+    public string Registro { get; private set; } = string.Empty;
 
     /// <summary>
     /// Numero del procedimento.
     /// </summary>
-    public string Numero
-    {
-        get => number;
-        private set => number = value;
-    }
+    public string Numero { get; private set; } = string.Empty;
 
     /// <summary>
     /// Anno del procedimento.
     /// </summary>
-    public string Anno
-    {
-        get => year;
-        private set => year = value;
-    }
+    public string Anno { get; private set; } = string.Empty;
 
     /// <summary>
     /// True se si apre un nuovo procedimento.
@@ -73,12 +61,6 @@ public sealed class FilingDialog : Form
     /// </summary>
     public bool Visibilita => visibilityOption.Checked;
 
-    private PctCore.Ufficio? office;
-    /// <summary>
-    /// These stay empty until Apri accepts the input. After a new-case confirmation, Numero and
-    /// Anno remain empty.
-    /// </summary>
-    private string registry = string.Empty, number = string.Empty, year = string.Empty;
     /// <summary>
     /// actOption starts checked, so NuovoProcedimento and Visibilita are both false until the user
     /// changes mode.
@@ -92,7 +74,7 @@ public sealed class FilingDialog : Form
 
     /// <param name="cat">Catalogo degli uffici.</param>
     /// <param name="ufficiConsultati">Uffici noti dalle cartelle già consultate.</param>
-    public FilingDialog(PctCore.CatalogoUffici cat, IEnumerable<string> ufficiConsultati)
+    public FilingDialog(CatalogoUffici cat, IEnumerable<string> ufficiConsultati)
     {
         catalog = cat;
         Text = "Seleziona l'ufficio e il registro";
@@ -185,7 +167,7 @@ public sealed class FilingDialog : Form
         if (officeList.Items.Count > 0) officeList.SelectedIndex = 0;
     }
 
-    private static string Etichetta(PctCore.Ufficio u)
+    private static string Etichetta(Ufficio u)
     {
         var breve = PctCore.Dati.Testi.CorteBreve(u.Descrizione);
         // The short court name is appended only when CorteBreve returns a non-empty string.
@@ -202,8 +184,8 @@ public sealed class FilingDialog : Form
         registryCombo.Items.Clear();
         // The combo is cleared first, so with no office selected it stays empty instead of keeping
         // the previous office's registries.
-        if (officeList.SelectedItem is not PctCore.Ufficio u) return;
-        foreach (var r in PctCore.Consultazione.Registri(u).Where(Valido))
+        if (officeList.SelectedItem is not Ufficio u) return;
+        foreach (var r in Consultazione.Registri(u).Where(Valido))
             registryCombo.Items.Add(new RegistryItem(r.Codice, CaseDeskControl.ToDisplayLabel(r.Codice)));
         if (registryCombo.Items.Count > 0) registryCombo.SelectedIndex = 0;
     }
@@ -214,13 +196,13 @@ public sealed class FilingDialog : Form
         // An empty search shows only offices from consulted folders. Any text searches the whole
         // catalogue.
         var testo = searchBox.Input.Text.Trim();
-        var base_ = testo.Length > 0
-            ? (IEnumerable<PctCore.Ufficio>)catalog.Cerca(testo)
+        var candidati = testo.Length > 0
+            ? catalog.Cerca(testo)
             : catalog.Uffici.Where(u => allowedOfficeCodes.Contains(u.Codice));
         // Consulted offices come first, since true sorts above false when descending, then
         // alphabetically. At most 200 are shown.
-        var elenco = base_
-            .Where(u => PctCore.Consultazione.Registri(u).Any(HasActTypes) && u.Pec.Length > 0)
+        var elenco = candidati
+            .Where(u => Consultazione.Registri(u).Any(HasActTypes) && u.Pec.Length > 0)
             .OrderByDescending(u => allowedOfficeCodes.Contains(u.Codice))
             .ThenBy(u => u.Descrizione)
             .Take(200).ToList();
@@ -242,7 +224,7 @@ public sealed class FilingDialog : Form
     private void Apri()
     {
         messageLabel.Text = "";
-        if (officeList.SelectedItem is not PctCore.Ufficio u)
+        if (officeList.SelectedItem is not Ufficio u)
         { messageLabel.Text = "Scegli un ufficio e un registro."; return; }
         if (registryCombo.SelectedItem is not RegistryItem r)
         { messageLabel.Text = newCaseOption.Checked ? Texts.gw() : Texts.gW(); return; }
@@ -274,14 +256,14 @@ public sealed class FilingDialog : Form
         }
     }
 
-    private static bool HasActTypes(PctCore.Registro r) =>
+    private static bool HasActTypes(Registro r) =>
         PctCore.Deposito.DatiAtto.Tipi(r.Codice).Count > 0;
 
     /// <summary>
     /// New case needs introductory act types, visibility needs a visibility entry, and otherwise
     /// ordinary act types are required.
     /// </summary>
-    private bool Valido(PctCore.Registro r)
+    private bool Valido(Registro r)
     {
         if (newCaseOption.Checked)
             return PctCore.Deposito.Introduttivi.Tipi(r.Codice).Count > 0;
