@@ -24,8 +24,6 @@ public sealed class FieldEditorPanel : Panel
         Padding = new Padding(0, 0, 0, 8),
     };
 
-    private ValoreCampo? radice;
-
     /// <summary>Il suggerimento di tutti i campi con un aiuto: uno per il pannello, svuotato a ogni rigenerazione.</summary>
     private readonly ToolTip aiuti = new();
 
@@ -43,7 +41,7 @@ public sealed class FieldEditorPanel : Panel
     public event EventHandler? Modificato;
 
     /// <summary>Il valore in lavorazione.</summary>
-    public ValoreCampo? Valore => radice;
+    public ValoreCampo? Valore { get; private set; }
 
     /// <summary>
     /// Genera le maschere per lo schema indicato; <paramref name="prepara"/> riceve il valore nuovo
@@ -58,18 +56,18 @@ public sealed class FieldEditorPanel : Panel
         this.riferimenti = riferimenti;
         // A null schema leaves no value, so Valore stays null and the panel shows only the hint
         // label.
-        this.radice = radice is null ? null : ValoreCampo.Nuovo(radice);
+        Valore = radice is null ? null : ValoreCampo.Nuovo(radice);
         // Runs before Genera, so whatever prepara writes into the new value appears in the fields
         // it builds.
-        if (this.radice is not null) prepara?.Invoke(this.radice);
+        if (Valore is not null) prepara?.Invoke(Valore);
         Genera();
     }
 
     /// <summary>Le istanze contenute nella prima occorrenza dell'elemento indicato, attributi esclusi.</summary>
     public int CountNestedInstances(string elemento)
     {
-        if (radice is null) return 0;
-        PostoCampo? posto = TrovaPosto(radice, elemento);
+        if (Valore is null) return 0;
+        PostoCampo? posto = TrovaPosto(Valore, elemento);
         // Only the first occurrence counts, and attribute places are skipped: child places with 2
         // and 1 instances plus an attribute give 3.
         return posto is not null && posto.Istanze.Count != 0
@@ -94,7 +92,7 @@ public sealed class FieldEditorPanel : Panel
         aiuti.RemoveAll();
         foreach (Control c in body.Controls.Cast<Control>().ToList()) c.Dispose();
         body.Controls.Clear();
-        if (radice is null || radice.Figli.Count == 0)
+        if (Valore is null || Valore.Figli.Count == 0)
         {
             body.Controls.Add(new Label
             {
@@ -104,7 +102,7 @@ public sealed class FieldEditorPanel : Panel
         }
         else
         {
-            foreach (PostoCampo posto in radice.Figli) Campo(posto, 0);
+            foreach (PostoCampo posto in Valore.Figli) Campo(posto, 0);
         }
         body.ResumeLayout();
         // Runs after ResumeLayout so the fresh rows get their width and height before the scroll
@@ -248,8 +246,8 @@ public sealed class FieldEditorPanel : Panel
             {
                 // Types starting with "QL-" pass the count of instances under "quadro" as the
                 // second argument; all other types pass 0.
-                int profondita = tipo.StartsWith("QL-", StringComparison.Ordinal) ? CountNestedInstances("quadro") : 0;
-                string[] nomi = riferimenti(tipo, profondita).Select(x => x.Denominazione + "  -  " + x.Valore).ToArray();
+                int istanzeQuadro = tipo.StartsWith("QL-", StringComparison.Ordinal) ? CountNestedInstances("quadro") : 0;
+                string[] nomi = riferimenti(tipo, istanzeQuadro).Select(x => x.Denominazione + "  -  " + x.Valore).ToArray();
                 // Clearing Items can change the text, so what the user typed is saved and put
                 // back.
                 string digitato = elenco.Text;
@@ -274,16 +272,16 @@ public sealed class FieldEditorPanel : Panel
                 : [("Mattina", "morning"), ("Pomeriggio", "afternoon")];
             // A field with Min 0 gets a blank first entry, which stores an empty code.
             if (schema.Min == 0) valori.Insert(0, ("", ""));
-            SelectionCombo calendario = new() { DropDownWidth = 520, Width = schema.Genere == GenereCampo.Elenco ? 420 : 160 };
-            calendario.Items.AddRange(valori.Select(x => (object)x.Etichetta).ToArray());
+            SelectionCombo tendina = new() { DropDownWidth = 520, Width = schema.Genere == GenereCampo.Elenco ? 420 : 160 };
+            tendina.Items.AddRange(valori.Select(x => (object)x.Etichetta).ToArray());
             int corrente = valori.FindIndex(x => x.Codice == valore.Testo);
-            calendario.SelectedIndex = corrente >= 0 ? corrente : 0;
+            tendina.SelectedIndex = corrente >= 0 ? corrente : 0;
             // A stored code missing from the list falls back to the first entry, and the value is
             // overwritten with that entry's code.
-            valore.Testo = valori[calendario.SelectedIndex].Codice;
+            valore.Testo = valori[tendina.SelectedIndex].Codice;
             // SelectedIndex can be -1, so it is raised to 0 before indexing.
-            calendario.SelectedIndexChanged += (_, _) => { valore.Testo = valori[Math.Max(0, calendario.SelectedIndex)].Codice; EseguiModificato(); };
-            campo = calendario;
+            tendina.SelectedIndexChanged += (_, _) => { valore.Testo = valori[Math.Max(0, tendina.SelectedIndex)].Codice; EseguiModificato(); };
+            campo = tendina;
         }
         else
         {
