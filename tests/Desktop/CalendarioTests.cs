@@ -63,19 +63,19 @@ public class CalendarioTests
         {
             Environment.SetEnvironmentVariable("PCT_GOOGLE_API", $"http://127.0.0.1:{porta}/calendar/v3");
             CredentialStore.Cartella = ScadenzeTests.Cartella();
-            CredentialStore.A(Path.Combine(dati, "client_secret.json"));
-            await new CredentialStore().SynchronizeAsync(default);
+            CredentialStore.ImportaCredenziali(Path.Combine(dati, "client_secret.json"));
+            await new CredentialStore().CollegaAsync(default);
             var impostazioni = new PctSettings();
             List<Fascicolo> casi = [Udienza("203", "prima comparizione"), Udienza("204", "discussione"), Scadenza("205")];
 
-            I primo = await new CredentialStore().A(casi, impostazioni);
+            EsitoSincronizzazione primo = await new CredentialStore().SincronizzaAsync(casi, impostazioni);
             casi[1].Eventi[0].Descrizione = casi[1].Eventi[0].Descrizione.Replace("discussione", "discussione orale");
-            I secondo = await new CredentialStore().A(casi, impostazioni);
+            EsitoSincronizzazione secondo = await new CredentialStore().SincronizzaAsync(casi, impostazioni);
 
             Assert.Equal((3, 0, 0, 0), (primo.Creati, primo.Aggiornati, primo.Invariati, primo.Tolti));
             Assert.Equal((0, 1, 2, 0), (secondo.Creati, secondo.Aggiornati, secondo.Invariati, secondo.Tolti));
             Assert.Empty(secondo.Errori);
-            Assert.Equal(3, CredentialStore.c().Count);
+            Assert.Equal(3, CredentialStore.IdSincronizzati().Count);
         }
         finally { google.Kill(); }
     }

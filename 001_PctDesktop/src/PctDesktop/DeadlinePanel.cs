@@ -189,7 +189,7 @@ public sealed class DeadlinePanel : UserControl
 	    grid.Rows.Clear();
 
         // Favourites are keyed by the row Id built by the CalendarExport key methods.
-        HashSet<string> preferiti = CredentialStore.c();
+        HashSet<string> preferiti = CredentialStore.IdSincronizzati();
         foreach (DeadlineRow item in rows)
         {
 	        Fascicolo f = item.Case;

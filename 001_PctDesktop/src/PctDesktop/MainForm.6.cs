@@ -244,7 +244,7 @@ namespace PctDesktop
             try
             {
                 statusLabel.Text = Texts.SyncingCalendar();
-                await pathHelper.SynchronizeAsync(CancellationToken.None);
+                await pathHelper.CollegaAsync(CancellationToken.None);
                 cache.LoadSettings();
                 // With no calendar chosen, StopAsync gets a chance to proceed. The sync is skipped
                 // only if it returns false.

@@ -24,7 +24,7 @@ namespace PctDesktop
 			try
 			{
 				statusLabel.Text = Texts.QD();
-				uffici = await pathHelper.C();
+				uffici = await pathHelper.ElencoCalendariAsync();
 			}
 			catch (Exception ex)
 			{
@@ -84,7 +84,7 @@ namespace PctDesktop
 			statusLabel.Text = Texts.Qf();
 			try
 			{
-				I sum = await pathHelper.A(caseList.Fascicoli.ToList(), archiveRepository);
+				EsitoSincronizzazione sum = await pathHelper.SincronizzaAsync(caseList.Fascicoli.ToList(), archiveRepository);
 				statusLabel.Text = Texts.QG() + sum.Creati + Texts.nH() + sum.Aggiornati +
 					Texts.nh() + sum.Invariati + Texts.nI() + sum.Tolti + Texts.ni() +
 					(sum.Errori.Count > 0 ? Texts.P() + sum.Errori.Count + Texts.Qg() : Texts.ao());

@@ -239,7 +239,7 @@ public sealed class CalendarSyncPanel : UserControl
                     if (MessageBox.Show(this, Texts.lr(), Texts.lR(),
                             MessageBoxButtons.YesNo) != DialogResult.Yes)
                         return;
-                    CredentialStore.A();
+                    CredentialStore.Scollega();
                     UpdateGoogleStatus();
                 }), importCredentialsButton = CreateButton(Texts.LG(), PttStile.Glifo.Documento, (_, _) =>
                 {
@@ -253,7 +253,7 @@ public sealed class CalendarSyncPanel : UserControl
                     // anyway, so the label matches whatever state the import left behind.
                     try
                     {
-                        CredentialStore.A(openFileDialog.FileName);
+                        CredentialStore.ImportaCredenziali(openFileDialog.FileName);
                     }
                     catch (Exception ex)
                     {

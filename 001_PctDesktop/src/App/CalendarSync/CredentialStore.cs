@@ -17,7 +17,7 @@ using PctDesktop;
 namespace App.CalendarSync;
 
 /// <summary>Esito di una sincronizzazione del calendario: eventi creati, aggiornati, invariati, tolti, e gli errori.</summary>
-public sealed class I
+public sealed class EsitoSincronizzazione
 {
     public int Creati { get; set; }
     public int Aggiornati { get; set; }
@@ -109,27 +109,27 @@ public sealed class CredentialStore
     public static bool AppIncorporata => false;
 
     /// <summary>Importa il file delle credenziali del client; il collegamento precedente decade.</summary>
-    public static void A(string file)
+    public static void ImportaCredenziali(string file)
     {
         if (LeggiClient(File.ReadAllText(file)) == null)
             throw new InvalidDataException("Il file non contiene le credenziali di un'app Google (client_id e client_secret).");
         Directory.CreateDirectory(Cartella);
         File.Copy(file, Path.Combine(Cartella, FileCredenziali), true);
-        A();
+        Scollega();
     }
 
     /// <summary>Scollega: dimentica il token. Gli eventi già sincronizzati restano noti.</summary>
-    public static void A()
+    public static void Scollega()
     {
         string percorso = Path.Combine(Cartella, FileToken);
         if (File.Exists(percorso)) File.Delete(percorso);
     }
 
     /// <summary>Identificativi delle voci già sul calendario.</summary>
-    public static HashSet<string> c() => [.. EventiSalvati().Eventi.Keys];
+    public static HashSet<string> IdSincronizzati() => [.. EventiSalvati().Eventi.Keys];
 
     /// <summary>Collega: chiede un token al token_uri del client.</summary>
-    public async Task SynchronizeAsync(CancellationToken ct)
+    public async Task CollegaAsync(CancellationToken ct)
     {
         Client client = ClientSalvato() ?? throw new InvalidOperationException(Texts.CredentialsMissing());
         SalvaToken(await RichiediTokenAsync(client, new() { ["grant_type"] = "client_credentials" }, ct).ConfigureAwait(false), null);
@@ -214,7 +214,7 @@ public sealed class CredentialStore
             .Select(c => ((string?)c["id"] ?? "", (string?)c["summary"] ?? "", (bool?)c["primary"] == true)).ToList();
 
     /// <summary>I calendari dell'utente, per la scelta.</summary>
-    public async Task<List<(string Nome, bool EMio)>> C() =>
+    public async Task<List<(string Nome, bool EMio)>> ElencoCalendariAsync() =>
         (await CalendariAsync(CancellationToken.None).ConfigureAwait(false)).Select(c => (c.Nome, c.EMio)).ToList();
 
     /// <summary>
@@ -222,7 +222,7 @@ public sealed class CredentialStore
     /// confrontate per <see cref="AgendaItem.Id"/>: crea le nuove, aggiorna quelle cambiate qui o sul
     /// calendario, lascia le altre, toglie quelle sparite dal periodo. Gli errori di una voce non fermano le altre.
     /// </summary>
-    public async Task<I> A(List<Fascicolo> fascicoli, PctSettings impostazioni)
+    public async Task<EsitoSincronizzazione> SincronizzaAsync(List<Fascicolo> fascicoli, PctSettings impostazioni)
     {
         CancellationToken ct = CancellationToken.None;
         DateTime dal = DateTime.Today.AddDays(impostazioni.SincronizzaPassate ? -impostazioni.GiorniStorico : 0);
@@ -239,7 +239,7 @@ public sealed class CredentialStore
         Dictionary<string, string> remoti = (await ElencoAsync(percorso, ct).ConfigureAwait(false))
             .Where(e => (string?)e["status"] != "cancelled" && (string?)e["id"] != null)
             .ToDictionary(e => (string)e["id"]!, e => (string?)e["etag"] ?? "");
-        var esito = new I();
+        var esito = new EsitoSincronizzazione();
         try
         {
             foreach (AgendaItem voce in voci)
