@@ -24,7 +24,7 @@ public static class CaseFileInspector
 
         if (bytes.Length != 0 && bytes[0] == 48)
         {
-            bytes = L.a(bytes) ?? L.B(bytes);
+            bytes = LetturaDocumenti.ContenutoFirmato(bytes) ?? LetturaDocumenti.TrattoPdf(bytes);
         }
 
         // Too short, or a wrong five-byte header, gives one message and skips every other check.
@@ -60,7 +60,7 @@ public static class CaseFileInspector
             bool hasText;
             try
             {
-                hasText = L.C(bytes).Any(line => line.Any(char.IsLetter));
+                hasText = LetturaDocumenti.RigheTesto(bytes).Any(line => line.Any(char.IsLetter));
             }
             catch
             {

@@ -6,10 +6,10 @@ using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 namespace App.CalendarSync;
 
 /// <summary>Lettura dei documenti da controllare prima della notifica: busta .p7m, PDF e suo testo.</summary>
-internal static class L
+internal static class LetturaDocumenti
 {
     /// <summary>Il contenuto firmato di una busta CAdES (.p7m); null se non è una busta leggibile o non contiene il documento.</summary>
-    internal static byte[]? a(byte[] p7m)
+    internal static byte[]? ContenutoFirmato(byte[] p7m)
     {
         try
         {
@@ -26,7 +26,7 @@ internal static class L
     }
 
     /// <summary>Il tratto da "%PDF-" all'ultimo "%%EOF" compreso; se non c'è, i dati così come sono.</summary>
-    internal static byte[] B(byte[] dati)
+    internal static byte[] TrattoPdf(byte[] dati)
     {
         string testo = Encoding.Latin1.GetString(dati);
         int inizio = testo.IndexOf("%PDF-", StringComparison.Ordinal);
@@ -35,7 +35,7 @@ internal static class L
     }
 
     /// <summary>Le righe di testo delle pagine del PDF; un PDF illeggibile solleva l'eccezione della libreria.</summary>
-    internal static IEnumerable<string> C(byte[] pdf)
+    internal static IEnumerable<string> RigheTesto(byte[] pdf)
     {
         using var documento = PdfDocument.Open(pdf);
         return documento.GetPages()
