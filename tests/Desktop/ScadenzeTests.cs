@@ -228,7 +228,7 @@ public class ScadenzeTests
         var griglia = Campo<DataGridView>(scheda, "grid");
         string[] Righe() => [.. griglia.Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[1].Value} {r.Cells[3].Value} {r.Cells[7].Value}")];
 
-        scheda.EnumerateRows([prima, seconda]);
+        scheda.LoadCases([prima, seconda]);
 
         Assert.Equal([
             "12/01/2027 " + Texts.jV() + " SICC 105/2026",

@@ -68,9 +68,9 @@ public sealed class DeadlinePanel : UserControl
         GridBorderPainter.ApplyBorders(grid);
         grid.CellDoubleClick += OnRowDoubleClick;
 
-        System.Windows.Forms.ContextMenuStrip menu = new();
+        ContextMenuStrip menu = new();
         ToolStripMenuItem rejectItem = (ToolStripMenuItem)menu.Items.Add(Texts.jI(), null, OnRejectClick)!;
-        ToolStripItem deleteMenuItem = menu.Items.Add(Texts.ji(), null, OnDeadlinesClick)!;
+        ToolStripItem deadlinesItem = menu.Items.Add(Texts.ji(), null, OnDeadlinesClick)!;
         menu.Items.Add(Texts.jJ(), null, OnOpenCaseClick);
         menu.Opening += (_, e) =>
         {
@@ -81,7 +81,7 @@ public sealed class DeadlinePanel : UserControl
             // Rejecting is possible only for rows carrying a proposal.
             rejectItem.Enabled = r.PropostaId is not null;
             rejectItem.Text    = r.PropostaId is not null ? Texts.jI() : r.Tipo == Texts.BB() ? Texts.QQ() : Texts.Qp();
-            deleteMenuItem.Visible = true;
+            deadlinesItem.Visible = true;
         };
         grid.ContextMenuStrip = menu;
         grid.CellMouseDown += OnCellMouseDown;
@@ -111,11 +111,11 @@ public sealed class DeadlinePanel : UserControl
 
     /// <summary>Mostra le udienze e le scadenze dei fascicoli ricevuti, in ordine
     /// di data crescente.</summary>
-    public void EnumerateRows(IEnumerable<Fascicolo> aa)
+    public void LoadCases(IEnumerable<Fascicolo> fascicoli)
     {
         // Keeps the sequence, not a snapshot. Reload enumerates it again on every filter or search
         // change.
-        cases = aa;
+        cases = fascicoli;
         Reload();
     }
 
@@ -156,21 +156,21 @@ public sealed class DeadlinePanel : UserControl
     }
 
     /// <summary>Le righe di un fascicolo: udienze, eventi con data e voci d'agenda.</summary>
-    static IEnumerable<DeadlineRow> RowsFor(Fascicolo aa)
+    static IEnumerable<DeadlineRow> RowsFor(Fascicolo fascicolo)
     {
-	    foreach (Udienza ab in aa.Udienze())
-		    yield return new(ab.Data, ab.ConOra, Texts.jV(), ab.Discussione, aa, CalendarExport.CaseDateKey(aa, ab.Data), ab.Sezione, ab.Esito);
-	    foreach (Evento ab in aa.Eventi)
+	    foreach (Udienza udienza in fascicolo.Udienze())
+		    yield return new(udienza.Data, udienza.ConOra, Texts.jV(), udienza.Discussione, fascicolo, CalendarExport.CaseDateKey(fascicolo, udienza.Data), udienza.Sezione, udienza.Esito);
+	    foreach (Evento evento in fascicolo.Eventi)
 	    {
-		    if (!ab.Descrizione.StartsWith(Texts.kK()) || ab.Giorno is not { } ac) continue;
+		    if (!evento.Descrizione.StartsWith(Texts.kK()) || evento.Giorno is not { } giorno) continue;
 		    // Only events whose description starts with the prefix and that carry a day. With
 		    // count 2, the text after the first reference label is shown, or the whole description
 		    // if the label is missing.
-		    yield return new(ac, false, Texts.BB(), (ab.Descrizione.Split(Texts.ReferenceLabel(), 2, System.StringSplitOptions.None) is [_, var v2] ? v2 : ab.Descrizione), aa, CalendarExport.EventKey(aa, ab), Texts.EmptyValue(), Texts.EmptyValue());
+		    yield return new(giorno, false, Texts.BB(), (evento.Descrizione.Split(Texts.ReferenceLabel(), 2, StringSplitOptions.None) is [_, var resto] ? resto : evento.Descrizione), fascicolo, CalendarExport.EventKey(fascicolo, evento), Texts.EmptyValue(), Texts.EmptyValue());
 	    }
-	    foreach (VoceAgenda ab in CaseAgenda.AgendaEntriesFor(aa))
-		    yield return new(ab.Data.ToDateTime(TimeOnly.MinValue), false,
-			    Texts.BB(), CaseAgenda.FormatAgendaLine(ab), aa, CalendarExport.AgendaEntryKey(aa, ab), Texts.EmptyValue(), ab.DaRivedere ? Texts.Qq() : Texts.EmptyValue(), ab.PropostaId);
+	    foreach (VoceAgenda voce in CaseAgenda.AgendaEntriesFor(fascicolo))
+		    yield return new(voce.Data.ToDateTime(TimeOnly.MinValue), false,
+			    Texts.BB(), CaseAgenda.FormatAgendaLine(voce), fascicolo, CalendarExport.AgendaEntryKey(fascicolo, voce), Texts.EmptyValue(), voce.DaRivedere ? Texts.Qq() : Texts.EmptyValue(), voce.PropostaId);
     }
 
     void Reload()
@@ -188,8 +188,8 @@ public sealed class DeadlinePanel : UserControl
 		    .OrderBy(row => row.Data)];
 	    grid.Rows.Clear();
 
-        // Favourites are keyed by the row Id built by the CalendarExport key methods.
-        HashSet<string> preferiti = CredentialStore.IdSincronizzati();
+        // Items already on the calendar are keyed by the row Id built by the CalendarExport key methods.
+        HashSet<string> synced = CredentialStore.IdSincronizzati();
         foreach (DeadlineRow item in rows)
         {
 	        Fascicolo f = item.Case;
@@ -197,7 +197,7 @@ public sealed class DeadlinePanel : UserControl
 	        // prefix. Matches repeats this so the search covers what the column shows.
 	        string? detail = f.Dettaglio.FirstOrDefault(s => s.StartsWith(Texts.QP()))?[9..] ?? Texts.EmptyValue();
 	        DataGridViewRow r = grid.Rows[grid.Rows.Add(
-		        preferiti.Contains(item.Id) ? Texts.jO() : Texts.EmptyValue(), item.Data.ToString(Texts.z()), item.IsTimed ? item.Data.ToString(Texts.IF()) : Texts.EmptyValue(),
+		        synced.Contains(item.Id) ? Texts.jO() : Texts.EmptyValue(), item.Data.ToString(Texts.z()), item.IsTimed ? item.Data.ToString(Texts.IF()) : Texts.EmptyValue(),
 		        item.Tipo, f.CorteBreve, detail, item.Sezione, f.Rg, f.Parti,
 		        item.Descrizione, item.Esito)];
 	        r.Tag = item;
@@ -215,73 +215,73 @@ public sealed class DeadlinePanel : UserControl
     }
 
     /// <summary>Testo normalizzato per la ricerca: minuscolo, senza accenti.</summary>
-    static string Normalize(string aa)
-      => new([.. aa.ToLowerInvariant().Normalize(NormalizationForm.FormD)
+    static string Normalize(string text)
+      => new([.. text.ToLowerInvariant().Normalize(NormalizationForm.FormD)
 	      .Where(ch => CharUnicodeInfo.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark)]);
 
     /// <summary>Le parole digitate, normalizzate come tutto il resto.</summary>
-    static string[] Keywords(string aa)
-      => Normalize(aa).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    static string[] Keywords(string text)
+      => Normalize(text).Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>Vera se *ogni* parola digitata compare tra i campi della riga,
     /// in qualunque ordine; il confronto avviene su testo normalizzato.</summary>
-    static bool Matches(DeadlineRow aa, string[] ab)
+    static bool Matches(DeadlineRow row, string[] keywords)
     {
-	    Fascicolo ac = aa.Case;
-	    string ad = ac.Dettaglio.FirstOrDefault(s => s.StartsWith(Texts.QP()))?[9..] ?? Texts.EmptyValue();
+	    Fascicolo fascicolo = row.Case;
+	    string detail = fascicolo.Dettaglio.FirstOrDefault(s => s.StartsWith(Texts.QP()))?[9..] ?? Texts.EmptyValue();
 	    // Both date formats are joined in so either written form of the date matches.
-	    string ae = Normalize(string.Join(Texts.CaseSeparator(), [aa.Data.ToString(Texts.Y()), aa.Data.ToString(Texts.jQ()),
-		    aa.Tipo, ac.Corte, ac.CorteBreve, ad, aa.Sezione, ac.Rg, ac.Parti, aa.Descrizione, aa.Esito]));
+	    string text = Normalize(string.Join(Texts.CaseSeparator(), [row.Data.ToString(Texts.Y()), row.Data.ToString(Texts.jQ()),
+		    row.Tipo, fascicolo.Corte, fascicolo.CorteBreve, detail, row.Sezione, fascicolo.Rg, fascicolo.Parti, row.Descrizione, row.Esito]));
 	    // Each keyword must be a substring of the joined text. Their order does not matter.
-	    return ab.All(ae.Contains);
+	    return keywords.All(text.Contains);
     }
 
     /// <summary>Doppio clic sulla riga: apre il fascicolo.</summary>
-    void OnRowDoubleClick(object? aa, DataGridViewCellEventArgs ab)
+    void OnRowDoubleClick(object? sender, DataGridViewCellEventArgs e)
     {
 	    // A negative index is a header double-click.
-	    if (ab.RowIndex < 0) return;
-	    if (grid.Rows[ab.RowIndex].Tag is DeadlineRow row) FascicoloRichiesto?.Invoke(this, row.Case.Chiave);
+	    if (e.RowIndex < 0) return;
+	    if (grid.Rows[e.RowIndex].Tag is DeadlineRow row) FascicoloRichiesto?.Invoke(this, row.Case.Chiave);
     }
 
-    void OnRejectClick(object? aa, EventArgs ab) => RejectProposal();
+    void OnRejectClick(object? sender, EventArgs e) => RejectProposal();
 
-    void OnDeadlinesClick(object? aa, EventArgs ab)
+    void OnDeadlinesClick(object? sender, EventArgs e)
     {
 	    DeadlineRow? r = SelectedRow();
 	    if (r is not null) ScadenzeRichieste?.Invoke(this, r.Case);
     }
 
-    void OnOpenCaseClick(object? aa, EventArgs ab)
+    void OnOpenCaseClick(object? sender, EventArgs e)
     {
 	    DeadlineRow? r = SelectedRow();
 	    if (r is not null) FascicoloRichiesto?.Invoke(this, r.Case.Chiave);
     }
 
     /// <summary>Il tasto destro seleziona la riga *prima* del menu.</summary>
-    void OnCellMouseDown(object? aa, DataGridViewCellMouseEventArgs ab)
+    void OnCellMouseDown(object? sender, DataGridViewCellMouseEventArgs e)
     {
-	    if (ab.Button != MouseButtons.Right || ab.RowIndex < 0) return;
+	    if (e.Button != MouseButtons.Right || e.RowIndex < 0) return;
 	    grid.ClearSelection();
-	    grid.Rows[ab.RowIndex].Selected = true;
+	    grid.Rows[e.RowIndex].Selected = true;
     }
 
     /// <summary>Canc: ripudia la proposta selezionata, come la voce di menu.</summary>
-    void OnGridKeyDown(object? aa, KeyEventArgs ab)
+    void OnGridKeyDown(object? sender, KeyEventArgs e)
     {
-	    if (ab.KeyCode != Keys.Delete) return;
+	    if (e.KeyCode != Keys.Delete) return;
 	    DeadlineRow? r = SelectedRow();
 	    if (r?.PropostaId is null) return;
 	    // Delete is marked handled only when a proposal is selected. Otherwise it passes on.
-	    ab.Handled = true;
+	    e.Handled = true;
 	    RejectProposal();
     }
 
-    void OnShowPastChanged(object? aa, EventArgs ab) => Reload();
-    void OnShowOthersChanged(object? aa, EventArgs ab) => Reload();
-    void OnSearchChanged(object? aa, EventArgs ab) => Reload();
-    void OnSyncClick(object? aa, EventArgs ab) => SincronizzaRichiesto?.Invoke(this, EventArgs.Empty);
-    void OnExportClick(object? aa, EventArgs ab) => EsportaRichiesto?.Invoke(this, EventArgs.Empty);
+    void OnShowPastChanged(object? sender, EventArgs e) => Reload();
+    void OnShowOthersChanged(object? sender, EventArgs e) => Reload();
+    void OnSearchChanged(object? sender, EventArgs e) => Reload();
+    void OnSyncClick(object? sender, EventArgs e) => SincronizzaRichiesto?.Invoke(this, EventArgs.Empty);
+    void OnExportClick(object? sender, EventArgs e) => EsportaRichiesto?.Invoke(this, EventArgs.Empty);
 
 /// <summary>Una riga della tabella delle scadenze; *Sezione* vale per le udienze
 /// e resta vuota altrove.</summary>

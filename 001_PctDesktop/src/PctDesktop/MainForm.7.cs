@@ -238,7 +238,7 @@ namespace PctDesktop {
 
         /// <summary>Aggiorna le scadenze mostrate e, se richiesto, sincronizza il calendario collegato.</summary>
         private async Task HandleNewRequestAsync() {
-            this.deadlinesView.EnumerateRows(this.caseList.Fascicoli);
+            this.deadlinesView.LoadCases(this.caseList.Fascicoli);
             // The view is always refreshed. Calendar sync runs only with automatic sync on and a
             // linked calendar.
             if (!this.archiveRepository.SincronizzaAutomatico || !CredentialStore.Collegato) { return; }

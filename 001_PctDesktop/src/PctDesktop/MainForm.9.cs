@@ -110,7 +110,7 @@ namespace PctDesktop
 				cache.UpdateGoogleStatus();
 				// Runs even after an exception, so the deadline view always reflects the case list
 				// after an attempt.
-				deadlinesView.EnumerateRows(caseList.Fascicoli);
+				deadlinesView.LoadCases(caseList.Fascicoli);
 			}
 		}
 	}

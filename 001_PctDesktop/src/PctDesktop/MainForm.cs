@@ -222,7 +222,7 @@ namespace PctDesktop
             // caseList.Fascicoli.
             caseList.LoadArchive(archive);
             global::App.CalendarSync.CaseAgenda.SyncHearings(caseList.Fascicoli, archive.Cartella, NomeAvvocato);
-            deadlinesView.EnumerateRows(caseList.Fascicoli);
+            deadlinesView.LoadCases(caseList.Fascicoli);
             notificationsView.LoadNotifications(archive.Notifiche(), caseList.Fascicoli);
         }
 
@@ -367,7 +367,7 @@ namespace PctDesktop
                 f.ShowDialog(this);
                 // This is reached only when the dialog closes normally. Any exception, from
                 // alignment or from the dialog, lands in the catch below instead.
-                deadlinesView.EnumerateRows(caseList.Fascicoli);     // il dialogo può aver cambiato udienze e scadenze
+                deadlinesView.LoadCases(caseList.Fascicoli);     // il dialogo può aver cambiato udienze e scadenze
             }
             catch (System.Exception e)
             {
