@@ -195,7 +195,7 @@ public static class CalendarExport {
 
     ///<summary>Elenco di interi separati da virgola, punto e virgola o spazio: al massimo 5 valori distinti.
     /// Con il secondo parametro i minuti vengono portati a giorni interi (almeno uno), meno 540 minuti.</summary>
-    public static List<int>? ParseIdList(string? testo, bool inGiorni) {
+    public static List<int>? ParseReminderMinutes(string? testo, bool inGiorni) {
         // The marker is checked before the blank test: the marker yields an empty list and blank
         // input yields null. If no token parses, the result is an empty list.
         if (testo == Texts.NoValuesMarker()) return [];

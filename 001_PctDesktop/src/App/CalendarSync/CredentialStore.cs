@@ -299,7 +299,7 @@ public sealed class CredentialStore
         JsonObject Quando(DateTime t) => voce.ConOra
             ? new() { ["dateTime"] = t.ToString("yyyy-MM-dd'T'HH:mm:ss"), ["timeZone"] = "Europe/Rome" }
             : new() { ["date"] = t.ToString("yyyy-MM-dd") };
-        List<int>? minuti = CalendarExport.ParseIdList(impostazioni.Promemoria, !voce.ConOra);
+        List<int>? minuti = CalendarExport.ParseReminderMinutes(impostazioni.Promemoria, !voce.ConOra);
         var evento = new JsonObject
         {
             ["id"] = voce.Id,
