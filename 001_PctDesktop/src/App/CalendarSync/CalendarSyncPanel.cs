@@ -299,8 +299,7 @@ public sealed class CalendarSyncPanel : UserControl
     {
         var nUffici = settings.Uffici.Count;
 
-        var interrog = Texts.aM();
-        return string.Join(interrog, Texts.LI() +
+        return string.Join(Texts.aM(), Texts.LI() +
                                      (nUffici != 1
                                          ? $"{nUffici}{Texts.im()}"
                                          : Texts.iN()) +
@@ -441,17 +440,17 @@ public sealed class CalendarSyncPanel : UserControl
         // This is a throwaway settings object, so the preview can use the unsaved title without
         // changing the stored settings. Deadlines are off, and options that are not set keep their
         // defaults.
-        PctSettings ourImp = new()
+        PctSettings impostazioniTest = new()
         {
             TitoloEvento = eventTitleTextBox.Text, SigleUffici = settings.SigleUffici, ScadenzeInCalendario = false
         };
         // The cutoff date is fixed in 2000, well before the sample date.
-        var scadenzaTest =
-            CalendarExport.BuildAgendaItems([fascicoloTest], new DateTime(2000, 1, 1), ourImp).FirstOrDefault();
+        var voceTest =
+            CalendarExport.BuildAgendaItems([fascicoloTest], new DateTime(2000, 1, 1), impostazioniTest).FirstOrDefault();
         // If no agenda item is produced, the preview is left blank.
-        previewLabel.Text = scadenzaTest == null
+        previewLabel.Text = voceTest == null
             ? Texts.EmptyValue()
-            : Texts.LW() + scadenzaTest.Titolo;
+            : Texts.LW() + voceTest.Titolo;
     }
 
     private void EditOfficeCodes()
@@ -496,7 +495,7 @@ public sealed class CalendarSyncPanel : UserControl
         foreach (var sigla in getCases().Select(f => f.Corte).Concat(settings.SigleUffici.Keys)
                      .Where(corte => corte != Texts.EmptyValue()).Distinct().OrderBy(corte => corte))
         {
-            tabella.Rows.Add(sigla, PctCore.Dati.Testi.CorteBreve(sigla),
+            tabella.Rows.Add(sigla, Testi.CorteBreve(sigla),
                 settings.SigleUffici.GetValueOrDefault(sigla) ?? Texts.EmptyValue());
         }
 
@@ -550,8 +549,8 @@ public sealed class CalendarSyncPanel : UserControl
     private static (SectionPanel ribbon, FlowLayoutPanel righe) CreateRibbon(string title,
         PttStile.Glifo glyph)
     {
-        SectionPanel x = new(title, glyph);
-        return (ribbon: x, righe: x.Rows);
+        SectionPanel sezione = new(title, glyph);
+        return (ribbon: sezione, righe: sezione.Rows);
     }
 
     /// <summary>
