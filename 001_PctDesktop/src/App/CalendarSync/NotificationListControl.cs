@@ -8,45 +8,45 @@ namespace App.CalendarSync
     /// Vista dell'elenco delle notifiche, con il fascicolo di riferimento, i destinatari e il loro stato.
     /// Il doppio clic su una riga ne chiede l'apertura.
     /// </summary>
-    public sealed class NotificationListControl : System.Windows.Forms.UserControl
+    public sealed class NotificationListControl : UserControl
     {
         /// <summary>
         /// Each row's Tag holds its Notifica; the double click and the Open and Folder buttons read
         /// the notification back from it.
         /// </summary>
-        private readonly System.Windows.Forms.DataGridView grid;
-        private readonly System.Windows.Forms.Label countLabel;
+        private readonly DataGridView grid;
+        private readonly Label countLabel;
 
         /// <summary>Barra superiore con i bottoni della vista, nascosta finché il chiamante non la mostra.</summary>
-        public readonly System.Windows.Forms.FlowLayoutPanel ActionPanel;
+        public readonly FlowLayoutPanel ActionPanel;
 
         public NotificationListControl()
         {
-            grid = new System.Windows.Forms.DataGridView();
-            countLabel = new System.Windows.Forms.Label
+            grid = new DataGridView();
+            countLabel = new Label
             {
                 AutoSize = true,
-                Margin = new System.Windows.Forms.Padding(20, 13, 0, 0),
+                Margin = new Padding(20, 13, 0, 0),
                 Font = Theme.Semibold(9.5F),
             };
             // This control never adds ActionPanel to its own Controls, so the caller must place it
             // and make it visible.
-            ActionPanel = new System.Windows.Forms.FlowLayoutPanel
+            ActionPanel = new FlowLayoutPanel
             {
-                Dock = System.Windows.Forms.DockStyle.Top,
+                Dock = DockStyle.Top,
                 WrapContents = false,
                 BackColor = Theme.PageBackground,
-                Padding = new System.Windows.Forms.Padding(12, 12, 12, 2),
+                Padding = new Padding(12, 12, 12, 2),
                 Visible = false,
             };
-            Dock = System.Windows.Forms.DockStyle.Fill;
+            Dock = DockStyle.Fill;
             BackColor = Theme.PageBackground;
 
-            grid.Dock = System.Windows.Forms.DockStyle.Fill;
+            grid.Dock = DockStyle.Fill;
             grid.ReadOnly = true;
             grid.AllowUserToAddRows = false;
             grid.AllowUserToDeleteRows = false;
-            grid.SelectionMode = System.Windows.Forms.DataGridViewSelectionMode.FullRowSelect;
+            grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             grid.MultiSelect = false;
             GridStyler.StyleGrid(grid);
             GridBorderPainter.ApplyBorders(grid);
@@ -63,11 +63,11 @@ namespace App.CalendarSync
             };
             foreach (var colonna in colonne)
             {
-                grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn
+                grid.Columns.Add(new DataGridViewTextBoxColumn
                 {
                     Name = colonna.Nome,
                     HeaderText = colonna.Testata,
-                    SortMode = System.Windows.Forms.DataGridViewColumnSortMode.NotSortable,
+                    SortMode = DataGridViewColumnSortMode.NotSortable,
                 });
             }
 
@@ -77,15 +77,15 @@ namespace App.CalendarSync
             grid.ShowCellToolTips = true;
             grid.CellDoubleClick += OnGridCellDoubleClick;
 
-            var nuova = new GlyphButton(Texts.lT(), PttStile.Glifo.Documento) { Primary = true, Margin = new System.Windows.Forms.Padding(4, 4, 4, 4) };
+            var nuova = new GlyphButton(Texts.lT(), PttStile.Glifo.Documento) { Primary = true, Margin = new Padding(4, 4, 4, 4) };
             nuova.Click += OnNewClick;
-            var apri = new GlyphButton(Texts.KB(), PttStile.Glifo.Cerca) { Margin = new System.Windows.Forms.Padding(4, 4, 4, 4) };
+            var apri = new GlyphButton(Texts.KB(), PttStile.Glifo.Cerca) { Margin = new Padding(4, 4, 4, 4) };
             apri.Click += OnOpenClick;
-            var cartella = new GlyphButton(Texts.DY(), PttStile.Glifo.Cartella) { Margin = new System.Windows.Forms.Padding(4, 4, 4, 4) };
+            var cartella = new GlyphButton(Texts.DY(), PttStile.Glifo.Cartella) { Margin = new Padding(4, 4, 4, 4) };
             cartella.Click += OnFolderClick;
-            var senzaFascicolo = new GlyphButton(Texts.lt(), PttStile.Glifo.Documento) { Margin = new System.Windows.Forms.Padding(4, 4, 4, 4) };
+            var senzaFascicolo = new GlyphButton(Texts.lt(), PttStile.Glifo.Documento) { Margin = new Padding(4, 4, 4, 4) };
             senzaFascicolo.Click += OnNewWithoutFascicoloClick;
-            var anagrafica = new GlyphButton(Texts.IZ(), PttStile.Glifo.Chiave) { Margin = new System.Windows.Forms.Padding(4, 4, 4, 4) };
+            var anagrafica = new GlyphButton(Texts.IZ(), PttStile.Glifo.Chiave) { Margin = new Padding(4, 4, 4, 4) };
             anagrafica.Click += OnAnagraficaClick;
             // Controls appear left to right in this order, with the count after the buttons.
             ActionPanel.Controls.AddRange([
@@ -95,30 +95,30 @@ namespace App.CalendarSync
                 cartella,
                 anagrafica,
                 countLabel,
-                new System.Windows.Forms.Label { AutoSize = true, ForeColor = Theme.Muted, Margin = new System.Windows.Forms.Padding(20, 13, 0, 0), Text = Texts.lU() },
+                new Label { AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(20, 13, 0, 0), Text = Texts.lU() },
             ]);
-            var riquadro = new GroupPanel { Dock = System.Windows.Forms.DockStyle.Fill };
+            var riquadro = new GroupPanel { Dock = DockStyle.Fill };
             riquadro.Controls.Add(grid);
             Controls.Add(riquadro);
         }
 
         /// <summary>Richiesta di creazione di una nuova notifica.</summary>
-        public event System.EventHandler? NuovaRichiesta;
+        public event EventHandler? NuovaRichiesta;
 
         /// <summary>Richiesta di apertura di una notifica: passa la notifica selezionata.</summary>
-        public event System.EventHandler<PctCore.Dati.Notifica>? ApriRichiesta;
+        public event EventHandler<Notifica>? ApriRichiesta;
 
         /// <summary>Richiesta di apertura dell'anagrafica.</summary>
-        public event System.EventHandler? AnagraficaRichiesta;
+        public event EventHandler? AnagraficaRichiesta;
 
         /// <summary>Richiesta di creazione di una nuova notifica senza fascicolo.</summary>
-        public event System.EventHandler? NuovaSenzaFascicoloRichiesta;
+        public event EventHandler? NuovaSenzaFascicoloRichiesta;
 
         /// <summary>
         /// Aggiorna l'elenco, dalla notifica più recente: se il fascicolo della notifica è tra quelli noti ne mostra
         /// ufficio e RG, altrimenti il valore grezzo.
         /// </summary>
-        public void LoadNotifications(System.Collections.Generic.IEnumerable<PctCore.Dati.Notifica> notifiche, System.Collections.Generic.IEnumerable<PctCore.Dati.Fascicolo> fascicoli)
+        public void LoadNotifications(IEnumerable<Notifica> notifiche, IEnumerable<Fascicolo> fascicoli)
         {
             // Grouping before ToDictionary tolerates fascicoli sharing a key: the first one wins
             // instead of an exception.
@@ -130,7 +130,7 @@ namespace App.CalendarSync
             {
                 // An unknown key leaves fascicolo null, which selects the raw fallbacks below.
                 perChiave.TryGetValue(notifica.Fascicolo, out var fascicolo);
-                var destinatari = string.Join(Texts.P(), notifica.Destinatari.Select(d => d.Nome + (d.Modalita == PctCore.Dati.ModalitaNotifica.PEC ? Texts.QS() : Texts.EmptyValue())));
+                var destinatari = string.Join(Texts.P(), notifica.Destinatari.Select(d => d.Nome + (d.Modalita == ModalitaNotifica.PEC ? Texts.QS() : Texts.EmptyValue())));
                 // Riepilogo per stato: se più destinatari sono nello stesso stato, col loro numero.
                 var stati = string.Join(Texts.P(), notifica.Destinatari.GroupBy(d => d.Stato).Select(g => g.Count() > 1 ? $"{g.Key}{Texts.N()}{g.Count()}{Texts.T()}" : g.Key));
                 // Without a known fascicolo, an empty key shows Ufficio and a placeholder RG.
@@ -150,29 +150,26 @@ namespace App.CalendarSync
             countLabel.Text = ordinate.Count == 1 ? Texts.lv() : $"{ordinate.Count}{Texts.lV()}";
         }
 
-        private void OnGridCellDoubleClick(object? sender, System.Windows.Forms.DataGridViewCellEventArgs e)
+        private void OnGridCellDoubleClick(object? sender, DataGridViewCellEventArgs e)
         {
             // RowIndex is -1 for a header double click, which must not open anything.
-            if (e.RowIndex >= 0 && grid.Rows[e.RowIndex].Tag is PctCore.Dati.Notifica notifica)
+            if (e.RowIndex >= 0 && grid.Rows[e.RowIndex].Tag is Notifica notifica)
                 ApriRichiesta?.Invoke(this, notifica);
         }
 
-        private void OnNewClick(object? sender, System.EventArgs e) => NuovaRichiesta?.Invoke(this, System.EventArgs.Empty);
+        private void OnNewClick(object? sender, EventArgs e) => NuovaRichiesta?.Invoke(this, EventArgs.Empty);
 
-        private void OnOpenClick(object? sender, System.EventArgs e)
+        private void OnOpenClick(object? sender, EventArgs e)
         {
             // With no current row, or a row without a Notifica, the click does nothing.
-            if (grid.CurrentRow?.Tag is not PctCore.Dati.Notifica notifica) return;
-            // The local copy keeps a handler removed after the null check from being called as
-            // null.
-            var gestore = ApriRichiesta;
-            if (gestore != null) gestore(this, notifica);
+            if (grid.CurrentRow?.Tag is not Notifica notifica) return;
+            ApriRichiesta?.Invoke(this, notifica);
         }
 
         /// <summary>Apre la cartella su disco della notifica selezionata, se esiste.</summary>
-        private void OnFolderClick(object? sender, System.EventArgs e)
+        private void OnFolderClick(object? sender, EventArgs e)
         {
-            if (grid.CurrentRow?.Tag is not PctCore.Dati.Notifica notifica) return;
+            if (grid.CurrentRow?.Tag is not Notifica notifica) return;
             var percorso = notifica.Cartella;
             // An empty or missing folder launches nothing.
             if (!string.IsNullOrEmpty(percorso) && Directory.Exists(percorso))
@@ -181,8 +178,8 @@ namespace App.CalendarSync
             }
         }
 
-        private void OnNewWithoutFascicoloClick(object? sender, System.EventArgs e) => NuovaSenzaFascicoloRichiesta?.Invoke(this, System.EventArgs.Empty);
+        private void OnNewWithoutFascicoloClick(object? sender, EventArgs e) => NuovaSenzaFascicoloRichiesta?.Invoke(this, EventArgs.Empty);
 
-        private void OnAnagraficaClick(object? sender, System.EventArgs e) => AnagraficaRichiesta?.Invoke(this, System.EventArgs.Empty);
+        private void OnAnagraficaClick(object? sender, EventArgs e) => AnagraficaRichiesta?.Invoke(this, EventArgs.Empty);
     }
 }
