@@ -12,7 +12,7 @@ namespace PctDesktop;
 /// </summary>
 public static class CalendarPicker
 {
-    public static string? ChooseCalendar(IWin32Window owner, System.Collections.Generic.List<(string Nome, bool EMio)> calendari, string? search)
+    public static string? ChooseCalendar(IWin32Window owner, List<(string Nome, bool EMio)> calendari, string? search)
     {
         if (calendari.Count == 0)
         {
@@ -94,14 +94,14 @@ public static class FolderResolver
     {
         try
         {
-            var settingsFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Texts.AppDataFolderName());
-            if (!System.IO.Directory.Exists(settingsFolder)) return null;
-            foreach (var file in System.IO.Directory.EnumerateFiles(settingsFolder, Texts.SettingsFileFilter(), System.IO.SearchOption.AllDirectories))
+            var settingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Texts.AppDataFolderName());
+            if (!Directory.Exists(settingsFolder)) return null;
+            foreach (var file in Directory.EnumerateFiles(settingsFolder, Texts.SettingsFileFilter(), SearchOption.AllDirectories))
             {
                 // A file that cannot be read or parsed throws into the catch below. That ends the
                 // whole search with null, even if later files would match.
-                var root = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(file)).RootElement;
-                if (root.TryGetProperty(Texts.PathPropertyName(), out var property) && property.GetString() is { } path && System.IO.Directory.Exists(path))
+                var root = System.Text.Json.JsonDocument.Parse(File.ReadAllText(file)).RootElement;
+                if (root.TryGetProperty(Texts.PathPropertyName(), out var property) && property.GetString() is { } path && Directory.Exists(path))
                     return path;
             }
         }
@@ -110,11 +110,11 @@ public static class FolderResolver
     }
 
     /// <summary>Cartella radice delle pratiche dell'utente, ricercata o scelta una volta sola.</summary>
-    public static string? PickFolder(IWin32Window owner, PctSettings settings, System.Action onSaved)
+    public static string? PickFolder(IWin32Window owner, PctSettings settings, Action onSaved)
     {
         // A saved folder is reused only while it still exists. Otherwise the user chooses again
         // and the new choice replaces it.
-        if (!string.IsNullOrWhiteSpace(settings.CartellaPratiche) && System.IO.Directory.Exists(settings.CartellaPratiche))
+        if (!string.IsNullOrWhiteSpace(settings.CartellaPratiche) && Directory.Exists(settings.CartellaPratiche))
             return settings.CartellaPratiche;
         using var dialog = new FolderBrowserDialog
         {
@@ -122,7 +122,7 @@ public static class FolderResolver
         };
         // Opens the browser at the parent of the folder found in other settings. The fallback is
         // used when there is none or it has no parent.
-        dialog.SelectedPath = FindSavedPracticesFolder() is { } found ? (System.IO.Path.GetDirectoryName(found) ?? Texts.EmptyValue()) : Texts.EmptyValue();
+        dialog.SelectedPath = FindSavedPracticesFolder() is { } found ? (Path.GetDirectoryName(found) ?? Texts.EmptyValue()) : Texts.EmptyValue();
         if (dialog.ShowDialog(owner) != DialogResult.OK) return null;
         settings.CartellaPratiche = dialog.SelectedPath;
         // The callback runs only after a confirmed choice, so a cancel leaves the settings
@@ -137,38 +137,38 @@ public static class FolderResolver
     /// </summary>
     public static string? LookupLinkedFolder(PctCore.Dati.Archivio archivio, PctCore.Dati.Fascicolo fascicolo)
     {
-        if (!archivio.CartelleAbbinate().TryGetValue(fascicolo.Chiave, out var folder) || !System.IO.Directory.Exists(folder))
+        if (!archivio.CartelleAbbinate().TryGetValue(fascicolo.Chiave, out var folder) || !Directory.Exists(folder))
             return null;
         return folder;
     }
 
     /// <summary>Cartella da cui il PC legge/scrive le pratiche, data quella radice.</summary>
     public static string CombineSubfolder(string baseFolder, PctSettings settings) =>
-        !string.IsNullOrWhiteSpace(settings.Sottocartella) ? System.IO.Path.Combine(baseFolder, settings.Sottocartella.Trim()) : baseFolder;
+        !string.IsNullOrWhiteSpace(settings.Sottocartella) ? Path.Combine(baseFolder, settings.Sottocartella.Trim()) : baseFolder;
 
     /// <summary>
     /// Cartella del fascicolo: quella gia' abbinata se c'e', altrimenti la
     /// cerca (o chiede una volta) tra le pratiche dell'utente e la ricorda.
     /// null se l'utente annulla la scelta.
     /// </summary>
-    public static string? ResolveFolder(IWin32Window owner, PctCore.Dati.Archivio archivio, PctCore.Dati.Fascicolo fascicolo, PctSettings settings, System.Action onSaved, bool relink, bool forceChoice = false)
+    public static string? ResolveFolder(IWin32Window owner, PctCore.Dati.Archivio archivio, PctCore.Dati.Fascicolo fascicolo, PctSettings settings, Action onSaved, bool relink, bool forceChoice = false)
     {
         var linked = archivio.CartelleAbbinate();
         // A link whose folder has vanished is treated as missing. forceChoice ignores even a valid
         // link.
-        if (!forceChoice && linked.TryGetValue(fascicolo.Chiave, out var existing) && System.IO.Directory.Exists(existing))
+        if (!forceChoice && linked.TryGetValue(fascicolo.Chiave, out var existing) && Directory.Exists(existing))
             return existing;
         var baseFolder = PickFolder(owner, settings, onSaved);
         if (baseFolder == null) return null;
         // OfType drops the null names GetFileName can return.
-        var names = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<string>(System.Linq.Enumerable.Select(System.IO.Directory.GetDirectories(baseFolder), System.IO.Path.GetFileName)));
+        var names = Directory.GetDirectories(baseFolder).Select(Path.GetFileName).OfType<string>().ToList();
         var match = CaseNameMatcher.BuildCaseMatch(fascicolo, names);
         var caseName = CaseNameMatcher.FirstCandidateName(fascicolo) ?? fascicolo.Parti;
         var title = $"{Texts.CaseTitlePrefix()}{fascicolo.CorteBreve}{Texts.CaseSeparator()}{fascicolo.Rg}{Texts.ReferenceLabel()}{caseName}{Texts.CaseFolderSuffix()}";
-        var candidates = System.Linq.Enumerable.ToList(match.Candidate);
+        var candidates = match.Candidate.ToList();
         // Moves the single match to the top, so it is the row preselected when the list opens.
         if (match.Unica != null) { candidates.Remove(match.Unica); candidates.Insert(0, match.Unica); }
-        var chosen = ChooseCaseFolder(owner, title, System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(candidates, name => System.IO.Path.Combine(baseFolder, name))), baseFolder,
+        var chosen = ChooseCaseFolder(owner, title, candidates.Select(name => Path.Combine(baseFolder, name)).ToList(), baseFolder,
             relink ? Texts.SelectDisplayText() : Texts.ChooseDisplayText(), match.Unica != null);
         if (chosen == null) return null;
         // Overwrites any previous link for this case key before saving the whole map.
@@ -178,7 +178,7 @@ public static class FolderResolver
     }
 
     /// <summary>Scelta della sottocartella del fascicolo dal PC dell'utente.</summary>
-    private static string? ChooseCaseFolder(IWin32Window owner, string title, System.Collections.Generic.List<string> candidates, string baseFolder, string confirmLabel, bool singleCandidate)
+    private static string? ChooseCaseFolder(IWin32Window owner, string title, List<string> candidates, string baseFolder, string confirmLabel, bool singleCandidate)
     {
         // With no candidates the list dialog is skipped. The browser prompt then also names the
         // root folder.
@@ -199,7 +199,7 @@ public static class FolderResolver
             var list = new ListBox();
             list.Dock = DockStyle.Fill;
             list.IntegralHeight = false; list.Font = Theme.Regular(10f); list.BorderStyle = BorderStyle.FixedSingle;
-            list.Items.AddRange(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<object>(System.Linq.Enumerable.Select(candidates, System.IO.Path.GetFileName))));
+            list.Items.AddRange(candidates.Select(Path.GetFileName).Cast<object>().ToArray());
             list.SelectedIndex = 0;
             var buttons = new FlowLayoutPanel
             {
@@ -239,10 +239,10 @@ public static class FolderResolver
             // Rejects the practices root itself: full paths are compared case-insensitively,
             // ignoring a trailing separator. Any other folder is accepted, even one outside the
             // root.
-            if (!string.Equals(System.IO.Path.GetFullPath(dialog.SelectedPath).TrimEnd('\\', '/'), System.IO.Path.GetFullPath(baseFolder).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Path.GetFullPath(dialog.SelectedPath).TrimEnd('\\', '/'), Path.GetFullPath(baseFolder).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
                 return dialog.SelectedPath;
             MessageBox.Show(owner, Texts.DuplicateFolderPrefix() +
-                System.IO.Path.GetFileName(baseFolder) + Texts.DuplicateFolderSuffix(), title);
+                Path.GetFileName(baseFolder) + Texts.DuplicateFolderSuffix(), title);
             // Clears the selection so the reopened dialog does not offer the rejected root again.
             // The loop ends only on a valid pick or a cancel.
             dialog.SelectedPath = Texts.EmptyValue();
