@@ -58,14 +58,14 @@ public sealed class RuleCatalogForm : Form
         // Load. For example, a 600-pixel splitter gives the grid 270 pixels.
         Load += (_, _) => divisoria.SplitterDistance = (int)(divisoria.Height * 0.45);
 
-        var btnTutteLegende = new GlyphButton(Texts.ApproveAllPending(), Glifo.TuttiLetti);
+        var btnApprovaTutti = new GlyphButton(Texts.ApproveAllPending(), Glifo.TuttiLetti);
         var btnEsci = new GlyphButton(Texts.CloseButton(), Glifo.Esci);
         btnApprova.Click += (_, _) => Approva(Selezionati());
-        btnTutteLegende.Click += (_, _) => ApprovaTuttoQuelloDaLeggere();
+        btnApprovaTutti.Click += (_, _) => ApprovaTuttiInSospeso();
         btnSospendi.Click += (_, _) => Sospendi();
         btnEsci.Click += (_, _) => Close();
         var riga = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(8, 6, 8, 10), BackColor = Theme.PageBackground };
-        foreach (Control c in new Control[] { btnApprova, btnTutteLegende, btnSospendi, btnEsci })
+        foreach (Control c in new Control[] { btnApprova, btnApprovaTutti, btnSospendi, btnEsci })
         {
             c.Margin = new Padding(4);
             riga.Controls.Add(c);
@@ -88,7 +88,7 @@ public sealed class RuleCatalogForm : Form
                 .OrderBy(r => r.Giurisdizione).ThenBy(r => r.Titolo));
 
     /// <summary>True per gli oggetti già approvati o attivati; gli altri sono mostrati in un colore attenuato e restano approvabili.</summary>
-    private static bool Discriminato(object oggetto) => oggetto is not CalendarioFestivo { Approvato: false }
+    private static bool Definitivo(object oggetto) => oggetto is not CalendarioFestivo { Approvato: false }
         and not PoliticaComputo { Approvata: false }
         and not Regola { Stato: not (StatoEditoriale.Vigente or StatoEditoriale.Sospesa or StatoEditoriale.Revocata) };
 
@@ -121,7 +121,7 @@ public sealed class RuleCatalogForm : Form
             riga.Tag = oggetto;
             // Pending items are shown muted. This includes rules that are approved but not yet in
             // force.
-            if (!Discriminato(oggetto))
+            if (!Definitivo(oggetto))
                 riga.DefaultCellStyle.ForeColor = Theme.Muted;
         }
         griglia.ClearSelection();
@@ -137,7 +137,7 @@ public sealed class RuleCatalogForm : Form
         var selezionati = Selezionati();
         // Approval is enabled as soon as any selected item is pending. Approva filters out the
         // rest.
-        btnApprova.Enabled = selezionati.Count > 0 && selezionati.Any(o => !Discriminato(o));
+        btnApprova.Enabled = selezionati.Count > 0 && selezionati.Any(o => !Definitivo(o));
         // Suspension is offered only for exactly one rule in force. Sospendi relies on this when
         // it takes the first selected item.
         btnSospendi.Enabled = selezionati.Count == 1 && selezionati[0] is Regola { Stato: StatoEditoriale.Vigente };
@@ -172,9 +172,9 @@ public sealed class RuleCatalogForm : Form
                         + $"{caso.Evento.ToString(Texts.DateFormat())}{(caso.Sospensione ? Texts.WithSuspension() : Texts.EmptyValue())}{Texts.ExpectedPrefix()}{caso.Atteso.ToString(Texts.ExpectedDateFormat())}{Texts.CaseIndent()}{caso.Nota}");
                 // Policies without a calendar are checked against a null calendar. The expected
                 // cases are re-verified every time the selection lands on a policy.
-                CalendarioFestivo? calDemo = politica.CalendarioId is null ? null
+                CalendarioFestivo? calendarioPolitica = politica.CalendarioId is null ? null
                     : servizio.Catalogo.Calendario(politica.CalendarioId, politica.CalendarioVersione);
-                var difetti = Motore.VerificaCasiAttesi(politica, calDemo);
+                var difetti = Motore.VerificaCasiAttesi(politica, calendarioPolitica);
                 contenuto.AppendLine(difetti.Count == 0
                     ? Texts.PolicyConsistent()
                     : Texts.DefectsPrefix() + string.Join(Texts.DefectsSeparator(), difetti));
@@ -231,7 +231,7 @@ public sealed class RuleCatalogForm : Form
     {
         // Already approved or active items are dropped here. This lets a mixed selection be
         // approved, and an empty remainder ends the call without a prompt.
-        oggetti = oggetti.Where(o => !Discriminato(o)).ToList();
+        oggetti = oggetti.Where(o => !Definitivo(o)).ToList();
         if (oggetti.Count == 0)
             return;
         var titoli = string.Join(Texts.NewLine(), oggetti.Select(o => Texts.Indent() + (o switch
@@ -269,7 +269,7 @@ public sealed class RuleCatalogForm : Form
                         servizio.Catalogo.Attiva(r.Id, r.Versione, servizio.Utente, servizio.Aut);
                         break;
                     // Any rule that reaches this case is in the Approvato state, because Approva
-                    // kept only items that Discriminato rejects. Such a rule only needs
+                    // kept only items that Definitivo rejects. Such a rule only needs
                     // activation.
                     case Regola r:
                         servizio.Catalogo.Attiva(r.Id, r.Versione, servizio.Utente, servizio.Aut);
@@ -316,5 +316,5 @@ public sealed class RuleCatalogForm : Form
     /// This ignores the grid selection and takes every pending item from the catalogue.
     /// Demonstration rules stay out because Oggetti excludes them.
     /// </summary>
-    private void ApprovaTuttoQuelloDaLeggere() => Approva(Oggetti().Where(o => !Discriminato(o)).ToList());
+    private void ApprovaTuttiInSospeso() => Approva(Oggetti().Where(o => !Definitivo(o)).ToList());
 }
