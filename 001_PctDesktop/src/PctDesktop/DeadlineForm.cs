@@ -124,11 +124,11 @@ public sealed partial class DeadlineForm : Form
             ForeColor = Theme.Muted,
             Margin = new Padding(4, 2, 0, 0),
         });
-        var anatomia = new GlyphButton(Texts.aW(), Glifo.Verifica) { Primary = true, Margin = new Padding(4) };
-        var copia = new GlyphButton(Texts.aw(), Glifo.Documento) { Margin = new Padding(4) };
-        anatomia.Click += OnApprovaCatalogo;
-        copia.Click += OnApriCatalogo;
-        _bannerCatalogo.Controls.AddRange(new Control[] { _avvisoCatalogo, anatomia, copia });
+        var approvaCatalogo = new GlyphButton(Texts.aW(), Glifo.Verifica) { Primary = true, Margin = new Padding(4) };
+        var apriCatalogo = new GlyphButton(Texts.aw(), Glifo.Documento) { Margin = new Padding(4) };
+        approvaCatalogo.Click += OnApprovaCatalogo;
+        apriCatalogo.Click += OnApriCatalogo;
+        _bannerCatalogo.Controls.AddRange(new Control[] { _avvisoCatalogo, approvaCatalogo, apriCatalogo });
 
         // Pagina 1: mandato, evento, fatti, proposte, conferme.
         var flussoLavoro = new DockedPanel(Texts.aX(), Glifo.Calendario) { Dock = DockStyle.Fill };
@@ -253,7 +253,7 @@ public sealed partial class DeadlineForm : Form
         var pagine = new SplitContainer
         {
             Dock = DockStyle.Fill,
-            Orientation = System.Windows.Forms.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             BackColor = Theme.PageBackground,
             SplitterWidth = 8,
             TabStop = false,
@@ -860,7 +860,7 @@ public sealed partial class DeadlineForm : Form
             return;
         }
         var stessaRegola = CatalogoCivile.SerieDi(selezionata.RegolaId);
-        var attese = _proposte.Where(p => stessaRegola.Contains(p.Codice) && !InAgenda(p) &&
+        var attese = _proposte.Where(p => stessaRegola.Contains(p.RegolaId) && !InAgenda(p) &&
             (p.Istruttoria is StatoIstruttoria.Demandata or StatoIstruttoria.Registrata || p.Validita == Validita.Ipotetica)).ToList();
         var mancano = new List<string>();
         Esegui(() =>

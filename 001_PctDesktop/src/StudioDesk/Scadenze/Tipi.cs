@@ -297,7 +297,6 @@ public sealed class Proposta
     public string ChiaveFascicolo { get; set; } = "";
     public string RegolaId { get; set; } = "";
     public int RegolaVersione { get; set; }
-    [JsonIgnore] public string Codice => RegolaId;
     public string Attivita { get; set; } = "";
     public string Obbligato { get; set; } = "";
     public DateOnly DataEvento { get; set; }
