@@ -59,7 +59,7 @@ public static class CaseNameMatcher
             secondary.AddRange(names.Where(candidate => MatchesWholeWord(candidate, tokens[0]) && !matches.Contains(candidate) && !secondary.Contains(candidate)));
         }
         // Drops names that became full matches through a later party.
-        secondary.RemoveAll(new Predicate<string>(matches.Contains));
+        secondary.RemoveAll(matches.Contains);
         List<string> inCourt = [.. matches.Where(candidate => candidate.ToUpperInvariant().Contains(target))];
         // A single result comes from one full match, or else from exactly one full match that
         // contains the court target.
