@@ -1,3 +1,0 @@
-using System.Security.Cryptography;
-
-namespace PctCore;
