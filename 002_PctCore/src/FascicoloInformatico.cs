@@ -124,20 +124,20 @@ public static class FascicoloInformatico
     {
         var (primario, allegati) = LeggiMasterDetail(risposta);
         var master = Risolvi(risposta.Elements().FirstOrDefault() ?? risposta);
-        // kl on null yields null, so a missing step anywhere in the chain leaves these values
+        // FiglioRisolto on null yields null, so a missing step anywhere in the chain leaves these values
         // empty.
-        var dati = kl(kl(kl(master, "docPrimario"), "datiSGR"), "depositante");
+        var dati = FiglioRisolto(FiglioRisolto(FiglioRisolto(master, "docPrimario"), "datiSGR"), "depositante");
         // Falls back to codFiscMittente of docPrimario when the depositante has no fiscal code.
-        string cf = km(dati, "codiceFiscale"); if (cf.Length == 0) cf = km(kl(master, "docPrimario"), "codFiscMittente");
-        string nomeCognome = (km(dati, "nome") + " " + km(dati, "cognome")).Trim();
+        string cf = TestoFiglio(dati, "codiceFiscale"); if (cf.Length == 0) cf = TestoFiglio(FiglioRisolto(master, "docPrimario"), "codFiscMittente");
+        string nomeCognome = (TestoFiglio(dati, "nome") + " " + TestoFiglio(dati, "cognome")).Trim();
         // Gives the name plus " (C.F. …)" when both exist, the name or the code alone when only
         // one exists, and "" when neither does.
         string mittente = nomeCognome.Length > 0 ? nomeCognome + (cf.Length > 0 ? " (C.F. " + cf + ")" : "") : cf;
-        string data = km(kl(master, "docPrimario"), "dataDeposito");
+        string data = TestoFiglio(FiglioRisolto(master, "docPrimario"), "dataDeposito");
         // Parsable dates are shown in local time as dd/MM/yyyy HH:mm; anything else goes to
-        // Dati.Testi.Gma unchanged.
+        // Dati.Testi.GiornoMeseAnno unchanged.
         string quando = System.DateTimeOffset.TryParse(data, CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dto)
-            ? dto.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : Dati.Testi.Gma(data);
+            ? dto.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : Dati.Testi.GiornoMeseAnno(data);
         return new(primario, allegati, quando, mittente);
     }
 
@@ -151,11 +151,11 @@ public static class FascicoloInformatico
     public static (ProfiloDocumento Primario, List<ProfiloDocumento> Secondari) LeggiMasterDetail(XElement risposta)
     {
         var master = Risolvi(risposta.Elements().FirstOrDefault() ?? risposta);
-        XElement? kn(string nome) => master.Elements().FirstOrDefault(e => e.Name.LocalName == nome) is { } c ? Risolvi(c) : null;
+        XElement? FiglioMaster(string nome) => master.Elements().FirstOrDefault(e => e.Name.LocalName == nome) is { } c ? Risolvi(c) : null;
         // A missing docPrimario gives an all-empty profile with size 0, not null.
-        var primario = kn("docPrimario") is { } p ? ProfiloDa(p) : new("", "", "", "", "", 0, "", "", "", "");
+        var primario = FiglioMaster("docPrimario") is { } p ? ProfiloDa(p) : new("", "", "", "", "", 0, "", "", "", "");
         // Entries with neither idDocumento nor idCat are dropped.
-        var secondari = kn("docsSecondari") is { } c2
+        var secondari = FiglioMaster("docsSecondari") is { } c2
             ? c2.Elements().Select(e => ProfiloDa(Risolvi(e))).Where(d => d.IdDocumento.Length > 0 || d.IdCat.Length > 0).ToList()
             : new List<ProfiloDocumento>();
         return (primario, secondari);
@@ -165,12 +165,12 @@ public static class FascicoloInformatico
     /// Returns the child by local name, resolved through Risolvi, or null when e or the child is
     /// missing.
     /// </summary>
-    internal static System.Xml.Linq.XElement? kl(System.Xml.Linq.XElement? e, string nome)
+    internal static System.Xml.Linq.XElement? FiglioRisolto(System.Xml.Linq.XElement? e, string nome)
         => e?.Elements().FirstOrDefault(x => x.Name.LocalName == nome) is { } c ? Risolvi(c) : null;
     /// <summary>
     /// Returns the trimmed text, or "" when missing.
     /// </summary>
-    internal static string km(System.Xml.Linq.XElement? e, string nome) => kl(e, nome)?.Value.Trim() ?? "";
+    internal static string TestoFiglio(System.Xml.Linq.XElement? e, string nome) => FiglioRisolto(e, nome)?.Value.Trim() ?? "";
 
     /// <summary>
     /// Contenuto di <c>downloadDocumento</c> dalla busta: l'allegato il cui Content-ID è referenziato

@@ -14,7 +14,7 @@ public sealed class Archivio
 
     public string Cartella { get; }
 
-    private string File_(string nome) => Path.Combine(Cartella, nome);
+    private string Percorso(string nome) => Path.Combine(Cartella, nome);
 
     /// <summary>
     /// A missing file, an unreadable file, invalid JSON and a JSON null all give the default, and
@@ -24,7 +24,7 @@ public sealed class Archivio
     {
         try
         {
-            string percorso = File_(nome);
+            string percorso = Percorso(nome);
             return File.Exists(percorso)
                 ? JsonSerializer.Deserialize<T>(File.ReadAllText(percorso), Opzioni) ?? predefinito
                 : predefinito;
@@ -35,7 +35,7 @@ public sealed class Archivio
     public void Scrivi<T>(string nome, T valore)
     {
         Directory.CreateDirectory(Cartella);
-        string percorso = File_(nome);
+        string percorso = Percorso(nome);
         // Writing to a .tmp file and then moving it over the target means a failure while
         // serializing or writing leaves the previous file as it was.
         string temporaneo = percorso + ".tmp";
@@ -62,10 +62,10 @@ public sealed class Archivio
     public void SalvaFascicoli(List<Fascicolo> f)
     {
         // Si tiene la copia precedente: se il dato nuovo è corrotto, lo storico non si perde.
-        string corrente = File_("stato.json");
+        string corrente = Percorso("stato.json");
         // The copy comes before the new write, so stato.precedente.json holds the version being
         // replaced.
-        if (File.Exists(corrente)) File.Copy(corrente, File_("stato.precedente.json"), true);
+        if (File.Exists(corrente)) File.Copy(corrente, Percorso("stato.precedente.json"), true);
         Scrivi("stato.json", f);
     }
 

@@ -200,7 +200,7 @@ public static class Testi
 
     /// <summary>Come <see cref="DataPct"/> ma restituisce solo il giorno in formato «gg/mm/aaaa»; il testo
     /// sorgente se non è una data riconosciuta.</summary>
-    public static string Gma(string s)
+    public static string GiornoMeseAnno(string s)
     {
         // Unrecognised text comes back trimmed; null comes back as "".
         if (DataPct(s) is not { } x) return (s ?? "").Trim();

@@ -89,7 +89,7 @@ public sealed class LetturaPct
         f.Tipo = Valore(profilo["DESCOGGETTO"]) ?? Valore(profilo["DESCRRITO"]) ?? f.Tipo;
         // This is assigned unconditionally, unlike the ids above, which keep the archived value
         // when the row is blank.
-        f.Depositato = Testi.Gma(profilo["DATAISCRIZIONE"]);
+        f.Depositato = Testi.GiornoMeseAnno(profilo["DATAISCRIZIONE"]);
         // Only a null field keeps the old value. A blank string overwrites it.
         f.Sezione = profilo["DESCSEZIONE"] ?? f.Sezione;
         f.Stato = profilo["DESCSTATO"] ?? f.Stato;
@@ -122,8 +122,8 @@ public sealed class LetturaPct
         Riga("Atto introduttivo", profilo["ATTOINTRODUTTIVO"]);
         Riga("Costituzione", profilo["COSTITUZIONE"]);
         if (Valore(profilo["NUMEROSEZIONALE"]) is string ns) Riga("Sezionale", ns + (Valore(profilo["ANNOSEZIONALE"]) is string anno ? "/" + anno : ""));
-        Riga("Prima comparizione", Testi.Gma(profilo["DATAPRIMACOMPARIZIONE"]));
-        Riga("Ultima udienza", Testi.Gma(profilo["DATAULTIMAUDIENZA"]));
+        Riga("Prima comparizione", Testi.GiornoMeseAnno(profilo["DATAPRIMACOMPARIZIONE"]));
+        Riga("Ultima udienza", Testi.GiornoMeseAnno(profilo["DATAULTIMAUDIENZA"]));
         // The time is shown only when DataPct reports that one was present.
         Riga("Ultima modifica", Testi.DataPct(profilo["DATAULTIMAMODIFICA"]) is var dm && dm is not null ? dm.Value.Item1.ToString(dm.Value.Item2 ? "dd/MM/yyyy HH:mm" : "dd/MM/yyyy") : null);
         foreach (var p in eparti)
@@ -134,7 +134,7 @@ public sealed class LetturaPct
         // Eventi dello storico, con i loro sub-eventi complementari.
         var agenda = storico.SelectMany(e => new[] { e }.Concat(
             e.SottoRighe.Where(s => s.Item1.Equals("SubEventiComplementari", StringComparison.OrdinalIgnoreCase)).SelectMany(s => s.Item2)))
-            .Select(e => new Evento { Data = Testi.Gma(e["DATA"]), Descrizione = Testi.Pulisci(e["DESC"]),
+            .Select(e => new Evento { Data = Testi.GiornoMeseAnno(e["DATA"]), Descrizione = Testi.Pulisci(e["DESC"]),
                 IdDocumento = Valore(e["IDDOCUMENTO"]), Tipo = Valore(e["TIPO"]), DataRegistrazione = DataRegistro(e) })
             .Where(e => e.Descrizione.Length > 0);
         // Calendar entries come after the history, so when Data|Descrizione collide, Ordina keeps
@@ -242,7 +242,7 @@ public sealed class LetturaPct
             if ((Valore(x["ATTOREPRINCIPALE"]) ?? Valore(x["CREDITORI"])) is string att && f.Proponente.Length == 0) f.Proponente = att;
             if ((Valore(x["CONVENUTOPRINCIPALE"]) ?? Valore(x["DEBITORI"])) is string conv && f.Resistente.Length == 0) f.Resistente = conv;
             f.Parti = PartiBreve(f.Proponente, f.Resistente);
-            var ev = new Evento { Data = Testi.Gma(x["DATA"]), Descrizione = desc,
+            var ev = new Evento { Data = Testi.GiornoMeseAnno(x["DATA"]), Descrizione = desc,
                 IdDocumento = Valore(x["IDDOCUMENTO"]), Tipo = Valore(x["TIPO"]), DataRegistrazione = DataRegistro(x), ContenutoDaLeggere = true };
             // Same Data|Descrizione: the existing event keeps its values and only its null fields
             // are filled.
@@ -273,7 +273,7 @@ public sealed class LetturaPct
     /// <summary>Documenti depositati, dalla riga <c>Documenti</c>.</summary>
     public static List<DocumentoPct> Documenti(IEnumerable<Riga> righe)
         => righe.Select(d => new DocumentoPct { Parte = (d["AUTORE"] ?? "").Trim(), Tipo = (d["TIPO"] ?? "").Trim(),
-                Data = Testi.Gma(d["DATADEPOSITO"]), Id = (d["IDDOCUMENTO"] ?? "").Trim(),
+                Data = Testi.GiornoMeseAnno(d["DATADEPOSITO"]), Id = (d["IDDOCUMENTO"] ?? "").Trim(),
                 Stato = (d["STATO"] ?? "").Trim() })
             .Where(d => d.Id.Length > 0).OrderBy(d => Testi.Data(d.Data) ?? DateTime.MaxValue).ToList();
 
