@@ -29,7 +29,7 @@ public sealed partial class Pkcs11
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate nuint DSignInit(nuint sessione, nint meccanismo, nuint chiave);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate nuint DSign(nuint sessione, byte[] dati, nuint lunghezza, byte[]? firma, ref nuint lunghezzaFirma);
 
-    private T Fn<T>(int indice) where T : Delegate => Marshal.GetDelegateForFunctionPointer<T>(F(indice));
+    private T Fn<T>(int indice) where T : Delegate => Marshal.GetDelegateForFunctionPointer<T>(PuntatoreFunzione(indice));
 
     public Pkcs11(string percorso)
     {

@@ -52,7 +52,7 @@ public sealed partial class Pkcs11 : IDisposable
     /// Reads a function pointer from the list. For example, F_Sign (43) is at 2 + 43*8 = 346 on
     /// 64-bit Windows and at 8 + 43*8 = 352 on 64-bit Linux.
     /// </summary>
-    private nint F(int indice) => Marshal.ReadIntPtr(_funzioni, OffFunzioni + indice * IntPtr.Size);
+    private nint PuntatoreFunzione(int indice) => Marshal.ReadIntPtr(_funzioni, OffFunzioni + indice * IntPtr.Size);
 
     // CK_RV è un CK_ULONG: si considerano i 32 bit bassi come codice di ritorno PKCS#11.
     private static uint Rv(nuint rv) => (uint)rv;

@@ -393,7 +393,7 @@ public static class DatiAtto
             atto.Add(new XAttribute(XNamespace.Xmlns + "at", namespaceAt.NamespaceName),
                      new XElement(pt + "Parte",
                          new XAttribute("ID", 1),
-                         new XAttribute("codiceFiscale", M(parti.Parti[0].CodiceFiscale))),
+                         new XAttribute("codiceFiscale", Maiuscolo(parti.Parti[0].CodiceFiscale))),
                      Avvocato(pt, namespaceAt, gdp, parti.Avvocato, new[] { 1 }));
         }
 
@@ -472,7 +472,7 @@ public static class DatiAtto
         ? "http://schemi.processotelematico.giustizia.it/sigp/tipi/anagrafiche/v2"
         : "http://schemi.processotelematico.giustizia.it/tipi/anagrafiche/v4";
 
-    private static string M(string x) => x.Trim().ToUpperInvariant();
+    private static string Maiuscolo(string x) => x.Trim().ToUpperInvariant();
 
     /// <summary>
     /// `denominazione` is always written. `nome` and `codiceFiscale` are left out when blank, and
@@ -482,9 +482,9 @@ public static class DatiAtto
         new(nome,
             new XAttribute("ID", id),
             new XAttribute("naturaGiuridica", p.Natura),
-            new XElement(at + "denominazione", M(p.Denominazione)),
-            p.Nome.Trim().Length > 0 ? new XElement(at + "nome", M(p.Nome)) : null,
-            p.CodiceFiscale.Trim().Length > 0 ? new XElement(at + "codiceFiscale", M(p.CodiceFiscale)) : null,
+            new XElement(at + "denominazione", Maiuscolo(p.Denominazione)),
+            p.Nome.Trim().Length > 0 ? new XElement(at + "nome", Maiuscolo(p.Nome)) : null,
+            p.CodiceFiscale.Trim().Length > 0 ? new XElement(at + "codiceFiscale", Maiuscolo(p.CodiceFiscale)) : null,
             gdp
                 ? new XElement(at + "indirizzo",
                     new XElement(at + "indirizzo"), new XElement(at + "cap"), new XElement(at + "localita"),
@@ -496,9 +496,9 @@ public static class DatiAtto
     internal static XElement Avvocato(XNamespace pt, XNamespace at, bool gdp, DifensoreDeposito a, IEnumerable<int> rappresentate)
     {
         var el = new XElement(pt + "Avvocato",
-            new XElement(at + "cognome", M(a.Cognome)),
-            new XElement(at + "nome", M(a.Nome)),
-            new XElement(at + "codiceFiscale", M(a.CodiceFiscale)));
+            new XElement(at + "cognome", Maiuscolo(a.Cognome)),
+            new XElement(at + "nome", Maiuscolo(a.Nome)),
+            new XElement(at + "codiceFiscale", Maiuscolo(a.CodiceFiscale)));
 
         // GDP: via e civico in un campo unico (`indirizzo`), con la nazione.
         var via = a.Via.Trim();
@@ -509,14 +509,14 @@ public static class DatiAtto
                 new XElement(at + "indirizzo", a.Civico.Trim().Length > 0 ? $"{via}, {a.Civico.Trim()}" : via),
                 new XElement(at + "cap", a.Cap.Trim()),
                 new XElement(at + "localita", a.Localita.Trim()),
-                new XElement(at + "provincia", M(a.Provincia)),
+                new XElement(at + "provincia", Maiuscolo(a.Provincia)),
                 new XElement(at + "nazione", "ITALIA"))
             : new XElement(at + "domicilio",
                 new XElement(at + "via", via),
                 a.Civico.Trim().Length > 0 ? new XElement(at + "civico", a.Civico.Trim()) : null,
                 new XElement(at + "cap", a.Cap.Trim()),
                 new XElement(at + "localita", a.Localita.Trim()),
-                new XElement(at + "provincia", M(a.Provincia)),
+                new XElement(at + "provincia", Maiuscolo(a.Provincia)),
                 new XElement(at + "stato", "ITALIA")));
 
         foreach (var r in rappresentate)
@@ -540,9 +540,9 @@ public static class DatiAtto
                  .DistinctBy(c => c.CodiceFiscale.Trim().ToUpperInvariant()))
         {
             var el = new XElement(pt + "Avvocato",
-                new XElement(at + "cognome", M(c.Cognome)),
-                new XElement(at + "nome", M(c.Nome)),
-                new XElement(at + "codiceFiscale", M(c.CodiceFiscale)));
+                new XElement(at + "cognome", Maiuscolo(c.Cognome)),
+                new XElement(at + "nome", Maiuscolo(c.Nome)),
+                new XElement(at + "codiceFiscale", Maiuscolo(c.CodiceFiscale)));
 
             // The address is written only when ConIndirizzo is set. The GDP `indirizzo` text is
             // used as given, without trimming.
@@ -552,14 +552,14 @@ public static class DatiAtto
                         new XElement(at + "indirizzo", c.Indirizzo),
                         new XElement(at + "cap", c.Cap.Trim()),
                         new XElement(at + "localita", c.Localita.Trim()),
-                        new XElement(at + "provincia", M(c.Provincia)),
+                        new XElement(at + "provincia", Maiuscolo(c.Provincia)),
                         new XElement(at + "nazione", "ITALIA"))
                     : new XElement(at + "domicilio",
                         new XElement(at + "via", c.Via.Trim()),
                         c.Civico.Trim().Length > 0 ? new XElement(at + "civico", c.Civico.Trim()) : null,
                         new XElement(at + "cap", c.Cap.Trim()),
                         new XElement(at + "localita", c.Localita.Trim()),
-                        new XElement(at + "provincia", M(c.Provincia)),
+                        new XElement(at + "provincia", Maiuscolo(c.Provincia)),
                         new XElement(at + "stato", "ITALIA")));
 
             foreach (var r in rappresentate)

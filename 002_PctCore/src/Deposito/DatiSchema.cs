@@ -167,7 +167,7 @@ public static partial class DatiSchema
             var (genere, valori) = Genere(semplice);
             return new CampoSchema
             {
-                Nome = Xn(e.QualifiedName), Etichetta = etichetta, Aiuto = doc,
+                Nome = NomeXml(e.QualifiedName), Etichetta = etichetta, Aiuto = doc,
                 Genere = genere, Valori = valori, Min = (int)e.MinOccurs, Max = Max(e),
             };
         }
@@ -183,7 +183,7 @@ public static partial class DatiSchema
 
         var campo = new CampoSchema
         {
-            Nome = Xn(e.QualifiedName), Etichetta = etichetta, Aiuto = doc,
+            Nome = NomeXml(e.QualifiedName), Etichetta = etichetta, Aiuto = doc,
             Genere = g, Valori = v, Min = (int)e.MinOccurs, Max = Max(e),
         };
         // Attributes are added before the content, in the same order as Campi.
@@ -200,7 +200,7 @@ public static partial class DatiSchema
         return campo;
     }
 
-    static XName Xn(XmlQualifiedName q) => XName.Get(q.Name, q.Namespace);
+    static XName NomeXml(XmlQualifiedName q) => XName.Get(q.Name, q.Namespace);
 
     static CampoSchema DaAttributo(XmlSchemaAttribute a)
     {
