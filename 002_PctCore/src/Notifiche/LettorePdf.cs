@@ -10,7 +10,7 @@ internal sealed partial class LettorePdf
 {
     private readonly byte[] _b;
     private readonly string _t;                 // vista a byte singolo dell'intero file
-    private readonly Dictionary<int, (int tipo, long a, int b)> _xref = new();   // tipo: 0 libero, 1 in chiaro, 2 in object stream
+    private readonly Dictionary<int, (int tipo, long posizione, int generazione)> _xref = new();   // tipo: 0 libero, 1 in chiaro, 2 in object stream
     public string Trailer { get; }              // dizionario del trailer piu' recente
     public int Root { get; }
     public int Size { get; }
@@ -166,7 +166,7 @@ internal sealed partial class LettorePdf
     }
 
     public bool Esiste(int n) => _xref.TryGetValue(n, out var v) && v.tipo != 0;
-    public int Generazione(int n) => _xref.TryGetValue(n, out var v) && v.tipo == 1 ? v.b : 0;
+    public int Generazione(int n) => _xref.TryGetValue(n, out var v) && v.tipo == 1 ? v.generazione : 0;
 
     /// <summary>Testo dell'oggetto indiretto: da offset per gli oggetti in chiaro, dallo stream per quelli compressi.</summary>
     public string Oggetto(int n)
@@ -174,8 +174,8 @@ internal sealed partial class LettorePdf
         if (!_xref.TryGetValue(n, out var r) || r.tipo == 0) throw new InvalidDataException($"Oggetto {n} non trovato nel PDF.");
         if (r.tipo == 1)
         {
-            if (r.a < 0 || r.a >= _t.Length) throw new InvalidDataException($"Oggetto {n} fuori dal file PDF.");
-            int a = _t.IndexOf("obj", (int)r.a, StringComparison.Ordinal);
+            if (r.posizione < 0 || r.posizione >= _t.Length) throw new InvalidDataException($"Oggetto {n} fuori dal file PDF.");
+            int a = _t.IndexOf("obj", (int)r.posizione, StringComparison.Ordinal);
             if (a < 0) throw new InvalidDataException($"Oggetto {n} non trovato nel PDF.");
             a += 3;
             int f = _t.IndexOf("endobj", a, StringComparison.Ordinal);
@@ -184,14 +184,14 @@ internal sealed partial class LettorePdf
             if (s >= 0 && s < f) f = s;
             return _t[a..f].Trim();
         }
-        if (r.a < 0 || r.a > int.MaxValue || !_xref.TryGetValue((int)r.a, out var contenitore) || contenitore.tipo != 1
-            || contenitore.a < 0 || contenitore.a >= _t.Length)
-            throw new InvalidDataException($"Object stream {r.a} non trovato nel PDF.");
-        var (dict, dati) = OggettoStream((int)contenitore.a);
+        if (r.posizione < 0 || r.posizione > int.MaxValue || !_xref.TryGetValue((int)r.posizione, out var contenitore) || contenitore.tipo != 1
+            || contenitore.posizione < 0 || contenitore.posizione >= _t.Length)
+            throw new InvalidDataException($"Object stream {r.posizione} non trovato nel PDF.");
+        var (dict, dati) = OggettoStream((int)contenitore.posizione);
         string testo = Encoding.Latin1.GetString(dati);
         int count = int.Parse(Dizionari.Valore(dict, "N") ?? "0", CultureInfo.InvariantCulture);
         int first = int.Parse(Dizionari.Valore(dict, "First") ?? "0", CultureInfo.InvariantCulture);
-        if (first < 0 || first > testo.Length) throw new InvalidDataException($"Object stream {r.a} non valido: /First fuori dai dati.");
+        if (first < 0 || first > testo.Length) throw new InvalidDataException($"Object stream {r.posizione} non valido: /First fuori dai dati.");
         int[] coppie = RegexNumero().Matches(testo[..first]).Select(x => int.Parse(x.Value, CultureInfo.InvariantCulture)).ToArray();
         for (int k = 0; k < count && 2 * k + 1 < coppie.Length; k++)
             if (coppie[2 * k] == n)
@@ -199,10 +199,10 @@ internal sealed partial class LettorePdf
                 long s = (long)first + coppie[2 * k + 1];
                 long f = k + 1 < count && 2 * k + 3 < coppie.Length ? (long)first + coppie[2 * k + 3] : testo.Length;
                 if (s > testo.Length || f < s || f > testo.Length)
-                    throw new InvalidDataException($"Oggetto {n} fuori dai dati dell'object stream {r.a}.");
+                    throw new InvalidDataException($"Oggetto {n} fuori dai dati dell'object stream {r.posizione}.");
                 return testo[(int)s..(int)f].Trim();
             }
-        throw new InvalidDataException($"Oggetto {n} non trovato nell'object stream {r.a}.");
+        throw new InvalidDataException($"Oggetto {n} non trovato nell'object stream {r.posizione}.");
     }
 
     public string Dizionario(int n)
