@@ -203,10 +203,10 @@ public sealed class Consultazione
                 await EsegueAsync(dove, "udienze e scadenze", async () =>
                 {
                     DescrittoreServizio d = await DescrittoreAsync(u, r, "RicercaScadenze", ct);
-                    (List<Parametro> dadS, _) = ParametriRicerca.PerDate(d, r,
+                    (List<Parametro> parametri, _) = ParametriRicerca.PerDate(d, r,
                         _sessione.CodiceFiscale, oggi, al, u.Codice);
                     Risultato ris = await Cli.EseguiAsync(u.CodiceGL, u.Codice, r,
-                        "RicercaScadenze", dadS, null, "AVV", false, ct);
+                        "RicercaScadenze", parametri, null, "AVV", false, ct);
                     lettura.ApplicaScadenze(u, r, ris.Righe, oggi, al);
                 });
             }
@@ -481,7 +481,7 @@ public sealed class Consultazione
     /// Scarica i file del deposito di un evento del fascicolo in una sottocartella
     /// sotto <paramref name="cartellaFascicolo"/>, che la chiamata rende concreta.
     /// </summary>
-    public async Task<(List<string> File_, List<string> Errori, string Cartella)> ScaricaDepositoAsync(
+    public async Task<(List<string> File, List<string> Errori, string Cartella)> ScaricaDepositoAsync(
         Fascicolo f, Evento ev, bool originale, string cartellaFascicolo, CancellationToken ct)
     {
         if (ev.IdDocumento is null)
@@ -572,10 +572,10 @@ public sealed class Consultazione
         bool pdf = doc.Dati.AsSpan().StartsWith("%PDF"u8);
         bool p7m = doc.Dati.Length > 0 && doc.Dati[0] == 0x30;
         // un XML puo' iniziare con il BOM e con spazi
-        ReadOnlySpan<byte> doc_ = doc.Dati;
+        ReadOnlySpan<byte> contenuto = doc.Dati;
         // The UTF-8 BOM and leading whitespace are skipped before looking for "<".
-        if (doc_.StartsWith(new byte[] { 0xEF, 0xBB, 0xBF })) doc_ = doc_[3..];
-        bool xml = doc_.TrimStart(" \t\r\n"u8).StartsWith("<"u8);
+        if (contenuto.StartsWith(new byte[] { 0xEF, 0xBB, 0xBF })) contenuto = contenuto[3..];
+        bool xml = contenuto.TrimStart(" \t\r\n"u8).StartsWith("<"u8);
         if (!p7m && nome.EndsWith(".p7m", StringComparison.OrdinalIgnoreCase))
             nome = nome[..^4];
         if (p7m && !nome.EndsWith(".p7m", StringComparison.OrdinalIgnoreCase))

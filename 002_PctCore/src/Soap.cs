@@ -192,9 +192,9 @@ public static class Soap
     {
         // item names come before string names, Distinct keeps the first occurrence, and blank
         // values are dropped.
-        List<string> tra = Discendenti(risposta, "item").Concat(Discendenti(risposta, "string"))
+        List<string> nomi = Discendenti(risposta, "item").Concat(Discendenti(risposta, "string"))
             .Select(e => e.Value.Trim()).Where(v => v.Length > 0).Distinct().ToList();
-        if (tra.Count > 0) return tra;
+        if (nomi.Count > 0) return nomi;
         // With no usable item or string elements, every non-empty leaf text is taken, whatever its
         // element name.
         return risposta.Descendants().Where(e => !e.HasElements && e.Value.Trim().Length > 0)

@@ -180,23 +180,23 @@ public static class Introduttivi
         bool Ha(string di) => previsti.Contains(di);
 
         // Per SIECIC si dichiara anche il prefisso st: dei tipi base.
-        var a = new XElement(ns + tipo.Elemento,
+        var radice = new XElement(ns + tipo.Elemento,
             new XAttribute(XNamespace.Xmlns + "pt", tipi.NamespaceName), new XAttribute(XNamespace.Xmlns + "all", all.NamespaceName),
             new XAttribute(XNamespace.Xmlns + "at", at.NamespaceName));
         // The st: prefix is declared only on SIECIC documents.
-        if (ReferenceEquals(tipo.Schema, Siecic)) a.Add(new XAttribute(XNamespace.Xmlns + "st", SiecicTipi.NamespaceName));
-        a.Add(new XElement(tipi + "destinazione", new XAttribute("ruolo", DatiAtto.Ruolo(d.Registro)),
+        if (ReferenceEquals(tipo.Schema, Siecic)) radice.Add(new XAttribute(XNamespace.Xmlns + "st", SiecicTipi.NamespaceName));
+        radice.Add(new XElement(tipi + "destinazione", new XAttribute("ruolo", DatiAtto.Ruolo(d.Registro)),
             new XAttribute("ufficio", d.CodiceUfficio)));
         // Oggetto precede ValoreCausa nella sequenza dello schema.
-        if (Ha("Oggetto")) a.Add(new XElement(tipi + "Oggetto", d.CodiceOggetto.Trim()));
+        if (Ha("Oggetto")) radice.Add(new XElement(tipi + "Oggetto", d.CodiceOggetto.Trim()));
         // 1000m is written as "1000.00" and 1234.5m as "1234.50".
-        if (d.ValoreCausa is { } vc && Ha("ValoreCausa")) a.Add(new XElement(tipi + "ValoreCausa", Importo(vc)));
+        if (d.ValoreCausa is { } vc && Ha("ValoreCausa")) radice.Add(new XElement(tipi + "ValoreCausa", Importo(vc)));
         if (d.Contributo is { } cu && Ha("ContributoUnificato"))
         {
             var imp = new XElement(tipi + "Importo", Importo(cu));
             // The debito attribute is written only when true. Otherwise it is left out.
             if (d.ContributoADebito) imp.Add(new XAttribute("debito", "true"));
-            a.Add(new XElement(tipi + "ContributoUnificato", imp));
+            radice.Add(new XElement(tipi + "ContributoUnificato", imp));
         }
         var busta = new XElement(tipi + "IndiceBusta");
         // The envelope lists files grouped by role in this fixed order, whatever their input
@@ -205,7 +205,7 @@ public static class Introduttivi
         foreach (var ruolo in new[] { "AttoPrincipale", "ProcuraLiti", "AllegatoSemplice", "RicevutaPagamento" })
             foreach (var f in file.Where(x => x.Ruolo == ruolo))
                 busta.Add(new XElement(all + ruolo, new XAttribute("id", f.Id)));
-        a.Add(busta);
+        radice.Add(busta);
         // AnagraficaProcedimento: le parti sono numerate di seguito con un solo contatore.
         if (Ha("AnagraficaProcedimento"))
         {
@@ -219,24 +219,24 @@ public static class Introduttivi
             foreach (var p in d.Parti) { id.Add(++n); parti.Add(DatiAtto.Partecipante(tipi + "Parte", n, p, at, gdp)); }
             foreach (var p in d.Controparti) parti.Add(DatiAtto.Partecipante(tipi + "ControParte", ++n, p, at, gdp));
             foreach (var p in d.Altri) parti.Add(DatiAtto.Partecipante(tipi + "Altro", ++n, p, at, gdp));
-            a.Add(new XElement(tipi + "AnagraficaProcedimento", parti,
+            radice.Add(new XElement(tipi + "AnagraficaProcedimento", parti,
                 new XElement(tipi + "Soggetti", DatiAtto.Avvocati(tipi, at, gdp, d.Avvocato, d.Codifensori, rappresentate: id))));
         }
         if (propri is not null)
         {
             var scritti = DatiSchema.Scrivi(propri);
-            a.Add(scritti);
+            radice.Add(scritti);
             // Gli attributi ID vuoti dei campi propri si numerano dopo le parti.
             int num = Partecipanti(d);
-            foreach (var tutto in scritti
+            foreach (var attributo in scritti
                 .OfType<XElement>().SelectMany(e => e.DescendantsAndSelf())
                 .Select(e => e.Attribute("ID")).Where(x => x?.Value.Length == 0))
-                tutto!.Value = (++num).ToString(CultureInfo.InvariantCulture);
+                attributo!.Value = (++num).ToString(CultureInfo.InvariantCulture);
         }
         // Children are appended in a fixed order and then reordered against the element's
         // declaration.
-        DatiSchema.Ordina(a, el);
-        return new XDocument(new XDeclaration("1.0", "UTF-8", null), a);
+        DatiSchema.Ordina(radice, el);
+        return new XDocument(new XDeclaration("1.0", "UTF-8", null), radice);
     }
 
     /// <summary>Valori ammessi per un campo che riferisce avvocati, beni o parti: codice e descrizione.</summary>
@@ -259,10 +259,10 @@ public static class Introduttivi
             return Enumerable.Range(Partecipanti(d) + 1, beni).Select((x, i) => (x.ToString(CultureInfo.InvariantCulture), $"bene n. {i + 1}")).ToList();
         // For fields other than ID the value is the upper-cased fiscal code, and parties without
         // one are dropped. An unknown type gives an empty list.
-        foreach (var (t, importi, basi) in liste)
-            if (t == tipo) return importi.Select((p, i) =>
+        foreach (var (t, parti, primo) in liste)
+            if (t == tipo) return parti.Select((p, i) =>
                 campo == "ID"
-                    ? ((basi + i).ToString(CultureInfo.InvariantCulture), Nominativo(p))
+                    ? ((primo + i).ToString(CultureInfo.InvariantCulture), Nominativo(p))
                     : (p.CodiceFiscale.Trim().ToUpperInvariant(), Nominativo(p))).Where(x => x.Item1.Length > 0).ToList();
         return Array.Empty<(string, string)>();
     }

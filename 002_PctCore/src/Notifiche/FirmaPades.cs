@@ -64,7 +64,7 @@ public static partial class FirmaPades
         }
         string root = doc.Dizionario(doc.Root);
         int primaPagina = doc.PrimaPagina();
-        string opaco = doc.Dizionario(primaPagina);
+        string pagina = doc.Dizionario(primaPagina);
         string data = $"D:{adesso:yyyyMMddHHmmss}{Fuso(adesso)}";
         // The ByteRange placeholder uses ten-digit zero fields, so the real values, written with
         // D10, have the same length and can overwrite it in place without shifting any offset
@@ -74,17 +74,17 @@ public static partial class FirmaPades
             $"/Contents <{new string('0', Spazio * 2)}>\n>>";
         // The name counts every /FT /Sig already in the file, so a file with one prior signature
         // gets "Firma2".
-        string campi = "Firma" + (1 + Regex
+        string nomeCampo = "Firma" + (1 + Regex
             .Matches(Encoding.Latin1.GetString(pdf), @"/FT\s*/Sig")
             .Count)
             .ToString();
         // With a zero rectangle the widget is invisible. Flags 132 are Print plus Locked.
         nuovi[campo] = $"<<\n/Type /Annot\n/Subtype /Widget\n/FT /Sig\n/Rect [0 0 0 0]\n/F 132\n" +
-            $"/T ({campi})\n/V {firma} 0 R\n/P {primaPagina} 0 R\n>>";
-        string? annots = Dizionari.Valore(opaco, "Annots");
-        if (annots is null) nuovi[primaPagina] = Dizionari.Imposta(opaco, "Annots", $"[{campo} 0 R]");
+            $"/T ({nomeCampo})\n/V {firma} 0 R\n/P {primaPagina} 0 R\n>>";
+        string? annots = Dizionari.Valore(pagina, "Annots");
+        if (annots is null) nuovi[primaPagina] = Dizionari.Imposta(pagina, "Annots", $"[{campo} 0 R]");
         else if (Riferimento(annots) is { } annotsObj) nuovi[annotsObj] = AggiungiAdArray(doc.Oggetto(annotsObj), $"{campo} 0 R");
-        else nuovi[primaPagina] = Dizionari.Imposta(opaco, "Annots", AggiungiAdArray(annots, $"{campo} 0 R"));
+        else nuovi[primaPagina] = Dizionari.Imposta(pagina, "Annots", AggiungiAdArray(annots, $"{campo} 0 R"));
         string? acro = Dizionari.Valore(root, "AcroForm");
         if (acro is null) nuovi[doc.Root] = Dizionari.Imposta(root, "AcroForm", NuovoAcro("<< >>"));
         else if (Riferimento(acro) is { } acroObj) nuovi[acroObj] = NuovoAcro(doc.Dizionario(acroObj));
@@ -188,7 +188,7 @@ public static partial class FirmaPades
     {
         var sha = new AlgorithmIdentifier(NistObjectIdentifiers.IdSha256, DerNull.Instance);
         var cert = X509CertificateStructure.GetInstance(Org.BouncyCastle.Asn1.Asn1Object.FromByteArray(certificatoDer));
-        var semcert = new EssCertIDv2(
+        var essCert = new EssCertIDv2(
             SHA256.HashData(certificatoDer),
             new IssuerSerial(new GeneralNames(new GeneralName(cert.Issuer)), cert.SerialNumber));
         var firmati = new DerSet(
@@ -197,7 +197,7 @@ public static partial class FirmaPades
             new Org.BouncyCastle.Asn1.Cms.Attribute(CmsAttributes.MessageDigest,
                 new DerSet(new DerOctetString(digestPdf))),
             new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAASigningCertificateV2,
-                new DerSet(new SigningCertificateV2(semcert))));
+                new DerSet(new SigningCertificateV2(essCert))));
         // The signed attributes are hashed in their DER SET encoding. The callback receives this
         // DigestInfo and must return the RSA signature over it.
         var digestInfo = new DigestInfo(sha, SHA256.HashData(firmati.GetEncoded("DER"))).GetEncoded("DER");
