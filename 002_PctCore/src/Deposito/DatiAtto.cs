@@ -568,9 +568,6 @@ public static class DatiAtto
         }
     }
 
-    /// <summary>Per i test: gli stessi schemi che si usano nell'invio.</summary>
-    internal static XmlSchemaSet SchemiDi(SchemaAtti s) => Schemi(s);
-
     /// <summary>Errori di validazione rispetto agli schemi ufficiali.</summary>
     public static List<string> Valida(XDocument x, SchemaAtti schema)
     {
@@ -598,7 +595,7 @@ public static class DatiAtto
 
     private static readonly Dictionary<string, XmlSchemaSet> Cache = new();
 
-    private static XmlSchemaSet Schemi(SchemaAtti s)
+    internal static XmlSchemaSet Schemi(SchemaAtti s)
     {
         lock (Cache)
         {

@@ -57,7 +57,7 @@ public static class Introduttivi
     /// Throws if the schema set has no global element of that name in the schema's namespace.
     /// </summary>
     public static XmlSchemaElement Elemento(AttoIntroduttivo tipo) =>
-        DatiAtto.SchemiDi(tipo.Schema).GlobalElements[new XmlQualifiedName(tipo.Elemento, tipo.Schema.Ns)] as XmlSchemaElement
+        DatiAtto.Schemi(tipo.Schema).GlobalElements[new XmlQualifiedName(tipo.Elemento, tipo.Schema.Ns)] as XmlSchemaElement
         ?? throw new InvalidOperationException(tipo.Elemento + ": elemento non trovato nello schema " + tipo.Schema.Nome);
 
     /// <summary>I campi propri del tipo atto: la griglia da chiedere prima del deposito.</summary>
@@ -75,7 +75,7 @@ public static class Introduttivi
             // schema.
             if (Cache.TryGetValue(schema.Xsd + registro, out var gia)) return gia;
 
-            var set = DatiAtto.SchemiDi(schema);
+            var set = DatiAtto.Schemi(schema);
             var trovati = new List<AttoIntroduttivo>();
             foreach (XmlSchemaElement el in set.GlobalElements.Values)
             {
@@ -306,7 +306,7 @@ public static class Introduttivi
             // The cache holds the full, unfiltered list per XSD and is shared by every registry on
             // that schema. The registry filter and sorting run on each call.
             if (CacheCodici.TryGetValue(schema.Xsd, out var c)) return c;
-            var set = DatiAtto.SchemiDi(schema);
+            var set = DatiAtto.Schemi(schema);
             var codici = new List<CodiceOggetto>();
             var gia = new HashSet<string>();
             // Any global simple type named CodiceOggetto counts, in any namespace of the set. A

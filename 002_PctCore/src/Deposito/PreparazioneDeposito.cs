@@ -58,8 +58,6 @@ public static class PreparazioneDeposito
         ".html", ".htm", ".eml", ".msg", ".zip", ".rar", ".arj", ".p7m",
     };
 
-    /// <summary>Il fascicolo si firma una volta sola: un file già firmato digitalmente — .p7m, o PDF firmato PAdES — non si firma di nuovo, sarebbe una firma su una firma.</summary>
-    internal static bool EFirmato(string p) => GiaFirmato(p);
     /// <summary>
     /// A PDF that does not exist on disk counts as unsigned. An existing PDF is read whole to look
     /// for a PAdES signature.
@@ -71,7 +69,7 @@ public static class PreparazioneDeposito
             && FirmaPades.Firmato(File.ReadAllBytes(p)));
 
     /// Il nome del file come finisce nella busta: chi arriva già firmato porta il nome tale e quale, gli altri prendono .p7m.
-    internal static string NomeInBusta(string p) => EFirmato(p) ? Path.GetFileName(p) : Path.GetFileName(p) + ".p7m";
+    internal static string NomeInBusta(string p) => GiaFirmato(p) ? Path.GetFileName(p) : Path.GetFileName(p) + ".p7m";
     /// <summary>Per un .p7m conta l'estensione che sta prima di .p7m.</summary>
     public static bool FormatoAmmesso(string file)
     {
@@ -233,7 +231,7 @@ public static class PreparazioneDeposito
         var daFirmare = new List<(string Percorso, byte[] Byte)> { (Path.Combine(r.Cartella, "DatiAtto.xml.p7m"), datiByte) };
         // Only the main act and the powers of attorney are signed here. Attachments and the
         // payment receipt go into the envelope as they are.
-        foreach (var x in files.Where(x => (x.Ruolo is "AttoPrincipale" or "ProcuraLiti") && !EFirmato(x.Percorso)))
+        foreach (var x in files.Where(x => (x.Ruolo is "AttoPrincipale" or "ProcuraLiti") && !GiaFirmato(x.Percorso)))
             daFirmare.Add((Path.Combine(r.Cartella, x.NomeNellaBusta), await File.ReadAllBytesAsync(x.Percorso)));
         foreach (var c in compl)
         {
