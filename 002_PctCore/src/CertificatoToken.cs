@@ -14,10 +14,10 @@ public sealed class ErrorePkcs11 : Exception
         : base($"{funzione}: {Pkcs11.Descrizione(codice)} (CKR 0x{codice:X})") => Codice = codice;
 
     /// <summary>PIN errato, non valido o di lunghezza fuori intervallo.</summary>
-    public bool PinErrato => Codice is >= 160u and <= 162u;
+    public bool PinErrato => Codice is >= Pkcs11.CKR_PIN_INCORRECT and <= Pkcs11.CKR_PIN_LEN_RANGE;
 
     /// <summary>PIN bloccato.</summary>
-    public bool PinBloccato => Codice == 164u;
+    public bool PinBloccato => Codice == Pkcs11.CKR_PIN_LOCKED;
 }
 
 /// <summary>Certificato letto dal token, con l'id dell'oggetto PKCS#11 e il motivo della classificazione.</summary>

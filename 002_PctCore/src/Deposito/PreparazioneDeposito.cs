@@ -99,7 +99,7 @@ public static class PreparazioneDeposito
     /// ST art. 17 c. 4: busta ≤ 60 MB. Gli allegati riempiono il deposito principale e poi, uno dopo l'altro, i depositi complementari; un file che da solo non entra in una busta ferma il deposito.
     /// </summary>
         public static List<List<string>> DividiAllegati(long pesoFisso,
-        IReadOnlyList<(string Percorso, long Peso)> allegati, long limite = 60 * 1024 * 1024)
+        IReadOnlyList<(string Percorso, long Peso)> allegati, long limite = BustaTelematica.DimensioneMassima)
     {
         var gruppi = new List<List<string>> { new() };
         var riempimento = pesoFisso;
@@ -156,12 +156,12 @@ public static class PreparazioneDeposito
         var pesoFisso = PesoInBusta(Dimensione(r.AttoPrincipale) + 8 * 1024) + procure.Sum(p => PesoInBusta(Dimensione(p) + 8 * 1024))
                       + 64 * 1024                           // IndiceBusta e il XML del DatiAtto
                       + (string.IsNullOrWhiteSpace(r.RicevutaPagamento) ? 0 : PesoInBusta(Dimensione(r.RicevutaPagamento)));
-        if (pesoFisso > 60 * 1024 * 1024 - Margine)         // ST art. 17 c. 4: massimo 60 MB
+        if (pesoFisso > BustaTelematica.DimensioneMassima - Margine)         // ST art. 17 c. 4: massimo 60 MB
             throw new InvalidOperationException("Atto principale e procure superano da soli i 60 MB della busta (ST art. 17 c. 4).");
 
         // Attachments fill the groups in the order given and are never reordered to pack them
         // better.
-        var gruppi = DividiAllegati(pesoFisso, r.Allegati.Select(a => (a, Dimensione(a))).ToList(), 60 * 1024 * 1024);
+        var gruppi = DividiAllegati(pesoFisso, r.Allegati.Select(a => (a, Dimensione(a))).ToList(), BustaTelematica.DimensioneMassima);
 
         // A RefId exists only when the filing is split. The main envelope and every complementary
         // share it, and the result carries "" when there is no split.
@@ -306,9 +306,9 @@ public static class PreparazioneDeposito
             if (f.Ruolo == "AttoPrincipale") parti.Add(("DatiAtto.xml.p7m", "DatiAtto.xml", datiFirmati));
         }
         var enc = BustaTelematica.Cifra(BustaTelematica.AttoMsg(parti), certificatoUfficio);
-        // 62,914,560 is 60 * 1024 * 1024. This checks the actual Atto.enc, since the split in
-        // DividiAllegati rests on estimated sizes.
-        if (enc.Length > 62_914_560) throw new InvalidOperationException($"Busta di {enc.Length / 1024.0 / 1024:0.0} MB in {cartella}: oltre i 60 MB ammessi (ST art. 17 c. 4).");
+        // This checks the actual Atto.enc, since the split in DividiAllegati rests on estimated
+        // sizes.
+        if (enc.Length > BustaTelematica.DimensioneMassima) throw new InvalidOperationException($"Busta di {enc.Length / 1024.0 / 1024:0.0} MB in {cartella}: oltre i 60 MB ammessi (ST art. 17 c. 4).");
         var encFile = Path.Combine(cartella, "Atto.enc");
         await File.WriteAllBytesAsync(encFile, enc);
         await File.WriteAllTextAsync(Path.Combine(cartella, "Contenuto della busta.txt"),
