@@ -150,7 +150,7 @@ public sealed class Consultazione
         DateTime oggi = DateTime.Today;
         DateTime al = oggi.AddDays(giorni);
 
-        Dati.Archivio.RegistroLetture letture = _archivio.Letture();
+        Archivio.RegistroLetture letture = _archivio.Letture();
         List<Ufficio> lista = uffici.ToList();
         List<Ufficio> letti = new();
         int n = 0;

@@ -120,7 +120,7 @@ public static class FascicoloInformatico
 
     /// <summary>Deposito al Ministero: il profilo del documento primario (docPrimario) + tutti gli
     /// allegati (docsSecondari) + mittente/data del deposito.</summary>
-    public static DepositoMinistero LeggiDeposito(System.Xml.Linq.XElement risposta)
+    public static DepositoMinistero LeggiDeposito(XElement risposta)
     {
         var (primario, allegati) = LeggiMasterDetail(risposta);
         var master = Risolvi(risposta.Elements().FirstOrDefault() ?? risposta);
@@ -136,7 +136,7 @@ public static class FascicoloInformatico
         string data = TestoFiglio(FiglioRisolto(master, "docPrimario"), "dataDeposito");
         // Parsable dates are shown in local time as dd/MM/yyyy HH:mm; anything else goes to
         // Dati.Testi.GiornoMeseAnno unchanged.
-        string quando = System.DateTimeOffset.TryParse(data, CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dto)
+        string quando = DateTimeOffset.TryParse(data, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dto)
             ? dto.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : Dati.Testi.GiornoMeseAnno(data);
         return new(primario, allegati, quando, mittente);
     }
@@ -165,12 +165,12 @@ public static class FascicoloInformatico
     /// Returns the child by local name, resolved through Risolvi, or null when e or the child is
     /// missing.
     /// </summary>
-    internal static System.Xml.Linq.XElement? FiglioRisolto(System.Xml.Linq.XElement? e, string nome)
+    internal static XElement? FiglioRisolto(XElement? e, string nome)
         => e?.Elements().FirstOrDefault(x => x.Name.LocalName == nome) is { } c ? Risolvi(c) : null;
     /// <summary>
     /// Returns the trimmed text, or "" when missing.
     /// </summary>
-    internal static string TestoFiglio(System.Xml.Linq.XElement? e, string nome) => FiglioRisolto(e, nome)?.Value.Trim() ?? "";
+    internal static string TestoFiglio(XElement? e, string nome) => FiglioRisolto(e, nome)?.Value.Trim() ?? "";
 
     /// <summary>
     /// Contenuto di <c>downloadDocumento</c> dalla busta: l'allegato il cui Content-ID è referenziato

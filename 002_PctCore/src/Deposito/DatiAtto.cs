@@ -329,7 +329,7 @@ public static class DatiAtto
     /// Numero del procedimento senza zeri iniziali e, per CC, LAV e VG, il sub-procedimento
     /// indicato dopo il trattino.
     /// </summary>
-    public static (string Num, string? Sub) Numero(PctCore.Dati.Fascicolo f)
+    public static (string Num, string? Sub) Numero(Fascicolo f)
     {
         // Only the first hyphen splits. "00123-2" in CC gives ("123", "2"), and "000" gives "0".
         var parti = f.Numero.Split('-', 2);
@@ -348,7 +348,7 @@ public static class DatiAtto
     /// <param name="file">File della busta: nell'indice vanno nell'ordine atto principale,
     /// procura alle liti, allegati semplici.</param>
     public static XDocument Crea(
-        TipoAtto tipo, PctCore.Dati.Fascicolo f, string codiceUfficio,
+        TipoAtto tipo, Fascicolo f, string codiceUfficio,
         IReadOnlyList<FileBusta> file, string note = "", DatiParti? parti = null)
     {
         XNamespace pt = tipo.Schema.Ns;

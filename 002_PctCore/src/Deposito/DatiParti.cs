@@ -13,7 +13,7 @@ public sealed record DatiParti(IReadOnlyList<ParteCostituita> Parti,
     /// <summary>
     /// Empty by default, so a filing without co-defenders can leave it unset.
     /// </summary>
-    public IReadOnlyList<DifensoreDeposito> Codifensori { get; init; } = System.Array.Empty<DifensoreDeposito>();
+    public IReadOnlyList<DifensoreDeposito> Codifensori { get; init; } = Array.Empty<DifensoreDeposito>();
 
     /// <summary>
     /// Sample filing: one party with an empty Nome, and a lawyer with a full address, so

@@ -250,7 +250,7 @@ public static partial class DatiSchema
     /// and more give null; otherwise the first letter is uppercased.
     /// </summary>
     static string? Documentazione(XmlSchemaAnnotation? a) =>
-        a?.Items.OfType<XmlSchemaDocumentation>().SelectMany(d => d.Markup ?? Array.Empty<System.Xml.XmlNode>())
+        a?.Items.OfType<XmlSchemaDocumentation>().SelectMany(d => d.Markup ?? Array.Empty<XmlNode>())
             .Select(n => n?.InnerText).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) is { } t
         ? Spazi().Replace(t.Trim(), " ") is { Length: > 1 and < 160 } s ? char.ToUpper(s[0]) + s[1..] : null
         : null;

@@ -10,5 +10,5 @@ public sealed record FileBusta(string Percorso, string NomeNellaBusta, string Ru
     /// <summary>
     /// Un nuovo Id univoco per un file della busta.
     /// </summary>
-    public static string NuovoId() => "part" + System.Guid.NewGuid().ToString("D");
+    public static string NuovoId() => "part" + Guid.NewGuid().ToString("D");
 }

@@ -187,7 +187,7 @@ public static partial class FirmaPades
     public static byte[] Cms(byte[] digestPdf, byte[] certificatoDer, Func<byte[], byte[]> firmaDigestInfo)
     {
         var sha = new AlgorithmIdentifier(NistObjectIdentifiers.IdSha256, DerNull.Instance);
-        var cert = X509CertificateStructure.GetInstance(Org.BouncyCastle.Asn1.Asn1Object.FromByteArray(certificatoDer));
+        var cert = X509CertificateStructure.GetInstance(Asn1Object.FromByteArray(certificatoDer));
         var essCert = new EssCertIDv2(
             SHA256.HashData(certificatoDer),
             new IssuerSerial(new GeneralNames(new GeneralName(cert.Issuer)), cert.SerialNumber));
@@ -231,9 +231,9 @@ public static partial class FirmaPades
         var signedData = SignedData.GetInstance(ContentInfo.GetInstance(asn1.ReadObject()).Content);
         // Only the first signer's messageDigest is compared, and the RSA signature value is not
         // checked here.
-        byte[] attesa = Org.BouncyCastle.Asn1.Asn1OctetString
+        byte[] attesa = Asn1OctetString
             .GetInstance(SignerInfo.GetInstance(signedData.SignerInfos[0]).SignedAttrs
-                .Cast<Org.BouncyCastle.Asn1.Asn1Encodable>().Select(Org.BouncyCastle.Asn1.Cms.Attribute.GetInstance)
+                .Cast<Asn1Encodable>().Select(Org.BouncyCastle.Asn1.Cms.Attribute.GetInstance)
                 .First(a => a.AttrType.Equals(CmsAttributes.MessageDigest)).AttrValues[0])
             .GetOctets();
         using var h = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
