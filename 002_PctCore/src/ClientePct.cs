@@ -373,8 +373,7 @@ public sealed class ClientePct : IDisposable
         var op = FascicoloInformatico.Operazione(ns, "downloadDocumento",
             FascicoloInformatico.Parti(r, "downloadDocumento", CodiceFiscale, idCat, ruolo, originale));
         // The attachments are kept because the document content may travel as a MIME part.
-        var conAllegati = await InviaConAllegatiAsync(gl, r, "", Soap.Intestazione(ruolo, codiceUfficio), op, ct, "downloadDocumento");
-        var (risposta, allegati) = conAllegati;
+        var (risposta, allegati) = await InviaConAllegatiAsync(gl, r, "", Soap.Intestazione(ruolo, codiceUfficio), op, ct, "downloadDocumento");
         return FascicoloInformatico.LeggiDocumento(risposta, allegati);
     }
 

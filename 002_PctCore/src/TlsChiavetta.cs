@@ -149,10 +149,8 @@ public sealed partial class TlsChiavetta
             Certificate cert = new([_crypto.CreateCertificate(_padre._cert.Certificato.RawData)]);
             // La chiave sulla chiavetta non si divide: la firma avviene dentro il token (RSA PKCS#1).
             TlsCryptoParameters parametri = new(_contesto);
-            TlsCredentialedSigner credenziali = new DefaultTlsCredentialedSigner(
+            return new DefaultTlsCredentialedSigner(
                 parametri, new FirmaChiavetta(_padre), cert, scelta);
-
-            return credenziali;
         }
     }
 

@@ -226,8 +226,7 @@ public static class DatiAtto
 
             // The cache key is the register string as given, compared case-sensitively. The list
             // is sorted by element name, ignoring case.
-            var risultato = CacheTipi[registro] = tipi.OrderBy(x => x.Elemento, StringComparer.OrdinalIgnoreCase).ToList();
-            return risultato;
+            return CacheTipi[registro] = tipi.OrderBy(x => x.Elemento, StringComparer.OrdinalIgnoreCase).ToList();
         }
     }
 

@@ -205,7 +205,7 @@ public static partial class DatiSchema
     static CampoSchema DaAttributo(XmlSchemaAttribute a)
     {
         var (g, v) = Genere(a.AttributeSchemaType);
-        var campo = new CampoSchema
+        return new CampoSchema
         {
             Nome = a.QualifiedName.Namespace.Length == 0 ? XName.Get(a.QualifiedName.Name)
                                                         : XName.Get(a.QualifiedName.Name, a.QualifiedName.Namespace),
@@ -215,7 +215,6 @@ public static partial class DatiSchema
             Valori = v,
             Min = a.Use == XmlSchemaUse.Required ? 1 : 0,
         };
-        return campo;
     }
 
     /// <summary>Dal tipo semplice al genere di campo: enumerazioni come elenco, i tipi

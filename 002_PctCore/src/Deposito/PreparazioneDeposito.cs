@@ -105,7 +105,7 @@ public static class PreparazioneDeposito
         var riempimento = pesoFisso;
         foreach (var (percorso, peso) in allegati)
         {
-            var b = PesoInBusta(peso + (percorso.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? 0 : 0));
+            var b = PesoInBusta(peso);
             // This is the same 64 KB overhead used for a fresh complementary envelope. A file that
             // fails this test would fail in any group, so it stops the filing instead of opening
             // an endless run of envelopes.
