@@ -70,11 +70,11 @@ public static class Mime
             // The line break before the next delimiter belongs to the delimiter. For "abc\r\n--b"
             // the body is 3 bytes.
             var f = fine;
-            if (f >= 2 && dati[f - 2] == (byte)'\r' && dati[f - 1] == (byte)'\n')
+            if (f >= 2 && dati[f - 2] == '\r' && dati[f - 1] == '\n')
             {
                 f -= 2;
             }
-            else if (f >= 1 && dati[f - 1] == (byte)'\n')
+            else if (f >= 1 && dati[f - 1] == '\n')
             {
                 f -= 1;
             }

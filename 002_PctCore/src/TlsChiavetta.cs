@@ -435,7 +435,7 @@ public sealed partial class TlsChiavetta
 
         public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken ct)
         {
-            return WriteAsync((ReadOnlyMemory<byte>)buffer.AsMemory(offset, count), ct).AsTask();
+            return WriteAsync(buffer.AsMemory(offset, count), ct).AsTask();
         }
 
         public override void Flush() => _interno!.Flush();

@@ -101,7 +101,7 @@ internal sealed partial class LettorePdf
                 _xref.TryAdd(indice[k] + r, (tipo, Campo(1), (int)Campo(2)));
             }
         string? prv = Dizionari.Valore(dict, "Prev");
-        return (dict, prv == null ? (long?)null : long.Parse(prv, CultureInfo.InvariantCulture), true);
+        return (dict, prv == null ? null : long.Parse(prv, CultureInfo.InvariantCulture), true);
     }
 
     /// <summary>Decodifica uno stream (eventualmente FlateDecode + predittore PNG) e restituisce dizionario e dati.</summary>
