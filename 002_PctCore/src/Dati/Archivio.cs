@@ -121,7 +121,7 @@ public sealed class Archivio
         {
             bool fissato = ev.Descrizione.StartsWith("Udienza ") || ev.Descrizione.StartsWith("Scadenza ");
             // An event with no readable date that is not a hearing or deadline loses its mark.
-            if (fissato || (Testi.DataPct(ev.DataRegistrazione)?.Item1 ?? ev.Giorno) is { } giorno && giorno.Date >= ieri)
+            if (fissato || (Testi.DataPct(ev.DataRegistrazione)?.ora ?? ev.Giorno) is { } giorno && giorno.Date >= ieri)
                 motivi.Add($"{ev.Data}  {ev.Descrizione}"); else ev.PrimaVista = "";
         }
         // Marks use the "s" format, so the ordinal maximum is the latest time. Append keeps the

@@ -94,8 +94,8 @@ public sealed class LetturaPct
         f.Sezione = profilo["DESCSEZIONE"] ?? f.Sezione;
         f.Stato = profilo["DESCSTATO"] ?? f.Stato;
         // Le parti stanno nel blocco annidato "InfoParte".
-        var eparti = profilo.SottoRighe.Where(s => s.Item1.Equals("InfoParte", StringComparison.OrdinalIgnoreCase))
-            .SelectMany(s => s.Item2).ToList();
+        var eparti = profilo.SottoRighe.Where(s => s.Classe.Equals("InfoParte", StringComparison.OrdinalIgnoreCase))
+            .SelectMany(s => s.Righe).ToList();
         var attori = eparti.Where(p => TipoParte(p) == "A").Select(NomeParte).Where(n => n.Length > 0).ToList();
         var conv = eparti.Where(p => TipoParte(p) == "C").Select(NomeParte).Where(n => n.Length > 0).ToList();
         // An existing party is replaced only when at least one party with a non-empty name is
@@ -125,7 +125,7 @@ public sealed class LetturaPct
         Riga("Prima comparizione", Testi.GiornoMeseAnno(profilo["DATAPRIMACOMPARIZIONE"]));
         Riga("Ultima udienza", Testi.GiornoMeseAnno(profilo["DATAULTIMAUDIENZA"]));
         // The time is shown only when DataPct reports that one was present.
-        Riga("Ultima modifica", Testi.DataPct(profilo["DATAULTIMAMODIFICA"]) is var dm && dm is not null ? dm.Value.Item1.ToString(dm.Value.Item2 ? "dd/MM/yyyy HH:mm" : "dd/MM/yyyy") : null);
+        Riga("Ultima modifica", Testi.DataPct(profilo["DATAULTIMAMODIFICA"]) is var dm && dm is not null ? dm.Value.ora.ToString(dm.Value.conTempo ? "dd/MM/yyyy HH:mm" : "dd/MM/yyyy") : null);
         foreach (var p in eparti)
             Riga("Parte (" + p["TIPO"] + ")", NomeParte(p) + (string.IsNullOrWhiteSpace(p["AVVOCATO"]) ? "" : " - avv. " + p["AVVOCATO"].Trim()));
         f.Dettaglio = det;
@@ -133,7 +133,7 @@ public sealed class LetturaPct
         var segnaposto = f.Eventi.Where(e => EventoScadenza.IsMatch(e.Descrizione)).ToList();
         // Eventi dello storico, con i loro sub-eventi complementari.
         var agenda = storico.SelectMany(e => new[] { e }.Concat(
-            e.SottoRighe.Where(s => s.Item1.Equals("SubEventiComplementari", StringComparison.OrdinalIgnoreCase)).SelectMany(s => s.Item2)))
+            e.SottoRighe.Where(s => s.Classe.Equals("SubEventiComplementari", StringComparison.OrdinalIgnoreCase)).SelectMany(s => s.Righe)))
             .Select(e => new Evento { Data = Testi.GiornoMeseAnno(e["DATA"]), Descrizione = Testi.Pulisci(e["DESC"]),
                 IdDocumento = Valore(e["IDDOCUMENTO"]), Tipo = Valore(e["TIPO"]), DataRegistrazione = DataRegistro(e) })
             .Where(e => e.Descrizione.Length > 0);
@@ -172,10 +172,10 @@ public sealed class LetturaPct
                 var desc = (d["DESCSCADENZA"] ?? "").Trim();
                 // TIPOSCADENZA "S" marks a deadline. Any other value is treated as a hearing.
                 var testo = (d["TIPOSCADENZA"] ?? "").Trim().ToUpperInvariant() == "S"
-                    ? $"Scadenza {q.Item1:dd/MM/yyyy} - {desc}"
-                    : Udienza.Testo(q.Item1, q.Item2, Testi.SezioneBreve(f.Sezione), desc);
+                    ? $"Scadenza {q.ora:dd/MM/yyyy} - {desc}"
+                    : Udienza.Testo(q.ora, q.conTempo, Testi.SezioneBreve(f.Sezione), desc);
                 if (!aggiunti.TryGetValue(f.Chiave, out var lista)) aggiunti[f.Chiave] = lista = [];
-                lista.Add(new Evento { Data = q.Item1.ToString("dd/MM/yyyy"), Descrizione = testo });
+                lista.Add(new Evento { Data = q.ora.ToString("dd/MM/yyyy"), Descrizione = testo });
             }
         }
         // The window is inclusive and compares dates only. Entries whose Data does not parse are
@@ -268,7 +268,7 @@ public sealed class LetturaPct
     /// DATAREGISTRAZIONE is preferred, and DATAREG is used only when it does not parse.
     /// </summary>
     private static string? DataRegistro(Riga r) => DataOra(r["DATAREGISTRAZIONE"]) ?? DataOra(r["DATAREG"]);
-    private static string? DataOra(string? s) => Testi.DataPct(s) is var d && d is not null ? d.Value.Item1.ToString(d.Value.Item2 ? "dd/MM/yyyy HH:mm" : "dd/MM/yyyy") : null;
+    private static string? DataOra(string? s) => Testi.DataPct(s) is var d && d is not null ? d.Value.ora.ToString(d.Value.conTempo ? "dd/MM/yyyy HH:mm" : "dd/MM/yyyy") : null;
 
     /// <summary>Documenti depositati, dalla riga <c>Documenti</c>.</summary>
     public static List<DocumentoPct> Documenti(IEnumerable<Riga> righe)
