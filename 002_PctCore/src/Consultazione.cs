@@ -267,7 +267,7 @@ public sealed class Consultazione
             string idDfa = f.IdDfa ?? await IdDfaAsync(u, r, f, ct);
             baseParametri = new(4) { Parametro.Testo("idUfficio", u.Codice),
                 Parametro.Testo("idRuoloJPW", "AVV"),
-                Parametro.Testo("registro", r.ParametroRegistro),
+                Parametro.Testo("registro", r.Codice),
                 Parametro.Testo("idDfa", idDfa) };
             prof = new(1) { new("scadTermini", "true", "boolean") };
         }
@@ -369,7 +369,7 @@ public sealed class Consultazione
             // of other types that match nothing are left out.
             if (n.Contains("ufficio")) vs.Add(Parametro.Testo(nome, u.Codice));
             else if (n.Contains("idruolo")) vs.Add(Parametro.Testo(nome, "AVV"));
-            else if (n == "registro") vs.Add(Parametro.Testo(nome, r.ParametroRegistro));
+            else if (n == "registro") vs.Add(Parametro.Testo(nome, r.Codice));
             else if (tipo == "date" && n.Contains("iscrizione"))
                 vs.Add(Parametro.Data(nome, n.EndsWith("dal") ? new(1990, 1, 1) : DateTime.Today));
             else if (tipo == "string") vs.Add(Parametro.Testo(nome, ""));
@@ -388,7 +388,7 @@ public sealed class Consultazione
             "RicercaInformazioniFascicoloPerNumero",
             [ Parametro.Testo("idUfficio", u.Codice),
                 Parametro.Testo("idRuoloJPW", "AVV"),
-                Parametro.Testo("registro", r.ParametroRegistro),
+                Parametro.Testo("registro", r.Codice),
                 Parametro.Testo("tipo", ""),
                 Parametro.Intero("numero", long.Parse(f.Numero.Split('-')[0])),
                 Parametro.Testo("anno", f.Anno),

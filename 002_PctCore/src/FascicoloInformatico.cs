@@ -44,12 +44,12 @@ public static class FascicoloInformatico
                 : [("idUtenteCorrente", cf), ("idDoc", id)];
             case "estraiListaAttiFascicolo": return r.ServizioProxy is "JPW_SIECIC"
                 ? [("idFascicolo", id)]
-                : [("idUtenteCorrente", cf), ("idFascicolo", id), ("ruoloApplicativo", ruolo), ("registro", r.ParametroRegistro)];
+                : [("idUtenteCorrente", cf), ("idFascicolo", id), ("ruoloApplicativo", ruolo), ("registro", r.Codice)];
             // Covers every other operation. Here SICID puts registro before ruoloApplicativo, the
             // reverse of the list-of-acts call.
             default: return r.ServizioProxy is "JPW_SIECIC"
                 ? [("idDoc", id)]
-                : [("idUtenteCorrente", cf), ("idDoc", id), ("registro", r.ParametroRegistro), ("ruoloApplicativo", ruolo)];
+                : [("idUtenteCorrente", cf), ("idDoc", id), ("registro", r.Codice), ("ruoloApplicativo", ruolo)];
         }
     }
 
@@ -237,7 +237,7 @@ public static class ParametriRicerca
                 ok.Add(Parametro.Data(n, inizio && !fine ? dal : (fine && !inizio ? al : (ok.All(p => p.Tipo != "date") ? dal : al))));
             }
             else if (low.Contains("ufficio") && codiceUfficio is not null) ok.Add(Parametro.Testo(n, codiceUfficio));
-            else if (low == "registro") ok.Add(Parametro.Testo(n, r.ParametroRegistro));
+            else if (low == "registro") ok.Add(Parametro.Testo(n, r.Codice));
             else if (low.Contains("filtroscadenza")) ok.Add(Parametro.Testo(n, ""));
             else if (low.Contains("idruolo")) ok.Add(Parametro.Testo(n, "AVV"));
             else if (low.Contains("codicefiscale") || low == "cf" || low.Contains("idutente")) ok.Add(Parametro.Testo(n, cf));

@@ -72,9 +72,6 @@ public sealed record Registro(
         Tutti.FirstOrDefault(r => r.Codice.Equals(codice, StringComparison.OrdinalIgnoreCase))
         ?? throw new ArgumentException(
             $"Registro sconosciuto: {codice}. Validi: {string.Join(", ", Tutti.Select(r => r.Codice))}");
-
-    /// <summary>Valore del parametro "registro" nelle visure (il codice).</summary>
-    public string ParametroRegistro => Codice;
 }
 
 /// <summary>Parametro libero al dominio.</summary>
