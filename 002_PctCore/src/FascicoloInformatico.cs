@@ -107,11 +107,11 @@ public static class FascicoloInformatico
     public static ProfiloDocumento ProfiloDa(XElement r)
     {
         // Fields are matched by local name, ignoring namespace, and a missing field reads as "".
-        string C(string nome) => r.Elements().FirstOrDefault(e => e.Name.LocalName == nome) is { } c ? Risolvi(c).Value.Trim() : "";
+        string Campo(string nome) => r.Elements().FirstOrDefault(e => e.Name.LocalName == nome) is { } c ? Risolvi(c).Value.Trim() : "";
         // A missing or non-numeric size stays 0.
-        long.TryParse(C("dimensioneFile"), out var dim);
-        return new(C("idDocumento"), C("idCat"), C("idFascicolo"), C("nomeFileOriginale"), C("tipoMIME"), dim,
-            C("dataDeposito"), C("idDocSuperiore"), C("tipoDocumento"), C("autore"));
+        long.TryParse(Campo("dimensioneFile"), out var dim);
+        return new(Campo("idDocumento"), Campo("idCat"), Campo("idFascicolo"), Campo("nomeFileOriginale"), Campo("tipoMIME"), dim,
+            Campo("dataDeposito"), Campo("idDocSuperiore"), Campo("tipoDocumento"), Campo("autore"));
     }
 
     /// <summary>Profilo di un documento da una risposta di <c>profiloDocumento</c>.</summary>

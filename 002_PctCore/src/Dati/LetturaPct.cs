@@ -72,8 +72,8 @@ public sealed class LetturaPct
         var f = new Fascicolo { Corte = u.Descrizione, Registro = r.Codice, Numero = numero, Anno = anno.Trim() };
         // A case already touched is returned as is, and CodiceUfficio is not reassigned.
         if (_toccati.TryGetValue(f.Chiave, out var gia)) return gia;
-        if (_archivio.TryGetValue(f.Chiave, out var dell))
-            f = JsonSerializer.Deserialize<Fascicolo>(JsonSerializer.Serialize(dell, Archivio.Opzioni), Archivio.Opzioni)!;
+        if (_archivio.TryGetValue(f.Chiave, out var archiviato))
+            f = JsonSerializer.Deserialize<Fascicolo>(JsonSerializer.Serialize(archiviato, Archivio.Opzioni), Archivio.Opzioni)!;
         f.CodiceUfficio = u.Codice;
         _toccati[f.Chiave] = f;
         return f;
@@ -193,10 +193,10 @@ public sealed class LetturaPct
             if (nuove is null && !f.Eventi.Any(NellIntervallo)) continue;
             // f may be the archive object itself, so the change goes through Prendi's working
             // copy.
-            var pt = Prendi(u, Registro.Da(f.Registro), f.Numero, f.Anno);
+            var copia = Prendi(u, Registro.Da(f.Registro), f.Numero, f.Anno);
             // Only calendar entries inside the window are replaced. New entries are added even
             // when their date falls outside dal-al.
-            pt.Eventi = Ordina(pt.Eventi.Where(e => !NellIntervallo(e)).Concat(nuove ?? new List<Evento>()));
+            copia.Eventi = Ordina(copia.Eventi.Where(e => !NellIntervallo(e)).Concat(nuove ?? new List<Evento>()));
         }
     }
 

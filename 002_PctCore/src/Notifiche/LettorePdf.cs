@@ -8,8 +8,8 @@ namespace PctCore.Notifiche;
 /// <summary>Lettura minimale di un PDF: trailer, tabella xref, attraversamento object stream, filtro FlateDecode.</summary>
 internal sealed partial class LettorePdf
 {
-    private readonly byte[] _b;
-    private readonly string _t;                 // vista a byte singolo dell'intero file
+    private readonly byte[] _dati;
+    private readonly string _testo;                 // vista a byte singolo dell'intero file
     private readonly Dictionary<int, (int tipo, long posizione, int generazione)> _xref = new();   // tipo: 0 libero, 1 in chiaro, 2 in object stream
     public string Trailer { get; }              // dizionario del trailer piu' recente
     public int Root { get; }
@@ -19,11 +19,11 @@ internal sealed partial class LettorePdf
 
     public LettorePdf(byte[] b)
     {
-        _b = b;
-        _t = Encoding.Latin1.GetString(b);
-        int p = _t.LastIndexOf("startxref", StringComparison.Ordinal);
+        _dati = b;
+        _testo = Encoding.Latin1.GetString(b);
+        int p = _testo.LastIndexOf("startxref", StringComparison.Ordinal);
         if (p < 0) throw new InvalidDataException("PDF non valido: manca startxref.");
-        StartXref = long.Parse(RegexNumero().Match(_t, p + 9).Value, CultureInfo.InvariantCulture);
+        StartXref = long.Parse(RegexNumero().Match(_testo, p + 9).Value, CultureInfo.InvariantCulture);
         string? trailer = null;
         HashSet<long> visti = [];
         long? prossimo = StartXref;
@@ -47,15 +47,15 @@ internal sealed partial class LettorePdf
     /// <summary>Legge una sezione xref (tabella o stream): aggiorna la mappa e restituisce trailer, Prev e la presenza di un xref stream.</summary>
     private (string trailer, long? prev, bool haStream) Sezione(long pos)
     {
-        if (pos < 0 || pos >= _t.Length) throw new InvalidDataException($"PDF non valido: sezione xref fuori dal file ({pos}).");
+        if (pos < 0 || pos >= _testo.Length) throw new InvalidDataException($"PDF non valido: sezione xref fuori dal file ({pos}).");
         int i = (int)pos;
-        while (i < _t.Length && char.IsWhiteSpace(_t[i])) i++;
-        if (string.CompareOrdinal(_t, i, "xref", 0, 4) == 0)
+        while (i < _testo.Length && char.IsWhiteSpace(_testo[i])) i++;
+        if (string.CompareOrdinal(_testo, i, "xref", 0, 4) == 0)
         {
             i += 4;
-            int f = _t.IndexOf("trailer", i, StringComparison.Ordinal);
+            int f = _testo.IndexOf("trailer", i, StringComparison.Ordinal);
             if (f < 0) throw new InvalidDataException("PDF non valido: trailer della tabella xref non trovato.");
-            string tabella = _t[i..f];
+            string tabella = _testo[i..f];
             foreach (Match s in RegexSottosezione().Matches(tabella))
             {
                 int primo = int.Parse(s.Groups[1].Value, CultureInfo.InvariantCulture);
@@ -67,9 +67,9 @@ internal sealed partial class LettorePdf
                             int.Parse(voci[k].Groups[2].Value, CultureInfo.InvariantCulture)));
                     else _xref.TryAdd(primo + k, (0, 0, 0));
             }
-            int inizioTrailer = _t.IndexOf("<<", f, StringComparison.Ordinal);
+            int inizioTrailer = _testo.IndexOf("<<", f, StringComparison.Ordinal);
             if (inizioTrailer < 0) throw new InvalidDataException("PDF non valido: dizionario del trailer non trovato.");
-            string trailer = Dizionari.Leggi(_t, inizioTrailer);
+            string trailer = Dizionari.Leggi(_testo, inizioTrailer);
             // Hybrid-reference: le voci dello stream complementare si aggiungono a quelle della tabella, prima della sezione Prev.
             string? stm = Dizionari.Valore(trailer, "XRefStm");
             if (stm != null) Sezione(long.Parse(stm, CultureInfo.InvariantCulture));
@@ -107,20 +107,20 @@ internal sealed partial class LettorePdf
     /// <summary>Decodifica uno stream (eventualmente FlateDecode + predittore PNG) e restituisce dizionario e dati.</summary>
     private (string dict, byte[] dati) OggettoStream(int pos)
     {
-        if (pos < 0 || pos >= _t.Length) throw new InvalidDataException($"PDF non valido: stream fuori dal file ({pos}).");
-        int a = _t.IndexOf("<<", pos, StringComparison.Ordinal);
+        if (pos < 0 || pos >= _testo.Length) throw new InvalidDataException($"PDF non valido: stream fuori dal file ({pos}).");
+        int a = _testo.IndexOf("<<", pos, StringComparison.Ordinal);
         if (a < 0) throw new InvalidDataException("PDF non valido: dizionario dello stream non trovato.");
-        string dict = Dizionari.Leggi(_t, a);
-        int s = _t.IndexOf("stream", a + dict.Length, StringComparison.Ordinal);
+        string dict = Dizionari.Leggi(_testo, a);
+        int s = _testo.IndexOf("stream", a + dict.Length, StringComparison.Ordinal);
         if (s < 0) throw new InvalidDataException("PDF non valido: stream non trovato.");
         s += 6;
-        if (s < _t.Length && _t[s] == '\r') s++;
-        if (s < _t.Length && _t[s] == '\n') s++;
+        if (s < _testo.Length && _testo[s] == '\r') s++;
+        if (s < _testo.Length && _testo[s] == '\n') s++;
         int lung = Dizionari.Valore(dict, "Length") is { } l
             ? RegexRif().IsMatch(l.Trim()) ? Intero(Oggetto(int.Parse(l.Split(' ')[0], CultureInfo.InvariantCulture))) : int.Parse(l, CultureInfo.InvariantCulture)
-            : _t.IndexOf("endstream", s, StringComparison.Ordinal) - s;
+            : _testo.IndexOf("endstream", s, StringComparison.Ordinal) - s;
         if (lung < 0) throw new InvalidDataException("PDF non valido: lunghezza dello stream non valida.");
-        byte[] dati = _b.AsSpan(s, Math.Min(lung, _b.Length - s)).ToArray();
+        byte[] dati = _dati.AsSpan(s, Math.Min(lung, _dati.Length - s)).ToArray();
         string filtro = Dizionari.Valore(dict, "Filter") ?? "";
         if (filtro.Contains("FlateDecode"))
         {
@@ -174,18 +174,18 @@ internal sealed partial class LettorePdf
         if (!_xref.TryGetValue(n, out var r) || r.tipo == 0) throw new InvalidDataException($"Oggetto {n} non trovato nel PDF.");
         if (r.tipo == 1)
         {
-            if (r.posizione < 0 || r.posizione >= _t.Length) throw new InvalidDataException($"Oggetto {n} fuori dal file PDF.");
-            int a = _t.IndexOf("obj", (int)r.posizione, StringComparison.Ordinal);
+            if (r.posizione < 0 || r.posizione >= _testo.Length) throw new InvalidDataException($"Oggetto {n} fuori dal file PDF.");
+            int a = _testo.IndexOf("obj", (int)r.posizione, StringComparison.Ordinal);
             if (a < 0) throw new InvalidDataException($"Oggetto {n} non trovato nel PDF.");
             a += 3;
-            int f = _t.IndexOf("endobj", a, StringComparison.Ordinal);
+            int f = _testo.IndexOf("endobj", a, StringComparison.Ordinal);
             if (f < 0) throw new InvalidDataException($"Oggetto {n} non terminato nel PDF.");
-            int s = _t.IndexOf("stream", a, StringComparison.Ordinal);
+            int s = _testo.IndexOf("stream", a, StringComparison.Ordinal);
             if (s >= 0 && s < f) f = s;
-            return _t[a..f].Trim();
+            return _testo[a..f].Trim();
         }
         if (r.posizione < 0 || r.posizione > int.MaxValue || !_xref.TryGetValue((int)r.posizione, out var contenitore) || contenitore.tipo != 1
-            || contenitore.posizione < 0 || contenitore.posizione >= _t.Length)
+            || contenitore.posizione < 0 || contenitore.posizione >= _testo.Length)
             throw new InvalidDataException($"Object stream {r.posizione} non trovato nel PDF.");
         var (dict, dati) = OggettoStream((int)contenitore.posizione);
         string testo = Encoding.Latin1.GetString(dati);
