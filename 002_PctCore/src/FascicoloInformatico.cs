@@ -44,12 +44,12 @@ public static class FascicoloInformatico
                 : [("idUtenteCorrente", cf), ("idDoc", id)];
             case "estraiListaAttiFascicolo": return r.ServizioProxy is "JPW_SIECIC"
                 ? [("idFascicolo", id)]
-                : [("idUtenteCorrente", cf), ("idFascicolo", id), ("ruoloApplicativo", ruolo), ("registro", r.ParametroRegistro)];
+                : [("idUtenteCorrente", cf), ("idFascicolo", id), ("ruoloApplicativo", ruolo), ("registro", r.Codice)];
             // Covers every other operation. Here SICID puts registro before ruoloApplicativo, the
             // reverse of the list-of-acts call.
             default: return r.ServizioProxy is "JPW_SIECIC"
                 ? [("idDoc", id)]
-                : [("idUtenteCorrente", cf), ("idDoc", id), ("registro", r.ParametroRegistro), ("ruoloApplicativo", ruolo)];
+                : [("idUtenteCorrente", cf), ("idDoc", id), ("registro", r.Codice), ("ruoloApplicativo", ruolo)];
         }
     }
 
@@ -107,11 +107,11 @@ public static class FascicoloInformatico
     public static ProfiloDocumento ProfiloDa(XElement r)
     {
         // Fields are matched by local name, ignoring namespace, and a missing field reads as "".
-        string C(string nome) => r.Elements().FirstOrDefault(e => e.Name.LocalName == nome) is { } c ? Risolvi(c).Value.Trim() : "";
+        string Campo(string nome) => r.Elements().FirstOrDefault(e => e.Name.LocalName == nome) is { } c ? Risolvi(c).Value.Trim() : "";
         // A missing or non-numeric size stays 0.
-        long.TryParse(C("dimensioneFile"), out var dim);
-        return new(C("idDocumento"), C("idCat"), C("idFascicolo"), C("nomeFileOriginale"), C("tipoMIME"), dim,
-            C("dataDeposito"), C("idDocSuperiore"), C("tipoDocumento"), C("autore"));
+        long.TryParse(Campo("dimensioneFile"), out var dim);
+        return new(Campo("idDocumento"), Campo("idCat"), Campo("idFascicolo"), Campo("nomeFileOriginale"), Campo("tipoMIME"), dim,
+            Campo("dataDeposito"), Campo("idDocSuperiore"), Campo("tipoDocumento"), Campo("autore"));
     }
 
     /// <summary>Profilo di un documento da una risposta di <c>profiloDocumento</c>.</summary>
@@ -120,24 +120,24 @@ public static class FascicoloInformatico
 
     /// <summary>Deposito al Ministero: il profilo del documento primario (docPrimario) + tutti gli
     /// allegati (docsSecondari) + mittente/data del deposito.</summary>
-    public static DepositoMinistero LeggiDeposito(System.Xml.Linq.XElement risposta)
+    public static DepositoMinistero LeggiDeposito(XElement risposta)
     {
         var (primario, allegati) = LeggiMasterDetail(risposta);
         var master = Risolvi(risposta.Elements().FirstOrDefault() ?? risposta);
-        // kl on null yields null, so a missing step anywhere in the chain leaves these values
+        // FiglioRisolto on null yields null, so a missing step anywhere in the chain leaves these values
         // empty.
-        var dati = kl(kl(kl(master, "docPrimario"), "datiSGR"), "depositante");
+        var dati = FiglioRisolto(FiglioRisolto(FiglioRisolto(master, "docPrimario"), "datiSGR"), "depositante");
         // Falls back to codFiscMittente of docPrimario when the depositante has no fiscal code.
-        string cf = km(dati, "codiceFiscale"); if (cf.Length == 0) cf = km(kl(master, "docPrimario"), "codFiscMittente");
-        string nomeCognome = (km(dati, "nome") + " " + km(dati, "cognome")).Trim();
+        string cf = TestoFiglio(dati, "codiceFiscale"); if (cf.Length == 0) cf = TestoFiglio(FiglioRisolto(master, "docPrimario"), "codFiscMittente");
+        string nomeCognome = (TestoFiglio(dati, "nome") + " " + TestoFiglio(dati, "cognome")).Trim();
         // Gives the name plus " (C.F. …)" when both exist, the name or the code alone when only
         // one exists, and "" when neither does.
         string mittente = nomeCognome.Length > 0 ? nomeCognome + (cf.Length > 0 ? " (C.F. " + cf + ")" : "") : cf;
-        string data = km(kl(master, "docPrimario"), "dataDeposito");
+        string data = TestoFiglio(FiglioRisolto(master, "docPrimario"), "dataDeposito");
         // Parsable dates are shown in local time as dd/MM/yyyy HH:mm; anything else goes to
-        // Dati.Testi.Gma unchanged.
-        string quando = System.DateTimeOffset.TryParse(data, CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dto)
-            ? dto.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : Dati.Testi.Gma(data);
+        // Dati.Testi.GiornoMeseAnno unchanged.
+        string quando = DateTimeOffset.TryParse(data, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dto)
+            ? dto.ToLocalTime().ToString("dd/MM/yyyy HH:mm") : Dati.Testi.GiornoMeseAnno(data);
         return new(primario, allegati, quando, mittente);
     }
 
@@ -151,11 +151,11 @@ public static class FascicoloInformatico
     public static (ProfiloDocumento Primario, List<ProfiloDocumento> Secondari) LeggiMasterDetail(XElement risposta)
     {
         var master = Risolvi(risposta.Elements().FirstOrDefault() ?? risposta);
-        XElement? kn(string nome) => master.Elements().FirstOrDefault(e => e.Name.LocalName == nome) is { } c ? Risolvi(c) : null;
+        XElement? FiglioMaster(string nome) => master.Elements().FirstOrDefault(e => e.Name.LocalName == nome) is { } c ? Risolvi(c) : null;
         // A missing docPrimario gives an all-empty profile with size 0, not null.
-        var primario = kn("docPrimario") is { } p ? ProfiloDa(p) : new("", "", "", "", "", 0, "", "", "", "");
+        var primario = FiglioMaster("docPrimario") is { } p ? ProfiloDa(p) : new("", "", "", "", "", 0, "", "", "", "");
         // Entries with neither idDocumento nor idCat are dropped.
-        var secondari = kn("docsSecondari") is { } c2
+        var secondari = FiglioMaster("docsSecondari") is { } c2
             ? c2.Elements().Select(e => ProfiloDa(Risolvi(e))).Where(d => d.IdDocumento.Length > 0 || d.IdCat.Length > 0).ToList()
             : new List<ProfiloDocumento>();
         return (primario, secondari);
@@ -165,12 +165,12 @@ public static class FascicoloInformatico
     /// Returns the child by local name, resolved through Risolvi, or null when e or the child is
     /// missing.
     /// </summary>
-    internal static System.Xml.Linq.XElement? kl(System.Xml.Linq.XElement? e, string nome)
+    internal static XElement? FiglioRisolto(XElement? e, string nome)
         => e?.Elements().FirstOrDefault(x => x.Name.LocalName == nome) is { } c ? Risolvi(c) : null;
     /// <summary>
     /// Returns the trimmed text, or "" when missing.
     /// </summary>
-    internal static string km(System.Xml.Linq.XElement? e, string nome) => kl(e, nome)?.Value.Trim() ?? "";
+    internal static string TestoFiglio(XElement? e, string nome) => FiglioRisolto(e, nome)?.Value.Trim() ?? "";
 
     /// <summary>
     /// Contenuto di <c>downloadDocumento</c> dalla busta: l'allegato il cui Content-ID è referenziato
@@ -237,7 +237,7 @@ public static class ParametriRicerca
                 ok.Add(Parametro.Data(n, inizio && !fine ? dal : (fine && !inizio ? al : (ok.All(p => p.Tipo != "date") ? dal : al))));
             }
             else if (low.Contains("ufficio") && codiceUfficio is not null) ok.Add(Parametro.Testo(n, codiceUfficio));
-            else if (low == "registro") ok.Add(Parametro.Testo(n, r.ParametroRegistro));
+            else if (low == "registro") ok.Add(Parametro.Testo(n, r.Codice));
             else if (low.Contains("filtroscadenza")) ok.Add(Parametro.Testo(n, ""));
             else if (low.Contains("idruolo")) ok.Add(Parametro.Testo(n, "AVV"));
             else if (low.Contains("codicefiscale") || low == "cf" || low.Contains("idutente")) ok.Add(Parametro.Testo(n, cf));

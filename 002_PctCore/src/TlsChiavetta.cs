@@ -149,10 +149,8 @@ public sealed partial class TlsChiavetta
             Certificate cert = new([_crypto.CreateCertificate(_padre._cert.Certificato.RawData)]);
             // La chiave sulla chiavetta non si divide: la firma avviene dentro il token (RSA PKCS#1).
             TlsCryptoParameters parametri = new(_contesto);
-            TlsCredentialedSigner credenziali = new DefaultTlsCredentialedSigner(
+            return new DefaultTlsCredentialedSigner(
                 parametri, new FirmaChiavetta(_padre), cert, scelta);
-
-            return credenziali;
         }
     }
 
@@ -437,7 +435,7 @@ public sealed partial class TlsChiavetta
 
         public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken ct)
         {
-            return WriteAsync((ReadOnlyMemory<byte>)buffer.AsMemory(offset, count), ct).AsTask();
+            return WriteAsync(buffer.AsMemory(offset, count), ct).AsTask();
         }
 
         public override void Flush() => _interno!.Flush();

@@ -72,8 +72,8 @@ public sealed class LetturaPct
         var f = new Fascicolo { Corte = u.Descrizione, Registro = r.Codice, Numero = numero, Anno = anno.Trim() };
         // A case already touched is returned as is, and CodiceUfficio is not reassigned.
         if (_toccati.TryGetValue(f.Chiave, out var gia)) return gia;
-        if (_archivio.TryGetValue(f.Chiave, out var dell))
-            f = JsonSerializer.Deserialize<Fascicolo>(JsonSerializer.Serialize(dell, Archivio.Opzioni), Archivio.Opzioni)!;
+        if (_archivio.TryGetValue(f.Chiave, out var archiviato))
+            f = JsonSerializer.Deserialize<Fascicolo>(JsonSerializer.Serialize(archiviato, Archivio.Opzioni), Archivio.Opzioni)!;
         f.CodiceUfficio = u.Codice;
         _toccati[f.Chiave] = f;
         return f;
@@ -89,13 +89,13 @@ public sealed class LetturaPct
         f.Tipo = Valore(profilo["DESCOGGETTO"]) ?? Valore(profilo["DESCRRITO"]) ?? f.Tipo;
         // This is assigned unconditionally, unlike the ids above, which keep the archived value
         // when the row is blank.
-        f.Depositato = Testi.Gma(profilo["DATAISCRIZIONE"]);
+        f.Depositato = Testi.GiornoMeseAnno(profilo["DATAISCRIZIONE"]);
         // Only a null field keeps the old value. A blank string overwrites it.
         f.Sezione = profilo["DESCSEZIONE"] ?? f.Sezione;
         f.Stato = profilo["DESCSTATO"] ?? f.Stato;
         // Le parti stanno nel blocco annidato "InfoParte".
-        var eparti = profilo.SottoRighe.Where(s => s.Item1.Equals("InfoParte", StringComparison.OrdinalIgnoreCase))
-            .SelectMany(s => s.Item2).ToList();
+        var eparti = profilo.SottoRighe.Where(s => s.Classe.Equals("InfoParte", StringComparison.OrdinalIgnoreCase))
+            .SelectMany(s => s.Righe).ToList();
         var attori = eparti.Where(p => TipoParte(p) == "A").Select(NomeParte).Where(n => n.Length > 0).ToList();
         var conv = eparti.Where(p => TipoParte(p) == "C").Select(NomeParte).Where(n => n.Length > 0).ToList();
         // An existing party is replaced only when at least one party with a non-empty name is
@@ -122,10 +122,10 @@ public sealed class LetturaPct
         Riga("Atto introduttivo", profilo["ATTOINTRODUTTIVO"]);
         Riga("Costituzione", profilo["COSTITUZIONE"]);
         if (Valore(profilo["NUMEROSEZIONALE"]) is string ns) Riga("Sezionale", ns + (Valore(profilo["ANNOSEZIONALE"]) is string anno ? "/" + anno : ""));
-        Riga("Prima comparizione", Testi.Gma(profilo["DATAPRIMACOMPARIZIONE"]));
-        Riga("Ultima udienza", Testi.Gma(profilo["DATAULTIMAUDIENZA"]));
+        Riga("Prima comparizione", Testi.GiornoMeseAnno(profilo["DATAPRIMACOMPARIZIONE"]));
+        Riga("Ultima udienza", Testi.GiornoMeseAnno(profilo["DATAULTIMAUDIENZA"]));
         // The time is shown only when DataPct reports that one was present.
-        Riga("Ultima modifica", Testi.DataPct(profilo["DATAULTIMAMODIFICA"]) is var dm && dm is not null ? dm.Value.Item1.ToString(dm.Value.Item2 ? "dd/MM/yyyy HH:mm" : "dd/MM/yyyy") : null);
+        Riga("Ultima modifica", Testi.DataPct(profilo["DATAULTIMAMODIFICA"]) is var dm && dm is not null ? dm.Value.ora.ToString(dm.Value.conTempo ? "dd/MM/yyyy HH:mm" : "dd/MM/yyyy") : null);
         foreach (var p in eparti)
             Riga("Parte (" + p["TIPO"] + ")", NomeParte(p) + (string.IsNullOrWhiteSpace(p["AVVOCATO"]) ? "" : " - avv. " + p["AVVOCATO"].Trim()));
         f.Dettaglio = det;
@@ -133,8 +133,8 @@ public sealed class LetturaPct
         var segnaposto = f.Eventi.Where(e => EventoScadenza.IsMatch(e.Descrizione)).ToList();
         // Eventi dello storico, con i loro sub-eventi complementari.
         var agenda = storico.SelectMany(e => new[] { e }.Concat(
-            e.SottoRighe.Where(s => s.Item1.Equals("SubEventiComplementari", StringComparison.OrdinalIgnoreCase)).SelectMany(s => s.Item2)))
-            .Select(e => new Evento { Data = Testi.Gma(e["DATA"]), Descrizione = Testi.Pulisci(e["DESC"]),
+            e.SottoRighe.Where(s => s.Classe.Equals("SubEventiComplementari", StringComparison.OrdinalIgnoreCase)).SelectMany(s => s.Righe)))
+            .Select(e => new Evento { Data = Testi.GiornoMeseAnno(e["DATA"]), Descrizione = Testi.Pulisci(e["DESC"]),
                 IdDocumento = Valore(e["IDDOCUMENTO"]), Tipo = Valore(e["TIPO"]), DataRegistrazione = DataRegistro(e) })
             .Where(e => e.Descrizione.Length > 0);
         // Calendar entries come after the history, so when Data|Descrizione collide, Ordina keeps
@@ -172,10 +172,10 @@ public sealed class LetturaPct
                 var desc = (d["DESCSCADENZA"] ?? "").Trim();
                 // TIPOSCADENZA "S" marks a deadline. Any other value is treated as a hearing.
                 var testo = (d["TIPOSCADENZA"] ?? "").Trim().ToUpperInvariant() == "S"
-                    ? $"Scadenza {q.Item1:dd/MM/yyyy} - {desc}"
-                    : Udienza.Testo(q.Item1, q.Item2, Testi.SezioneBreve(f.Sezione), desc);
+                    ? $"Scadenza {q.ora:dd/MM/yyyy} - {desc}"
+                    : Udienza.Testo(q.ora, q.conTempo, Testi.SezioneBreve(f.Sezione), desc);
                 if (!aggiunti.TryGetValue(f.Chiave, out var lista)) aggiunti[f.Chiave] = lista = [];
-                lista.Add(new Evento { Data = q.Item1.ToString("dd/MM/yyyy"), Descrizione = testo });
+                lista.Add(new Evento { Data = q.ora.ToString("dd/MM/yyyy"), Descrizione = testo });
             }
         }
         // The window is inclusive and compares dates only. Entries whose Data does not parse are
@@ -193,10 +193,10 @@ public sealed class LetturaPct
             if (nuove is null && !f.Eventi.Any(NellIntervallo)) continue;
             // f may be the archive object itself, so the change goes through Prendi's working
             // copy.
-            var pt = Prendi(u, Registro.Da(f.Registro), f.Numero, f.Anno);
+            var copia = Prendi(u, Registro.Da(f.Registro), f.Numero, f.Anno);
             // Only calendar entries inside the window are replaced. New entries are added even
             // when their date falls outside dal-al.
-            pt.Eventi = Ordina(pt.Eventi.Where(e => !NellIntervallo(e)).Concat(nuove ?? new List<Evento>()));
+            copia.Eventi = Ordina(copia.Eventi.Where(e => !NellIntervallo(e)).Concat(nuove ?? new List<Evento>()));
         }
     }
 
@@ -242,7 +242,7 @@ public sealed class LetturaPct
             if ((Valore(x["ATTOREPRINCIPALE"]) ?? Valore(x["CREDITORI"])) is string att && f.Proponente.Length == 0) f.Proponente = att;
             if ((Valore(x["CONVENUTOPRINCIPALE"]) ?? Valore(x["DEBITORI"])) is string conv && f.Resistente.Length == 0) f.Resistente = conv;
             f.Parti = PartiBreve(f.Proponente, f.Resistente);
-            var ev = new Evento { Data = Testi.Gma(x["DATA"]), Descrizione = desc,
+            var ev = new Evento { Data = Testi.GiornoMeseAnno(x["DATA"]), Descrizione = desc,
                 IdDocumento = Valore(x["IDDOCUMENTO"]), Tipo = Valore(x["TIPO"]), DataRegistrazione = DataRegistro(x), ContenutoDaLeggere = true };
             // Same Data|Descrizione: the existing event keeps its values and only its null fields
             // are filled.
@@ -268,12 +268,12 @@ public sealed class LetturaPct
     /// DATAREGISTRAZIONE is preferred, and DATAREG is used only when it does not parse.
     /// </summary>
     private static string? DataRegistro(Riga r) => DataOra(r["DATAREGISTRAZIONE"]) ?? DataOra(r["DATAREG"]);
-    private static string? DataOra(string? s) => Testi.DataPct(s) is var d && d is not null ? d.Value.Item1.ToString(d.Value.Item2 ? "dd/MM/yyyy HH:mm" : "dd/MM/yyyy") : null;
+    private static string? DataOra(string? s) => Testi.DataPct(s) is var d && d is not null ? d.Value.ora.ToString(d.Value.conTempo ? "dd/MM/yyyy HH:mm" : "dd/MM/yyyy") : null;
 
     /// <summary>Documenti depositati, dalla riga <c>Documenti</c>.</summary>
     public static List<DocumentoPct> Documenti(IEnumerable<Riga> righe)
         => righe.Select(d => new DocumentoPct { Parte = (d["AUTORE"] ?? "").Trim(), Tipo = (d["TIPO"] ?? "").Trim(),
-                Data = Testi.Gma(d["DATADEPOSITO"]), Id = (d["IDDOCUMENTO"] ?? "").Trim(),
+                Data = Testi.GiornoMeseAnno(d["DATADEPOSITO"]), Id = (d["IDDOCUMENTO"] ?? "").Trim(),
                 Stato = (d["STATO"] ?? "").Trim() })
             .Where(d => d.Id.Length > 0).OrderBy(d => Testi.Data(d.Data) ?? DateTime.MaxValue).ToList();
 

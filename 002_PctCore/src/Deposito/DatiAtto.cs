@@ -226,8 +226,7 @@ public static class DatiAtto
 
             // The cache key is the register string as given, compared case-sensitively. The list
             // is sorted by element name, ignoring case.
-            var risultato = CacheTipi[registro] = tipi.OrderBy(x => x.Elemento, StringComparer.OrdinalIgnoreCase).ToList();
-            return risultato;
+            return CacheTipi[registro] = tipi.OrderBy(x => x.Elemento, StringComparer.OrdinalIgnoreCase).ToList();
         }
     }
 
@@ -329,7 +328,7 @@ public static class DatiAtto
     /// Numero del procedimento senza zeri iniziali e, per CC, LAV e VG, il sub-procedimento
     /// indicato dopo il trattino.
     /// </summary>
-    public static (string Num, string? Sub) Numero(PctCore.Dati.Fascicolo f)
+    public static (string Num, string? Sub) Numero(Fascicolo f)
     {
         // Only the first hyphen splits. "00123-2" in CC gives ("123", "2"), and "000" gives "0".
         var parti = f.Numero.Split('-', 2);
@@ -348,7 +347,7 @@ public static class DatiAtto
     /// <param name="file">File della busta: nell'indice vanno nell'ordine atto principale,
     /// procura alle liti, allegati semplici.</param>
     public static XDocument Crea(
-        TipoAtto tipo, PctCore.Dati.Fascicolo f, string codiceUfficio,
+        TipoAtto tipo, Fascicolo f, string codiceUfficio,
         IReadOnlyList<FileBusta> file, string note = "", DatiParti? parti = null)
     {
         XNamespace pt = tipo.Schema.Ns;
@@ -393,7 +392,7 @@ public static class DatiAtto
             atto.Add(new XAttribute(XNamespace.Xmlns + "at", namespaceAt.NamespaceName),
                      new XElement(pt + "Parte",
                          new XAttribute("ID", 1),
-                         new XAttribute("codiceFiscale", M(parti.Parti[0].CodiceFiscale))),
+                         new XAttribute("codiceFiscale", Maiuscolo(parti.Parti[0].CodiceFiscale))),
                      Avvocato(pt, namespaceAt, gdp, parti.Avvocato, new[] { 1 }));
         }
 
@@ -472,7 +471,7 @@ public static class DatiAtto
         ? "http://schemi.processotelematico.giustizia.it/sigp/tipi/anagrafiche/v2"
         : "http://schemi.processotelematico.giustizia.it/tipi/anagrafiche/v4";
 
-    private static string M(string x) => x.Trim().ToUpperInvariant();
+    private static string Maiuscolo(string x) => x.Trim().ToUpperInvariant();
 
     /// <summary>
     /// `denominazione` is always written. `nome` and `codiceFiscale` are left out when blank, and
@@ -482,9 +481,9 @@ public static class DatiAtto
         new(nome,
             new XAttribute("ID", id),
             new XAttribute("naturaGiuridica", p.Natura),
-            new XElement(at + "denominazione", M(p.Denominazione)),
-            p.Nome.Trim().Length > 0 ? new XElement(at + "nome", M(p.Nome)) : null,
-            p.CodiceFiscale.Trim().Length > 0 ? new XElement(at + "codiceFiscale", M(p.CodiceFiscale)) : null,
+            new XElement(at + "denominazione", Maiuscolo(p.Denominazione)),
+            p.Nome.Trim().Length > 0 ? new XElement(at + "nome", Maiuscolo(p.Nome)) : null,
+            p.CodiceFiscale.Trim().Length > 0 ? new XElement(at + "codiceFiscale", Maiuscolo(p.CodiceFiscale)) : null,
             gdp
                 ? new XElement(at + "indirizzo",
                     new XElement(at + "indirizzo"), new XElement(at + "cap"), new XElement(at + "localita"),
@@ -496,9 +495,9 @@ public static class DatiAtto
     internal static XElement Avvocato(XNamespace pt, XNamespace at, bool gdp, DifensoreDeposito a, IEnumerable<int> rappresentate)
     {
         var el = new XElement(pt + "Avvocato",
-            new XElement(at + "cognome", M(a.Cognome)),
-            new XElement(at + "nome", M(a.Nome)),
-            new XElement(at + "codiceFiscale", M(a.CodiceFiscale)));
+            new XElement(at + "cognome", Maiuscolo(a.Cognome)),
+            new XElement(at + "nome", Maiuscolo(a.Nome)),
+            new XElement(at + "codiceFiscale", Maiuscolo(a.CodiceFiscale)));
 
         // GDP: via e civico in un campo unico (`indirizzo`), con la nazione.
         var via = a.Via.Trim();
@@ -509,14 +508,14 @@ public static class DatiAtto
                 new XElement(at + "indirizzo", a.Civico.Trim().Length > 0 ? $"{via}, {a.Civico.Trim()}" : via),
                 new XElement(at + "cap", a.Cap.Trim()),
                 new XElement(at + "localita", a.Localita.Trim()),
-                new XElement(at + "provincia", M(a.Provincia)),
+                new XElement(at + "provincia", Maiuscolo(a.Provincia)),
                 new XElement(at + "nazione", "ITALIA"))
             : new XElement(at + "domicilio",
                 new XElement(at + "via", via),
                 a.Civico.Trim().Length > 0 ? new XElement(at + "civico", a.Civico.Trim()) : null,
                 new XElement(at + "cap", a.Cap.Trim()),
                 new XElement(at + "localita", a.Localita.Trim()),
-                new XElement(at + "provincia", M(a.Provincia)),
+                new XElement(at + "provincia", Maiuscolo(a.Provincia)),
                 new XElement(at + "stato", "ITALIA")));
 
         foreach (var r in rappresentate)
@@ -540,9 +539,9 @@ public static class DatiAtto
                  .DistinctBy(c => c.CodiceFiscale.Trim().ToUpperInvariant()))
         {
             var el = new XElement(pt + "Avvocato",
-                new XElement(at + "cognome", M(c.Cognome)),
-                new XElement(at + "nome", M(c.Nome)),
-                new XElement(at + "codiceFiscale", M(c.CodiceFiscale)));
+                new XElement(at + "cognome", Maiuscolo(c.Cognome)),
+                new XElement(at + "nome", Maiuscolo(c.Nome)),
+                new XElement(at + "codiceFiscale", Maiuscolo(c.CodiceFiscale)));
 
             // The address is written only when ConIndirizzo is set. The GDP `indirizzo` text is
             // used as given, without trimming.
@@ -552,14 +551,14 @@ public static class DatiAtto
                         new XElement(at + "indirizzo", c.Indirizzo),
                         new XElement(at + "cap", c.Cap.Trim()),
                         new XElement(at + "localita", c.Localita.Trim()),
-                        new XElement(at + "provincia", M(c.Provincia)),
+                        new XElement(at + "provincia", Maiuscolo(c.Provincia)),
                         new XElement(at + "nazione", "ITALIA"))
                     : new XElement(at + "domicilio",
                         new XElement(at + "via", c.Via.Trim()),
                         c.Civico.Trim().Length > 0 ? new XElement(at + "civico", c.Civico.Trim()) : null,
                         new XElement(at + "cap", c.Cap.Trim()),
                         new XElement(at + "localita", c.Localita.Trim()),
-                        new XElement(at + "provincia", M(c.Provincia)),
+                        new XElement(at + "provincia", Maiuscolo(c.Provincia)),
                         new XElement(at + "stato", "ITALIA")));
 
             foreach (var r in rappresentate)
@@ -567,9 +566,6 @@ public static class DatiAtto
             yield return el;
         }
     }
-
-    /// <summary>Per i test: gli stessi schemi che si usano nell'invio.</summary>
-    internal static XmlSchemaSet SchemiDi(SchemaAtti s) => Schemi(s);
 
     /// <summary>Errori di validazione rispetto agli schemi ufficiali.</summary>
     public static List<string> Valida(XDocument x, SchemaAtti schema)
@@ -598,7 +594,7 @@ public static class DatiAtto
 
     private static readonly Dictionary<string, XmlSchemaSet> Cache = new();
 
-    private static XmlSchemaSet Schemi(SchemaAtti s)
+    internal static XmlSchemaSet Schemi(SchemaAtti s)
     {
         lock (Cache)
         {

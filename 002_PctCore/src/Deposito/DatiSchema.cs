@@ -167,7 +167,7 @@ public static partial class DatiSchema
             var (genere, valori) = Genere(semplice);
             return new CampoSchema
             {
-                Nome = Xn(e.QualifiedName), Etichetta = etichetta, Aiuto = doc,
+                Nome = NomeXml(e.QualifiedName), Etichetta = etichetta, Aiuto = doc,
                 Genere = genere, Valori = valori, Min = (int)e.MinOccurs, Max = Max(e),
             };
         }
@@ -183,7 +183,7 @@ public static partial class DatiSchema
 
         var campo = new CampoSchema
         {
-            Nome = Xn(e.QualifiedName), Etichetta = etichetta, Aiuto = doc,
+            Nome = NomeXml(e.QualifiedName), Etichetta = etichetta, Aiuto = doc,
             Genere = g, Valori = v, Min = (int)e.MinOccurs, Max = Max(e),
         };
         // Attributes are added before the content, in the same order as Campi.
@@ -200,12 +200,12 @@ public static partial class DatiSchema
         return campo;
     }
 
-    static XName Xn(XmlQualifiedName q) => XName.Get(q.Name, q.Namespace);
+    static XName NomeXml(XmlQualifiedName q) => XName.Get(q.Name, q.Namespace);
 
     static CampoSchema DaAttributo(XmlSchemaAttribute a)
     {
         var (g, v) = Genere(a.AttributeSchemaType);
-        var campo = new CampoSchema
+        return new CampoSchema
         {
             Nome = a.QualifiedName.Namespace.Length == 0 ? XName.Get(a.QualifiedName.Name)
                                                         : XName.Get(a.QualifiedName.Name, a.QualifiedName.Namespace),
@@ -215,7 +215,6 @@ public static partial class DatiSchema
             Valori = v,
             Min = a.Use == XmlSchemaUse.Required ? 1 : 0,
         };
-        return campo;
     }
 
     /// <summary>Dal tipo semplice al genere di campo: enumerazioni come elenco, i tipi
@@ -250,7 +249,7 @@ public static partial class DatiSchema
     /// and more give null; otherwise the first letter is uppercased.
     /// </summary>
     static string? Documentazione(XmlSchemaAnnotation? a) =>
-        a?.Items.OfType<XmlSchemaDocumentation>().SelectMany(d => d.Markup ?? Array.Empty<System.Xml.XmlNode>())
+        a?.Items.OfType<XmlSchemaDocumentation>().SelectMany(d => d.Markup ?? Array.Empty<XmlNode>())
             .Select(n => n?.InnerText).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) is { } t
         ? Spazi().Replace(t.Trim(), " ") is { Length: > 1 and < 160 } s ? char.ToUpper(s[0]) + s[1..] : null
         : null;

@@ -58,8 +58,6 @@ public static class PreparazioneDeposito
         ".html", ".htm", ".eml", ".msg", ".zip", ".rar", ".arj", ".p7m",
     };
 
-    /// <summary>Il fascicolo si firma una volta sola: un file già firmato digitalmente — .p7m, o PDF firmato PAdES — non si firma di nuovo, sarebbe una firma su una firma.</summary>
-    internal static bool EFirmato(string p) => GiaFirmato(p);
     /// <summary>
     /// A PDF that does not exist on disk counts as unsigned. An existing PDF is read whole to look
     /// for a PAdES signature.
@@ -71,7 +69,7 @@ public static class PreparazioneDeposito
             && FirmaPades.Firmato(File.ReadAllBytes(p)));
 
     /// Il nome del file come finisce nella busta: chi arriva già firmato porta il nome tale e quale, gli altri prendono .p7m.
-    internal static string NomeInBusta(string p) => EFirmato(p) ? Path.GetFileName(p) : Path.GetFileName(p) + ".p7m";
+    internal static string NomeInBusta(string p) => GiaFirmato(p) ? Path.GetFileName(p) : Path.GetFileName(p) + ".p7m";
     /// <summary>Per un .p7m conta l'estensione che sta prima di .p7m.</summary>
     public static bool FormatoAmmesso(string file)
     {
@@ -101,13 +99,13 @@ public static class PreparazioneDeposito
     /// ST art. 17 c. 4: busta ≤ 60 MB. Gli allegati riempiono il deposito principale e poi, uno dopo l'altro, i depositi complementari; un file che da solo non entra in una busta ferma il deposito.
     /// </summary>
         public static List<List<string>> DividiAllegati(long pesoFisso,
-        IReadOnlyList<(string Percorso, long Peso)> allegati, long limite = 60 * 1024 * 1024)
+        IReadOnlyList<(string Percorso, long Peso)> allegati, long limite = BustaTelematica.DimensioneMassima)
     {
         var gruppi = new List<List<string>> { new() };
         var riempimento = pesoFisso;
         foreach (var (percorso, peso) in allegati)
         {
-            var b = PesoInBusta(peso + (percorso.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? 0 : 0));
+            var b = PesoInBusta(peso);
             // This is the same 64 KB overhead used for a fresh complementary envelope. A file that
             // fails this test would fail in any group, so it stops the filing instead of opening
             // an endless run of envelopes.
@@ -158,12 +156,12 @@ public static class PreparazioneDeposito
         var pesoFisso = PesoInBusta(Dimensione(r.AttoPrincipale) + 8 * 1024) + procure.Sum(p => PesoInBusta(Dimensione(p) + 8 * 1024))
                       + 64 * 1024                           // IndiceBusta e il XML del DatiAtto
                       + (string.IsNullOrWhiteSpace(r.RicevutaPagamento) ? 0 : PesoInBusta(Dimensione(r.RicevutaPagamento)));
-        if (pesoFisso > 60 * 1024 * 1024 - Margine)         // ST art. 17 c. 4: massimo 60 MB
+        if (pesoFisso > BustaTelematica.DimensioneMassima - Margine)         // ST art. 17 c. 4: massimo 60 MB
             throw new InvalidOperationException("Atto principale e procure superano da soli i 60 MB della busta (ST art. 17 c. 4).");
 
         // Attachments fill the groups in the order given and are never reordered to pack them
         // better.
-        var gruppi = DividiAllegati(pesoFisso, r.Allegati.Select(a => (a, Dimensione(a))).ToList(), 60 * 1024 * 1024);
+        var gruppi = DividiAllegati(pesoFisso, r.Allegati.Select(a => (a, Dimensione(a))).ToList(), BustaTelematica.DimensioneMassima);
 
         // A RefId exists only when the filing is split. The main envelope and every complementary
         // share it, and the result carries "" when there is no split.
@@ -233,7 +231,7 @@ public static class PreparazioneDeposito
         var daFirmare = new List<(string Percorso, byte[] Byte)> { (Path.Combine(r.Cartella, "DatiAtto.xml.p7m"), datiByte) };
         // Only the main act and the powers of attorney are signed here. Attachments and the
         // payment receipt go into the envelope as they are.
-        foreach (var x in files.Where(x => (x.Ruolo is "AttoPrincipale" or "ProcuraLiti") && !EFirmato(x.Percorso)))
+        foreach (var x in files.Where(x => (x.Ruolo is "AttoPrincipale" or "ProcuraLiti") && !GiaFirmato(x.Percorso)))
             daFirmare.Add((Path.Combine(r.Cartella, x.NomeNellaBusta), await File.ReadAllBytesAsync(x.Percorso)));
         foreach (var c in compl)
         {
@@ -308,9 +306,9 @@ public static class PreparazioneDeposito
             if (f.Ruolo == "AttoPrincipale") parti.Add(("DatiAtto.xml.p7m", "DatiAtto.xml", datiFirmati));
         }
         var enc = BustaTelematica.Cifra(BustaTelematica.AttoMsg(parti), certificatoUfficio);
-        // 62,914,560 is 60 * 1024 * 1024. This checks the actual Atto.enc, since the split in
-        // DividiAllegati rests on estimated sizes.
-        if (enc.Length > 62_914_560) throw new InvalidOperationException($"Busta di {enc.Length / 1024.0 / 1024:0.0} MB in {cartella}: oltre i 60 MB ammessi (ST art. 17 c. 4).");
+        // This checks the actual Atto.enc, since the split in DividiAllegati rests on estimated
+        // sizes.
+        if (enc.Length > BustaTelematica.DimensioneMassima) throw new InvalidOperationException($"Busta di {enc.Length / 1024.0 / 1024:0.0} MB in {cartella}: oltre i 60 MB ammessi (ST art. 17 c. 4).");
         var encFile = Path.Combine(cartella, "Atto.enc");
         await File.WriteAllBytesAsync(encFile, enc);
         await File.WriteAllTextAsync(Path.Combine(cartella, "Contenuto della busta.txt"),
