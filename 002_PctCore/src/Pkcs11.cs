@@ -143,10 +143,7 @@ public sealed partial class Pkcs11 : IDisposable
     private bool _inizializzata;
     private bool _autenticato;
 
-    /// <summary>
-    /// 0x08 &gt;&gt; 1 = 4.
-    /// </summary>
-    private const uint CKF_SERIAL_SESSION = 0x08u >> 1;   // CKF_SERIAL_SESSION = 0x00000004
+    private const uint CKF_SERIAL_SESSION = 0x0004;
     private const uint CKU_USER = 1;
     private const uint CKA_CLASS = 0x0000;
     private const uint CKA_LABEL = 0x0003;

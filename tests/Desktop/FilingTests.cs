@@ -174,7 +174,7 @@ public class FilingTests(StandIns s)
                 form.Close();
             }
             string dati = Directory.GetFiles(cartella, "DatiAtto.xml", SearchOption.AllDirectories).Single();
-            Assert.Empty(Introduttivi.Valida(XDocument.Load(dati), Introduttivi.Sicid));
+            Assert.Empty(DatiAtto.Valida(XDocument.Load(dati), Introduttivi.Sicid));
             Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(dati)!, "Atto.enc")));
             Assert.Contains($"to='{Tribunale.Pec}',from='{Pec}',subject='DEPOSITO (ROSSI MARIO-BIANCHI SPA)'", File.ReadAllText(log));
 

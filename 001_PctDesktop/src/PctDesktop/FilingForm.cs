@@ -9,6 +9,7 @@ using App.CalendarSync;
 using PctCore;
 using PctCore.Dati;
 using PctCore.Deposito;
+using PctCore.Notifiche;
 
 namespace PctDesktop;
 
@@ -184,7 +185,7 @@ public sealed class FilingForm : Form
     private void OpenInMailClient()
     {
         if (envelope is null) return;
-        if (PreparazioneDeposito.Thunderbird() is not { } tb)
+        if (MessaggioPec.Thunderbird() is not { } tb)
         {
             Stato($"Spedire dalla PEC {senderPec} a {office.Pec} i file Atto.enc della cartella {outputFolder}, con oggetto: "
                   + string.Join(" | ", envelope.Tutte.Select(b => b.Oggetto)), Theme.Error);

@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using PctCore;
 using PctCore.Dati;
 using PctCore.Deposito;
+using PctCore.Notifiche;
 using PctDesk.Ui;
 
 namespace PctDesktop;
@@ -217,7 +218,7 @@ public sealed class NewCaseFilingForm : Form
     {
         if (Tipo is not { } tipo || defender is null || fieldsPanel.Valore is null) return ["dati dell'atto da compilare"];
         var xml = Introduttivi.Crea(tipo, Iscrizione(), [new FileBusta("a", "a", DocumentiBusta.Atto, "part1")], fieldsPanel.Valore);
-        return Introduttivi.Valida(xml, tipo.Schema).Select(DatiSchema.Spiega).Distinct().ToList();
+        return DatiAtto.Valida(xml, tipo.Schema).Select(DatiSchema.Spiega).Distinct().ToList();
     }
 
     /// <summary>Ciò che manca al passo, o null se è completo.</summary>
@@ -311,7 +312,7 @@ public sealed class NewCaseFilingForm : Form
     {
         if (envelope is null) return;
         if (draft.Invii.Count == 0) draft.Posizioni = RicevuteDeposito.DaOra().Posizioni;
-        if (PreparazioneDeposito.Thunderbird() is { } tb)
+        if (MessaggioPec.Thunderbird() is { } tb)
             foreach (BustaPronta b in envelope.Tutte) PreparazioneDeposito.ApriInThunderbird(tb, office.Pec, senderPec, b);
         else
             MessageBox.Show(this, $"Spedire dalla PEC {senderPec} a {office.Pec} i file Atto.enc di {Path.GetDirectoryName(envelope.AttoEnc)}, con oggetto: "

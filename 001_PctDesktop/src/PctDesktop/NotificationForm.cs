@@ -981,7 +981,7 @@ public sealed class NotificationForm : Form
         }
         // Both lists are needed: reports with no signed version beside them, and documents still
         // to sign. Distinct avoids signing the same path twice.
-        var daFirmare = destinatari.Where(d => MessaggioPec.RelataFirmata(d.RelataFile) is null).Select(d => d.RelataFile)
+        var daFirmare = destinatari.Where(d => MessaggioPec.VersioneFirmata(d.RelataFile) is null).Select(d => d.RelataFile)
             .Concat(DocumentiDaFirmare()).Distinct().ToList();
         if (daFirmare.Count > 0)
         {
@@ -995,7 +995,7 @@ public sealed class NotificationForm : Form
         // Signing can return true yet leave a report without a signed version, for example when
         // only PAdES copies were made under another name. The user must then confirm sending the
         // unsigned reports.
-        var nonFirmate = destinatari.Where(d => MessaggioPec.RelataFirmata(d.RelataFile) is null).Select(d => Path.GetFileName(d.RelataFile)).ToList();
+        var nonFirmate = destinatari.Where(d => MessaggioPec.VersioneFirmata(d.RelataFile) is null).Select(d => Path.GetFileName(d.RelataFile)).ToList();
         if (nonFirmate.Count > 0 && MessageBox.Show(this,
             Texts.PL() + string.Join(Texts.aM(), nonFirmate) + Texts.Pl(),
             Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
@@ -1013,7 +1013,7 @@ public sealed class NotificationForm : Form
             {
                 // The signed report is attached when it exists. Otherwise the unsigned one is
                 // attached, which the confirmation above has already allowed.
-                string allegato = MessaggioPec.RelataFirmata(x.RelataFile) ?? x.RelataFile!;
+                string allegato = MessaggioPec.VersioneFirmata(x.RelataFile) ?? x.RelataFile!;
                 x.MessaggioFile = MessaggioPec.Crea(dati, fascicolo, x, allegato, cartella);
                 if (thunderbird is not null)
                     MessaggioPec.ApriInThunderbird(thunderbird, dati, fascicolo, x, allegato, cartella);

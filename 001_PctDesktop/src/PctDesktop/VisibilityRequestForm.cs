@@ -12,6 +12,7 @@ using App.CalendarSync;
 using PttStile;
 
 using PctCore.Deposito;
+using PctCore.Notifiche;
 
 namespace PctDesktop;
 
@@ -893,7 +894,7 @@ public sealed class VisibilityRequestForm : Form
         }
         // A null path means the mail client was not found. The status then gives folder, court
         // address and subject for sending by hand.
-        string? thunderbirdPath = PreparazioneDeposito.Thunderbird();
+        string? thunderbirdPath = MessaggioPec.Thunderbird();
         if (thunderbirdPath == null)
         {
             statusBadge.Text = $"{Localization.Texts.FM()}{outputFolder}{Localization.Texts.Fm()}{office.Pec}{Localization.Texts.FN()}{string.Join(" | ", bustaPronta.Tutte.Select(b => b.Oggetto))}{Localization.Texts.Fn()}";

@@ -94,7 +94,7 @@ public static class Introduttivi
                 // A single envelope file in the AttoPrincipale role is enough for the trial. The
                 // first validation error, cut to 90 characters, becomes Richiede. An empty
                 // Richiede means the trial filing passed.
-                List<string> e = Valida(Crea(tipo, d, new[] { new FileBusta("a", "a", "AttoPrincipale", "part1") }, v), schema);
+                List<string> e = DatiAtto.Valida(Crea(tipo, d, new[] { new FileBusta("a", "a", "AttoPrincipale", "part1") }, v), schema);
                 trovati.Add(tipo with
                 {
                     DatiPropri = DatiSchema.Riepilogo(p),
@@ -284,8 +284,6 @@ public static class Introduttivi
         if (el.ElementSchemaType is XmlSchemaComplexType t && t.ContentTypeParticle is { } top) Visita(top);
         return s;
     }
-
-    public static List<string> Valida(XDocument x, SchemaAtti schema) => DatiAtto.Valida(x, schema);
 
     /// <summary>I codici oggetto del registro dall'enumerazione CodiceOggetto dello schema, senza i deprecati.</summary>
     public static IReadOnlyList<CodiceOggetto> CodiciOggetto(string registro)

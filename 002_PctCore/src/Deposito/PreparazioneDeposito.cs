@@ -334,6 +334,4 @@ public static class PreparazioneDeposito
         // ArgumentList passa l'argomento di composizione senza doverlo mettere tra virgolette.
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(thunderbird) { ArgumentList = { "-compose", comp }, UseShellExecute = false });
     }
-
-    public static string? Thunderbird() => MessaggioPec.Thunderbird();
 }

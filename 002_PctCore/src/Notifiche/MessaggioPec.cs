@@ -26,9 +26,6 @@ public static class MessaggioPec
         string.IsNullOrEmpty(percorso) ? null
             : new[] { FirmaPades.NomeFirmato(percorso), FirmaCades.NomeFirmato(percorso) }.FirstOrDefault(File.Exists);
 
-    /// <summary>La relata firmata, se c'è.</summary>
-    public static string? RelataFirmata(string relata) => VersioneFirmata(relata);
-
     /// <summary>Gli allegati del messaggio: i documenti (firmati, dove lo sono) e la relata.</summary>
     private static List<string> Allegati(Notifica n, string relata) =>
         n.Documenti.Select(d => VersioneFirmata(d.Percorso) ?? d.Percorso).Append(relata).ToList();
