@@ -57,7 +57,7 @@ namespace PctDesktop
         }
 
         /// <summary>PIN richiesto per info, null se annullato.</summary>
-        public static string Prompt(System.Windows.Forms.IWin32Window owner, InfoChiavetta info)
+        public static string Prompt(IWin32Window owner, InfoChiavetta info)
         {
             using (var dlg = new KeyPinDialog(info))
             {

@@ -12,7 +12,7 @@ using PctCore.Dati;
 
 namespace PctDesktop
 {
-    public sealed partial class MainForm : System.Windows.Forms.Form
+    public sealed partial class MainForm : Form
     {
         private async Task ExpandFascicoloAsync(Fascicolo fascicolo = null)
         {

@@ -78,7 +78,7 @@ public sealed partial class MainForm : Form {
             var esito = await consultation.AggiornaFascicoloAsync(Case, cancelToken, true);
             // Predicate is built once and reused on later calls. When no case matches, the
             // document count is 0.
-            var documenti = consultation.Archivio.Fascicoli().FirstOrDefault(Predicate ??= new Func<Fascicolo, bool>(IsSameCase))?.Documenti.Count ?? 0;
+            var documenti = consultation.Archivio.Fascicoli().FirstOrDefault(Predicate ??= IsSameCase)?.Documenti.Count ?? 0;
             return Case.CorteBreve + Texts.CaseSeparator() + Case.Rg + Texts.rX()
                 + (esito.Novita.Count > 0 ? Texts.rx() : Texts.EmptyValue())
                 + (documenti <= 0 ? Texts.ao() : $"{Texts.al()}{documenti}{Texts.rY()}")
@@ -193,7 +193,7 @@ public sealed partial class MainForm : Form {
             // The search works on a copy of the done codes. Afterwards the copy becomes
             // State.Fatti again.
             filter.Codes = State.Fatti.ToHashSet();
-            var trovati = await consultation.CercaInTuttaItaliaAsync(Uffici, filter.Codes, ProgressReporter ??= new Action<int, int, int>(ReportProgress), token);
+            var trovati = await consultation.CercaInTuttaItaliaAsync(Uffici, filter.Codes, ProgressReporter ??= ReportProgress, token);
             foreach (var (chiave, registri) in trovati)
             {
                 State.Trovati[chiave] = registri;

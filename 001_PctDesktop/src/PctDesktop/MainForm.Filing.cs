@@ -257,7 +257,7 @@ public sealed partial class MainForm : Form
                 continue;
             }
 
-            yield return Testi.CorteBreve(ufficio.Descrizione) + Texts.BrowsePromptMiddle() + string.Join(Texts.ListSeparator(), archiveRepository.GetRegistri(ufficio).Select((PctCore.Registro r) => r.Codice));
+            yield return Testi.CorteBreve(ufficio.Descrizione) + Texts.BrowsePromptMiddle() + string.Join(Texts.ListSeparator(), archiveRepository.GetRegistri(ufficio).Select(r => r.Codice));
         }
     }
 }

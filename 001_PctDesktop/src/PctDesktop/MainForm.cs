@@ -19,54 +19,54 @@ namespace PctDesktop
     /// </summary>
     public sealed partial class MainForm : Form
     {
-        private readonly PctCore.Dati.Archivio archive;
+        private readonly Archivio archive;
         private readonly PctSettings archiveRepository;
-        private PctCore.CatalogoUffici cachedOffices;
-        private PctCore.SessionePct session;
-        private PctCore.SessionePct Session => session;
-        private PctCore.Consultazione consultazione;
+        private CatalogoUffici cachedOffices;
+        private SessionePct session;
+        private SessionePct Session => session;
+        private Consultazione consultazione;
         private bool sessionBlocked;
-        private System.Threading.CancellationTokenSource cancellation;
-        private readonly global::PctDesktop.CaseDeskControl caseList = new();
-        private readonly global::PctDesktop.DeadlinePanel deadlinesView = new();
-        private readonly global::App.CalendarSync.CalendarSyncPanel cache;
-        private readonly global::App.CalendarSync.NotificationListControl notificationsView = new();
-        private readonly global::App.CalendarSync.CredentialStore pathHelper = new();
+        private CancellationTokenSource cancellation;
+        private readonly CaseDeskControl caseList = new();
+        private readonly DeadlinePanel deadlinesView = new();
+        private readonly App.CalendarSync.CalendarSyncPanel cache;
+        private readonly App.CalendarSync.NotificationListControl notificationsView = new();
+        private readonly App.CalendarSync.CredentialStore pathHelper = new();
         private bool initialized;
-        private readonly System.Windows.Forms.TabControl mainTabs = new()
+        private readonly TabControl mainTabs = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Fill
+            Dock = DockStyle.Fill
         };
         private readonly ToolbarPanel sideToolbar = new();
-        private readonly System.Windows.Forms.TabPage casesTab, tabDeadlines, tabNotifications, tabOffices;
-        private readonly System.Windows.Forms.ToolStripStatusLabel statusLabel = new()
+        private readonly TabPage casesTab, tabDeadlines, tabNotifications, tabOffices;
+        private readonly ToolStripStatusLabel statusLabel = new()
         {
-            Spring = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft
+            Spring = true, TextAlign = ContentAlignment.MiddleLeft
         };
         private readonly ProgressBarHost progressBar = new()
         {
-            Visible = false, Width = 220, Style = System.Windows.Forms.ProgressBarStyle.Marquee
+            Visible = false, Width = 220, Style = ProgressBarStyle.Marquee
         };
-        private readonly System.Windows.Forms.ToolStripStatusLabel sessionStatusLabel = new()
+        private readonly ToolStripStatusLabel sessionStatusLabel = new()
         {
             Text = Texts.Iu(),
-            ForeColor = global::PctDesktop.Theme.Alert,
-            Margin = new System.Windows.Forms.Padding(12, 0, 16, 0),
-            ImageScaling = System.Windows.Forms.ToolStripItemImageScaling.None
+            ForeColor = Theme.Alert,
+            Margin = new Padding(12, 0, 16, 0),
+            ImageScaling = ToolStripItemImageScaling.None
         };
-        private readonly System.Windows.Forms.ToolStripStatusLabel countLabel = new()
+        private readonly ToolStripStatusLabel countLabel = new()
         {
-            Font = global::PctDesktop.Theme.Regular(9.5f)
+            Font = Theme.Regular(9.5f)
         };
         private readonly GlyphButton depositButton, keyButton, refreshButton, documentButton, cutButton, folderButton, saveButton, licenseButton, stopButton;
         private readonly bool searchItalyOnStartup;
-        private readonly global::App.CalendarSync.License license;
-        private readonly global::App.CalendarSync.LicenseManager subscription;
-        private readonly System.Windows.Forms.Panel bottomPanel = new()
+        private readonly App.CalendarSync.License license;
+        private readonly App.CalendarSync.LicenseManager subscription;
+        private readonly Panel bottomPanel = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Top, BackColor = global::PctDesktop.Theme.PageBackground
+            Dock = DockStyle.Top, BackColor = Theme.PageBackground
         };
-        private readonly System.Collections.Generic.HashSet<string> pendingKeys = new();
+        private readonly HashSet<string> pendingKeys = new();
         private string fiscalCodeCache;
         private bool capturing;
         private string captured;
@@ -79,14 +79,14 @@ namespace PctDesktop
         }
 
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public global::App.CalendarSync.License Licenza
+        public App.CalendarSync.License Licenza
         {
             get => license;
             init => license = value;
         }
 
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public global::App.CalendarSync.LicenseManager Abbonamento
+        public App.CalendarSync.LicenseManager Abbonamento
         {
             get => subscription;
             init => subscription = value;
@@ -94,35 +94,35 @@ namespace PctDesktop
 
         public MainForm(string cartellaArchivio = null)
         {
-            archive = new PctCore.Dati.Archivio(cartellaArchivio);
+            archive = new Archivio(cartellaArchivio);
             archiveRepository = PctSettings.Load(archive);
-            global::App.CalendarSync.CredentialStore.Cartella = System.IO.Path.Combine(archive.Cartella, Texts.IV());
-            cache = new global::App.CalendarSync.CalendarSyncPanel(archiveRepository, SaveRegistry, GetCases, DescribeOffices, BuildSummaryText);
-            this.Text = Texts.Iv(); global::PctDesktop.Theme.Apply(this);
+            App.CalendarSync.CredentialStore.Cartella = Path.Combine(archive.Cartella, Texts.IV());
+            cache = new App.CalendarSync.CalendarSyncPanel(archiveRepository, SaveRegistry, GetCases, DescribeOffices, BuildSummaryText);
+            this.Text = Texts.Iv(); Theme.Apply(this);
             // A failure loading the icon is ignored so the window still opens.
-            try { this.Icon = global::PctDesktop.AppIcons.Product(); } catch { }
+            try { this.Icon = AppIcons.Product(); } catch { }
             // This size applies when the window is restored from maximised.
-            this.Size = new System.Drawing.Size(1440, 900);
-            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-            this.WindowState = System.Windows.Forms.FormWindowState.Maximized;
+            this.Size = new Size(1440, 900);
+            this.StartPosition = FormStartPosition.CenterScreen;
+            this.WindowState = FormWindowState.Maximized;
 
-            var schePiantina = new global::PctDesktop.SummaryForm { Text = Texts.IW() };
-            keyButton = CreateToolButton(Texts.DI(), PttStile.Glifo.Chiave, this.OnStartup);
-            refreshButton = CreateToolButton(Texts.Iw(), PttStile.Glifo.Aggiorna, this.OnRefresh);
-            documentButton = CreateToolButton(Texts.IX(), PttStile.Glifo.Documento, this.OnSettings);
-            cutButton = CreateToolButton(Texts.Ix(), PttStile.Glifo.Corte, this.OnSelectOffices);
-            folderButton = CreateToolButton(Texts.IY(), PttStile.Glifo.Cartella, this.OnCaseOpened);
-            saveButton = CreateToolButton(Texts.Iy(), PttStile.Glifo.Salva, this.OnReport);
-            saveButton.Visible = global::PctDesktop.AppFlags.Deposito;
-            depositButton = CreateToolButton(Texts.IZ(), PttStile.Glifo.Chiave, this.OnEditParties);
-            depositButton.Visible = global::PctDesktop.AppFlags.Deposito || global::PctDesktop.AppFlags.Notifiche;
-            licenseButton = CreateToolButton(Texts.Iz(), PttStile.Glifo.Licenza, this.OnSubscription);
-            stopButton = CreateToolButton(Texts.iA(), PttStile.Glifo.Stop, this.OnCancel);
+            var schePiantina = new SummaryForm { Text = Texts.IW() };
+            keyButton = CreateToolButton(Texts.DI(), Glifo.Chiave, this.OnStartup);
+            refreshButton = CreateToolButton(Texts.Iw(), Glifo.Aggiorna, this.OnRefresh);
+            documentButton = CreateToolButton(Texts.IX(), Glifo.Documento, this.OnSettings);
+            cutButton = CreateToolButton(Texts.Ix(), Glifo.Corte, this.OnSelectOffices);
+            folderButton = CreateToolButton(Texts.IY(), Glifo.Cartella, this.OnCaseOpened);
+            saveButton = CreateToolButton(Texts.Iy(), Glifo.Salva, this.OnReport);
+            saveButton.Visible = AppFlags.Deposito;
+            depositButton = CreateToolButton(Texts.IZ(), Glifo.Chiave, this.OnEditParties);
+            depositButton.Visible = AppFlags.Deposito || AppFlags.Notifiche;
+            licenseButton = CreateToolButton(Texts.Iz(), Glifo.Licenza, this.OnSubscription);
+            stopButton = CreateToolButton(Texts.iA(), Glifo.Stop, this.OnCancel);
             stopButton.Danger = true;
             // The stop button starts hidden and red.
             stopButton.Visible = false;
             refreshButton.Primary = true;
-            schePiantina.ButtonPanel.Controls.AddRange(new System.Windows.Forms.Control[] { keyButton, refreshButton, documentButton, cutButton, folderButton, saveButton, depositButton, licenseButton, stopButton });
+            schePiantina.ButtonPanel.Controls.AddRange(new Control[] { keyButton, refreshButton, documentButton, cutButton, folderButton, saveButton, depositButton, licenseButton, stopButton });
 
             casesTab = CreateTabPage(Texts.ia(), caseList);
             tabDeadlines = CreateTabPage(Texts.iB(), deadlinesView);
@@ -130,10 +130,10 @@ namespace PctDesktop
             tabOffices = CreateTabPage(Texts.ib(), cache);
             // Without the notifications flag the notifications tab is left out, giving three tabs
             // instead of four.
-            mainTabs.TabPages.AddRange(global::PctDesktop.AppFlags.Notifiche
-                ? new System.Windows.Forms.TabPage[] { casesTab, tabDeadlines, tabNotifications, tabOffices }
-                : new System.Windows.Forms.TabPage[] { casesTab, tabDeadlines, tabOffices });
-            sideToolbar.Bind(mainTabs, global::PctDesktop.AppFlags.Notifiche ? new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Documento, Glifo.Impostazioni } : new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Impostazioni });
+            mainTabs.TabPages.AddRange(AppFlags.Notifiche
+                ? new TabPage[] { casesTab, tabDeadlines, tabNotifications, tabOffices }
+                : new TabPage[] { casesTab, tabDeadlines, tabOffices });
+            sideToolbar.Bind(mainTabs, AppFlags.Notifiche ? new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Documento, Glifo.Impostazioni } : new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Impostazioni });
 
             notificationsView.NuovaRichiesta += OnOpenSelected;
             notificationsView.ApriRichiesta += OnNoticeSend;
@@ -163,9 +163,9 @@ namespace PctDesktop
             caseList.DocumentiFascicoloRichiesti += OnHelpRequested;
             deadlinesView.FascicoloRichiesto += OnSearchRequested;
 
-            var barraStato = new System.Windows.Forms.StatusStrip();
-            global::PctDesktop.StatusStripStyler.Apply(barraStato);
-            sessionStatusLabel.Image = global::PctDesktop.IconFactory.Create(Glifo.Segnale, 18, global::PctDesktop.Theme.Alert);
+            var barraStato = new StatusStrip();
+            StatusStripStyler.Apply(barraStato);
+            sessionStatusLabel.Image = IconFactory.Create(Glifo.Segnale, 18, Theme.Alert);
             barraStato.Items.Add(statusLabel);
             barraStato.Items.Add(progressBar);
             barraStato.Items.Add(sessionStatusLabel);
@@ -177,10 +177,10 @@ namespace PctDesktop
             // these Add calls changes the layout.
             Controls.Add(mainTabs);
             Controls.Add(sideToolbar);
-            caseList.ToolbarPanel.Dock = System.Windows.Forms.DockStyle.Fill;
+            caseList.ToolbarPanel.Dock = DockStyle.Fill;
             caseList.ToolbarPanel.AutoSize = false;
             caseList.ToolbarPanel.WrapContents = false;
-            bottomPanel.Controls.AddRange(new System.Windows.Forms.Control[] { caseList.ToolbarPanel, deadlinesView.FilterPanel, notificationsView.ActionPanel });
+            bottomPanel.Controls.AddRange(new Control[] { caseList.ToolbarPanel, deadlinesView.FilterPanel, notificationsView.ActionPanel });
             Controls.Add(bottomPanel);
             Controls.Add(schePiantina);
             Controls.Add(barraStato);
@@ -196,7 +196,7 @@ namespace PctDesktop
         {
             // The height goes through Theme.Scale for this form instead of being fixed in the
             // field initialiser.
-            bottomPanel.Height = global::PctDesktop.Theme.Scale(this, 60);
+            bottomPanel.Height = Theme.Scale(this, 60);
             // All three command panels share bottomPanel and at most one is shown. The offices tab
             // shows none of them.
             caseList.ToolbarPanel.Visible = ReferenceEquals(mainTabs.SelectedTab, casesTab);
@@ -204,13 +204,13 @@ namespace PctDesktop
             notificationsView.ActionPanel.Visible = ReferenceEquals(mainTabs.SelectedTab, tabNotifications);
         }
 
-        private static System.Windows.Forms.TabPage CreateTabPage(string titolo, System.Windows.Forms.Control contenuto)
+        private static TabPage CreateTabPage(string titolo, Control contenuto)
         {
-            var tab = new System.Windows.Forms.TabPage(titolo) { BackColor = global::PctDesktop.Theme.PageBackground, Padding = new System.Windows.Forms.Padding(10, 8, 10, 6) };
+            var tab = new TabPage(titolo) { BackColor = Theme.PageBackground, Padding = new Padding(10, 8, 10, 6) };
             tab.Controls.Add(contenuto); return tab;
         }
 
-        private static GlyphButton CreateToolButton(string testo, PttStile.Glifo glifo, System.EventHandler handler)
+        private static GlyphButton CreateToolButton(string testo, Glifo glifo, EventHandler handler)
         {
             var bottone = new GlyphButton(testo, glifo); bottone.Click += handler; return bottone;
         }
@@ -221,20 +221,20 @@ namespace PctDesktop
             // The archive must be loaded first, because the three steps below all read
             // caseList.Fascicoli.
             caseList.LoadArchive(archive);
-            global::App.CalendarSync.CaseAgenda.SyncHearings(caseList.Fascicoli, archive.Cartella, NomeAvvocato);
+            App.CalendarSync.CaseAgenda.SyncHearings(caseList.Fascicoli, archive.Cartella, NomeAvvocato);
             deadlinesView.EnumerateRows(caseList.Fascicoli);
             notificationsView.LoadNotifications(archive.Notifiche(), caseList.Fascicoli);
         }
 
-        private string FileCatalogo => System.IO.Path.Combine(archive.Cartella, Texts.iC());
+        private string FileCatalogo => Path.Combine(archive.Cartella, Texts.iC());
 
-        private PctCore.CatalogoUffici TryGetCatalogo()
+        private CatalogoUffici TryGetCatalogo()
         {
             // Only a successful load is cached. A missing file or a parse failure returns null and
             // is retried on the next call. Once cached, later changes to the file are not re-read.
             if (cachedOffices != null) return cachedOffices;
-            if (!System.IO.File.Exists(FileCatalogo)) return null;
-            try { return cachedOffices = PctCore.CatalogoUffici.DaFile(FileCatalogo); }
+            if (!File.Exists(FileCatalogo)) return null;
+            try { return cachedOffices = CatalogoUffici.DaFile(FileCatalogo); }
             catch { return null; }
         }
 
@@ -246,21 +246,21 @@ namespace PctDesktop
             if (session != null) return true;
             if (sessionBlocked)
             {
-                System.Windows.Forms.MessageBox.Show(this, Texts.ic(),
-                    this.Text, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                MessageBox.Show(this, Texts.ic(),
+                    this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
             try
             {
                 Cursor = Cursors.WaitCursor;
-                var configurazione = new PctCore.ConfigurazionePct
+                var configurazione = new ConfigurazionePct
                 {
-                    CartellaLog = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(archive.Cartella), Texts.iD()),
+                    CartellaLog = Path.Combine(Path.GetDirectoryName(archive.Cartella), Texts.iD()),
                     ModelloUrl = archiveRepository.ModelloUrl,
                     ModelloUrlServizi = archiveRepository.ModelloUrlServizi,
                     UrlCertificatoUfficio = archiveRepository.UrlCertificatoUfficio,
                 };
-                session = PctCore.SessionePct.Apri(PromptKey, configurazione, null, null);
+                session = SessionePct.Apri(PromptKey, configurazione, null, null);
 
                 // Confronto con la licenza inserita: se la chiavetta è di un altro titolare,
                 // la sessione si chiude con un avviso.
@@ -268,39 +268,39 @@ namespace PctDesktop
                 // The check runs only when the licence carries a fiscal code. With no licence, or
                 // an empty code, any key is accepted. The comparison ignores case.
                 if (!string.IsNullOrEmpty(fiscaleLicenza)
-                    && !string.Equals(fiscaleLicenza, session.CodiceFiscale, System.StringComparison.OrdinalIgnoreCase))
+                    && !string.Equals(fiscaleLicenza, session.CodiceFiscale, StringComparison.OrdinalIgnoreCase))
                 {
                     // Read the fiscal code before disconnecting. DisconnectSession disposes the
                     // session and sets it to null, so reading session.CodiceFiscale afterwards
                     // would throw.
                     var aperta = session.CodiceFiscale;
                     DisconnectSession(Texts.id());
-                    System.Windows.Forms.MessageBox.Show(this,
-                        Texts.iE() + aperta + Texts.ie() + fiscaleLicenza + Texts.ao() + System.Environment.NewLine + System.Environment.NewLine
+                    MessageBox.Show(this,
+                        Texts.iE() + aperta + Texts.ie() + fiscaleLicenza + Texts.ao() + Environment.NewLine + Environment.NewLine
                         + Texts.iF(),
-                        this.Text, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                        this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return false;
                 }
 
                 sessionStatusLabel.Text = Texts.@if() + session.CodiceFiscale + Texts.T();
-                sessionStatusLabel.ForeColor = global::PctDesktop.Theme.Success;
-                sessionStatusLabel.Image = global::PctDesktop.IconFactory.Create(Glifo.Segnale, 18, global::PctDesktop.Theme.Success);
+                sessionStatusLabel.ForeColor = Theme.Success;
+                sessionStatusLabel.Image = IconFactory.Create(Glifo.Segnale, 18, Theme.Success);
                 UpdateConnectionButtons();
                 return true;
             }
-            catch (System.OperationCanceledException)
+            catch (OperationCanceledException)
             {
                 return false;
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 // A message starting with this prefix blocks the session for good. sessionBlocked
                 // is only ever set to true here, so every later call stops at the warning above
                 // instead of trying the key again.
                 if (e.Message.StartsWith(Texts.iG()))
                     sessionBlocked = true;
-                System.Windows.Forms.MessageBox.Show(this, e.Message, this.Text,
-                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                MessageBox.Show(this, e.Message, this.Text,
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
             finally
@@ -322,8 +322,8 @@ namespace PctDesktop
             try { session?.Dispose(); } catch { }
             session = null;
             sessionStatusLabel.Text = Texts.ig() + motivo + Texts.T();
-            sessionStatusLabel.ForeColor = global::PctDesktop.Theme.Alert;
-            sessionStatusLabel.Image = global::PctDesktop.IconFactory.Create(Glifo.Segnale, 18, global::PctDesktop.Theme.Alert);
+            sessionStatusLabel.ForeColor = Theme.Alert;
+            sessionStatusLabel.Image = IconFactory.Create(Glifo.Segnale, 18, Theme.Alert);
             UpdateConnectionButtons();
         }
 
@@ -334,7 +334,7 @@ namespace PctDesktop
             // before a session exists, refresh after.
             bool dentro = session != null;
             keyButton.Text = dentro ? Texts.iH() : Texts.DI();
-            keyButton.Glyph = dentro ? PttStile.Glifo.Aggiorna : PttStile.Glifo.Chiave;
+            keyButton.Glyph = dentro ? Glifo.Aggiorna : Glifo.Chiave;
             keyButton.Primary = !dentro;
             refreshButton.Primary = dentro;
             keyButton.Invalidate(); refreshButton.Invalidate();
@@ -342,26 +342,26 @@ namespace PctDesktop
 
         // Il nome digitato nelle impostazioni, altrimenti quello dell'utente di Windows.
         private string NomeAvvocato =>
-            string.IsNullOrWhiteSpace(archiveRepository.AvvocatoNome) ? System.Environment.UserName : archiveRepository.AvvocatoNome;
+            string.IsNullOrWhiteSpace(archiveRepository.AvvocatoNome) ? Environment.UserName : archiveRepository.AvvocatoNome;
 
         // Apre le scadenze del fascicolo, dopo aver allineato le udienze.
-        private void OpenScadenzaDialog(PctCore.Dati.Fascicolo fascicolo, PctCore.Dati.Evento evento = null)
+        private void OpenScadenzaDialog(Fascicolo fascicolo, Evento evento = null)
         {
             AgendaEntryBuilder d = new AgendaEntryBuilder();
             d.Form = this; d.Case = fascicolo;
 
             try
             {
-                var servizio = global::App.CalendarSync.CaseAgenda.GetOrCreateService(archive.Cartella, NomeAvvocato);
-                var dati = global::App.CalendarSync.CaseAgenda.BuildDatiFascicolo(d.Case);
+                var servizio = App.CalendarSync.CaseAgenda.GetOrCreateService(archive.Cartella, NomeAvvocato);
+                var dati = App.CalendarSync.CaseAgenda.BuildDatiFascicolo(d.Case);
                 // Hearings are aligned as of today before the dialog opens, so it starts from the
                 // current hearings.
                 servizio.AllineaUdienze(
-                    [dati], System.DateOnly.FromDateTime(System.DateTime.Today),
+                    [dati], DateOnly.FromDateTime(DateTime.Today),
                     Texts.ih());
                 using var f = new DeadlineForm(servizio, dati, d.BuildAgendaBody, d.Refresh,
                     evento?.Giorno is { } g
-                        ? new StudioDesk.Scadenze.EventoStorico(System.DateOnly.FromDateTime(g),
+                        ? new StudioDesk.Scadenze.EventoStorico(DateOnly.FromDateTime(g),
                             evento.Descrizione, evento.Tipo ?? Texts.EmptyValue())
                         : null);
                 f.ShowDialog(this);
@@ -369,40 +369,40 @@ namespace PctDesktop
                 // alignment or from the dialog, lands in the catch below instead.
                 deadlinesView.EnumerateRows(caseList.Fascicoli);     // il dialogo può aver cambiato udienze e scadenze
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
-                System.Windows.Forms.MessageBox.Show(this, Texts.iI() + System.Environment.NewLine + e.Message, this.Text);
+                MessageBox.Show(this, Texts.iI() + Environment.NewLine + e.Message, this.Text);
             }
         }
 
         // Esporta le voci dei fascicoli in un file scelto dall'utente.
         private void ExportFascicoliFile()
         {
-            var (valore, senzaFascicolo) = global::App.CalendarSync.CalendarExport.BuildIcsCalendar(caseList.Fascicoli, archiveRepository);
+            var (valore, senzaFascicolo) = App.CalendarSync.CalendarExport.BuildIcsCalendar(caseList.Fascicoli, archiveRepository);
             // Zero means there is nothing to export. The user gets a message and no save dialog is
             // shown.
             if (senzaFascicolo == 0)
             {
-                System.Windows.Forms.MessageBox.Show(this, Texts.ii(), this.Text);
+                MessageBox.Show(this, Texts.ii(), this.Text);
                 return;
             }
-            var andata = new System.Windows.Forms.SaveFileDialog
+            var andata = new SaveFileDialog
             {
                 Filter = Texts.iJ(),
-                FileName = $"{Texts.ij()}{System.DateTime.Today.ToString(Texts.GS())}{Texts.iK()}",
+                FileName = $"{Texts.ij()}{DateTime.Today.ToString(Texts.GS())}{Texts.iK()}",
             };
             try
             {
-                if (andata.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
+                if (andata.ShowDialog(this) != DialogResult.OK) return;
                 // UTF8Encoding(false) writes the file without a byte order mark.
-                System.IO.File.WriteAllText(andata.FileName, valore, new System.Text.UTF8Encoding(false));
+                File.WriteAllText(andata.FileName, valore, new System.Text.UTF8Encoding(false));
                 statusLabel.Text = $"{Texts.ik()}{senzaFascicolo}{Texts.iL()}{andata.FileName}{Texts.ao()}";
             }
             finally { andata?.Dispose(); }
         }
 
         // Vero se il profilo o qualche evento del fascicolo è ancora da leggere.
-        private static bool HasPendingEvents(PctCore.Dati.Fascicolo fascicolo) =>
+        private static bool HasPendingEvents(Fascicolo fascicolo) =>
             fascicolo.ProfiloDaLeggere || fascicolo.Eventi.Any(e => e.ContenutoDaLeggere);
 
         // Il resoconto dell'ultimo giro, da rileggere al volo.
@@ -419,7 +419,7 @@ namespace PctDesktop
                 : $"{esito.Trovati.Count}{Texts.im()}";
             // When the completion time is missing or does not parse in the current culture, the
             // summary is given without a date and time.
-            if (!System.DateTime.TryParse(esito.Completata, out var quando))
+            if (!DateTime.TryParse(esito.Completata, out var quando))
                 return $"{Texts.@in()}{esito.Fatti.Count}{Texts.iO()}{trovati}{Texts.io()}";
             return $"{Texts.iP()}{quando.ToString(Texts.Y())}{Texts.ip()}{quando.ToString(Texts.IF())}{Texts.N()}{esito.Fatti.Count}{Texts.iQ()}{trovati}{Texts.iq()}";
         }
