@@ -23,16 +23,6 @@ public sealed partial class MainForm : Form
 
     IEnumerable<Fascicolo> GetCases() => caseList.Fascicoli;
 
-    void PersistRegistryOnSelect()
-    {
-        archiveRepository.Save(archive);
-    }
-
-    void PersistRegistryOnClose()
-    {
-        archiveRepository.Save(archive);
-    }
-
 
     // =====================================================================
     //  Rubrica delle parti
@@ -147,7 +137,7 @@ public sealed partial class MainForm : Form
         // are refreshed only after the interactive path.
         var cartella = w == null
             ? FolderResolver.LookupLinkedFolder(archive, f)
-            : FolderResolver.ResolveFolder(w, archive, f, archiveRepository, PersistRegistryOnSelect, true, aggiornaPrima);
+            : FolderResolver.ResolveFolder(w, archive, f, archiveRepository, SaveRegistry, true, aggiornaPrima);
         if (w != null) caseList.RefreshExcludedKeys();
         // The configured subfolder is appended only when a folder was found; otherwise the result
         // stays null.
@@ -167,7 +157,7 @@ public sealed partial class MainForm : Form
         var sceltoFascicolo = selezionato ?? GetCurrentCase();
         if (sceltoFascicolo == null) { statusLabel.Text = Texts.SelectCaseFirst(); return; }
         // This path passes the close-time save callback and false, unlike ResolveCaseFolder.
-        var cartella = FolderResolver.ResolveFolder(this, archive, sceltoFascicolo, archiveRepository, PersistRegistryOnClose, false, aggiornare);
+        var cartella = FolderResolver.ResolveFolder(this, archive, sceltoFascicolo, archiveRepository, SaveRegistry, false, aggiornare);
         caseList.RefreshExcludedKeys();
         if (cartella != null) OpenFolder(cartella);
     }
@@ -212,8 +202,6 @@ public sealed partial class MainForm : Form
 
     void OnOpenFolder(object? sender, EventArgs e) => SendNotification(null, false);
 
-    void OnPartiesDialog(object? sender, EventArgs e) => EditParties();
-
     void OnCaseAction(object? sender, (Fascicolo, bool) x) => SendNotification(x.Item1, x.Item2);
 
     async void OnSync(object? sender, EventArgs e)
@@ -241,21 +229,15 @@ public sealed partial class MainForm : Form
         await SelectCalendarAsync();
     }
 
-    void OnShowCases(object? sender, EventArgs e) => ExportFascicoliFile();
-
     void OnCaseChosen(object? sender, Fascicolo fascicolo) => OpenScadenzaDialog(fascicolo, null);
 
     void OnCaseLoad(object? sender, EventArgs e) => HandleNewRequestAsync();
-
-    void OnRefreshAll(object? sender, EventArgs e) => ExportFascicoliFile();
 
     void OnFilterChanged(object? sender, bool aggiornare) => OpenCaseFolder(aggiornare, null);
 
     void OnTimer(object? sender, EventArgs e) => UpdateTabVisibility();
 
     void OnCountChanged(object? sender, EventArgs e) => countLabel.Text = caseList.Conteggio;
-
-    void OnCaseSelected(object? sender, Fascicolo fascicolo) => OpenScadenzaDialog(fascicolo, null);
 
     void OnCaseAction(object? sender, (Fascicolo, Evento) x) => OpenScadenzaDialog(x.Item1, x.Item2);
 

@@ -65,11 +65,6 @@ namespace PctDesktop
             await RefreshDeadlinesAsync();
         }
 
-        private async void OnHelp(object sender, EventArgs e)
-        {
-            await RunTaskAsync(true);
-        }
-
         private async void OnHelpRequested(object sender, EventArgs e)
         {
             await DownloadCaseFilesAsync(null);

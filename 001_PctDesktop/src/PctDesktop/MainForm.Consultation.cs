@@ -79,8 +79,8 @@ namespace PctDesktop
                 context.Notifica,
                 context.Fascicolo,
                 archiveRepository,
-                context.SaveRubrica,
-                Session?.CodiceFiscale,
+                SaveRegistry,
+                session?.CodiceFiscale,
                 LookupSubject,
                 context.ChooseFolder,
                 RemoveNotice,
@@ -112,7 +112,7 @@ namespace PctDesktop
             {
                 Cursor = Cursors.WaitCursor;
                 statusLabel.Text = Texts.DownloadingCatalog();
-                string xml = await Session.Cliente.CatalogoUfficiXmlAsync(CancellationToken.None);
+                string xml = await session.Cliente.CatalogoUfficiXmlAsync(CancellationToken.None);
                 CatalogoUffici catalogo = CatalogoUffici.DaXml(xml);
                 // An empty catalogue counts as a failure. The catch then keeps the cached copy,
                 // and the file on disk is not overwritten.
@@ -159,7 +159,7 @@ namespace PctDesktop
             context.CodiciGl = archiveRepository.Uffici
                 .Select(catalogo.Per)
                 .OfType<Ufficio>()
-                .Select(CachedDelegates.Instance.GetOfficeCode)
+                .Select(CachedDelegates.Instance.GetGlCode)
                 .ToHashSet();
             // OrderByDescending on a bool puts offices in the set first.
             context.Uffici = catalogo.Uffici
@@ -169,7 +169,7 @@ namespace PctDesktop
                 .ThenBy(CachedDelegates.Instance.GetOfficeName)
                 .ToList();
             int pending = context.Uffici.Count(context.IsPending);
-            int registri = context.Uffici.Where(context.IsNotDone).Sum(CachedDelegates.Instance.CountRegistri);
+            int registri = context.Uffici.Where(context.IsPending).Sum(CachedDelegates.Instance.CountRegistri);
             string message = $"{Texts.SearchConfirmPrefix()}{pending}{Texts.SearchConfirmMiddle()}{registri}{Texts.SearchConfirmSuffix()}";
             if (MessageBox.Show(this, message + Texts.SearchConfirmQuestion(), Texts.SearchTitle(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
@@ -184,7 +184,7 @@ namespace PctDesktop
         {
             // A session whose key is no longer connected is dropped before a new consultation is
             // attempted.
-            if (Session != null && !Session.Collegata)
+            if (session != null && !session.Collegata)
             {
                 DisconnectSession(Texts.KeyDisconnected());
             }
@@ -198,9 +198,9 @@ namespace PctDesktop
                 // a code.
                 if (codice.Contains('@'))
                 {
-                    return await Session.Cliente.RegindePerIndirizzoAsync(codice, CancellationToken.None);
+                    return await session.Cliente.RegindePerIndirizzoAsync(codice, CancellationToken.None);
                 }
-                return await Session.Cliente.RegindePerCodiceAsync(codice, CancellationToken.None);
+                return await session.Cliente.RegindePerCodiceAsync(codice, CancellationToken.None);
             }
             catch (ChiavettaScollegata)
             {
@@ -231,7 +231,7 @@ namespace PctDesktop
             {
                 return null;
             }
-            return consultazione = new Consultazione(Session, archive, catalogo);
+            return consultazione = new Consultazione(session, archive, catalogo);
         }
 
         private async Task SyncCalendarAsync()

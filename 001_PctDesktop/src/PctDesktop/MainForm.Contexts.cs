@@ -104,32 +104,10 @@ public sealed partial class MainForm : Form {
         }
     }
 
-    private sealed class CertificatePrintContext
-    {
-        public MainForm Form;
-        public Fascicolo Fascicolo;
-        public Consultazione Consultation;
-        public Ufficio Office;
-
-        internal string ExportFascicolo(IWin32Window owner)
-        {
-            return Form.ResolveCaseFolder(owner, Fascicolo, false);
-        }
-
-        internal Task<byte[]?> LoadCertificateAsync()
-        {
-            return Consultation.CertificatoUfficioAsync(Office);
-        }
-    }
-
     private sealed class FascicoloContext
     {
         public Fascicolo Fascicolo;
-        internal bool IsSameFascicolo(Fascicolo  f){
-            return f.Chiave == Fascicolo.Chiave;
-        }
-
-        internal bool IsSameFascicoloKey(Fascicolo  f)
+        internal bool IsSameFascicolo(Fascicolo  f)
         {
             return f.Chiave == Fascicolo.Chiave;
         }
@@ -178,11 +156,6 @@ public sealed partial class MainForm : Form {
         }
 
         internal bool IsPending(Ufficio u)
-        {
-            return !State.Fatti.Contains(u.Codice);
-        }
-
-        internal bool IsNotDone(Ufficio u)
         {
             return !State.Fatti.Contains(u.Codice);
         }
@@ -275,11 +248,6 @@ public sealed partial class MainForm : Form {
             return f.Chiave == Notifica.Fascicolo;
         }
 
-        internal void SaveRubrica()
-        {
-            Form.archiveRepository.Save(Form.archive);
-        }
-
         internal string ChooseFolder(IWin32Window owner)
         {
             if (!UseChosenFolder)
@@ -354,11 +322,6 @@ public sealed partial class MainForm : Form {
         {
             // The key PIN is asked once and kept in Form.captured. If the dialog returns null, the
             // next call asks again.
-            return Form.captured ?? (Form.captured = KeyPinDialog.Prompt(Form, Session.Info));
-        }
-
-        internal string GetCachedInfo()
-        {
             return Form.captured ?? (Form.captured = KeyPinDialog.Prompt(Form, Session.Info));
         }
     }

@@ -111,7 +111,7 @@ public sealed partial class MainForm : Form
                 // whole list.
                 firmati.Add(usePades
                     ? context.Session.FirmaPades(documento, context.GetInfo)
-                    : context.Session.FirmaCades(documento, context.GetCachedInfo));
+                    : context.Session.FirmaCades(documento, context.GetInfo));
             }
             return firmati;
         }
@@ -124,7 +124,7 @@ public sealed partial class MainForm : Form
 
     private async Task SetVisibilityAsync(Fascicolo fascicolo)
     {
-        CertificatePrintContext context = new CertificatePrintContext { Form = this, Fascicolo = fascicolo };
+        FascicoloPrintContext context = new FascicoloPrintContext { Form = this, Fascicolo = fascicolo };
         await VerifyNotificanteAsync();
         if (session != null && !session.Collegata)
         {
@@ -220,7 +220,7 @@ public sealed partial class MainForm : Form
             await SetVisibilityAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicolo) ?? context.Fascicolo);
             return;
         }
-        await OpenFascicoloAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicoloKey) ?? context.Fascicolo);
+        await OpenFascicoloAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicolo) ?? context.Fascicolo);
     }
 
     private async Task SelectUfficioAsync(Ufficio ufficio, string registro)

@@ -30,11 +30,9 @@ public sealed partial class MainForm : Form
 		public readonly Func<KeyValuePair<string, string>, bool> FileExists = kv => File.Exists (kv.Value);
 		public readonly Func<KeyValuePair<string, string>, string> GetPairKey = kv => kv.Key;
 		public readonly Func<Evento, bool> HasDocument = e => e.IdDocumento != null;
-		public readonly Func<Evento, bool> HasDocumentId = e => e.IdDocumento != null;
 		public readonly Func<Evento, string> GetDocumentId = e => e.IdDocumento!;
 		public readonly Func<IGrouping<string, Evento>, Evento> GetFirstEvento = g => g.First ();
 		public readonly Func<Fascicolo, int> ParseYear = f => int.TryParse (f.Anno, out int anno) ? anno : 0;
-		public readonly Func<Ufficio, string> GetOfficeCode = u => u.CodiceGL;
 		public readonly Func<Ufficio, bool> HasRegistri = u => Consultazione.Registri (u).Count > 0;
 		public readonly Func<Ufficio, string> GetGlCode = u => u.CodiceGL;
 		public readonly Func<Ufficio, string> GetOfficeName = u => u.Descrizione;

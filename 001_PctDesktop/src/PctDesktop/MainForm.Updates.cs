@@ -19,15 +19,15 @@ namespace PctDesktop {
         private async Task VerifyNotificanteAsync() {
             // An unplugged key ends the session first, so a complete profile then returns at 30
             // without querying the register.
-            if (this.Session != null && !this.Session.Collegata) { this.DisconnectSession(Texts.KeyDisconnected()); }
+            if (this.session != null && !this.session.Collegata) { this.DisconnectSession(Texts.KeyDisconnected()); }
             // Il Notificante è già verificato se ha codice fiscale, PEC e CAP dello studio.
             bool avvocato = this.archiveRepository.NotificanteVerificato.Length > 0
                 && this.archiveRepository.AvvocatoCodiceFiscale.Length == 16
                 && this.archiveRepository.AvvocatoPec.Contains('@')
                 && this.archiveRepository.StudioCap.Length > 0;
-            if (this.Session == null && avvocato) { return; }
+            if (this.session == null && avvocato) { return; }
             if (await this.LoadConsultazioneAsync() == null) { return; }
-            SessionePct sessione = this.Session;
+            SessionePct sessione = this.session;
             // fiscalCodeCache is set only when the register returns a record, so an empty or
             // failed lookup is retried on the next call.
             if (this.fiscalCodeCache == sessione.CodiceFiscale) { return; }
@@ -151,7 +151,7 @@ namespace PctDesktop {
         private async Task OpenFascicoloAsync(Fascicolo fascicolo) {
             FascicoloPrintContext contesto = new() { Form = this, Fascicolo = fascicolo };
             await this.VerifyNotificanteAsync();
-            if (this.Session != null && !this.Session.Collegata) { this.DisconnectSession(Texts.KeyDisconnected()); }
+            if (this.session != null && !this.session.Collegata) { this.DisconnectSession(Texts.KeyDisconnected()); }
             contesto.Consultation = await this.LoadConsultazioneAsync();
             // Without a consultation the filing dialog is not opened.
             if (contesto.Consultation == null) { return; }
@@ -204,7 +204,7 @@ namespace PctDesktop {
             }
             // Checked before asking for a folder, so no folder is resolved when there is nothing
             // to download.
-            if (!scarico.Case.Eventi.Any(CachedDelegates.Instance.HasDocumentId)) {
+            if (!scarico.Case.Eventi.Any(CachedDelegates.Instance.HasDocument)) {
                 this.statusLabel.Text = Texts.NoDocumentsAvailable();
                 return;
             }
@@ -229,7 +229,7 @@ namespace PctDesktop {
                 documenti.ShowDialog(this);
             }
             // The key may have been unplugged while the dialog was open.
-            if (this.Session != null && !this.Session.Collegata) {
+            if (this.session != null && !this.session.Collegata) {
                 this.DisconnectSession(Texts.KeyDisconnected());
                 this.statusLabel.Text = new ChiavettaScollegata().Message;
             }
