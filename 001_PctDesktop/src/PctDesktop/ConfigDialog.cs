@@ -7,7 +7,7 @@ namespace PctDesktop;
 public sealed class ConfigDialog : Form
 {
     private readonly Dictionary<string, TextBox> campi = new();
-    private readonly ComboBox stato = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
+    private readonly ComboBox tipo = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
     private readonly Label esito = new() { AutoSize = false, Height = 40, Dock = DockStyle.Bottom, ForeColor = Theme.Alert, Padding = new Padding(16, 4, 16, 0) };
 
     /// <summary>Voci della tendina: valore salvato ed etichetta mostrata.</summary>
@@ -66,31 +66,31 @@ public sealed class ConfigDialog : Form
             (Texts.CK(), Texts.Ck()),
             (Texts.CL(), Texts.Cl())
         };
-        foreach (var vars in campo)
+        foreach (var voce in campo)
         {
-            string nome = vars.nome;
-            string dato = vars.dato;
+            string nome = voce.nome;
+            string dato = voce.dato;
             // Length caps are 300 for CF, 5 for CG, 2 for CI and 200 for the rest.
             var casella = new TextBox { Text = dati.GetValueOrDefault(nome, Texts.EmptyValue()), Anchor = AnchorStyles.Left | AnchorStyles.Right, MaxLength = nome == Texts.CF() ? 300 : nome == Texts.CG() ? 5 : nome == Texts.CI() ? 2 : 200 };
             if (nome == Texts.CI()) casella.CharacterCasing = CharacterCasing.Upper;
             campi[nome] = casella;
             Riga(dato, casella);
         }
-        stato.Items.AddRange(TypeOptions.Select(s => (object)(s.valore == Texts.EmptyValue() ? s.etichetta : s.etichetta + Texts.N() + s.valore + Texts.T())).ToArray());
+        tipo.Items.AddRange(TypeOptions.Select(s => (object)(s.valore == Texts.EmptyValue() ? s.etichetta : s.etichetta + Texts.N() + s.valore + Texts.T())).ToArray());
         // A stored type that matches no option makes FindIndex return -1, which falls back to the
         // first entry.
-        stato.SelectedIndex = Math.Max(0, Array.FindIndex(TypeOptions, s => s.valore == dati.GetValueOrDefault(Texts.OT(), Texts.EmptyValue())));
-        Riga(Texts.CM(), stato);
+        tipo.SelectedIndex = Math.Max(0, Array.FindIndex(TypeOptions, s => s.valore == dati.GetValueOrDefault(Texts.OT(), Texts.EmptyValue())));
+        Riga(Texts.CM(), tipo);
         layout.RowCount++;
         layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         layout.Controls.Add(new Label { Text = Texts.Cm(), AutoSize = true, MaximumSize = new Size(360, 0), ForeColor = Theme.Muted, Padding = new Padding(0, 6, 0, 0) }, 1, layout.RowCount - 1);
 
-        var salva_pulsante = new GlyphButton(Texts.CN(), Glifo.Salva) { Primary = true };
+        var pulsanteSalva = new GlyphButton(Texts.CN(), Glifo.Salva) { Primary = true };
         var annulla = new GlyphButton(Texts.CancelLabel(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
         var azioni = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(12, 4, 12, 10) };
         // With right-to-left flow, the first control added sits at the far right.
         azioni.Controls.Add(annulla);
-        azioni.Controls.Add(salva_pulsante);
+        azioni.Controls.Add(pulsanteSalva);
 
         // The Fill layout goes in first so the bottom-docked result line and button bar take their
         // space before it fills the rest.
@@ -104,7 +104,7 @@ public sealed class ConfigDialog : Form
             var valori = campi.ToDictionary(kv => kv.Key, kv => kv.Value.Text.Trim());
             // SelectedIndex can be -1, so the first option is the fallback; items were added in
             // TypeOptions order, so the index maps straight back to the stored value.
-            valori[Texts.OT()] = TypeOptions[Math.Max(0, stato.SelectedIndex)].valore;
+            valori[Texts.OT()] = TypeOptions[Math.Max(0, tipo.SelectedIndex)].valore;
             // Cb is only shown as a label, so its original value is passed back unchanged.
             valori[Texts.Cb()] = dati.GetValueOrDefault(Texts.Cb(), Texts.EmptyValue());
             // Every text field except CE is required; values are compared after trimming.
@@ -117,7 +117,7 @@ public sealed class ConfigDialog : Form
                 return;
             }
             // Disabled while the save is awaited so a second click cannot start a parallel save.
-            salva_pulsante.Enabled = false;
+            pulsanteSalva.Enabled = false;
             esito.ForeColor = Theme.Muted;
             esito.Text = Texts.rg();
             string? errore;
@@ -137,9 +137,9 @@ public sealed class ConfigDialog : Form
                 esito.ForeColor = Theme.Alert;
                 esito.Text = errore;
                 // Re-enabled so the user can correct the fields and retry.
-                salva_pulsante.Enabled = true;
+                pulsanteSalva.Enabled = true;
             }
         }
-        salva_pulsante.Click += SalvaClick;
+        pulsanteSalva.Click += SalvaClick;
     }
 }

@@ -16,9 +16,9 @@ public sealed partial class MainForm : Form
     static readonly TimeSpan RetentionPeriod = TimeSpan.FromDays(30);
     static readonly string Separator = Environment.NewLine + Environment.NewLine;
 
-    void SaveRegistry()
+    void SaveSettings()
     {
-        archiveRepository.Save(archive);
+        settings.Save(archive);
     }
 
     IEnumerable<Fascicolo> GetCases() => caseList.Fascicoli;
@@ -44,10 +44,10 @@ public sealed partial class MainForm : Form
 
         // An office is added once. A register is added only when the office already has a register
         // list; no list is created here for a new office.
-        if (!archiveRepository.Uffici.Contains(ufficio.Codice)) archiveRepository.Uffici.Add(ufficio.Codice);
-        if (archiveRepository.Registri.TryGetValue(ufficio.Codice, out var registri) && !registri.Contains(registro)) registri.Add(registro);
+        if (!settings.Uffici.Contains(ufficio.Codice)) settings.Uffici.Add(ufficio.Codice);
+        if (settings.Registri.TryGetValue(ufficio.Codice, out var registri) && !registri.Contains(registro)) registri.Add(registro);
         // The office and register lists are saved first, then the settings are reloaded.
-        archiveRepository.Save(archive);
+        settings.Save(archive);
         cache.LoadSettings();
         statusLabel.Text = ufficio.Descrizione + Texts.OfficeRegisteredSuffix();
     }
@@ -90,7 +90,7 @@ public sealed partial class MainForm : Form
         DispatchNotice(notifica);
     }
 
-    void RemoveNotice(Notifica notifica)
+    void SaveNotice(Notifica notifica)
     {
         var notifiche = archive.Notifiche();
         // Every stored entry with this Id is removed. The notice is re-added at the end only if it
@@ -100,9 +100,9 @@ public sealed partial class MainForm : Form
         archive.SalvaNotifiche(notifiche);
     }
 
-    Task<IReadOnlyList<byte[]>> ProcessDocuments(IReadOnlyList<byte[]> documenti) => ProcessDocumentsCore(documenti, false);
+    Task<IReadOnlyList<byte[]>> SignDocumentsCades(IReadOnlyList<byte[]> documenti) => SignDocumentsAsync(documenti, false);
 
-    Task<IReadOnlyList<byte[]>> ProcessDocumentsForced(IReadOnlyList<byte[]> documenti) => ProcessDocumentsCore(documenti, true);
+    Task<IReadOnlyList<byte[]>> SignDocumentsPades(IReadOnlyList<byte[]> documenti) => SignDocumentsAsync(documenti, true);
 
 
     // =====================================================================
@@ -137,11 +137,11 @@ public sealed partial class MainForm : Form
         // are refreshed only after the interactive path.
         var cartella = w == null
             ? FolderResolver.LookupLinkedFolder(archive, f)
-            : FolderResolver.ResolveFolder(w, archive, f, archiveRepository, SaveRegistry, true, aggiornaPrima);
+            : FolderResolver.ResolveFolder(w, archive, f, settings, SaveSettings, true, aggiornaPrima);
         if (w != null) caseList.RefreshExcludedKeys();
         // The configured subfolder is appended only when a folder was found; otherwise the result
         // stays null.
-        return cartella == null ? null : FolderResolver.CombineSubfolder(cartella, archiveRepository);
+        return cartella == null ? null : FolderResolver.CombineSubfolder(cartella, settings);
     }
 
     string? ResolveEventFolder(IWin32Window w, Fascicolo f, Evento evento)
@@ -156,8 +156,8 @@ public sealed partial class MainForm : Form
     {
         var sceltoFascicolo = selezionato ?? GetCurrentCase();
         if (sceltoFascicolo == null) { statusLabel.Text = Texts.SelectCaseFirst(); return; }
-        // This path passes the close-time save callback and false, unlike ResolveCaseFolder.
-        var cartella = FolderResolver.ResolveFolder(this, archive, sceltoFascicolo, archiveRepository, SaveRegistry, false, aggiornare);
+        // This path passes false, unlike ResolveCaseFolder.
+        var cartella = FolderResolver.ResolveFolder(this, archive, sceltoFascicolo, settings, SaveSettings, false, aggiornare);
         caseList.RefreshExcludedKeys();
         if (cartella != null) OpenFolder(cartella);
     }
@@ -185,7 +185,7 @@ public sealed partial class MainForm : Form
     // =====================================================================
     //  Gestori degli eventi
     // =====================================================================
-    void OnCaseOpened(object? sender, EventArgs e) => OpenCaseFolder(false, null);
+    void OnOpenFolderClick(object? sender, EventArgs e) => OpenCaseFolder(false, null);
 
     void OnEditParties(object? sender, EventArgs e) => EditParties();
 
@@ -196,15 +196,15 @@ public sealed partial class MainForm : Form
     /// </summary>
     void OnCancel(object? sender, EventArgs e) => cancellation?.Cancel();
 
-    void OnOpenSelected(object? sender, EventArgs e) => SendNotification(caseList.SelectedCase(), false);
+    void OnNewNotificationRequested(object? sender, EventArgs e) => SendNotification(caseList.SelectedCase(), false);
 
-    void OnNoticeSend(object? sender, Notifica notifica) => DispatchNotice(notifica);
+    void OnOpenNotificationRequested(object? sender, Notifica notifica) => DispatchNotice(notifica);
 
-    void OnOpenFolder(object? sender, EventArgs e) => SendNotification(null, false);
+    void OnNewNotificationWithoutCaseRequested(object? sender, EventArgs e) => SendNotification(null, false);
 
-    void OnCaseAction(object? sender, (Fascicolo, bool) x) => SendNotification(x.Item1, x.Item2);
+    void OnNotificationRequested(object? sender, (Fascicolo, bool) x) => SendNotification(x.Item1, x.Item2);
 
-    async void OnSync(object? sender, EventArgs e)
+    async void OnOfficesRequested(object? sender, EventArgs e)
     {
         // Settings are reloaded only after notification processing completes. An exception here is
         // raised on the UI context, because the handler is async void.
@@ -212,42 +212,42 @@ public sealed partial class MainForm : Form
         cache.LoadSettings();
     }
 
-    async void OnImport(object? sender, EventArgs e)
+    async void OnConnectCalendarRequested(object? sender, EventArgs e)
     {
         await SyncCalendarAsync();
     }
 
-    async void OnExport(object? sender, EventArgs e)
+    async void OnSyncRequested(object? sender, EventArgs e)
     {
-        await RunTaskAsync(true);
+        await SyncCasesAsync(true);
     }
 
-    void OnRefreshCases(object? sender, EventArgs e) => ExportFascicoliFile();
+    void OnExportRequested(object? sender, EventArgs e) => ExportFascicoliFile();
 
-    async void OnPrint(object? sender, EventArgs e)
+    async void OnChooseCalendarRequested(object? sender, EventArgs e)
     {
         await SelectCalendarAsync();
     }
 
-    void OnCaseChosen(object? sender, Fascicolo fascicolo) => OpenScadenzaDialog(fascicolo, null);
+    void OnDeadlinesRequested(object? sender, Fascicolo fascicolo) => OpenScadenzaDialog(fascicolo, null);
 
-    void OnCaseLoad(object? sender, EventArgs e) => HandleNewRequestAsync();
+    void OnDeadlinesChanged(object? sender, EventArgs e) => RefreshDeadlinesViewAsync();
 
-    void OnFilterChanged(object? sender, bool aggiornare) => OpenCaseFolder(aggiornare, null);
+    void OnCaseFolderRequested(object? sender, bool aggiornare) => OpenCaseFolder(aggiornare, null);
 
-    void OnTimer(object? sender, EventArgs e) => UpdateTabVisibility();
+    void OnTabChanged(object? sender, EventArgs e) => UpdateTabVisibility();
 
     void OnCountChanged(object? sender, EventArgs e) => countLabel.Text = caseList.Conteggio;
 
-    void OnCaseAction(object? sender, (Fascicolo, Evento) x) => OpenScadenzaDialog(x.Item1, x.Item2);
+    void OnEventDeadlinesRequested(object? sender, (Fascicolo, Evento) x) => OpenScadenzaDialog(x.Item1, x.Item2);
 
-    void OnSearchRequested(object? sender, string chiave)
+    void OnCaseRequested(object? sender, string chiave)
     {
         mainTabs.SelectedTab = casesTab;
         caseList.SelectCaseByKey(chiave);
     }
 
-    void OnExitCleanup(object? sender, EventArgs e)
+    void OnShownLoadArchive(object? sender, EventArgs e)
     {
         UpdateConnectionButtons();
         UpdateTabVisibility();

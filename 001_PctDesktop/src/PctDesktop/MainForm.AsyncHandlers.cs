@@ -12,47 +12,47 @@ namespace PctDesktop
         /// Must be async void to match the event handler signature. An exception after the await is
         /// raised on the UI synchronization context, not returned to whoever raised the event.
         /// </summary>
-        private async void OnStartup(object sender, EventArgs e)
+        private async void OnKeyClick(object sender, EventArgs e)
         {
             await EnsureConnectedAsync();
         }
 
-        private async void OnCaseDetails(object sender, Fascicolo fascicolo)
+        private async void OnCaseOpened(object sender, Fascicolo fascicolo)
         {
-            await DepositAttoAsync(fascicolo);
+            await UpdateOpenedFascicoloAsync(fascicolo);
         }
 
-        private async void OnEventSelected(object sender, Evento evento)
+        private async void OnDocumentRequested(object sender, Evento evento)
         {
             Fascicolo fascicolo = caseList.SelectedCase();
             // With no case selected in the list, the event is dropped without feedback.
             if (fascicolo == null)
                 return;
 
-            await ProcessEvent(fascicolo, evento);
+            await ShowDepositDocumentsAsync(fascicolo, evento);
         }
 
-        private async void OnCaseRemoved(object sender, Fascicolo fascicolo)
+        private async void OnUpdateCaseRequested(object sender, Fascicolo fascicolo)
         {
-            await ExpandFascicoloAsync(fascicolo);
+            await UpdateFascicoloAsync(fascicolo);
         }
 
-        private async void OnCaseExported(object sender, Fascicolo fascicolo)
+        private async void OnFilingRequested(object sender, Fascicolo fascicolo)
         {
-            await OpenFascicoloAsync(fascicolo);
+            await OpenFilingAsync(fascicolo);
         }
 
-        private async void OnCasePrinted(object sender, Fascicolo fascicolo)
+        private async void OnVisibilityRequested(object sender, Fascicolo fascicolo)
         {
-            await SetVisibilityAsync(fascicolo);
+            await RequestVisibilityAsync(fascicolo);
         }
 
-        private async void OnReport(object sender, EventArgs e)
+        private async void OnFilingClick(object sender, EventArgs e)
         {
             await ChooseOfficeAsync();
         }
 
-        private async void OnLoadComplete(object sender, EventArgs e)
+        private async void OnShownCheckForUpdates(object sender, EventArgs e)
         {
             // The delay yields to the message loop, so the form stays responsive for 1.5 s before
             // the update check starts.
@@ -65,12 +65,12 @@ namespace PctDesktop
             await RefreshDeadlinesAsync();
         }
 
-        private async void OnHelpRequested(object sender, EventArgs e)
+        private async void OnCaseDocumentsRequested(object sender, EventArgs e)
         {
             await DownloadCaseFilesAsync(null);
         }
 
-        private async void OnTabsLoaded(object sender, EventArgs e)
+        private async void OnShownSearchItaly(object sender, EventArgs e)
         {
             // Loading at open is opt-in. When the setting is off, nothing is loaded.
             if (!CercaItaliaAllAvvio)
@@ -82,12 +82,12 @@ namespace PctDesktop
             CatalogoUffici catalogo = await LoadCatalogoAsync();
             // A null catalogue leaves the offices as they are.
             if (catalogo != null)
-                await LoadOffices(catalogo);
+                await SearchAllItalyAsync(catalogo);
         }
 
-        private async void OnSettings(object sender, EventArgs e)
+        private async void OnUpdateCaseClick(object sender, EventArgs e)
         {
-            await ExpandFascicoloAsync(null);
+            await UpdateFascicoloAsync(null);
         }
 
         private async void OnSelectOffices(object sender, EventArgs e)

@@ -20,11 +20,11 @@ namespace PctDesktop
 			{
 				MessageBox.Show(this, Texts.Qc(), Text); return false;
 			}
-			List<(string Codice, bool Località)> uffici;
+			List<(string Codice, bool Località)> calendari;
 			try
 			{
 				statusLabel.Text = Texts.QD();
-				uffici = await pathHelper.C();
+				calendari = await credentialStore.C();
 			}
 			catch (Exception ex)
 			{
@@ -33,13 +33,13 @@ namespace PctDesktop
 				return false;
 			}
 
-			string? scelto = CalendarPicker.ChooseCalendar(this, uffici, archiveRepository.Calendario);
+			string? scelto = CalendarPicker.ChooseCalendar(this, calendari, settings.Calendario);
 			// Null means the picker was cancelled; the stored calendar stays unchanged.
 			if (scelto == null) return false;
 
-			archiveRepository.Calendario = scelto;
-			archiveRepository.CalendarioScelto = true;
-			archiveRepository.Save(archive);
+			settings.Calendario = scelto;
+			settings.CalendarioScelto = true;
+			settings.Save(archive);
 			cache.LoadSettings();
 			// The empty choice is shown with its own label instead of the raw value.
 			statusLabel.Text = Texts.QE() + (scelto == Texts.EmptyValue() ? Texts.LN() : scelto) + Texts.ao();
@@ -53,60 +53,60 @@ namespace PctDesktop
 		{
 			CatalogoUffici catalogo = await LoadCatalogoAsync();
 			if (catalogo == null) return;
-			using SelectionForm s = new SelectionForm(catalogo, archiveRepository.Uffici, archiveRepository.Registri);
-			if (s.ShowDialog(this) != DialogResult.OK) return;
-			archiveRepository.Uffici = s.Scelti.ToList();
-			archiveRepository.Registri = s.Registri;
-			archiveRepository.Save(archive);
-			statusLabel.Text = Texts.Qe() + archiveRepository.Uffici.Count + Texts.ao();
+			using SelectionForm selezione = new SelectionForm(catalogo, settings.Uffici, settings.Registri);
+			if (selezione.ShowDialog(this) != DialogResult.OK) return;
+			settings.Uffici = selezione.Scelti.ToList();
+			settings.Registri = selezione.Registri;
+			settings.Save(archive);
+			statusLabel.Text = Texts.Qe() + settings.Uffici.Count + Texts.ao();
 			cache.LoadSettings();
-			if (s.CercaInItalia)
-				await LoadOffices(catalogo);
+			if (selezione.CercaInItalia)
+				await SearchAllItalyAsync(catalogo);
 		}
 		
 		/// <summary>
 		/// Sincronizza i fascicoli e aggiorna le scadenze.
 		/// </summary>
-		/// <param name="ShowErrors">Se true mostra sempre il riepilogo e gli errori.</param>
-		async Task RunTaskAsync(bool ShowErrors)
+		/// <param name="showErrors">Se true mostra sempre il riepilogo e gli errori.</param>
+		async Task SyncCasesAsync(bool showErrors)
 		{
 			// This flag blocks a second sync while one is running; it is set before the first
 			// await, so a click arriving during the sync returns here.
-			if (initialized) return; // import già in corso
+			if (syncRunning) return; // import già in corso
 			if (!CredentialStore.Collegato)
 			{
-				if (ShowErrors && MessageBox.Show(this, Texts.QF(),
+				if (showErrors && MessageBox.Show(this, Texts.QF(),
 						Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
 					mainTabs.SelectedTab = tabOffices;
 				return;
 			}
-			initialized = true;
+			syncRunning = true;
 			statusLabel.Text = Texts.Qf();
 			try
 			{
-				I sum = await pathHelper.A(caseList.Fascicoli.ToList(), archiveRepository);
-				statusLabel.Text = Texts.QG() + sum.Creati + Texts.nH() + sum.Aggiornati +
-					Texts.nh() + sum.Invariati + Texts.nI() + sum.Tolti + Texts.ni() +
-					(sum.Errori.Count > 0 ? Texts.P() + sum.Errori.Count + Texts.Qg() : Texts.ao());
-				// Without ShowErrors the summary box appears only when some cases failed.
-				if (ShowErrors || sum.Errori.Count > 0)
+				I riepilogo = await credentialStore.A(caseList.Fascicoli.ToList(), settings);
+				statusLabel.Text = Texts.QG() + riepilogo.Creati + Texts.nH() + riepilogo.Aggiornati +
+					Texts.nh() + riepilogo.Invariati + Texts.nI() + riepilogo.Tolti + Texts.ni() +
+					(riepilogo.Errori.Count > 0 ? Texts.P() + riepilogo.Errori.Count + Texts.Qg() : Texts.ao());
+				// Without showErrors the summary box appears only when some cases failed.
+				if (showErrors || riepilogo.Errori.Count > 0)
 				{
 					MessageBox.Show(this,
-						Texts.QH() + sum, Text, MessageBoxButtons.OK,
-						sum.Errori.Count > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
+						Texts.QH() + riepilogo, Text, MessageBoxButtons.OK,
+						riepilogo.Errori.Count > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
 				}
 			}
 			catch (Exception ex)
 			{
 				statusLabel.Text = Texts.Qh();
-				if (ShowErrors)
+				if (showErrors)
 					MessageBox.Show(this, Texts.QI() + ex.Message, Text,
 						MessageBoxButtons.OK, MessageBoxIcon.Warning);
 			}
 			finally
 			{
 				// Cleared in finally so that a failed sync does not block every later run.
-				initialized = false;
+				syncRunning = false;
 				cache.UpdateGoogleStatus();
 				// Runs even after an exception, so the deadline view always reflects the case list
 				// after an attempt.

@@ -14,7 +14,7 @@ namespace PctDesktop
 {
     public sealed partial class MainForm : Form
     {
-        private async Task ExpandFascicoloAsync(Fascicolo fascicolo = null)
+        private async Task UpdateFascicoloAsync(Fascicolo fascicolo = null)
         {
             var matcher = new CaseMatcher();
             matcher.Case = fascicolo ?? GetCurrentCase();
@@ -25,10 +25,10 @@ namespace PctDesktop
             }
             await RunConsultazioneAsync(
                 $"{Texts.ExpandingCasePrefix()}{matcher.Case.CorteBreve}{Texts.CaseSeparator()}{matcher.Case.Rg}{Texts.TaskSuffix()}",
-                matcher.FindCaseAsync);
+                matcher.UpdateCaseAsync);
         }
 
-        private async Task DepositAttoAsync(Fascicolo fascicolo = null)
+        private async Task UpdateOpenedFascicoloAsync(Fascicolo fascicolo = null)
         {
             var job = new CaseUpdateJob();
             job.Case = fascicolo;
@@ -46,7 +46,7 @@ namespace PctDesktop
 
         private async void DispatchNotice(Notifica notifica)
         {
-            var context = new FascicoloActionContext();
+            var context = new NotificationContext();
             context.Notifica = notifica;
             context.Form = this;
             // A notice with an empty Fascicolo is tied to no known case. A placeholder case is
@@ -78,16 +78,16 @@ namespace PctDesktop
             context.Component = new NotificationForm(
                 context.Notifica,
                 context.Fascicolo,
-                archiveRepository,
-                SaveRegistry,
+                settings,
+                SaveSettings,
                 session?.CodiceFiscale,
                 LookupSubject,
                 context.ChooseFolder,
-                RemoveNotice,
+                SaveNotice,
                 context.DownloadFileAsync,
-                context.GetFascicoloAsync,
-                ProcessDocuments,
-                ProcessDocumentsForced,
+                context.GetFileListAsync,
+                SignDocumentsCades,
+                SignDocumentsPades,
                 RubricaParti.Carica(archive),
                 context.SaveRubricaParti);
             context.Component.FormClosed += context.OnFormClosedRefresh;
@@ -144,9 +144,9 @@ namespace PctDesktop
             }
         }
 
-        private async Task LoadOffices(CatalogoUffici catalogo)
+        private async Task SearchAllItalyAsync(CatalogoUffici catalogo)
         {
-            var context = new FascicoloContext2();
+            var context = new ItalySearchContext();
             context.Form = this;
             context.State = archive.Leggi<RicercaResult>(Texts.SearchStateKey(), new RicercaResult());
             // A finished earlier search is restarted from scratch, keeping only its Trovati.
@@ -156,7 +156,7 @@ namespace PctDesktop
             }
             // OfType drops offices that catalogo.Per could not resolve, so only known codes enter
             // the set.
-            context.CodiciGl = archiveRepository.Uffici
+            context.CodiciGl = settings.Uffici
                 .Select(catalogo.Per)
                 .OfType<Ufficio>()
                 .Select(CachedDelegates.Instance.GetGlCode)
@@ -244,11 +244,11 @@ namespace PctDesktop
             try
             {
                 statusLabel.Text = Texts.SyncingCalendar();
-                await pathHelper.SynchronizeAsync(CancellationToken.None);
+                await credentialStore.SynchronizeAsync(CancellationToken.None);
                 cache.LoadSettings();
-                // With no calendar chosen, StopAsync gets a chance to proceed. The sync is skipped
+                // With no calendar chosen, SelectCalendarAsync gets a chance to proceed. The sync is skipped
                 // only if it returns false.
-                bool skip = !archiveRepository.CalendarioScelto;
+                bool skip = !settings.CalendarioScelto;
                 if (skip)
                 {
                     skip = !await SelectCalendarAsync();
@@ -260,7 +260,7 @@ namespace PctDesktop
                 }
                 if (MessageBox.Show(this, Texts.CalendarUpdateQuestion(), Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
-                    await RunTaskAsync(true);
+                    await SyncCasesAsync(true);
                 }
                 else
                 {

@@ -52,7 +52,7 @@ public sealed partial class MainForm : Form {
         }
         // OfType<Ufficio> drops the offices the catalogue cannot resolve, so Offices may be
         // shorter than the archive list.
-        job.Offices = archiveRepository.Uffici.Select(catalogo.Per).OfType<Ufficio>().ToList();
+        job.Offices = settings.Uffici.Select(catalogo.Per).OfType<Ufficio>().ToList();
         // With no resolvable office there are no deadlines to update, and only the notifications
         // are processed.
         if (job.Offices.Count == 0)
@@ -61,19 +61,19 @@ public sealed partial class MainForm : Form {
             return;
         }
         await RunConsultazioneAsync(Texts.pe(), job.UpdateDeadlinesAsync);
-        if (archiveRepository.SincronizzaAutomatico && CredentialStore.Collegato)
+        if (settings.SincronizzaAutomatico && CredentialStore.Collegato)
         {
             // The sync writes its own status, so the earlier text is kept and joined in front of
             // it.
             var testoPrecedente = statusLabel.Text;
-            await RunTaskAsync(false);
+            await SyncCasesAsync(false);
             statusLabel.Text = testoPrecedente + Texts.U() + statusLabel.Text;
         }
     }
 
     private sealed partial class CaseMatcher
     {
-        internal async Task<string> FindCaseAsync(Consultazione consultation, CancellationToken cancelToken)
+        internal async Task<string> UpdateCaseAsync(Consultazione consultation, CancellationToken cancelToken)
         {
             var esito = await consultation.AggiornaFascicoloAsync(Case, cancelToken, true);
             // Predicate is built once and reused on later calls. When no case matches, the
@@ -86,14 +86,14 @@ public sealed partial class MainForm : Form {
         }
     }
 
-    private sealed class FascicoloPrintContext
+    private sealed class FilingContext
     {
         public MainForm Form;
         public Fascicolo Fascicolo;
         public Consultazione Consultation;
         public Ufficio Office;
 
-        internal string ExportFascicolo(IWin32Window owner)
+        internal string ResolveFolder(IWin32Window owner)
         {
             return Form.ResolveCaseFolder(owner, Fascicolo, false);
         }
@@ -113,7 +113,7 @@ public sealed partial class MainForm : Form {
         }
     }
 
-    private sealed class CertificateFormContext
+    private sealed class NewFilingContext
     {
         public Consultazione Consultation;
         public Ufficio Office;
@@ -121,16 +121,16 @@ public sealed partial class MainForm : Form {
 
         public FilingForm2 Component;
 
-        public string OutputPath;
+        public string Registro;
 
         internal Task<byte[]?> LoadCertificateAsync()
         {
             return Consultation.CertificatoUfficioAsync(Office);
         }
 
-        internal void OnCertificateRequested(object sender, EventArgs e)
+        internal void OnEnvelopeMade(object sender, EventArgs e)
         {
-            Form.RegisterParties(Component, Office, OutputPath);
+            Form.RegisterParties(Component, Office, Registro);
         }
 
         internal void OnFormClosed(object sender, FormClosedEventArgs e)
@@ -138,7 +138,7 @@ public sealed partial class MainForm : Form {
             Component.Dispose();
         }
     }
-    private sealed class FascicoloContext2
+    private sealed class ItalySearchContext
     {
         public HashSet<string> CodiciGl;
 
@@ -185,22 +185,22 @@ public sealed partial class MainForm : Form {
             Form.archive.Scrivi(Texts.il(), State);
             foreach (var (ufficio, registri) in State.Trovati)
             {
-                if (!Form.archiveRepository.Uffici.Contains(ufficio))
+                if (!Form.settings.Uffici.Contains(ufficio))
                 {
-                    Form.archiveRepository.Uffici.Add(ufficio);
+                    Form.settings.Uffici.Add(ufficio);
                 }
 
                 // Union keeps the registers already stored and adds only the new ones, without
                 // duplicates.
-                Form.archiveRepository.Registri[ufficio] = (Form.archiveRepository.Registri.TryGetValue(ufficio, out var esistenti) ? esistenti : new List<string>()).Union(registri).ToList();
+                Form.settings.Registri[ufficio] = (Form.settings.Registri.TryGetValue(ufficio, out var esistenti) ? esistenti : new List<string>()).Union(registri).ToList();
             }
 
             // The archive is saved once, after all the merges.
-            Form.archiveRepository.Save(Form.archive);
+            Form.settings.Save(Form.archive);
             var intestazione = completata
                 ? Texts.rz()
                 : $"{Texts.ry()}{filter.Codes.Count}{Texts.eJ()}{Uffici.Count}{Texts.rZ()}";
-            return intestazione + $"{Texts.SA()}{State.Trovati.Count}{Texts.Sa()}{Form.archiveRepository.Uffici.Count}{Texts.ao()}";
+            return intestazione + $"{Texts.SA()}{State.Trovati.Count}{Texts.Sa()}{Form.settings.Uffici.Count}{Texts.ao()}";
         }
 
         internal void ReportProgress(int processed, int total, int found)
@@ -231,7 +231,7 @@ public sealed partial class MainForm : Form {
         }
     }
 
-    private sealed class FascicoloActionContext
+    private sealed class NotificationContext
     {
         public Notifica Notifica;
 
@@ -263,7 +263,7 @@ public sealed partial class MainForm : Form {
             return Notifica.CartellaScelta;
         }
 
-        internal async Task<string> DownloadFileAsync(string url, bool flag, string extra)
+        internal async Task<string> DownloadFileAsync(string documentId, bool original, string folder)
         {
             // A session that has dropped is discarded so that the load below opens a new one.
             if (Form.session != null && !Form.session.Collegata)
@@ -279,11 +279,11 @@ public sealed partial class MainForm : Form {
                 throw new InvalidOperationException(Texts.SB());
             }
 
-            var esito = await consultazione.ScaricaAsync(Fascicolo, url, flag, extra, CancellationToken.None, false, null);
+            var esito = await consultazione.ScaricaAsync(Fascicolo, documentId, original, folder, CancellationToken.None, false, null);
             return esito.Item1;
         }
 
-        internal async Task<Fascicolo?> GetFascicoloAsync()
+        internal async Task<Fascicolo?> GetFileListAsync()
         {
             var consultazione = await Form.LoadConsultazioneAsync();
             if (consultazione == null)
@@ -308,7 +308,7 @@ public sealed partial class MainForm : Form {
         }
     }
 
-    private sealed class SessionContext
+    private sealed class SigningContext
     {
         public MainForm Form;
 
@@ -318,7 +318,7 @@ public sealed partial class MainForm : Form {
 
         public Func<string> PathProvider;
 
-        internal string GetInfo()
+        internal string AskPin()
         {
             // The key PIN is asked once and kept in Form.captured. If the dialog returns null, the
             // next call asks again.

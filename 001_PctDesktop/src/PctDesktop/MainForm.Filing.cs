@@ -35,7 +35,7 @@ public sealed partial class MainForm : Form
         // The token is created only after the load succeeds, so an abandoned load leaves it null
         // and the guard above still admits the next call.
         cancellation = new CancellationTokenSource();
-        foreach (GlyphButton pulsante in new GlyphButton[] { keyButton, refreshButton, documentButton, cutButton })
+        foreach (GlyphButton pulsante in new GlyphButton[] { keyButton, refreshButton, documentButton, officesButton })
         {
             pulsante.Enabled = false;
         }
@@ -75,7 +75,7 @@ public sealed partial class MainForm : Form
             // guard accepts the next run, and the buttons are re-enabled even after a failure.
             cancellation.Dispose();
             cancellation = null;
-            foreach (GlyphButton pulsante in new GlyphButton[] { keyButton, refreshButton, documentButton, cutButton })
+            foreach (GlyphButton pulsante in new GlyphButton[] { keyButton, refreshButton, documentButton, officesButton })
             {
                 pulsante.Enabled = true;
             }
@@ -85,9 +85,9 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private async Task<IReadOnlyList<byte[]>> ProcessDocumentsCore(IReadOnlyList<byte[]> documenti, bool usePades)
+    private async Task<IReadOnlyList<byte[]>> SignDocumentsAsync(IReadOnlyList<byte[]> documenti, bool usePades)
     {
-        SessionContext context = new SessionContext { Form = this };
+        SigningContext context = new SigningContext { Form = this };
         // The capture flag covers only the signing loop. The finally block clears it and the
         // captured value even if a signature throws.
         capturing = true;
@@ -110,8 +110,8 @@ public sealed partial class MainForm : Form
                 // One result per document, in input order. A throw on any document discards the
                 // whole list.
                 firmati.Add(usePades
-                    ? context.Session.FirmaPades(documento, context.GetInfo)
-                    : context.Session.FirmaCades(documento, context.GetInfo));
+                    ? context.Session.FirmaPades(documento, context.AskPin)
+                    : context.Session.FirmaCades(documento, context.AskPin));
             }
             return firmati;
         }
@@ -122,9 +122,9 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private async Task SetVisibilityAsync(Fascicolo fascicolo)
+    private async Task RequestVisibilityAsync(Fascicolo fascicolo)
     {
-        FascicoloPrintContext context = new FascicoloPrintContext { Form = this, Fascicolo = fascicolo };
+        FilingContext context = new FilingContext { Form = this, Fascicolo = fascicolo };
         await VerifyNotificanteAsync();
         if (session != null && !session.Collegata)
         {
@@ -152,7 +152,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        using FilingForm3 form = new(context.Fascicolo, context.Office, tipoAtto, archiveRepository.AvvocatoPec, archiveRepository.AvvocatoNome, archiveRepository.Luogo, archiveRepository.CreateDepositDefender(), RubricaParti.Carica(archive), archive, context.ExportFascicolo, context.LoadCertificateAsync, ProcessDocuments);
+        using FilingForm3 form = new(context.Fascicolo, context.Office, tipoAtto, settings.AvvocatoPec, settings.AvvocatoNome, settings.Luogo, settings.CreateDepositDefender(), RubricaParti.Carica(archive), archive, context.ResolveFolder, context.LoadCertificateAsync, SignDocumentsCades);
         form.ShowDialog(this);
         (string Registro, ParteCostituita Parte)? parteUsata = form.ParteUsata;
         if (parteUsata.HasValue)
@@ -166,16 +166,16 @@ public sealed partial class MainForm : Form
         }
         // An office is remembered only once an envelope was prepared and only if it is not already
         // listed.
-        if (form.BustaPreparata && !archiveRepository.Uffici.Contains(context.Office.Codice))
+        if (form.BustaPreparata && !settings.Uffici.Contains(context.Office.Codice))
         {
-            archiveRepository.Uffici.Add(context.Office.Codice);
+            settings.Uffici.Add(context.Office.Codice);
             // The registro is added only when the office already has a list. No new list is
             // created here.
-            if (archiveRepository.Registri.TryGetValue(context.Office.Codice, out List<string> value) && !value.Contains(context.Fascicolo.Registro))
+            if (settings.Registri.TryGetValue(context.Office.Codice, out List<string> value) && !value.Contains(context.Fascicolo.Registro))
             {
                 value.Add(context.Fascicolo.Registro);
             }
-            archiveRepository.Save(archive);
+            settings.Save(archive);
             cache.LoadSettings();
             statusLabel.Text = context.Office.Descrizione + Texts.OfficeAddedSuffix();
         }
@@ -189,7 +189,7 @@ public sealed partial class MainForm : Form
         {
             return;
         }
-        using FilingDialog dialog = new FilingDialog(catalogoUffici, archiveRepository.Uffici);
+        using FilingDialog dialog = new FilingDialog(catalogoUffici, settings.Uffici);
         if (dialog.ShowDialog(this) != DialogResult.OK)
         {
             return;
@@ -202,7 +202,7 @@ public sealed partial class MainForm : Form
         if (dialog.NuovoProcedimento)
         {
             // A new proceeding builds no Fascicolo and goes straight to the office form.
-            await SelectUfficioAsync(ufficio, dialog.Registro);
+            await OpenNewFilingAsync(ufficio, dialog.Registro);
             return;
         }
         context.Fascicolo = new Fascicolo
@@ -217,15 +217,15 @@ public sealed partial class MainForm : Form
         {
             // An existing case from the list is preferred, otherwise the one built from the dialog
             // values is used.
-            await SetVisibilityAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicolo) ?? context.Fascicolo);
+            await RequestVisibilityAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicolo) ?? context.Fascicolo);
             return;
         }
-        await OpenFascicoloAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicolo) ?? context.Fascicolo);
+        await OpenFilingAsync(caseList.Fascicoli.FirstOrDefault(context.IsSameFascicolo) ?? context.Fascicolo);
     }
 
-    private async Task SelectUfficioAsync(Ufficio ufficio, string registro)
+    private async Task OpenNewFilingAsync(Ufficio ufficio, string registro)
     {
-        CertificateFormContext context = new CertificateFormContext { Office = ufficio, Form = this, OutputPath = registro };
+        NewFilingContext context = new NewFilingContext { Office = ufficio, Form = this, Registro = registro };
         await VerifyNotificanteAsync();
         if (session != null && !session.Collegata)
         {
@@ -238,8 +238,8 @@ public sealed partial class MainForm : Form
         }
         // Unlike the deposit form, this one is modeless. The method returns at once and the
         // results arrive through the attached handlers.
-        context.Component = new FilingForm2(context.Office, context.OutputPath, archiveRepository.AvvocatoPec, archiveRepository.CreateDepositDefender(), RubricaParti.Carica(archive), context.LoadCertificateAsync, ProcessDocuments, archive, LookupSubject);
-        context.Component.BustaFatta += context.OnCertificateRequested;
+        context.Component = new FilingForm2(context.Office, context.Registro, settings.AvvocatoPec, settings.CreateDepositDefender(), RubricaParti.Carica(archive), context.LoadCertificateAsync, SignDocumentsCades, archive, LookupSubject);
+        context.Component.BustaFatta += context.OnEnvelopeMade;
         context.Component.FormClosed += context.OnFormClosed;
         context.Component.Show(this);
     }
@@ -248,7 +248,7 @@ public sealed partial class MainForm : Form
     {
         // The catalogue may be null, and then every stored code is listed as unknown.
         CatalogoUffici catalogo = TryGetCatalogo();
-        foreach (string codice in archiveRepository.Uffici)
+        foreach (string codice in settings.Uffici)
         {
             Ufficio ufficio = catalogo?.Per(codice);
             if (ufficio == null)
@@ -257,7 +257,7 @@ public sealed partial class MainForm : Form
                 continue;
             }
 
-            yield return Testi.CorteBreve(ufficio.Descrizione) + Texts.BrowsePromptMiddle() + string.Join(Texts.ListSeparator(), archiveRepository.GetRegistri(ufficio).Select(r => r.Codice));
+            yield return Testi.CorteBreve(ufficio.Descrizione) + Texts.BrowsePromptMiddle() + string.Join(Texts.ListSeparator(), settings.GetRegistri(ufficio).Select(r => r.Codice));
         }
     }
 }

@@ -15,9 +15,9 @@ public sealed partial class MainForm : Form
 		internal DepositoMinistero ministryDeposit;
 
 		/// <summary>La cartella dove salvare i documenti dell'evento (per la finestra dei documenti).</summary>
-		internal string BuildReport (IWin32Window w) => owner.ResolveEventFolder (w, selectedFascicolo, selectedEvento);
+		internal string ResolveFolder (IWin32Window w) => owner.ResolveEventFolder (w, selectedFascicolo, selectedEvento);
 
-		internal async Task<string> GetReportAsync (Consultazione consultazione, CancellationToken stop) {
+		internal async Task<string> QueryDepositAsync (Consultazione consultazione, CancellationToken stop) {
 			ministryDeposit = await consultazione.DepositoAsync (selectedFascicolo, selectedEvento.IdDocumento, stop);
 
 			return $"{Texts.DepositDatePrefix ()}{ministryDeposit.DataDeposito}{Texts.BrowsePromptMiddle ()}{ministryDeposit.File.Count ()}{Texts.DepositFilesSuffix ()}";
@@ -94,9 +94,9 @@ public sealed partial class MainForm : Form
 		public Fascicolo Case;
 
 		internal string BuildAgendaBody (VoceAgenda voce) {
-			return Texts.AgendaBodyPrefix () + CalendarExport.ApplyPlaceholders (Form.archiveRepository.TitoloEvento, new Dictionary<string, string> {
+			return Texts.AgendaBodyPrefix () + CalendarExport.ApplyPlaceholders (Form.settings.TitoloEvento, new Dictionary<string, string> {
 				[Texts.PlaceholderFirstEmpty ()] = Texts.EmptyValue (),
-				[Texts.PlaceholderCourtShort ()] = CalendarExport.PersonalizedOrDefault (Case.Corte, Form.archiveRepository.SigleUffici),
+				[Texts.PlaceholderCourtShort ()] = CalendarExport.PersonalizedOrDefault (Case.Corte, Form.settings.SigleUffici),
 				[Texts.PlaceholderCourt ()] = Case.Corte,
 				[Texts.PlaceholderSecondEmpty ()] = Texts.EmptyValue (),
 				[Texts.PlaceholderRg ()] = Case.Rg,
@@ -105,7 +105,7 @@ public sealed partial class MainForm : Form
 				[Texts.PlaceholderParties ()] = Case.Parti,
 				[Texts.PlaceholderAgenda ()] = CaseAgenda.FormatAgendaLine (voce),
 				[Texts.PlaceholderThirdEmpty ()] = Texts.EmptyValue (),
-				[Texts.PlaceholderCourtShortAlt ()] = CalendarExport.PersonalizedOrDefault (Case.Corte, Form.archiveRepository.SigleUffici),
+				[Texts.PlaceholderCourtShortAlt ()] = CalendarExport.PersonalizedOrDefault (Case.Corte, Form.settings.SigleUffici),
 				[Texts.PlaceholderCourtAlt ()] = Case.Corte,
 				[Texts.PlaceholderPlaintiffAlt ()] = Case.Proponente,
 				[Texts.PlaceholderDefendantAlt ()] = Case.Resistente,
@@ -115,7 +115,7 @@ public sealed partial class MainForm : Form
 		}
 
 		internal void Refresh () {
-			Form.HandleNewRequestAsync ();
+			Form.RefreshDeadlinesViewAsync ();
 		}
 	}
 
@@ -137,7 +137,7 @@ public sealed partial class MainForm : Form
 				Form.statusLabel.Text = Texts.FullReadNotice ();
 			}
 
-			var esito = await consultazione.AggiornaScadenzeAsync (Offices, Form.archiveRepository.Giorni, aggiornamento, stop, Form.archiveRepository.GetRegistri, Form.archiveRepository.GiorniStorico, letturaNotturna);
+			var esito = await consultazione.AggiornaScadenzeAsync (Offices, Form.settings.Giorni, aggiornamento, stop, Form.settings.GetRegistri, Form.settings.GiorniStorico, letturaNotturna);
 
 			// The timestamp is saved only for a full read that was not cancelled, so an
 			// interrupted full read is repeated next time. TimestampFormat must stay parseable by
@@ -171,7 +171,7 @@ public sealed partial class MainForm : Form
 				MessageBox.Show (Form, Texts.WarningsHeader () + string.Join (Texts.WarningSeparator (), avvisi.Take (15)), Form.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
 			}
 
-			return $"{Texts.UpdateSummaryPrefix ()}{DateTime.Now.ToString (Texts.DateTimeFormat ())}{Texts.BrowsePromptMiddle ()}{esito.Fascicoli}{Texts.SummaryCasesSuffix ()}{Form.archiveRepository.Giorni}{Texts.SummaryDaysSuffix ()}{fascicoli.Count}{Texts.SummaryHearingsSuffix ()}{esito.Novita.Count}{Texts.SummaryNewsSuffix ()}";
+			return $"{Texts.UpdateSummaryPrefix ()}{DateTime.Now.ToString (Texts.DateTimeFormat ())}{Texts.BrowsePromptMiddle ()}{esito.Fascicoli}{Texts.SummaryCasesSuffix ()}{Form.settings.Giorni}{Texts.SummaryDaysSuffix ()}{fascicoli.Count}{Texts.SummaryHearingsSuffix ()}{esito.Novita.Count}{Texts.SummaryNewsSuffix ()}";
 		}
 	}
 

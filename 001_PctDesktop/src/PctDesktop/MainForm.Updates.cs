@@ -17,15 +17,15 @@ namespace PctDesktop {
         /// lo stesso se il codice fiscale è già stato allineato.
         /// </summary>
         private async Task VerifyNotificanteAsync() {
-            // An unplugged key ends the session first, so a complete profile then returns at 30
+            // An unplugged key ends the session first, so a complete profile then returns early
             // without querying the register.
             if (this.session != null && !this.session.Collegata) { this.DisconnectSession(Texts.KeyDisconnected()); }
             // Il Notificante è già verificato se ha codice fiscale, PEC e CAP dello studio.
-            bool avvocato = this.archiveRepository.NotificanteVerificato.Length > 0
-                && this.archiveRepository.AvvocatoCodiceFiscale.Length == 16
-                && this.archiveRepository.AvvocatoPec.Contains('@')
-                && this.archiveRepository.StudioCap.Length > 0;
-            if (this.session == null && avvocato) { return; }
+            bool verificato = this.settings.NotificanteVerificato.Length > 0
+                && this.settings.AvvocatoCodiceFiscale.Length == 16
+                && this.settings.AvvocatoPec.Contains('@')
+                && this.settings.StudioCap.Length > 0;
+            if (this.session == null && verificato) { return; }
             if (await this.LoadConsultazioneAsync() == null) { return; }
             SessionePct sessione = this.session;
             // fiscalCodeCache is set only when the register returns a record, so an empty or
@@ -33,46 +33,46 @@ namespace PctDesktop {
             if (this.fiscalCodeCache == sessione.CodiceFiscale) { return; }
             // The stored code is upper case, so a session code differing only in case does not
             // count as a change of lawyer.
-            var avvocatoo = !string.Equals(this.archiveRepository.AvvocatoCodiceFiscale,
+            var cambioAvvocato = !string.Equals(this.settings.AvvocatoCodiceFiscale,
                                            sessione.CodiceFiscale, StringComparison.OrdinalIgnoreCase);
-            this.archiveRepository.AvvocatoCodiceFiscale = sessione.CodiceFiscale.ToUpperInvariant();
-            if (sessione.Info.Nome.Length > 0) { this.archiveRepository.AvvocatoNome = Notificante.Proprio(sessione.Info.Nome); }
-            if (avvocatoo) { // Cambio avvocato: PEC e dati del REGINDE andranno riverificati.
-                this.archiveRepository.AvvocatoPec = Texts.EmptyValue();
-                this.archiveRepository.NotificanteVerificato = Texts.EmptyValue();
+            this.settings.AvvocatoCodiceFiscale = sessione.CodiceFiscale.ToUpperInvariant();
+            if (sessione.Info.Nome.Length > 0) { this.settings.AvvocatoNome = Notificante.Proprio(sessione.Info.Nome); }
+            if (cambioAvvocato) { // Cambio avvocato: PEC e dati del REGINDE andranno riverificati.
+                this.settings.AvvocatoPec = Texts.EmptyValue();
+                this.settings.NotificanteVerificato = Texts.EmptyValue();
             }
             try {
                 this.statusLabel.Text = Texts.QueryingRegister();
                 SoggettoReginde? anagrafica = await sessione.Cliente.RegindePerCodiceAsync(sessione.CodiceFiscale);
                 if (anagrafica != null) {
                     if (anagrafica.Cognome.Length > 0) {
-                        this.archiveRepository.AvvocatoNome = Notificante.Proprio(anagrafica.Nome + Texts.CaseSeparator() + anagrafica.Cognome);
+                        this.settings.AvvocatoNome = Notificante.Proprio(anagrafica.Nome + Texts.CaseSeparator() + anagrafica.Cognome);
                     }
                     // A register PEC without '@' is ignored, so after a change of lawyer the PEC
                     // stays empty.
-                    if (anagrafica.Pec.Contains('@')) { this.archiveRepository.AvvocatoPec = anagrafica.Pec.Trim().ToLowerInvariant(); }
+                    if (anagrafica.Pec.Contains('@')) { this.settings.AvvocatoPec = anagrafica.Pec.Trim().ToLowerInvariant(); }
                     // Il luogo si aggiorna quando manca o quando è cambiato l'avvocato.
-                    if ((this.archiveRepository.Luogo.Length == 0 || avvocatoo) && anagrafica.Comune.Length > 0) {
-                        this.archiveRepository.Luogo = Notificante.Proprio(anagrafica.Comune);
+                    if ((this.settings.Luogo.Length == 0 || cambioAvvocato) && anagrafica.Comune.Length > 0) {
+                        this.settings.Luogo = Notificante.Proprio(anagrafica.Comune);
                     }
                     if (anagrafica.Cognome.Length > 0) {
-                        this.archiveRepository.AvvocatoCognome = anagrafica.Cognome.Trim().ToUpperInvariant();
-                        this.archiveRepository.AvvocatoNomeProprio = anagrafica.Nome.Trim().ToUpperInvariant();
+                        this.settings.AvvocatoCognome = anagrafica.Cognome.Trim().ToUpperInvariant();
+                        this.settings.AvvocatoNomeProprio = anagrafica.Nome.Trim().ToUpperInvariant();
                     }
                     // The office fields are replaced together only when a CAP is present, so old
                     // and new address parts are not mixed.
                     if (anagrafica.Cap.Length > 0) {
-                        this.archiveRepository.StudioIndirizzo = anagrafica.Indirizzo.Trim();
-                        this.archiveRepository.StudioCap = anagrafica.Cap.Trim();
-                        this.archiveRepository.StudioComune = Notificante.Proprio(anagrafica.Comune);
-                        this.archiveRepository.StudioProvincia = anagrafica.Provincia.Trim().ToUpperInvariant();
+                        this.settings.StudioIndirizzo = anagrafica.Indirizzo.Trim();
+                        this.settings.StudioCap = anagrafica.Cap.Trim();
+                        this.settings.StudioComune = Notificante.Proprio(anagrafica.Comune);
+                        this.settings.StudioProvincia = anagrafica.Provincia.Trim().ToUpperInvariant();
                     }
                     // Any returned record marks the profile verified, even if some fields were
                     // missing.
-                    this.archiveRepository.NotificanteVerificato = DateTime.Now.ToString(Texts.DateFormat());
+                    this.settings.NotificanteVerificato = DateTime.Now.ToString(Texts.DateFormat());
                     this.fiscalCodeCache = sessione.CodiceFiscale;
                 }
-                this.statusLabel.Text = this.fiscalCodeCache == sessione.CodiceFiscale ? $"{Texts.NotificanteLabel()}{this.archiveRepository.AvvocatoNome}{Texts.PecLabel()}{this.archiveRepository.AvvocatoPec}{Texts.ClosingText()}" : Texts.NotificanteUnverified();
+                this.statusLabel.Text = this.fiscalCodeCache == sessione.CodiceFiscale ? $"{Texts.NotificanteLabel()}{this.settings.AvvocatoNome}{Texts.PecLabel()}{this.settings.AvvocatoPec}{Texts.ClosingText()}" : Texts.NotificanteUnverified();
             } catch (ChiavettaScollegata) {
                 this.DisconnectSession(Texts.KeyDisconnected());
             } catch (Exception ex) {
@@ -80,7 +80,7 @@ namespace PctDesktop {
             }
             // Saves in every outcome, so the code, name and cleared fields set above persist even
             // when the lookup throws.
-            this.archiveRepository.Save(this.archive);
+            this.settings.Save(this.archive);
         }
 
         /// <summary>
@@ -95,11 +95,11 @@ namespace PctDesktop {
             // the await.
             if (versione == null || this.IsDisposed) { return; }
             // A missing key counts as an optional update.
-            bool aggiornabile = versione[Texts.MandatoryUpdateKey()]?.GetValue<bool>() ?? false;
+            bool obbligatorio = versione[Texts.MandatoryUpdateKey()]?.GetValue<bool>() ?? false;
             string? note = versione[Texts.ReleaseNotesKey()]?.GetValue<string>();
             string messaggio = string.Concat(
                 $"{Texts.CurrentVersionLabel()}{AppInfo.Versione}{Texts.CaseSeparator()}{versione[Texts.LatestVersionKey()]}",
-                aggiornabile ? Texts.MandatoryUpdateNotice() : Texts.EmptyValue(),
+                obbligatorio ? Texts.MandatoryUpdateNotice() : Texts.EmptyValue(),
                 Texts.ClosingText(),
                 Separator,
                 note is { Length: > 0 } ? note + Separator : Texts.EmptyValue(),
@@ -109,28 +109,28 @@ namespace PctDesktop {
             // A refused optional update leaves the program running.
             if (!vuoleAggiornare) {
                 // Aggiornamento obbligatorio rifiutato: questa versione non è più utilizzabile.
-                if (aggiornabile) { this.Close(); }
+                if (obbligatorio) { this.Close(); }
                 return;
             }
             try {
                 this.statusLabel.Text = Texts.DownloadingUpdate();
                 // Abbonamento is non-null here because versione could only come from it.
-                string versioneFile = await this.Abbonamento!.DownloadInstallerAsync(versione, Texts.InstallerName());
+                string installer = await this.Abbonamento!.DownloadInstallerAsync(versione, Texts.InstallerName());
                 MessageBox.Show(this, Texts.UpdateDownloaded(),
                                 this.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 // Off Windows the installer goes to the desktop's file opener, which takes no arguments.
-                Process? Avvia(string argomenti) => Environment.OSVersion.Platform != PlatformID.Win32NT ? ShellOpen.Open(versioneFile)
-                    : Process.Start(new ProcessStartInfo(versioneFile) { UseShellExecute = true, Arguments = argomenti });
-                ProcessLauncher nuovo = new() {
+                Process? Avvia(string argomenti) => Environment.OSVersion.Platform != PlatformID.Win32NT ? ShellOpen.Open(installer)
+                    : Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true, Arguments = argomenti });
+                ProcessLauncher installazione = new() {
                     Process = Avvia(Texts.InstallerArguments()),
                 };
                 // Process.Start can return null with UseShellExecute, and disposing a null
                 // resource in using is allowed.
-                using (nuovo.Process) {
-                    bool avviato = nuovo.Process != null && await Task.Run(() => nuovo.WaitForExit());
+                using (installazione.Process) {
+                    bool avviato = installazione.Process != null && await Task.Run(() => installazione.WaitForExit());
                     // A nonzero exit starts the installer again with the fallback arguments,
                     // without waiting for it.
-                    if (avviato && nuovo.Process!.ExitCode != 0) {
+                    if (avviato && installazione.Process!.ExitCode != 0) {
                         Avvia(Texts.InstallerFallbackArguments());
                     }
                 }
@@ -140,7 +140,7 @@ namespace PctDesktop {
             } catch (Exception ex) {
                 MessageBox.Show(this, Texts.UpdateFailed() + Environment.NewLine + ex.Message, this.Text);
                 // Only a failed mandatory update closes the program.
-                if (aggiornabile) { this.Close(); }
+                if (obbligatorio) { this.Close(); }
             }
         }
 
@@ -148,8 +148,8 @@ namespace PctDesktop {
         /// Apre la finestra di deposito per il fascicolo e, a chiusura, registra in rubrica le parti usate
         /// e aggiunge ufficio e registro agli elenchi se la busta è stata preparata.
         /// </summary>
-        private async Task OpenFascicoloAsync(Fascicolo fascicolo) {
-            FascicoloPrintContext contesto = new() { Form = this, Fascicolo = fascicolo };
+        private async Task OpenFilingAsync(Fascicolo fascicolo) {
+            FilingContext contesto = new() { Form = this, Fascicolo = fascicolo };
             await this.VerifyNotificanteAsync();
             if (this.session != null && !this.session.Collegata) { this.DisconnectSession(Texts.KeyDisconnected()); }
             contesto.Consultation = await this.LoadConsultazioneAsync();
@@ -162,9 +162,9 @@ namespace PctDesktop {
                 MessageBox.Show(this, ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            using FilingForm deposito = new(contesto.Fascicolo, contesto.Office, this.archiveRepository.AvvocatoPec,
-                                            contesto.ExportFascicolo, contesto.LoadCertificateAsync, this.ProcessDocuments,
-                                            this.archiveRepository.CreateDepositDefender(), RubricaParti.Carica(this.archive),
+            using FilingForm deposito = new(contesto.Fascicolo, contesto.Office, this.settings.AvvocatoPec,
+                                            contesto.ResolveFolder, contesto.LoadCertificateAsync, this.SignDocumentsCades,
+                                            this.settings.CreateDepositDefender(), RubricaParti.Carica(this.archive),
                                             this.archive, this.LookupSubject);
             deposito.ShowDialog(this);
             if (deposito.PartiUsate is { } usate) {
@@ -178,19 +178,19 @@ namespace PctDesktop {
             }
             // The office is added only once. Its register is recorded only if the office already
             // has a register list; otherwise no register is stored.
-            if (deposito.BustaPreparata && !this.archiveRepository.Uffici.Contains(contesto.Office.Codice)) {
-                this.archiveRepository.Uffici.Add(contesto.Office.Codice);
-                if (this.archiveRepository.Registri.TryGetValue(contesto.Office.Codice, out List<string>? registri)
+            if (deposito.BustaPreparata && !this.settings.Uffici.Contains(contesto.Office.Codice)) {
+                this.settings.Uffici.Add(contesto.Office.Codice);
+                if (this.settings.Registri.TryGetValue(contesto.Office.Codice, out List<string>? registri)
                     && !registri.Contains(contesto.Fascicolo.Registro)) {
                     registri.Add(contesto.Fascicolo.Registro);
                 }
-                this.archiveRepository.Save(this.archive);
+                this.settings.Save(this.archive);
                 this.cache.LoadSettings();
                 this.statusLabel.Text = contesto.Office.Descrizione + Texts.OfficeAdded();
-            } else if (deposito.BustaPreparata && this.archiveRepository.Registri.TryGetValue(contesto.Office.Codice, out List<string>? elenco)
+            } else if (deposito.BustaPreparata && this.settings.Registri.TryGetValue(contesto.Office.Codice, out List<string>? elenco)
                        && !elenco.Contains(contesto.Fascicolo.Registro)) {
                 elenco.Add(contesto.Fascicolo.Registro);
-                this.archiveRepository.Save(this.archive);
+                this.settings.Save(this.archive);
                 this.cache.LoadSettings();
             }
         }
@@ -214,18 +214,18 @@ namespace PctDesktop {
         }
 
         /// <summary>Interroga il deposito dell'evento e, se trovato, ne mostra i documenti.</summary>
-        private async Task ProcessEvent(Fascicolo fascicolo, Evento evento) {
+        private async Task ShowDepositDocumentsAsync(Fascicolo fascicolo, Evento evento) {
             DepositQuery richiesta = new() { selectedFascicolo = fascicolo, selectedEvento = evento, owner = this };
             // Without a document id there is no deposit to query.
             if (richiesta.selectedEvento.IdDocumento == null) { return; }
             richiesta.ministryDeposit = null;
             await this.RunConsultazioneAsync(Texts.DocumentQueryPrefix() + richiesta.selectedEvento.Data + Texts.DocumentQuerySuffix(),
-                                             richiesta.GetReportAsync);
-            // GetReportAsync sets ministryDeposit, so null means no deposit was found. The
+                                             richiesta.QueryDepositAsync);
+            // QueryDepositAsync sets ministryDeposit, so null means no deposit was found. The
             // consultation must also still exist.
             if (richiesta.ministryDeposit == null || this.consultazione == null) { return; }
             using (DocumentsForm documenti = new(this.consultazione, richiesta.selectedFascicolo, richiesta.selectedEvento,
-                                                 richiesta.ministryDeposit, richiesta.BuildReport)) {
+                                                 richiesta.ministryDeposit, richiesta.ResolveFolder)) {
                 documenti.ShowDialog(this);
             }
             // The key may have been unplugged while the dialog was open.
@@ -237,12 +237,12 @@ namespace PctDesktop {
         }
 
         /// <summary>Aggiorna le scadenze mostrate e, se richiesto, sincronizza il calendario collegato.</summary>
-        private async Task HandleNewRequestAsync() {
+        private async Task RefreshDeadlinesViewAsync() {
             this.deadlinesView.EnumerateRows(this.caseList.Fascicoli);
             // The view is always refreshed. Calendar sync runs only with automatic sync on and a
             // linked calendar.
-            if (!this.archiveRepository.SincronizzaAutomatico || !CredentialStore.Collegato) { return; }
-            await this.RunTaskAsync(false);
+            if (!this.settings.SincronizzaAutomatico || !CredentialStore.Collegato) { return; }
+            await this.SyncCasesAsync(false);
         }
     }
 }

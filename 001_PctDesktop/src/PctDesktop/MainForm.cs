@@ -20,7 +20,7 @@ namespace PctDesktop
     public sealed partial class MainForm : Form
     {
         private readonly Archivio archive;
-        private readonly PctSettings archiveRepository;
+        private readonly PctSettings settings;
         private CatalogoUffici cachedOffices;
         private SessionePct session;
         private Consultazione consultazione;
@@ -30,8 +30,8 @@ namespace PctDesktop
         private readonly DeadlinePanel deadlinesView = new();
         private readonly App.CalendarSync.CalendarSyncPanel cache;
         private readonly App.CalendarSync.NotificationListControl notificationsView = new();
-        private readonly App.CalendarSync.CredentialStore pathHelper = new();
-        private bool initialized;
+        private readonly App.CalendarSync.CredentialStore credentialStore = new();
+        private bool syncRunning;
         private readonly TabControl mainTabs = new()
         {
             Dock = DockStyle.Fill
@@ -57,11 +57,11 @@ namespace PctDesktop
         {
             Font = Theme.Regular(9.5f)
         };
-        private readonly GlyphButton depositButton, keyButton, refreshButton, documentButton, cutButton, folderButton, saveButton, licenseButton, stopButton;
+        private readonly GlyphButton partiesButton, keyButton, refreshButton, documentButton, officesButton, folderButton, filingButton, licenseButton, stopButton;
         private readonly bool searchItalyOnStartup;
         private readonly App.CalendarSync.License license;
         private readonly App.CalendarSync.LicenseManager subscription;
-        private readonly Panel bottomPanel = new()
+        private readonly Panel commandPanel = new()
         {
             Dock = DockStyle.Top, BackColor = Theme.PageBackground
         };
@@ -94,9 +94,9 @@ namespace PctDesktop
         public MainForm(string cartellaArchivio = null)
         {
             archive = new Archivio(cartellaArchivio);
-            archiveRepository = PctSettings.Load(archive);
+            settings = PctSettings.Load(archive);
             App.CalendarSync.CredentialStore.Cartella = Path.Combine(archive.Cartella, Texts.IV());
-            cache = new App.CalendarSync.CalendarSyncPanel(archiveRepository, SaveRegistry, GetCases, DescribeOffices, BuildSummaryText);
+            cache = new App.CalendarSync.CalendarSyncPanel(settings, SaveSettings, GetCases, DescribeOffices, BuildSummaryText);
             this.Text = Texts.Iv(); Theme.Apply(this);
             // A failure loading the icon is ignored so the window still opens.
             try { this.Icon = AppIcons.Product(); } catch { }
@@ -105,23 +105,23 @@ namespace PctDesktop
             this.StartPosition = FormStartPosition.CenterScreen;
             this.WindowState = FormWindowState.Maximized;
 
-            var schePiantina = new SummaryForm { Text = Texts.IW() };
-            keyButton = CreateToolButton(Texts.DI(), Glifo.Chiave, this.OnStartup);
+            var testata = new SummaryForm { Text = Texts.IW() };
+            keyButton = CreateToolButton(Texts.DI(), Glifo.Chiave, this.OnKeyClick);
             refreshButton = CreateToolButton(Texts.Iw(), Glifo.Aggiorna, this.OnRefresh);
-            documentButton = CreateToolButton(Texts.IX(), Glifo.Documento, this.OnSettings);
-            cutButton = CreateToolButton(Texts.Ix(), Glifo.Corte, this.OnSelectOffices);
-            folderButton = CreateToolButton(Texts.IY(), Glifo.Cartella, this.OnCaseOpened);
-            saveButton = CreateToolButton(Texts.Iy(), Glifo.Salva, this.OnReport);
-            saveButton.Visible = AppFlags.Deposito;
-            depositButton = CreateToolButton(Texts.IZ(), Glifo.Chiave, this.OnEditParties);
-            depositButton.Visible = AppFlags.Deposito || AppFlags.Notifiche;
+            documentButton = CreateToolButton(Texts.IX(), Glifo.Documento, this.OnUpdateCaseClick);
+            officesButton = CreateToolButton(Texts.Ix(), Glifo.Corte, this.OnSelectOffices);
+            folderButton = CreateToolButton(Texts.IY(), Glifo.Cartella, this.OnOpenFolderClick);
+            filingButton = CreateToolButton(Texts.Iy(), Glifo.Salva, this.OnFilingClick);
+            filingButton.Visible = AppFlags.Deposito;
+            partiesButton = CreateToolButton(Texts.IZ(), Glifo.Chiave, this.OnEditParties);
+            partiesButton.Visible = AppFlags.Deposito || AppFlags.Notifiche;
             licenseButton = CreateToolButton(Texts.Iz(), Glifo.Licenza, this.OnSubscription);
             stopButton = CreateToolButton(Texts.iA(), Glifo.Stop, this.OnCancel);
             stopButton.Danger = true;
             // The stop button starts hidden and red.
             stopButton.Visible = false;
             refreshButton.Primary = true;
-            schePiantina.ButtonPanel.Controls.AddRange(new Control[] { keyButton, refreshButton, documentButton, cutButton, folderButton, saveButton, depositButton, licenseButton, stopButton });
+            testata.ButtonPanel.Controls.AddRange(new Control[] { keyButton, refreshButton, documentButton, officesButton, folderButton, filingButton, partiesButton, licenseButton, stopButton });
 
             casesTab = CreateTabPage(Texts.ia(), caseList);
             tabDeadlines = CreateTabPage(Texts.iB(), deadlinesView);
@@ -134,33 +134,33 @@ namespace PctDesktop
                 : new TabPage[] { casesTab, tabDeadlines, tabOffices });
             sideToolbar.Bind(mainTabs, AppFlags.Notifiche ? new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Documento, Glifo.Impostazioni } : new[] { Glifo.Cartella, Glifo.Calendario, Glifo.Impostazioni });
 
-            notificationsView.NuovaRichiesta += OnOpenSelected;
-            notificationsView.ApriRichiesta += OnNoticeSend;
-            notificationsView.NuovaSenzaFascicoloRichiesta += OnOpenFolder;
+            notificationsView.NuovaRichiesta += OnNewNotificationRequested;
+            notificationsView.ApriRichiesta += OnOpenNotificationRequested;
+            notificationsView.NuovaSenzaFascicoloRichiesta += OnNewNotificationWithoutCaseRequested;
             notificationsView.AnagraficaRichiesta += this.OnEditParties;
-            caseList.NotificaRichiesta += OnCaseAction;
-            cache.UfficiRichiesti += OnSync;
-            cache.CollegaGoogleRichiesto += this.OnImport;
-            cache.SincronizzaRichiesto += OnExport;
-            cache.EsportaIcsRichiesto += OnRefreshCases;
-            cache.ScegliCalendarioRichiesto += this.OnPrint;
-            deadlinesView.SincronizzaRichiesto += OnExport;
-            deadlinesView.EsportaRichiesto += OnRefreshCases;
-            deadlinesView.ScadenzeRichieste += OnCaseChosen;
-            deadlinesView.ScadenzeCambiate += OnCaseLoad;
-            caseList.EsportaRichiesto += OnRefreshCases;
-            caseList.CartellaRichiesta += OnFilterChanged;
-            mainTabs.SelectedIndexChanged += OnTimer;
+            caseList.NotificaRichiesta += OnNotificationRequested;
+            cache.UfficiRichiesti += OnOfficesRequested;
+            cache.CollegaGoogleRichiesto += this.OnConnectCalendarRequested;
+            cache.SincronizzaRichiesto += OnSyncRequested;
+            cache.EsportaIcsRichiesto += OnExportRequested;
+            cache.ScegliCalendarioRichiesto += this.OnChooseCalendarRequested;
+            deadlinesView.SincronizzaRichiesto += OnSyncRequested;
+            deadlinesView.EsportaRichiesto += OnExportRequested;
+            deadlinesView.ScadenzeRichieste += OnDeadlinesRequested;
+            deadlinesView.ScadenzeCambiate += OnDeadlinesChanged;
+            caseList.EsportaRichiesto += OnExportRequested;
+            caseList.CartellaRichiesta += OnCaseFolderRequested;
+            mainTabs.SelectedIndexChanged += OnTabChanged;
             caseList.ConteggioCambiato += OnCountChanged;
-            caseList.FascicoloAperto += OnCaseDetails;
-            caseList.DocumentoRichiesto += OnEventSelected;
-            caseList.AggiornaFascicoloRichiesto += OnCaseRemoved;
-            caseList.DepositoAttoRichiesto += OnCaseExported;
-            caseList.VisibilitaRichiesta += OnCasePrinted;
-            caseList.ScadenzeRichieste += OnCaseChosen;
-            caseList.ScadenzeDaEvento += OnCaseAction;
-            caseList.DocumentiFascicoloRichiesti += OnHelpRequested;
-            deadlinesView.FascicoloRichiesto += OnSearchRequested;
+            caseList.FascicoloAperto += OnCaseOpened;
+            caseList.DocumentoRichiesto += OnDocumentRequested;
+            caseList.AggiornaFascicoloRichiesto += OnUpdateCaseRequested;
+            caseList.DepositoAttoRichiesto += OnFilingRequested;
+            caseList.VisibilitaRichiesta += OnVisibilityRequested;
+            caseList.ScadenzeRichieste += OnDeadlinesRequested;
+            caseList.ScadenzeDaEvento += OnEventDeadlinesRequested;
+            caseList.DocumentiFascicoloRichiesti += OnCaseDocumentsRequested;
+            deadlinesView.FascicoloRichiesto += OnCaseRequested;
 
             var barraStato = new StatusStrip();
             StatusStripStyler.Apply(barraStato);
@@ -171,7 +171,7 @@ namespace PctDesktop
             barraStato.Items.Add(countLabel);
 
             // Docking is laid out from the last added control back to the first. The status strip,
-            // summary form, bottom panel and side toolbar therefore claim their edges first, and
+            // summary form, command panel and side toolbar therefore claim their edges first, and
             // the Fill tabs, added first, get only the space that is left. Changing the order of
             // these Add calls changes the layout.
             Controls.Add(mainTabs);
@@ -179,14 +179,14 @@ namespace PctDesktop
             caseList.ToolbarPanel.Dock = DockStyle.Fill;
             caseList.ToolbarPanel.AutoSize = false;
             caseList.ToolbarPanel.WrapContents = false;
-            bottomPanel.Controls.AddRange(new Control[] { caseList.ToolbarPanel, deadlinesView.FilterPanel, notificationsView.ActionPanel });
-            Controls.Add(bottomPanel);
-            Controls.Add(schePiantina);
+            commandPanel.Controls.AddRange(new Control[] { caseList.ToolbarPanel, deadlinesView.FilterPanel, notificationsView.ActionPanel });
+            Controls.Add(commandPanel);
+            Controls.Add(testata);
             Controls.Add(barraStato);
             // Shown handlers run in the order they are subscribed.
-            this.Shown += OnTabsLoaded;
-            this.Shown += OnLoadComplete;
-            this.Shown += OnExitCleanup;
+            this.Shown += OnShownSearchItaly;
+            this.Shown += OnShownCheckForUpdates;
+            this.Shown += OnShownLoadArchive;
             this.FormClosed += this.OnFormClosed;
         }
 
@@ -195,8 +195,8 @@ namespace PctDesktop
         {
             // The height goes through Theme.Scale for this form instead of being fixed in the
             // field initialiser.
-            bottomPanel.Height = Theme.Scale(this, 60);
-            // All three command panels share bottomPanel and at most one is shown. The offices tab
+            commandPanel.Height = Theme.Scale(this, 60);
+            // All three command panels share commandPanel and at most one is shown. The offices tab
             // shows none of them.
             caseList.ToolbarPanel.Visible = ReferenceEquals(mainTabs.SelectedTab, casesTab);
             deadlinesView.FilterPanel.Visible = ReferenceEquals(mainTabs.SelectedTab, tabDeadlines);
@@ -255,9 +255,9 @@ namespace PctDesktop
                 var configurazione = new ConfigurazionePct
                 {
                     CartellaLog = Path.Combine(Path.GetDirectoryName(archive.Cartella), Texts.iD()),
-                    ModelloUrl = archiveRepository.ModelloUrl,
-                    ModelloUrlServizi = archiveRepository.ModelloUrlServizi,
-                    UrlCertificatoUfficio = archiveRepository.UrlCertificatoUfficio,
+                    ModelloUrl = settings.ModelloUrl,
+                    ModelloUrlServizi = settings.ModelloUrlServizi,
+                    UrlCertificatoUfficio = settings.UrlCertificatoUfficio,
                 };
                 session = SessionePct.Apri(PromptKey, configurazione, null, null);
 
@@ -341,24 +341,24 @@ namespace PctDesktop
 
         // Il nome digitato nelle impostazioni, altrimenti quello dell'utente di Windows.
         private string NomeAvvocato =>
-            string.IsNullOrWhiteSpace(archiveRepository.AvvocatoNome) ? Environment.UserName : archiveRepository.AvvocatoNome;
+            string.IsNullOrWhiteSpace(settings.AvvocatoNome) ? Environment.UserName : settings.AvvocatoNome;
 
         // Apre le scadenze del fascicolo, dopo aver allineato le udienze.
         private void OpenScadenzaDialog(Fascicolo fascicolo, Evento evento = null)
         {
-            AgendaEntryBuilder d = new AgendaEntryBuilder();
-            d.Form = this; d.Case = fascicolo;
+            AgendaEntryBuilder agenda = new AgendaEntryBuilder();
+            agenda.Form = this; agenda.Case = fascicolo;
 
             try
             {
                 var servizio = App.CalendarSync.CaseAgenda.GetOrCreateService(archive.Cartella, NomeAvvocato);
-                var dati = App.CalendarSync.CaseAgenda.BuildDatiFascicolo(d.Case);
+                var dati = App.CalendarSync.CaseAgenda.BuildDatiFascicolo(agenda.Case);
                 // Hearings are aligned as of today before the dialog opens, so it starts from the
                 // current hearings.
                 servizio.AllineaUdienze(
                     [dati], DateOnly.FromDateTime(DateTime.Today),
                     Texts.ih());
-                using var f = new DeadlineForm(servizio, dati, d.BuildAgendaBody, d.Refresh,
+                using var f = new DeadlineForm(servizio, dati, agenda.BuildAgendaBody, agenda.Refresh,
                     evento?.Giorno is { } g
                         ? new StudioDesk.Scadenze.EventoStorico(DateOnly.FromDateTime(g),
                             evento.Descrizione, evento.Tipo ?? Texts.EmptyValue())
@@ -377,7 +377,7 @@ namespace PctDesktop
         // Esporta le voci dei fascicoli in un file scelto dall'utente.
         private void ExportFascicoliFile()
         {
-            var (valore, senzaFascicolo) = App.CalendarSync.CalendarExport.BuildIcsCalendar(caseList.Fascicoli, archiveRepository);
+            var (valore, senzaFascicolo) = App.CalendarSync.CalendarExport.BuildIcsCalendar(caseList.Fascicoli, settings);
             // Zero means there is nothing to export. The user gets a message and no save dialog is
             // shown.
             if (senzaFascicolo == 0)

@@ -81,12 +81,12 @@ public sealed class PctSettings
     {
         // A fresh instance is the fallback passed to Leggi, so the defaults above apply when
         // nothing is stored.
-        PctSettings i = archivio.Leggi(File, new PctSettings());
+        PctSettings impostazioni = archivio.Leggi(File, new PctSettings());
         // A stored title equal to bW() is replaced by the default bw(). The change reaches the
         // archive only when Save is next called.
-        if (i.TitoloEvento == Localization.Texts.bW())
-            i.TitoloEvento = Localization.Texts.bw();
-        return i;
+        if (impostazioni.TitoloEvento == Localization.Texts.bW())
+            impostazioni.TitoloEvento = Localization.Texts.bw();
+        return impostazioni;
     }
     public void Save(Archivio archivio) => archivio.Scrivi(File, this);
 
@@ -95,13 +95,13 @@ public sealed class PctSettings
     {
         // This works on a freshly loaded copy, not on an instance already in memory. If such an
         // instance is saved later, its own lists overwrite this addition.
-        PctSettings i = Load(archivio);
-        if (!i.Uffici.Contains(ufficio)) i.Uffici.Add(ufficio);
+        PctSettings impostazioni = Load(archivio);
+        if (!impostazioni.Uffici.Contains(ufficio)) impostazioni.Uffici.Add(ufficio);
         // The registry is added only when the office already has a list. Otherwise no list is
         // created, and GetRegistri keeps returning every registry for that office.
-        if (registro != null && i.Registri.TryGetValue(ufficio, out List<string>? registri) && !registri.Contains(registro))
+        if (registro != null && impostazioni.Registri.TryGetValue(ufficio, out List<string>? registri) && !registri.Contains(registro))
             registri.Add(registro);
-        i.Save(archivio);
+        impostazioni.Save(archivio);
     }
 
     /// <summary>
