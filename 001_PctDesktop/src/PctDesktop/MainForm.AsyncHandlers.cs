@@ -14,7 +14,7 @@ namespace PctDesktop
         /// </summary>
         private async void OnKeyClick(object sender, EventArgs e)
         {
-            await EnsureConnectedAsync();
+            await ToggleSessionAsync();
         }
 
         private async void OnCaseOpened(object sender, Fascicolo fascicolo)

@@ -14,7 +14,7 @@ using PctCore.Dati;
 namespace PctDesktop;
 
 public sealed partial class MainForm : Form {
-    private async Task EnsureConnectedAsync()
+    private async Task ToggleSessionAsync()
     {
         // While cancellation is set, a consultation is still running, so the call returns without
         // touching the session.

@@ -377,27 +377,27 @@ namespace PctDesktop
         // Esporta le voci dei fascicoli in un file scelto dall'utente.
         private void ExportFascicoliFile()
         {
-            var (valore, senzaFascicolo) = App.CalendarSync.CalendarExport.BuildIcsCalendar(caseList.Fascicoli, settings);
+            var (ics, voci) = App.CalendarSync.CalendarExport.BuildIcsCalendar(caseList.Fascicoli, settings);
             // Zero means there is nothing to export. The user gets a message and no save dialog is
             // shown.
-            if (senzaFascicolo == 0)
+            if (voci == 0)
             {
                 MessageBox.Show(this, Texts.ii(), this.Text);
                 return;
             }
-            var andata = new SaveFileDialog
+            var dialogo = new SaveFileDialog
             {
                 Filter = Texts.iJ(),
                 FileName = $"{Texts.ij()}{DateTime.Today.ToString(Texts.GS())}{Texts.iK()}",
             };
             try
             {
-                if (andata.ShowDialog(this) != DialogResult.OK) return;
+                if (dialogo.ShowDialog(this) != DialogResult.OK) return;
                 // UTF8Encoding(false) writes the file without a byte order mark.
-                File.WriteAllText(andata.FileName, valore, new System.Text.UTF8Encoding(false));
-                statusLabel.Text = $"{Texts.ik()}{senzaFascicolo}{Texts.iL()}{andata.FileName}{Texts.ao()}";
+                File.WriteAllText(dialogo.FileName, ics, new System.Text.UTF8Encoding(false));
+                statusLabel.Text = $"{Texts.ik()}{voci}{Texts.iL()}{dialogo.FileName}{Texts.ao()}";
             }
-            finally { andata?.Dispose(); }
+            finally { dialogo?.Dispose(); }
         }
 
         // Vero se il profilo o qualche evento del fascicolo è ancora da leggere.
