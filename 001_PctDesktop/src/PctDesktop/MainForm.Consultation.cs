@@ -12,9 +12,9 @@ using PctCore.Dati;
 
 namespace PctDesktop
 {
-    public sealed partial class MainForm : System.Windows.Forms.Form
+    public sealed partial class MainForm : Form
     {
-        private async Task ExpandFascicoloAsync(Fascicolo fascicolo = null)
+        private async Task UpdateFascicoloAsync(Fascicolo fascicolo = null)
         {
             var matcher = new CaseMatcher();
             matcher.Case = fascicolo ?? GetCurrentCase();
@@ -25,10 +25,10 @@ namespace PctDesktop
             }
             await RunConsultazioneAsync(
                 $"{Texts.ExpandingCasePrefix()}{matcher.Case.CorteBreve}{Texts.CaseSeparator()}{matcher.Case.Rg}{Texts.TaskSuffix()}",
-                matcher.FindCaseAsync);
+                matcher.UpdateCaseAsync);
         }
 
-        private async Task DepositAttoAsync(Fascicolo fascicolo = null)
+        private async Task UpdateOpenedFascicoloAsync(Fascicolo fascicolo = null)
         {
             var job = new CaseUpdateJob();
             job.Case = fascicolo;
@@ -46,7 +46,7 @@ namespace PctDesktop
 
         private async void DispatchNotice(Notifica notifica)
         {
-            var context = new FascicoloActionContext();
+            var context = new NotificationContext();
             context.Notifica = notifica;
             context.Form = this;
             // A notice with an empty Fascicolo is tied to no known case. A placeholder case is
@@ -78,16 +78,16 @@ namespace PctDesktop
             context.Component = new NotificationForm(
                 context.Notifica,
                 context.Fascicolo,
-                archiveRepository,
-                context.SaveRubrica,
-                Session?.CodiceFiscale,
+                settings,
+                SaveSettings,
+                session?.CodiceFiscale,
                 LookupSubject,
                 context.ChooseFolder,
-                RemoveNotice,
+                SaveNotice,
                 context.DownloadFileAsync,
-                context.GetFascicoloAsync,
-                ProcessDocuments,
-                ProcessDocumentsForced,
+                context.GetFileListAsync,
+                SignDocumentsCades,
+                SignDocumentsPades,
                 RubricaParti.Carica(archive),
                 context.SaveRubricaParti);
             context.Component.FormClosed += context.OnFormClosedRefresh;
@@ -112,7 +112,7 @@ namespace PctDesktop
             {
                 Cursor = Cursors.WaitCursor;
                 statusLabel.Text = Texts.DownloadingCatalog();
-                string xml = await Session.Cliente.CatalogoUfficiXmlAsync(CancellationToken.None);
+                string xml = await session.Cliente.CatalogoUfficiXmlAsync(CancellationToken.None);
                 CatalogoUffici catalogo = CatalogoUffici.DaXml(xml);
                 // An empty catalogue counts as a failure. The catch then keeps the cached copy,
                 // and the file on disk is not overwritten.
@@ -144,9 +144,9 @@ namespace PctDesktop
             }
         }
 
-        private async Task LoadOffices(CatalogoUffici catalogo)
+        private async Task SearchAllItalyAsync(CatalogoUffici catalogo)
         {
-            var context = new FascicoloContext2();
+            var context = new ItalySearchContext();
             context.Form = this;
             context.State = archive.Leggi<RicercaResult>(Texts.SearchStateKey(), new RicercaResult());
             // A finished earlier search is restarted from scratch, keeping only its Trovati.
@@ -156,10 +156,10 @@ namespace PctDesktop
             }
             // OfType drops offices that catalogo.Per could not resolve, so only known codes enter
             // the set.
-            context.CodiciGl = archiveRepository.Uffici
+            context.CodiciGl = settings.Uffici
                 .Select(catalogo.Per)
                 .OfType<Ufficio>()
-                .Select(CachedDelegates.Instance.GetOfficeCode)
+                .Select(CachedDelegates.Instance.GetGlCode)
                 .ToHashSet();
             // OrderByDescending on a bool puts offices in the set first.
             context.Uffici = catalogo.Uffici
@@ -169,7 +169,7 @@ namespace PctDesktop
                 .ThenBy(CachedDelegates.Instance.GetOfficeName)
                 .ToList();
             int pending = context.Uffici.Count(context.IsPending);
-            int registri = context.Uffici.Where(context.IsNotDone).Sum(CachedDelegates.Instance.CountRegistri);
+            int registri = context.Uffici.Where(context.IsPending).Sum(CachedDelegates.Instance.CountRegistri);
             string message = $"{Texts.SearchConfirmPrefix()}{pending}{Texts.SearchConfirmMiddle()}{registri}{Texts.SearchConfirmSuffix()}";
             if (MessageBox.Show(this, message + Texts.SearchConfirmQuestion(), Texts.SearchTitle(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
@@ -184,7 +184,7 @@ namespace PctDesktop
         {
             // A session whose key is no longer connected is dropped before a new consultation is
             // attempted.
-            if (Session != null && !Session.Collegata)
+            if (session != null && !session.Collegata)
             {
                 DisconnectSession(Texts.KeyDisconnected());
             }
@@ -198,9 +198,9 @@ namespace PctDesktop
                 // a code.
                 if (codice.Contains('@'))
                 {
-                    return await Session.Cliente.RegindePerIndirizzoAsync(codice, CancellationToken.None);
+                    return await session.Cliente.RegindePerIndirizzoAsync(codice, CancellationToken.None);
                 }
-                return await Session.Cliente.RegindePerCodiceAsync(codice, CancellationToken.None);
+                return await session.Cliente.RegindePerCodiceAsync(codice, CancellationToken.None);
             }
             catch (ChiavettaScollegata)
             {
@@ -231,7 +231,7 @@ namespace PctDesktop
             {
                 return null;
             }
-            return consultazione = new Consultazione(Session, archive, catalogo);
+            return consultazione = new Consultazione(session, archive, catalogo);
         }
 
         private async Task SyncCalendarAsync()
@@ -244,11 +244,11 @@ namespace PctDesktop
             try
             {
                 statusLabel.Text = Texts.SyncingCalendar();
-                await pathHelper.CollegaAsync(CancellationToken.None);
+                await credentialStore.CollegaAsync(CancellationToken.None);
                 cache.LoadSettings();
-                // With no calendar chosen, StopAsync gets a chance to proceed. The sync is skipped
+                // With no calendar chosen, SelectCalendarAsync gets a chance to proceed. The sync is skipped
                 // only if it returns false.
-                bool skip = !archiveRepository.CalendarioScelto;
+                bool skip = !settings.CalendarioScelto;
                 if (skip)
                 {
                     skip = !await SelectCalendarAsync();
@@ -260,7 +260,7 @@ namespace PctDesktop
                 }
                 if (MessageBox.Show(this, Texts.CalendarUpdateQuestion(), Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
-                    await RunTaskAsync(true);
+                    await SyncCasesAsync(true);
                 }
                 else
                 {
