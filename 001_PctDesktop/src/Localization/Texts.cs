@@ -168,7 +168,7 @@ public static class Texts
     public static string cp() => ".pdf";
     public static string iK() => ".ics";
 
-    // Search state: written under il (MainForm.5), read under SearchStateKey (MainForm.6): one archive file.
+    // Search state: written under il (MainForm.Contexts), read under SearchStateKey (MainForm.Consultation): one archive file.
     public static string SearchStateKey() => "il";
     public static string il() => "il";
 
