@@ -16,7 +16,7 @@ STATO="$QUI/state"; mkdir -p "$STATO"
 ARCHIVIO="$(mkdir -p "${1:-$STATO/archivio}" && cd "${1:-$STATO/archivio}" && pwd)"
 [ $# -gt 0 ] && shift
 
-dotnet build "$RADICE/001_PctDesktop/PctDesktop.csproj" -nologo -v q
+dotnet build "$RADICE/PctDesktop/PctDesktop.csproj" -nologo -v q
 bash "$QUI/token/setup.sh" >/dev/null
 . "$QUI/token/state/env.sh"
 
@@ -46,5 +46,5 @@ PY
 
 export MONO_IOMAP=all
 # The program's start-page flag (Texts.bY) takes the archive folder.
-programma=(mono "$RADICE/001_PctDesktop/bin/Debug/net48/PctDesktop.exe" bY "$ARCHIVIO" "$@")
+programma=(mono "$RADICE/PctDesktop/bin/Debug/net48/PctDesktop.exe" bY "$ARCHIVIO" "$@")
 if [ -n "${DISPLAY:-}" ]; then "${programma[@]}"; else xvfb-run -a -s "-screen 0 1600x1000x24" "${programma[@]}"; fi
