@@ -56,7 +56,7 @@ public class CalendarioFromMainTests : IDisposable
     }
 
     [Theory]
-    [InlineData("tabOffices", "cache", nameof(Texts.Lh))]
+    [InlineData("tabOffices", "calendarPanel", nameof(Texts.Lh))]
     [InlineData("tabDeadlines", "deadlinesView", nameof(Texts.jK))]
     [InlineData("casesTab", "caseList", nameof(Texts.jZ))]
     public void LeVociSiEsportanoNelFileIcsScelto(string pagina, string scheda, string bottone) => Sta.Run(() =>
@@ -88,7 +88,7 @@ public class CalendarioFromMainTests : IDisposable
         try
         {
             using MainForm f = Apri();
-            var scheda = Campo<CalendarSyncPanel>(f, "cache");
+            var scheda = Campo<CalendarSyncPanel>(f, "calendarPanel");
             Mostra(f, "tabOffices");
             string Esito(int creati, int aggiornati, int invariati) =>
                 $"{Texts.QG()}{creati}{Texts.nH()}{aggiornati}{Texts.nh()}{invariati}{Texts.nI()}0{Texts.ni()}{Texts.ao()}";
@@ -126,7 +126,7 @@ public class CalendarioFromMainTests : IDisposable
         string pratiche = Path.Combine(_cartella, "pratiche"), trovata = Path.Combine(pratiche, "Rossi Mario c. Bianchi Costruzioni");
         Directory.CreateDirectory(trovata);
         Directory.CreateDirectory(Path.Combine(pratiche, "Verdi Anna"));
-        var scheda = Campo<CalendarSyncPanel>(f, "cache");
+        var scheda = Campo<CalendarSyncPanel>(f, "calendarPanel");
         Mostra(f, "tabOffices");
         Campo<TextBox>(scheda, "casesFolderTextBox").Text = pratiche;
         Finestre.Durante(Bottone(scheda, Texts.kY()).PerformClick, () => PctSettings.Load(new Archivio(_cartella)).CartellaPratiche == pratiche);

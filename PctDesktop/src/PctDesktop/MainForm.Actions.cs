@@ -48,7 +48,7 @@ public sealed partial class MainForm : Form
         if (settings.Registri.TryGetValue(ufficio.Codice, out var registri) && !registri.Contains(registro)) registri.Add(registro);
         // The office and register lists are saved first, then the settings are reloaded.
         settings.Save(archive);
-        cache.LoadSettings();
+        calendarPanel.LoadSettings();
         statusLabel.Text = ufficio.Descrizione + Texts.OfficeRegisteredSuffix();
     }
 
@@ -209,7 +209,7 @@ public sealed partial class MainForm : Form
         // Settings are reloaded only after notification processing completes. An exception here is
         // raised on the UI context, because the handler is async void.
         await SelectOfficesAsync();
-        cache.LoadSettings();
+        calendarPanel.LoadSettings();
     }
 
     async void OnConnectCalendarRequested(object? sender, EventArgs e)

@@ -40,7 +40,7 @@ namespace PctDesktop
 			settings.Calendario = scelto;
 			settings.CalendarioScelto = true;
 			settings.Save(archive);
-			cache.LoadSettings();
+			calendarPanel.LoadSettings();
 			// The empty choice is shown with its own label instead of the raw value.
 			statusLabel.Text = Texts.QE() + (scelto == Texts.EmptyValue() ? Texts.LN() : scelto) + Texts.ao();
 			return true;
@@ -59,7 +59,7 @@ namespace PctDesktop
 			settings.Registri = selezione.Registri;
 			settings.Save(archive);
 			statusLabel.Text = Texts.Qe() + settings.Uffici.Count + Texts.ao();
-			cache.LoadSettings();
+			calendarPanel.LoadSettings();
 			if (selezione.CercaInItalia)
 				await SearchAllItalyAsync(catalogo);
 		}
@@ -107,7 +107,7 @@ namespace PctDesktop
 			{
 				// Cleared in finally so that a failed sync does not block every later run.
 				syncRunning = false;
-				cache.UpdateGoogleStatus();
+				calendarPanel.UpdateGoogleStatus();
 				// Runs even after an exception, so the deadline view always reflects the case list
 				// after an attempt.
 				deadlinesView.LoadCases(caseList.Fascicoli);

@@ -177,7 +177,7 @@ namespace PctDesktop
             }
             await RunConsultazioneAsync(Texts.SearchAllItaly(), context.SearchAllItalyAsync);
             // The search adds offices and its summary: the offices tab shows them even while open.
-            cache.LoadSettings();
+            calendarPanel.LoadSettings();
         }
 
         private async Task<SoggettoReginde> LookupSubject(string codice)
@@ -245,7 +245,7 @@ namespace PctDesktop
             {
                 statusLabel.Text = Texts.SyncingCalendar();
                 await credentialStore.CollegaAsync(CancellationToken.None);
-                cache.LoadSettings();
+                calendarPanel.LoadSettings();
                 // With no calendar chosen, SelectCalendarAsync gets a chance to proceed. The sync is skipped
                 // only if it returns false.
                 bool skip = !settings.CalendarioScelto;

@@ -176,7 +176,7 @@ public sealed partial class MainForm : Form
                 value.Add(context.Fascicolo.Registro);
             }
             settings.Save(archive);
-            cache.LoadSettings();
+            calendarPanel.LoadSettings();
             statusLabel.Text = context.Office.Descrizione + Texts.OfficeAddedSuffix();
         }
     }

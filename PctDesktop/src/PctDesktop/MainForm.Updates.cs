@@ -185,13 +185,13 @@ namespace PctDesktop {
                     registri.Add(contesto.Fascicolo.Registro);
                 }
                 this.settings.Save(this.archive);
-                this.cache.LoadSettings();
+                this.calendarPanel.LoadSettings();
                 this.statusLabel.Text = contesto.Office.Descrizione + Texts.OfficeAdded();
             } else if (deposito.BustaPreparata && this.settings.Registri.TryGetValue(contesto.Office.Codice, out List<string>? elenco)
                        && !elenco.Contains(contesto.Fascicolo.Registro)) {
                 elenco.Add(contesto.Fascicolo.Registro);
                 this.settings.Save(this.archive);
-                this.cache.LoadSettings();
+                this.calendarPanel.LoadSettings();
             }
         }
 

@@ -28,7 +28,7 @@ namespace PctDesktop
         private CancellationTokenSource cancellation;
         private readonly CaseDeskControl caseList = new();
         private readonly DeadlinePanel deadlinesView = new();
-        private readonly App.CalendarSync.CalendarSyncPanel cache;
+        private readonly App.CalendarSync.CalendarSyncPanel calendarPanel;
         private readonly App.CalendarSync.NotificationListControl notificationsView = new();
         private readonly App.CalendarSync.CredentialStore credentialStore = new();
         private bool syncRunning;
@@ -96,7 +96,7 @@ namespace PctDesktop
             archive = new Archivio(cartellaArchivio);
             settings = PctSettings.Load(archive);
             App.CalendarSync.CredentialStore.Cartella = Path.Combine(archive.Cartella, Texts.IV());
-            cache = new App.CalendarSync.CalendarSyncPanel(settings, SaveSettings, GetCases, DescribeOffices, BuildSummaryText);
+            calendarPanel = new App.CalendarSync.CalendarSyncPanel(settings, SaveSettings, GetCases, DescribeOffices, BuildSummaryText);
             this.Text = Texts.Iv(); Theme.Apply(this);
             // A failure loading the icon is ignored so the window still opens.
             try { this.Icon = AppIcons.Product(); } catch { }
@@ -126,7 +126,7 @@ namespace PctDesktop
             casesTab = CreateTabPage(Texts.ia(), caseList);
             tabDeadlines = CreateTabPage(Texts.iB(), deadlinesView);
             tabNotifications = CreateTabPage(Texts.GT(), notificationsView);
-            tabOffices = CreateTabPage(Texts.ib(), cache);
+            tabOffices = CreateTabPage(Texts.ib(), calendarPanel);
             // Without the notifications flag the notifications tab is left out, giving three tabs
             // instead of four.
             mainTabs.TabPages.AddRange(AppFlags.Notifiche
@@ -139,11 +139,11 @@ namespace PctDesktop
             notificationsView.NuovaSenzaFascicoloRichiesta += OnNewNotificationWithoutCaseRequested;
             notificationsView.AnagraficaRichiesta += this.OnEditParties;
             caseList.NotificaRichiesta += OnNotificationRequested;
-            cache.UfficiRichiesti += OnOfficesRequested;
-            cache.CollegaGoogleRichiesto += this.OnConnectCalendarRequested;
-            cache.SincronizzaRichiesto += OnSyncRequested;
-            cache.EsportaIcsRichiesto += OnExportRequested;
-            cache.ScegliCalendarioRichiesto += this.OnChooseCalendarRequested;
+            calendarPanel.UfficiRichiesti += OnOfficesRequested;
+            calendarPanel.CollegaGoogleRichiesto += this.OnConnectCalendarRequested;
+            calendarPanel.SincronizzaRichiesto += OnSyncRequested;
+            calendarPanel.EsportaIcsRichiesto += OnExportRequested;
+            calendarPanel.ScegliCalendarioRichiesto += this.OnChooseCalendarRequested;
             deadlinesView.SincronizzaRichiesto += OnSyncRequested;
             deadlinesView.EsportaRichiesto += OnExportRequested;
             deadlinesView.ScadenzeRichieste += OnDeadlinesRequested;
